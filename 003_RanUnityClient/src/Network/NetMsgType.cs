@@ -1,0 +1,622 @@
+namespace RanUnityClient.Network
+{
+    /// <summary>
+    /// Network message type IDs matching RAN Online protocol.
+    /// </summary>
+    public enum NetMsgType : uint
+    {
+        // Login
+        NET_MSG_VERSION_OK = 100,
+
+        // OTP / Connection
+        NET_MSG_CLIENT_VERSION_CS = 110,
+        /// <summary>
+        /// Every value in this enum is a wire code that the server also uses, so renumbering or
+        /// reusing one changes which packet a code stands for on both sides. The underlying type is
+        /// uint, so new codes must fit in 32 unsigned bits. Groups are laid out by feature, not by
+        /// number, so search the whole enum for a number before taking it.
+        /// </summary>
+        NET_MSG_CLIENT_VERSION_SC = 113,
+        NET_MSG_CLIENT_VERSION_AC = 114,
+        NET_MSG_REQ_CRYT_KEY = 130,
+        NET_MSG_SND_CRYT_KEY = 140,
+
+        // Heartbeat
+        NET_MSG_HEARTBEAT_SERVER_REQ = 153,
+        NET_MSG_HEARTBEAT_SERVER_ANS = 154,
+        NET_MSG_SVR_DOWN = 155,
+        NET_MSG_SVR_CLOSECLIENT = 156,
+        NET_MSG_HEARTBEAT_CLIENT_REQ = 160,
+        NET_MSG_HEARTBEAT_CLIENT_ANS = 161,
+
+        // Compressed
+        NET_MSG_COMPRESS = 170,
+
+        // OTP routing
+        NET_MSG_REQ_GAME_SVR = 172,
+        NET_MSG_SND_GAME_SVR = 173,
+        NET_MSG_SND_GAME_SVR_END = 174,
+
+        // Lobby/Login
+        NET_MSG_LOBBY = 214,
+        NET_MSG_LOGIN_2 = 222,
+        NET_MSG_LOGIN_FB = 223,
+        NET_MSG_LOGIN_FEEDBACK_DATA2 = 224,
+        NET_MSG_LOGIN_FB_SUB_OK_FIELD = 225,
+        NET_MSG_REQ_RAND_KEY = 282,
+        NET_MSG_SND_ENCRYPT_KEY = 283,
+
+        // Character
+        NET_MSG_CHA_NEW = 285,
+        NET_MSG_CHA_NEW_FB = 286,
+        NET_MSG_CHA_DEL = 287,
+        NET_MSG_CHA_DEL_FB = 288,
+
+        // Char list
+        NET_MSG_REQ_CHA_BINFO_CA = 307,
+        NET_MSG_REQ_CHA_BAINFO = 308,
+        NET_MSG_CHA_BAINFO_AC = 309,
+
+        // Lobby char
+        NET_MSG_LOBBY_CHARINFO_AC = 322,
+        NET_MSG_LOBBY_CHARINFO_AC_END = 323,
+        NET_MSG_LOBBY_CHAR_JOIN_CA = 335,
+        NET_MSG_LOBBY_CHAR_JOIN_AC = 336,
+        NET_MSG_LOBBY_CHARJOIN_2NDPASS = 346,
+
+        // PC bang state
+        NET_MSG_PC_PREMIUM_STATE = 576,
+
+        // Game movement
+        NET_MSG_GCTRL_MOVESTATE = 412,
+        NET_MSG_GCTRL_MOVESTATE_BRD = 413,
+
+        // Combat
+        NET_MSG_GCTRL_ATTACK = 419,
+        NET_MSG_GCTRL_ATTACK_BRD = 420,
+        NET_MSG_GCTRL_ATTACK_DAMAGE = 425,
+        NET_MSG_GCTRL_ATTACK_DAMAGE_BRD = 426,
+        NET_MSG_GCTRL_SELECT_TARGET = 448,
+
+        // Crow / mob sync
+        NET_MSG_CROW_MOVETO = 746,
+        /// <summary>
+        /// 9975 sits far from the other crow codes (746–754). Numerically it comes right after
+        /// NET_MSG_DOMINATE_MOVE_ORDER (9974) and before NET_MSG_ITEM_SOURCE_REQ (9976), so those
+        /// neighbours cannot grow into it.
+        /// </summary>
+        NET_MSG_CROW_PUSHPULL = 9975,
+        NET_MSG_CROW_ATTACK = 747,
+        NET_MSG_CROW_SKILL_BRD = 748,
+        NET_MSG_CROW_DAMAGE = 749,
+        NET_MSG_CROW_UPDATE_STATE = 753,
+        NET_MSG_STATE_BLOW_BRD = 754,
+        /// <summary>
+        /// 9970 falls between NET_MSG_SKILL_DELAY_INC (9969) and NET_MSG_DOMINATE_BEGIN (9971),
+        /// inside a run that other groups use.
+        /// </summary>
+        NET_MSG_PLAYER_PUSHPULL = 9970,
+
+        // GM commands
+        NET_MSG_GM_MOB_GEN = 887,
+        NET_MSG_GM_MOB_DEL = 889,
+
+        // Credit
+        NET_MSG_MOB_KILL_CREDIT = 9630,
+
+        // Player vitals
+        NET_MSG_PLAYER_VITALS = 9101,
+        NET_MSG_CROW_NAMES = 9102,
+        /// <summary>
+        /// 9832 comes between NET_MSG_BOSS_INFO_AC (9831) and NET_MSG_EVENTDUN_LIST_REQ (9835), not
+        /// near the 9101–9131 codes around it.
+        /// </summary>
+        NET_MSG_CROW_LEVELS = 9832,
+        NET_MSG_PLAYER_EXP = 9103,
+        NET_MSG_GATE_PROMPT = 9104,
+        NET_MSG_GATE_ENTER = 9105,
+        NET_MSG_MAP_CHANGE = 9106,
+        NET_MSG_PLAYER_SKILLS = 9107,
+        NET_MSG_SKILL_CAST = 9108,
+        NET_MSG_SKILL_START = 9109,
+        NET_MSG_CHAT_LINK = 9110,
+        NET_MSG_CHAT_LINK_FB = 9111,
+        NET_MSG_REGISTER_REQ = 9112,
+        NET_MSG_REGISTER_FB = 9113,
+        NET_MSG_PLAYER_SPAWN = 9114,
+        NET_MSG_PLAYER_DESPAWN = 9115,
+        NET_MSG_STAT_UP_REQ = 9116,
+        NET_MSG_PLAYER_STATS_UPDATE = 9117,
+        NET_MSG_SKILLS_REQ = 9118,
+        NET_MSG_PLAYER_ITEMS = 9119,
+        NET_MSG_ITEMS_REQ = 9120,
+        NET_MSG_USE_ITEM = 9121,
+        NET_MSG_EQUIP_ITEM = 9122,
+        NET_MSG_UNEQUIP_ITEM = 9123,
+        NET_MSG_PLAYER_APPEARANCE = 9124,
+        NET_MSG_ITEM_DROP = 9125,
+        NET_MSG_ITEM_DROP_GONE = 9126,
+        NET_MSG_PICKUP_ITEM = 9127,
+        NET_MSG_PLAYER_MONEY = 9128,
+        NET_MSG_PICKUP_ITEM_ACK = 9129,
+        NET_MSG_ITEM_ACTION_FB = 9130,
+        NET_MSG_PLAYER_COMBAT_STATS = 9131,
+
+        // Quest item facts
+        NET_MSG_QITEM_FACT_BRD = 9132,
+        NET_MSG_QITEM_FACT_END = 9133,
+
+        // Personal Lockbox
+        NET_MSG_LOCKBOX_UNLOCK = 9504,
+        NET_MSG_LOCKBOX_OPEN = 9505,
+        NET_MSG_WRAP_ITEM = 9506,
+        NET_MSG_UNWRAP_ITEM = 9507,
+
+        // Firecracker
+        NET_MSG_FIRECRACKER = 9520,
+        NET_MSG_FIRECRACKER_BRD = 9521,
+
+        // Class change
+        NET_MSG_CLASS_CHANGE = 9526,
+        NET_MSG_CLASS_CHANGE_FB = 9527,
+
+        // PK / Combat mode
+        NET_MSG_PK_MODE_REQ = 9550,
+        NET_MSG_PK_MODE_FB = 9551,
+        NET_MSG_PLAY_HOSTILE_ADD = 9552,
+        NET_MSG_PLAY_HOSTILE_DEL = 9553,
+        NET_MSG_BRIGHT_UPDATE = 9554,
+        NET_MSG_BRIGHT_BRD = 9555,
+        NET_MSG_LIVING_UPDATE = 9556,
+        NET_MSG_PVP_DAMAGE = 9557,
+        NET_MSG_PK_COMBO_BRD = 9558,
+        NET_MSG_PK_COMBO_END_BRD = 9559,
+        NET_MSG_PK_KILL_HISTORY = 9560,
+        NET_MSG_SCHOOL_FREE_PK_STATE = 9561,
+
+        // Confront (duel)
+        NET_MSG_CONFRONT_REQ = 9565, NET_MSG_CONFRONT_TAR = 9566, NET_MSG_CONFRONT_ANS = 9567,
+        NET_MSG_CONFRONT_FB = 9568, NET_MSG_CONFRONT_START = 9569, NET_MSG_CONFRONT_FIGHT = 9570,
+        NET_MSG_CONFRONT_END = 9571, NET_MSG_CONFRONT_END_BRD = 9572, NET_MSG_CONFRONT_GIVE_UP = 9573,
+
+        /// <summary>
+        /// Listed after the duel codes, but 9137–9141 sit between NET_MSG_DROP_ITEM (9136) and
+        /// NET_MSG_SKILL_UP_REQ (9142). The whole 9134–9166 range is shared by several groups with
+        /// no spare numbers in between.
+        /// </summary>
+        NET_MSG_NPC_SHOP_REQ = 9137,
+        NET_MSG_NPC_SHOP_STOCK = 9138,
+        NET_MSG_BUY_FROM_NPC = 9139,
+        NET_MSG_SALE_TO_NPC = 9140,
+        NET_MSG_NPC_SHOP_FB = 9141,
+
+        // Skill up / quick slots
+        NET_MSG_SKILL_UP_REQ = 9142,
+        NET_MSG_SKILL_UP_FB = 9143,
+        NET_MSG_SKILL_QUICK_SET = 9144,
+        /// <summary>
+        /// Its value continues the skill-up run (9142–9144), so the next free code here is not
+        /// 9146, which NET_MSG_SORT_INVENTORY already holds.
+        /// </summary>
+        NET_MSG_CHAT_PRIVATE_FAIL = 9145,
+
+        // Stat preview
+        NET_MSG_STAT_PREVIEW_REQ = 9134,
+        NET_MSG_STAT_PREVIEW_FB = 9135,
+
+        // Inventory / item actions
+        NET_MSG_DROP_ITEM = 9136,
+        NET_MSG_SORT_INVENTORY = 9146,
+        NET_MSG_OPEN_BOX = 9147,
+        NET_MSG_GRIND_ITEM = 9165,
+        NET_MSG_GRIND_ITEM_FB = 9166,
+
+        // NPC conversation
+        NET_MSG_NPC_TALK_OPEN = 9148,
+        NET_MSG_NPC_TALK_SELECT = 9149,
+        NET_MSG_NPC_TALK_PAGE = 9150,
+        NET_MSG_NPC_TALK_ACTION = 9151,
+
+        // Quest sync
+        NET_MSG_QUEST_START_FB = 9152,
+        NET_MSG_QUEST_PROG = 9153,
+        NET_MSG_QUEST_PROG_DEL = 9154,
+        NET_MSG_QUEST_END = 9155,
+        NET_MSG_QUEST_END_DEL = 9156,
+        NET_MSG_QUEST_SYNC = 9157,
+        NET_MSG_QUEST_MOB_KILL = 9158,
+        NET_MSG_QUEST_OBJ_DONE = 9159,
+        NET_MSG_QUEST_QITEM_PICKUP = 9160,
+        NET_MSG_QUEST_GIVE_UP = 9161,
+        NET_MSG_QUEST_COMPLETE_REQ = 9162,
+        NET_MSG_QUEST_COMPLETE_FB = 9163,
+        NET_MSG_NPC_QUEST_MARKERS = 9164,
+
+        // Party
+        NET_MSG_PARTY_INVITE = 9170, NET_MSG_PARTY_INVITE_ANSWER = 9171, NET_MSG_PARTY_SECEDE = 9172,
+        NET_MSG_PARTY_AUTHORITY_REQ = 9173, NET_MSG_PARTY_DISSOLVE_REQ = 9174, NET_MSG_PARTY_CHANGE_OPTION = 9175,
+        NET_MSG_PARTY_REFRESH_REQ = 9176, NET_MSG_PARTY_INVITE_TAR = 9180, NET_MSG_PARTY_LURE_FB = 9181,
+        NET_MSG_PARTY_ERROR = 9182, NET_MSG_PARTY_NEW = 9183, NET_MSG_PARTY_ADD = 9184,
+        NET_MSG_PARTY_DEL = 9185, NET_MSG_PARTY_DISSOLVE = 9186, NET_MSG_PARTY_AUTHORITY = 9187,
+        NET_MSG_PARTY_MBR_UPDATE = 9188, NET_MSG_PARTY_MBR_MOVEMAP = 9189, NET_MSG_PARTY_BRD = 9190,
+        NET_MSG_PARTY_OPTION_BRD = 9191, NET_MSG_PARTY_MBR_PICKUP_BRD = 9192, NET_MSG_PARTY_QBOX_OPTION_REQ = 9193,
+        NET_MSG_PARTY_QBOX_OPTION_BRD = 9194,
+        /// <summary>
+        /// 9868–9869 sit just below the CTI codes (9870+), far from the other party codes
+        /// (9170–9194).
+        /// </summary>
+        NET_MSG_PARTY_GOAL_SET = 9868, NET_MSG_PARTY_GOAL_BRD = 9869,
+
+        // Channel transfer
+        NET_MSG_CHANNEL_TRANSFER_REQ = 9195, NET_MSG_CHANNEL_TRANSFER_FB = 9196,
+        NET_MSG_CHANNEL_LIST_REQ = 9197, NET_MSG_CHANNEL_LIST_FB = 9198,
+
+        // Vehicle
+        NET_MSG_VEHICLE_INFO = 9350,
+        NET_MSG_VEHICLE_ACTIVE_REQ = 9351,
+        NET_MSG_VEHICLE_ACTIVE_FB = 9352,
+        NET_MSG_VEHICLE_ACTIVE_BRD = 9353,
+        NET_MSG_VEHICLE_BATTERY = 9354,
+        NET_MSG_VEHICLE_GIVE_BATTERY = 9355,
+        NET_MSG_VEHICLE_GIVE_BATTERY_FB = 9356,
+
+        // Bike-boost
+        NET_MSG_BIKE_BOOST_LEARN     = 9357,
+        NET_MSG_BIKE_BOOST_LEARN_FB  = 9358,
+        NET_MSG_BIKE_BOOST_USE       = 9359,
+        NET_MSG_BIKE_BOOST_FB        = 9360,
+        NET_MSG_BIKE_BOOST_BRD       = 9361,
+
+        // Storage
+        NET_MSG_STORAGE_OPEN_REQ = 9200, NET_MSG_STORAGE_INFO = 9201, NET_MSG_STORAGE_ITEMS = 9202,
+        NET_MSG_STORAGE_DEPOSIT = 9203, NET_MSG_STORAGE_WITHDRAW = 9204, NET_MSG_STORAGE_MOVE = 9205,
+        NET_MSG_STORAGE_SAVE_MONEY = 9206, NET_MSG_STORAGE_DRAW_MONEY = 9207, NET_MSG_STORAGE_MONEY = 9208,
+        NET_MSG_STORAGE_FB = 9209, NET_MSG_STORAGE_CARD_USE = 9210, NET_MSG_STORAGE_CARD_FB = 9211,
+        NET_MSG_STORAGE_CONNECT_FB = 9212, NET_MSG_STORAGE_CONNECT_CLOSE = 9213,
+
+        // Post / Letter
+        NET_MSG_POST_BOX_OPEN = 9470, NET_MSG_POST_BOX_OPEN_FB = 9471, NET_MSG_POST_BOX_CLOSE = 9472,
+        NET_MSG_POST_LIST_REQ = 9473, NET_MSG_POST_LIST = 9474, NET_MSG_POST_REQ_CHANUM = 9475,
+        NET_MSG_POST_REQ_CHANUM_FB = 9476, NET_MSG_POST_SEND = 9477, NET_MSG_POST_SEND_FB = 9478,
+        NET_MSG_POST_READ = 9479, NET_MSG_POST_READ_FB = 9480, NET_MSG_POST_TAKE = 9481,
+        NET_MSG_POST_TAKE_FB = 9482, NET_MSG_POST_RETURN = 9483, NET_MSG_POST_RETURN_FB = 9484,
+        NET_MSG_POST_DELETE = 9485, NET_MSG_POST_DELETE_FB = 9486, NET_MSG_POST_NOTIFY = 9487,
+
+        // Trade
+        NET_MSG_TRADE_REQ = 9220, NET_MSG_TRADE_TAR = 9221, NET_MSG_TRADE_TAR_ANS = 9222,
+        NET_MSG_TRADE_FB = 9223, NET_MSG_TRADE_ITEM_REGIST = 9224, NET_MSG_TRADE_ITEM_REGIST_TAR = 9225,
+        NET_MSG_TRADE_ITEM_REMOVE = 9226, NET_MSG_TRADE_ITEM_REMOVE_TAR = 9227, NET_MSG_TRADE_MONEY = 9228,
+        NET_MSG_TRADE_MONEY_TAR = 9229, NET_MSG_TRADE_LOCK = 9230, NET_MSG_TRADE_LOCK_TAR = 9231,
+        NET_MSG_TRADE_AGREE = 9232, NET_MSG_TRADE_AGREE_TAR = 9233, NET_MSG_TRADE_COMPLETE_TAR = 9234,
+        NET_MSG_TRADE_CANCEL = 9235, NET_MSG_TRADE_CANCEL_TAR = 9236,
+
+        NET_MSG_RESURRECT_INFO = 9240,
+        NET_MSG_RESURRECT_REQ = 9241,
+        NET_MSG_RESURRECT_FB = 9242,
+        NET_MSG_ACTION_BRD = 9243,
+        NET_MSG_PUTON_TURN_UPDATE = 9244,
+
+        // Skill facts
+        NET_MSG_SKILL_FACT_HOLD = 9250,
+        NET_MSG_SKILL_FACT_END = 9251,
+        NET_MSG_SKILL_FACT_RESET_REQ = 9252,
+        NET_MSG_SKILL_FACT_RESET_FB = 9253,
+        NET_MSG_SKILL_FACT_SYNC = 9254,
+        NET_MSG_LUNCHBOX_USE = 9255,
+        NET_MSG_LUNCHBOX_FB = 9256,
+
+        // Inventory lines, move, rebuy, exchange, garbage
+        NET_MSG_INVEN_LINE_INFO = 9330, NET_MSG_INVEN_LINE_CARD_USE = 9331, NET_MSG_INVEN_LINE_FB = 9332,
+        NET_MSG_INVEN_MOVE = 9333, NET_MSG_INVEN_SPLIT = 9334, NET_MSG_INVEN_MOVE_FB = 9335,
+        NET_MSG_REBUY_LIST_REQ = 9336, NET_MSG_REBUY_LIST = 9337, NET_MSG_REBUY_BUY = 9338,
+        NET_MSG_REBUY_FB = 9339, NET_MSG_REBUY_SUPPLIES_SET = 9340, NET_MSG_EXCHANGE_BUY = 9341,
+        NET_MSG_EXCHANGE_FB = 9342, NET_MSG_GARBAGE_REQ = 9343, NET_MSG_GARBAGE_FB = 9344,
+
+        // Club
+        NET_MSG_CLUB_NEW = 9260, NET_MSG_CLUB_DISSOLVE_REQ = 9261, NET_MSG_CLUB_MEMBER_REQ = 9262,
+        NET_MSG_CLUB_MEMBER_ANS = 9263, NET_MSG_CLUB_MEMBER_DEL = 9264, NET_MSG_CLUB_SECEDE = 9265,
+        NET_MSG_CLUB_AUTHORITY_REQ = 9266, NET_MSG_CLUB_AUTHORITY_ANS = 9267, NET_MSG_CLUB_RANK_UP = 9268,
+        NET_MSG_CLUB_NICK = 9269, NET_MSG_CLUB_NOTICE_REQ = 9270, NET_MSG_CLUB_MEMBER_GRADE = 9271,
+        NET_MSG_CLUB_GRADE_NAME = 9272, NET_MSG_CLUB_GRADE_FLAGS = 9273, NET_MSG_CLUB_INFO_REQ = 9274,
+        NET_MSG_CLUB_STORAGE_REQ = 9275, NET_MSG_CLUB_STORAGE_TO_INVEN = 9276, NET_MSG_CLUB_INVEN_TO_STORAGE = 9277,
+        NET_MSG_CLUB_STORAGE_SAVE_MONEY = 9278, NET_MSG_CLUB_STORAGE_DRAW_MONEY = 9279, NET_MSG_CLUB_ALLIANCE_REQ = 9280,
+        NET_MSG_CLUB_ALLIANCE_ANS = 9281, NET_MSG_CLUB_ALLIANCE_DEL_REQ = 9282, NET_MSG_CLUB_ALLIANCE_SEC_REQ = 9283,
+        NET_MSG_CLUB_ALLIANCE_DIS_REQ = 9284, NET_MSG_CLUB_INFO = 9285, NET_MSG_CLUB_MEMBERS = 9286,
+        NET_MSG_CLUB_MEMBER_ADD = 9287, NET_MSG_CLUB_MEMBER_DEL_BRD = 9288, NET_MSG_CLUB_MEMBER_STATE = 9289,
+        NET_MSG_CLUB_GRADES = 9290, NET_MSG_CLUB_FB = 9291, NET_MSG_CLUB_ASK = 9292,
+        NET_MSG_CLUB_NOTICE = 9293, NET_MSG_CLUB_MASTER_CHANGE = 9294, NET_MSG_CLUB_MEMBER_GRADE_BRD = 9295,
+        NET_MSG_CLUB_DEL = 9296, NET_MSG_CLUB_BRD = 9297, NET_MSG_CLUB_STORAGE = 9298,
+        NET_MSG_CLUB_STORAGE_UPDATE = 9299,
+        /// <summary>
+        /// 9845–9846 lie in the 98xx range that title, rank and event codes also use, not in the
+        /// club block (9260–9299).
+        /// </summary>
+        NET_MSG_CLUB_VOTE_REQ = 9845, NET_MSG_CLUB_VOTE_INFO = 9846,
+
+        // Friend
+        NET_MSG_OPTION_STATS = 9300,
+        /// <summary>
+        /// Has the same value as NET_MSG_OPTION_STATS. Both names are equal at runtime, so a switch
+        /// over this enum can hold only one of them as a case label, or the build fails with a
+        /// duplicate case. Converting 9300 to a name gives one of the two, and it is not fixed
+        /// which.
+        /// </summary>
+        NET_MSG_FRIEND_LIST_REQ = 9300, /* Same as OPTION_STATS */
+        NET_MSG_FRIEND_ADD = 9301, NET_MSG_FRIEND_ADD_ANS = 9302, NET_MSG_FRIEND_DEL = 9303,
+        NET_MSG_FRIEND_BLOCK = 9304, NET_MSG_FRIEND_INFO = 9305, NET_MSG_FRIEND_ADD_LURE = 9306,
+        NET_MSG_FRIEND_ADD_FB = 9307, NET_MSG_FRIEND_DEL_FB = 9308, NET_MSG_FRIEND_BLOCK_FB = 9309,
+        NET_MSG_FRIEND_STATE = 9310, NET_MSG_FRIEND_MOVE_REQ = 9311, NET_MSG_FRIEND_MOVE_FB = 9312,
+
+        // Gesture
+        NET_MSG_GESTURE_REQ = 9320, NET_MSG_GESTURE_BRD = 9321,
+
+        // Instance MapMove
+        NET_MSG_INVEN_TELEPORT_REQ = 9370, NET_MSG_INVEN_RECALL_REQ = 9371, NET_MSG_MOVEMAP_RESULT_FB = 9372, NET_MSG_LASTCALL_UPDATE = 9373,
+
+        // Intercity (Bus)
+        NET_MSG_BUS_STATIONS = 9374,
+        NET_MSG_BUS_REQ = 9375,
+        NET_MSG_TAXI_OPEN = 9376,
+        NET_MSG_TAXI_STATIONS = 9377,
+        NET_MSG_TAXI_REQ = 9378,
+
+        // Pet
+        NET_MSG_PET_CARD_USE = 9380,
+        NET_MSG_PET_CARD_USE_FB = 9381,
+        NET_MSG_PET_INFO = 9382,
+        NET_MSG_PET_SPAWN_BRD = 9383,
+        NET_MSG_PET_DESPAWN_BRD = 9384,
+        NET_MSG_PET_UNUSE = 9385,
+        NET_MSG_PET_GOTO = 9386,
+        NET_MSG_PET_STOP = 9387,
+        NET_MSG_PET_MOVE_BRD = 9388,
+        NET_MSG_PET_FULL = 9389,
+        NET_MSG_PET_GIVE_FOOD = 9390,
+        NET_MSG_PET_GIVE_FOOD_FB = 9391,
+        NET_MSG_PET_LEARN_SKILL = 9392,
+        NET_MSG_PET_LEARN_SKILL_FB = 9393,
+        NET_MSG_PET_CHANGE_ACTIVE_SKILL = 9394,
+        NET_MSG_PET_SKILL_FACT = 9395,
+        NET_MSG_PET_RENAME = 9396,
+        NET_MSG_PET_RENAME_FB = 9397,
+        NET_MSG_PET_CHANGE_COLOR_STYLE = 9398,
+        NET_MSG_PET_COLOR_STYLE_BRD = 9399,
+        NET_MSG_PET_SAD = 9407, NET_MSG_PET_FUNNY = 9408, NET_MSG_PET_FUNNY_BRD = 9409,
+        NET_MSG_PET_JUMP = 9410, NET_MSG_PET_SKILL_SLOT_EXPANSION = 9411,
+        NET_MSG_PET_SKILL_SLOT_EXPANSION_FB = 9412, NET_MSG_PET_SKIN_PACK_OPEN = 9413,
+        NET_MSG_PET_SKIN_PACK_FB = 9414, NET_MSG_PET_CARD_INFO_REQ = 9415,
+        NET_MSG_PET_CARD_INFO_FB = 9416, NET_MSG_PET_COLOR_STYLE_FB = 9417,
+        NET_MSG_PET_ACC_TO_SLOT = 9418, NET_MSG_PET_ACC_FB = 9419,
+        NET_MSG_PET_ACC_SLOT_TO_INVEN = 9445, NET_MSG_PET_ACC_BRD = 9446,
+        NET_MSG_PET_CHANGE_ACTIVE_SKILL_FB = 9447,
+        // Summon
+        NET_MSG_HIRE_SUMMON_REQ = 9400, NET_MSG_HIRE_SUMMON_FB = 9401, NET_MSG_SUMMON_SPAWN_BRD = 9402,
+        NET_MSG_SUMMON_DESPAWN_BRD = 9403, NET_MSG_SUMMON_MOVE_BRD = 9404, NET_MSG_SUMMON_INFO = 9405,
+        NET_MSG_SUMMON_DISMISS_REQ = 9406,
+
+        /// <summary>
+        /// 9963 fills the slot between NET_MSG_CROW_FACT_END (9962) and NET_MSG_SKILL_HEAL_BRD
+        /// (9964), so that group has no room there.
+        /// </summary>
+        NET_MSG_SUMMON_GATE = 9963,
+
+        // Private market
+        NET_MSG_PMARKET_TITLE = 9420, NET_MSG_PMARKET_TITLE_FB = 9421, NET_MSG_PMARKET_REGITEM = 9422,
+        NET_MSG_PMARKET_REGITEM_FB = 9423, NET_MSG_PMARKET_DISITEM = 9424, NET_MSG_PMARKET_DISITEM_FB = 9425,
+        NET_MSG_PMARKET_OPEN = 9426, NET_MSG_PMARKET_OPEN_FB = 9427, NET_MSG_PMARKET_OPEN_BRD = 9428,
+        NET_MSG_PMARKET_CLOSE = 9429, NET_MSG_PMARKET_CLOSE_BRD = 9430, NET_MSG_PMARKET_ITEM_INFO_REQ = 9431,
+        NET_MSG_PMARKET_ITEMS = 9432, NET_MSG_PMARKET_BUY = 9433, NET_MSG_PMARKET_BUY_FB = 9434,
+        NET_MSG_PMARKET_ITEM_UPDATE_BRD = 9435, NET_MSG_PMARKET_SEARCH_OPEN = 9436, NET_MSG_PMARKET_SEARCH_OPEN_FB = 9437,
+        NET_MSG_PMARKET_SEARCH_CLOSE = 9438, NET_MSG_PMARKET_SEARCH = 9439, NET_MSG_PMARKET_SEARCH_RESULT = 9440,
+        NET_MSG_PMARKET_REMOTE_BUY = 9441, NET_MSG_PMARKET_COMMON_FB = 9442, NET_MSG_PMARKET_SALELOG_REQ = 9443,
+        NET_MSG_PMARKET_SALELOG = 9444,
+
+        // Consignment
+        NET_MSG_CONSIGN_LIST_REQ = 9450, NET_MSG_CONSIGN_LIST = 9451, NET_MSG_CONSIGN_ADD = 9452,
+        NET_MSG_CONSIGN_ADD_ACK = 9453, NET_MSG_CONSIGN_SEND_BACK = 9454, NET_MSG_CONSIGN_SEND_BACK_ACK = 9455,
+        NET_MSG_CONSIGN_BUY = 9456, NET_MSG_CONSIGN_BUY_ACK = 9457,
+
+        // Sense potions
+        NET_MSG_BOSS_INFO_REQ = 9830,
+        NET_MSG_BOSS_INFO_AC = 9831,
+
+        // Event dungeon entry list
+        NET_MSG_EVENTDUN_LIST_REQ = 9835,
+        NET_MSG_EVENTDUN_LIST_AC = 9836,
+        NET_MSG_EVENTDUN_ENTER_REQ = 9837,
+        NET_MSG_EVENTDUN_ENTER_FB = 9838,
+        /// <summary>
+        /// 9620–9622 belong to the activity codes, not the event dungeon. The numbers around them
+        /// are held by the ChargePoint (9610), master status (9611), credit (9630), shop NPC list
+        /// (9631) and auto-sell (9632–9634) codes.
+        /// </summary>
+        NET_MSG_ACTIVITY_SYNC_REQ = 9620, NET_MSG_ACTIVITY_SYNC = 9621, NET_MSG_ACTIVITY_COMPLETED = 9622,
+
+        // Skill visuals
+        NET_MSG_SKILL_CANCEL_BRD = 9822,
+
+        // Gamble (Lucky Machine)
+        NET_MSG_GAMBLE_REQ = 9813, NET_MSG_GAMBLE_FB = 9814, NET_MSG_GAMBLE_INFO = 9815,
+
+        // Skill books
+        NET_MSG_LEARN_SKILL_BOOK = 9500,
+        // Stat reset
+        NET_MSG_RESET_SKILL_STATS = 9501,
+        NET_MSG_RESET_SKILL_STATS_FB = 9502,
+
+        // Title system
+        NET_MSG_TITLE_SYNC = 9850,
+        NET_MSG_TITLE_SELECT = 9851,
+        NET_MSG_TITLE_SELECT_FB = 9852,
+        NET_MSG_TITLE_CHANGE_BRD = 9853,
+
+        /// <summary>
+        /// 9503 sits between NET_MSG_RESET_SKILL_STATS_FB (9502) and NET_MSG_LOCKBOX_UNLOCK (9504).
+        /// </summary>
+        NET_MSG_OPEN_SELECT_BOX = 9503,
+
+        // Event rates / bonus time / EXP recovery
+        NET_MSG_EVENT_RATE_INFO = 9580,
+        NET_MSG_BONUS_TIME_INFO = 9581,
+        NET_MSG_BONUS_TIME_REQ = 9582,
+        NET_MSG_EXP_RECOVERY_NPC_INFO = 9586,
+        NET_MSG_EXP_RECOVERY_NPC_REQ = 9587,
+        NET_MSG_EXP_RECOVERY_NPC_FB = 9588,
+
+        // Attendance / daily push
+        NET_MSG_ATTENDANCE_SYNC = 9600,
+        NET_MSG_ATTENDANCE_TASK_UPDATE = 9601,
+        NET_MSG_ATTENDANCE_TASK_RESET = 9602,
+        NET_MSG_ATTENDANCE_TASK_COMPLETED = 9603,
+        NET_MSG_ATTENDANCE_TAKE_REWARD_REQ = 9604,
+        NET_MSG_ATTENDANCE_TAKE_REWARD_FB = 9605,
+        NET_MSG_ATTENDANCE_POPUP_BRD = 9606,
+        NET_MSG_ATTENDANCE_OPEN_REQ = 9607,
+
+        // ChargePoint popup packages
+        NET_MSG_CP_UPDATE = 9610,
+
+        // Master status
+        NET_MSG_GM_STATE = 9611,
+
+        // Auto-sell
+        NET_MSG_AUTO_SELL_BOT_STATE = 9632, NET_MSG_AUTO_SELL_REMOTE = 9633, NET_MSG_AUTO_SELL_FB = 9634,
+
+        // Crafting / character lookup / group chat
+        NET_MSG_PRODUCT_CRAFT_REQ = 9700, NET_MSG_PRODUCT_CRAFT_FB = 9701,
+        NET_MSG_REFER_CHAR_REQ = 9702, NET_MSG_REFER_CHAR_INFO = 9703, NET_MSG_REFER_CHAR_PUBLIC = 9704,
+        NET_MSG_REFER_CHAR_FB = 9705,
+        NET_MSG_GCHAT_INVITE = 9710, NET_MSG_GCHAT_INVITE_ASK = 9711, NET_MSG_GCHAT_INVITE_ANS = 9712,
+        NET_MSG_GCHAT_QUIT = 9713, NET_MSG_GCHAT_KICK = 9714, NET_MSG_GCHAT_MESSAGE = 9715,
+        NET_MSG_GCHAT_MEMBER_SYNC = 9716, NET_MSG_GCHAT_MEMBER_UPDATE = 9717, NET_MSG_GCHAT_ERROR = 9718,
+
+        // Cosmetics
+        NET_MSG_LOOK_CHANGE = 9510, NET_MSG_LOOK_CHANGE_FB = 9511,   // Look Change Card (body/face/hair).
+        NET_MSG_RENAME_REQ = 9513, NET_MSG_RENAME_FB = 9514,   // Rename Card
+        NET_MSG_GENDER_CHANGE = 9515, NET_MSG_GENDER_CHANGE_FB = 9516, // Change Gender
+        NET_MSG_SCHOOL_CHANGE = 9517, NET_MSG_SCHOOL_CHANGE_FB = 9518, // School Change
+        /// <summary>
+        /// 9982–9987 continue straight on from NET_MSG_ITEM_SHARE_SC (9981), so no code in this run
+        /// can move without clashing.
+        /// </summary>
+        NET_MSG_CHAR_LOOK_REQ = 9982, NET_MSG_CHAR_LOOK_FB = 9983,
+        NET_MSG_HAND_INPUT = 9984,
+        NET_MSG_CLIENT_GUARD = 9985,
+        NET_MSG_REQ_SLOT_CHANGE = 9986,
+        NET_MSG_PUTON_CHANGE = 9987,
+
+        // Shop NPC list
+        NET_MSG_SHOP_NPC_LIST = 9631,
+
+        // PVE
+        NET_MSG_PVE_STAGE_START = 9640, NET_MSG_PVE_STAGE_STATE = 9641, NET_MSG_PVE_PORTAL_OPEN = 9642,
+        NET_MSG_PVE_STAGE_RESULT = 9643, NET_MSG_PVE_INFO_REQ = 9644, NET_MSG_PVE_INFO = 9645,
+        NET_MSG_PVE_EXIT_REQ = 9646,
+
+        // Remodel / Blessing Machine
+        NET_MSG_REMODEL_OPEN = 9750, NET_MSG_REMODEL_INFO = 9751, NET_MSG_REMODEL_TRY = 9752, NET_MSG_REMODEL_DECIDE = 9753,
+
+        // Character reset / Jumping Level-Up
+        NET_MSG_CHAR_RESET_REQ = 9590, NET_MSG_CHAR_RESET_FB = 9591, NET_MSG_JUMPING_LEVELUP_REQ = 9592, NET_MSG_JUMPING_LEVELUP_FB = 9593,
+
+        // Club Battle
+        NET_MSG_CLUB_BATTLE_REQ = 9760, NET_MSG_CLUB_BATTLE_ASK = 9761, NET_MSG_CLUB_BATTLE_ANS = 9762,
+        NET_MSG_CLUB_BATTLE_FB = 9763, NET_MSG_CLUB_BATTLE_BEGIN = 9764, NET_MSG_CLUB_BATTLE_KILL = 9765,
+        NET_MSG_CLUB_BATTLE_OVER = 9766, NET_MSG_CLUB_BATTLE_ARMISTICE_REQ = 9767, NET_MSG_CLUB_BATTLE_ARMISTICE_ASK = 9768,
+        /// <summary>
+        /// The jump from 9769 to 9780 is there because 9770–9776 are the CTF codes below.
+        /// </summary>
+        NET_MSG_CLUB_BATTLE_ARMISTICE_ANS = 9769, NET_MSG_CLUB_BATTLE_ARMISTICE_FB = 9780, NET_MSG_CLUB_BATTLE_SUBMIT_REQ = 9781,
+        NET_MSG_CLUB_BATTLE_SUBMIT_FB = 9782,
+        /// <summary>
+        /// 9891 sits between NET_MSG_EVENT_COUNTDOWN (9890) and the costume codes (9895+), away
+        /// from the other club battle codes.
+        /// </summary>
+        NET_MSG_CLUB_BATTLE_BOARD = 9891,
+
+        // CTF
+        NET_MSG_CTF_QUEUE_REQ = 9770, NET_MSG_CTF_QUEUE_FB = 9771, NET_MSG_CTF_JOINED = 9772,
+        NET_MSG_CTF_STATE = 9773, NET_MSG_CTF_EVENT = 9774, NET_MSG_CTF_RESULT = 9775,
+        NET_MSG_CTF_EXIT_REQ = 9776,
+
+        // CTI
+        NET_MSG_CTI_JOIN_REQ = 9870, NET_MSG_CTI_JOINED = 9871, NET_MSG_CTI_STATE = 9872,
+        NET_MSG_CTI_EVENT = 9873, NET_MSG_CTI_CERTIFY_REQ = 9874, NET_MSG_CTI_CERTIFY_FB = 9875,
+        NET_MSG_CTI_RESULT = 9876, NET_MSG_CTI_EXIT_REQ = 9877,
+
+        // ClubWar / CastleWar
+        NET_MSG_CLUBWAR_STATE = 9940, NET_MSG_CLUBWAR_STATE_REQ = 9941, NET_MSG_CLUBWAR_NOTICE = 9942,
+        NET_MSG_CLUBWAR_CERTIFY_FB = 9943, NET_MSG_CLUBWAR_CERTIFY_REQ = 9944, NET_MSG_CLUBWAR_COMMISSION_REQ = 9945,
+        NET_MSG_CLUBWAR_COMMISSION_FB = 9946, NET_MSG_CLUBWAR_LAND_INFO = 9947, NET_MSG_CLUBWAR_GO_REQ = 9948,
+
+        // CDM
+        NET_MSG_CDM_STATE = 9950, NET_MSG_CDM_STATE_REQ = 9951, NET_MSG_CDM_NOTICE = 9952,
+        NET_MSG_CDM_RANKING = 9953, NET_MSG_CDM_RANKING_REQ = 9954, NET_MSG_CDM_MYRANK = 9955,
+        NET_MSG_CDM_SAFETIME = 9956, NET_MSG_CDM_LAND_INFO = 9957, NET_MSG_CDM_GO_REQ = 9958,
+        NET_MSG_CDM_LEAVE_REQ = 9959,
+
+        // Skill delay / crow facts
+        NET_MSG_SKILL_DELAY_ACTION = 9960, NET_MSG_CROW_FACT_HOLD = 9961, NET_MSG_CROW_FACT_END = 9962,
+        NET_MSG_SKILL_HEAL_BRD = 9964, NET_MSG_CURE_STATE_BLOW_BRD = 9965, NET_MSG_BOSS_DAMAGE_RANK = 9966,
+        NET_MSG_CROW_STATE_BLOW_BRD = 9967, NET_MSG_CROW_CURE_STATE_BLOW_BRD = 9968,
+        NET_MSG_SKILL_DELAY_INC = 9969,
+
+        // Dominate
+        NET_MSG_DOMINATE_BEGIN = 9971, NET_MSG_DOMINATE_MOVE_REQ = 9972, NET_MSG_DOMINATE_FB = 9973,
+        NET_MSG_DOMINATE_MOVE_ORDER = 9974,
+
+        // Item context-menu queries
+        NET_MSG_ITEM_SHARE_REQ = 9980, NET_MSG_ITEM_SHARE_SC = 9981, NET_MSG_ITEM_SOURCE_REQ = 9976,
+        NET_MSG_ITEM_SOURCE_FB = 9977, NET_MSG_WARN_MODAL = 9978, NET_MSG_RANK_TITLE_BRD = 9979,
+
+        // Rank title player-look query
+        NET_MSG_RANK_LOOKS_REQ = 9818, NET_MSG_RANK_LOOKS = 9819,
+        /// <summary>
+        /// 9855–9858 follow the title system codes (9850–9853). The rank title broadcast is the
+        /// separate NET_MSG_RANK_TITLE_BRD (9979).
+        /// </summary>
+        NET_MSG_RANK_TITLE_FULL = 9855, NET_MSG_RANK_TITLE_MINE_REQ = 9856,
+        NET_MSG_RANK_TITLE_MINE = 9857, NET_MSG_RANK_TITLE_WEAR = 9858,
+
+        // Player Report
+        NET_MSG_PLAYER_REPORT_REQ = 9740,
+        NET_MSG_PLAYER_REPORT_FB  = 9741,
+
+        // Client reports
+        NET_MSG_CLIENT_PERF = 9736,
+        NET_MSG_CLIENT_SCREEN_REACH = 9737,
+        NET_MSG_CLIENT_BADWORD_HIDE = 9738,
+
+        // Travel Pass / VIP room / daily login
+        NET_MSG_TRAVEL_PASS_USE = 9757,
+        NET_MSG_VIP_ROOM_REQ = 9758,
+        NET_MSG_VIP_ROOM_INFO = 9759,
+        /// <summary>
+        /// 9706–9708 fill the gap between NET_MSG_REFER_CHAR_FB (9705) and NET_MSG_GCHAT_INVITE
+        /// (9710). NET_MSG_LOAD_STATE (9719) comes right after NET_MSG_GCHAT_ERROR (9718) and right
+        /// before the country codes (9720).
+        /// </summary>
+        NET_MSG_DAILY_LOGIN_REQ = 9706,
+        NET_MSG_DAILY_LOGIN_INFO = 9707,
+        NET_MSG_DAILY_LOGIN_CLAIM_FB = 9708,
+        NET_MSG_LOAD_STATE = 9719,
+
+        // Country picker
+        NET_MSG_COUNTRY_INFO = 9720,
+        NET_MSG_COUNTRY_SET_REQ = 9721,
+        NET_MSG_COUNTRY_SET_FB = 9722,
+
+        // Ranking list
+        NET_MSG_RANKING_REQ  = 9730,
+        NET_MSG_RANKING_LIST = 9731,
+
+        // Event countdown
+        NET_MSG_EVENT_COUNTDOWN = 9890,
+
+        // Costume / outfit
+        NET_MSG_FASHION_WEAR = 9895, NET_MSG_FASHION_UNWEAR = 9896, NET_MSG_FASHION_STATE = 9897,
+
+        // Buff box
+        NET_MSG_BUFF_BOX_USE = 9936, NET_MSG_BUFF_BOX_FB = 9937,
+    }
+}
