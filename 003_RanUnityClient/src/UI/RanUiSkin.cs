@@ -23,14 +23,14 @@ namespace RanUnityClient.UI
 
         private static readonly Dictionary<int, Sprite> Plates = new Dictionary<int, Sprite>();
         private static readonly Dictionary<int, Sprite> Rims = new Dictionary<int, Sprite>();
-        public static Sprite Plate(int radius) { return Cached(Plates, radius, false); }
+        public static Sprite Plate(int radius = PanelRadius) { return Cached(Plates, radius, false); }
         public static Sprite Rim(int radius) { return Cached(Rims, radius, true); }
 
         /// <summary>
         /// Only an exact PanelRadius tries the bronze skin first. Any other radius, or a skin that
         /// fails, gets the generated plate and a rim child, clamped to 2..64 like the cache.
         /// </summary>
-        public static void ApplyFrame(Image image, int radius)
+        public static void ApplyFrame(Image image, int radius = PanelRadius)
         {
             if (image == null) return;
             if (radius == PanelRadius && BronzePanel(image)) return;

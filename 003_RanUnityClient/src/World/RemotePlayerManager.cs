@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using RanUnityClient.Character;
 using RanUnityClient.Core;
+using RanUnityClient.Assets;
 using RanUnityClient.UI;
 
 namespace RanUnityClient.World

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Text;
+using RanUnityClient.Assets;
 using RanUnityClient.Network;
 using RanUnityClient.Render;
 using RanUnityClient.UI;

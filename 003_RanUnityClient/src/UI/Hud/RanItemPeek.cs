@@ -1,6 +1,5 @@
 using RanUnityClient.World;
-using RanUnityClient.Text;
-using RanUnityClient.Network.GameSession;
+using static RanUnityClient.Network.GameSession;
 using RanUnityClient.UI;
 using RanUnityClient.UI.Localization;
 using RanUnityClient.UI.Theme;

@@ -1,8 +1,7 @@
 using System;
 using RanUnityClient.World;
-using RanUnityClient.Text;
 using RanUnityClient.Network;
-using RanUnityClient.Network.GameSession;
+using static RanUnityClient.Network.GameSession;
 using RanUnityClient.UI;
 using RanUnityClient.UI.Localization;
 using RanUnityClient.UI.Theme;

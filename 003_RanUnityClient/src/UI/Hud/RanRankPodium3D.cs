@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using RanUnityClient.CharacterCreation;
 using RanUnityClient.World;
-using RanUnityClient.World.WorldNet;
+using static RanUnityClient.World.WorldNet;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;

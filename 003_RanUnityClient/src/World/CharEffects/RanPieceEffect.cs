@@ -1253,7 +1253,7 @@ namespace RanUnityClient.World.CharEffects
                     var rec = RanJson.Obj(perMat[each.ChainIndex]);
                     if (rec != null)
                     {
-                        var c1l = RanJson.L(rec, "color1"), c2l = RanJson.L(rec, "color2");
+                        List<object> c1l = RanJson.L(rec, "color1"), c2l = RanJson.L(rec, "color2");
                         if (c1l != null && c1l.Count >= 3) c1 = new Color((float)RanJson.Num(c1l[0]), (float)RanJson.Num(c1l[1]), (float)RanJson.Num(c1l[2]), 1f);
                         if (c2l != null && c2l.Count >= 3) c2 = new Color((float)RanJson.Num(c2l[0]), (float)RanJson.Num(c2l[1]), (float)RanJson.Num(c2l[2]), 1f);
                     }

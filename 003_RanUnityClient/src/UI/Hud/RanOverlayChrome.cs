@@ -1,0 +1,5 @@
+// UIKIT-SKELETON
+namespace RanUnityClient.UI.Hud
+{
+    public static class RanOverlayChrome {}
+}

@@ -1,0 +1,5 @@
+// UIKIT-SKELETON
+namespace RanUnityClient.UI.Theme
+{
+    
+}

@@ -1,0 +1,68 @@
+// Stand-in for the game server (not the real server): answers the client's packets on this machine.
+using System;
+using System.Threading;
+
+namespace GameServer
+{
+    public static class Program
+    {
+        /// <summary>
+        /// Options: --port N (game protocol, default 6001), --http N (web calls, default 6080),
+        /// --min-version V (the client version servers.ini asks for, default 1.0),
+        /// --data PATH (file the accounts and characters are kept in across restarts, default
+        /// prefs/gameserver.json under the current folder; "none" keeps them in memory only).
+        /// Runs until standard input closes or reads "quit", or the process is stopped.
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            var options = new Options();
+            for (int i = 0; i < args.Length; i++)
+            {
+                string a = args[i];
+                string next = i + 1 < args.Length ? args[i + 1] : null;
+                if (a == "--port" && int.TryParse(next, out int port)) { options.Port = port; i++; }
+                else if (a == "--http" && int.TryParse(next, out int http)) { options.HttpPort = http; i++; }
+                else if (a == "--min-version" && next != null) { options.MinVersion = next; i++; }
+                else if (a == "--data" && next != null) { options.DataPath = next == "none" ? null : next; i++; }
+                else
+                {
+                    Console.Error.WriteLine("usage: GameServer [--port N] [--http N] [--min-version V] [--data PATH|none]");
+                    return 2;
+                }
+            }
+
+            var server = new Server(options);
+            server.Start();
+            Console.WriteLine($"[server] game protocol on 127.0.0.1:{options.Port}, http on 127.0.0.1:{options.HttpPort}");
+
+            var stop = new ManualResetEventSlim(false);
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => stop.Set();
+            var input = new Thread(() =>
+            {
+                try
+                {
+                    string line;
+                    while ((line = Console.ReadLine()) != null)
+                        if (line.Trim() == "quit") break;
+                    // With no console attached (stdin closed at once) the server keeps running.
+                    if (line != null) stop.Set();
+                }
+                catch (Exception) { }
+            }) { IsBackground = true };
+            input.Start();
+
+            stop.Wait();
+            server.Stop();
+            return 0;
+        }
+    }
+
+    public sealed class Options
+    {
+        public int Port = 6001;
+        public int HttpPort = 6080;
+        public string MinVersion = "1.0";
+        public string DataPath = "prefs/gameserver.json";
+    }
+}

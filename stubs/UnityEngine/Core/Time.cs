@@ -1,0 +1,32 @@
+// Stand-in for the Unity engine (not the engine): Time, advanced by StandIn.Engine.Frame.
+namespace UnityEngine
+{
+    public static partial class Time
+    {
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float realtimeSinceStartup => (float)StandIn.Engine.RealTime;
+        public static int frameCount { get; private set; }
+        public static float timeScale { get; set; } = 1f;
+        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+
+        internal static void Advance(float dt, float realNow)
+        {
+            frameCount++;
+            unscaledDeltaTime = dt;
+            unscaledTime += dt;
+            deltaTime = dt * timeScale;
+            time += deltaTime;
+        }
+
+        internal static void ResetState()
+        {
+            time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
+            frameCount = 0;
+            timeScale = 1f;
+            maximumDeltaTime = 1f / 3f;
+        }
+    }
+}
