@@ -8,7 +8,7 @@ namespace GameServer
     /// <summary>
     /// Message numbers of the client's NetMsgType that this stand-in reads or writes.
     /// </summary>
-    public static class Msg
+    public static partial class Msg
     {
         public const uint ClientVersionCs = 110;
         public const uint ClientVersionSc = 113;

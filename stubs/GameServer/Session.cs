@@ -4,7 +4,7 @@ using System.Net.Sockets;
 
 namespace GameServer
 {
-    public sealed class Session
+    public sealed partial class Session
     {
         public readonly int Id;
         public readonly TcpClient Client;

@@ -8,7 +8,7 @@ using System.Text.Json.Serialization;
 
 namespace GameServer
 {
-    public sealed class Account
+    public sealed partial class Account
     {
         public string Name;
         public string Password;
@@ -20,7 +20,7 @@ namespace GameServer
         [JsonIgnore] public Session Online;
     }
 
-    public sealed class Item
+    public sealed partial class Item
     {
         /// <summary>Worn slot, or -1 for a bag item.</summary>
         public int Slot = -1;
@@ -38,7 +38,7 @@ namespace GameServer
         public Skill(int mid, int sid, int level) { Mid = mid; Sid = sid; Level = level; }
     }
 
-    public sealed class Character
+    public sealed partial class Character
     {
         public int ChaNum;
         public string Name;
@@ -84,7 +84,7 @@ namespace GameServer
     /// Accounts and characters, kept in memory and, when a data file is given, saved to it after
     /// each change and read back at start, so a restarted server still knows them.
     /// </summary>
-    public sealed class Store
+    public sealed partial class Store
     {
         public readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
         public readonly List<WorldInfo> Worlds = new List<WorldInfo>();

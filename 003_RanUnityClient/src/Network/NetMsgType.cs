@@ -70,16 +70,19 @@ namespace RanUnityClient.Network
         // Game movement
         NET_MSG_GCTRL_MOVESTATE = 412,
         NET_MSG_GCTRL_MOVESTATE_BRD = 413,
+        NET_MSG_PLAYER_MOVE_BRD = 413, /* Same as GCTRL_MOVESTATE_BRD */
 
         // Combat
         NET_MSG_GCTRL_ATTACK = 419,
         NET_MSG_GCTRL_ATTACK_BRD = 420,
         NET_MSG_GCTRL_ATTACK_DAMAGE = 425,
+        NET_MSG_PLAYER_ATTACK_BRD = 420, NET_MSG_ATTACK_DMG = 425, /* Same as GCTRL_ATTACK_BRD, GCTRL_ATTACK_DAMAGE */
         NET_MSG_GCTRL_ATTACK_DAMAGE_BRD = 426,
         NET_MSG_GCTRL_SELECT_TARGET = 448,
 
         // Crow / mob sync
         NET_MSG_CROW_MOVETO = 746,
+        NET_MSG_SERVER_MOVEBURST = 746, /* Same as CROW_MOVETO */
         /// <summary>
         /// 9975 sits far from the other crow codes (746–754). Numerically it comes right after
         /// NET_MSG_DOMINATE_MOVE_ORDER (9974) and before NET_MSG_ITEM_SOURCE_REQ (9976), so those
@@ -89,6 +92,7 @@ namespace RanUnityClient.Network
         NET_MSG_CROW_ATTACK = 747,
         NET_MSG_CROW_SKILL_BRD = 748,
         NET_MSG_CROW_DAMAGE = 749,
+        NET_MSG_MOB_DAMAGED = 749, /* Same as CROW_DAMAGE */
         NET_MSG_CROW_UPDATE_STATE = 753,
         NET_MSG_STATE_BLOW_BRD = 754,
         /// <summary>
@@ -106,6 +110,7 @@ namespace RanUnityClient.Network
 
         // Player vitals
         NET_MSG_PLAYER_VITALS = 9101,
+        NET_MSG_PLAYER_HP_MP_SP_UPDATE = 9101, /* Same as PLAYER_VITALS */
         NET_MSG_CROW_NAMES = 9102,
         /// <summary>
         /// 9832 comes between NET_MSG_BOSS_INFO_AC (9831) and NET_MSG_EVENTDUN_LIST_REQ (9835), not
@@ -119,6 +124,7 @@ namespace RanUnityClient.Network
         NET_MSG_PLAYER_SKILLS = 9107,
         NET_MSG_SKILL_CAST = 9108,
         NET_MSG_SKILL_START = 9109,
+        NET_MSG_SKILL_START_BRD = 9109, /* Same as SKILL_START */
         NET_MSG_CHAT_LINK = 9110,
         NET_MSG_CHAT_LINK_FB = 9111,
         NET_MSG_REGISTER_REQ = 9112,
@@ -295,6 +301,7 @@ namespace RanUnityClient.Network
         NET_MSG_RESURRECT_FB = 9242,
         NET_MSG_ACTION_BRD = 9243,
         NET_MSG_PUTON_TURN_UPDATE = 9244,
+        NET_MSG_ACTION_STATE_BRD = 9243, NET_MSG_REQ_INVEN_PUTON_CHANGE_BRD = 9244, /* Same as ACTION_BRD, PUTON_TURN_UPDATE */
 
         // Skill facts
         NET_MSG_SKILL_FACT_HOLD = 9250,
@@ -434,6 +441,7 @@ namespace RanUnityClient.Network
 
         // Skill visuals
         NET_MSG_SKILL_CANCEL_BRD = 9822,
+        NET_MSG_SKILL_SPAWN_PROTECT_BRD = 9823,
 
         // Gamble (Lucky Machine)
         NET_MSG_GAMBLE_REQ = 9813, NET_MSG_GAMBLE_FB = 9814, NET_MSG_GAMBLE_INFO = 9815,
@@ -538,6 +546,7 @@ namespace RanUnityClient.Network
         NET_MSG_CTF_QUEUE_REQ = 9770, NET_MSG_CTF_QUEUE_FB = 9771, NET_MSG_CTF_JOINED = 9772,
         NET_MSG_CTF_STATE = 9773, NET_MSG_CTF_EVENT = 9774, NET_MSG_CTF_RESULT = 9775,
         NET_MSG_CTF_EXIT_REQ = 9776,
+        NET_MSG_CTF_EXIT = 9776, /* Same as CTF_EXIT_REQ */
 
         // CTI
         NET_MSG_CTI_JOIN_REQ = 9870, NET_MSG_CTI_JOINED = 9871, NET_MSG_CTI_STATE = 9872,

@@ -315,7 +315,7 @@ namespace RanUnityClient.World
                 {
                     // The item name is used first. With no name, the attached amount is shown if
                     // above 0, else a generic text. An unknown row always gets the generic text.
-                    var what = row != null && row.Item != null ? RanItemTable.Get(row.Item.MainId, row.Item.SubId)?.Name : null;
+                    var what = row != null && row.HasItem ? RanItemTable.Get(row.Item.MainId, row.Item.SubId)?.Name : null;
                     if (string.IsNullOrEmpty(what))
                         what = row != null && row.AttachMoney > 0 ? Tr.F("{0:N0} เงิน", row.AttachMoney) : Tr.T("ของที่แนบมา");
                     msg = msg.Replace("%s", what);

@@ -46,13 +46,15 @@ namespace UnityEngine.StandIn
         /// <summary>Runs every static [RuntimeInitializeOnLoadMethod] of the assemblies: the early load types, BeforeSceneLoad, then AfterSceneLoad.</summary>
         public static void Boot(params Assembly[] assemblies)
         {
+            DrainMainThread();
             var found = new List<(MethodInfo m, RuntimeInitializeLoadType t)>();
             foreach (Assembly asm in assemblies)
             {
                 Type[] types;
                 try { types = asm.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                foreach (Type type in types)
+                // The engine leaves the order within one load type open; here it is by type name, so it's the same on every run.
+                foreach (Type type in types.OrderBy(t => t.FullName, StringComparer.Ordinal))
                     foreach (MethodInfo m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         var attr = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
@@ -135,6 +137,7 @@ namespace UnityEngine.StandIn
             StepCoroutines(c => c.m_Wait is WaitForFixedUpdate);
             foreach (Behaviour b in scripts) if (b.m_EnabledState && !b.m_Destroyed && b.m_Started) Call(Methods(b.GetType()).Update, b, null);
             RunInvokes();
+            DrainMainThread();
             StepCoroutines(Ready);
             foreach (Behaviour b in scripts) if (b.m_EnabledState && !b.m_Destroyed && b.m_Started) Call(Methods(b.GetType()).LateUpdate, b, null);
             StepCoroutines(c => c.m_Wait is WaitForEndOfFrame);

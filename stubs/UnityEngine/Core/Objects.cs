@@ -92,6 +92,7 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true;
         internal bool m_DontDestroyOnLoad;
         internal bool m_DestroyRequested;
+        internal bool m_IsAsset;
         private string m_Tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
@@ -105,10 +106,18 @@ namespace UnityEngine
             foreach (Type t in components) AddComponent(t);
         }
 
+        /// <summary>An object of a loaded asset's template (a prefab): outside the scene, never active in the hierarchy.</summary>
+        internal GameObject(string name, bool asset)
+        {
+            this.name = name;
+            m_IsAsset = asset;
+            m_Transform = (Transform)Engine.CreateComponent(this, typeof(Transform));
+        }
+
         public Transform transform => m_Transform;
         public GameObject gameObject => this;
         public bool activeSelf => m_ActiveSelf;
-        public bool activeInHierarchy => m_ActiveSelf && !m_Destroyed && (m_Transform.m_Parent == null || m_Transform.m_Parent.m_GameObject.activeInHierarchy);
+        public bool activeInHierarchy => m_ActiveSelf && !m_Destroyed && !m_IsAsset && (m_Transform.m_Parent == null || m_Transform.m_Parent.m_GameObject.activeInHierarchy);
         public int layer { get; set; }
         public string tag { get { return m_Tag; } set { m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value; } }
         public bool CompareTag(string tag) => m_Tag == tag;

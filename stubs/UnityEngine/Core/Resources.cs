@@ -30,7 +30,8 @@ namespace UnityEngine
 
     /// <summary>
     /// Load(path) finds `path.*` under the Resources folder: a .png gives a blank Texture2D (or Sprite) of the
-    /// image's size, any other file a TextAsset; an absent file, or a kind the stand-in can't make, gives null.
+    /// image's size, a .json with a "$type" the asset it describes (Core/JsonAssets.cs), any other file a
+    /// TextAsset; an absent file, or a kind the stand-in can't make, gives null.
     /// </summary>
     public static partial class Resources
     {
@@ -111,6 +112,7 @@ namespace UnityEngine
         public static void UnloadAsset(Object assetToUnload)
         {
             foreach (var k in s_Cache.Where(p => p.Value == assetToUnload).Select(p => p.Key).ToList()) s_Cache.Remove(k);
+            ForgetJsonAsset(assetToUnload);
         }
 
         public static AsyncOperation UnloadUnusedAssets()
@@ -131,6 +133,8 @@ namespace UnityEngine
         private static Object Make(string file, Type type)
         {
             string ext = Path.GetExtension(file).ToLowerInvariant();
+            if (ext == ".json" && type != typeof(TextAsset) && JsonAsset(file, out Object typed))
+                return typed != null && type.IsInstanceOfType(typed) ? typed : null;
             if (ImageExtensions.Contains(ext))
             {
                 if (!PngSize(file, out int w, out int h)) return null;
@@ -156,6 +160,10 @@ namespace UnityEngine
             return width > 0 && height > 0;
         }
 
-        internal static void ResetState() => s_Cache.Clear();
+        internal static void ResetState()
+        {
+            s_Cache.Clear();
+            ResetJsonAssets();
+        }
     }
 }

@@ -23,34 +23,25 @@ namespace UnityEngine
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public int priority { get; set; } = 128;
 
         public bool isPlaying
         {
             get
             {
                 if (startedAt < 0f) return false;
-                if (!loop && clip != null && Time.realtimeSinceStartup - startedAt >= clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch))) startedAt = -1f;
+                if (!loop && clip != null && Time.realtimeSinceStartup - startedAt >= clip.length) startedAt = -1f;
                 return startedAt >= 0f;
             }
         }
 
-        public float time
-        {
-            get => startedAt < 0f || clip == null || clip.length <= 0f ? 0f : (Time.realtimeSinceStartup - startedAt) % clip.length;
-            set { if (startedAt >= 0f) startedAt = Time.realtimeSinceStartup - value; }
-        }
-
         public void Play() { if (clip != null) startedAt = Time.realtimeSinceStartup; }
         public void Stop() => startedAt = -1f;
-        public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 

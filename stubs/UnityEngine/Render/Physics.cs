@@ -296,7 +296,6 @@ namespace UnityEngine
         public float slopeLimit { get; set; } = 45f;
         public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
-        public Vector3 velocity { get; private set; }
 
         internal override Bounds LocalBox => CapsuleCollider.CapsuleBox(center, radius, height, 1);
         internal override bool LocalHit(Vector3 o, Vector3 d, out float t, out Vector3 normal) => CapsuleCollider.CapsuleHit(center, radius, height, 1, o, d, out t, out normal);
@@ -324,7 +323,6 @@ namespace UnityEngine
                 }
             }
             transform.position = target;
-            velocity = Time.deltaTime > 0f ? (target - start) / Time.deltaTime : Vector3.zero;
             return flags;
         }
     }

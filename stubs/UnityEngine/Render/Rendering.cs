@@ -262,22 +262,17 @@ namespace UnityEngine
 
     public partial class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
         Color32[] pixels;
 
         public static RenderTexture active { get; set; }
         public bool useMipMap { get; set; }
-        public int depth { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public RenderTextureFormat format { get; set; }
         public bool Create() => true;
         public void Release() => pixels = null;
 

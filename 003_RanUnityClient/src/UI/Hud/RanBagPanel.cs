@@ -1,5 +1,0 @@
-// UIKIT-SKELETON
-namespace RanUnityClient.UI.Hud
-{
-    public sealed class RanBagPanel {}
-}

@@ -1,5 +1,0 @@
-// UIKIT-SKELETON
-namespace RanUnityClient.UI.Localization
-{
-    
-}
