@@ -818,7 +818,7 @@ namespace RanUnityClient.World
                     autoAttacking = true;
                 }
             }
-            else if (kind == WorldNet.PickKind.None)
+            else if (kind == WorldNet.PickKind.Nothing)
             {
                 // Nothing was under the second finger either, so the tap-miss
                 // snap applies there too.

@@ -111,7 +111,7 @@ namespace RanUnityClient.World
         /// <summary>
         /// One typed line. Slash commands pick the channel: /w name [text] whispers (without text
         /// it only makes whispers to that name the channel), /r answers the last whisper, /p party,
-        /// /c club, /a alliance, /s area, /n normal. Anything else goes to the current channel.
+        /// /c club, /a alliance, /s area, /n normal, /room the group chat room. Anything else goes to the current channel.
         /// </summary>
         public void Submit(string typed)
         {
@@ -172,6 +172,9 @@ namespace RanUnityClient.World
                     case "/a": type = RanChatType.Alliance; text = rest; break;
                     case "/s": type = RanChatType.Area; text = rest; break;
                     case "/n": type = RanChatType.Normal; text = rest; break;
+                    case "/room":
+                        RanGroupChatClient.Say(rest);
+                        return;
                     default:
                         LocalSystem(Tr.F("ไม่รู้จักคำสั่ง {0}", command));
                         return;

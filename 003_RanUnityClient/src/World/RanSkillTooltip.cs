@@ -163,7 +163,7 @@ namespace RanUnityClient.World
                     item = RanGameWord.Get("SKILL_ADVANCED_USE_ITEM", 14) + "/" + RanGameWord.Get("SKILL_ADVANCED_USE_ITEM", 15) + "/" + RanGameWord.Get("SKILL_ADVANCED_USE_ITEM", 16);
                 // The weapon line is marked unmet whenever the local check returns anything but
                 // Ok.
-                bool failed = RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Verdict.Ok;
+                bool failed = RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Hand.None;
                 lines.Add(new Line(RanGameWord.Get("SKILL_BASIC_INFO", 9) + " : " + item, failed ? Kind.Unmet : Kind.Normal));
             }
 

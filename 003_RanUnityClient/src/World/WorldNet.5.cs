@@ -380,7 +380,7 @@ namespace RanUnityClient.World
             int posTwo = payload.Length >= 40 ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(36)) : 0;
             byte reward = payload.Length >= 41 ? payload[40] : (byte)0;
             // Require is used on arrival, so a drop always has a manager to land in.
-            RanGroundDrops.Require().Add(mapId, dropNum, mid, sid, count, pos, posOne, posTwo, reward);
+            RanGroundDrops.Require().Add(dropNum, mid, sid, count, 0, pos, posOne, posTwo, reward);
         }
         /// A dropped item was taken or its time ran out. The drop number identifies it;
         /// the optional second int is passed on with it.

@@ -89,7 +89,7 @@ namespace RanUnityClient.World
         static readonly int SelfDieStateHash = Animator.StringToHash("Die");
         static readonly float[] BundleRequestBackoff =
             { 0f, 30f, 90f, 300f };
-        static readonly Dictionary<string, (int failures, float retryAt)>
+        static readonly Dictionary<string, (int attempts, float nextAllowed)>
             bundleRequests = new Dictionary<string, (int, float)>();
         static readonly HashSet<int> pinnedMobs = new HashSet<int>();
 

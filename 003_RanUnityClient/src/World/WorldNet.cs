@@ -148,7 +148,7 @@ namespace RanUnityClient.World
             }
         }
 
-        private static bool CheckIsNpc(int crowId, int flags)
+        private static bool CheckIsNpc(int crowId, int flags = 0)
         {
             // The NPC bit alone decides, whatever else is set (flags 3 gives true). Without it,
             // scenery counts as NPC too.

@@ -39,7 +39,7 @@ namespace RanUnityClient.UI.Hud
         private const float IconOverscan = 1.2f;
 
         /// <summary>Binds the face, icon and label graphics of this button.</summary>
-        internal void Init(Image face, Image icon, Text label)
+        internal void Init(Image face, Image icon = null, Text label = null)
         {
             Face = face; Icon = icon; Label = label;
             // The colour the layout wrote: the pressed and disabled tints derive from it.

@@ -25,6 +25,9 @@ namespace RanUnityClient.UI.Hud
         private static readonly Color PanelEdge = new Color(0.45f, 0.47f, 0.52f, 1f);
         private static readonly Color TextOn = new Color(0.95f, 0.95f, 0.97f);
 
+        // The answer action that only closes the dialog.
+        private const int CloseAction = 4;
+
         private Text sentence;
         private RectTransform answers;
         private ScrollRect answerScroll;
@@ -57,7 +60,7 @@ namespace RanUnityClient.UI.Hud
         {
             if (talkPage == null) return;
             page = talkPage;
-            sentence.text = page.Text ?? string.Empty;
+            sentence.text = page.Sentence;
 
             for (int i = answers.childCount - 1; i >= 0; i--)
                 Destroy(answers.GetChild(i).gameObject);
@@ -67,11 +70,10 @@ namespace RanUnityClient.UI.Hud
             for (int i = 0; i < count; i++)
             {
                 RanQuestState.TalkAnswer answer = page.Answers[i];
-                int globId = answer.GlobId;
                 RectTransform button = RanPartyWindowParts.RectButton(Place, Scale,
                     (p, n, w, c) => TextAt(p, n, w, c, TextAnchor.MiddleLeft),
                     answers, "Answer" + i, new Vector4(0f, y, width, Design.AnswerH),
-                    answer.Text ?? string.Empty, Color.white, () => Choose(globId));
+                    answer.Text, Color.white, () => Choose(answer));
                 // The caption reads from the left, like a line of the dialog.
                 Text label = button.GetComponentInChildren<Text>();
                 if (label != null) label.alignment = TextAnchor.MiddleLeft;
@@ -82,10 +84,12 @@ namespace RanUnityClient.UI.Hud
             Show();
         }
 
-        private void Choose(int globId)
+        private void Choose(RanQuestState.TalkAnswer answer)
         {
             if (page == null) return;
-            RanQuestState.SendNpcTalkSelect(page.GaeaId, globId);
+            // Close ends the talk here; every other answer waits for the server's next page or action.
+            if (answer.Action == CloseAction) { Hide(); return; }
+            RanQuestState.SendNpcTalkSelect(page, answer);
         }
     }
 }
