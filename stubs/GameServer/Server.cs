@@ -169,7 +169,18 @@ namespace GameServer
         private void OnSessionClosed(Session session)
         {
             OnLoginSessionClosed(session);
+            OnWorldSessionClosed(session);
+            OnWorld2SessionClosed(session);
+            OnSocialSessionClosed(session);
+            OnPlaySessionClosed(session);
+            OnWindowsSessionClosed(session);
         }
+
+        // Each area that keeps per-session state implements its hook in its own file.
+        partial void OnWorld2SessionClosed(Session session);
+        partial void OnSocialSessionClosed(Session session);
+        partial void OnPlaySessionClosed(Session session);
+        partial void OnWindowsSessionClosed(Session session);
 
         private async Task HeartbeatLoop()
         {

@@ -417,7 +417,7 @@ namespace RanUnityClient.World
 
         // <chaNum, (clubId, clubName, nick)>, broadcast by the server.
         static readonly Dictionary<int, (int ClubId, string ClubName, string Nick)> tags = new Dictionary<int, (int ClubId, string ClubName, string Nick)>();
-        public static (int ClubId, string ClubName, string Nick) TagOf(int chaNum)
+        public static (int clubId, string clubName, string nick) TagOf(int chaNum)
             => tags.TryGetValue(chaNum, out var t) ? t : (0, string.Empty, string.Empty);
         public static void SetTag(int chaNum, int clubId, string clubName, string nick)
         {

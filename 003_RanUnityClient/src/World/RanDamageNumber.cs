@@ -98,7 +98,7 @@ namespace RanUnityClient.World
         {
             // Returns null when damage numbers are switched off, and also below when nothing could
             // be drawn. Callers must accept null.
-            if (RanGameOptions.DamageNumbers == RanGameOptions.DamageDisplay.Off)
+            if (RanGameOptions.DamageNumbers == RanGameOptions.DamageNumbersOff)
             {
                 return null;
             }

@@ -99,9 +99,9 @@ namespace RanUnityClient.World
         public static bool IsHostile(int chaNum) { return hostiles.ContainsKey(chaNum); }
         public static int BrightOf(int chaNum) { return brightOf.TryGetValue(chaNum, out int v) ? v : 0; }
 
-        public static (int Hp, int MaxHp)? RemoteHpOf(int chaNum)
+        public static (int now, int max)? RemoteHpOf(int chaNum)
         {
-            return remoteHp.TryGetValue(chaNum, out var v) ? ((int Hp, int MaxHp)?)v : null;
+            return remoteHp.TryGetValue(chaNum, out var v) ? ((int now, int max)?)v : null;
         }
 
         public static int DuelPartner { get; private set; }

@@ -170,7 +170,7 @@ namespace RanUnityClient.World
 
         public static EndRec FindEnd(int id) => End.TryGetValue(id, out EndRec e) ? e : null;
 
-        public static int MarkerOf(int crowId) => markers.TryGetValue(crowId, out int kind) ? kind : MarkerNone;
+        public static byte MarkerOf(int crowId) => markers.TryGetValue(crowId, out int kind) ? (byte)kind : (byte)MarkerNone;
 
         public static bool IsTracked(int questId)
         {

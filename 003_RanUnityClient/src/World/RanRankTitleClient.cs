@@ -120,11 +120,11 @@ namespace RanUnityClient.World
 
         public static void ApplyLocal()
         {
-            var plate = global::PlayerNameplate.Local;
+            var plate = PlayerNameplate.Local;
             if (plate == null) // mid respawn: the object exists before the component registers
             {
                 var go = GameObject.FindGameObjectWithTag("Player");
-                plate = go != null ? go.GetComponent<global::PlayerNameplate>() : null;
+                plate = go != null ? go.GetComponent<PlayerNameplate>() : null;
             }
             if (plate == null) return;
             // Outside a club the id is 0, which GuildOf treats as no guild.

@@ -240,7 +240,7 @@ namespace RanUnityClient.World
         string PickMode()
         {
             // Booster mode applies only to the local player.
-            if (!string.IsNullOrEmpty(Rig) && RanVehicleClient.BoostState == (int)RanVehicleClient.BoostPhase.Flying
+            if (!string.IsNullOrEmpty(Rig) && RanVehicleClient.BoostState == RanVehicleClient.BoostUsing
                 && transform.root.CompareTag("Player")) return "booster";
             float s = animator != null ? animator.GetFloat(SpeedParam) : 0f;
             return s >= 0.75f ? "run" : s >= 0.15f ? "walk" : "stay";

@@ -408,7 +408,7 @@ namespace RanUnityClient.World
                 {
                     if (kv.Value == null || !kv.Value.gameObject.activeInHierarchy || !kv.Value.Dressed) continue;
                     var hp = RanPvpClient.RemoteHpOf(kv.Key);
-                    if (hp.HasValue && hp.Value.Hp <= 0) continue;
+                    if (hp.HasValue && hp.Value.now <= 0) continue;
                     if (kv.Value.IsDown || !RanPvpClient.CanAttack(kv.Value)) continue;
                     if (!ScoreNearLine(from, kv.Value.transform.position, maxAlong, out float scored)) continue;
                     // Strict comparison: on equal scores the earlier candidate stays. Players are
@@ -460,7 +460,7 @@ namespace RanUnityClient.World
                 {
                     if (kv.Value == null || !kv.Value.gameObject.activeInHierarchy || !kv.Value.Dressed) continue;
                     var hp = RanPvpClient.RemoteHpOf(kv.Key);
-                    if (hp.HasValue && hp.Value.Hp <= 0) continue;
+                    if (hp.HasValue && hp.Value.now <= 0) continue;
                     if (kv.Value.IsDown || !RanPvpClient.CanAttack(kv.Value)) continue;
                     Consider(from, kv.Value.transform.position, kv.Key, true, ref bestId, ref bestIsPlayer, ref bestScore, ref bestPos);
                 }

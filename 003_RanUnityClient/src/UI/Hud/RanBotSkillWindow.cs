@@ -175,7 +175,7 @@ namespace RanUnityClient.UI.Hud
                     bool armedHere = armed == i && !armedIsBuff;
 
                     // ใช้กับอาวุธที่ถืออยู่ไม่ได้
-                    bool refuses = s != null && RanSkillWeaponRule.CheckLocal(s) != RanSkillWeaponRule.Verdict.Allowed;
+                    bool refuses = s != null && RanSkillWeaponRule.CheckLocal(s) != RanSkillWeaponRule.Hand.None;
 
                     // A non-empty pair with no table entry is shown by its raw ids.
                     string title = s != null ? s.Name : (mid == 0 && sid == 0 ? Tr.T("ว่าง") : "(" + mid + "," + sid + ")");
@@ -223,7 +223,7 @@ namespace RanUnityClient.UI.Hud
                     RanSkillTable.Skill s = (mid == 0 && sid == 0) ? null : RanSkillTable.Get(mid, sid);
 
                     bool armedHere = armed == i && armedIsBuff;
-                    bool refuses = s != null && RanSkillWeaponRule.CheckLocal(s) != RanSkillWeaponRule.Verdict.Allowed;
+                    bool refuses = s != null && RanSkillWeaponRule.CheckLocal(s) != RanSkillWeaponRule.Hand.None;
 
                     string title = s != null ? s.Name : (mid == 0 && sid == 0 ? Tr.T("ว่าง") : "(" + mid + "," + sid + ")");
                     string sub = refuses ? RanSkillWeaponRule.RefusalMessage(s)
@@ -330,7 +330,7 @@ namespace RanUnityClient.UI.Hud
             RanSkillTable.Skill s = (mid == 0 && sid == 0) ? null : RanSkillTable.Get(mid, sid);
 
             bool armedHere = armed == slotId;
-            bool refuses = s != null && RanSkillWeaponRule.CheckLocal(s) != RanSkillWeaponRule.Verdict.Allowed;
+            bool refuses = s != null && RanSkillWeaponRule.CheckLocal(s) != RanSkillWeaponRule.Hand.None;
             // Unlike the numbered slots, an id missing from the table shows the empty label here.
             string title = s != null ? s.Name : Tr.T("ว่าง");
             string sub = refuses ? RanSkillWeaponRule.RefusalMessage(s)
@@ -397,7 +397,7 @@ namespace RanUnityClient.UI.Hud
                 var staticSkill = RanSkillTable.Get(sk.MainId, sk.SubId);
 
                 // ใช้กับอาวุธที่ถืออยู่ไม่ได้ — แสดงไว้ แต่ใส่ลงช่องไม่ได้
-                bool refuses = staticSkill != null && RanSkillWeaponRule.CheckLocal(staticSkill) != RanSkillWeaponRule.Verdict.Allowed;
+                bool refuses = staticSkill != null && RanSkillWeaponRule.CheckLocal(staticSkill) != RanSkillWeaponRule.Hand.None;
                 if (refuses) blocked++;
 
                 int mid = sk.MainId, sid = sk.SubId;

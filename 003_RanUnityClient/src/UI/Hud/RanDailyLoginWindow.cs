@@ -537,7 +537,7 @@ namespace RanUnityClient.UI.Hud
                     else if (armedDay == view.Day) { text = Tr.Pick("ยืนยันรับ", "Confirm"); face = BtnGreen; }
                     else { text = Tr.Pick("รับรางวัล", "Claim"); face = BtnGold; }
                 }
-                else if (m.State == RanDailyLoginClient.StateLocked) { text = Tr.Pick("รับขั้นก่อนหน้าก่อน", "Claim earlier first"); face = BtnGrey; }
+                else if (m.State == RanDailyLoginClient.StateOrder) { text = Tr.Pick("รับขั้นก่อนหน้าก่อน", "Claim earlier first"); face = BtnGrey; }
                 else { text = F("อีก {0} วัน", "{0} days to go", Mathf.Max(1, view.Day - days)); face = BtnGrey; }
 
                 view.ButtonLabel.text = text;
@@ -558,7 +558,7 @@ namespace RanUnityClient.UI.Hud
             { Notice(Tr.Pick("ตอนนี้ยังรับรางวัลไม่ได้ - ปิดแล้วเปิดหน้าต่างใหม่อีกครั้ง", "Rewards cannot be claimed right now - close and reopen this window")); return; }
             if (m.State == RanDailyLoginClient.StateClaimed)
             { Notice(F("รางวัลครบ {0} วันของรอบนี้รับไปแล้ว - ดูที่ เมนู > จดหมาย", "The {0}-day reward of this round is already claimed - see Menu > Mail", day)); return; }
-            if (m.State == RanDailyLoginClient.StateLocked)
+            if (m.State == RanDailyLoginClient.StateOrder)
             { Notice(Tr.Pick("ต้องรับรางวัลขั้นก่อนหน้าให้ครบก่อน", "Claim the earlier rewards first")); return; }
             if (m.State != RanDailyLoginClient.StateClaimable)
             { Notice(F("ยังสะสมไม่ครบ {0} วัน (ตอนนี้ {1} วัน)", "You need {0} days (you have {1})", day, RanDailyLoginClient.Days)); return; }
@@ -593,11 +593,11 @@ namespace RanUnityClient.UI.Hud
             switch (result)
             {
                 case RanDailyLoginClient.ResultOk: Notice(F("รับรางวัลครบ {0} วันแล้ว - ของอยู่ในจดหมาย เปิด เมนู > จดหมาย แล้วกดรับของ (ภายใน 30 วัน)", "{0}-day reward claimed - it is in your mail: open Menu > Mail and take the items (within 30 days)", day)); break;
-                case RanDailyLoginClient.ResultNotEnough: Notice(F("ยังสะสมไม่ครบ {0} วัน", "You have not reached {0} days yet", day)); break;
-                case RanDailyLoginClient.ResultClaimed: Notice(F("รางวัลครบ {0} วันของรอบนี้รับไปแล้ว (ไอดีละ 1 ชุดต่อรอบ รวมทุกเซิร์ฟ)", "The {0}-day reward of this round is already claimed (one set per account, all servers)", day)); break;
-                case RanDailyLoginClient.ResultLocked: Notice(Tr.Pick("ต้องรับรางวัลขั้นก่อนหน้าให้ครบก่อน", "Claim the earlier rewards first")); break;
+                case RanDailyLoginClient.ResultNotReached: Notice(F("ยังสะสมไม่ครบ {0} วัน", "You have not reached {0} days yet", day)); break;
+                case RanDailyLoginClient.ResultAlready: Notice(F("รางวัลครบ {0} วันของรอบนี้รับไปแล้ว (ไอดีละ 1 ชุดต่อรอบ รวมทุกเซิร์ฟ)", "The {0}-day reward of this round is already claimed (one set per account, all servers)", day)); break;
+                case RanDailyLoginClient.ResultOrder: Notice(Tr.Pick("ต้องรับรางวัลขั้นก่อนหน้าให้ครบก่อน", "Claim the earlier rewards first")); break;
                 case RanDailyLoginClient.ResultDisabled: Notice(Tr.Pick("ระบบล็อกอินรายวันปิดอยู่ชั่วคราว", "Daily Login is closed for now")); break;
-                case RanDailyLoginClient.ResultWrongServer: Notice(Tr.Pick("ในสงครามข้ามเซิร์ฟกดรับรางวัลไม่ได้ - กลับเซิร์ฟของตัวเองก่อน", "Rewards cannot be claimed in the cross-server war - return to your own server first")); break;
+                case RanDailyLoginClient.ResultNotHere: Notice(Tr.Pick("ในสงครามข้ามเซิร์ฟกดรับรางวัลไม่ได้ - กลับเซิร์ฟของตัวเองก่อน", "Rewards cannot be claimed in the cross-server war - return to your own server first")); break;
                 case RanDailyLoginClient.ResultBusy: Notice(Tr.Pick("คำขอก่อนหน้ายังไม่เสร็จ - รอสักครู่แล้วกดใหม่", "The previous request is still running - try again in a moment")); break;
                 default: Notice(Tr.Pick("รับรางวัลไม่สำเร็จ (สิทธิ์ของคุณยังอยู่) - ลองกดใหม่อีกครั้ง", "Could not claim (your reward is still there) - please try again")); break;
             }

@@ -4,7 +4,6 @@ using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;
-using Tr = RanUnityClient.World.RanTr;
 
 namespace RanUnityClient.UI.Hud
 {
