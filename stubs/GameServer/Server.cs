@@ -157,6 +157,7 @@ namespace GameServer
                 try
                 {
                     handler(session, new PacketReader(payload));
+                    SyncSight();
                 }
                 catch (Exception e)
                 {

@@ -61,7 +61,7 @@ namespace RanUnityClient.World
         sealed class Waiter
         {
             public List<MissKey> Misses;
-            public MonoBehaviour Owner;
+            public UnityEngine.Object Owner;
             public Action Callback;
             public int Priority;
         }
@@ -92,7 +92,7 @@ namespace RanUnityClient.World
         /// Calls back once the missing pieces are in. A newer request under the same key replaces
         /// the older one. With nothing missing the callback runs at once.
         /// </summary>
-        public static void WhenReady(string key, List<MissKey> misses, MonoBehaviour owner, Action callback, int priority = 0)
+        public static void WhenReady(string key, List<MissKey> misses, UnityEngine.Object owner, Action callback, int priority = 0)
         {
             if (callback == null) return;
             if (misses == null || misses.Count == 0 || !Enabled)

@@ -402,6 +402,10 @@ namespace RanUnityClient.World
         public const int TarSelfToSpec = 2;
         public const int TarZone = 3;
         public const int TarLand = 4;
+        /// <summary>ImpactTarget values by name (RanPcSkillBar); a zone is the area around the caster, and 5 a summon past the table's kinds.</summary>
+        public enum TargetKind { SelfOnly = TarSelf, SelfArea = TarZone, Summon = 5 }
+        /// <summary>ImpactSide values by name.</summary>
+        public enum ImpactSideKind { Enemy = SideEnemy }
 
         public static readonly int[] HoldBasicTypes =
         {

@@ -28,6 +28,20 @@ namespace RanUnityClient.World
                 UpperSid = upperSid; LowerSid = lowerSid; FootSid = footSid; WeaponSid = weaponSid;
                 HeadMid = headMid; HeadSid = headSid; HandMid = handMid; HandSid = handSid;
             }
+
+            /// <summary>
+            /// A look as the char-look answer carries it: one packed item id per part (main id in the
+            /// low 16 bits, sub id in the high 16, as crow ids are packed). The parts a model shows are
+            /// taken; body, pants, neck, wrist and the left hand are not part of a Look.
+            /// </summary>
+            public Look(int classIndex, int sex, int hair, int face, int hairColor, int body, int pants, int lower, int neck,
+                        int upper, int hand, int foot, int wrist, int l, int r)
+                : this(sex, classIndex, face, hair, hairColor,
+                       upper & 0xFFFF, lower & 0xFFFF, foot & 0xFFFF, r & 0xFFFF,
+                       upper >> 16, lower >> 16, foot >> 16, r >> 16,
+                       0, -1, hand & 0xFFFF, hand >> 16)
+            {
+            }
         }
 
         /// <summary>Everything a model build depends on, so a staged model can be checked against it.</summary>

@@ -917,10 +917,10 @@ namespace RanUnityClient.World
             var nameplate = PlayerNameplate.Attach(player, height,
                                                    GameSession.Name,
                                                    GameSession.School,
-                                                   showHealthBar: true,
+                                                   isLocal: true,
                                                    isGm: RanOuterState.IsGm,
-                                                   tagText: RanOuterState.StaffTagText,
-                                                   tagColor: RanOuterState.StaffTagColor);
+                                                   gmTagText: RanOuterState.StaffTagText,
+                                                   gmTagColor: RanOuterState.StaffTagColor);
             nameplate.SetRidingBoard(RanVehicleClient.IsRiding && RanVehicleClient.IsBoard);
             nameplate.SetTitle(RanTitleClient.MyTitleText());
 

@@ -263,14 +263,14 @@ namespace RanUnityClient.UI.Hud
         RanZoneWall wall, nextWall;
 
         static RanZoneWall NewMainWall() => new RanZoneWall("LsZoneWall", WallInk,
-            drop: 95f, offsets: new[] { -40f, -1.5f, 1f, 4f, 30f, 90f },
-            weights: new[] { 0.3f, 0.55f, 1f, 0.65f, 0.32f, 0f },
-            shimmerAmp: new[] { 0f, 0.1f, 0.65f, 0.2f, 0f, 0f });
+            floorAbs: 95f, offsets: new[] { -40f, -1.5f, 1f, 4f, 30f, 90f },
+            alphas: new[] { 0.3f, 0.55f, 1f, 0.65f, 0.32f, 0f },
+            whites: new[] { 0f, 0.1f, 0.65f, 0.2f, 0f, 0f });
 
         static RanZoneWall NewNextWall() => new RanZoneWall("LsZoneNext", NextInk,
-            drop: 1000f, offsets: new[] { -25f, -1f, 1.5f, 5f, 18f },
-            weights: new[] { 0f, 0.3f, 0.85f, 0.35f, 0f },
-            shimmerAmp: new[] { 0f, 0f, 0.4f, 0f, 0f });
+            floorAbs: 1000f, offsets: new[] { -25f, -1f, 1.5f, 5f, 18f },
+            alphas: new[] { 0f, 0.3f, 0.85f, 0.35f, 0f },
+            whites: new[] { 0f, 0f, 0.4f, 0f, 0f });
 
         void DropWorld()
         {

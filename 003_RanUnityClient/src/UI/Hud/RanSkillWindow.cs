@@ -371,7 +371,7 @@ namespace RanUnityClient.UI.Hud
         {
             if (icon == null || skill == null) return;
             // Skills of kind None get no tag.
-            if (skill.Kind == RanSkillTable.Skill.SkillKind.None) return;
+            if (skill.Kind == RanSkillTable.Skill.SkillKind.Attack) return;
             string word = skill.Kind == RanSkillTable.Skill.SkillKind.Debuff ? "ดีบัฟ"
                         : skill.Kind == RanSkillTable.Skill.SkillKind.Buff   ? "บัฟ" : "พาสซีฟ";
             Color face = skill.Kind == RanSkillTable.Skill.SkillKind.Debuff ? KindDebuffFace
