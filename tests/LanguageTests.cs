@@ -5,8 +5,6 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace RanClient.Tests
 {
     public class LanguageTests
