@@ -71,6 +71,10 @@ namespace RanClient.Tests
 
         public void Dispose()
         {
+            // The voice bridge is static, as in the engine it lives for the process: log it out
+            // before the next test boots a client of its own.
+            RanVoice.VoiceBridge.Stop();
+            for (int i = 0; i < 300 && RanVoice.VoiceBridge.State() != "idle"; i++) { Engine.Frame(1f / 60f); System.Threading.Thread.Sleep(1); }
             Engine.Reset();
             Server?.Stop();
             try { Directory.Delete(Folder, true); } catch (IOException) { }

@@ -464,8 +464,8 @@ namespace GameServer
             c.MaxSp = c.Sp = 20 + c.Dex * 6 + c.Sta * 2;
 
             // A start kit: two stacks of potions in the bag.
-            c.Items.Add(new Item { Cell = 0, Mid = 7, Sid = 0, Count = 10, Guid = Store.NewGuid() });
-            c.Items.Add(new Item { Cell = 1, Mid = 7, Sid = 4, Count = 10, Guid = Store.NewGuid() });
+            c.Items.Add(new Item { Cell = 0, Mid = 5, Sid = 0, Count = 10, Guid = Store.NewGuid() });
+            c.Items.Add(new Item { Cell = 1, Mid = 5, Sid = 1, Count = 10, Guid = Store.NewGuid() });
             // The first two skills of the class, on the skill bar.
             c.Skills.Add(new Skill(group, 0, 1));
             c.Skills.Add(new Skill(group, 1, 1));

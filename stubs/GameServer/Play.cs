@@ -250,6 +250,8 @@ namespace GameServer
             {
                 answers.Add((1, TalkBasic, 1, 0, "Trade"));
                 answers.Add((2, TalkBasic, 0, 0, "Storage"));
+                answers.Add((3, TalkBasic, 6, 0, "Bus"));
+                answers.Add((4, TalkBasic, 13, 0, "Odd or even"));
             }
             answers.Add((9, TalkClose, 0, 0, "Goodbye"));
 
@@ -292,9 +294,11 @@ namespace GameServer
                 CompleteQuest(s, c, glob);
                 return;
             }
-            if (nid == 1 || nid == 2)
+            if (nid >= 1 && nid <= 4)
             {
-                s.Send(Msg.NpcTalkAction, new PacketWriter().I32(gaeaId).I32(nid == 1 ? 1 : 0).I32(0));
+                // Bus (3) sends its route list before the action; gamble (4) opens the odd-even table.
+                if (nid == 3) SendBusStations(s, gaeaId);
+                s.Send(Msg.NpcTalkAction, new PacketWriter().I32(gaeaId).I32(new[] { 0, 1, 0, 6, 13 }[nid]).I32(0));
                 return;
             }
             s.Send(Msg.NpcTalkAction, new PacketWriter().I32(gaeaId).I32(-1).I32(0));

@@ -179,8 +179,8 @@ namespace GameServer
         }
 
         /// <summary>
-        /// STORAGE_INFO: long money, per channel byte usable + long expiry (channel 0 always, no
-        /// card here so the others stay shut); STORAGE_ITEMS: byte channel, int count, item records.
+        /// STORAGE_INFO: long money, per channel byte usable + long expiry (channel 0 always, 1 to 3
+        /// while a storage card's time runs, see Social2.cs); STORAGE_ITEMS: byte channel, int count, item records.
         /// </summary>
         private void SendStorage(Session s, bool withInfo)
         {
@@ -188,7 +188,7 @@ namespace GameServer
             if (withInfo)
             {
                 var info = new PacketWriter().I64(c.StorageMoney);
-                for (int ch = 0; ch < StorageChannels; ch++) info.U8(ch == 0 ? (byte)1 : (byte)0).I64(0);
+                for (int ch = 0; ch < StorageChannels; ch++) info.Bool(StorageChannelOpen(c, ch)).I64(ch == 0 ? 0 : c.StorageExpiry[ch]);
                 s.Send(Msg.StorageInfo, info);
             }
             for (int ch = 0; ch < StorageChannels; ch++)
@@ -213,7 +213,7 @@ namespace GameServer
             Character c = s.InWorld;
             int result = StorageOk;
             Item item = BagItem(c, guid);
-            if (channel != 0) result = channel > 0 && channel < StorageChannels ? StorageLocked : StorageFail;
+            if (!StorageChannelOpen(c, channel)) result = channel > 0 && channel < StorageChannels ? StorageLocked : StorageFail;
             else if (item == null) result = StorageFail;
             else if (c.Storage.Count(x => x.Channel == channel) >= StorageChannelCells) result = StorageNoRoom;
             if (result == StorageOk)
@@ -544,6 +544,7 @@ namespace GameServer
         /// <summary>A closed connection ends its trade and forgets its invitations.</summary>
         partial void OnSocialSessionClosed(Session s)
         {
+            OnMarketSessionClosed(s);
             tradeInvites.Remove(s);
             foreach (Session k in tradeInvites.Where(kv => kv.Value == s).Select(kv => kv.Key).ToList()) tradeInvites.Remove(k);
             if (trades.TryGetValue(s, out Trade t))

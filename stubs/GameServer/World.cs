@@ -145,6 +145,7 @@ namespace GameServer
             if (!r.Ok || float.IsNaN(x) || float.IsNaN(z)) return;
             if (c.Down) return;
             c.X = x; c.Y = y; c.Z = z;
+            if (speed <= 0f) Log(s, $"{c.Name} stops at ({x:0.0}, {y:0.0}, {z:0.0})");
             SendToMap(s, Msg.PlayerMoveBrd, new PacketWriter().I32(c.ChaNum).F32(x).F32(y).F32(z).F32(speed).U8(run), true);
         }
 
@@ -532,7 +533,12 @@ namespace GameServer
 
         public static PacketWriter WriteItemRecord(PacketWriter w, Item i)
         {
-            return w.I32(i.Mid).I32(i.Sid).I32(i.Count).I64(i.Guid).U8(0).U8(0).U8(0).Bytes(new byte[5]).I64(0L).U8(0).U8(0);
+            // flags: 2 wrapped (the wrapper's mid and sid follow the options); options are byte type + int value.
+            w.I32(i.Mid).I32(i.Sid).I32(i.Count).I64(i.Guid).U8((byte)i.GenType).U8((byte)i.GradeDamage).U8((byte)i.GradeDefense)
+                .Bytes(new byte[5]).I64(i.BornTime).U8(i.Wrapped ? (byte)2 : (byte)0).U8((byte)i.Options.Count);
+            foreach (ItemOptionRoll o in i.Options) w.U8(o.Type).I32(o.Value);
+            if (i.Wrapped) w.I32(i.WrapMid).I32(i.WrapSid);
+            return w;
         }
 
         // ------------------------------------------------------------------ options

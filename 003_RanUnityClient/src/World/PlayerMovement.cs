@@ -119,7 +119,7 @@ namespace RanUnityClient.World
             transform.position = placed;
         }
 
-        /// <summary>The player's own walk order, e.g. a click on the large map.</summary>
+        /// <summary>The player's own walk order, e.g. a click on the large map or on the ground.</summary>
         public void WalkTo(Vector3 worldPos)
         {
             CombatController.Instance?.OnPlayerMoveOrder();
@@ -243,6 +243,7 @@ namespace RanUnityClient.World
                 return;
             }
 
+            ReadGroundTap();
             Vector3 input = ReadSteering();
             bool wasSteering = steering;
             steering = input.sqrMagnitude > 0f;
@@ -282,6 +283,24 @@ namespace RanUnityClient.World
                 CurrentSpeed = 0f;
                 SetAnimSpeed(0f, dt);
             }
+        }
+
+        /// <summary>
+        /// A tap or left click on the ground (the option "tap the ground to move") is a walk order
+        /// to the point under it; a tap on the HUD, on a mob, an NPC or a player, or while a
+        /// ground-aimed skill waits for its point, is left to those.
+        /// </summary>
+        private void ReadGroundTap()
+        {
+            if (!RanPointerGesture.TapReleasedThisFrame(out Vector2 screen, out bool overUi) || overUi) return;
+            if (!RanGameOptions.TapToMove || RanLandAim.Active || RanPointerGesture.IsOverUI(screen)) return;
+            Camera cam = Camera.main;
+            if (cam == null) return;
+            Ray ray = cam.ScreenPointToRay(screen);
+            if (WorldNet.Instance != null && WorldNet.Instance.TryPickNearest(ray, out _, out _) != WorldNet.PickKind.Nothing)
+                return;
+            if (Physics.Raycast(ray, out RaycastHit hit, 100000f, groundMask, QueryTriggerInteraction.Ignore))
+                WalkTo(hit.point);
         }
 
         /// <summary>The stick and the movement keys, turned by the camera's heading.</summary>

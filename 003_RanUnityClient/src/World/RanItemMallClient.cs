@@ -38,17 +38,18 @@ namespace RanUnityClient.World
         {
             /// <summary>
             /// Each reply id is its request id plus one. OnPacket dispatches replies only; it
-            /// ignores request ids.
+            /// ignores request ids. The block starts at 0x2724 (10020), clear of the Last Survivor
+            /// codes (9920-9927) that travel on the same connection.
             /// </summary>
-            public const uint CatalogReq = 0x26C0, CatalogState = 0x26C1;
-            public const uint BalanceReq = 0x26C2, BalanceState = 0x26C3;
-            public const uint BuyReq = 0x26C4, BuyFb = 0x26C5;
-            public const uint CardRedeemReq = 0x26C6, CardFb = 0x26C7;
-            public const uint PromptPayReq = 0x26C8, PromptPayFb = 0x26C9;
-            public const uint IntentStatusReq = 0x26CA, IntentStatusFb = 0x26CB;
-            public const uint TierInfoReq = 0x26CC, TierInfo = 0x26CD;
-            public const uint TopupWebReq = 0x26CE, TopupWebFb = 0x26CF;
-            public const uint RefundReq = 0x26D2, RefundFb = 0x26D3;
+            public const uint CatalogReq = 0x2724, CatalogState = 0x2725;
+            public const uint BalanceReq = 0x2726, BalanceState = 0x2727;
+            public const uint BuyReq = 0x2728, BuyFb = 0x2729;
+            public const uint CardRedeemReq = 0x272A, CardFb = 0x272B;
+            public const uint PromptPayReq = 0x272C, PromptPayFb = 0x272D;
+            public const uint IntentStatusReq = 0x272E, IntentStatusFb = 0x272F;
+            public const uint TierInfoReq = 0x2730, TierInfo = 0x2731;
+            public const uint TopupWebReq = 0x2732, TopupWebFb = 0x2733;
+            public const uint RefundReq = 0x2736, RefundFb = 0x2737;
         }
 
         public sealed class ProductItem

@@ -296,6 +296,7 @@ namespace UnityEngine
 
     public enum TextAlignment { Left = 0, Center = 1, Right = 2 }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public sealed partial class TextMesh : Component
     {
         public string text { get; set; } = "";

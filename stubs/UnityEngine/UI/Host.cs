@@ -12,6 +12,7 @@ namespace UnityEngine.StandIn
         /// object of that name; then active children by name) as a left click of the mouse would:
         /// pointer enter, down, up, click, exit, each sent to the first object up the hierarchy that
         /// handles it. So a Button invokes onClick when it is interactable and a Toggle flips.
+        /// An object of the world (under no canvas) is also tapped with the mouse's left button.
         /// False when no active object is at the path.</summary>
         public static bool Click(string path)
         {
@@ -46,6 +47,9 @@ namespace UnityEngine.StandIn
             data.pointerPress = null;
 
             foreach (GameObject e in entered) ExecuteEvents.Execute(e, data, ExecuteEvents.pointerExitHandler);
+            // An object of the world (under no canvas) is clicked with the mouse at its place on screen:
+            // the left button is down for the next frame and up in the one after.
+            if (go.GetComponentInParent<Canvas>() == null) PressKey(KeyCode.Mouse0);
             return true;
         }
 
@@ -80,7 +84,7 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>The active objects below a path (the object itself first), or every active
-        /// root; one per line, indented two spaces per depth: the name, then a Text's "text", an
+        /// root; one per line, indented two spaces per depth: the name, then a Text's or TextMesh's "text", an
         /// InputField's [input: text], a Toggle's [on]/[off], a Button's [button] or [button, disabled].</summary>
         public static string Tree(string path = null)
         {
@@ -104,6 +108,8 @@ namespace UnityEngine.StandIn
             sb.Append(' ', depth * 2).Append(go.name);
             Text label = go.GetComponent<Text>();
             if (label != null && label.enabled) sb.Append(" \"").Append(OneLine(label.text)).Append('"');
+            TextMesh worldLabel = go.GetComponent<TextMesh>();
+            if (worldLabel != null) sb.Append(" \"").Append(OneLine(worldLabel.text)).Append('"');
             InputField field = go.GetComponent<InputField>();
             if (field != null)
             {
@@ -167,6 +173,7 @@ namespace UnityEngine.StandIn
         {
             Vector3 world = go.transform is RectTransform rt ? rt.TransformPoint(rt.rect.center) : go.transform.position;
             Canvas canvas = go.GetComponentInParent<Canvas>();
+            if (canvas == null && Camera.main != null) return Camera.main.WorldToScreenPoint(world);
             Camera cam = canvas != null && canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.rootCanvas.worldCamera : null;
             return RectTransformUtility.WorldToScreenPoint(cam, world);
         }

@@ -537,6 +537,8 @@ namespace RanUnityClient.UI.Hud
         private RanPartyJoinAskWindow partyJoinAsk;
         private RanPlayerReportWindow playerReport;
         private RanPlayerTapWindow playerTap;
+        private WorldNet tapNet;
+        private void OnPlayerTapped(int chaNum) => PlayerTap.ShowFor(chaNum);
         private RanEmojiPickerWindow emojiPicker;
 
         public RanPlayerReportWindow PlayerReport
@@ -856,6 +858,9 @@ namespace RanUnityClient.UI.Hud
             hud.TargetPressed += () => CombatController.Instance?.CycleTarget();
             RanQuestState.PageReceived += windows.OnTalkPage;
             RanQuestState.ActionReceived += windows.OnTalkAction;
+            // A tap on another player's body opens the player menu (trade, stall, whisper, ...).
+            windows.tapNet = WorldNet.Instance;
+            if (windows.tapNet != null) windows.tapNet.PlayerTapped += windows.OnPlayerTapped;
             windows.questTracker = RanQuestTracker.Attach(windows.canvas, id => windows.Quest.ShowQuest(id));
             RanPartyClient.InviteReceived += windows.OnPartyInvite;
             RanPartyClient.JoinAskReceived += windows.OnPartyJoinAsk;
@@ -986,6 +991,7 @@ namespace RanUnityClient.UI.Hud
             GameSession.DownStateChanged -= OnDownStateChanged;
             RanQuestState.PageReceived -= OnTalkPage;
             RanQuestState.ActionReceived -= OnTalkAction;
+            if (tapNet != null) tapNet.PlayerTapped -= OnPlayerTapped;
 
             // The HUD button unhooking below needs the HUD reference, so it stops here when the
             // HUD is already gone.

@@ -61,7 +61,9 @@ namespace RanUnityClient.UI.Hud
                 (Tr.T("ท่าทาง"), () => windows?.ToggleEmote()),
                 (Tr.T("ออโต้"), () => windows?.ToggleBot()),
                 (Tr.T("กิจกรรม"), RanEventWindow.ToggleFromMenu),
+                (Tr.T("อันดับ"), RanRankingWindow.ToggleFromMenu),
                 (Tr.T("ไอเทมมอลล์"), RanItemMallWindow.ToggleFromMenu),
+                (Tr.T("ผลิตไอเทม"), RanProductWindow.ToggleFromMenu),
                 (Tr.T("ระบบ"), RanHudWindows.ToggleSystemMenu),
             };
             float w = (Design.Width - Design.Pad * 2f - Design.Gap * (Design.Columns - 1)) / Design.Columns;

@@ -1,0 +1,601 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using GameServer;
+using Xunit;
+
+namespace RanClient.Tests
+{
+    /// <summary>
+    /// A second player beside the client under test: a raw socket that logs in, enters the world
+    /// and then writes and reads packets as the client's own writers and readers do.
+    /// </summary>
+    sealed class GroupPlayer : IDisposable
+    {
+        readonly TcpClient tcp;
+        readonly NetworkStream stream;
+        readonly List<(uint Type, byte[] Payload)> inbox = new List<(uint, byte[])>();
+        readonly Thread reader;
+        public Character Character;
+
+        public GroupPlayer(Server server)
+        {
+            tcp = new TcpClient("127.0.0.1", server.Options.Port);
+            stream = tcp.GetStream();
+            reader = new Thread(Read) { IsBackground = true };
+            reader.Start();
+        }
+
+        /// <summary>A character of a new account on the server, with the given level, money and items (worn when Slot >= 0).</summary>
+        public static Character Seed(Server server, string name, long money = 1000, params Item[] items)
+        {
+            lock (server.Gate)
+            {
+                Account account = server.Store.AddAccount("acc" + name, "pw");
+                var c = new Character { ChaNum = server.Store.NewChaNum(), Name = name, Level = 10, Hp = 100, MaxHp = 100, Money = money, Owner = account };
+                foreach (Item i in items)
+                {
+                    i.Guid = server.Store.NewGuid();
+                    c.Items.Add(i);
+                }
+                account.Characters.Add(c);
+                return c;
+            }
+        }
+
+        /// <summary>Logs in as the character's account and enters the world on channel 0.</summary>
+        public static GroupPlayer Enter(Server server, Character c)
+        {
+            var p = new GroupPlayer(server) { Character = c };
+            p.Send(Msg.ClientVersionCs, new PacketWriter().Str(server.Options.MinVersion));
+            p.Next(Msg.ClientVersionSc);
+            p.Send(Msg.Login2, new PacketWriter().Str(c.Owner.Name).Str("pw"));
+            Assert.Equal(0, p.Next(Msg.LoginFb).I32());
+            p.Send(Msg.ReqGameSvr, new PacketWriter().I32(0));
+            p.Next(Msg.SndGameSvr);
+            p.Send(Msg.LobbyCharJoinCa, new PacketWriter().I32(c.ChaNum));
+            Assert.Equal(0, p.Next(Msg.LobbyCharJoinAc).I32());
+            return p;
+        }
+
+        public void Send(uint type, PacketWriter w) => stream.Write(Framing.Frame(type, w.ToArray()));
+
+        void Read()
+        {
+            var head = new byte[8];
+            try
+            {
+                while (true)
+                {
+                    Fill(head);
+                    uint size = BitConverter.ToUInt32(head, 0), type = BitConverter.ToUInt32(head, 4);
+                    var payload = new byte[size - 8];
+                    Fill(payload);
+                    lock (inbox) { inbox.Add((type, payload)); Monitor.PulseAll(inbox); }
+                }
+            }
+            catch (Exception) { }
+        }
+
+        void Fill(byte[] buffer)
+        {
+            for (int at = 0; at < buffer.Length;)
+            {
+                int n = stream.Read(buffer, at, buffer.Length - at);
+                if (n <= 0) throw new System.IO.EndOfStreamException();
+                at += n;
+            }
+        }
+
+        /// <summary>Takes the first packet of this type (that the test accepts) received so far or within 5 s.</summary>
+        public PacketReader Next(uint type, Func<PacketReader, bool> match = null)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(5);
+            lock (inbox)
+            {
+                while (true)
+                {
+                    int i = inbox.FindIndex(x => x.Type == type && (match == null || match(new PacketReader(x.Payload))));
+                    if (i >= 0)
+                    {
+                        byte[] payload = inbox[i].Payload;
+                        inbox.RemoveAt(i);
+                        return new PacketReader(payload);
+                    }
+                    TimeSpan left = deadline - DateTime.UtcNow;
+                    if (left <= TimeSpan.Zero) throw new Xunit.Sdk.XunitException($"{Character?.Name}: no message {type}");
+                    Monitor.Wait(inbox, left);
+                }
+            }
+        }
+
+        /// <summary>True when no packet of this type comes within a short while.</summary>
+        public bool Quiet(uint type)
+        {
+            Thread.Sleep(200);
+            lock (inbox) return !inbox.Any(x => x.Type == type);
+        }
+
+        public void Dispose()
+        {
+            try { tcp.Close(); } catch { }
+        }
+    }
+
+    /// <summary>
+    /// Jobs 18 to 21, 26 and 27 (party, club, friends, post box, pet and vehicle, voice) and the
+    /// server's rules they rest on.
+    /// </summary>
+    public class GroupTests : IDisposable
+    {
+        readonly Server server;
+        readonly List<GroupPlayer> players = new List<GroupPlayer>();
+
+        public GroupTests()
+        {
+            server = new Server(new Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            server.Start();
+        }
+
+        public void Dispose()
+        {
+            foreach (GroupPlayer p in players) p.Dispose();
+            server.Stop();
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        GroupPlayer Player(string name, long money = 1000, params Item[] items)
+        {
+            GroupPlayer p = GroupPlayer.Enter(server, GroupPlayer.Seed(server, name, money, items));
+            players.Add(p);
+            return p;
+        }
+
+        static int Members(PacketReader roster)
+        {
+            roster.I32(); roster.I32(); roster.I32(); roster.I32(); roster.I32();
+            return roster.I32();
+        }
+
+        // ------------------------------------------------------------------ party rules
+
+        /// <summary>An invitation reaches only a player in the world and not in another party; a refusal and a lapse go back to the inviter.</summary>
+        [Fact]
+        public void PartyInvitationIsRefusedOrLapsesAsTheServerRules()
+        {
+            GroupPlayer a = Player("Alpha"), b = Player("Bravo");
+            a.Send(Msg.PartyInvite, new PacketWriter().I32(9999).Str("Nobody").I32(0).I32(0).I32(0));
+            Assert.Equal(4, a.Next(Msg.PartyLureFb).I32());                      // no such character
+
+            a.Send(Msg.PartyInvite, new PacketWriter().I32(b.Character.ChaNum).Str("").I32(1).I32(1).I32(0));
+            Assert.Equal(0, a.Next(Msg.PartyLureFb).I32());
+            PacketReader tar = b.Next(Msg.PartyInviteTar);
+            int party = tar.I32(), token = tar.I32(), master = tar.I32();
+            Assert.Equal((0, a.Character.ChaNum), (party, master));
+            b.Send(Msg.PartyInviteAnswer, new PacketWriter().I32(token).I32(master).I32(1).I32(0).I32(0).I32(0));
+            PacketReader refused = a.Next(Msg.PartyLureFb);
+            Assert.Equal((1, b.Character.ChaNum), (refused.I32(), refused.I32()));
+            Assert.True(b.Quiet(Msg.PartyNew));
+
+            // the same token cannot be answered twice
+            b.Send(Msg.PartyInviteAnswer, new PacketWriter().I32(token).I32(master).I32(0).I32(0).I32(0).I32(0));
+            Assert.True(b.Quiet(Msg.PartyNew));
+        }
+
+        /// <summary>Only the master bans; a member leaving a party of two dissolves it; the finder lists it and a join ask the master accepts adds the asker.</summary>
+        [Fact]
+        public void PartyMembershipFollowsTheMasterAndTheFinder()
+        {
+            GroupPlayer a = Player("Alpha"), b = Player("Bravo"), c = Player("Charlie");
+            int id = FormParty(a, b);
+
+            b.Send(Msg.PartySecede, new PacketWriter().I32(id).I32(a.Character.ChaNum).I32(1));
+            PacketReader error = b.Next(Msg.PartyError);
+            Assert.Equal((id, 5), (error.I32(), error.I32()));                   // not the master
+
+            a.Send(Msg.PartySetName, new PacketWriter().Str("Hunters"));
+            c.Send(Msg.PartyFinderListReq, new PacketWriter());
+            PacketReader list = c.Next(Msg.PartyFinderList);
+            Assert.Equal(1, list.I32());
+            Assert.Equal((id, "Hunters", "Alpha"), (list.I32(), list.Str(), list.Str()));
+            list.I32();
+            Assert.Equal((byte)2, list.U8());
+
+            c.Send(Msg.PartyJoinAskReq, new PacketWriter().I32(id));
+            PacketReader ask = a.Next(Msg.PartyJoinAskToMaster);
+            Assert.Equal((c.Character.ChaNum, "Charlie"), (ask.I32(), ask.Str()));
+            a.Send(Msg.PartyJoinAskAnswer, new PacketWriter().I32(c.Character.ChaNum).U8(1));
+            Assert.Equal(1, c.Next(Msg.PartyJoinAskFb).U8());
+            Assert.Equal(3, Members(c.Next(Msg.PartyNew)));
+
+            a.Send(Msg.PartySecede, new PacketWriter().I32(id).I32(c.Character.ChaNum).I32(1));
+            PacketReader del = b.Next(Msg.PartyDel);
+            Assert.Equal((id, c.Character.ChaNum, 1), (del.I32(), del.I32(), del.I32()));
+            b.Send(Msg.PartySecede, new PacketWriter().I32(id).I32(b.Character.ChaNum).I32(2));
+            Assert.Equal(id, a.Next(Msg.PartyDissolve).I32());
+        }
+
+        int FormParty(GroupPlayer master, GroupPlayer member)
+        {
+            master.Send(Msg.PartyInvite, new PacketWriter().I32(member.Character.ChaNum).Str("").I32(0).I32(0).I32(0));
+            PacketReader tar = member.Next(Msg.PartyInviteTar);
+            tar.I32();
+            int token = tar.I32(), from = tar.I32();
+            member.Send(Msg.PartyInviteAnswer, new PacketWriter().I32(token).I32(from).I32(0).I32(0).I32(0).I32(0));
+            PacketReader roster = master.Next(Msg.PartyNew);
+            int id = roster.I32();
+            Assert.Equal(master.Character.ChaNum, roster.I32());
+            member.Next(Msg.PartyNew);
+            return id;
+        }
+
+        // ------------------------------------------------------------------ club rules
+
+        /// <summary>A club name is taken once; only the master invites; the invited player's yes adds them to the roster.</summary>
+        [Fact]
+        public void ClubIsMadeOnceAndGrowsByTheMastersInvitation()
+        {
+            GroupPlayer a = Player("Alpha"), b = Player("Bravo"), c = Player("Charlie");
+            int club = MakeClub(a, "Wolves");
+            b.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("wolves"));
+            PacketReader taken = b.Next(Msg.ClubFb);
+            Assert.Equal((0, 10), (taken.I32(), taken.I32()));
+
+            JoinClub(a, b);
+            b.Send(Msg.ClubMemberReq, new PacketWriter().I32(c.Character.ChaNum).Str("Charlie"));
+            PacketReader notMaster = b.Next(Msg.ClubFb);
+            Assert.Equal((2, 0), (notMaster.I32(), notMaster.I32()));
+            Assert.True(c.Quiet(Msg.ClubAsk));
+
+            b.Send(Msg.ClubInfoReq, new PacketWriter());
+            PacketReader info = b.Next(Msg.ClubInfo);
+            Assert.Equal((club, "Wolves"), (info.I32(), info.Str()));
+            PacketReader roster = b.Next(Msg.ClubMembers);
+            Assert.Equal(2, roster.I32());
+        }
+
+        /// <summary>The members may vote for a new master only while the master is away; a majority makes the candidate master.</summary>
+        [Fact]
+        public void ClubVoteOpensWhenTheMasterIsAwayAndAMajorityDecides()
+        {
+            GroupPlayer a = Player("Alpha"), b = Player("Bravo");
+            MakeClub(a, "Wolves");
+            JoinClub(a, b);
+            b.Send(Msg.ClubVoteReq, new PacketWriter().U8(1).I32(b.Character.ChaNum));
+            PacketReader closed = b.Next(Msg.ClubVoteInfo);
+            closed.U8();
+            Assert.Equal(0, closed.U8());                                        // not open: the master is online
+
+            a.Dispose();
+            Thread.Sleep(300);
+            b.Send(Msg.ClubVoteReq, new PacketWriter().U8(1).I32(b.Character.ChaNum));
+            PacketReader change = b.Next(Msg.ClubMasterChange);
+            Assert.Equal(b.Character.ChaNum, change.I32());
+        }
+
+        /// <summary>A war is declared master to master, refused when the other master is offline, begins on a yes and ends on a surrender.</summary>
+        [Fact]
+        public void ClubWarRunsFromDeclarationToSurrender()
+        {
+            GroupPlayer a = Player("Alpha"), b = Player("Bravo"), c = Player("Charlie");
+            int wolves = MakeClub(a, "Wolves"), bears = MakeClub(b, "Bears");
+            c.Send(Msg.ClubBattleReq, new PacketWriter().I32(wolves).I32(60));
+            Assert.Equal(2, c.Next(Msg.ClubBattleFb).I32());                    // not a master
+
+            a.Send(Msg.ClubBattleReq, new PacketWriter().I32(bears).I32(60));
+            Assert.Equal(0, a.Next(Msg.ClubBattleFb).I32());
+            PacketReader ask = b.Next(Msg.ClubBattleAsk);
+            Assert.Equal((wolves, "Wolves", 60), (ask.I32(), ask.Str(), ask.I32()));
+            b.Send(Msg.ClubBattleAns, new PacketWriter().I32(wolves).U8(1));
+            PacketReader begin = a.Next(Msg.ClubBattleBegin);
+            Assert.Equal((bears, "Bears"), (begin.I32(), begin.Str()));
+            b.Next(Msg.ClubBattleBegin);
+
+            a.Send(Msg.ClubBattleReq, new PacketWriter().I32(bears).I32(60));
+            Assert.Equal(4, a.Next(Msg.ClubBattleFb).I32());                    // already at war
+            b.Send(Msg.ClubBattleSubmitReq, new PacketWriter().I32(wolves));
+            PacketReader won = a.Next(Msg.ClubBattleOver);
+            Assert.Equal((bears, 0), (won.I32(), won.I32()));
+            PacketReader lost = b.Next(Msg.ClubBattleOver);
+            Assert.Equal((wolves, 4), (lost.I32(), lost.I32()));
+        }
+
+        int MakeClub(GroupPlayer master, string name)
+        {
+            master.Send(Msg.ClubNew, new PacketWriter().I32(0).Str(name));
+            PacketReader fb = master.Next(Msg.ClubFb);
+            Assert.Equal((0, 1), (fb.I32(), fb.I32()));
+            return master.Next(Msg.ClubInfo).I32();
+        }
+
+        void JoinClub(GroupPlayer master, GroupPlayer member)
+        {
+            master.Send(Msg.ClubMemberReq, new PacketWriter().I32(member.Character.ChaNum).Str(member.Character.Name));
+            PacketReader ask = member.Next(Msg.ClubAsk);
+            member.Send(Msg.ClubMemberAns, new PacketWriter().I32(ask.I32()).U8(1));
+            PacketReader fb = master.Next(Msg.ClubFb);
+            Assert.Equal((2, 1), (fb.I32(), fb.I32()));
+            member.Next(Msg.ClubInfo);
+        }
+
+        // ------------------------------------------------------------------ friends
+
+        /// <summary>A friend request needs the player in the world; a yes lists each on the other's list; removing takes the name off one list only.</summary>
+        [Fact]
+        public void FriendsAreAddedByConsentAndRemovedByName()
+        {
+            GroupPlayer a = Player("Alpha"), b = Player("Bravo");
+            a.Send(Msg.FriendAdd, new PacketWriter().Str("Nobody"));
+            Assert.Equal(3, a.Next(Msg.FriendAddFb).I32());
+
+            a.Send(Msg.FriendAdd, new PacketWriter().Str("Bravo"));
+            Assert.Equal("Alpha", b.Next(Msg.FriendAddLure).Str());
+            b.Send(Msg.FriendAddAns, new PacketWriter().U8(1).Str("Alpha"));
+            Assert.Equal(1, a.Next(Msg.FriendAddFb).I32());
+            PacketReader list = a.Next(Msg.FriendInfo, x => x.I32() == 1);
+            list.I32();
+            Assert.Equal(b.Character.ChaNum, list.I32());
+            Assert.Single(b.Character.Friends, f => f.ChaNum == a.Character.ChaNum);
+
+            a.Send(Msg.FriendDel, new PacketWriter().Str("Bravo").I32(0));
+            PacketReader del = a.Next(Msg.FriendDelFb);
+            Assert.Equal((1, "Bravo"), (del.I32(), del.Str()));
+            a.Send(Msg.FriendDel, new PacketWriter().Str("Bravo").I32(0));
+            Assert.Equal(0, a.Next(Msg.FriendDelFb).I32());
+            Assert.Empty(a.Character.Friends);
+            Assert.Single(b.Character.Friends);
+        }
+
+        // ------------------------------------------------------------------ post box
+
+        /// <summary>Mail with an item leaves the sender's bag, arrives in the receiver's box, and its item is taken once.</summary>
+        [Fact]
+        public void MailCarriesItsItemToTheReceiverOnce()
+        {
+            GroupPlayer a = Player("Alpha", 1000, new Item { Cell = 0, Mid = 5, Sid = 0, Count = 3 }), b = Player("Bravo");
+            long guid = a.Character.Items[0].Guid;
+            a.Send(Msg.PostSend, Mail("Nobody", "hi", 0, guid, 1));
+            PacketReader none = a.Next(Msg.PostSendFb);
+            Assert.Equal((7, 1), (none.I32(), none.I32()));
+            a.Send(Msg.PostSend, Mail("Bravo", "hi", 5000, 0, 0));
+            PacketReader poor = a.Next(Msg.PostSendFb);
+            Assert.Equal((7, 3), (poor.I32(), poor.I32()));
+
+            a.Send(Msg.PostSend, Mail("Bravo", "potions", 100, guid, 2));
+            PacketReader sent = a.Next(Msg.PostSendFb);
+            Assert.Equal((7, 0), (sent.I32(), sent.I32()));
+            Assert.Equal(1, b.Next(Msg.PostNotify).I32());
+            Assert.Equal((1, 900L), (a.Character.Items[0].Count, a.Character.Money));
+
+            b.Send(Msg.PostListReq, new PacketWriter().U8(0));
+            PacketReader list = b.Next(Msg.PostList);
+            Assert.Equal(1, list.U8());
+            long post = list.I64();
+            b.Send(Msg.PostTake, new PacketWriter().I64(post).U8(1).U8(1));
+            PacketReader take = b.Next(Msg.PostTakeFb);
+            Assert.Equal((post, 0), (take.I64(), take.I32()));
+            Assert.Contains(b.Character.Items, i => i.Mid == 5 && i.Count == 2);
+            Assert.Equal(1100L, b.Character.Money);
+            b.Send(Msg.PostTake, new PacketWriter().I64(post).U8(0).U8(1));
+            take = b.Next(Msg.PostTakeFb);
+            take.I64();
+            Assert.Equal(12, take.I32());                                        // the item was taken already
+        }
+
+        static PacketWriter Mail(string to, string title, long money, long guid, int count) =>
+            new PacketWriter().I32(7).I32(0).Str(to).Str(title).Str("text").I64(money).I64(0).I64(guid).I32(count).I32(0);
+
+        // ------------------------------------------------------------------ pet and vehicle
+
+        /// <summary>Only a pet card calls a pet; recalling it clears the state; riding needs a worn vehicle.</summary>
+        [Fact]
+        public void PetComesFromItsCardAndRidingNeedsAVehicle()
+        {
+            GroupPlayer a = Player("Alpha", 1000, new Item { Cell = 0, Mid = 5, Sid = 0 }, new Item { Cell = 1, Mid = 40, Sid = 0 });
+            GroupPlayer b = Player("Bravo", 1000, new Item { Slot = 11, Mid = 41, Sid = 0 });
+            a.Send(Msg.PetCardUse, new PacketWriter().I64(a.Character.Items[0].Guid));
+            Assert.Equal(2, a.Next(Msg.PetCardUseFb).I32());
+            a.Send(Msg.PetCardUse, new PacketWriter().I64(a.Character.Items[1].Guid));
+            PacketReader info = a.Next(Msg.PetInfo);
+            Assert.Equal(1, info.U8());
+            Assert.Equal(a.Character.Items[1].Guid, info.I64());
+            Assert.Equal(0, a.Next(Msg.PetCardUseFb).I32());
+            a.Send(Msg.PetUnuse, new PacketWriter());
+            Assert.Equal(0, a.Next(Msg.PetInfo).U8());
+
+            a.Send(Msg.VehicleActiveReq, new PacketWriter().U8(1));
+            PacketReader no = a.Next(Msg.VehicleActiveFb);
+            Assert.Equal((1, 4), (no.U8(), no.U8()));
+            b.Send(Msg.VehicleActiveReq, new PacketWriter().U8(1));
+            PacketReader yes = b.Next(Msg.VehicleActiveFb);
+            Assert.Equal((1, 1), (yes.U8(), yes.U8()));
+            PacketReader brd = a.Next(Msg.VehicleActiveBrd);
+            Assert.Equal((b.Character.ChaNum, 1), (brd.I32(), (int)brd.U8()));
+        }
+
+        // ------------------------------------------------------------------ voice
+
+        /// <summary>The voice state names the player's party room; a join token is given for that room and refused for another.</summary>
+        [Fact]
+        public void VoiceTokensCoverOnlyThePlayersOwnRooms()
+        {
+            GroupPlayer a = Player("Alpha"), b = Player("Bravo");
+            int party = FormParty(a, b);
+            a.Send(Msg.VoiceReq, new PacketWriter().U8(0));
+            PacketReader state = a.Next(Msg.VoiceInfo);
+            Assert.Equal((0, 1), (state.U8(), state.U8()));
+            state.Str();
+            string server = state.Str(), domain = state.Str(), issuer = state.Str(), player = state.Str(), room = state.Str();
+            Assert.Equal("p" + party, room);
+
+            string from = "sip:." + issuer + "." + player + ".@" + domain;
+            a.Send(Msg.VoiceReq, new PacketWriter().U8(1).I32(3).Str("join").Str("sip:confctl-g-" + issuer + "." + room + "@" + domain).Str(from).Str(""));
+            PacketReader ok = a.Next(Msg.VoiceInfo);
+            Assert.Equal((1, 3), (ok.U8(), ok.I32()));
+            Assert.NotEmpty(ok.Str());
+            a.Send(Msg.VoiceReq, new PacketWriter().U8(1).I32(4).Str("join").Str("sip:confctl-g-" + issuer + ".p999@" + domain).Str(from).Str(""));
+            PacketReader refused = a.Next(Msg.VoiceInfo);
+            Assert.Equal((1, 4, ""), (refused.U8(), refused.I32(), refused.Str()));
+            Assert.NotEmpty(refused.Str());
+        }
+    }
+
+    /// <summary>Jobs 18 to 21, 26 and 27 from the client's start: the client under test is Hero; Bravo (and Charlie) speak the protocol.</summary>
+    public class GroupJobTests
+    {
+        static GroupPlayer Second(ClientHarness client, string name, params Item[] items) =>
+            GroupPlayer.Enter(client.Server, GroupPlayer.Seed(client.Server, name, 1000, items));
+
+        static bool TreeHas(string text) => UnityEngine.StandIn.Engine.Tree().Contains(text);
+
+        static Character Hero(ClientHarness client)
+        {
+            lock (client.Server.Gate) return client.Server.Store.AllCharacters.First(c => c.Name == "Hero");
+        }
+
+        [Fact]
+        public void Job18PartyFormsAndTheWindowShowsItsMembers()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                using GroupPlayer b = Second(client, "Bravo");
+                RanUnityClient.World.RanPartyClient.Invite(4242);
+                Assert.True(b.Quiet(Msg.PartyInviteTar));                       // no such character: nothing goes out
+                RanUnityClient.World.RanPartyClient.Invite(b.Character.ChaNum);
+                PacketReader tar = b.Next(Msg.PartyInviteTar);
+                tar.I32();
+                int token = tar.I32(), master = tar.I32();
+                b.Send(Msg.PartyInviteAnswer, new PacketWriter().I32(token).I32(master).I32(0).I32(0).I32(0).I32(0));
+                client.Until(() => RanUnityClient.World.RanPartyClient.Members.Count == 2, "the party roster");
+                Assert.True(RanUnityClient.World.RanPartyClient.IsMaster);
+                RanUnityClient.UI.Hud.RanHudWindows.Instance.ToggleParty();
+                client.Frames(2);
+                Assert.True(RanUnityClient.UI.Hud.RanPartyWindow.IsShown);
+                Assert.True(TreeHas("Bravo"), "the party window names Bravo");
+            }
+        }
+
+        [Fact]
+        public void Job19ClubIsMadeJoinedVotedAndGoesToWar()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                using GroupPlayer b = Second(client, "Bravo"), c = Second(client, "Charlie");
+                RanUnityClient.World.RanClubClient.CreateClub(0, "Wolves");
+                client.Until(() => RanUnityClient.World.RanClubClient.ClubName == "Wolves", "the new club");
+                RanUnityClient.World.RanClubClient.InviteMember(b.Character.ChaNum, "Bravo");
+                b.Send(Msg.ClubMemberAns, new PacketWriter().I32(b.Next(Msg.ClubAsk).I32()).U8(1));
+                client.Until(() => RanUnityClient.World.RanClubClient.Members.Count == 2, "Bravo in the roster");
+
+                RanUnityClient.World.RanClubClient.SendVoteReq(RanUnityClient.World.RanClubClient.VoteOpStatus);
+                client.Until(() => RanUnityClient.World.RanClubClient.Vote != null, "the vote state");
+                Assert.False(RanUnityClient.World.RanClubClient.Vote.CanVote);    // the master does not vote
+
+                c.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("Bears"));
+                c.Next(Msg.ClubFb);
+                int bears = c.Next(Msg.ClubInfo).I32();
+                RanUnityClient.World.RanClubBattleClient.Declare(bears, 60);
+                c.Send(Msg.ClubBattleAns, new PacketWriter().I32(c.Next(Msg.ClubBattleAsk).I32()).U8(1));
+                client.Until(() => RanUnityClient.World.RanClubBattleClient.Find(bears) != null, "the war on Bears");
+
+                RanUnityClient.UI.Hud.RanHudWindows.Instance.ToggleClub();
+                client.Frames(2);
+                Assert.True(TreeHas("Wolves"), "the club window shows the club");
+            }
+        }
+
+        [Fact]
+        public void Job20FriendIsAddedListedAndRemoved()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                using GroupPlayer b = Second(client, "Bravo");
+                RanUnityClient.World.RanFriendClient.Add("Bravo");
+                Assert.Equal("Hero", b.Next(Msg.FriendAddLure).Str());
+                b.Send(Msg.FriendAddAns, new PacketWriter().U8(1).Str("Hero"));
+                client.Until(() => RanUnityClient.World.RanFriendClient.Find("Bravo") != null, "Bravo on the list");
+                RanUnityClient.UI.Hud.RanHudWindows.Instance.ToggleFriend();
+                client.Frames(2);
+                Assert.True(TreeHas("Bravo"), "the friend window lists Bravo");
+
+                RanUnityClient.World.RanFriendClient.Del("Bravo");
+                client.Until(() => RanUnityClient.World.RanFriendClient.Find("Bravo") == null, "Bravo off the list");
+                RanUnityClient.World.RanFriendClient.Del("Bravo");
+                client.Frames(10);
+                Assert.Empty(Hero(client).Friends);
+            }
+        }
+
+        [Fact]
+        public void Job21MailArrivesWithItsItem()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                using GroupPlayer b = Second(client, "Bravo", new Item { Cell = 0, Mid = 5, Sid = 1, Count = 2 });
+                b.Send(Msg.PostSend, new PacketWriter().I32(1).I32(0).Str("Nobody").Str("gift").Str("for you").I64(0).I64(0).I64(b.Character.Items[0].Guid).I32(1).I32(0));
+                PacketReader refused = b.Next(Msg.PostSendFb);
+                Assert.Equal((1, 1), (refused.I32(), refused.I32()));
+                b.Send(Msg.PostSend, new PacketWriter().I32(2).I32(0).Str("Hero").Str("gift").Str("for you").I64(0).I64(0).I64(b.Character.Items[0].Guid).I32(1).I32(0));
+                client.Until(() => RanUnityClient.World.RanPostClient.UnreadCount == 1, "the new-mail count");
+
+                RanUnityClient.World.RanPostClient.SendBoxOpen(0, 0);
+                client.Until(() => RanUnityClient.World.RanPostClient.BoxOpened, "the post box");
+                RanUnityClient.World.RanPostClient.SendListReq();
+                client.Until(() => RanUnityClient.World.RanPostClient.Inbox.Count == 1, "the mail in the inbox");
+                var row = RanUnityClient.World.RanPostClient.Inbox[0];
+                Assert.Equal(("Bravo", "gift", true, 5, 1), (row.SenderName, row.Title, row.HasItem, row.Item.MainId, row.Item.SubId));
+                RanUnityClient.World.RanPostClient.SendRead(row.PostId);
+                client.Until(() => RanUnityClient.World.RanPostClient.ContentOf(row.PostId) == "for you", "the mail's text");
+                RanUnityClient.World.RanPostClient.SendTake(row.PostId, false, true);
+                client.Until(() => row.ItemTaken, "the item taken");
+                Assert.Contains(Hero(client).Items, i => i.Mid == 5 && i.Sid == 1);
+            }
+        }
+
+        [Fact]
+        public void Job26PetAndVehicleStateComesFromTheServer()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                Character hero = Hero(client);
+                long card;
+                lock (client.Server.Gate)
+                {
+                    card = client.Server.Store.NewGuid();
+                    hero.Items.Add(new Item { Cell = 40, Mid = 40, Sid = 0, Guid = card });
+                }
+                RanUnityClient.World.RanVehicleClient.SendActive(true);
+                client.Frames(20);
+                Assert.False(RanUnityClient.World.RanVehicleClient.IsRiding);    // no vehicle worn
+                lock (client.Server.Gate) hero.Items.Add(new Item { Slot = 11, Mid = 41, Sid = 0, Guid = client.Server.Store.NewGuid() });
+                RanUnityClient.World.RanVehicleClient.SendActive(true);
+                client.Until(() => RanUnityClient.World.RanVehicleClient.IsRiding, "riding");
+                Assert.Equal((41, 0), (RanUnityClient.World.RanVehicleClient.VehMid, RanUnityClient.World.RanVehicleClient.VehSid));
+
+                RanUnityClient.World.RanPetClient.UseCard(card);
+                client.Until(() => RanUnityClient.World.RanPetClient.HasPet, "the pet out");
+                Assert.Equal(card, RanUnityClient.World.RanPetClient.CardGuid);
+                RanUnityClient.UI.Hud.RanHudWindows.Instance.TogglePet();
+                client.Frames(2);
+                Assert.True(TreeHas(RanUnityClient.World.RanPetClient.Name), "the pet window shows its name");
+                RanUnityClient.World.RanPetClient.Unuse();
+                client.Until(() => !RanUnityClient.World.RanPetClient.HasPet, "the pet recalled");
+            }
+        }
+    }
+}

@@ -1,0 +1,394 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using RanUnityClient.Network;
+using RanUnityClient.World;
+using Xunit;
+
+namespace RanClient.Tests
+{
+    /// <summary>
+    /// A second player for the two-player jobs: a raw connection that writes and reads packets as
+    /// the client does ([size u32][type u32][payload]).
+    /// </summary>
+    internal sealed class RawPlayer : IDisposable
+    {
+        private readonly TcpClient tcp;
+        private readonly NetworkStream stream;
+        private readonly BlockingCollection<(uint type, byte[] body)> inbox = new BlockingCollection<(uint, byte[])>();
+        private readonly List<(uint type, byte[] body)> seen = new List<(uint, byte[])>();
+        public readonly int ChaNum;
+
+        /// <summary>Makes an account and a character in the server's store and takes it into the world on channel 1 of world 1.</summary>
+        public RawPlayer(GameServer.Server server, string name, int level = 10)
+        {
+            lock (server.Gate)
+            {
+                GameServer.Account account = server.Store.AddAccount(name + "acc", "secret1");
+                var c = new GameServer.Character { ChaNum = server.Store.NewChaNum(), Name = name, Level = level, Owner = account, Hp = 100, MaxHp = 100 };
+                account.Characters.Add(c);
+                ChaNum = c.ChaNum;
+            }
+            tcp = new TcpClient("127.0.0.1", server.Options.Port);
+            stream = tcp.GetStream();
+            new Thread(Receive) { IsBackground = true }.Start();
+            Send(GameServer.Msg.ClientVersionCs, Str(server.Options.MinVersion));
+            Send(GameServer.Msg.Login2, Str(name + "acc").Concat(Str("secret1")).ToArray());
+            Wait(GameServer.Msg.LoginFb);
+            Send(GameServer.Msg.ReqGameSvr, BitConverter.GetBytes(0));
+            Wait(GameServer.Msg.SndGameSvr);
+            Send(GameServer.Msg.LobbyCharJoinCa, BitConverter.GetBytes(ChaNum));
+            Wait(GameServer.Msg.LobbyCharJoinAc);
+        }
+
+        public static byte[] Str(string s)
+        {
+            byte[] b = Encoding.UTF8.GetBytes(s);
+            return BitConverter.GetBytes((ushort)b.Length).Concat(b).ToArray();
+        }
+
+        public void Send(uint type, byte[] body) => stream.Write(PacketHandler.CreatePacket(type, body ?? Array.Empty<byte>()));
+
+        private void Receive()
+        {
+            var header = new byte[8];
+            try
+            {
+                while (true)
+                {
+                    Read(header);
+                    var body = new byte[BitConverter.ToUInt32(header, 0) - 8];
+                    Read(body);
+                    inbox.Add((BitConverter.ToUInt32(header, 4), body));
+                }
+            }
+            catch (Exception) { inbox.CompleteAdding(); }
+        }
+
+        private void Read(byte[] into)
+        {
+            for (int at = 0; at < into.Length;)
+            {
+                int n = stream.Read(into, at, into.Length - at);
+                if (n <= 0) throw new SocketException();
+                at += n;
+            }
+        }
+
+        /// <summary>The next packet of this type (earlier others are kept aside); fails after the given seconds.</summary>
+        public byte[] Wait(uint type, float seconds = 5f)
+        {
+            int at = seen.FindIndex(x => x.type == type);
+            if (at >= 0)
+            {
+                byte[] kept = seen[at].body;
+                seen.RemoveAt(at);
+                return kept;
+            }
+            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                TimeSpan left = deadline - DateTime.UtcNow;
+                if (left <= TimeSpan.Zero || !inbox.TryTake(out var got, left))
+                    throw new Xunit.Sdk.XunitException($"no message {type} within {seconds} s");
+                if (got.type == type) return got.body;
+                seen.Add(got);
+            }
+        }
+
+        public void Dispose()
+        {
+            try { tcp.Close(); } catch (Exception) { }
+        }
+    }
+
+    /// <summary>Jobs 11, 22, 24, 25 and 31: skills, quests, PvP and wars, rankings and titles, bot and auto-sell.</summary>
+    public class PlayTests
+    {
+        static byte[] Confront(int type, int target)
+        {
+            var b = new byte[19];
+            BitConverter.GetBytes(type).CopyTo(b, 0);
+            BitConverter.GetBytes(target).CopyTo(b, 4);
+            b[8] = 1;
+            BitConverter.GetBytes((ushort)65535).CopyTo(b, 9);
+            return b;
+        }
+
+        static byte[] Ints(params int[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
+
+        // ------------------------------------------------------------------ job 24: duel
+
+        [Fact]
+        public void DuelInviteAcceptedStartsFightsAndGivingUpLosesIt()
+        {
+            var server = new GameServer.Server(new GameServer.Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            server.Start();
+            try
+            {
+                using (var a = new RawPlayer(server, "Alpha"))
+                using (var b = new RawPlayer(server, "Bravo"))
+                {
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.ChaNum));
+                    byte[] tar = b.Wait(GameServer.Msg.ConfrontTar);
+                    Assert.Equal(a.ChaNum, BitConverter.ToInt32(tar, 4));
+                    Assert.Equal("Alpha", Encoding.UTF8.GetString(tar, 12, BitConverter.ToInt32(tar, 8)));
+
+                    b.Send(GameServer.Msg.ConfrontAns, Ints(1, a.ChaNum, 1));
+                    Assert.Equal(b.ChaNum, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontStart), 4));
+                    Assert.Equal(a.ChaNum, BitConverter.ToInt32(b.Wait(GameServer.Msg.ConfrontStart), 4));
+                    a.Wait(GameServer.Msg.ConfrontFight, 8f);
+
+                    a.Send(GameServer.Msg.ConfrontGiveUp, null);
+                    Assert.Equal(RanPvpClient.EndLoss, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontEnd), 0));
+                    Assert.Equal(RanPvpClient.EndWin, BitConverter.ToInt32(b.Wait(GameServer.Msg.ConfrontEnd), 0));
+
+                    // The win is on the duel board of the ranking service.
+                    using (var http = new HttpClient())
+                    {
+                        string json = http.GetStringAsync($"http://127.0.0.1:{server.Options.HttpPort}/api/ranking?by=duel&srv=1&lang=en").Result;
+                        using (JsonDocument doc = JsonDocument.Parse(json))
+                        {
+                            JsonElement rows = doc.RootElement.GetProperty("rows");
+                            Assert.Equal(1, rows.GetArrayLength());
+                            Assert.Equal("Bravo", rows[0].GetProperty("cha").GetString());
+                        }
+                    }
+                }
+            }
+            finally { server.Stop(); }
+        }
+
+        [Fact]
+        public void DuelRefusalsComeBackToTheAsker()
+        {
+            var server = new GameServer.Server(new GameServer.Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            server.Start();
+            try
+            {
+                using (var a = new RawPlayer(server, "Alpha"))
+                using (var b = new RawPlayer(server, "Bravo"))
+                {
+                    // Refused by the target.
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.ChaNum));
+                    b.Wait(GameServer.Msg.ConfrontTar);
+                    b.Send(GameServer.Msg.ConfrontAns, Ints(1, a.ChaNum, RanPvpClient.FbRefuse));
+                    Assert.Equal(RanPvpClient.FbRefuse, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontFb), 8));
+
+                    // A target that is already asked, and one that is not there.
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.ChaNum));
+                    b.Wait(GameServer.Msg.ConfrontTar);
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.ChaNum));
+                    Assert.Equal(8, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontFb), 8));
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, 9999));
+                    Assert.Equal(0, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontFb), 8));
+                }
+            }
+            finally { server.Stop(); }
+        }
+
+        [Fact]
+        public void PartnerLeavingTheDuelGivesTheOtherTheWin()
+        {
+            var server = new GameServer.Server(new GameServer.Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            server.Start();
+            try
+            {
+                using (var a = new RawPlayer(server, "Alpha"))
+                {
+                    var b = new RawPlayer(server, "Bravo");
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.ChaNum));
+                    b.Wait(GameServer.Msg.ConfrontTar);
+                    b.Send(GameServer.Msg.ConfrontAns, Ints(1, a.ChaNum, 1));
+                    a.Wait(GameServer.Msg.ConfrontStart);
+                    b.Dispose();
+                    Assert.Equal(RanPvpClient.EndDisWin, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontEnd), 0));
+                }
+            }
+            finally { server.Stop(); }
+        }
+
+        // ------------------------------------------------------------------ job 24: PK mode, CTF, war results
+
+        [Fact]
+        public void PkModeOnlyOnAPkChannelAndCtfQueueStartsARoundWithBothTeams()
+        {
+            var server = new GameServer.Server(new GameServer.Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            server.Start();
+            try
+            {
+                using (var a = new RawPlayer(server, "Alpha"))
+                using (var b = new RawPlayer(server, "Bravo"))
+                {
+                    // Channel 1 is no PK channel: reason 4, still off.
+                    a.Send(GameServer.Msg.PkModeReq, new byte[] { 1, 0 });
+                    byte[] pk = a.Wait(GameServer.Msg.PkModeFb);
+                    Assert.Equal(0, pk[0]);
+                    Assert.Equal(4, BitConverter.ToInt32(pk, 1));
+
+                    a.Send(GameServer.Msg.CtfQueueReq, new byte[] { 1 });
+                    byte[] q = a.Wait(GameServer.Msg.CtfQueueFb);
+                    Assert.Equal(1, q[0]);
+                    Assert.Equal(1, BitConverter.ToInt32(q, 1));
+                    Assert.Equal(-1, BitConverter.ToInt32(q, 5));
+                    b.Send(GameServer.Msg.CtfQueueReq, new byte[] { 1 });
+                    q = b.Wait(GameServer.Msg.CtfQueueFb);
+                    Assert.Equal(2, BitConverter.ToInt32(q, 1));
+                    Assert.True(BitConverter.ToInt32(q, 5) > 0);
+
+                    byte[] ja = a.Wait(GameServer.Msg.CtfJoined, 15f), jb = b.Wait(GameServer.Msg.CtfJoined, 2f);
+                    Assert.NotEqual(ja[0], jb[0]);
+
+                    // Leaving the field ends the round for the side left alone.
+                    b.Send(GameServer.Msg.CtfExit, null);
+                    byte[] result = a.Wait(GameServer.Msg.CtfResult);
+                    Assert.Equal(ja[0], result[0]);
+
+                    // No school war was held: the result window is told there is none.
+                    a.Send(GameServer.Msg.WarResultReq, new byte[] { 1 });
+                    byte[] war = a.Wait(GameServer.Msg.WarResult);
+                    Assert.Equal(1, war[0]);
+                    Assert.Equal(0, war[1]);
+                }
+            }
+            finally { server.Stop(); }
+        }
+
+        // ------------------------------------------------------------------ job 25: rank titles
+
+        [Fact]
+        public void TopLevelHoldsATitleAndWearsItForEveryoneToSee()
+        {
+            var server = new GameServer.Server(new GameServer.Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            server.Start();
+            try
+            {
+                using (var a = new RawPlayer(server, "Alpha", level: 30))
+                using (var b = new RawPlayer(server, "Bravo", level: 12))
+                {
+                    a.Send(GameServer.Msg.RankTitleMineReq, null);
+                    byte[] mine = a.Wait(GameServer.Msg.RankTitleMine);
+                    Assert.Equal(1, mine[0]);
+                    Assert.Equal(1 | 2, mine[1]);                        // open, automatic
+                    Assert.Equal(0, BitConverter.ToUInt16(mine, 2));     // nothing worn
+                    Assert.Equal(1, BitConverter.ToUInt16(mine, 4));     // one title: the level board
+                    Assert.Equal("level", Encoding.UTF8.GetString(mine, 8, BitConverter.ToUInt16(mine, 6)));
+
+                    a.Send(GameServer.Msg.RankTitleWear, RawPlayer.Str("level"));
+                    mine = a.Wait(GameServer.Msg.RankTitleMine);
+                    Assert.Equal(1, mine[1]);                            // worn by hand now
+                    byte[] roster = b.Wait(GameServer.Msg.RankTitleFull);
+                    Assert.Equal(2, BitConverter.ToUInt16(roster, 2));   // both rank on the level board
+                    Assert.Equal(a.ChaNum, BitConverter.ToInt32(roster, 4));
+
+                    // A title it doesn't hold is not worn.
+                    a.Send(GameServer.Msg.RankTitleWear, RawPlayer.Str("rich"));
+                    Assert.Equal(1, a.Wait(GameServer.Msg.RankTitleMine)[1]);
+                }
+            }
+            finally { server.Stop(); }
+        }
+
+        // ------------------------------------------------------------------ rules: skills
+
+        [Fact]
+        public void CooldownRunsOutAndServerCorrectionsReplaceIt()
+        {
+            RanSkillTable.Skill strike = RanSkillTable.Get(0, 0);
+            Assert.NotNull(strike);
+            RanSkillCooldowns.Clear();
+            RanSkillCooldowns.Begin(strike, 1);
+            Assert.False(RanSkillCooldowns.IsReady(0, 0));
+            Assert.InRange(RanSkillCooldowns.Remaining(0, 0), 2.9f, 3f);
+            RanSkillCooldowns.Resync(0, 0, 1f);
+            Assert.InRange(RanSkillCooldowns.Remaining(0, 0), 0.9f, 1f);
+            Assert.Equal(3f, RanSkillCooldowns.SweepLengthOf(strike, 1));
+            RanSkillCooldowns.Resync(0, 0, 0f);
+            Assert.True(RanSkillCooldowns.IsReady(0, 0));
+            // A skill without a delay never cools down.
+            RanSkillCooldowns.Begin(RanSkillTable.Get(0, 2), 1);
+            Assert.True(RanSkillCooldowns.IsReady(0, 2));
+        }
+
+        [Fact]
+        public void SwordSkillsNeedASwordInHandAndLearningNeedsLevelAndPoints()
+        {
+            RanSkillTable.Skill strike = RanSkillTable.Get(0, 0), guard = RanSkillTable.Get(0, 2);
+            Assert.Equal(RanSkillWeaponRule.Hand.Right, RanSkillWeaponRule.Check(strike.UseLeftItem, strike.UseRightItem, false,
+                RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.Fighter_M));
+            Assert.Equal(RanSkillWeaponRule.Hand.None, RanSkillWeaponRule.Check(strike.UseLeftItem, strike.UseRightItem, false,
+                RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.ItemSword, RanSkillWeaponRule.Fighter_M));
+            Assert.Equal(RanSkillWeaponRule.Hand.None, RanSkillWeaponRule.Check(guard.UseLeftItem, guard.UseRightItem, false,
+                RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.Fighter_M));
+
+            GameSession.SetCharacter(1, "Learner", 0, 0, 0, 0, 4);
+            GameSession.SetVitals(100, 100, 50, 50, 50, 50, 1, 1, 1, 1, 1, 1, 0, 1, 0, 0, 0);
+            Assert.Equal(RanSkillLearn.Check.Ok, RanSkillLearn.CheckNext(strike, 0, 0, 0, out _));
+            Assert.Equal(RanSkillLearn.Check.Points, RanSkillLearn.CheckNext(strike, 0, 1, 0, out _));
+            Assert.Equal(RanSkillLearn.Check.Level, RanSkillLearn.CheckNext(strike, 1, 0, 0, out _));
+            Assert.Equal(RanSkillLearn.Check.Max, RanSkillLearn.CheckNext(strike, 9, 0, 0, out _));
+        }
+
+        // ------------------------------------------------------------------ rules: auto-sell
+
+        [Fact]
+        public void AutoSellSellsOnlyWhatTheRulesLetGo()
+        {
+            var settings = new RanAutoSellRules.Settings { SellPotions = false };
+            RanItemTable.Item sword = RanItemTable.Get(1, 0), ironSword = RanItemTable.Get(1, 1), potion = RanItemTable.Get(5, 0), box = RanItemTable.Get(10, 0);
+            var bagSword = new GameSession.OwnedItem(-1, 1, 0, 1);
+
+            Assert.False(RanAutoSellRules.ShouldSell(bagSword, sword, settings, out var why));
+            Assert.Equal(RanAutoSellRules.Reason.KeepWeaponOff, why);
+            settings.SellWeapons = true;
+            Assert.True(RanAutoSellRules.ShouldSell(bagSword, sword, settings, out why));
+            Assert.False(RanAutoSellRules.ShouldSell(new GameSession.OwnedItem(5, 1, 0, 1), sword, settings, out why));
+            Assert.Equal(RanAutoSellRules.Reason.KeepWorn, why);
+            settings.KeepLevelMin = 1;
+            Assert.False(RanAutoSellRules.ShouldSell(new GameSession.OwnedItem(-1, 1, 1, 1), ironSword, settings, out why));
+            Assert.Equal(RanAutoSellRules.Reason.KeepItemLevel, why);
+
+            Assert.False(RanAutoSellRules.ShouldSell(new GameSession.OwnedItem(-1, 5, 0, 3), potion, settings, out why));
+            Assert.Equal(RanAutoSellRules.Reason.KeepGroupOff, why);
+            settings.SellPotions = true;
+            settings.Supplies = new[] { (5, 0) };
+            Assert.False(RanAutoSellRules.ShouldSell(new GameSession.OwnedItem(-1, 5, 0, 3), potion, settings, out why));
+            Assert.Equal(RanAutoSellRules.Reason.KeepBotSupply, why);
+            Assert.False(RanAutoSellRules.ShouldSell(new GameSession.OwnedItem(-1, 10, 0, 1), box, settings, out why));
+            Assert.Equal(RanAutoSellRules.Reason.KeepNoSaleFlag, why);
+        }
+
+        // ------------------------------------------------------------------ rules: quest state
+
+        [Fact]
+        public void QuestStateFollowsTheServersStartProgressAndGiveUp()
+        {
+            // QUEST_SYNC with nothing, then QUEST_PROG of quest 1 (int id, int step, byte bits, int kills, byte 0).
+            RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_SYNC, new byte[] { 0, 0, 0, 0 });
+            Assert.Empty(RanQuestState.Proc);
+            byte[] prog = Ints(1, 0).Concat(new byte[] { 0 }).Concat(Ints(0)).Concat(new byte[] { 0 }).ToArray();
+            RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_PROG, prog);
+            Assert.NotNull(RanQuestState.FindProc(1));
+            RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_PROG_DEL, Ints(1));
+            Assert.Null(RanQuestState.FindProc(1));
+            RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_END, Ints(1).Concat(new byte[] { 0 }).Concat(Ints(1)).ToArray());
+            Assert.NotNull(RanQuestState.FindEnd(1));
+            Assert.False(RanQuestState.FindEnd(1).Complete);
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+}
