@@ -71,10 +71,19 @@ namespace RanClient.Tests
 
         public void Dispose()
         {
-            // The voice bridge is static, as in the engine it lives for the process: log it out
-            // before the next test boots a client of its own.
+            // The voice client and bridge are static, as in the engine they live for the process.
+            // The voice client forgets this server's voice state (player id, rooms, character)
+            // only when its runner sees the world left, and Engine.Reset destroys that runner:
+            // leave the world first, as a logout does, so the next client does not start the
+            // bridge under this server's player id; then let the bridge log out.
+            var net = RanUnityClient.Network.NetworkManager.Instance;
+            if (net != null) net.Disconnect();
             RanVoice.VoiceBridge.Stop();
-            for (int i = 0; i < 300 && RanVoice.VoiceBridge.State() != "idle"; i++) { Engine.Frame(1f / 60f); System.Threading.Thread.Sleep(1); }
+            for (int i = 0; i < 300 && (RanUnityClient.World.RanVoiceClient.ServerKnown || RanVoice.VoiceBridge.State() != "idle"); i++)
+            {
+                Engine.Frame(1f / 60f);
+                System.Threading.Thread.Sleep(1);
+            }
             Engine.Reset();
             Server?.Stop();
             try { Directory.Delete(Folder, true); } catch (IOException) { }

@@ -597,5 +597,33 @@ namespace RanClient.Tests
                 client.Until(() => !RanUnityClient.World.RanPetClient.HasPet, "the pet recalled");
             }
         }
+
+        [Fact]
+        public void Job27VoiceGoesFromIdleToLoggedInToTheRoom()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                using GroupPlayer b = Second(client, "Bravo");
+                // An earlier test's voice login may still wait out its token (VoiceBridge is static), hence the long wait.
+                client.Until(() => RanUnityClient.World.RanVoiceClient.BridgeState == "ready", "the voice login", 90f);
+                Assert.False(RanUnityClient.World.RanVoiceClient.HasRoom);
+                RanUnityClient.World.RanVoiceClient.OpenMicTo("p");
+                Assert.False(RanUnityClient.World.RanVoiceClient.MicOpen);        // no party, no room to talk to
+
+                RanUnityClient.World.RanPartyClient.Invite(b.Character.ChaNum);
+                PacketReader tar = b.Next(Msg.PartyInviteTar);
+                tar.I32();
+                int token = tar.I32(), master = tar.I32();
+                b.Send(Msg.PartyInviteAnswer, new PacketWriter().I32(token).I32(master).I32(0).I32(0).I32(0).I32(0));
+                client.Until(() => RanUnityClient.World.RanVoiceClient.PartyRoom.Length > 0, "the party room", 20f);
+                string room = RanUnityClient.World.RanVoiceClient.PartyRoom;
+                client.Until(() => (RanVoice.VoiceBridge.Joined() ?? "").Contains(room), "in the party room", 20f);
+                RanUnityClient.World.RanVoiceClient.OpenMicTo("p");
+                Assert.True(RanUnityClient.World.RanVoiceClient.MicOpen);
+                RanUnityClient.World.RanVoiceClient.CloseMic();
+                Assert.False(RanUnityClient.World.RanVoiceClient.MicOpen);
+            }
+        }
     }
 }

@@ -201,30 +201,77 @@ namespace RanClient.Tests
         }
 
         [Fact]
-        public void Job32_ServerDropGoesBackToLogin_AndTheSameLoginWorksOnceItIsBack()
+        public void Job29_EscapeMenuGoesBackToCharacterSelect_OrLogsOutToTheServerList()
         {
             using (var client = new ClientHarness())
             {
                 ToCharacterList(client, "alice");
-                GameServer.Account account = client.Server.Store.Accounts["alice"];
-                client.Server.Stop();
-                client.Until(() => ClientHarness.Shown(Login + "LoginButton"), "the login page");
-                Assert.Equal("การเชื่อมต่อกับเซิร์ฟเวอร์หลุด", StatusShown());
+                CreateAndWaitForPlate(client, "Hero1");
+                EnterWorld(client);
 
-                // The server comes back on the same port with the accounts it kept.
-                var again = new GameServer.Server(client.Server.Options);
-                again.Store.Accounts["alice"] = account;
-                again.Start();
+                client.Click(HudMenu);
+                client.Click(EscMenu + "เลือกตัวละครBtn");
+                client.Until(() => Plates().SequenceEqual(new[] { "Hero1" }), "the character list");
+                Assert.False(ClientHarness.Shown("World"));
+                Assert.Null(client.Server.Store.Accounts["alice"].Online.InWorld);
+
+                EnterWorld(client);
+                GameServer.Session before = client.Server.Store.Accounts["alice"].Online;
+                client.Click(HudMenu);
+                client.Click(EscMenu + "เลือกเซิร์ฟเวอร์Btn");
+                client.Until(() => ClientHarness.Shown(Channel1), "the server list");
+                client.Until(() => client.Server.Store.Accounts["alice"].Online != before, "a new login");
+                client.Click(Canvas + "ServerBackButton");
+                client.Until(() => ClientHarness.Shown(Login + "LoginButton"), "the login screen");
+            }
+        }
+
+        [Fact]
+        public void Job32_ServerRestartInTheWorld_TheClientReconnectsToTheSameCharacter()
+        {
+            using (var client = new ClientHarness())
+            {
+                ToCharacterList(client, "alice");
+                CreateAndWaitForPlate(client, "Hero1");
+                EnterWorld(client);
+                GameServer.Account account = client.Server.Store.Accounts["alice"];
+
+                client.Server.Stop();
+                client.Until(() => ClientHarness.Shown(Overlay + "RetryBtn"), "the disconnect notice");
+                GameServer.Server again = Restarted(client.Server, account);
                 try
                 {
-                    LogIn(client, "alice", "pass1");
-                    client.Until(() => ClientHarness.Shown(Channel1), "the server list after the restart");
+                    client.Click(Overlay + "RetryBtn");
+                    client.Until(() => !ClientHarness.Shown("ConnectionWatch/DisconnectOverlay") && ClientHarness.Shown(HudMenu),
+                        "the world again");
+                    Assert.Equal("Hero1", GameSession.Name);
+                    Assert.Equal("Hero1", again.Store.Accounts["alice"].Online.InWorld.Name);
                 }
                 finally
                 {
                     again.Stop();
                 }
             }
+        }
+
+        const string HudMenu = "World/WorldCanvas/RanHudMobile/Button_menu";
+        const string EscMenu = "World/WorldCanvas/RanEscMenu/Container/";
+        const string Overlay = "ConnectionWatch/DisconnectOverlay/Box/";
+
+        static void EnterWorld(ClientHarness client)
+        {
+            client.Click(List + "NamePlates/Plate0");
+            client.Click(List + "StartButton");
+            client.Until(() => ClientHarness.Shown(HudMenu), "the world");
+        }
+
+        /// <summary>The server comes back on the same ports with the account it kept.</summary>
+        static GameServer.Server Restarted(GameServer.Server stopped, GameServer.Account account)
+        {
+            var again = new GameServer.Server(stopped.Options);
+            again.Store.Accounts[account.Name] = account;
+            again.Start();
+            return again;
         }
 
         /// <summary>A second start of the client on the same PlayerPrefs file and server.</summary>
@@ -311,6 +358,30 @@ namespace RanClient.Tests
                 client.Click(Register + "SubmitRegButton");
                 Assert.Equal("ไอดีต้องยาว 4-16 ตัว ใช้ได้เฉพาะ a-z, 0-9 และ _", StatusShown());
                 Assert.Single(client.Server.Store.Accounts);
+            }
+        }
+
+        [Fact]
+        public void ADropOutsideTheWorldGoesBackToLogin_AndTheSameLoginWorksOnceTheServerIsBack()
+        {
+            using (var client = new ClientHarness())
+            {
+                ToCharacterList(client, "alice");
+                GameServer.Account account = client.Server.Store.Accounts["alice"];
+                client.Server.Stop();
+                client.Until(() => ClientHarness.Shown(Login + "LoginButton"), "the login page");
+                Assert.Equal("การเชื่อมต่อกับเซิร์ฟเวอร์หลุด", StatusShown());
+
+                GameServer.Server again = Restarted(client.Server, account);
+                try
+                {
+                    LogIn(client, "alice", "pass1");
+                    client.Until(() => ClientHarness.Shown(Channel1), "the server list after the restart");
+                }
+                finally
+                {
+                    again.Stop();
+                }
             }
         }
 

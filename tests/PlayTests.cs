@@ -382,6 +382,135 @@ namespace RanClient.Tests
             Assert.False(RanQuestState.FindEnd(1).Complete);
         }
 
+        // ------------------------------------------------------------------ the jobs from the client's start
+
+        const string Canvas = "World/WorldCanvas/";
+        const string Hud = Canvas + "RanHudMobile/";
+
+        /// <summary>Opens a window from the HUD's menu of windows (the grid button), as a user does.</summary>
+        static void OpenFromMenu(ClientHarness client, string tile)
+        {
+            client.Click(Hud + "Button_quickslots");
+            client.Until(() => ClientHarness.Shown(Canvas + "RanMenuWindow/Frame/Body/Button " + tile), "the menu");
+            client.Click(Canvas + "RanMenuWindow/Frame/Body/Button " + tile);
+            client.Frames(2);
+        }
+
+        static string TextAt(string path) => UnityEngine.GameObject.Find(path).GetComponent<UnityEngine.UI.Text>().text;
+
+        /// <summary>Whether a text of the HUD (a notice, a chat line) shows these words.</summary>
+        static bool HudSays(string words) =>
+            UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(UnityEngine.FindObjectsSortMode.None)
+                .Any(t => t.gameObject.activeInHierarchy && t.text != null && t.text.Contains(words));
+
+        /// <summary>The path of the living mob of that crow id.</summary>
+        static string Mob(int crowId)
+        {
+            UnityEngine.Transform mobs = UnityEngine.GameObject.Find("World/Mobs").transform;
+            for (int i = 0; i < mobs.childCount; i++)
+                if (mobs.GetChild(i).name.EndsWith("_crow" + crowId, StringComparison.Ordinal) && mobs.GetChild(i).gameObject.activeSelf)
+                    return "World/Mobs/" + mobs.GetChild(i).name;
+            return null;
+        }
+
+        static GameServer.Character InWorld(ClientHarness client)
+        {
+            lock (client.Server.Gate) return client.Server.Sessions.First(s => s.InWorld != null).InWorld;
+        }
+
+        [Fact]
+        public void SkillWindowLearnsAndBindsAndTheBarRefusesWithoutTheWeaponAndOnCooldown()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                OpenFromMenu(client, "สกิล");
+                const string rows = Canvas + "SkillWindow/Viewport/Content/";
+                client.Until(() => ClientHarness.Shown(rows + "Skill_0_2/Steps/Up"), "the skill window");
+                client.Click(rows + "Skill_0_2/Steps/Up");
+                client.Click(Canvas + "SkillWindow/Footer/SkillConfirm");
+                client.Until(() => ClientHarness.Shown(Canvas + "RanClubBattleAskWindow/Frame/Body/Yes"), "the confirmation");
+                client.Click(Canvas + "RanClubBattleAskWindow/Frame/Body/Yes");
+                client.Until(() => GameSession.SkillLevel(0, 2) == 1, "the guard learned");
+                client.Frames(2);
+                Assert.Equal("0", TextAt(Canvas + "SkillWindow/Footer/PointsValue"));
+
+                // Burst's icon dragged onto the third slot of the bar; the server keeps it there.
+                Assert.True(UnityEngine.StandIn.Engine.Drag(rows + "Skill_0_1/Icon", Hud + "RanPcSkillBar/PcSlot2"));
+                client.Until(() => GameSession.SkillBar.Count > 2 && GameSession.SkillBar[2].MainId == 0 && GameSession.SkillBar[2].SubId == 1, "burst on the bar");
+                Assert.Equal(1, InWorld(client).SkillBar[2].Sid);
+                client.Click(rows + "Skill_0_2/Text");
+                client.Until(() => ClientHarness.Shown(Canvas + "SkillDetail/Viewport/Content/Line"), "the skill's detail");
+                Assert.Equal("Swordsman Guard (1Lv)", TextAt(Canvas + "SkillDetail/Viewport/Content/Line"));
+                client.Click(Canvas + "SkillWindow/TitleBar/Close");
+
+                // With empty hands the strike (slot 1, its key) is refused in the client's words.
+                RanSkillTable.Skill strike = RanSkillTable.Get(0, 0);
+                client.Click(Mob(2) + "/Body");
+                client.Frames(2);
+                UnityEngine.StandIn.Engine.PressKey(UnityEngine.KeyCode.Alpha1);
+                client.Until(() => HudSays(RanSkillWeaponRule.RefusalMessage(strike)), "the weapon refusal");
+
+                // A sword in hand: the strike goes out, its cooldown shows, and a press on the next mob waits for it.
+                long sword;
+                lock (client.Server.Gate)
+                {
+                    sword = client.Server.Store.NewGuid();
+                    InWorld(client).Items.Add(new GameServer.Item { Cell = 5, Mid = 1, Sid = 0, Guid = sword });
+                }
+                WorldNet.Instance.SendEquipItem(1, 0, -1, sword);
+                client.Until(() => GameSession.Worn.Any(w => w.MainId == 1 && w.Slot == 5), "the sword in hand");
+                UnityEngine.StandIn.Engine.PressKey(UnityEngine.KeyCode.Alpha1);
+                client.Until(() => TextAt(Hud + "RanPcSkillBar/PcSlot0/CooldownText").Length > 0, "the cooldown on the slot", 15f);
+                client.Until(() => !RanSkillEffects.Instance.IsCasting && GameSession.SkillGlobalDelayLeft <= 0f, "the cast's end");
+                Assert.False(RanSkillCooldowns.IsReady(0, 0));
+                client.Click(Mob(3) + "/Body");
+                client.Frames(1);
+                UnityEngine.StandIn.Engine.PressKey(UnityEngine.KeyCode.Alpha1);
+                client.Until(() => HudSays(RanGameText.Get("SKILL_DELAYTIME")), "the cooldown refusal");
+            }
+        }
+
+        [Fact]
+        public void QuestWindowAndTrackerShowATakenQuestThatNavigatesAndIsGivenUp()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                // No NPC stands on the stand-in's map: the guide's talk is opened by the client's talk code,
+                // and its answer taken in the talk window.
+                RanQuestState.SendNpcTalkOpen(1);
+                client.Until(() => HudSays("Quest: First Steps"), "the guide's talk");
+                UnityEngine.GameObject answer = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(UnityEngine.FindObjectsSortMode.None)
+                    .First(t => t.text.Contains("Quest: First Steps")).gameObject;
+                Assert.True(UnityEngine.StandIn.Engine.Click(PathOf(answer.transform)));
+                client.Until(() => RanQuestState.FindProc(1) != null, "the quest taken");
+
+                const string body = Canvas + "RanQuestWindow/Frame/Body/";
+                client.Click(Hud + "Button_quest");
+                client.Until(() => ClientHarness.Shown(body + "List/Content/Row"), "the quest in the list");
+                client.Click(body + "List/Content/Row");
+                client.Frames(2);
+                Assert.Equal("First Steps", TextAt(body + "Title"));
+                Assert.Contains("First Steps", UnityEngine.StandIn.Engine.Tree(Canvas + "QuestTracker"));
+
+                client.Click(body + "Go");
+                client.Until(() => RanQuestNavigator.ActiveQuestId == 1, "the way to the guide");
+
+                if (!ClientHarness.Shown(body + "Left")) client.Click(Hud + "Button_quest");
+                client.Until(() => ClientHarness.Shown(body + "List/Content/Row"), "the quest window again");
+                client.Click(body + "List/Content/Row");
+                client.Click(body + "Left");
+                client.Until(() => ClientHarness.Shown(body + "ConfirmCatcher/Confirm/Yes"), "the give-up question");
+                client.Click(body + "ConfirmCatcher/Confirm/Yes");
+                client.Until(() => RanQuestState.FindProc(1) == null, "the quest given up");
+                client.Frames(5);
+                Assert.DoesNotContain("First Steps", UnityEngine.StandIn.Engine.Tree(Canvas + "QuestTracker"));
+            }
+        }
+
+        static string PathOf(UnityEngine.Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+
         static int FreePort()
         {
             var l = new TcpListener(System.Net.IPAddress.Loopback, 0);

@@ -1,6 +1,11 @@
+using System;
+using System.Linq;
+using System.Net.Sockets;
+using RanUnityClient.CharacterCreation;
 using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine;
+using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
@@ -10,10 +15,38 @@ namespace RanClient.Tests
     public class WorldTests
     {
         const string CharPanel = "LoginCanvas/CharacterPanel/";
+        const string Hud = "World/WorldCanvas/RanHudMobile/";
+        const string Options = "World/WorldCanvas/RanOptionWindow/";
 
         /// <summary>From the login screen to the world, as a user does: register, log in, pick channel 1,
         /// create a character of school 0, sex 0, class 0, select it and start. Returns once the HUD shows.</summary>
-        internal static void EnterWorld(ClientHarness client, string user = "hero1", string name = "Hero")
+        internal static void EnterWorld(ClientHarness client, string user = "hero1", string name = "Hero",
+                                        Action<GameServer.Character> outfit = null)
+        {
+            ToStyleStep(client, user);
+            client.Type(CharPanel + "SelectStyleStep/StylePanel/CharacterNameField", name);
+            client.Click(CharPanel + "PrimaryButton");
+            client.Until(() => ClientHarness.Shown("LoginCanvas/CharacterListPanel/NamePlates/Plate0"), "the new character in the list");
+            if (outfit != null)
+                lock (client.Server.Gate) outfit(client.Server.Store.Accounts[user].Characters[0]);
+            client.Click("LoginCanvas/CharacterListPanel/NamePlates/Plate0");
+            client.Click("LoginCanvas/CharacterListPanel/StartButton");
+            client.Until(() => ClientHarness.Shown(Hud + "Vitals/HPText"), "the world HUD");
+            // The camera settles behind the character, and the daily mission prompt that opens over
+            // the world on entering (on the server's answer) is closed: the tests look at the world.
+            const string prompt = "World/WorldCanvas/RanEventPromptWindow/Frame/Close";
+            var until = DateTime.UtcNow.AddSeconds(1.5);
+            for (int i = 0; i < 60 || (!ClientHarness.Shown(prompt) && DateTime.UtcNow < until); i++)
+            {
+                client.Frames(1);
+                System.Threading.Thread.Sleep(1);
+            }
+            if (ClientHarness.Shown(prompt)) client.Click(prompt);
+            client.Frames(2);
+        }
+
+        /// <summary>Register, log in, pick channel 1, create: school 0, sex 0, class 0, up to the face, hair and name step.</summary>
+        static void ToStyleStep(ClientHarness client, string user)
         {
             client.Until(() => ClientHarness.Shown("LoginCanvas/LoginPanel/RegisterNavButton"), "the login screen");
             client.Click("LoginCanvas/LoginPanel/RegisterNavButton");
@@ -36,15 +69,45 @@ namespace RanClient.Tests
                 client.Click(CharPanel + "SelectSchoolClassStep/ChoicePanel/" + choice);
             client.Click(CharPanel + "PrimaryButton");
             client.Until(() => ClientHarness.Shown(CharPanel + "SelectStyleStep/StylePanel/CharacterNameField"), "the style step");
-            client.Type(CharPanel + "SelectStyleStep/StylePanel/CharacterNameField", name);
-            client.Click(CharPanel + "PrimaryButton");
-            client.Until(() => ClientHarness.Shown("LoginCanvas/CharacterListPanel/NamePlates/Plate0"), "the new character in the list");
-            client.Click("LoginCanvas/CharacterListPanel/NamePlates/Plate0");
-            client.Click("LoginCanvas/CharacterListPanel/StartButton");
-            client.Until(() => ClientHarness.Shown("World/WorldCanvas/RanHudMobile/Vitals/HPText"), "the world HUD");
         }
 
         static string TextAt(string path) => GameObject.Find(path).GetComponent<Text>().text;
+
+        static Vector3 Me => PlayerMovement.LocalPlayer.transform.position;
+
+        /// <summary>The server's record of the one character in the world.</summary>
+        static GameServer.Character ServerSide(ClientHarness client)
+        {
+            lock (client.Server.Gate) return client.Server.Sessions.First(s => s.InWorld != null).InWorld;
+        }
+
+        /// <summary>The path of the mob of that crow id (its object is named Mob_&lt;gaeaId&gt;_crow&lt;id&gt;).</summary>
+        static string MobPath(int crowId)
+        {
+            Transform mobs = GameObject.Find("World/Mobs").transform;
+            for (int i = 0; i < mobs.childCount; i++)
+                if (mobs.GetChild(i).name.EndsWith("_crow" + crowId, StringComparison.Ordinal) && mobs.GetChild(i).gameObject.activeSelf)
+                    return "World/Mobs/" + mobs.GetChild(i).name;
+            return null;
+        }
+
+        static void OpenOptions(ClientHarness client, string tab)
+        {
+            client.Click(Hud + "Button_menu");
+            client.Frames(2);
+            client.Click("World/WorldCanvas/RanEscMenu/Container/ตัวเลือกBtn");
+            client.Frames(2);
+            client.Click(Options + "TabRail/" + tab);
+            client.Frames(2);
+        }
+
+        /// <summary>Holds the key for the given number of frames.</summary>
+        static void Hold(ClientHarness client, KeyCode key, int frames)
+        {
+            for (int i = 0; i < frames; i++) { Engine.PressKey(key); client.Frames(1); }
+        }
+
+        // ------------------------------------------------------------------ job 8: enter the world
 
         [Fact]
         public void StartingACharacterShowsTheWorldAndItsHud()
@@ -53,11 +116,208 @@ namespace RanClient.Tests
             {
                 EnterWorld(client);
                 client.Frames(3);
-                Assert.Equal("142/142", TextAt("World/WorldCanvas/RanHudMobile/Vitals/HPText"));
-                Assert.Equal("1", TextAt("World/WorldCanvas/RanHudMobile/LevelPlate/Text"));
+                Assert.Equal("142/142", TextAt(Hud + "Vitals/HPText"));
+                Assert.Equal("1", TextAt(Hud + "LevelPlate/Text"));
                 Assert.Equal("Hero", GameObject.Find("World/Player/Overhead/Name").GetComponent<TextMesh>().text);
-                Assert.NotNull(PlayerMovement.LocalPlayer);
                 Assert.Null(GameObject.Find("LoginCanvas"));
+                Assert.Equal("Lv.1 สไลม์", GameObject.Find(MobPath(1) + "/Overhead/Name").GetComponent<TextMesh>().text);
+            }
+        }
+
+        // ------------------------------------------------------------------ job 9: move
+
+        [Fact]
+        public void AClickOnTheLargeMapWalksThereAndTheServerEchoesThePlace()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client);
+                Vector3 start = Me;
+                client.Click(Hud + "Minimap");
+                client.Frames(2);
+                client.Click("World/WorldCanvas/RanLargeMapWindow/Frame/Body/Map/Picture");
+                client.Until(() => (Me - start).magnitude > 20f && !PlayerMovement.LocalPlayer.IsPlayerMoving, "the walk to the map's centre");
+                client.Until(() => PlayerStateReporter.HasServerPosition && (PlayerStateReporter.ServerPosition - Me).magnitude < 0.01f, "the echo");
+                Assert.Equal(Me.x, ServerSide(client).X, 2);
+                Assert.NotEqual("94 / 100", GameObject.Find(Hud).transform.Cast<Transform>().Select(t => t.GetComponent<Text>()?.text).First(t => t != null && t.Contains(" / ")));
+            }
+        }
+
+        [Fact]
+        public void MovementKeysMoveOnlyInTheModernControlModeAndAGroundClickWalks()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client);
+                Vector3 start = Me;
+                Hold(client, KeyCode.W, 20);
+                Assert.Equal(start, Me);                       // classic: W A S D don't move
+
+                RanControlMode.Current = RanControlMode.Mode.Modern;
+                try
+                {
+                    Hold(client, KeyCode.W, 20);
+                    Assert.True(Me.z - start.z > 5f, "W walks away from the camera: " + Me);
+                }
+                finally { RanControlMode.Current = RanControlMode.Mode.Classic; }
+
+                // A click on the ground beside the player (on the camera's side, no mob between) walks there.
+                Vector3 from = Me, target = from + new Vector3(0f, 0f, -60f);
+                Engine.MoveMouse(Camera.main.WorldToScreenPoint(target));
+                Engine.PressKey(KeyCode.Mouse0);
+                client.Frames(3);
+                Assert.True(PlayerMovement.LocalPlayer.IsPlayerMoving);
+                client.Until(() => !PlayerMovement.LocalPlayer.IsPlayerMoving, "the walk");
+                Assert.True((Me - target).magnitude < 15f, "stands near the clicked point: " + Me);
+            }
+        }
+
+        // ------------------------------------------------------------------ job 10: fight
+
+        [Fact]
+        public void ClickingAMobAttacksItUntilItDiesAndDrops()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client);
+                string mob = MobPath(1);
+                client.Click(mob + "/Body");
+                client.Until(() => UnityEngine.Object.FindObjectsByType<RanDamageNumber>(FindObjectsSortMode.None).Length > 0, "a damage number");
+                client.Until(() => ClientHarness.Shown(Hud + "TargetBar/Track/Text") && TextAt(Hud + "TargetBar/Track/Text") != "100.0%", "the mob's HP falling");
+                Assert.Equal("สไลม์", TextAt(Hud + "TargetBar/Text"));
+                client.Until(() => !ClientHarness.Shown(mob), "the mob's death", 15f);
+                client.Until(() => ClientHarness.Shown("World/GroundDrops/Drop1"), "the drop");
+                Assert.Equal("ยาฟื้นพลังชีวิต (เล็ก)", GameObject.Find("World/GroundDrops/Drop1/Name").GetComponent<TextMesh>().text);
+                Assert.True(GameSession.Exp > 0);
+            }
+        }
+
+        [Fact]
+        public void ASkillOnTheBarHitsTheTarget()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client);
+                string mob = MobPath(2);
+                client.Click(mob + "/Body");
+                client.Frames(2);
+                client.Click(Hud + "RanPcSkillBar/PcSlot0");
+                client.Until(() => ClientHarness.Shown(Hud + "TargetBar/Track/Text") && TextAt(Hud + "TargetBar/Track/Text") != "100.0%", "the skill's damage", 15f);
+            }
+        }
+
+        [Fact]
+        public void FallingShowsTheReviveWindowAndReviveStandsUp()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client);
+                lock (client.Server.Gate) ServerSide(client).Hp = 1;
+                client.Click(MobPath(1) + "/Body");
+                client.Until(() => GameSession.IsDown, "the fall");
+                const string window = "World/WorldCanvas/RanRebirthWindow/Frame/Body/";
+                client.Until(() => ClientHarness.Shown(window + "Checkpoint"), "the revive window");
+                client.Click(window + "Checkpoint");
+                client.Until(() => !GameSession.IsDown && GameSession.Hp == GameSession.MaxHp, "the revive");
+                Assert.False(ClientHarness.Shown(window + "Checkpoint"));
+            }
+        }
+
+        // ------------------------------------------------------------------ job 28: options
+
+        [Fact]
+        public void OptionsAreSavedAndApplied()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client);
+                OpenOptions(client, "จอภาพBtn");
+                client.Click(Options + "ContentArea/DisplayPanel/Viewport/Body/ต่ำสุดBtn");
+                client.Frames(2);
+                Assert.Equal((int)RanGraphicsOptions.Preset.Lowest, PlayerPrefs.GetInt(RanGraphicsOptions.PresetKey, -1));
+                Assert.Equal(30, Application.targetFrameRate);
+
+                client.Click(Options + "TabRail/การควบคุมBtn");
+                client.Frames(2);
+                client.Click(Options + "ContentArea/ControlPanel/Viewport/Body/แบบโมเดิร์นBtn");
+                client.Frames(2);
+                Assert.Equal(1, PlayerPrefs.GetInt("Ran_ControlMode", 0));
+                Assert.Contains("Ran_ControlMode", System.IO.File.ReadAllText(System.IO.Path.Combine(client.Folder, "prefs.txt")));
+            }
+        }
+        // ------------------------------------------------------------------ job 33: the look of characters
+
+        /// <summary>The aura costume (items.json 901/0): its wearing file has two effects in char-effects.json.</summary>
+        static void WearAuraCostume(GameServer.Character c) =>
+            c.Items.Add(new GameServer.Item { Slot = 1, Mid = 901, Sid = 0, Guid = 9010 + c.ChaNum });
+
+        /// <summary>A second player as another program would be: an account and character kept by the server,
+        /// logged in and joined through a socket of its own speaking the game protocol.</summary>
+        static TcpClient JoinSecondPlayer(ClientHarness client, string user, string name)
+        {
+            GameServer.Character c;
+            lock (client.Server.Gate)
+            {
+                GameServer.Account account = client.Server.Store.AddAccount(user, "pass1234");
+                c = new GameServer.Character
+                {
+                    ChaNum = client.Server.Store.NewChaNum(), Name = name, MapId = 1, X = -40f, Level = 1,
+                    Hp = 100, MaxHp = 100, Mp = 20, MaxMp = 20, Sp = 20, MaxSp = 20, Owner = account,
+                };
+                WearAuraCostume(c);
+                account.Characters.Add(c);
+            }
+            var tcp = new TcpClient("127.0.0.1", client.Server.Options.Port);
+            void Send(uint type, GameServer.PacketWriter w)
+            {
+                byte[] packet = GameServer.Framing.Frame(type, w.ToArray());
+                tcp.GetStream().Write(packet, 0, packet.Length);
+            }
+            Send(GameServer.Msg.ClientVersionCs, new GameServer.PacketWriter().Str("1.0"));
+            Send(GameServer.Msg.Login2, new GameServer.PacketWriter().Str(user).Str("pass1234"));
+            Send(GameServer.Msg.ReqGameSvr, new GameServer.PacketWriter().I32(0));
+            Send(GameServer.Msg.LobbyCharJoinCa, new GameServer.PacketWriter().I32(c.ChaNum));
+            return tcp;
+        }
+
+        static RanPieceTag PieceOf(GameObject body, string stem) =>
+            body.GetComponentsInChildren<RanPieceTag>().FirstOrDefault(t => t.Stem == stem);
+
+        [Fact]
+        public void ACostumeWithAnEffectIsWornWithItsEffectOnTheOwnAndAnotherCharacter()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client, outfit: WearAuraCostume);
+                GameObject me = GameObject.Find("World/Player");
+                Assert.NotNull(PieceOf(me, "Costume_m_01"));
+                Assert.True(GameObject.Find("World/Player/CharFX").transform.childCount > 0, Engine.Tree("World/Player"));
+
+                using (JoinSecondPlayer(client, "rival1", "Rival"))
+                {
+                    client.Until(() => UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Any(t => t.text == "Rival"), "the other player");
+                    GameObject rival = UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).First(t => t.text == "Rival").transform.parent.parent.gameObject;
+                    client.Until(() => PieceOf(rival, "Costume_m_01") != null, "the other player's costume");
+                    Assert.True(rival.transform.Find("CharFX") != null && rival.transform.Find("CharFX").childCount > 0, Engine.Tree(rival.name));
+                }
+            }
+        }
+        [Fact]
+        public void TheCreationPreviewWearsTheChosenFaceAndHair()
+        {
+            using (var client = new ClientHarness())
+            {
+                ToStyleStep(client, "hero1");
+                const string style = CharPanel + "SelectStyleStep/StylePanel/";
+                string Stem(string label) => GameObject.Find("CharacterPreviewScene/PreviewModel")
+                    .GetComponentsInChildren<RanPieceTag>().First(t => t.Label == label).Stem;
+                Assert.Equal("Face_m_00", Stem("Face"));
+                Assert.Equal("Hair_m_00", Stem("Hair"));
+                client.Click(style + "FaceNext");
+                client.Click(style + "HairNext");
+                client.Click(style + "HairNext");
+                client.Until(() => Stem("Face") == "Face_m_01" && Stem("Hair") == "Hair_m_02", "the new face and hair on the preview");
+                Assert.Equal("3", TextAt(style + "HairValue"));
             }
         }
     }

@@ -528,6 +528,7 @@ namespace GameServer
             }
 
             s.InWorld = c;
+            OnWindowsWorldEntered(s);
             var w = new PacketWriter().I32(JoinOk);
             WriteCharacterHead(w, c);
             w.I32(c.MapId).I32(c.GateId).F32(c.X).F32(c.Y).F32(c.Z);
@@ -579,6 +580,7 @@ namespace GameServer
                  .I32(0);
             }
             s.Send(Msg.GmMobGen, w);
+            SendCrowNames(s);
         }
     }
 }

@@ -132,7 +132,7 @@ namespace GameServer
             SendExp(s, false);
         }
 
-        /// <summary>SKILL_QUICK_SET: int slot, int mid, int sid (-1: empty the slot). The bar grows to the slot.</summary>
+        /// <summary>SKILL_QUICK_SET: int slot, int mid, int sid (-1: empty the slot). The bar grows to the slot; the new PLAYER_SKILLS answers.</summary>
         [Packet(Msg.SkillQuickSet)]
         private void OnSkillQuickSet(Session s, PacketReader r)
         {
@@ -144,6 +144,7 @@ namespace GameServer
             // Empty slots at the end are dropped again.
             while (c.SkillBar.Count > 0 && c.SkillBar[c.SkillBar.Count - 1].Mid < 0) c.SkillBar.RemoveAt(c.SkillBar.Count - 1);
             Store.Save();
+            SendSkills(s, c);
         }
 
         // ------------------------------------------------------------------ quests and NPC talk
@@ -389,6 +390,7 @@ namespace GameServer
             s.Send(Msg.BonusTimeInfo, new PacketWriter().Bool(b.on).Bool(b.buster).F32(b.exp).F32(b.item).I32(b.remain).I32(1).I32(200));
             s.Send(Msg.EventRateInfo, new PacketWriter().F32(b.exp).F32(b.item).F32(1f));
             SendActivities(s, s.InWorld);
+            OnWindowsWorldAttached(s);
         }
 
         [Packet(Msg.ActivitySyncReq)]

@@ -732,6 +732,13 @@ namespace GameServer
             if (sellerSession != null && searching.Contains(sellerSession)) SendConsignList(sellerSession);
         }
 
+        /// <summary>A player who comes into sight with an open stall is shown its title (PMARKET_OPEN_BRD).</summary>
+        partial void OnSightShown(Session viewer, Session shown)
+        {
+            Character c = shown.InWorld;
+            if (StallOpen(c)) viewer.Send(Msg.PmarketOpenBrd, new PacketWriter().I32(c.ChaNum).Str(c.StallTitle).U8(0));
+        }
+
         /// <summary>A closed connection closes its stall and its search.</summary>
         private void OnMarketSessionClosed(Session s)
         {

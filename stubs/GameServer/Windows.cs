@@ -258,7 +258,10 @@ namespace GameServer
         private static bool NameFits(string name, int max) =>
             !string.IsNullOrEmpty(name) && name.Length >= 4 && name.Length <= max && name.IndexOf(' ') < 0;
 
-        /// <summary>RENAME_REQ: long card guid, str name -> RENAME_FB: int code, str name.</summary>
+        /// <summary>
+        /// RENAME_REQ: long card guid, str name -> RENAME_FB as WorldNet.HandleRenameFb reads it: int code
+        /// (0 done, 1 name taken, other refused), int byte length + UTF-8 name.
+        /// </summary>
         [Packet(Msg.RenameReq)]
         private void OnRename(Session s, PacketReader r)
         {
@@ -279,7 +282,8 @@ namespace GameServer
                 Store.Save();
                 SendItems(s);
             }
-            s.Send(Msg.RenameFb, new PacketWriter().I32(code).Str(code == CardOk ? name : c.Name));
+            byte[] shown = System.Text.Encoding.UTF8.GetBytes(code == CardOk ? name : c.Name);
+            s.Send(Msg.RenameFb, new PacketWriter().I32(code == CardNameTaken ? 1 : code).I32(shown.Length).Bytes(shown));
         }
 
         /// <summary>PET_RENAME: long card guid, str name -> PET_RENAME_FB: int code, str name.</summary>

@@ -52,6 +52,7 @@ namespace GameServer
         public const uint FashionState = 9897;
         public const uint BuffBoxUse = 9936;
         public const uint BuffBoxFb = 9937;
+        public const uint SkillFactHold = 9250;
         // The item mall's own block (RanItemMallClient.Msg).
         public const uint MallCatalogReq = 0x2724, MallCatalogState = 0x2725;
         public const uint MallBalanceReq = 0x2726, MallBalanceState = 0x2727;
@@ -1049,12 +1050,40 @@ namespace GameServer
             s.Send(Msg.AttendanceSync, w);
         }
 
+        /// <summary>Called by the join (Login.cs) once the character is in the world, before its join answer goes out.</summary>
+        partial void OnWindowsWorldEntered(Session s);
+
+        /// <summary>Online time counts from entering the world.</summary>
+        partial void OnWindowsWorldEntered(Session s) => worldSince[s.Id] = DateTime.UtcNow;
+
+        /// <summary>Called by BONUS_TIME_REQ (Play.cs), which the client sends once its world listens.</summary>
+        partial void OnWindowsWorldAttached(Session s);
+
+        private readonly Dictionary<int, System.Threading.Timer> bookTimers = new Dictionary<int, System.Threading.Timer>();
+
+        /// <summary>
+        /// The book is sent once the client's world listens; when the online task is done (a minute after
+        /// the entry) a sync opens it over the game (the client opens it only when a sync asks).
+        /// </summary>
+        partial void OnWindowsWorldAttached(Session s)
+        {
+            SendAttendance(s, false);
+            Character c = s.InWorld;
+            if (bookTimers.Remove(s.Id, out System.Threading.Timer old)) old.Dispose();
+            worldSince.TryGetValue(s.Id, out DateTime since);
+            TimeSpan due = since.AddMinutes(1) - DateTime.UtcNow;
+            bookTimers[s.Id] = new System.Threading.Timer(_ =>
+            {
+                lock (Gate)
+                    if (s.InWorld == c && c.AttendanceTaken.Count == 0) SendAttendance(s, true);
+            }, null, due < TimeSpan.Zero ? TimeSpan.Zero : due, System.Threading.Timeout.InfiniteTimeSpan);
+        }
+
         /// <summary>ATTENDANCE_OPEN_REQ -> ATTENDANCE_SYNC with the open flag.</summary>
         [Packet(Msg.AttendanceOpenReq)]
         private void OnAttendanceOpen(Session s, PacketReader r)
         {
             if (s.InWorld == null) return;
-            worldSince.TryAdd(s.Id, DateTime.UtcNow);
             SendAttendance(s, true);
         }
 
@@ -1085,6 +1114,7 @@ namespace GameServer
                 Store.Save();
             }
             s.Send(Msg.AttendanceTakeRewardFb, new PacketWriter().U8((byte)index).U8(code == 0 ? (byte)1 : (byte)0).U8(code));
+            SendAttendance(s, false);
         }
 
         // ------------------------------------------------------------------ event window
@@ -1114,9 +1144,15 @@ namespace GameServer
 
         private static readonly (int Mid, int Sid)[] BuffBoxChoices = { (14, 3), (14, 8), (12, 3), (12, 5), (13, 3), (13, 5) };
 
+        private const int BuffBoxLevel = 9;
+        private const float BuffBoxSeconds = 1800f;
+
         /// <summary>
-        /// BUFF_BOX_USE: long box guid, int skill mid, int skill sid -> one box is spent, BUFF_BOX_FB:
-        /// int code (0 ok, 1 no box, 2 not a listed buff, 3 down), int mid, int sid, int characters buffed.
+        /// BUFF_BOX_USE: long box guid, int skill mid, int skill sid -> one box is spent, the buff is put
+        /// on the user and the party members on its map (SKILL_FACT_HOLD to each, as RanBuffClient reads
+        /// it: int holder, byte slot, int mid, int sid, int level, float seconds left, int flags, int
+        /// caster; the slot is the buff's place in the box's list), BUFF_BOX_FB: int code (0 ok, 1 no
+        /// box, 2 not a listed buff, 3 down), int mid, int sid, int characters buffed.
         /// </summary>
         [Packet(Msg.BuffBoxUse)]
         private void OnBuffBoxUse(Session s, PacketReader r)
@@ -1132,9 +1168,15 @@ namespace GameServer
             if (code == 0)
             {
                 UseOne(c, box);
-                total = 1;
                 Store.Save();
                 SendItems(s);
+                byte slot = (byte)Array.IndexOf(BuffBoxChoices, (mid, sid));
+                foreach (Session m in PartySessions(s).Where(m => m.InWorld != null && m.InWorld.MapId == c.MapId && !m.InWorld.Down))
+                {
+                    m.Send(Msg.SkillFactHold, new PacketWriter().I32(m.InWorld.ChaNum).U8(slot).I32(mid).I32(sid)
+                        .I32(BuffBoxLevel).F32(BuffBoxSeconds).I32(0).I32(c.ChaNum));
+                    total++;
+                }
             }
             s.Send(Msg.BuffBoxFb, new PacketWriter().I32(code).I32(mid).I32(sid).I32(total));
         }
@@ -1251,6 +1293,7 @@ namespace GameServer
         {
             gambles.Remove(session.Id);
             worldSince.Remove(session.Id);
+            if (bookTimers.Remove(session.Id, out System.Threading.Timer book)) book.Dispose();
             if (vipEnteredAt.Remove(session.Id, out DateTime at) && session.InWorld != null)
                 session.InWorld.VipUsedSec = Math.Min(VipLimitSec, session.InWorld.VipUsedSec + (int)(DateTime.UtcNow - at).TotalSeconds);
         }

@@ -35,6 +35,7 @@ namespace GameServer
         public const uint ResurrectFb = 9242;
         public const uint ActionStateBrd = 9243;
         public const uint ReferCharPublic = 9704;
+        public const uint CrowNames = 9102;
     }
 
     public sealed partial class Character
@@ -121,6 +122,21 @@ namespace GameServer
             mob.Hp = mob.MaxHp;
             mobs[gaeaId] = mob;
             return mob;
+        }
+
+        /// <summary>The stand-in's creatures by crow id (the ones GM_MOB_GEN spawns): the Thai name, all hostile (kind 0).</summary>
+        private static readonly string[] CrowNameTable = { "", "สไลม์", "หมาป่า", "ค้างคาว" };
+
+        /// <summary>CROW_NAMES: int count, then per crow int crowId, byte kind, u16 length, UTF-8 name.</summary>
+        private void SendCrowNames(Session s)
+        {
+            var w = new PacketWriter().I32(CrowNameTable.Length - 1);
+            for (int crowId = 1; crowId < CrowNameTable.Length; crowId++)
+            {
+                byte[] name = System.Text.Encoding.UTF8.GetBytes(CrowNameTable[crowId]);
+                w.I32(crowId).U8(0).U16((ushort)name.Length).Bytes(name);
+            }
+            s.Send(Msg.CrowNames, w);
         }
 
         private static float Distance(Character c, Mob m)

@@ -29,6 +29,9 @@ namespace GameServer
 
         private readonly Dictionary<int, Sight> sights = new Dictionary<int, Sight>();
 
+        /// <summary>Another area tells a client what it shows of a character that just came into its sight (Social2.cs: an open stall).</summary>
+        partial void OnSightShown(Session viewer, Session shown);
+
         /// <summary>
         /// Sends PLAYER_SPAWN for each character that came onto a client's map and PLAYER_DESPAWN
         /// (int chaNum) for each that left it. A client whose character entered the world or went
@@ -51,7 +54,11 @@ namespace GameServer
                 List<Session> near = inWorld.Where(x => x != s && x.Channel == s.Channel && x.InWorld.MapId == c.MapId
                     && x.InWorld.ChaNum != c.ChaNum).ToList();
                 foreach (Session x in near)
-                    if (sight.Shown.Add(x.InWorld.ChaNum)) s.Send(Msg.PlayerSpawn, WriteSpawn(x.InWorld));
+                    if (sight.Shown.Add(x.InWorld.ChaNum))
+                    {
+                        s.Send(Msg.PlayerSpawn, WriteSpawn(x.InWorld));
+                        OnSightShown(s, x);
+                    }
                 foreach (int gone in sight.Shown.Where(cha => !near.Any(x => x.InWorld.ChaNum == cha)).ToList())
                 {
                     sight.Shown.Remove(gone);

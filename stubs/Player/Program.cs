@@ -92,6 +92,11 @@ namespace Player
                         if (!Engine.Click(rest))
                             Console.WriteLine("no such object: " + rest);
                         break;
+                    case "drag":
+                        int to = rest.IndexOf(' ');
+                        if (to < 0 || !Engine.Drag(rest.Substring(0, to), rest.Substring(to + 1)))
+                            Console.WriteLine("nothing to drag: " + rest);
+                        break;
                     case "type":
                         int cut = rest.IndexOf(' ');
                         string path = cut < 0 ? rest : rest.Substring(0, cut);

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (not the engine): the host's UI and input calls (Click, Type, PressKey, Tree) and the UI's frame hooks.
+// Stand-in for the Unity engine (not the engine): the host's UI and input calls (Click, Drag, Type, PressKey, Tree) and the UI's frame hooks.
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine.EventSystems;
@@ -50,6 +50,30 @@ namespace UnityEngine.StandIn
             // An object of the world (under no canvas) is clicked with the mouse at its place on screen:
             // the left button is down for the next frame and up in the one after.
             if (go.GetComponentInParent<Canvas>() == null) PressKey(KeyCode.Mouse0);
+            return true;
+        }
+
+        /// <summary>Drags the object at one path onto the object at another with the left mouse
+        /// button: begin drag at the first's middle (the handler found up from it), drag, and end
+        /// drag at the second's middle. False when a path has no active object or nothing takes the drag.</summary>
+        public static bool Drag(string fromPath, string toPath)
+        {
+            GameObject from = FindActive(fromPath), to = FindActive(toPath);
+            GameObject handler = from != null ? ExecuteEvents.GetEventHandler<IBeginDragHandler>(from) : null;
+            if (handler == null || to == null) return false;
+            Vector2 start = ScreenCenter(from), end = ScreenCenter(to);
+            var data = new PointerEventData(EventSystem.current)
+            {
+                button = PointerEventData.InputButton.Left,
+                pointerId = PointerEventData.kMouseLeftId,
+                position = start,
+                pressPosition = start,
+            };
+            foreach (IBeginDragHandler h in handler.GetComponents<IBeginDragHandler>()) h.OnBeginDrag(data);
+            data.position = end;
+            InputState.MousePosition = end;
+            foreach (IDragHandler h in handler.GetComponents<IDragHandler>()) h.OnDrag(data);
+            foreach (IEndDragHandler h in handler.GetComponents<IEndDragHandler>()) h.OnEndDrag(data);
             return true;
         }
 

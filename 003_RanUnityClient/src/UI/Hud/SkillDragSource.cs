@@ -69,6 +69,15 @@ namespace RanUnityClient.UI.Hud
             {
                 var target = hit.gameObject != null ? hit.gameObject.GetComponentInParent<ITarget>() : null;
                 if (target != null && target.AcceptSkill(skill)) return;
+                // A slot of the PC quickslot column takes the skill at that slot of its tab.
+                Transform slot = hit.gameObject != null ? hit.gameObject.transform : null;
+                while (slot != null && !slot.name.StartsWith("PcSlot", System.StringComparison.Ordinal)) slot = slot.parent;
+                if (slot != null && slot.parent != null && slot.parent.GetComponent<RanPcSkillBar>() != null
+                    && int.TryParse(slot.name.Substring(6), out int index))
+                {
+                    WorldNet.Instance?.SendSkillQuickSet(RanPcSkillBar.BarIndexOfPc(index), skill.MainId, skill.SubId);
+                    return;
+                }
             }
         }
 

@@ -1,0 +1,325 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+using GameServer;
+using RanUnityClient.Network;
+using RanUnityClient.UI.Hud;
+using RanUnityClient.World;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace RanClient.Tests
+{
+    /// <summary>Jobs 13, 17, 23 and 30: the bag's items, NPCs and travel, shops and events, inspecting and reporting a player.</summary>
+    public class WindowTests
+    {
+        const string Hud = "World/WorldCanvas/";
+
+        /// <summary>A character kept by the server for the account (made now unless the client registered it): hurt, with 1000 gold and the given bag.</summary>
+        static Character Seed(Server server, string user, string name, params (int Mid, int Sid, int Count)[] bag)
+        {
+            lock (server.Gate)
+            {
+                if (!server.Store.Accounts.TryGetValue(user, out Account account)) account = server.Store.AddAccount(user, "pass1234");
+                var c = new Character
+                {
+                    ChaNum = server.Store.NewChaNum(), Name = name, Level = 1, MapId = 1, X = -60f, Owner = account,
+                    Hp = 40, MaxHp = 142, Mp = 32, MaxMp = 32, Sp = 46, MaxSp = 46, Str = 5, Sta = 5, Money = 1000,
+                };
+                for (int i = 0; i < bag.Length; i++)
+                    c.Items.Add(new Item { Cell = i, Mid = bag[i].Mid, Sid = bag[i].Sid, Count = bag[i].Count, Guid = server.Store.NewGuid() });
+                account.Characters.Add(c);
+                return c;
+            }
+        }
+
+        /// <summary>
+        /// Registers the user through the login screen, lets the server keep a character of the given
+        /// bag for it, then logs in and starts that character.
+        /// </summary>
+        static Character EnterAs(ClientHarness client, string user, string name, params (int Mid, int Sid, int Count)[] bag)
+        {
+            client.Until(() => ClientHarness.Shown("LoginCanvas/LoginPanel/RegisterNavButton"), "the login screen");
+            client.Click("LoginCanvas/LoginPanel/RegisterNavButton");
+            client.Frames(2);
+            client.Type("LoginCanvas/RegisterPanel/RegUsernameField", user);
+            client.Type("LoginCanvas/RegisterPanel/RegPasswordField", "pass1234");
+            client.Type("LoginCanvas/RegisterPanel/RegConfirmField", "pass1234");
+            client.Click("LoginCanvas/RegisterPanel/SubmitRegButton");
+            client.Until(() => ClientHarness.Shown("LoginCanvas/LoginPanel/LoginButton"), "the login panel after registering");
+            Character c = Seed(client.Server, user, name, bag);
+            client.Type("LoginCanvas/LoginPanel/UsernameField", user);
+            client.Type("LoginCanvas/LoginPanel/PasswordField", "pass1234");
+            client.Click("LoginCanvas/LoginPanel/LoginButton");
+            const string channel = "LoginCanvas/ServerPanel/ChannelPanel/ChannelRows/ChannelButton1";
+            client.Until(() => ClientHarness.Shown(channel), "the server list");
+            client.Click(channel);
+            client.Until(() => ClientHarness.Shown("LoginCanvas/CharacterListPanel/NamePlates/Plate0"), "the character list");
+            client.Click("LoginCanvas/CharacterListPanel/NamePlates/Plate0");
+            client.Click("LoginCanvas/CharacterListPanel/StartButton");
+            client.Until(() => ClientHarness.Shown(Hud + "RanHudMobile/Vitals/HPText"), "the world HUD");
+            client.Frames(10);
+            return c;
+        }
+
+        static GameSession.OwnedItem BagItem(int mid, int sid) => GameSession.Bag.FirstOrDefault(i => i.MainId == mid && i.SubId == sid);
+
+        static string TextAt(string path) => GameObject.Find(path).GetComponent<Text>().text;
+
+        [Fact]
+        public void BagShowsItemsFromTheTableAndUsesEquipsAndWrapsThemAsTheServerAnswers()
+        {
+            using (var client = new ClientHarness())
+            {
+                Character c = EnterAs(client, "bag1", "Bagger", (5, 0, 3), (1, 0, 1), (11, 0, 2), (2, 0, 1));
+                client.Click(Hud + "RanHudMobile/Button_bag");
+                const string cells = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/";
+                client.Until(() => ClientHarness.Shown(cells + "cell0"), "the bag");
+
+                // The potion's name and stats come from the item table; using it heals and spends one.
+                client.Click(cells + "cell0");
+                const string info = Hud + "RanItemInfoWindow/Frame/Body/";
+                client.Until(() => ClientHarness.Shown(info + "Actions/Use"), "the item info");
+                Assert.StartsWith(RanItemTable.Get(5, 0).Name, TextAt(info + "Name"));
+                Assert.Contains("HP 100", TextAt(info + "Details"));
+                client.Click(info + "Actions/Use");
+                client.Until(() => GameSession.Hp == 140 && BagItem(5, 0).Count == 2, "the potion's heal");
+                Assert.Equal(140, c.Hp);
+
+                // The sword goes to the weapon slot.
+                client.Click(cells + "cell1");
+                client.Until(() => ClientHarness.Shown(info + "Actions/Equip"), "the sword's info");
+                client.Click(info + "Actions/Equip");
+                client.Until(() => GameSession.Worn.Any(w => w.MainId == 1 && w.Slot == 5), "the sword worn");
+                Assert.Equal(0, BagItem(1, 0).Count);
+
+                // Wrapping spends a wrapper and marks the shirt wrapped.
+                WorldNet.Instance.SendWrapItem(BagItem(2, 0).Guid, BagItem(11, 0).Guid);
+                client.Until(() => BagItem(2, 0).IsWrapped && BagItem(11, 0).Count == 1, "the wrapped shirt");
+            }
+        }
+
+        [Fact]
+        public void NpcTalkOpensTheShopWhoseBuyFillsTheBagAndTheBusChangesTheMap()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterAs(client, "npc1", "Walker");
+                RanQuestState.TalkPage page = null;
+                Action<RanQuestState.TalkPage> onPage = p => page = p;
+                RanQuestState.PageReceived += onPage;
+                try
+                {
+                    RanQuestState.SendNpcTalkOpen(2);
+                    client.Until(() => page != null, "the merchant's page");
+                    Assert.Contains(page.Answers, a => a.Text == "Trade");
+
+                    RanQuestState.SendNpcTalkSelect(page, page.Answers.First(a => a.Text == "Trade"));
+                    client.Until(() => ClientHarness.Shown(Hud + "RanNpcShopWindow"), "the shop");
+                    WorldNet.Instance.SendBuyFromNpc(2, 0, 5, 0, 2);
+                    client.Until(() => BagItem(5, 0).Count == 2 && GameSession.Money == 980, "the bought potions");
+                    WorldNet.Instance.SendBuyFromNpc(2, 0, 1, 1, 1);
+                    client.Frames(20);
+                    Assert.Equal(0, BagItem(1, 1).Count);
+
+                    page = null;
+                    RanQuestState.SendNpcTalkOpen(2);
+                    client.Until(() => page != null, "the merchant's page again");
+                    RanQuestState.SendNpcTalkSelect(page, page.Answers.First(a => a.Text == "Bus"));
+                    client.Until(() => RanTransportClient.LastBus != null, "the bus routes");
+                    Assert.Contains(RanTransportClient.LastBus.Villages, v => v.MapId == 2);
+                    RanTransportClient.BusReq(2, 200);
+                    client.Until(() => GameSession.MapId == 2, "the ride to map 2");
+                }
+                finally
+                {
+                    RanQuestState.PageReceived -= onPage;
+                }
+            }
+        }
+
+        [Fact]
+        public void MallSellsForGameMoneyRefusesUnpaidPointsAndRefundsAndTheDailyLoginPays()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterAs(client, "mall1", "Shopper");
+                var results = new List<(bool Ok, string Reason)>();
+                Action<bool, int, int, string> onBuy = (ok, a, b, reason) => results.Add((ok, reason));
+                RanItemMallClient.RefundAnswer refund = null;
+                Action<RanItemMallClient.RefundAnswer> onRefund = r => refund = r;
+                RanItemMallClient.BuyResult += onBuy;
+                RanItemMallClient.RefundAnswered += onRefund;
+                try
+                {
+                    RanItemMallWindow.ToggleFromMenu();
+                    client.Until(() => RanItemMallClient.CatalogLoaded && RanItemMallClient.Catalog.Count > 0, "the catalogue");
+                    var wrapper = RanItemMallClient.Catalog.First(p => p.Items[0].Mid == 11);
+                    var points = RanItemMallClient.Catalog.First(p => !p.IsGameMoney);
+
+                    RanItemMallClient.SendBuy(wrapper.Id, 1, 0, RanItemMallClient.NewRequestId());
+                    client.Until(() => results.Count == 1 && BagItem(11, 0).Count == 1, "the bought wrapper");
+                    Assert.True(results[0].Ok);
+                    Assert.Equal(1000 - wrapper.PricePoints, GameSession.Money);
+
+                    // No points were ever paid for, so a points product is refused.
+                    RanItemMallClient.SendBuy(points.Id, 1, 0, RanItemMallClient.NewRequestId());
+                    client.Until(() => results.Count == 2, "the refusal");
+                    Assert.False(results[1].Ok);
+                    Assert.Equal(Tr.T("พอยต์ไม่พอ"), results[1].Reason);
+
+                    long key = BagItem(11, 0).Guid;
+                    RanItemMallClient.SendRefundAsk(RanItemMallClient.RefundFromBag, key);
+                    client.Until(() => refund != null, "the refund offer");
+                    Assert.True(refund.Ok);
+                    RanItemMallClient.SendRefundConfirm(RanItemMallClient.RefundFromBag, key, refund.Currency, refund.Points);
+                    client.Until(() => GameSession.Money == 1000 && BagItem(11, 0).Count == 0, "the refund");
+
+                    int claimed = -1;
+                    Action<int, byte> onClaim = (day, code) => claimed = code;
+                    RanDailyLoginClient.ClaimResult += onClaim;
+                    RanDailyLoginClient.RequestState();
+                    client.Until(() => RanDailyLoginClient.HasInfo && RanDailyLoginClient.Days == 1, "the daily login state");
+                    RanDailyLoginClient.Claim(1);
+                    client.Until(() => claimed == 0 && BagItem(5, 0).Count == 5, "the day 1 reward");
+                    RanDailyLoginClient.ClaimResult -= onClaim;
+                }
+                finally
+                {
+                    RanItemMallClient.BuyResult -= onBuy;
+                    RanItemMallClient.RefundAnswered -= onRefund;
+                }
+            }
+        }
+
+        [Fact]
+        public void TappingAnotherPlayerInspectsItAndAReportReachesTheServerOnce()
+        {
+            using (var client = new ClientHarness())
+            {
+                Character other = Seed(client.Server, "other1", "Suspect", (1, 0, 1));
+                EnterAs(client, "eye1", "Watcher");
+                using (RawPlayer.Enter(client.Server, other))
+                {
+                    client.Until(() => RemotePlayerManager.Instance?.GetPlayer(other.ChaNum) != null, "the other player in sight");
+                    WorldNet.Instance.SendReferChar(other.ChaNum);
+                    client.Until(() => GameObject.Find(Hud + "RanReferCharWindow") != null, "the inspect view");
+
+                    RanPlayerReportClient.Send(RanPlayerReportClient.KindPlayer, 2, 0, "Suspect", "botting", null);
+                    client.Until(() => client.Server.PlayerReports.Count == 1, "the report on the server");
+                    Assert.Equal(("Watcher", "Suspect"), (client.Server.PlayerReports[0].Reporter, client.Server.PlayerReports[0].Target));
+                    // The same player again within ten minutes is refused.
+                    RanPlayerReportClient.Send(RanPlayerReportClient.KindPlayer, 2, 0, "Suspect", "again", null);
+                    client.Frames(30);
+                    Assert.Single(client.Server.PlayerReports);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheBookComesOnEntryTheBuffBoxPutsItsBuffOnAndTheTaxiCardRidesToAStation()
+        {
+            using (var client = new ClientHarness())
+            {
+                bool book = false;
+                Action onBook = () => book = true;
+                RanAttendanceClient.Changed += onBook;
+                EnterAs(client, "taxi1", "Rider", (12, 3, 1), (12, 2, 1));
+                // The attendance book comes with the entry, its online minute counted from the entry.
+                client.Until(() => book, "the attendance book");
+                RanAttendanceClient.Changed -= onBook;
+                Assert.Equal((RanAttendanceClient.TypeConnection, 0, 1), (RanAttendanceClient.Tasks[0].Type, RanAttendanceClient.Tasks[0].Value, RanAttendanceClient.Tasks[0].ValueBase));
+
+                void UseFromBag(int cell)
+                {
+                    const string cells = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell";
+                    if (!ClientHarness.Shown(cells + cell)) client.Click(Hud + "RanHudMobile/Button_bag");
+                    client.Until(() => ClientHarness.Shown(cells + cell), "the bag");
+                    client.Click(cells + cell);
+                    client.Until(() => ClientHarness.Shown(Hud + "RanItemInfoWindow/Frame/Body/Actions/Use"), "the item's info");
+                    client.Click(Hud + "RanItemInfoWindow/Frame/Body/Actions/Use");
+                }
+
+                UseFromBag(1);
+                const string buffBox = Hud + "RanBuffBoxWindow/Frame/Body/BuffBoxPick0";
+                client.Until(() => ClientHarness.Shown(buffBox), "the buff box's choices");
+                client.Click(buffBox);
+                client.Until(() => RanBuffClient.Facts.Any(f => f != null && f.MainId == 14 && f.SubId == 3 && f.Running), "the box's buff");
+                Assert.Equal(0, BagItem(12, 2).Count);
+
+                UseFromBag(0);
+                const string taxi = Hud + "RanTaxiWindow/Frame/Body/";
+                client.Until(() => ClientHarness.Shown(taxi + "Left/Row0"), "the taxi's maps");
+                client.Click(taxi + "Left/Row" + RanTransportClient.LastTaxi.Maps.FindIndex(m => m.MapId == 2));
+                client.Frames(2);
+                client.Click(taxi + "Right/Row0");
+                client.Frames(2);
+                client.Click(taxi + "Footer/Go");
+                client.Until(() => GameSession.MapId == 2, "the taxi ride to map 2");
+                Assert.Equal(1000 - 50, GameSession.Money);
+            }
+        }
+
+        // ---- the rules the jobs rest on
+
+        [Fact]
+        public void ItemTableFindsRowsByIdAndNoneForAMissingId()
+        {
+            RanItemTable.Item potion = RanItemTable.Get(5, 0);
+            Assert.True(potion.IsDrug && potion.RestoresHp);
+            Assert.True(RanItemTable.Get(11, 0).IsWrapper);
+            Assert.True(RanItemTable.IsTravelPassId(12, 0));
+            Assert.Null(RanItemTable.Get(999, 999));
+        }
+
+        [Fact]
+        public void TheInAppPurchaseCheckAlwaysAnswersUnpaid()
+        {
+            using (var client = new ClientHarness(true))
+            using (var http = new HttpClient())
+            {
+                string port = Environment.GetEnvironmentVariable("RAN_WEB_HOST").Split(':')[1];
+                var body = new StringContent("{\"account\":\"a\",\"jws\":\"x.y.z\"}");
+                string reply = http.PostAsync("http://127.0.0.1:" + port + "/api/iap/apple/verify", body).Result.Content.ReadAsStringAsync().Result;
+                Assert.Contains("\"ok\":false", reply);
+                Assert.Contains("\"finish\":false", reply);
+            }
+        }
+
+        /// <summary>A second player that speaks the protocol as the client does, to be seen and inspected.</summary>
+        sealed class RawPlayer : IDisposable
+        {
+            readonly TcpClient tcp;
+            readonly NetworkStream stream;
+
+            RawPlayer(Server server)
+            {
+                tcp = new TcpClient("127.0.0.1", server.Options.Port);
+                stream = tcp.GetStream();
+                new Thread(() => { var b = new byte[4096]; try { while (stream.Read(b, 0, b.Length) > 0) { } } catch (Exception) { } }) { IsBackground = true }.Start();
+            }
+
+            public static RawPlayer Enter(Server server, Character c)
+            {
+                var p = new RawPlayer(server);
+                p.Send(Msg.ClientVersionCs, new PacketWriter().Str(server.Options.MinVersion));
+                p.Send(Msg.Login2, new PacketWriter().Str(c.Owner.Name).Str("pass1234"));
+                p.Send(Msg.ReqGameSvr, new PacketWriter().I32(0));
+                p.Send(Msg.LobbyCharJoinCa, new PacketWriter().I32(c.ChaNum));
+                return p;
+            }
+
+            void Send(uint type, PacketWriter w)
+            {
+                stream.Write(Framing.Frame(type, w.ToArray()));
+                Thread.Sleep(100);
+            }
+
+            public void Dispose() => tcp.Close();
+        }
+    }
+}
