@@ -553,8 +553,8 @@ namespace RanClient.Tests
                 client.Until(() => RanUnityClient.World.RanPostClient.UnreadCount == 1, "the new-mail count");
 
                 RanUnityClient.World.RanPostClient.SendBoxOpen(0, 0);
+                // the opened box asks for the list itself; a second ask would rebuild Inbox under the row read below
                 client.Until(() => RanUnityClient.World.RanPostClient.BoxOpened, "the post box");
-                RanUnityClient.World.RanPostClient.SendListReq();
                 client.Until(() => RanUnityClient.World.RanPostClient.Inbox.Count == 1, "the mail in the inbox");
                 var row = RanUnityClient.World.RanPostClient.Inbox[0];
                 Assert.Equal(("Bravo", "gift", true, 5, 1), (row.SenderName, row.Title, row.HasItem, row.Item.MainId, row.Item.SubId));
@@ -605,8 +605,7 @@ namespace RanClient.Tests
             {
                 WorldTests.EnterWorld(client);
                 using GroupPlayer b = Second(client, "Bravo");
-                // An earlier test's voice login may still wait out its token (VoiceBridge is static), hence the long wait.
-                client.Until(() => RanUnityClient.World.RanVoiceClient.BridgeState == "ready", "the voice login", 90f);
+                client.Until(() => RanUnityClient.World.RanVoiceClient.BridgeState == "ready", "the voice login", 20f);
                 Assert.False(RanUnityClient.World.RanVoiceClient.HasRoom);
                 RanUnityClient.World.RanVoiceClient.OpenMicTo("p");
                 Assert.False(RanUnityClient.World.RanVoiceClient.MicOpen);        // no party, no room to talk to

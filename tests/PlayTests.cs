@@ -25,13 +25,13 @@ namespace RanClient.Tests
         private readonly List<(uint type, byte[] body)> seen = new List<(uint, byte[])>();
         public readonly int ChaNum;
 
-        /// <summary>Makes an account and a character in the server's store and takes it into the world on channel 1 of world 1.</summary>
+        /// <summary>Makes an account and a character in the server's store and takes it into the world on channel 1 of world 1, on the start map, near the first school's spawn.</summary>
         public RawPlayer(GameServer.Server server, string name, int level = 10)
         {
             lock (server.Gate)
             {
                 GameServer.Account account = server.Store.AddAccount(name + "acc", "secret1");
-                var c = new GameServer.Character { ChaNum = server.Store.NewChaNum(), Name = name, Level = level, Owner = account, Hp = 100, MaxHp = 100 };
+                var c = new GameServer.Character { ChaNum = server.Store.NewChaNum(), Name = name, Level = level, Owner = account, Hp = 100, MaxHp = 100, MapId = 1, X = -40f, Z = 10f };
                 account.Characters.Add(c);
                 ChaNum = c.ChaNum;
             }
@@ -305,9 +305,9 @@ namespace RanClient.Tests
             RanSkillCooldowns.Clear();
             RanSkillCooldowns.Begin(strike, 1);
             Assert.False(RanSkillCooldowns.IsReady(0, 0));
-            Assert.InRange(RanSkillCooldowns.Remaining(0, 0), 2.9f, 3f);
+            Assert.InRange(RanSkillCooldowns.Remaining(0, 0), 2.9f, 3.001f);    // (end - now) on a float clock past 0 may round up
             RanSkillCooldowns.Resync(0, 0, 1f);
-            Assert.InRange(RanSkillCooldowns.Remaining(0, 0), 0.9f, 1f);
+            Assert.InRange(RanSkillCooldowns.Remaining(0, 0), 0.9f, 1.001f);
             Assert.Equal(3f, RanSkillCooldowns.SweepLengthOf(strike, 1));
             RanSkillCooldowns.Resync(0, 0, 0f);
             Assert.True(RanSkillCooldowns.IsReady(0, 0));
@@ -413,9 +413,9 @@ namespace RanClient.Tests
             return null;
         }
 
-        static GameServer.Character InWorld(ClientHarness client)
+        static GameServer.Character InWorld(ClientHarness client, int chaNum = 0)
         {
-            lock (client.Server.Gate) return client.Server.Sessions.First(s => s.InWorld != null).InWorld;
+            lock (client.Server.Gate) return client.Server.Sessions.First(s => s.InWorld != null && (chaNum == 0 || s.InWorld.ChaNum == chaNum)).InWorld;
         }
 
         [Fact]
@@ -468,6 +468,7 @@ namespace RanClient.Tests
                 client.Frames(1);
                 UnityEngine.StandIn.Engine.PressKey(UnityEngine.KeyCode.Alpha1);
                 client.Until(() => HudSays(RanGameText.Get("SKILL_DELAYTIME")), "the cooldown refusal");
+                RanSkillCooldowns.Clear();   // the cooldowns are the process's; the next test starts without
             }
         }
 
@@ -477,9 +478,10 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client);
-                // No NPC stands on the stand-in's map: the guide's talk is opened by the client's talk code,
-                // and its answer taken in the talk window.
-                RanQuestState.SendNpcTalkOpen(1);
+                // A tap on the guide standing by the school gates opens its talk; its answer is taken in the talk window.
+                string guide = $"World/Mobs/Mob_{GameServer.Server.GuideGaeaId}_crow{GameServer.Server.GuideCrowId}/Body";
+                client.Until(() => ClientHarness.Shown(guide), "the guide in sight");
+                client.Click(guide);
                 client.Until(() => HudSays("Quest: First Steps"), "the guide's talk");
                 UnityEngine.GameObject answer = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(UnityEngine.FindObjectsSortMode.None)
                     .First(t => t.text.Contains("Quest: First Steps")).gameObject;
@@ -497,7 +499,8 @@ namespace RanClient.Tests
                 client.Click(body + "Go");
                 client.Until(() => RanQuestNavigator.ActiveQuestId == 1, "the way to the guide");
 
-                if (!ClientHarness.Shown(body + "Left")) client.Click(Hud + "Button_quest");
+                // Go closed the window; opened again, the quest is given up.
+                client.Click(Hud + "Button_quest");
                 client.Until(() => ClientHarness.Shown(body + "List/Content/Row"), "the quest window again");
                 client.Click(body + "List/Content/Row");
                 client.Click(body + "Left");
@@ -506,6 +509,105 @@ namespace RanClient.Tests
                 client.Until(() => RanQuestState.FindProc(1) == null, "the quest given up");
                 client.Frames(5);
                 Assert.DoesNotContain("First Steps", UnityEngine.StandIn.Engine.Tree(Canvas + "QuestTracker"));
+            }
+        }
+
+        [Fact]
+        public void BotHuntsWithSavedSettingsAndSellsThePotionsItsRulesLetGo()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                // The auto-sale pass from the item mall (the mall's own window is job 23's).
+                RanItemMallClient.SendBuy(7, 1, 0, RanItemMallClient.NewRequestId());
+                client.Until(() => RanAutoSellPass.Active, "the auto-sale pass in the bag");
+
+                const string bot = Canvas + "RanBotWindow/Frame/Body/";
+                const string rules = Canvas + "RanAutoSellWindow/Frame/";
+                const string rows = bot + "View ยา สกิล และพฤติกรรม/Content/";
+                OpenFromMenu(client, "ออโต้");
+                client.Click(rows + "Check ขายของออโต้ (VIP)");
+                client.Until(() => ClientHarness.Shown(rows + "Opens กฎการขาย"), "the sale rules row");
+                client.Click(rows + "Opens กฎการขาย");
+                client.Until(() => ClientHarness.Shown(rules + "Body/View /Content/Check ยา"), "the sale rules");
+                client.Click(rules + "Body/View /Content/Check ยา");
+                client.Click(rules + "Close");
+                Assert.True(RanBotSettings.AutoSell && RanBotSettings.AutoSellPotions);
+                Assert.Contains("ran.bot.", System.IO.File.ReadAllText(System.IO.Path.Combine(client.Folder, "prefs.txt")));
+
+                // The bot hunts on its own and picks up what drops.
+                client.Click(bot + "Button START");
+                client.Until(() => GameSession.Bag.Where(i => i.MainId == 5 && i.SubId == 0).Sum(i => i.Count) > 10, "a potion the bot picked up", 15f);
+                long money = GameSession.Money;
+
+                client.Click(rows + "Opens กฎการขาย");
+                client.Until(() => ClientHarness.Shown(rules + "Body/Button ขายตอนนี้"), "the sale rules again");
+                client.Click(rules + "Body/Button ขายตอนนี้");
+                client.Until(() => ClientHarness.Shown(Canvas + "RanAutoSellConfirmWindow/Frame/Body/Button ขาย"), "the sale's confirmation");
+                client.Click(Canvas + "RanAutoSellConfirmWindow/Frame/Body/Button ขาย");
+                client.Until(() => !GameSession.Bag.Any(i => i.MainId == 5) && GameSession.Money > money, "the potions sold");
+                Assert.True(RanAutoSellPass.Active);
+                client.Until(() => HudSays("ขายอัตโนมัติ: ขาย 2 ชิ้น"), "the sale's line");
+
+                // Stopped again: the bot's switch is the process's, as in the client.
+                OpenFromMenu(client, "ออโต้");
+                client.Until(() => ClientHarness.Shown(bot + "Button START"), "the bot window again");
+                client.Click(bot + "Button START");
+                Assert.False(RanBotSettings.Running);
+            }
+        }
+
+        [Fact]
+        public void ADuelAskedByAnotherPlayerIsTakenInItsWindowFoughtAndWon()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                using (var bravo = new RawPlayer(client.Server, "Bravo"))
+                {
+                    bravo.Send(GameServer.Msg.ConfrontReq, Confront(1, GameSession.ChaNum));
+                    const string invite = Canvas + "RanDuelInviteWindow/Frame/Body/";
+                    client.Until(() => ClientHarness.Shown(invite + "Yes"), "the duel invite");
+                    Assert.Contains("Bravo", TextAt(invite + "Text"));
+                    client.Click(invite + "Yes");
+                    bravo.Wait(GameServer.Msg.ConfrontStart);
+                    client.Until(() => ClientHarness.Shown(Canvas + "DuelBanner"), "the duel's banner");
+                    client.Until(() => RanPvpClient.DuelFighting, "the fight", 10f);
+
+                    // Bravo's body is tapped and beaten; the blow that would fell him ends the duel.
+                    lock (client.Server.Gate) InWorld(client, bravo.ChaNum).Hp = 1;
+                    client.Click("World/RemotePlayer_" + bravo.ChaNum + "_Bravo/Hit");
+                    client.Until(() => RanPvpClient.RemoteHpOf(bravo.ChaNum) != null, "a hit on Bravo");
+                    client.Until(() => InWorld(client, GameSession.ChaNum).DuelWins == 1, "the won duel");
+                    Assert.Equal(RanPvpClient.EndLoss, BitConverter.ToInt32(bravo.Wait(GameServer.Msg.ConfrontEnd), 0));
+                    client.Until(() => RanPvpClient.DuelPartner == 0 && TextAt(Canvas + "DuelBanner/Big") == "WIN", "the duel's result on the banner");
+                }
+            }
+        }
+
+        [Fact]
+        public void RankingWindowListsTheBoardAndTheTitleWindowWearsATitleTheServerGrants()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                using (var alpha = new RawPlayer(client.Server, "Alpha", level: 30))
+                {
+                    OpenFromMenu(client, "อันดับ");
+                    const string body = Canvas + "RanRankingWindow/Frame/Body/";
+                    client.Until(() => ClientHarness.Shown(body + "List/Content/R1"), "the level board from the ranking service");
+                    string Cell(int row, int column) => UnityEngine.GameObject.Find(body + "List/Content/R" + row).transform.GetChild(column).GetComponent<UnityEngine.UI.Text>().text;
+                    Assert.Equal(("Alpha", "30"), (Cell(0, 1), Cell(0, 2)));
+                    Assert.Equal(("Hero", "1"), (Cell(1, 1), Cell(1, 2)));
+
+                    client.Click(body + "MyTitles");
+                    const string titles = Canvas + "RanRankTitleWindow/Frame/Body/Titles/Content/";
+                    client.Until(() => ClientHarness.Shown(titles + "Title0/Wear"), "the titles the server grants");
+                    Assert.Contains("อันดับ 2", TextAt(titles + "Title0/Info"));
+                    client.Click(titles + "Title0/Wear");
+                    client.Until(() => ClientHarness.Shown(titles + "Title0/Worn"), "the title worn");
+                    Assert.NotEqual(string.Empty, InWorld(client, GameSession.ChaNum).WornTitle);
+                }
             }
         }
 

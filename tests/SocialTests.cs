@@ -322,7 +322,9 @@ namespace RanClient.Tests
                 EnterWorld(client, alice);
                 Func<IReadOnlyList<RanUnityClient.Network.GameSession.OwnedItem>> bag = () => RanUnityClient.Network.GameSession.Bag;
 
-                RanUnityClient.World.RanQuestState.SendNpcTalkOpen(2);   // as the talk button over the merchant sends it
+                string merchant = $"World/Mobs/Mob_{Server.MerchantGaeaId}_crow{Server.MerchantCrowId}/Body";
+                client.Until(() => ClientHarness.Shown(merchant), "the merchant in sight");
+                client.Click(merchant);   // a tap on the merchant by the school gates
                 client.Until(() => ClientHarness.Shown("RanNpcTalkWindow"), "the merchant's talk");
                 client.Click("Answer1");
                 client.Until(() => ClientHarness.Shown("RanStorageWindow") && RanUnityClient.World.RanStorageClient.InfoReceived, "the storage window");

@@ -114,7 +114,10 @@ namespace RanClient.Tests
                 RanQuestState.PageReceived += onPage;
                 try
                 {
-                    RanQuestState.SendNpcTalkOpen(2);
+                    // A tap on the merchant standing by the school gates opens its talk.
+                    string merchant = $"World/Mobs/Mob_{Server.MerchantGaeaId}_crow{Server.MerchantCrowId}/Body";
+                    client.Until(() => ClientHarness.Shown(merchant), "the merchant in sight");
+                    client.Click(merchant);
                     client.Until(() => page != null, "the merchant's page");
                     Assert.Contains(page.Answers, a => a.Text == "Trade");
 
@@ -127,7 +130,8 @@ namespace RanClient.Tests
                     Assert.Equal(0, BagItem(1, 1).Count);
 
                     page = null;
-                    RanQuestState.SendNpcTalkOpen(2);
+                    client.Click(Hud + "RanNpcShopWindow/Frame/Close");
+                    client.Click(merchant);
                     client.Until(() => page != null, "the merchant's page again");
                     RanQuestState.SendNpcTalkSelect(page, page.Answers.First(a => a.Text == "Bus"));
                     client.Until(() => RanTransportClient.LastBus != null, "the bus routes");

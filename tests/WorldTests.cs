@@ -213,7 +213,7 @@ namespace RanClient.Tests
             {
                 EnterWorld(client);
                 lock (client.Server.Gate) ServerSide(client).Hp = 1;
-                client.Click(MobPath(1) + "/Body");
+                Engine.PressKey(KeyCode.F);                   // the attack key: the nearest mob is taken as the target
                 client.Until(() => GameSession.IsDown, "the fall");
                 const string window = "World/WorldCanvas/RanRebirthWindow/Frame/Body/";
                 client.Until(() => ClientHarness.Shown(window + "Checkpoint"), "the revive window");
@@ -239,10 +239,15 @@ namespace RanClient.Tests
 
                 client.Click(Options + "TabRail/การควบคุมBtn");
                 client.Frames(2);
-                client.Click(Options + "ContentArea/ControlPanel/Viewport/Body/แบบโมเดิร์นBtn");
-                client.Frames(2);
-                Assert.Equal(1, PlayerPrefs.GetInt("Ran_ControlMode", 0));
-                Assert.Contains("Ran_ControlMode", System.IO.File.ReadAllText(System.IO.Path.Combine(client.Folder, "prefs.txt")));
+                try
+                {
+                    client.Click(Options + "ContentArea/ControlPanel/Viewport/Body/แบบโมเดิร์นBtn");
+                    client.Frames(2);
+                    Assert.False(RanControlMode.IsClassic);
+                    Assert.Equal(1, PlayerPrefs.GetInt("Ran_ControlMode", 0));
+                    Assert.Contains("Ran_ControlMode", System.IO.File.ReadAllText(System.IO.Path.Combine(client.Folder, "prefs.txt")));
+                }
+                finally { RanControlMode.Current = RanControlMode.Mode.Classic; }   // the mode is kept in memory for the process
             }
         }
         // ------------------------------------------------------------------ job 33: the look of characters

@@ -581,6 +581,7 @@ namespace GameServer
             }
             s.Send(Msg.GmMobGen, w);
             SendCrowNames(s);
+            SendNpcsAround(s, c);
         }
     }
 }

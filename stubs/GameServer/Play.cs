@@ -198,7 +198,7 @@ namespace GameServer
 
         /// <summary>
         /// NPC_QUEST_MARKERS for the NPCs the character talks to: 2 over one that finishes a
-        /// running quest, 1 over one with a quest to take. Crow ids 1 and 2 stand for the guide and the merchant.
+        /// running quest, 1 over one with a quest to take, keyed by the NPC's crow (Npc.cs).
         /// </summary>
         private void SendMarkers(Session s, Character c)
         {
@@ -210,7 +210,7 @@ namespace GameServer
                 else if (p == null && CanStart(c, q) && !marks.ContainsKey(1)) marks[1] = 1;
             }
             var w = new PacketWriter().U16((ushort)marks.Count);
-            foreach (var m in marks) w.I32(m.Key).U8(m.Value);
+            foreach (var m in marks) w.I32(NpcCrowOf(m.Key)).U8(m.Value);
             s.Send(Msg.NpcQuestMarkers, w);
         }
 
@@ -258,7 +258,7 @@ namespace GameServer
 
             string ntk = npc == 1 ? "npc_guide.ntk" : "npc_merchant.ntk";
             string line = npc == 1 ? "Welcome, student. How can I help you?" : "Fine goods for sale. Take a look.";
-            var w = new PacketWriter().I32(gaeaId).I32(npc).Str(ntk).I32(1).I32(0).Str(line).U8((byte)answers.Count);
+            var w = new PacketWriter().I32(gaeaId).I32(NpcCrowOf(npc)).Str(ntk).I32(1).I32(0).Str(line).U8((byte)answers.Count);
             foreach (var a in answers) w.I32(a.nid).U8(a.action).I32(a.sub).I32(a.glob).Str(a.text);
             s.Send(Msg.NpcTalkPage, w);
         }

@@ -1,4 +1,4 @@
-// Stand-in for the game server (not the real server): duels and PK mode, capture-the-flag rounds, war results, the ranking boards (HTTP) and rank titles.
+// Stand-in for the game server (not the real server): duels and PK mode, capture-the-flag rounds, war results, the ranking boards (HTTP), rank titles, the bot's auto-sale and the client's view notices.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,6 +38,22 @@ namespace GameServer
         public const uint RankTitleWear = 9858;
         public const uint WarResultReq = 9882;
         public const uint WarResult = 9883;
+        public const uint PvpDamage = 9557;
+        public const uint AutoSellBotState = 9632;
+        public const uint AutoSellRemote = 9633;
+        public const uint AutoSellFb = 9634;
+        public const uint ClientScreenReach = 9737;
+        public const uint ClientBadWordHide = 9738;
+        public const uint ClubWarState = 9940;
+        public const uint ClubWarStateReq = 9941;
+    }
+
+    public sealed partial class Session
+    {
+        /// <summary>How far (world units) the client's screen reaches; 60000: everything.</summary>
+        public int ScreenReach = 60000;
+        /// <summary>The client asked for offensive chat to be hidden.</summary>
+        public bool HideBadWords;
     }
 
     public sealed partial class Character
@@ -46,6 +62,10 @@ namespace GameServer
         public int DuelWins, DuelLosses;
         /// <summary>The rank title worn by key; empty: the best one (automatic).</summary>
         public string WornTitle = string.Empty;
+        /// <summary>The bot runs (AUTO_SELL_BOT_STATE); the last auto-sale and the gold all of them brought.</summary>
+        public bool BotRunning;
+        public DateTime AutoSoldAt;
+        public long AutoSellGold;
     }
 
     public sealed partial class Server
@@ -738,6 +758,144 @@ namespace GameServer
             SendMyTitles(s, c);
             byte[] roster = WriteTitleRoster().ToArray();
             foreach (Session x in Sessions.Where(x => x.InWorld != null)) x.Send(Msg.RankTitleFull, roster);
+        }
+
+        // ------------------------------------------------------------------ duel hits
+
+        private readonly Random playRandom = new Random();
+
+        /// <summary>
+        /// A plain attack on a player (ATTACK with crow 0) lands only on the partner of a running duel
+        /// on the same map: PVP_DAMAGE (int attacker, target, damage, hp, max hp, byte crit, byte type 0,
+        /// int skill 0, byte flags 1 = physical) to the map and the target's new vitals. The blow that
+        /// would take the last HP leaves 1 and ends the duel: the attacker wins.
+        /// </summary>
+        private void HitPlayer(Session s, int target)
+        {
+            Character c = s.InWorld;
+            Session t = SessionOf(target);
+            Duel duel = DuelOf(s);
+            if (t == null || duel == null || !duel.Fighting || (duel.A != t && duel.B != t) || t.InWorld.MapId != c.MapId) return;
+            Character tc = t.InWorld;
+            bool critical = playRandom.Next(10) == 0;
+            int damage = 4 + c.Pow * 2 + c.Str + c.Level * 2 + playRandom.Next(5);
+            if (critical) damage *= 2;
+            bool last = tc.Hp - damage <= 0;
+            tc.Hp = Math.Max(1, tc.Hp - damage);
+            SendToMap(s, Msg.PvpDamage, new PacketWriter().I32(c.ChaNum).I32(tc.ChaNum).I32(damage).I32(tc.Hp).I32(tc.MaxHp)
+                .Bool(critical).U8(0).I32(0).U8(1), true);
+            SendVitals(t);
+            if (last) EndDuel(duel, t, DuelWin, DuelLoss);
+        }
+
+        // ------------------------------------------------------------------ the bot's auto-sale
+
+        // AUTO_SELL_FB answers, as RanAutoSell numbers them.
+        private const int SellOk = 0, SellNoPass = 1, SellTooSoon = 2, SellNoBot = 3, SellNotInBag = 5, SellNotSellable = 6, SellWorthless = 7;
+        private const double SellGapSeconds = 3;
+
+        /// <summary>AUTO_SELL_BOT_STATE: byte running.</summary>
+        [Packet(Msg.AutoSellBotState)]
+        private void OnAutoSellBotState(Session s, PacketReader r)
+        {
+            bool running = r.U8() != 0;
+            if (s.InWorld == null || !r.Ok) return;
+            s.InWorld.BotRunning = running;
+        }
+
+        /// <summary>
+        /// AUTO_SELL_REMOTE: int n, then per row long guid, int count. Needs an auto-sale pass card
+        /// (900/0..2) with time left in the bag, the bot running and 3 s since the last sale. Each row
+        /// in the bag with a sell price is sold at it; the pass cards are not. The answer is
+        /// AUTO_SELL_FB: int result, int rows sold, long gold of this sale, int n refused + guids,
+        /// int n sold + (long guid, int count, long gold); a sale where nothing sold answers the first
+        /// refusal's reason. Then the new bag and money.
+        /// </summary>
+        [Packet(Msg.AutoSellRemote)]
+        private void OnAutoSellRemote(Session s, PacketReader r)
+        {
+            Character c = s.InWorld;
+            int n = r.I32();
+            if (c == null || !r.Ok || n <= 0 || n > 300) return;
+            var rows = new List<(long guid, int count)>();
+            for (int i = 0; i < n && r.Ok; i++) rows.Add((r.I64(), r.I32()));
+            if (!r.Ok) return;
+            DateTime now = DateTime.UtcNow;
+            int fb = !c.Items.Any(i => i.Slot < 0 && i.Mid == 900 && i.Sid <= 2 && SecondsLeft(i) > 0) ? SellNoPass
+                : !c.BotRunning ? SellNoBot
+                : (now - c.AutoSoldAt).TotalSeconds < SellGapSeconds ? SellTooSoon
+                : SellOk;
+            var refused = new List<long>();
+            var sold = new List<(long guid, int count, long gold)>();
+            int firstRefusal = SellOk;
+            if (fb == SellOk)
+            {
+                foreach ((long guid, int count) in rows)
+                {
+                    Item item = BagItem(c, guid);
+                    ItemDef def = item != null ? DefOf(item.Mid, item.Sid) : null;
+                    int why = item == null ? SellNotInBag : item.Mid == 900 || item.Wrapped ? SellNotSellable
+                        : def == null || def.SellPrice <= 0 ? SellWorthless : SellOk;
+                    if (why != SellOk)
+                    {
+                        refused.Add(guid);
+                        if (firstRefusal == SellOk) firstRefusal = why;
+                        continue;
+                    }
+                    int take = Math.Max(1, Math.Min(count, item.Count));
+                    item.Count -= take;
+                    if (item.Count <= 0) c.Items.Remove(item);
+                    sold.Add((guid, take, def.SellPrice * take));
+                }
+                if (sold.Count == 0) fb = firstRefusal;
+            }
+            long gain = sold.Sum(x => x.gold);
+            if (sold.Count > 0)
+            {
+                c.AutoSoldAt = now;
+                c.Money += gain;
+                c.AutoSellGold += gain;
+                Store.Save();
+            }
+            var w = new PacketWriter().I32(fb).I32(sold.Count).I64(gain).I32(refused.Count);
+            foreach (long guid in refused) w.I64(guid);
+            w.I32(sold.Count);
+            foreach (var x in sold) w.I64(x.guid).I32(x.count).I64(x.gold);
+            s.Send(Msg.AutoSellFb, w);
+            if (sold.Count == 0) return;
+            SendItems(s);
+            SendMoney(s, gain);
+            Log(s, $"{c.Name} auto-sold {sold.Count} row(s) for {gain}");
+        }
+
+        // ------------------------------------------------------------------ what the client tells of its view
+
+        /// <summary>CLIENT_SCREEN_REACH: ushort reach (60000: everything). Kept; no answer.</summary>
+        [Packet(Msg.ClientScreenReach)]
+        private void OnClientScreenReach(Session s, PacketReader r)
+        {
+            int reach = r.U16();
+            if (r.Ok) s.ScreenReach = reach;
+        }
+
+        /// <summary>CLIENT_BADWORD_HIDE: byte hide. Kept; no answer.</summary>
+        [Packet(Msg.ClientBadWordHide)]
+        private void OnClientBadWordHide(Session s, PacketReader r)
+        {
+            bool hide = r.U8() != 0;
+            if (r.Ok) s.HideBadWords = hide;
+        }
+
+        /// <summary>
+        /// CLUBWAR_STATE_REQ -> CLUBWAR_STATE: byte host, byte any battle, byte room count (then the
+        /// rooms, see RanClubWarClient.OnState). The stand-in's maps hold no club war room, so no war
+        /// is hosted and the list is empty.
+        /// </summary>
+        [Packet(Msg.ClubWarStateReq)]
+        private void OnClubWarStateReq(Session s, PacketReader r)
+        {
+            if (s.InWorld == null) return;
+            s.Send(Msg.ClubWarState, new PacketWriter().U8(0).U8(0).U8(0));
         }
     }
 }

@@ -473,6 +473,7 @@ namespace GameServer
             new MallProduct { Id = 4, Category = 1, Mid = 12, Sid = 2, Count = 1, Name = "กล่องบัพ", Currency = CurrencyGameMoney, Price = 200, Refundable = true },
             new MallProduct { Id = 5, Category = 3, Mid = 14, Sid = 0, Count = 5, Name = "แร่เหล็ก x5", Currency = CurrencyGameMoney, Price = 50 },
             new MallProduct { Id = 6, Category = 2, Mid = 2000, Sid = 380, Count = 1, Name = "กล่องแฟชั่นอาวุธ", Currency = CurrencyPoints, Price = 100, Refundable = true },
+            new MallProduct { Id = 7, Category = 1, Mid = 900, Sid = 0, Count = 1, Name = "บัตรบอทขายออโต้ (7 วัน)", Currency = CurrencyGameMoney, Price = 300 },
         };
 
         /// <summary>CATALOG_REQ -> CATALOG_STATE: the categories and products (see RanItemMallClient.OnCatalog).</summary>

@@ -251,15 +251,16 @@ namespace GameServer
         /// <summary>
         /// ATTACK: int targetId, int anim, int crow (2 = a mob) -> PLAYER_ATTACK_BRD to the others
         /// on the map (int chaNum, int targetId, int counter, byte anim, float speed), then the
-        /// mob's damage; a mob still standing strikes back.
+        /// mob's damage; a mob still standing strikes back. On a player (crow 0), Play2's HitPlayer.
         /// </summary>
         [Packet(Msg.Attack)]
         private void OnAttack(Session s, PacketReader r)
         {
             Character c = s.InWorld;
             int target = r.I32(), anim = r.I32(), crow = r.I32();
-            if (c == null || !r.Ok || c.Down || crow != 2) return;
+            if (c == null || !r.Ok || c.Down || (crow != 2 && crow != 0)) return;
             SendToMap(s, Msg.PlayerAttackBrd, new PacketWriter().I32(c.ChaNum).I32(target).I32(0).U8((byte)anim).F32(1f), false);
+            if (crow == 0) { HitPlayer(s, target); return; }
             Mob mob = MobFor(s, target);
             if (mob == null || mob.Dead) return;
             bool critical = worldRandom.Next(10) == 0;

@@ -23,8 +23,10 @@ namespace UnityEngine
 
         internal static void ResetState()
         {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
-            frameCount = 0;
+            deltaTime = unscaledDeltaTime = 0f;
+            // The clocks and the frame count go on counting: the game's static stamps ("polled this
+            // frame", "the UI took the press at", next report at) outlive a reset (as they would not
+            // outlive a restart), and a clock from 0 again would put them in the future.
             timeScale = 1f;
             maximumDeltaTime = 1f / 3f;
         }

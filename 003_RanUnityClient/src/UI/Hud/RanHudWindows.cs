@@ -861,6 +861,7 @@ namespace RanUnityClient.UI.Hud
             // A tap on another player's body opens the player menu (trade, stall, whisper, ...).
             windows.tapNet = WorldNet.Instance;
             if (windows.tapNet != null) windows.tapNet.PlayerTapped += windows.OnPlayerTapped;
+            if (windows.tapNet != null) windows.tapNet.NpcTapped += RanQuestState.SendNpcTalkOpen;
             windows.questTracker = RanQuestTracker.Attach(windows.canvas, id => windows.Quest.ShowQuest(id));
             RanPartyClient.InviteReceived += windows.OnPartyInvite;
             RanPartyClient.JoinAskReceived += windows.OnPartyJoinAsk;
@@ -992,6 +993,7 @@ namespace RanUnityClient.UI.Hud
             RanQuestState.PageReceived -= OnTalkPage;
             RanQuestState.ActionReceived -= OnTalkAction;
             if (tapNet != null) tapNet.PlayerTapped -= OnPlayerTapped;
+            if (tapNet != null) tapNet.NpcTapped -= RanQuestState.SendNpcTalkOpen;
 
             // The HUD button unhooking below needs the HUD reference, so it stops here when the
             // HUD is already gone.
