@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -9,6 +10,7 @@ using System.Text.Json;
 using System.Threading;
 using RanUnityClient.Network;
 using RanUnityClient.World;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace RanClient.Tests
@@ -260,6 +262,58 @@ namespace RanClient.Tests
             finally { server.Stop(); }
         }
 
+        /// <summary>The next board of a last survivor round in its fight stage with this many deaths (int at 32) for its reader.</summary>
+        static byte[] LsFightBoard(RawPlayer p, int deaths = 0)
+        {
+            while (true)
+            {
+                byte[] board = p.Wait(GameServer.Msg.LsBoard);
+                if (board[0] == 2 && BitConverter.ToInt32(board, 32) == deaths) return board;
+            }
+        }
+
+        [Fact]
+        public void LastSurvivorRoundStartsFromTheSignUpsCountsKillsAndTheLastStandingWins()
+        {
+            var server = new GameServer.Server(new GameServer.Options
+            {
+                Port = FreePort(), HttpPort = FreePort(), DataPath = null, LsSignupSeconds = 600, LsCap = 2, LsCountdownSeconds = 0,
+            });
+            server.Start();
+            try
+            {
+                using (var a = new RawPlayer(server, "Alpha", level: 50))
+                using (var b = new RawPlayer(server, "Bravo", level: 50))
+                {
+                    a.Send(GameServer.Msg.LsRegisterReq, new byte[] { 1 });
+                    Assert.Equal(1, a.Wait(GameServer.Msg.LsRegisterFb)[0]);
+                    b.Send(GameServer.Msg.LsRegisterReq, new byte[] { 1 });
+                    Assert.Equal(1, b.Wait(GameServer.Msg.LsRegisterFb)[0]);
+
+                    // Two sign-ups fill it: a final of two, fought inside a zone round them.
+                    byte[] board = LsFightBoard(a);
+                    Assert.Equal((1, 1, 2), (BitConverter.ToInt32(board, 5), (int)board[9], BitConverter.ToInt32(board, 12)));
+                    Assert.Equal(1, a.Wait(GameServer.Msg.LsZone)[0]);
+
+                    // Alpha fells Bravo: 3 points to one, -1 to the other, who rises and stays in.
+                    lock (server.Gate) server.Sessions.First(x => x.InWorld != null && x.InWorld.ChaNum == b.ChaNum).InWorld.Hp = 1;
+                    a.Send(GameServer.Msg.Attack, Ints(b.ChaNum, 0, 0));
+                    board = LsFightBoard(b, deaths: 1);
+                    Assert.Equal((2, -1), (BitConverter.ToInt32(board, 20), BitConverter.ToInt32(board, 24)));      // rank 2, -1
+                    board = LsFightBoard(a);
+                    while (BitConverter.ToInt32(board, 28) == 0) board = LsFightBoard(a);
+                    Assert.Equal((1, 3), (BitConverter.ToInt32(board, 20), BitConverter.ToInt32(board, 24)));       // rank 1, a kill's 3
+
+                    // Bravo leaves: out in second place, and Alpha, the last one standing, wins the final.
+                    b.Send(GameServer.Msg.LsLeaveReq, null);
+                    byte[] lost = b.Wait(GameServer.Msg.LsResult), won = a.Wait(GameServer.Msg.LsResult);
+                    Assert.Equal((2, 2), ((int)lost[0], BitConverter.ToInt32(lost, 1)));
+                    Assert.Equal((3, 1, 3, 2), ((int)won[0], BitConverter.ToInt32(won, 1), BitConverter.ToInt32(won, 5), BitConverter.ToInt32(won, 9)));
+                }
+            }
+            finally { server.Stop(); }
+        }
+
         // ------------------------------------------------------------------ job 25: rank titles
 
         [Fact]
@@ -369,17 +423,29 @@ namespace RanClient.Tests
         [Fact]
         public void QuestStateFollowsTheServersStartProgressAndGiveUp()
         {
-            // QUEST_SYNC with nothing, then QUEST_PROG of quest 1 (int id, int step, byte bits, int kills, byte 0).
-            RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_SYNC, new byte[] { 0, 0, 0, 0 });
-            Assert.Empty(RanQuestState.Proc);
-            byte[] prog = Ints(1, 0).Concat(new byte[] { 0 }).Concat(Ints(0)).Concat(new byte[] { 0 }).ToArray();
-            RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_PROG, prog);
-            Assert.NotNull(RanQuestState.FindProc(1));
-            RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_PROG_DEL, Ints(1));
-            Assert.Null(RanQuestState.FindProc(1));
-            RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_END, Ints(1).Concat(new byte[] { 0 }).Concat(Ints(1)).ToArray());
-            Assert.NotNull(RanQuestState.FindEnd(1));
-            Assert.False(RanQuestState.FindEnd(1).Complete);
+            // The tracked quests are saved to PlayerPrefs: keep them in a file of this test's own.
+            string prefs = Path.Combine(Path.GetTempPath(), "ran-quest-" + Guid.NewGuid().ToString("N") + ".txt");
+            Environment.SetEnvironmentVariable("RAN_PLAYERPREFS", prefs);
+            Engine.Reset();
+            try
+            {
+                // QUEST_SYNC with nothing, then QUEST_PROG of quest 1 (int id, int step, byte bits, int kills, byte 0).
+                RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_SYNC, new byte[] { 0, 0, 0, 0 });
+                Assert.Empty(RanQuestState.Proc);
+                byte[] prog = Ints(1, 0).Concat(new byte[] { 0 }).Concat(Ints(0)).Concat(new byte[] { 0 }).ToArray();
+                RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_PROG, prog);
+                Assert.NotNull(RanQuestState.FindProc(1));
+                RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_PROG_DEL, Ints(1));
+                Assert.Null(RanQuestState.FindProc(1));
+                RanQuestState.Handle((uint)NetMsgType.NET_MSG_QUEST_END, Ints(1).Concat(new byte[] { 0 }).Concat(Ints(1)).ToArray());
+                Assert.NotNull(RanQuestState.FindEnd(1));
+                Assert.False(RanQuestState.FindEnd(1).Complete);
+            }
+            finally
+            {
+                Engine.Reset();
+                File.Delete(prefs);
+            }
         }
 
         // ------------------------------------------------------------------ the jobs from the client's start
@@ -473,7 +539,7 @@ namespace RanClient.Tests
         }
 
         [Fact]
-        public void QuestWindowAndTrackerShowATakenQuestThatNavigatesAndIsGivenUp()
+        public void QuestWindowAndTrackerShowATakenQuestThatNavigatesToTheGuideAndIsHandedIn()
         {
             using (var client = new ClientHarness())
             {
@@ -498,15 +564,15 @@ namespace RanClient.Tests
 
                 client.Click(body + "Go");
                 client.Until(() => RanQuestNavigator.ActiveQuestId == 1, "the way to the guide");
+                // The walk ends by the guide (npc_locations): the talk button shows and the talk step is done.
+                client.Until(() => ClientHarness.Shown(Hud + "NpcTalkPrompt") && HudSays("Hand in: First Steps"), "the guide reached");
 
-                // Go closed the window; opened again, the quest is given up.
+                // Go closed the window; opened again, the quest is handed in.
                 client.Click(Hud + "Button_quest");
                 client.Until(() => ClientHarness.Shown(body + "List/Content/Row"), "the quest window again");
                 client.Click(body + "List/Content/Row");
                 client.Click(body + "Left");
-                client.Until(() => ClientHarness.Shown(body + "ConfirmCatcher/Confirm/Yes"), "the give-up question");
-                client.Click(body + "ConfirmCatcher/Confirm/Yes");
-                client.Until(() => RanQuestState.FindProc(1) == null, "the quest given up");
+                client.Until(() => RanQuestState.FindProc(1) == null, "the quest handed in");
                 client.Frames(5);
                 Assert.DoesNotContain("First Steps", UnityEngine.StandIn.Engine.Tree(Canvas + "QuestTracker"));
             }
@@ -520,6 +586,7 @@ namespace RanClient.Tests
                 WorldTests.EnterWorld(client);
                 // The auto-sale pass from the item mall (the mall's own window is job 23's).
                 RanItemMallClient.SendBuy(7, 1, 0, RanItemMallClient.NewRequestId());
+                WindowTests.TakeMallPost(client);
                 client.Until(() => RanAutoSellPass.Active, "the auto-sale pass in the bag");
 
                 const string bot = Canvas + "RanBotWindow/Frame/Body/";
@@ -581,6 +648,43 @@ namespace RanClient.Tests
                     client.Until(() => InWorld(client, GameSession.ChaNum).DuelWins == 1, "the won duel");
                     Assert.Equal(RanPvpClient.EndLoss, BitConverter.ToInt32(bravo.Wait(GameServer.Msg.ConfrontEnd), 0));
                     client.Until(() => RanPvpClient.DuelPartner == 0 && TextAt(Canvas + "DuelBanner/Big") == "WIN", "the duel's result on the banner");
+                }
+            }
+        }
+
+        [Fact]
+        public void AClubBattleTakenInItsWindowShowsTheScoreboardWithTheKillsAndItsEnd()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                using (var bravo = new RawPlayer(client.Server, "Bravo"))
+                {
+                    RanClubClient.CreateClub(0, "Wolves");
+                    client.Until(() => RanClubClient.InClub, "the own club");
+                    bravo.Send(GameServer.Msg.ClubNew, Ints(0).Concat(RawPlayer.Str("Bears")).ToArray());
+                    int bears = BitConverter.ToInt32(bravo.Wait(GameServer.Msg.ClubInfo), 0);
+                    client.Until(() => RanClubClient.TagOf(bravo.ChaNum).Item1 == bears, "Bravo's club tag");
+
+                    // Bravo's club declares; the battle is taken in its window.
+                    bravo.Send(GameServer.Msg.ClubBattleReq, Ints(RanClubClient.ClubId, 30));
+                    const string ask = Canvas + "RanClubBattleAskWindow/Frame/Body/Yes";
+                    client.Until(() => ClientHarness.Shown(ask), "the battle's challenge");
+                    client.Click(ask);
+                    bravo.Wait(GameServer.Msg.ClubBattleBegin);
+                    client.Until(() => HudSays("ยังไม่มีการสังหาร"), "the empty scoreboard");
+
+                    // A tap on Bravo's body strikes him down: the kill is on the board.
+                    lock (client.Server.Gate) InWorld(client, bravo.ChaNum).Hp = 1;
+                    client.Click("World/RemotePlayer_" + bravo.ChaNum + "_Bravo/Hit");
+                    client.Until(() => HudSays("1. Hero   1"), "the kill on the scoreboard");
+                    Assert.Equal(1, RanClubBattleClient.Wars[0].MyKills);
+                    Assert.True(InWorld(client, bravo.ChaNum).Down);
+
+                    // Bravo's club gives up: the win is told and the board goes.
+                    bravo.Send(GameServer.Msg.ClubBattleSubmitReq, Ints(RanClubClient.ClubId));
+                    client.Until(() => HudSays("ชนะศึกสโมสรกับ Bears"), "the battle's end");
+                    client.Until(() => !HudSays("1. Hero   1"), "the scoreboard gone");
                 }
             }
         }

@@ -66,6 +66,19 @@ namespace RanClient.Tests
             return c;
         }
 
+        /// <summary>Takes the one item the mall posted into the bag, and leaves the post box empty and closed.</summary>
+        internal static void TakeMallPost(ClientHarness client)
+        {
+            RanPostClient.SendBoxOpen(0, 0);
+            client.Until(() => RanPostClient.BoxOpened && RanPostClient.Inbox.Count == 1, "the mall's post");
+            long id = RanPostClient.Inbox[0].PostId;
+            RanPostClient.SendTake(id, false, true);
+            client.Until(() => RanPostClient.Inbox[0].ItemTaken, "the posted item taken");
+            RanPostClient.SendDelete(id);
+            client.Until(() => RanPostClient.Inbox.Count == 0, "the emptied post box");
+            RanPostClient.SendBoxClose();
+        }
+
         static GameSession.OwnedItem BagItem(int mid, int sid) => GameSession.Bag.FirstOrDefault(i => i.MainId == mid && i.SubId == sid);
 
         static string TextAt(string path) => GameObject.Find(path).GetComponent<Text>().text;
@@ -119,12 +132,15 @@ namespace RanClient.Tests
                     client.Until(() => ClientHarness.Shown(merchant), "the merchant in sight");
                     client.Click(merchant);
                     client.Until(() => page != null, "the merchant's page");
-                    Assert.Contains(page.Answers, a => a.Text == "Trade");
+                    // The page's words come from the client's talk table (npctalk_text), not the server's.
+                    Assert.Equal("ของดีมีขาย เชิญเลือกชมได้เลย", page.Sentence);
 
-                    RanQuestState.SendNpcTalkSelect(page, page.Answers.First(a => a.Text == "Trade"));
-                    client.Until(() => ClientHarness.Shown(Hud + "RanNpcShopWindow"), "the shop");
+                    RanQuestState.SendNpcTalkSelect(page, page.Answers.First(a => a.Text == "ซื้อขาย"));
+                    client.Until(() => ClientHarness.Shown(Hud + "RanNpcShopWindow/Frame/Body/View สินค้า/Content/Skill ดาบไม้"), "the shop");
+                    Assert.Contains("\"พ่อค้า\"", UnityEngine.StandIn.Engine.Tree(Hud + "RanNpcShopWindow/Frame/TitleDragHandle"));
                     WorldNet.Instance.SendBuyFromNpc(2, 0, 5, 0, 2);
                     client.Until(() => BagItem(5, 0).Count == 2 && GameSession.Money == 980, "the bought potions");
+                    Assert.Contains("เงิน 980", UnityEngine.StandIn.Engine.Tree(Hud + "RanNpcShopWindow/Frame/Body/Money"));
                     WorldNet.Instance.SendBuyFromNpc(2, 0, 1, 1, 1);
                     client.Frames(20);
                     Assert.Equal(0, BagItem(1, 1).Count);
@@ -133,7 +149,7 @@ namespace RanClient.Tests
                     client.Click(Hud + "RanNpcShopWindow/Frame/Close");
                     client.Click(merchant);
                     client.Until(() => page != null, "the merchant's page again");
-                    RanQuestState.SendNpcTalkSelect(page, page.Answers.First(a => a.Text == "Bus"));
+                    RanQuestState.SendNpcTalkSelect(page, page.Answers.First(a => a.Text == "รถบัส"));
                     client.Until(() => RanTransportClient.LastBus != null, "the bus routes");
                     Assert.Contains(RanTransportClient.LastBus.Villages, v => v.MapId == 2);
                     RanTransportClient.BusReq(2, 200);
@@ -165,10 +181,14 @@ namespace RanClient.Tests
                     var wrapper = RanItemMallClient.Catalog.First(p => p.Items[0].Mid == 11);
                     var points = RanItemMallClient.Catalog.First(p => !p.IsGameMoney);
 
+                    // The bought wrapper waits in the post box, as the mall's receipt says, until taken.
                     RanItemMallClient.SendBuy(wrapper.Id, 1, 0, RanItemMallClient.NewRequestId());
-                    client.Until(() => results.Count == 1 && BagItem(11, 0).Count == 1, "the bought wrapper");
+                    client.Until(() => results.Count == 1 && RanPostClient.UnreadCount == 1, "the bought wrapper's mail");
                     Assert.True(results[0].Ok);
                     Assert.Equal(1000 - wrapper.PricePoints, GameSession.Money);
+                    Assert.Equal(0, BagItem(11, 0).Count);
+                    TakeMallPost(client);
+                    Assert.Equal(1, BagItem(11, 0).Count);
 
                     // No points were ever paid for, so a points product is refused.
                     RanItemMallClient.SendBuy(points.Id, 1, 0, RanItemMallClient.NewRequestId());

@@ -1001,6 +1001,7 @@ namespace GameServer
             }
             var war = new ClubWar { A = other.Id, B = mine.Id, EndsAt = Unix + minutes * 60L };
             clubWars.Add(war);
+            EnsurePlayTicker();
             ToClub(other, Msg.ClubBattleBegin, new PacketWriter().I32(mine.Id).Str(mine.Name).I64(war.EndsAt).I32(0).I32(0));
             ToClub(mine, Msg.ClubBattleBegin, new PacketWriter().I32(other.Id).Str(other.Name).I64(war.EndsAt).I32(0).I32(0));
         }

@@ -30,6 +30,9 @@ namespace GameServer
         /// <summary>The crow of a talk NPC, by Play.cs's number (1 guide, 2 merchant).</summary>
         private static int NpcCrowOf(int npc) => npc == NpcGuide ? GuideCrowId : MerchantCrowId;
 
+        /// <summary>The name CROW_NAMES gives a talk NPC, by Play.cs's number (1 guide, 2 merchant).</summary>
+        private static string NpcNameOf(int npc) => npc == NpcGuide ? "ครูแนะแนว" : "พ่อค้า";
+
         /// <summary>
         /// On the start map, GM_MOB_GEN with the guide to the left of the row of school gates and
         /// the merchant to the right of it, then their CROW_NAMES.
@@ -55,7 +58,7 @@ namespace GameServer
             s.Send(Msg.GmMobGen, w);
 
             var names = new PacketWriter().I32(2);
-            foreach (var (crowId, name) in new[] { (GuideCrowId, "ครูแนะแนว"), (MerchantCrowId, "พ่อค้า") })
+            foreach (var (crowId, name) in new[] { (GuideCrowId, NpcNameOf(NpcGuide)), (MerchantCrowId, NpcNameOf(2)) })
             {
                 byte[] bytes = Encoding.UTF8.GetBytes(name);
                 names.I32(crowId).U8(CrowKindNpc).U16((ushort)bytes.Length).Bytes(bytes);

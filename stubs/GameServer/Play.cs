@@ -470,7 +470,8 @@ namespace GameServer
         // ------------------------------------------------------------------ last survivor
 
         /// <summary>Held on channel 1 for level 50 and up; sign-up runs in the 30 minutes before each even hour.</summary>
-        private const int LsHostChannel = 1, LsMinLevel = 50;
+        private const int LsHostChannel = 1;
+        private int LsMinLevel => Options.LsMinLevel;
 
         private static (byte phase, int secsToNext) LsNow(DateTime now)
         {
@@ -491,10 +492,11 @@ namespace GameServer
         private void SendLsState(Session s)
         {
             Character c = s.InWorld;
-            var st = LsNow(DateTime.Now);
+            var st = LsPhaseNow();
             if (st.phase != 1) c.LsRegistered = false;
-            s.Send(Msg.LsState, new PacketWriter().U8(1).U8(st.phase).I32(LsHostChannel).I32(LsMinLevel).I32(st.secsToNext)
-                .I32(LsRegisteredCount()).I32(0).U8(0).I32(0).U8(c.LsRegistered ? (byte)1 : (byte)0));
+            var w = new PacketWriter().U8(1).U8(st.phase).I32(LsHostChannel).I32(LsMinLevel).I32(st.secsToNext).I32(LsRegisteredCount());
+            WriteLsRound(w, c);
+            s.Send(Msg.LsState, w);
         }
 
         [Packet(Msg.LsStateReq)]
@@ -505,7 +507,8 @@ namespace GameServer
 
         /// <summary>
         /// LS_REGISTER_REQ: byte 1 sign up / 0 withdraw -> LS_REGISTER_FB (byte ok, byte code: 0
-        /// done, 1 not open, 2 level, 3 wrong channel), then the new LS_STATE.
+        /// done, 1 not open, 2 level, 3 wrong channel, 4 full), then the new LS_STATE. Play3's
+        /// tick starts the event from the sign-ups.
         /// </summary>
         [Packet(Msg.LsRegisterReq)]
         private void OnLsRegister(Session s, PacketReader r)
@@ -516,10 +519,12 @@ namespace GameServer
             byte code = 0;
             if (join)
             {
-                if (LsNow(DateTime.Now).phase != 1) code = 1;
+                if (LsPhaseNow().phase != 1) code = 1;
                 else if (c.Level < LsMinLevel) code = 2;
                 else if (s.Channel == null || s.Channel.ChannelNo != LsHostChannel) code = 3;
+                else if (!c.LsRegistered && LsRegisteredCount() >= Math.Max(2, Options.LsCap)) code = 4;
                 if (code == 0) c.LsRegistered = true;
+                EnsurePlayTicker();
             }
             else c.LsRegistered = false;
             s.Send(Msg.LsRegisterFb, new PacketWriter().Bool(join && code == 0).U8(code));
@@ -532,6 +537,7 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null) return;
             c.LsRegistered = false;
+            LsLeave(s);
             SendLsState(s);
         }
     }

@@ -87,7 +87,7 @@ namespace GameServer
                 }
                 lock (Gate)
                 {
-                    try { TickDuels(DateTime.UtcNow); TickCtf(DateTime.UtcNow); }
+                    try { TickDuels(DateTime.UtcNow); TickCtf(DateTime.UtcNow); TickLs(DateTime.UtcNow); TickClubWars(); }
                     catch (Exception e) { Log(null, "play tick failed: " + e); }
                 }
             }, null, 250, 250);
@@ -110,8 +110,8 @@ namespace GameServer
         private const int PkReasonOk = 0, PkReasonChannel = 4;
 
         /// <summary>
-        /// PK_MODE_REQ: byte on, byte filter -> PK_MODE_FB (byte on, int reason). Only a PK channel
-        /// lets it on; off is always taken.
+        /// PK_MODE_REQ: byte on, byte filter -> PK_MODE_FB (byte on, int reason). Only a PK map (not
+        /// a peace one) on a PK channel lets it on (Play3's PkRefusal); off is always taken.
         /// </summary>
         [Packet(Msg.PkModeReq)]
         private void OnPkModeReq(Session s, PacketReader r)
@@ -119,9 +119,10 @@ namespace GameServer
             Character c = s.InWorld;
             bool on = r.U8() != 0;
             if (c == null || !r.Ok) return;
-            int reason = on && (s.Channel == null || !s.Channel.Pk) ? PkReasonChannel : PkReasonOk;
+            int reason = on ? PkRefusal(s, c) : PkReasonOk;
             if (reason == PkReasonOk) c.PkOn = on;
             s.Send(Msg.PkModeFb, new PacketWriter().Bool(c.PkOn).I32(reason));
+            Log(s, $"{c.Name} PK mode {(c.PkOn ? "on" : "off")} (reason {reason})");
         }
 
         // ------------------------------------------------------------------ duels
@@ -773,6 +774,7 @@ namespace GameServer
         private void HitPlayer(Session s, int target)
         {
             Character c = s.InWorld;
+            if (PvpHit(s, target)) return;
             Session t = SessionOf(target);
             Duel duel = DuelOf(s);
             if (t == null || duel == null || !duel.Fighting || (duel.A != t && duel.B != t) || t.InWorld.MapId != c.MapId) return;

@@ -10,7 +10,8 @@ namespace GameServer
         /// Options: --port N (game protocol, default 6001), --http N (web calls, default 6080),
         /// --min-version V (the client version servers.ini asks for, default 1.0),
         /// --data PATH (file the accounts and characters are kept in across restarts, default
-        /// prefs/gameserver.json under the current folder; "none" keeps them in memory only).
+        /// prefs/gameserver.json under the current folder; "none" keeps them in memory only),
+        /// --ls signup,cap,level,countdown,fight,result (the last survivor's timing, see Options).
         /// Runs until standard input closes or reads "quit", or the process is stopped.
         /// </summary>
         public static int Main(string[] args)
@@ -24,9 +25,16 @@ namespace GameServer
                 else if (a == "--http" && int.TryParse(next, out int http)) { options.HttpPort = http; i++; }
                 else if (a == "--min-version" && next != null) { options.MinVersion = next; i++; }
                 else if (a == "--data" && next != null) { options.DataPath = next == "none" ? null : next; i++; }
+                else if (a == "--ls" && next != null && next.Split(',').Length == 6)
+                {
+                    // --ls signup,cap,level,countdown,fight,result (seconds and counts, see Options).
+                    int[] v = Array.ConvertAll(next.Split(','), int.Parse);
+                    (options.LsSignupSeconds, options.LsCap, options.LsMinLevel, options.LsCountdownSeconds, options.LsFightSeconds, options.LsResultSeconds) = (v[0], v[1], v[2], v[3], v[4], v[5]);
+                    i++;
+                }
                 else
                 {
-                    Console.Error.WriteLine("usage: GameServer [--port N] [--http N] [--min-version V] [--data PATH|none]");
+                    Console.Error.WriteLine("usage: GameServer [--port N] [--http N] [--min-version V] [--data PATH|none] [--ls signup,cap,level,countdown,fight,result]");
                     return 2;
                 }
             }
@@ -64,5 +72,16 @@ namespace GameServer
         public int HttpPort = 6080;
         public string MinVersion = "1.0";
         public string DataPath = "prefs/gameserver.json";
+        /// <summary>
+        /// Last survivor: seconds the sign-up stays open from the start and again after each event
+        /// (0: the clock's schedule, the half hour before each even hour), the sign-ups that start
+        /// it at once, the level it asks, and the seconds of a round's countdown, fight and result.
+        /// </summary>
+        public int LsSignupSeconds = 0;
+        public int LsCap = 50;
+        public int LsMinLevel = 50;
+        public int LsCountdownSeconds = 10;
+        public int LsFightSeconds = 300;
+        public int LsResultSeconds = 5;
     }
 }

@@ -145,7 +145,7 @@ namespace GameServer
             r.I32();
             if (s.InWorld == null || !r.Ok) return;
             List<ItemDef> stock = ShopStock();
-            byte[] name = System.Text.Encoding.UTF8.GetBytes("NPC " + gaea);
+            byte[] name = System.Text.Encoding.UTF8.GetBytes(NpcNameOf(TalkNpcOf(gaea)));
             var w = new PacketWriter().I32(gaea).I32(name.Length).Bytes(name).I32(stock.Count);
             foreach (ItemDef d in stock)
                 w.I32(d.Mid).I32(d.Sid).I32(0).I64(d.SellPrice * BuyMultiple).U8(0).I32(1).U8(0);

@@ -180,16 +180,6 @@ namespace GameServer
             return Math.Max(0, item.BornTime + rule.TimeLimitSec - UnixNow);
         }
 
-        /// <summary>A new bag row, with the mall's origin and its birth time; null when the bag is full.</summary>
-        private Item NewBagItem(Character c, int mid, int sid, int count, int genType)
-        {
-            int cell = FreeCell(c);
-            if (cell < 0) return null;
-            var item = new Item { Cell = cell, Mid = mid, Sid = sid, Count = count, Guid = Store.NewGuid(), GenType = genType, BornTime = UnixNow };
-            c.Items.Add(item);
-            return item;
-        }
-
         private static Item OwnedItem(Character c, int mid, int sid, long guid) =>
             guid != 0 ? BagItem(c, guid) : c.Items.FirstOrDefault(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid);
 
@@ -459,7 +449,7 @@ namespace GameServer
         }
 
         private const byte CurrencyPoints = 1, CurrencyGameMoney = 4;
-        private const int MallOk = 0, MallNoProduct = 2, MallNoPoints = 6, MallNoMoney = 7, MallBagFull = 91;
+        private const int MallOk = 0, MallNoProduct = 2, MallNoPoints = 6, MallNoMoney = 7;
         private const int RefundHours = 168;
 
         private static readonly (int Id, string Name)[] MallCategories = { (1, "ไอเทมใช้งาน"), (2, "แฟชั่น"), (3, "วัตถุดิบ") };
@@ -517,7 +507,7 @@ namespace GameServer
 
         /// <summary>
         /// BUY_REQ: int product, int count, byte wallet, uint request id, byte 1 -> the price is taken
-        /// from the game money or the points and the items put in the bag (bought in the mall), then
+        /// from the game money or the points and the items posted to the buyer (bought in the mall; POST_NOTIFY), then
         /// BUY_FB: int code, str, byte currency, long balance (for a game-money buy without the money:
         /// code 7 and the price needed). A request id seen before is not charged twice.
         /// </summary>
@@ -535,29 +525,25 @@ namespace GameServer
             long cost = p.Price * count;
             if (p.Currency == CurrencyGameMoney && c.Money < cost) { MallBuyFb(s, MallNoMoney, p.Currency, cost); return; }
             if (p.Currency != CurrencyGameMoney && s.Account.MallPoints < cost) { MallBuyFb(s, MallNoPoints, p.Currency, s.Account.MallPoints); return; }
-            var bought = new List<Item>();
+            // Each piece goes to the post box (the client's receipt says so), taken from there into the bag.
             for (int i = 0; i < count; i++)
             {
-                Item item = NewBagItem(c, p.Mid, p.Sid, p.Count, 2);
-                if (item == null)
-                {
-                    foreach (Item b in bought) c.Items.Remove(b);
-                    MallBuyFb(s, MallBagFull, p.Currency, 0);
-                    return;
-                }
-                bought.Add(item);
+                var item = new Item { Mid = p.Mid, Sid = p.Sid, Count = p.Count, Guid = Store.NewGuid(), GenType = 2, BornTime = UnixNow };
+                c.Posts.Add(new Post { Id = nextPostId++, State = PostUnread, SenderName = MallSender, SendUnix = UnixNow, Title = p.Name, Content = string.Empty, Item = item });
+                c.MallGrants.Add(new MallGrant { Guid = item.Guid, ProductId = p.Id, Currency = p.Currency, Price = p.Price, Count = p.Count, BoughtAt = UnixNow });
             }
-            foreach (Item b in bought)
-                c.MallGrants.Add(new MallGrant { Guid = b.Guid, ProductId = p.Id, Currency = p.Currency, Price = p.Price, Count = p.Count, BoughtAt = UnixNow });
             if (p.Currency == CurrencyGameMoney) c.Money -= cost;
             else s.Account.MallPoints -= cost;
             c.MallBuysToday++;
             Store.Save();
-            SendItems(s);
             if (p.Currency == CurrencyGameMoney) SendMoney(s, -cost);
+            s.Send(Msg.PostNotify, new PacketWriter().I32(c.Posts.Count(x => x.State == PostUnread)));
             MallBuyFb(s, MallOk, p.Currency, p.Currency == CurrencyGameMoney ? c.Money : s.Account.MallPoints);
             Log(s, $"{c.Name} bought mall product {p.Id} x{count}");
         }
+
+        /// <summary>The sender's name on the mall's posts.</summary>
+        private const string MallSender = "ร้านไอเทม";
 
         private readonly HashSet<(int ChaNum, uint Id)> mallRequests = new HashSet<(int, uint)>();
 

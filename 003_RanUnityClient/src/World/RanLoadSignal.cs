@@ -21,6 +21,8 @@ namespace RanUnityClient.World
             if (!loading) return;
             loading = false;
             Debug.Log($"[World] map {mapId} loaded in {Time.realtimeSinceStartup - startedAt:F1} s.");
+            // The map is known now: the HUD's PK button follows its zone.
+            RanUnityClient.UI.Hud.RanHudMobile.Instance?.RefreshPkButtonForMap();
         }
     }
 }

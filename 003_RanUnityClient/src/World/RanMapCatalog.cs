@@ -7,7 +7,7 @@ namespace RanUnityClient.World
     /// <summary>
     /// The maps the client knows, from <c>Resources/Data/maps.json</c>: each map's file name, the
     /// asset name its terrain, pieces and nav mesh are stored under, its display names, whether it
-    /// is a peace zone, the item types its rules forbid, and its minimap frame.
+    /// is a peace zone or a PK zone, the item types its rules forbid, and its minimap frame.
     /// <see cref="RanMapNames"/> and <see cref="RanMapAxis"/> read the same rows.
     /// </summary>
     public static class RanMapCatalog
@@ -21,6 +21,7 @@ namespace RanUnityClient.World
             public string title;
             public string english;
             public bool peace;
+            public bool pk;
             public int[] blockDrugTypes;
             public float minX;
             public float minZ;
@@ -57,6 +58,9 @@ namespace RanUnityClient.World
 
         /// <summary>No fighting on this map.</summary>
         public static bool IsPeaceZone(int mapId) => Find(mapId)?.peace ?? false;
+
+        /// <summary>Players may fight here in PK mode.</summary>
+        public static bool IsPkZone(int mapId) => Find(mapId)?.pk ?? false;
 
         /// <summary>Whether the map's rules forbid drugs of this item type.</summary>
         public static bool IsBlockDrugItem(int mapId, int itemTypeId)

@@ -151,7 +151,7 @@ namespace RanUnityClient.World
 
         public static bool IsPkZone(int mapId)
         {
-            return PkZoneMaps.Contains(mapId);
+            return PkZoneMaps.Contains(mapId) || RanMapCatalog.IsPkZone(mapId);
         }
 
         /// <summary>

@@ -203,7 +203,8 @@ namespace RanUnityClient.World
 
             Vector3 flat = goal - player.position;
             flat.y = 0f;
-            if (flat.magnitude <= stop + ArriveSlack)
+            // The walk itself ends at the body's arrival radius when that is the wider one.
+            if (flat.magnitude <= Mathf.Max(stop, mover.ArrivalRadius) + ArriveSlack)
             {
                 // Arrived: a talk step opens the NPC's dialogue when the NPC is in sight.
                 if (step.NeedsTalk && !prog.StepProg.Talk && WorldNet.Instance != null)

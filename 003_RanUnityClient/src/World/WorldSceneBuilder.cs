@@ -1118,6 +1118,7 @@ namespace RanUnityClient.World
                 RanConsumables.Attach(hudVariant);
                 RanCardSlots.Attach(hudVariant);
                 canvasGo.AddComponent<RanChatManager>();
+                canvasGo.AddComponent<RanNpcPrompt>();
                 RanEscMenu.Attach(canvasGo.transform);
 
                 var bar = RanSkillBar.Attach(hudVariant);

@@ -95,6 +95,16 @@ namespace RanUnityClient.UI.Hud
 
         private void OnDestroy() => Unlisten();
 
+        // A buy or a sale changes the money after the stock came: the label follows it while open.
+        private void OnEnable() => GameSession.MoneyChanged += ShowMoney;
+
+        private void OnDisable() => GameSession.MoneyChanged -= ShowMoney;
+
+        private void ShowMoney()
+        {
+            if (money != null) money.text = Tr.F("เงิน {0:N0}", GameSession.Money);
+        }
+
         private void OnStock(int npcMid, string name, List<WorldNet.NpcShopItem> items)
         {
             stock.Clear();
