@@ -110,9 +110,58 @@ namespace RanClient.Tests
                 client.Until(() => GameSession.Worn.Any(w => w.MainId == 1 && w.Slot == 5), "the sword worn");
                 Assert.Equal(0, BagItem(1, 0).Count);
 
-                // Wrapping spends a wrapper and marks the shirt wrapped.
-                WorldNet.Instance.SendWrapItem(BagItem(2, 0).Guid, BagItem(11, 0).Guid);
+                // Using a wrapper opens the pick of what to wrap; wrapping spends a wrapper and marks the shirt wrapped.
+                client.Click(cells + "cell2");
+                client.Until(() => ClientHarness.Shown(info + "Actions/Use"), "the wrapper's info");
+                client.Click(info + "Actions/Use");
+                const string wrap = Hud + "RanWrapWindow/Frame/Body/List/Content/Row0";
+                client.Until(() => ClientHarness.Shown(wrap), "the wrap pick");
+                client.Click(wrap);
+                client.Until(() => ClientHarness.Shown("RanConfirmDialog/Panel/Buttons/ConfirmButton"), "the wrap's confirm");
+                client.Click("RanConfirmDialog/Panel/Buttons/ConfirmButton");
                 client.Until(() => BagItem(2, 0).IsWrapped && BagItem(11, 0).Count == 1, "the wrapped shirt");
+
+                // Using the wrapped shirt unwraps it, once confirmed.
+                client.Click(cells + "cell3");
+                client.Until(() => ClientHarness.Shown(info + "Actions/Use"), "the wrapped shirt's info");
+                client.Click(info + "Actions/Use");
+                client.Until(() => ClientHarness.Shown("RanConfirmDialog/Panel/Buttons/ConfirmButton"), "the unwrap's confirm");
+                client.Click("RanConfirmDialog/Panel/Buttons/ConfirmButton");
+                client.Until(() => !BagItem(2, 0).IsWrapped, "the unwrapped shirt");
+            }
+        }
+
+        [Fact]
+        public void TheCostumeBoxGivesThePickedLineWhichIsWornAsACostumeAndTakenOff()
+        {
+            using (var client = new ClientHarness())
+            {
+                Character c = EnterAs(client, "dress1", "Dresser", (2000, 380, 1));
+                client.Click(Hud + "RanHudMobile/Button_bag");
+                const string cells = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/";
+                const string info = Hud + "RanItemInfoWindow/Frame/Body/";
+                client.Until(() => ClientHarness.Shown(cells + "cell0"), "the bag");
+
+                // Using the costume weapon box asks for the weapon line; the server gives the bow's costume.
+                client.Click(cells + "cell0");
+                client.Until(() => ClientHarness.Shown(info + "Actions/Use"), "the box's info");
+                client.Click(info + "Actions/Use");
+                const string bow = Hud + "RanFashionLineWindow/Frame/Body/Buttons/Type3";
+                client.Until(() => ClientHarness.Shown(bow), "the weapon line pick");
+                client.Click(bow);
+                client.Until(() => BagItem(900, 503).Count == 1 && BagItem(2000, 380).Count == 0, "the bow's costume in the bag");
+
+                // Worn as a costume from its info, it shows on the weapon slot's costume look.
+                client.Click(cells + "cell" + BagItem(900, 503).Cell);
+                client.Until(() => ClientHarness.Shown(info + "Actions/Fashion"), "the costume's info");
+                client.Click(info + "Actions/Fashion");
+                client.Until(() => GameSession.HasFashionAt(5) && BagItem(900, 503).Count == 0, "the worn costume");
+
+                // Tapping that slot in the bag's costume view takes it off again.
+                client.Click(Hud + "RanInventoryWindow/Frame/Body/Left/Wear8");
+                client.Until(() => ClientHarness.Shown(info + "Actions/Unequip"), "the costume slot's info");
+                client.Click(info + "Actions/Unequip");
+                client.Until(() => !GameSession.HasFashionAt(5) && BagItem(900, 503).Count == 1, "the costume back in the bag");
             }
         }
 
@@ -230,14 +279,39 @@ namespace RanClient.Tests
                 using (RawPlayer.Enter(client.Server, other))
                 {
                     client.Until(() => RemotePlayerManager.Instance?.GetPlayer(other.ChaNum) != null, "the other player in sight");
-                    WorldNet.Instance.SendReferChar(other.ChaNum);
+                    // A tap on the other player's body opens the player menu; from it, the inspect view and the report.
+                    const string menu = Hud + "RanPlayerTapWindow/Frame/Body/";
+                    void TapMenu(string button)
+                    {
+                        string body = "World/" + RemotePlayerManager.Instance.GetPlayer(other.ChaNum).name + "/Hit";
+                        client.Until(() => GameObject.Find(body) != null, "the other player's body");
+                        client.Click(body);
+                        client.Until(() => ClientHarness.Shown(menu + button), "the player menu");
+                        Assert.Equal("Suspect", TextAt(menu + "Name"));
+                        client.Click(menu + button);
+                    }
+                    TapMenu("Refer");
                     client.Until(() => GameObject.Find(Hud + "RanReferCharWindow") != null, "the inspect view");
+                    client.Click(Hud + "RanReferCharWindow/Frame/Close");
 
-                    RanPlayerReportClient.Send(RanPlayerReportClient.KindPlayer, 2, 0, "Suspect", "botting", null);
+                    const string report = Hud + "RanPlayerReportWindow/Frame/Body/";
+                    void Report(string note)
+                    {
+                        TapMenu("Report");
+                        client.Until(() => ClientHarness.Shown(report + "Send"), "the report window");
+                        client.Click(report + "Reason3");
+                        client.Type(report + "Field", note);
+                        client.Click(report + "Send");
+                    }
+                    Report("botting");
                     client.Until(() => client.Server.PlayerReports.Count == 1, "the report on the server");
                     Assert.Equal(("Watcher", "Suspect"), (client.Server.PlayerReports[0].Reporter, client.Server.PlayerReports[0].Target));
+                    // The server's answer offers to block the player too: not now.
+                    client.Until(() => ClientHarness.Shown("RanConfirmDialog/Panel/Buttons/CancelButton"), "the offer to block");
+                    client.Click("RanConfirmDialog/Panel/Buttons/CancelButton");
+                    client.Until(() => GameObject.Find("RanConfirmDialog") == null, "the offer closed");
                     // The same player again within ten minutes is refused.
-                    RanPlayerReportClient.Send(RanPlayerReportClient.KindPlayer, 2, 0, "Suspect", "again", null);
+                    Report("again");
                     client.Frames(30);
                     Assert.Single(client.Server.PlayerReports);
                 }

@@ -196,6 +196,8 @@ namespace UnityEngine.StandIn
         private static Vector2 ScreenCenter(GameObject go)
         {
             Vector3 world = go.transform is RectTransform rt ? rt.TransformPoint(rt.rect.center) : go.transform.position;
+            // A world object with a collider is tapped at the collider's middle (a body's feet may not be on it).
+            if (!(go.transform is RectTransform) && go.GetComponent<Collider>() is Collider body && body.enabled) world = body.bounds.center;
             Canvas canvas = go.GetComponentInParent<Canvas>();
             if (canvas == null && Camera.main != null) return Camera.main.WorldToScreenPoint(world);
             Camera cam = canvas != null && canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.rootCanvas.worldCamera : null;

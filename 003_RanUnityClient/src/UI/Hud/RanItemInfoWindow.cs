@@ -239,7 +239,8 @@ namespace RanUnityClient.UI.Hud
                 AddAction("Unequip", Tr.T("ถอด"), Color.white, () => UnequipPressed?.Invoke(wornSlot));
                 return;
             }
-            if (def.IsWearable)
+            // A wrapped item is only unwrapped (its use), whatever it is.
+            if (def.IsWearable && !owned.IsWrapped)
             {
                 if (def.IsFashion) AddAction("Fashion", Tr.T("ใส่แฟชั่น"), Color.white, () => FashionPressed?.Invoke(owned));
                 else AddAction("Equip", Tr.T("สวมใส่"), Color.white, () => EquipPressed?.Invoke(owned));
