@@ -362,6 +362,73 @@ namespace RanClient.Tests
             }
         }
 
+        [Fact]
+        public void PassesBoughtInTheMallAreUsedFromTheBagAndTheOreIsCraftedFromTheMenu()
+        {
+            using (var client = new ClientHarness())
+            {
+                Character c = EnterAs(client, "pass1", "Traveller");
+                client.Click(Hud + "RanHudMobile/Button_hud_mall");
+                client.Until(() => RanItemMallClient.CatalogLoaded && RanItemMallClient.Catalog.Count > 0, "the catalogue");
+                const string mall = Hud + "RanItemMallWindow/Frame/Body/";
+                // The travel pass, the VIP pass and five iron ores, each bought with two taps and taken from the post.
+                foreach (int id in new[] { 2, 3, 5 })
+                {
+                    client.Click(mall + "Shop/Content/Card" + id);
+                    client.Click(mall + "Detail/BuyBtn");
+                    client.Click(mall + "Detail/BuyBtn");
+                    client.Until(() => RanPostClient.UnreadCount == 1, "the bought item's mail");
+                    TakeMallPost(client);
+                }
+                client.Click(Hud + "RanItemMallWindow/Frame/Close");
+
+                void UseFromBag(int mid, int sid)
+                {
+                    string cell = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell" + BagItem(mid, sid).Cell;
+                    if (!ClientHarness.Shown(cell)) client.Click(Hud + "RanHudMobile/Button_bag");
+                    client.Until(() => ClientHarness.Shown(cell), "the bag");
+                    client.Click(cell);
+                    client.Until(() => ClientHarness.Shown(Hud + "RanItemInfoWindow/Frame/Body/Actions/Use"), "the item's info");
+                    client.Click(Hud + "RanItemInfoWindow/Frame/Body/Actions/Use");
+                }
+
+                // The VIP pass's window enters the room, as the server answers.
+                UseFromBag(12, 1);
+                const string vip = Hud + "RanVipRoomWindow/Frame/Body/VipRoomMain";
+                client.Until(() => ClientHarness.Shown(vip), "the VIP room window");
+                client.Click(vip);
+                client.Until(() => RanVipRoom.InRoom && RanVipRoom.CardLeftSec > 0, "the VIP room entered");
+
+                // The menu's crafting tile: the first recipe makes a sword of the five ores.
+                client.Click(Hud + "RanHudMobile/Button_quickslots");
+                client.Until(() => ClientHarness.Shown(Hud + "RanMenuWindow/Frame/Body/Button ผลิตไอเทม"), "the menu");
+                client.Click(Hud + "RanMenuWindow/Frame/Body/Button ผลิตไอเทม");
+                const string product = Hud + "RanProductWindow/Frame/Body/";
+                client.Until(() => ClientHarness.Shown(product + "List/Content/Row"), "the recipes");
+                client.Click(product + "List/Content/Row");
+                client.Click(product + "Detail/Craft");
+                client.Until(() => BagItem(1, 1).Count == 1 && BagItem(14, 0).Count == 0, "the crafted sword");
+                Assert.Equal(1000 - 400 - 300 - 50 - 100, c.Money);
+
+                // The travel pass takes the player to the school's start gate (the map is loaded anew).
+                int moved = -1;
+                Action<int, int> onMove = (type, fb) => moved = fb;
+                RanTransportClient.MoveResult += onMove;
+                try
+                {
+                    UseFromBag(12, 0);
+                    const string start = Hud + "RanTravelPassWindow/Frame/Body/TravelPassStart";
+                    client.Until(() => ClientHarness.Shown(start), "the travel pass window");
+                    client.Click(start);
+                    client.Until(() => moved == 0, "the pass's move");
+                }
+                finally
+                {
+                    RanTransportClient.MoveResult -= onMove;
+                }
+            }
+        }
+
         // ---- the rules the jobs rest on
 
         [Fact]
