@@ -46,12 +46,12 @@ namespace RanClient.Tests
         }
 
         /// <summary>Logs in as the character's account and enters the world on channel 0.</summary>
-        public static GroupPlayer Enter(Server server, Character c)
+        public static GroupPlayer Enter(Server server, Character c, string password = "pw")
         {
             var p = new GroupPlayer(server) { Character = c };
             p.Send(Msg.ClientVersionCs, new PacketWriter().Str(server.Options.MinVersion));
             p.Next(Msg.ClientVersionSc);
-            p.Send(Msg.Login2, new PacketWriter().Str(c.Owner.Name).Str("pw"));
+            p.Send(Msg.Login2, new PacketWriter().Str(c.Owner.Name).Str(password));
             Assert.Equal(0, p.Next(Msg.LoginFb).I32());
             p.Send(Msg.ReqGameSvr, new PacketWriter().I32(0));
             p.Next(Msg.SndGameSvr);
@@ -110,6 +110,9 @@ namespace RanClient.Tests
                 }
             }
         }
+
+        /// <summary>The int code that starts the next packet of this type.</summary>
+        public int Code(uint type) => Next(type).I32();
 
         /// <summary>True when no packet of this type comes within a short while.</summary>
         public bool Quiet(uint type)

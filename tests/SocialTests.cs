@@ -18,128 +18,30 @@ namespace RanClient.Tests
         const int PotionMid = 5, SwordMid = 1, CardMid = 30;
         const int StorageCardSid = 0, LicenseSid = 1, SearchCardSid = 2;
 
-        /// <summary>
-        /// A player beside the one under test: a raw socket that logs in, enters the world, and
-        /// writes and reads packets as the client's writers and readers do.
-        /// </summary>
-        sealed class Peer : IDisposable
+        /// <summary>A character of a new account, standing on the start map at x, with money and bag items.</summary>
+        static Character Seed(Server server, string name, float x, long money, params Item[] items)
         {
-            readonly TcpClient tcp;
-            readonly NetworkStream stream;
-            readonly List<(uint Type, byte[] Payload)> inbox = new List<(uint, byte[])>();
-            public Character Character;
-
-            Peer(Server server)
+            lock (server.Gate)
             {
-                tcp = new TcpClient("127.0.0.1", server.Options.Port);
-                stream = tcp.GetStream();
-                new Thread(Read) { IsBackground = true }.Start();
-            }
-
-            /// <summary>A character of a new account, standing on the start map at x, with money and bag items.</summary>
-            public static Character Seed(Server server, string name, float x, long money, params Item[] items)
-            {
-                lock (server.Gate)
+                Account account = server.Store.AddAccount("acc" + name, "pass1234");
+                var c = new Character
                 {
-                    Account account = server.Store.AddAccount("acc" + name, "pass1234");
-                    var c = new Character
-                    {
-                        ChaNum = server.Store.NewChaNum(), Name = name, Level = 10, Hp = 100, MaxHp = 100, Money = money,
-                        MapId = 1, X = x, Owner = account,
-                    };
-                    for (int i = 0; i < items.Length; i++)
-                    {
-                        items[i].Guid = server.Store.NewGuid();
-                        items[i].Cell = i;
-                        c.Items.Add(items[i]);
-                    }
-                    account.Characters.Add(c);
-                    return c;
-                }
-            }
-
-            public static Peer Enter(Server server, Character c)
-            {
-                var p = new Peer(server) { Character = c };
-                p.Send(Msg.ClientVersionCs, new PacketWriter().Str(server.Options.MinVersion));
-                p.Next(Msg.ClientVersionSc);
-                p.Send(Msg.Login2, new PacketWriter().Str(c.Owner.Name).Str("pass1234"));
-                Assert.Equal(0, p.Next(Msg.LoginFb).I32());
-                p.Send(Msg.ReqGameSvr, new PacketWriter().I32(0));
-                p.Next(Msg.SndGameSvr);
-                p.Send(Msg.LobbyCharJoinCa, new PacketWriter().I32(c.ChaNum));
-                Assert.Equal(0, p.Next(Msg.LobbyCharJoinAc).I32());
-                return p;
-            }
-
-            public void Send(uint type, PacketWriter w) => stream.Write(Framing.Frame(type, w.ToArray()));
-
-            void Read()
-            {
-                var head = new byte[8];
-                try
+                    ChaNum = server.Store.NewChaNum(), Name = name, Level = 10, Hp = 100, MaxHp = 100, Money = money,
+                    MapId = 1, X = x, Owner = account,
+                };
+                for (int i = 0; i < items.Length; i++)
                 {
-                    while (true)
-                    {
-                        Fill(head);
-                        var payload = new byte[BitConverter.ToUInt32(head, 0) - 8];
-                        Fill(payload);
-                        lock (inbox) { inbox.Add((BitConverter.ToUInt32(head, 4), payload)); Monitor.PulseAll(inbox); }
-                    }
+                    items[i].Guid = server.Store.NewGuid();
+                    items[i].Cell = i;
+                    c.Items.Add(items[i]);
                 }
-                catch (Exception) { }
-            }
-
-            void Fill(byte[] buffer)
-            {
-                for (int at = 0; at < buffer.Length;)
-                {
-                    int n = stream.Read(buffer, at, buffer.Length - at);
-                    if (n <= 0) throw new System.IO.EndOfStreamException();
-                    at += n;
-                }
-            }
-
-            /// <summary>Takes the first packet of this type received so far or within 5 s.</summary>
-            public PacketReader Next(uint type)
-            {
-                DateTime deadline = DateTime.UtcNow.AddSeconds(5);
-                lock (inbox)
-                {
-                    while (true)
-                    {
-                        int i = inbox.FindIndex(x => x.Type == type);
-                        if (i >= 0)
-                        {
-                            byte[] payload = inbox[i].Payload;
-                            inbox.RemoveAt(i);
-                            return new PacketReader(payload);
-                        }
-                        TimeSpan left = deadline - DateTime.UtcNow;
-                        if (left <= TimeSpan.Zero) throw new Xunit.Sdk.XunitException($"{Character?.Name}: no message {type}");
-                        Monitor.Wait(inbox, left);
-                    }
-                }
-            }
-
-            /// <summary>The int code that starts the next packet of this type.</summary>
-            public int Code(uint type) => Next(type).I32();
-
-            /// <summary>True when no packet of this type has come, after a short while.</summary>
-            public bool Quiet(uint type)
-            {
-                Thread.Sleep(200);
-                lock (inbox) return !inbox.Any(x => x.Type == type);
-            }
-
-            public void Dispose()
-            {
-                try { tcp.Close(); } catch { }
+                account.Characters.Add(c);
+                return c;
             }
         }
 
         readonly Server server;
-        readonly List<Peer> peers = new List<Peer>();
+        readonly List<GroupPlayer> peers = new List<GroupPlayer>();
 
         public SocialTests()
         {
@@ -149,7 +51,7 @@ namespace RanClient.Tests
 
         public void Dispose()
         {
-            foreach (Peer p in peers) p.Dispose();
+            foreach (GroupPlayer p in peers) p.Dispose();
             server.Stop();
         }
 
@@ -162,21 +64,21 @@ namespace RanClient.Tests
             return port;
         }
 
-        Peer Player(string name, long money = 1000, float x = 0f, params Item[] items)
+        GroupPlayer Player(string name, long money = 1000, float x = 0f, params Item[] items)
         {
-            Peer p = Peer.Enter(server, Peer.Seed(server, name, x, money, items));
+            GroupPlayer p = GroupPlayer.Enter(server, Seed(server, name, x, money, items), "pass1234");
             peers.Add(p);
             return p;
         }
 
         static Item Bag(int mid, int sid, int count = 1) => new Item { Mid = mid, Sid = sid, Count = count };
 
-        Item Held(Peer p, int mid, int sid)
+        Item Held(GroupPlayer p, int mid, int sid)
         {
             lock (server.Gate) return p.Character.Items.FirstOrDefault(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid);
         }
 
-        int CountOf(Peer p, int mid, int sid)
+        int CountOf(GroupPlayer p, int mid, int sid)
         {
             lock (server.Gate) return p.Character.Items.Where(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid).Sum(i => i.Count);
         }
@@ -237,8 +139,8 @@ namespace RanClient.Tests
         {
             using (var client = new ClientHarness())
             {
-                Character alice = Peer.Seed(client.Server, "Alice", 0f, 1000);
-                Peer bob = Peer.Enter(client.Server, Peer.Seed(client.Server, "Bob", 20f, 1000));
+                Character alice = Seed(client.Server, "Alice", 0f, 1000);
+                GroupPlayer bob = GroupPlayer.Enter(client.Server, Seed(client.Server, "Bob", 20f, 1000), "pass1234");
                 peers.Add(bob);
                 EnterWorld(client, alice);
                 client.Click("WorldCanvas/RanHudMobile/Button_chat");
@@ -275,8 +177,8 @@ namespace RanClient.Tests
         {
             using (var client = new ClientHarness())
             {
-                Character alice = Peer.Seed(client.Server, "Alice", 0f, 1000, Bag(SwordMid, 1));
-                Peer bob = Peer.Enter(client.Server, Peer.Seed(client.Server, "Bob", 30f, 1000, Bag(PotionMid, 1, 5)));
+                Character alice = Seed(client.Server, "Alice", 0f, 1000, Bag(SwordMid, 1));
+                GroupPlayer bob = GroupPlayer.Enter(client.Server, Seed(client.Server, "Bob", 30f, 1000, Bag(PotionMid, 1, 5)), "pass1234");
                 peers.Add(bob);
                 EnterWorld(client, alice);
                 client.Until(() => RanUnityClient.World.RemotePlayerManager.Instance?.GetPlayer(bob.Character.ChaNum) != null, "Bob in sight");
@@ -318,7 +220,7 @@ namespace RanClient.Tests
         {
             using (var client = new ClientHarness())
             {
-                Character alice = Peer.Seed(client.Server, "Alice", 0f, 1000, Bag(PotionMid, 0, 10), Bag(CardMid, StorageCardSid));
+                Character alice = Seed(client.Server, "Alice", 0f, 1000, Bag(PotionMid, 0, 10), Bag(CardMid, StorageCardSid));
                 EnterWorld(client, alice);
                 Func<IReadOnlyList<RanUnityClient.Network.GameSession.OwnedItem>> bag = () => RanUnityClient.Network.GameSession.Bag;
 
@@ -349,8 +251,8 @@ namespace RanClient.Tests
         {
             using (var client = new ClientHarness())
             {
-                Character alice = Peer.Seed(client.Server, "Alice", 0f, 1000, Bag(CardMid, SearchCardSid));
-                Peer bob = Peer.Enter(client.Server, Peer.Seed(client.Server, "Bob", 30f, 0, Bag(CardMid, LicenseSid), Bag(SwordMid, 1), Bag(PotionMid, 0, 10)));
+                Character alice = Seed(client.Server, "Alice", 0f, 1000, Bag(CardMid, SearchCardSid));
+                GroupPlayer bob = GroupPlayer.Enter(client.Server, Seed(client.Server, "Bob", 30f, 0, Bag(CardMid, LicenseSid), Bag(SwordMid, 1), Bag(PotionMid, 0, 10)), "pass1234");
                 peers.Add(bob);
                 Item sword, potions;
                 lock (client.Server.Gate) { sword = bob.Character.Items[1]; potions = bob.Character.Items[2]; }
@@ -386,7 +288,7 @@ namespace RanClient.Tests
         [Fact]
         public void ChatGoesToItsListenersAndAWhisperToNobodyFails()
         {
-            Peer ann = Player("Ann"), ben = Player("Ben", x: 20f), far = Player("Far");
+            GroupPlayer ann = Player("Ann"), ben = Player("Ben", x: 20f), far = Player("Far");
             lock (server.Gate) far.Character.MapId = 2;
 
             ann.Send(Msg.ChatLink, new PacketWriter().I32(2).Str(string.Empty).Str("  hello map  "));
@@ -422,7 +324,7 @@ namespace RanClient.Tests
         [Fact]
         public void StorageMovesItemsAndMoneyAndACardOpensALockedChannel()
         {
-            Peer ann = Player("Ann", 500, 0f, Bag(PotionMid, 0, 10), Bag(CardMid, StorageCardSid));
+            GroupPlayer ann = Player("Ann", 500, 0f, Bag(PotionMid, 0, 10), Bag(CardMid, StorageCardSid));
             long potion = Held(ann, PotionMid, 0).Guid, card = Held(ann, CardMid, StorageCardSid).Guid;
 
             ann.Send(Msg.StorageDeposit, new PacketWriter().I32(0).I64(potion).I32(4));
@@ -464,8 +366,8 @@ namespace RanClient.Tests
         [Fact]
         public void TradeSwapsBoxesAndMoneyOnlyWhenBothLockAndAgree()
         {
-            Peer ann = Player("Ann", 1000, 0f, Bag(SwordMid, 1)), ben = Player("Ben", 1000, 30f, Bag(PotionMid, 1, 5));
-            Peer far = Player("Far", 1000, 900f);
+            GroupPlayer ann = Player("Ann", 1000, 0f, Bag(SwordMid, 1)), ben = Player("Ben", 1000, 30f, Bag(PotionMid, 1, 5));
+            GroupPlayer far = Player("Far", 1000, 900f);
             ann.Send(Msg.TradeReq, new PacketWriter().I32(far.Character.ChaNum));
             PacketReader refused = ann.Next(Msg.TradeFb);
             refused.I32();
@@ -506,7 +408,7 @@ namespace RanClient.Tests
         // ------------------------------------------------------------------ stall and market rules
 
         /// <summary>Names the stall, lists the bag rows at unit prices and opens it; returns the seller's open answer.</summary>
-        int OpenStall(Peer seller, string title, params (long Guid, long Price, int Count)[] wares)
+        int OpenStall(GroupPlayer seller, string title, params (long Guid, long Price, int Count)[] wares)
         {
             long license = Held(seller, CardMid, LicenseSid)?.Guid ?? 0;
             seller.Send(Msg.PmarketTitle, new PacketWriter().I64(license).Str(title));
@@ -523,8 +425,8 @@ namespace RanClient.Tests
         [Fact]
         public void AStallNeedsALicenseATitleAndWaresAndSellsWhatItLists()
         {
-            Peer ann = Player("Ann", 0, 0f, Bag(CardMid, LicenseSid), Bag(PotionMid, 0, 10), Bag(SwordMid, 1));
-            Peer ben = Player("Ben", 200, 20f);
+            GroupPlayer ann = Player("Ann", 0, 0f, Bag(CardMid, LicenseSid), Bag(PotionMid, 0, 10), Bag(SwordMid, 1));
+            GroupPlayer ben = Player("Ben", 200, 20f);
             long potions = Held(ann, PotionMid, 0).Guid;
 
             ann.Send(Msg.PmarketOpen, new PacketWriter().I64(Held(ann, CardMid, LicenseSid).Guid));
@@ -583,7 +485,7 @@ namespace RanClient.Tests
         }
 
         /// <summary>Opens the market search with the peer's search card and asks one page.</summary>
-        static PacketReader Search(Peer p, int itemType, int subType, string name, int page = 0)
+        static PacketReader Search(GroupPlayer p, int itemType, int subType, string name, int page = 0)
         {
             Thread.Sleep(Server.SearchInterval);
             p.Send(Msg.PmarketSearch, new PacketWriter().I32(itemType).I32(-1).I32(subType).I32(-1).I32(-1)
@@ -594,8 +496,8 @@ namespace RanClient.Tests
         [Fact]
         public void TheMarketSearchListsStallsAndConsignmentsByFilterAndBuysFromAfar()
         {
-            Peer ann = Player("Ann", 0, 0f, Bag(CardMid, LicenseSid), Bag(SwordMid, 1), Bag(SwordMid, 0), Bag(PotionMid, 0, 20), Bag(CardMid, SearchCardSid));
-            Peer ben = Player("Ben", 1000, 0f, Bag(CardMid, SearchCardSid));
+            GroupPlayer ann = Player("Ann", 0, 0f, Bag(CardMid, LicenseSid), Bag(SwordMid, 1), Bag(SwordMid, 0), Bag(PotionMid, 0, 20), Bag(CardMid, SearchCardSid));
+            GroupPlayer ben = Player("Ben", 1000, 0f, Bag(CardMid, SearchCardSid));
             lock (server.Gate) ben.Character.MapId = 2;
             Assert.Equal(0, OpenStall(ann, "Blades", (Held(ann, SwordMid, 1).Guid, 400, 1), (Held(ann, SwordMid, 0).Guid, 90, 1)));
 

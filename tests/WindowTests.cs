@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using GameServer;
 using RanUnityClient.Network;
@@ -276,7 +275,7 @@ namespace RanClient.Tests
             {
                 Character other = Seed(client.Server, "other1", "Suspect", (1, 0, 1));
                 EnterAs(client, "eye1", "Watcher");
-                using (RawPlayer.Enter(client.Server, other))
+                using (GroupPlayer.Enter(client.Server, other, "pass1234"))
                 {
                     client.Until(() => RemotePlayerManager.Instance?.GetPlayer(other.ChaNum) != null, "the other player in sight");
                     // A tap on the other player's body opens the player menu; from it, the inspect view and the report.
@@ -453,38 +452,6 @@ namespace RanClient.Tests
                 Assert.Contains("\"ok\":false", reply);
                 Assert.Contains("\"finish\":false", reply);
             }
-        }
-
-        /// <summary>A second player that speaks the protocol as the client does, to be seen and inspected.</summary>
-        sealed class RawPlayer : IDisposable
-        {
-            readonly TcpClient tcp;
-            readonly NetworkStream stream;
-
-            RawPlayer(Server server)
-            {
-                tcp = new TcpClient("127.0.0.1", server.Options.Port);
-                stream = tcp.GetStream();
-                new Thread(() => { var b = new byte[4096]; try { while (stream.Read(b, 0, b.Length) > 0) { } } catch (Exception) { } }) { IsBackground = true }.Start();
-            }
-
-            public static RawPlayer Enter(Server server, Character c)
-            {
-                var p = new RawPlayer(server);
-                p.Send(Msg.ClientVersionCs, new PacketWriter().Str(server.Options.MinVersion));
-                p.Send(Msg.Login2, new PacketWriter().Str(c.Owner.Name).Str("pass1234"));
-                p.Send(Msg.ReqGameSvr, new PacketWriter().I32(0));
-                p.Send(Msg.LobbyCharJoinCa, new PacketWriter().I32(c.ChaNum));
-                return p;
-            }
-
-            void Send(uint type, PacketWriter w)
-            {
-                stream.Write(Framing.Frame(type, w.ToArray()));
-                Thread.Sleep(100);
-            }
-
-            public void Dispose() => tcp.Close();
         }
     }
 }
