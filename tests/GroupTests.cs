@@ -90,9 +90,12 @@ namespace RanClient.Tests
         }
 
         /// <summary>Takes the first packet of this type (that the test accepts) received so far or within 5 s.</summary>
-        public PacketReader Next(uint type, Func<PacketReader, bool> match = null)
+        public PacketReader Next(uint type, Func<PacketReader, bool> match = null) => Next(type, 5f, match);
+
+        /// <summary>Takes the first packet of this type (that the test accepts) received so far or within the given seconds.</summary>
+        public PacketReader Next(uint type, float seconds, Func<PacketReader, bool> match = null)
         {
-            DateTime deadline = DateTime.UtcNow.AddSeconds(5);
+            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
             lock (inbox)
             {
                 while (true)
@@ -395,6 +398,45 @@ namespace RanClient.Tests
             Assert.Equal(12, take.I32());                                        // the item was taken already
         }
 
+        /// <summary>The mall's posts are system mail: the read pane's Take (money and item asked) takes the item, and an item still in its post is refunded from the mail.</summary>
+        [Fact]
+        public void MallPostsAreTakenWithTheOneButtonOrRefundedFromTheMail()
+        {
+            GroupPlayer a = Player("Alpha");
+            a.Send(Msg.MallBuyReq, new PacketWriter().I32(1).I32(2).U8(0).U32(1).U8(1));   // two wrappers, 500 each
+            Assert.Equal(0, a.Next(Msg.MallBuyFb).I32());
+            a.Send(Msg.PostListReq, new PacketWriter().U8(0));
+            PacketReader list = a.Next(Msg.PostList);
+            Assert.Equal(2, list.U8());
+            long second = list.I64();
+            list.U8();
+            list.U8();
+            Assert.Equal(1, list.U8());                                          // system mail
+            long first = second - 1;
+
+            a.Send(Msg.PostTake, new PacketWriter().I64(first).U8(1).U8(1));
+            PacketReader take = a.Next(Msg.PostTakeFb);
+            Assert.Equal((first, 0), (take.I64(), take.I32()));
+            a.Send(Msg.MallRefundReq, new PacketWriter().U8(1).U8(2).I64(first));
+            Assert.Equal(12, Refund(a.Next(Msg.MallRefundFb)));                 // no longer in the mail
+
+            a.Send(Msg.MallRefundReq, new PacketWriter().U8(1).U8(2).I64(second));
+            Assert.Equal(0, Refund(a.Next(Msg.MallRefundFb)));
+            a.Send(Msg.MallRefundReq, new PacketWriter().U8(2).U8(2).I64(second).U8(4).I64(500));
+            Assert.Equal(0, Refund(a.Next(Msg.MallRefundFb)));
+            Assert.Equal(500L, a.Character.Money);
+            Assert.DoesNotContain(a.Character.Posts, p => p.Id == second);
+        }
+
+        /// <summary>REFUND_FB's code, after op, source and key.</summary>
+        static int Refund(PacketReader fb)
+        {
+            fb.U8();
+            fb.U8();
+            fb.I64();
+            return fb.U8();
+        }
+
         static PacketWriter Mail(string to, string title, long money, long guid, int count) =>
             new PacketWriter().I32(7).I32(0).Str(to).Str(title).Str("text").I64(money).I64(0).I64(guid).I32(count).I32(0);
 
@@ -553,8 +595,11 @@ namespace RanClient.Tests
                 PacketReader refused = b.Next(Msg.PostSendFb);
                 Assert.Equal((1, 1), (refused.I32(), refused.I32()));
                 b.Send(Msg.PostSend, new PacketWriter().I32(2).I32(0).Str("Hero").Str("gift").Str("for you").I64(0).I64(0).I64(b.Character.Items[0].Guid).I32(1).I32(0));
+                PacketReader sent = b.Next(Msg.PostSendFb);
+                Assert.Equal((2, 0), (sent.I32(), sent.I32()));
                 client.Until(() => RanUnityClient.World.RanPostClient.UnreadCount == 1, "the new-mail count");
 
+                RanUnityClient.World.RanPostClient.Inbox.Clear();   // the inbox is the process's: an earlier test's rows go
                 RanUnityClient.World.RanPostClient.SendBoxOpen(0, 0);
                 // the opened box asks for the list itself; a second ask would rebuild Inbox under the row read below
                 client.Until(() => RanUnityClient.World.RanPostClient.BoxOpened, "the post box");

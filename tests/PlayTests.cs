@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using System.Threading;
 using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine.StandIn;
@@ -15,112 +12,42 @@ using Xunit;
 
 namespace RanClient.Tests
 {
-    /// <summary>
-    /// A second player for the two-player jobs: a raw connection that writes and reads packets as
-    /// the client does ([size u32][type u32][payload]).
-    /// </summary>
-    internal sealed class RawPlayer : IDisposable
-    {
-        private readonly TcpClient tcp;
-        private readonly NetworkStream stream;
-        private readonly BlockingCollection<(uint type, byte[] body)> inbox = new BlockingCollection<(uint, byte[])>();
-        private readonly List<(uint type, byte[] body)> seen = new List<(uint, byte[])>();
-        public readonly int ChaNum;
-
-        /// <summary>Makes an account and a character in the server's store and takes it into the world on channel 1 of world 1, on the start map, near the first school's spawn.</summary>
-        public RawPlayer(GameServer.Server server, string name, int level = 10)
-        {
-            lock (server.Gate)
-            {
-                GameServer.Account account = server.Store.AddAccount(name + "acc", "secret1");
-                var c = new GameServer.Character { ChaNum = server.Store.NewChaNum(), Name = name, Level = level, Owner = account, Hp = 100, MaxHp = 100, MapId = 1, X = -40f, Z = 10f };
-                account.Characters.Add(c);
-                ChaNum = c.ChaNum;
-            }
-            tcp = new TcpClient("127.0.0.1", server.Options.Port);
-            stream = tcp.GetStream();
-            new Thread(Receive) { IsBackground = true }.Start();
-            Send(GameServer.Msg.ClientVersionCs, Str(server.Options.MinVersion));
-            Send(GameServer.Msg.Login2, Str(name + "acc").Concat(Str("secret1")).ToArray());
-            Wait(GameServer.Msg.LoginFb);
-            Send(GameServer.Msg.ReqGameSvr, BitConverter.GetBytes(0));
-            Wait(GameServer.Msg.SndGameSvr);
-            Send(GameServer.Msg.LobbyCharJoinCa, BitConverter.GetBytes(ChaNum));
-            Wait(GameServer.Msg.LobbyCharJoinAc);
-        }
-
-        public static byte[] Str(string s)
-        {
-            byte[] b = Encoding.UTF8.GetBytes(s);
-            return BitConverter.GetBytes((ushort)b.Length).Concat(b).ToArray();
-        }
-
-        public void Send(uint type, byte[] body) => stream.Write(PacketHandler.CreatePacket(type, body ?? Array.Empty<byte>()));
-
-        private void Receive()
-        {
-            var header = new byte[8];
-            try
-            {
-                while (true)
-                {
-                    Read(header);
-                    var body = new byte[BitConverter.ToUInt32(header, 0) - 8];
-                    Read(body);
-                    inbox.Add((BitConverter.ToUInt32(header, 4), body));
-                }
-            }
-            catch (Exception) { inbox.CompleteAdding(); }
-        }
-
-        private void Read(byte[] into)
-        {
-            for (int at = 0; at < into.Length;)
-            {
-                int n = stream.Read(into, at, into.Length - at);
-                if (n <= 0) throw new SocketException();
-                at += n;
-            }
-        }
-
-        /// <summary>The next packet of this type (earlier others are kept aside); fails after the given seconds.</summary>
-        public byte[] Wait(uint type, float seconds = 5f)
-        {
-            int at = seen.FindIndex(x => x.type == type);
-            if (at >= 0)
-            {
-                byte[] kept = seen[at].body;
-                seen.RemoveAt(at);
-                return kept;
-            }
-            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (true)
-            {
-                TimeSpan left = deadline - DateTime.UtcNow;
-                if (left <= TimeSpan.Zero || !inbox.TryTake(out var got, left))
-                    throw new Xunit.Sdk.XunitException($"no message {type} within {seconds} s");
-                if (got.type == type) return got.body;
-                seen.Add(got);
-            }
-        }
-
-        public void Dispose()
-        {
-            try { tcp.Close(); } catch (Exception) { }
-        }
-    }
-
     /// <summary>Jobs 11, 22, 24, 25 and 31: skills, quests, PvP and wars, rankings and titles, bot and auto-sell.</summary>
     public class PlayTests
     {
-        static byte[] Confront(int type, int target)
+        /// <summary>
+        /// The second player of the two-player jobs (<see cref="GroupPlayer"/>): a character of an account of
+        /// its own, on the start map near the first school's spawn, in the world on channel 1 of world 1.
+        /// </summary>
+        static GroupPlayer Second(GameServer.Server server, string name, int level = 10)
         {
-            var b = new byte[19];
-            BitConverter.GetBytes(type).CopyTo(b, 0);
-            BitConverter.GetBytes(target).CopyTo(b, 4);
-            b[8] = 1;
-            BitConverter.GetBytes((ushort)65535).CopyTo(b, 9);
-            return b;
+            GameServer.Character c = GroupPlayer.Seed(server, name, 0);
+            lock (server.Gate)
+            {
+                c.Level = level;
+                c.MapId = 1;
+                c.X = -40f;
+                c.Z = 10f;
+            }
+            return GroupPlayer.Enter(server, c);
+        }
+
+        /// <summary>CONFRONT_REQ as the client writes it: type, target, bound 1, recover 65535, two ratios.</summary>
+        static GameServer.PacketWriter Confront(int type, int target) =>
+            new GameServer.PacketWriter().I32(type).I32(target).U8(1).U16(65535).F32(0f).F32(0f);
+
+        static GameServer.PacketWriter Writer(params int[] values)
+        {
+            var w = new GameServer.PacketWriter();
+            foreach (int v in values) w.I32(v);
+            return w;
+        }
+
+        /// <summary>The int at this index (counted in ints) of a packet of ints.</summary>
+        static int IntAt(GameServer.PacketReader r, int index)
+        {
+            for (int i = 0; i < index; i++) r.I32();
+            return r.I32();
         }
 
         static byte[] Ints(params int[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
@@ -134,22 +61,21 @@ namespace RanClient.Tests
             server.Start();
             try
             {
-                using (var a = new RawPlayer(server, "Alpha"))
-                using (var b = new RawPlayer(server, "Bravo"))
+                using (GroupPlayer a = Second(server, "Alpha"), b = Second(server, "Bravo"))
                 {
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.ChaNum));
-                    byte[] tar = b.Wait(GameServer.Msg.ConfrontTar);
-                    Assert.Equal(a.ChaNum, BitConverter.ToInt32(tar, 4));
-                    Assert.Equal("Alpha", Encoding.UTF8.GetString(tar, 12, BitConverter.ToInt32(tar, 8)));
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.Character.ChaNum));
+                    GameServer.PacketReader tar = b.Next(GameServer.Msg.ConfrontTar);
+                    Assert.Equal(a.Character.ChaNum, IntAt(tar, 1));
+                    Assert.Equal("Alpha", Encoding.UTF8.GetString(tar.Bytes(tar.I32())));
 
-                    b.Send(GameServer.Msg.ConfrontAns, Ints(1, a.ChaNum, 1));
-                    Assert.Equal(b.ChaNum, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontStart), 4));
-                    Assert.Equal(a.ChaNum, BitConverter.ToInt32(b.Wait(GameServer.Msg.ConfrontStart), 4));
-                    a.Wait(GameServer.Msg.ConfrontFight, 8f);
+                    b.Send(GameServer.Msg.ConfrontAns, Writer(1, a.Character.ChaNum, 1));
+                    Assert.Equal(b.Character.ChaNum, IntAt(a.Next(GameServer.Msg.ConfrontStart), 1));
+                    Assert.Equal(a.Character.ChaNum, IntAt(b.Next(GameServer.Msg.ConfrontStart), 1));
+                    a.Next(GameServer.Msg.ConfrontFight, 8f);
 
-                    a.Send(GameServer.Msg.ConfrontGiveUp, null);
-                    Assert.Equal(RanPvpClient.EndLoss, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontEnd), 0));
-                    Assert.Equal(RanPvpClient.EndWin, BitConverter.ToInt32(b.Wait(GameServer.Msg.ConfrontEnd), 0));
+                    a.Send(GameServer.Msg.ConfrontGiveUp, Writer());
+                    Assert.Equal(RanPvpClient.EndLoss, a.Next(GameServer.Msg.ConfrontEnd).I32());
+                    Assert.Equal(RanPvpClient.EndWin, b.Next(GameServer.Msg.ConfrontEnd).I32());
 
                     // The win is on the duel board of the ranking service.
                     using (var http = new HttpClient())
@@ -174,22 +100,21 @@ namespace RanClient.Tests
             server.Start();
             try
             {
-                using (var a = new RawPlayer(server, "Alpha"))
-                using (var b = new RawPlayer(server, "Bravo"))
+                using (GroupPlayer a = Second(server, "Alpha"), b = Second(server, "Bravo"))
                 {
                     // Refused by the target.
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.ChaNum));
-                    b.Wait(GameServer.Msg.ConfrontTar);
-                    b.Send(GameServer.Msg.ConfrontAns, Ints(1, a.ChaNum, RanPvpClient.FbRefuse));
-                    Assert.Equal(RanPvpClient.FbRefuse, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontFb), 8));
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.Character.ChaNum));
+                    b.Next(GameServer.Msg.ConfrontTar);
+                    b.Send(GameServer.Msg.ConfrontAns, Writer(1, a.Character.ChaNum, RanPvpClient.FbRefuse));
+                    Assert.Equal(RanPvpClient.FbRefuse, IntAt(a.Next(GameServer.Msg.ConfrontFb), 2));
 
                     // A target that is already asked, and one that is not there.
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.ChaNum));
-                    b.Wait(GameServer.Msg.ConfrontTar);
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.ChaNum));
-                    Assert.Equal(8, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontFb), 8));
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.Character.ChaNum));
+                    b.Next(GameServer.Msg.ConfrontTar);
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.Character.ChaNum));
+                    Assert.Equal(8, IntAt(a.Next(GameServer.Msg.ConfrontFb), 2));
                     a.Send(GameServer.Msg.ConfrontReq, Confront(1, 9999));
-                    Assert.Equal(0, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontFb), 8));
+                    Assert.Equal(0, IntAt(a.Next(GameServer.Msg.ConfrontFb), 2));
                 }
             }
             finally { server.Stop(); }
@@ -202,15 +127,15 @@ namespace RanClient.Tests
             server.Start();
             try
             {
-                using (var a = new RawPlayer(server, "Alpha"))
+                using (GroupPlayer a = Second(server, "Alpha"))
                 {
-                    var b = new RawPlayer(server, "Bravo");
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.ChaNum));
-                    b.Wait(GameServer.Msg.ConfrontTar);
-                    b.Send(GameServer.Msg.ConfrontAns, Ints(1, a.ChaNum, 1));
-                    a.Wait(GameServer.Msg.ConfrontStart);
+                    GroupPlayer b = Second(server, "Bravo");
+                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.Character.ChaNum));
+                    b.Next(GameServer.Msg.ConfrontTar);
+                    b.Send(GameServer.Msg.ConfrontAns, Writer(1, a.Character.ChaNum, 1));
+                    a.Next(GameServer.Msg.ConfrontStart);
                     b.Dispose();
-                    Assert.Equal(RanPvpClient.EndDisWin, BitConverter.ToInt32(a.Wait(GameServer.Msg.ConfrontEnd), 0));
+                    Assert.Equal(RanPvpClient.EndDisWin, a.Next(GameServer.Msg.ConfrontEnd).I32());
                 }
             }
             finally { server.Stop(); }
@@ -225,52 +150,62 @@ namespace RanClient.Tests
             server.Start();
             try
             {
-                using (var a = new RawPlayer(server, "Alpha"))
-                using (var b = new RawPlayer(server, "Bravo"))
+                using (GroupPlayer a = Second(server, "Alpha"), b = Second(server, "Bravo"))
                 {
                     // Channel 1 is no PK channel: reason 4, still off.
-                    a.Send(GameServer.Msg.PkModeReq, new byte[] { 1, 0 });
-                    byte[] pk = a.Wait(GameServer.Msg.PkModeFb);
-                    Assert.Equal(0, pk[0]);
-                    Assert.Equal(4, BitConverter.ToInt32(pk, 1));
+                    a.Send(GameServer.Msg.PkModeReq, new GameServer.PacketWriter().U8(1).U8(0));
+                    GameServer.PacketReader pk = a.Next(GameServer.Msg.PkModeFb);
+                    Assert.Equal(0, pk.U8());
+                    Assert.Equal(4, pk.I32());
 
-                    a.Send(GameServer.Msg.CtfQueueReq, new byte[] { 1 });
-                    byte[] q = a.Wait(GameServer.Msg.CtfQueueFb);
-                    Assert.Equal(1, q[0]);
-                    Assert.Equal(1, BitConverter.ToInt32(q, 1));
-                    Assert.Equal(-1, BitConverter.ToInt32(q, 5));
-                    b.Send(GameServer.Msg.CtfQueueReq, new byte[] { 1 });
-                    q = b.Wait(GameServer.Msg.CtfQueueFb);
-                    Assert.Equal(2, BitConverter.ToInt32(q, 1));
-                    Assert.True(BitConverter.ToInt32(q, 5) > 0);
+                    a.Send(GameServer.Msg.CtfQueueReq, new GameServer.PacketWriter().U8(1));
+                    GameServer.PacketReader q = a.Next(GameServer.Msg.CtfQueueFb);
+                    Assert.Equal(1, q.U8());
+                    Assert.Equal(1, q.I32());
+                    Assert.Equal(-1, q.I32());
+                    b.Send(GameServer.Msg.CtfQueueReq, new GameServer.PacketWriter().U8(1));
+                    q = b.Next(GameServer.Msg.CtfQueueFb);
+                    q.U8();
+                    Assert.Equal(2, q.I32());
+                    Assert.True(q.I32() > 0);
 
-                    byte[] ja = a.Wait(GameServer.Msg.CtfJoined, 15f), jb = b.Wait(GameServer.Msg.CtfJoined, 2f);
-                    Assert.NotEqual(ja[0], jb[0]);
+                    byte ja = a.Next(GameServer.Msg.CtfJoined, 15f).U8(), jb = b.Next(GameServer.Msg.CtfJoined, 2f).U8();
+                    Assert.NotEqual(ja, jb);
 
                     // Leaving the field ends the round for the side left alone.
-                    b.Send(GameServer.Msg.CtfExit, null);
-                    byte[] result = a.Wait(GameServer.Msg.CtfResult);
-                    Assert.Equal(ja[0], result[0]);
+                    b.Send(GameServer.Msg.CtfExit, Writer());
+                    Assert.Equal(ja, a.Next(GameServer.Msg.CtfResult).U8());
 
                     // No school war was held: the result window is told there is none.
-                    a.Send(GameServer.Msg.WarResultReq, new byte[] { 1 });
-                    byte[] war = a.Wait(GameServer.Msg.WarResult);
-                    Assert.Equal(1, war[0]);
-                    Assert.Equal(0, war[1]);
+                    a.Send(GameServer.Msg.WarResultReq, new GameServer.PacketWriter().U8(1));
+                    GameServer.PacketReader war = a.Next(GameServer.Msg.WarResult);
+                    Assert.Equal(1, war.U8());
+                    Assert.Equal(0, war.U8());
                 }
             }
             finally { server.Stop(); }
         }
 
-        /// <summary>The next board of a last survivor round in its fight stage with this many deaths (int at 32) for its reader.</summary>
-        static byte[] LsFightBoard(RawPlayer p, int deaths = 0)
+        /// <summary>LS_BOARD's head: byte stage, int secs, round, byte final, group, groups, int size, advance, rank, score, kills, deaths.</summary>
+        static (int Stage, int Round, int Final, int Size, int Rank, int Score, int Kills, int Deaths) LsBoard(GameServer.PacketReader r)
         {
-            while (true)
-            {
-                byte[] board = p.Wait(GameServer.Msg.LsBoard);
-                if (board[0] == 2 && BitConverter.ToInt32(board, 32) == deaths) return board;
-            }
+            int stage = r.U8();
+            r.I32();
+            int round = r.I32(), final = r.U8();
+            r.U8();
+            r.U8();
+            int size = r.I32();
+            r.I32();
+            return (stage, round, final, size, r.I32(), r.I32(), r.I32(), r.I32());
         }
+
+        /// <summary>The next board of a last survivor round in its fight stage with this many deaths (and at least these kills) for its reader.</summary>
+        static (int Stage, int Round, int Final, int Size, int Rank, int Score, int Kills, int Deaths) LsFightBoard(GroupPlayer p, int deaths = 0, int kills = 0) =>
+            LsBoard(p.Next(GameServer.Msg.LsBoard, x =>
+            {
+                var board = LsBoard(x);
+                return board.Stage == 2 && board.Deaths == deaths && board.Kills >= kills;
+            }));
 
         [Fact]
         public void LastSurvivorRoundStartsFromTheSignUpsCountsKillsAndTheLastStandingWins()
@@ -282,33 +217,31 @@ namespace RanClient.Tests
             server.Start();
             try
             {
-                using (var a = new RawPlayer(server, "Alpha", level: 50))
-                using (var b = new RawPlayer(server, "Bravo", level: 50))
+                using (GroupPlayer a = Second(server, "Alpha", level: 50), b = Second(server, "Bravo", level: 50))
                 {
-                    a.Send(GameServer.Msg.LsRegisterReq, new byte[] { 1 });
-                    Assert.Equal(1, a.Wait(GameServer.Msg.LsRegisterFb)[0]);
-                    b.Send(GameServer.Msg.LsRegisterReq, new byte[] { 1 });
-                    Assert.Equal(1, b.Wait(GameServer.Msg.LsRegisterFb)[0]);
+                    a.Send(GameServer.Msg.LsRegisterReq, new GameServer.PacketWriter().U8(1));
+                    Assert.Equal(1, a.Next(GameServer.Msg.LsRegisterFb).U8());
+                    b.Send(GameServer.Msg.LsRegisterReq, new GameServer.PacketWriter().U8(1));
+                    Assert.Equal(1, b.Next(GameServer.Msg.LsRegisterFb).U8());
 
                     // Two sign-ups fill it: a final of two, fought inside a zone round them.
-                    byte[] board = LsFightBoard(a);
-                    Assert.Equal((1, 1, 2), (BitConverter.ToInt32(board, 5), (int)board[9], BitConverter.ToInt32(board, 12)));
-                    Assert.Equal(1, a.Wait(GameServer.Msg.LsZone)[0]);
+                    var board = LsFightBoard(a);
+                    Assert.Equal((1, 1, 2), (board.Round, board.Final, board.Size));
+                    Assert.Equal(1, a.Next(GameServer.Msg.LsZone).U8());
 
                     // Alpha fells Bravo: 3 points to one, -1 to the other, who rises and stays in.
-                    lock (server.Gate) server.Sessions.First(x => x.InWorld != null && x.InWorld.ChaNum == b.ChaNum).InWorld.Hp = 1;
-                    a.Send(GameServer.Msg.Attack, Ints(b.ChaNum, 0, 0));
+                    lock (server.Gate) b.Character.Hp = 1;
+                    a.Send(GameServer.Msg.Attack, Writer(b.Character.ChaNum, 0, 0));
                     board = LsFightBoard(b, deaths: 1);
-                    Assert.Equal((2, -1), (BitConverter.ToInt32(board, 20), BitConverter.ToInt32(board, 24)));      // rank 2, -1
-                    board = LsFightBoard(a);
-                    while (BitConverter.ToInt32(board, 28) == 0) board = LsFightBoard(a);
-                    Assert.Equal((1, 3), (BitConverter.ToInt32(board, 20), BitConverter.ToInt32(board, 24)));       // rank 1, a kill's 3
+                    Assert.Equal((2, -1), (board.Rank, board.Score));
+                    board = LsFightBoard(a, kills: 1);
+                    Assert.Equal((1, 3), (board.Rank, board.Score));       // a kill's 3
 
                     // Bravo leaves: out in second place, and Alpha, the last one standing, wins the final.
-                    b.Send(GameServer.Msg.LsLeaveReq, null);
-                    byte[] lost = b.Wait(GameServer.Msg.LsResult), won = a.Wait(GameServer.Msg.LsResult);
-                    Assert.Equal((2, 2), ((int)lost[0], BitConverter.ToInt32(lost, 1)));
-                    Assert.Equal((3, 1, 3, 2), ((int)won[0], BitConverter.ToInt32(won, 1), BitConverter.ToInt32(won, 5), BitConverter.ToInt32(won, 9)));
+                    b.Send(GameServer.Msg.LsLeaveReq, Writer());
+                    GameServer.PacketReader lost = b.Next(GameServer.Msg.LsResult), won = a.Next(GameServer.Msg.LsResult);
+                    Assert.Equal((2, 2), ((int)lost.U8(), lost.I32()));
+                    Assert.Equal((3, 1, 3, 2), ((int)won.U8(), won.I32(), won.I32(), won.I32()));
                 }
             }
             finally { server.Stop(); }
@@ -323,27 +256,30 @@ namespace RanClient.Tests
             server.Start();
             try
             {
-                using (var a = new RawPlayer(server, "Alpha", level: 30))
-                using (var b = new RawPlayer(server, "Bravo", level: 12))
+                using (GroupPlayer a = Second(server, "Alpha", level: 30), b = Second(server, "Bravo", level: 12))
                 {
-                    a.Send(GameServer.Msg.RankTitleMineReq, null);
-                    byte[] mine = a.Wait(GameServer.Msg.RankTitleMine);
-                    Assert.Equal(1, mine[0]);
-                    Assert.Equal(1 | 2, mine[1]);                        // open, automatic
-                    Assert.Equal(0, BitConverter.ToUInt16(mine, 2));     // nothing worn
-                    Assert.Equal(1, BitConverter.ToUInt16(mine, 4));     // one title: the level board
-                    Assert.Equal("level", Encoding.UTF8.GetString(mine, 8, BitConverter.ToUInt16(mine, 6)));
+                    a.Send(GameServer.Msg.RankTitleMineReq, Writer());
+                    GameServer.PacketReader mine = a.Next(GameServer.Msg.RankTitleMine);
+                    Assert.Equal(1, mine.U8());
+                    Assert.Equal(1 | 2, mine.U8());                      // open, automatic
+                    Assert.Equal(string.Empty, mine.Str());              // nothing worn
+                    Assert.Equal(1, mine.U16());                         // one title: the level board
+                    Assert.Equal("level", mine.Str());
 
-                    a.Send(GameServer.Msg.RankTitleWear, RawPlayer.Str("level"));
-                    mine = a.Wait(GameServer.Msg.RankTitleMine);
-                    Assert.Equal(1, mine[1]);                            // worn by hand now
-                    byte[] roster = b.Wait(GameServer.Msg.RankTitleFull);
-                    Assert.Equal(2, BitConverter.ToUInt16(roster, 2));   // both rank on the level board
-                    Assert.Equal(a.ChaNum, BitConverter.ToInt32(roster, 4));
+                    a.Send(GameServer.Msg.RankTitleWear, new GameServer.PacketWriter().Str("level"));
+                    mine = a.Next(GameServer.Msg.RankTitleMine);
+                    mine.U8();
+                    Assert.Equal(1, mine.U8());                          // worn by hand now
+                    GameServer.PacketReader roster = b.Next(GameServer.Msg.RankTitleFull);
+                    roster.U16();
+                    Assert.Equal(2, roster.U16());                       // both rank on the level board
+                    Assert.Equal(a.Character.ChaNum, roster.I32());
 
                     // A title it doesn't hold is not worn.
-                    a.Send(GameServer.Msg.RankTitleWear, RawPlayer.Str("rich"));
-                    Assert.Equal(1, a.Wait(GameServer.Msg.RankTitleMine)[1]);
+                    a.Send(GameServer.Msg.RankTitleWear, new GameServer.PacketWriter().Str("rich"));
+                    mine = a.Next(GameServer.Msg.RankTitleMine);
+                    mine.U8();
+                    Assert.Equal(1, mine.U8());
                 }
             }
             finally { server.Stop(); }
@@ -630,23 +566,23 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client);
-                using (var bravo = new RawPlayer(client.Server, "Bravo"))
+                using (GroupPlayer bravo = Second(client.Server, "Bravo"))
                 {
                     bravo.Send(GameServer.Msg.ConfrontReq, Confront(1, GameSession.ChaNum));
                     const string invite = Canvas + "RanDuelInviteWindow/Frame/Body/";
                     client.Until(() => ClientHarness.Shown(invite + "Yes"), "the duel invite");
                     Assert.Contains("Bravo", TextAt(invite + "Text"));
                     client.Click(invite + "Yes");
-                    bravo.Wait(GameServer.Msg.ConfrontStart);
+                    bravo.Next(GameServer.Msg.ConfrontStart);
                     client.Until(() => ClientHarness.Shown(Canvas + "DuelBanner"), "the duel's banner");
                     client.Until(() => RanPvpClient.DuelFighting, "the fight", 10f);
 
                     // Bravo's body is tapped and beaten; the blow that would fell him ends the duel.
-                    lock (client.Server.Gate) InWorld(client, bravo.ChaNum).Hp = 1;
-                    client.Click("World/RemotePlayer_" + bravo.ChaNum + "_Bravo/Hit");
-                    client.Until(() => RanPvpClient.RemoteHpOf(bravo.ChaNum) != null, "a hit on Bravo");
+                    lock (client.Server.Gate) InWorld(client, bravo.Character.ChaNum).Hp = 1;
+                    client.Click("World/RemotePlayer_" + bravo.Character.ChaNum + "_Bravo/Hit");
+                    client.Until(() => RanPvpClient.RemoteHpOf(bravo.Character.ChaNum) != null, "a hit on Bravo");
                     client.Until(() => InWorld(client, GameSession.ChaNum).DuelWins == 1, "the won duel");
-                    Assert.Equal(RanPvpClient.EndLoss, BitConverter.ToInt32(bravo.Wait(GameServer.Msg.ConfrontEnd), 0));
+                    Assert.Equal(RanPvpClient.EndLoss, bravo.Next(GameServer.Msg.ConfrontEnd).I32());
                     client.Until(() => RanPvpClient.DuelPartner == 0 && TextAt(Canvas + "DuelBanner/Big") == "WIN", "the duel's result on the banner");
                 }
             }
@@ -658,31 +594,31 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client);
-                using (var bravo = new RawPlayer(client.Server, "Bravo"))
+                using (GroupPlayer bravo = Second(client.Server, "Bravo"))
                 {
                     RanClubClient.CreateClub(0, "Wolves");
                     client.Until(() => RanClubClient.InClub, "the own club");
-                    bravo.Send(GameServer.Msg.ClubNew, Ints(0).Concat(RawPlayer.Str("Bears")).ToArray());
-                    int bears = BitConverter.ToInt32(bravo.Wait(GameServer.Msg.ClubInfo), 0);
-                    client.Until(() => RanClubClient.TagOf(bravo.ChaNum).Item1 == bears, "Bravo's club tag");
+                    bravo.Send(GameServer.Msg.ClubNew, Writer(0).Str("Bears"));
+                    int bears = bravo.Next(GameServer.Msg.ClubInfo).I32();
+                    client.Until(() => RanClubClient.TagOf(bravo.Character.ChaNum).Item1 == bears, "Bravo's club tag");
 
                     // Bravo's club declares; the battle is taken in its window.
-                    bravo.Send(GameServer.Msg.ClubBattleReq, Ints(RanClubClient.ClubId, 30));
+                    bravo.Send(GameServer.Msg.ClubBattleReq, Writer(RanClubClient.ClubId, 30));
                     const string ask = Canvas + "RanClubBattleAskWindow/Frame/Body/Yes";
                     client.Until(() => ClientHarness.Shown(ask), "the battle's challenge");
                     client.Click(ask);
-                    bravo.Wait(GameServer.Msg.ClubBattleBegin);
+                    bravo.Next(GameServer.Msg.ClubBattleBegin);
                     client.Until(() => HudSays("ยังไม่มีการสังหาร"), "the empty scoreboard");
 
                     // A tap on Bravo's body strikes him down: the kill is on the board.
-                    lock (client.Server.Gate) InWorld(client, bravo.ChaNum).Hp = 1;
-                    client.Click("World/RemotePlayer_" + bravo.ChaNum + "_Bravo/Hit");
+                    lock (client.Server.Gate) InWorld(client, bravo.Character.ChaNum).Hp = 1;
+                    client.Click("World/RemotePlayer_" + bravo.Character.ChaNum + "_Bravo/Hit");
                     client.Until(() => HudSays("1. Hero   1"), "the kill on the scoreboard");
                     Assert.Equal(1, RanClubBattleClient.Wars[0].MyKills);
-                    Assert.True(InWorld(client, bravo.ChaNum).Down);
+                    Assert.True(InWorld(client, bravo.Character.ChaNum).Down);
 
                     // Bravo's club gives up: the win is told and the board goes.
-                    bravo.Send(GameServer.Msg.ClubBattleSubmitReq, Ints(RanClubClient.ClubId));
+                    bravo.Send(GameServer.Msg.ClubBattleSubmitReq, Writer(RanClubClient.ClubId));
                     client.Until(() => HudSays("ชนะศึกสโมสรกับ Bears"), "the battle's end");
                     client.Until(() => !HudSays("1. Hero   1"), "the scoreboard gone");
                 }
@@ -695,7 +631,7 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client);
-                using (var alpha = new RawPlayer(client.Server, "Alpha", level: 30))
+                using (GroupPlayer alpha = Second(client.Server, "Alpha", level: 30))
                 {
                     OpenFromMenu(client, "อันดับ");
                     const string body = Canvas + "RanRankingWindow/Frame/Body/";

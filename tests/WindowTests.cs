@@ -68,6 +68,7 @@ namespace RanClient.Tests
         /// <summary>Takes the one item the mall posted into the bag, and leaves the post box empty and closed.</summary>
         internal static void TakeMallPost(ClientHarness client)
         {
+            RanPostClient.Inbox.Clear();   // the inbox is the process's: an earlier test's rows go, this server's list comes
             RanPostClient.SendBoxOpen(0, 0);
             client.Until(() => RanPostClient.BoxOpened && RanPostClient.Inbox.Count == 1, "the mall's post");
             long id = RanPostClient.Inbox[0].PostId;
@@ -257,7 +258,11 @@ namespace RanClient.Tests
                     RanDailyLoginClient.RequestState();
                     client.Until(() => RanDailyLoginClient.HasInfo && RanDailyLoginClient.Days == 1, "the daily login state");
                     RanDailyLoginClient.Claim(1);
-                    client.Until(() => claimed == 0 && BagItem(5, 0).Count == 5, "the day 1 reward");
+                    // The reward goes to the mail, as the daily login window says, and is taken from there.
+                    client.Until(() => claimed == 0 && RanPostClient.UnreadCount == 1, "the day 1 reward's mail");
+                    Assert.Equal(0, BagItem(5, 0).Count);
+                    TakeMallPost(client);
+                    Assert.Equal(5, BagItem(5, 0).Count);
                     RanDailyLoginClient.ClaimResult -= onClaim;
                 }
                 finally

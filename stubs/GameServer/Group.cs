@@ -624,7 +624,7 @@ namespace GameServer
             Character master = CharacterOf(club.Master);
             ClubMember me = club.Find(s.InWorld.ChaNum);
             var info = new PacketWriter().I32(club.Id).Str(club.Name).I32(club.Master).Str(master?.Name ?? string.Empty)
-                .I32(master?.Level ?? 0).I32(0).I32(0).I32(0)
+                .I32(master?.Level ?? 0).I32(0).I32(0).I32(ClubMarkVer(club.Id))
                 .I64(club.Organized).I64(0).I64(0)
                 .I32(club.Members.Count).I32(ClubMaxMembers).I32(0)
                 .I64(club.NoticeAt).Str(club.Notice).Str(club.NoticeBy).Str(string.Empty)
@@ -1200,6 +1200,8 @@ namespace GameServer
                           PostNotExist = 11, PostTakenItem = 12, PostTakenMoney = 13, PostBagFull = 14, PostEmptyTitle = 20,
                           PostMinusMoney = 21, PostHasAttach = 24;
         private const byte PostTypeText = 0, PostTypeMoney = 1, PostTypeItem = 2, PostTypeMoneyItem = 3;
+        /// <summary>The class of a post no character sent (the mall's, the daily login's): the client offers a refund only on these.</summary>
+        private const byte PostClassSystem = 1;
         private long nextPostId = 1;
 
         private Post PostOf(Character c, long id) => c.Posts.FirstOrDefault(p => p.Id == id);
@@ -1222,7 +1224,7 @@ namespace GameServer
 
         /// <summary>
         /// POST_LIST_REQ: byte -> POST_LIST: byte count, per post long id, byte state, byte type,
-        /// byte class 0, int sender, str sender, long sent, long return 0, int design 0, long
+        /// byte class (1 system, 0 a player's), int sender, str sender, long sent, long return 0, int design 0, long
         /// charge 0, long money, byte money taken, byte item taken, str title, byte has item
         /// [+ item record]; then byte 0xE1 and per post long expiry.
         /// </summary>
@@ -1240,7 +1242,7 @@ namespace GameServer
             foreach (Post p in posts)
             {
                 byte type = p.Item != null ? (p.AttachMoney > 0 ? PostTypeMoneyItem : PostTypeItem) : p.AttachMoney > 0 ? PostTypeMoney : PostTypeText;
-                w.I64(p.Id).U8(p.State).U8(type).U8(0).I32(p.SenderChaNum).Str(p.SenderName).I64(p.SendUnix).I64(0).I32(0).I64(0)
+                w.I64(p.Id).U8(p.State).U8(type).U8(p.SenderChaNum == 0 ? PostClassSystem : (byte)0).I32(p.SenderChaNum).Str(p.SenderName).I64(p.SendUnix).I64(0).I32(0).I64(0)
                  .I64(p.AttachMoney).U8(p.MoneyTaken ? (byte)1 : (byte)0).U8(p.ItemTaken ? (byte)1 : (byte)0).Str(p.Title)
                  .U8(p.Item != null ? (byte)1 : (byte)0);
                 if (p.Item != null) WriteItemRecord(w, p.Item);
@@ -1358,6 +1360,12 @@ namespace GameServer
             if (s.InWorld == null || !r.Ok) return;
             Character c = s.InWorld;
             Post p = PostOf(c, id);
+            if (p != null && takeMoney && takeItem)
+            {
+                // The read pane's one Take button asks for both: each part the post still holds is taken.
+                takeMoney = p.AttachMoney > 0 && !p.MoneyTaken;
+                takeItem = p.Item != null && !p.ItemTaken || !takeMoney;
+            }
             int cell = FreeCell(c);
             int result = p == null ? PostNotExist
                 : takeItem && (p.Item == null || p.ItemTaken) ? PostTakenItem

@@ -253,6 +253,12 @@ namespace GameServer
                 answers.Add((2, TalkBasic, 0, 0, "Storage"));
                 answers.Add((3, TalkBasic, 6, 0, "Bus"));
                 answers.Add((4, TalkBasic, 13, 0, "Odd or even"));
+                answers.Add((RemodelTalkNid, TalkBasic, -1, 0, "Remodel"));
+            }
+            if (npc == 1)
+            {
+                answers.Add((ClubMakeTalkNid, TalkBasic, TalkActionClubMake, 0, "Make a club"));
+                answers.Add((ClubTaxTalkNid, TalkBasic, TalkActionClubTax, 0, "Club war tax"));
             }
             answers.Add((9, TalkClose, 0, 0, "Goodbye"));
 
@@ -295,6 +301,8 @@ namespace GameServer
                 CompleteQuest(s, c, glob);
                 return;
             }
+            if (nid == RemodelTalkNid) { s.Send(Msg.RemodelOpen, new PacketWriter().I32(gaeaId)); return; }
+            if (ClubTalkSelect(s, gaeaId, nid)) return;
             if (nid >= 1 && nid <= 4)
             {
                 // Bus (3) sends its route list before the action; gamble (4) opens the odd-even table.
@@ -390,6 +398,9 @@ namespace GameServer
             s.Send(Msg.BonusTimeInfo, new PacketWriter().Bool(b.on).Bool(b.buster).F32(b.exp).F32(b.item).I32(b.remain).I32(1).I32(200));
             s.Send(Msg.EventRateInfo, new PacketWriter().F32(b.exp).F32(b.item).F32(1f));
             SendActivities(s, s.InWorld);
+            OnWorldBuilt(s);
+            // The join answer carries plain item rows: the full records (grades, options) follow once the world listens.
+            SendItems(s);
             OnWindowsWorldAttached(s);
         }
 

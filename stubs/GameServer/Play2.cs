@@ -118,9 +118,10 @@ namespace GameServer
         {
             Character c = s.InWorld;
             bool on = r.U8() != 0;
+            int filter = r.U8() & 3;
             if (c == null || !r.Ok) return;
             int reason = on ? PkRefusal(s, c) : PkReasonOk;
-            if (reason == PkReasonOk) c.PkOn = on;
+            if (reason == PkReasonOk) { c.PkOn = on; c.PkFilter = filter; }
             s.Send(Msg.PkModeFb, new PacketWriter().Bool(c.PkOn).I32(reason));
             Log(s, $"{c.Name} PK mode {(c.PkOn ? "on" : "off")} (reason {reason})");
         }

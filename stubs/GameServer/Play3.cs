@@ -47,7 +47,7 @@ namespace GameServer
                 return true;
             }
             ClubWar war = s.InWorld.ClubId != 0 && t.InWorld.ClubId != s.InWorld.ClubId ? WarOf(s.InWorld.ClubId, t.InWorld.ClubId) : null;
-            if (war == null) return false;
+            if (war == null) return PkHit(s, t);
             ClubHit(s, t, war);
             return true;
         }

@@ -98,9 +98,9 @@ namespace GameServer
 
         private static ItemDef DefOf(int mid, int sid) => ItemDefs.TryGetValue((mid, sid), out ItemDef d) ? d : null;
 
-        /// <summary>What an NPC counter sells: every item of the table with a price, wearables and drugs.</summary>
+        /// <summary>What an NPC counter sells: every item of the table with a price, wearables, drugs and service cards (type 40).</summary>
         private static List<ItemDef> ShopStock() =>
-            ItemDefs.Values.Where(d => d.SellPrice > 0 && (d.TypeId == 0 || d.TypeId == 2)).OrderBy(d => d.Mid).ThenBy(d => d.Sid).ToList();
+            ItemDefs.Values.Where(d => d.SellPrice > 0 && (d.TypeId == 0 || d.TypeId == 2 || d.TypeId == 40)).OrderBy(d => d.Mid).ThenBy(d => d.Sid).ToList();
 
         /// <summary>Puts count pieces into the bag, filling stacks first; false when the bag is full.</summary>
         private bool GiveItem(Character c, int mid, int sid, int count)
@@ -240,9 +240,10 @@ namespace GameServer
             bool reset = !success && before > 5;
             if (weapon) target.GradeDamage = after; else target.GradeDefense = after;
             Store.Save();
+            // The bag first, so that the answer redraws the grind window on the new grade and stone count.
+            SendItems(s);
             s.Send(Msg.GrindItemFb, new PacketWriter().I32(0).I32(success ? 1 : 0).U8(GrindOk)
                 .U8(reset ? (byte)1 : (byte)0).U8(0).U8((byte)before).U8((byte)after));
-            SendItems(s);
         }
 
         // ------------------------------------------------------------------ cards
@@ -301,6 +302,7 @@ namespace GameServer
             if (code == CardOk)
             {
                 UseOne(c, card);
+                RenamePet(c, name);
                 Store.Save();
                 SendItems(s);
             }
@@ -459,7 +461,7 @@ namespace GameServer
 
         // ------------------------------------------------------------------ remodel
 
-        private const long RemodelFee = 1000;
+        private const long RemodelFee = 500;
         private readonly Dictionary<long, List<(byte Type, short Value)>> remodelRolls = new Dictionary<long, List<(byte, short)>>();
 
         /// <summary>REMODEL_TRY: long guid -> REMODEL_INFO: long guid, byte code, long fee, byte count, count x (byte type, short value).</summary>
@@ -475,9 +477,7 @@ namespace GameServer
             var w = new PacketWriter().I64(guid).U8((byte)code).I64(RemodelFee);
             if (code != 0) { s.Send(Msg.RemodelInfo, w.U8(0)); return; }
             c.Money -= RemodelFee;
-            var roll = new List<(byte, short)>();
-            int n = Random.Shared.Next(1, 4);
-            for (int i = 0; i < n; i++) roll.Add(((byte)Random.Shared.Next(1, 9), (short)Random.Shared.Next(1, 21)));
+            List<(byte, short)> roll = RollOptions();
             remodelRolls[guid] = roll;
             w.U8((byte)roll.Count);
             foreach ((byte type, short value) in roll) w.U8(type).U16((ushort)value);

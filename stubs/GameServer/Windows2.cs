@@ -236,8 +236,9 @@ namespace GameServer
             if (item == null || rule == null || item.Wrapped) { ItemAction(s, 11); return; }
             if (rule.SuitSlot < 0 || rule.Fashion) { ItemAction(s, 1); return; }
             if (rule.ReqLevelMin > c.Level) { ItemAction(s, 0); return; }
-            int to = slot < 0 ? rule.SuitSlot : slot;
-            if (to != rule.SuitSlot) { ItemAction(s, 1); return; }
+            int[] slots = WearSlotsOf(rule.SuitSlot);
+            int to = slot >= 0 ? slot : slots.FirstOrDefault(x => c.WornAt(x) == null, slots[0]);
+            if (Array.IndexOf(slots, to) < 0) { ItemAction(s, 1); return; }
             Item old = c.WornAt(to);
             int cell = item.Cell;
             item.Slot = to;
@@ -464,6 +465,16 @@ namespace GameServer
             new MallProduct { Id = 5, Category = 3, Mid = 14, Sid = 0, Count = 5, Name = "แร่เหล็ก x5", Currency = CurrencyGameMoney, Price = 50 },
             new MallProduct { Id = 6, Category = 2, Mid = 2000, Sid = 380, Count = 1, Name = "กล่องแฟชั่นอาวุธ", Currency = CurrencyPoints, Price = 100, Refundable = true },
             new MallProduct { Id = 7, Category = 1, Mid = 900, Sid = 0, Count = 1, Name = "บัตรบอทขายออโต้ (7 วัน)", Currency = CurrencyGameMoney, Price = 300 },
+            new MallProduct { Id = 20, Category = 1, Mid = 10, Sid = 1, Count = 1, Name = "กล่องเลือกไอเทม", Currency = CurrencyGameMoney, Price = 100 },
+            new MallProduct { Id = 21, Category = 1, Mid = 15, Sid = 0, Count = 1, Name = "บัตรเปลี่ยนชื่อ", Currency = CurrencyGameMoney, Price = 100 },
+            new MallProduct { Id = 22, Category = 1, Mid = 15, Sid = 1, Count = 1, Name = "บัตรเปลี่ยนเพศ", Currency = CurrencyGameMoney, Price = 100 },
+            new MallProduct { Id = 23, Category = 1, Mid = 15, Sid = 2, Count = 1, Name = "บัตรเปลี่ยนทรงผม", Currency = CurrencyGameMoney, Price = 50 },
+            new MallProduct { Id = 24, Category = 1, Mid = 15, Sid = 3, Count = 1, Name = "บัตรเปลี่ยนสีผม", Currency = CurrencyGameMoney, Price = 50 },
+            new MallProduct { Id = 25, Category = 1, Mid = 15, Sid = 4, Count = 1, Name = "บัตรเปลี่ยนหน้า", Currency = CurrencyGameMoney, Price = 50 },
+            new MallProduct { Id = 26, Category = 1, Mid = 40, Sid = 0, Count = 1, Name = "บัตรสัตว์เลี้ยง: ลูกหมาป่า", Currency = CurrencyGameMoney, Price = 100 },
+            new MallProduct { Id = 27, Category = 1, Mid = 40, Sid = 1, Count = 1, Name = "บัตรเปลี่ยนชื่อสัตว์เลี้ยง", Currency = CurrencyGameMoney, Price = 50 },
+            new MallProduct { Id = 30, Category = 1, Mid = 16, Sid = 0, Count = 3, Name = "หินตีบวก x3", Currency = CurrencyGameMoney, Price = 150 },
+            new MallProduct { Id = 31, Category = 1, Mid = 16, Sid = 1, Count = 1, Name = "บัตรเปลี่ยนอาชีพ", Currency = CurrencyGameMoney, Price = 200 },
         };
 
         /// <summary>CATALOG_REQ -> CATALOG_STATE: the categories and products (see RanItemMallClient.OnCatalog).</summary>
@@ -583,10 +594,11 @@ namespace GameServer
         }
 
         /// <summary>
-        /// REFUND_REQ: byte op (1 ask, 2 confirm), byte source (1 bag), long key (the item's guid),
-        /// [byte currency, long price] -> REFUND_FB: op, source, key, byte code, then for an ask the
-        /// item, the price and the minutes left, for a confirm the price and a credited flag. A mall
-        /// item untouched in the bag, of a refundable product, within 7 days, gives its price back.
+        /// REFUND_REQ: byte op (1 ask, 2 confirm), byte source (1 bag, 2 mail), long key (the item's guid
+        /// in the bag, the post's id in the mail), [byte currency, long price] -> REFUND_FB: op, source,
+        /// key, byte code, then for an ask the item, the price and the minutes left, for a confirm the
+        /// price and a credited flag. A mall item untouched in the bag or still in its post, of a
+        /// refundable product, within 7 days, gives its price back (a refunded post is deleted).
         /// </summary>
         [Packet(Msg.MallRefundReq)]
         private void OnMallRefund(Session s, PacketReader r)
@@ -597,9 +609,11 @@ namespace GameServer
             if (c == null || !r.Ok || op < 1 || op > 2) return;
             PacketWriter Head(int code) => new PacketWriter().U8(op).U8(source).I64(key).U8((byte)code);
             void Refuse(int code, long arg1 = 0) => s.Send(Msg.MallRefundFb, Head(code).I64(arg1).I64(0).Str(string.Empty));
-            if (source != 1) { Refuse(9); return; }
-            Item item = BagItem(c, key);
-            MallGrant grant = c.MallGrants.FirstOrDefault(g => g.Guid == key);
+            if (source != 1 && source != 2) { Refuse(9); return; }
+            Post post = source == 2 ? PostOf(c, key) : null;
+            Item item = source == 1 ? BagItem(c, key) : post != null && !post.ItemTaken ? post.Item : null;
+            long guid = item?.Guid ?? (source == 1 ? key : 0);
+            MallGrant grant = guid != 0 ? c.MallGrants.FirstOrDefault(g => g.Guid == guid) : null;
             MallProduct p = grant != null ? MallProducts.FirstOrDefault(x => x.Id == grant.ProductId) : null;
             if (item == null) { Refuse(grant != null && grant.Refunded ? 8 : 12); return; }
             if (grant == null || p == null || item.GenType != 2) { Refuse(2); return; }
@@ -614,12 +628,14 @@ namespace GameServer
                     .I32((int)minutesLeft).Str(p.Name));
                 return;
             }
-            c.Items.Remove(item);
+            if (post != null) c.Posts.Remove(post);
+            else c.Items.Remove(item);
             grant.Refunded = true;
             if (grant.Currency == CurrencyGameMoney) c.Money += grant.Price;
             else s.Account.MallPoints += grant.Price;
             Store.Save();
-            SendItems(s);
+            if (post != null) s.Send(Msg.PostNotify, new PacketWriter().I32(c.Posts.Count(x => x.State == PostUnread)));
+            else SendItems(s);
             if (grant.Currency == CurrencyGameMoney) SendMoney(s, grant.Price);
             s.Send(Msg.MallRefundFb, Head(0).U8(grant.Currency).I64(grant.Price).U8(1));
             Log(s, $"{c.Name} refunded {p.Name} for {grant.Price}");
@@ -756,6 +772,7 @@ namespace GameServer
             public (int Mid, int Sid, int Count) Result;
             public int Rate, Level;
             public long Price;
+            public bool RandomOption;
         }
 
         private static List<Recipe> recipes;
@@ -770,7 +787,7 @@ namespace GameServer
             using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
             foreach (JsonElement e in doc.RootElement.GetProperty("recipes").EnumerateArray())
             {
-                var rec = new Recipe { Key = (uint)e.GetProperty("key").GetInt64(), Rate = Int(e, "rate"), Level = Int(e, "level"), Price = e.GetProperty("price").GetInt64() };
+                var rec = new Recipe { Key = (uint)e.GetProperty("key").GetInt64(), Rate = Int(e, "rate"), Level = Int(e, "level"), Price = e.GetProperty("price").GetInt64(), RandomOption = Flag(e, "randomOption") };
                 ReadBox(e, "materials", rec.Materials);
                 JsonElement res = e.GetProperty("result");
                 rec.Result = (Int(res, "mainId"), Int(res, "subId"), Int(res, "count"));
@@ -823,7 +840,11 @@ namespace GameServer
                 foreach (var m in rec.Materials) Take(c, m.Mid, m.Sid, m.Count);
                 c.Money -= rec.Price;
                 paid += rec.Price;
-                if (Random.Shared.Next(100) < rec.Rate && GiveItem(c, rec.Result.Mid, rec.Result.Sid, rec.Result.Count)) made++;
+                if (Random.Shared.Next(100) < rec.Rate && GiveItem(c, rec.Result.Mid, rec.Result.Sid, rec.Result.Count))
+                {
+                    made++;
+                    if (rec.RandomOption) RollOptionsOfNewest(c, rec.Result.Mid, rec.Result.Sid);
+                }
             }
             Store.Save();
             SendItems(s);
@@ -925,6 +946,8 @@ namespace GameServer
             (7, new[] { (12, 2, 1) }),
         };
         private const int LoginMinLevel = 1, LoginNeedSec = 60, LoginMaxDays = 7;
+        /// <summary>The sender's name on the daily login's posts.</summary>
+        private const string LoginSender = "ล็อกอินรายวัน";
 
         /// <summary>The day is counted on the first state request of a (UTC) day.</summary>
         private static void CountLoginDay(Character c)
@@ -963,7 +986,7 @@ namespace GameServer
         /// <summary>
         /// DAILY_LOGIN_REQ: byte op (1 state, 2 claim), [int day] -> DAILY_LOGIN_INFO; a claim first gets
         /// DAILY_LOGIN_CLAIM_FB: int day, byte result (0 ok, 1 not reached, 2 claimed, 3 an earlier one
-        /// first, 6 bag full, 7 no such day) and the items.
+        /// first, 7 no such day); the items go to the claimer's post box, one post each (POST_NOTIFY).
         /// </summary>
         [Packet(Msg.DailyLoginReq)]
         private void OnDailyLogin(Session s, PacketReader r)
@@ -982,12 +1005,16 @@ namespace GameServer
                     : LoginMilestones.Take(index).Any(m => !c.LoginClaimed.Contains(m.Day)) ? (byte)3 : (byte)0;
                 if (result == 0)
                 {
+                    // The window says the reward goes to the mail of the character that claims, taken from there into the bag.
                     foreach (var it in LoginMilestones[index].Items)
-                        if (!GiveItem(c, it.Mid, it.Sid, it.Count)) result = 6;
-                    if (result == 0) c.LoginClaimed.Add(day);
-                    SendItems(s);
+                    {
+                        var item = new Item { Mid = it.Mid, Sid = it.Sid, Count = it.Count, Guid = Store.NewGuid(), BornTime = UnixNow };
+                        c.Posts.Add(new Post { Id = nextPostId++, State = PostUnread, SenderName = LoginSender, SendUnix = UnixNow, Title = $"รางวัลล็อกอิน {day} วัน", Content = string.Empty, Item = item });
+                    }
+                    c.LoginClaimed.Add(day);
                 }
                 s.Send(Msg.DailyLoginClaimFb, new PacketWriter().I32(day).U8(result));
+                if (result == 0) s.Send(Msg.PostNotify, new PacketWriter().I32(c.Posts.Count(x => x.State == PostUnread)));
             }
             Store.Save();
             SendDailyLogin(s);
@@ -1109,7 +1136,7 @@ namespace GameServer
         /// <summary>
         /// EVENT_REQ -> EVENT_STATE: float exp, drop, money scales, byte free PK always, byte free PK on,
         /// int its seconds left, byte start hour, byte hours, byte bright on, int its seconds left;
-        /// byte dungeons, per dungeon int id, int entries left, int per day; byte switches, per switch
+        /// byte dungeons, per dungeon int id, int per day, int entries left; byte switches, per switch
         /// str id, byte on, byte weekdays, str time; byte data rows (none); long server clock, byte timed rows (none).
         /// </summary>
         [Packet(Msg.EventStateReq)]
@@ -1119,7 +1146,7 @@ namespace GameServer
             if (c == null) return;
             var w = new PacketWriter().F32(1f).F32(1f).F32(1f).U8(0).U8(0).I32(0).U8(20).U8(2).U8(0).I32(0);
             w.U8((byte)EventDungeons.Length);
-            foreach (var d in EventDungeons) w.I32(d.Id).I32(EntriesLeft(c, d)).I32(d.PerDay);
+            foreach (var d in EventDungeons) w.I32(d.Id).I32(d.PerDay).I32(EntriesLeft(c, d));
             var switches = new[] { ("attend", "00:00"), ("dungeon", "00:00"), ("oddeven", "00:00"), ("lastsurvivor", "20:00") };
             w.U8((byte)switches.Length);
             foreach (var sw in switches) w.Str(sw.Item1).U8(1).U8(0x7F).Str(sw.Item2);

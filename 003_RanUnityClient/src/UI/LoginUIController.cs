@@ -756,6 +756,8 @@ namespace RanUnityClient.UI
             }
 
             GameSession.Clear();
+            // The channel first: SetVitals's listeners read it (a channel move ends on it).
+            GameSession.SetChannel(channelNo, channelPk, serverName, worldGroup);
             GameSession.SetCharacter(chaNum, name, classIndex, sex, face, hair, level, weaponMid, weaponSid,
                 upperMid, lowerMid, footMid, school, hairColor, upperSid, lowerSid, footSid, headMid, headSid);
             GameSession.SetVitals(hp, maxHp, mp, maxMp, sp, maxSp, str, sta, dex, intel, spi, pow,
@@ -763,7 +765,6 @@ namespace RanUnityClient.UI
             GameSession.UpdateProgress(exp, expToNext, level, statPoint, skillPoint, hp, maxHp, mp, maxMp, sp, maxSp);
             GameSession.SetItems(worn, bag);
             GameSession.SetSkills(known, bar);
-            GameSession.SetChannel(channelNo, channelPk, serverName, worldGroup);
             GameSession.SetDestination(mapId, gateId);
             GameSession.SetSpawnPosition(spawn);
 

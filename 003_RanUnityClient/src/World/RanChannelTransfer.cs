@@ -63,6 +63,22 @@ namespace RanUnityClient.World
                 GameSession.PendingTransfer = null;
                 moving = false;
                 RanChatManager.PrintSystem(Tr.F("ย้ายมาชาแนล {0} แล้ว", done.ChannelNo));
+                // The event that asked for the move runs once the new world's HUD is up.
+                if (!string.IsNullOrEmpty(GameSession.PendingEventAction))
+                    new GameObject("RanPendingEventAction").AddComponent<PendingEventRunner>();
+            }
+        }
+
+        /// <summary>Runs GameSession.PendingEventAction on the first frame with a HUD, then goes.</summary>
+        private sealed class PendingEventRunner : MonoBehaviour
+        {
+            private void Update()
+            {
+                if (RanHudMobile.Instance == null) return;
+                string eventId = GameSession.PendingEventAction;
+                GameSession.PendingEventAction = null;
+                Destroy(gameObject);
+                if (!string.IsNullOrEmpty(eventId)) RanEventWindow.RunAction(eventId, false);
             }
         }
 
@@ -165,6 +181,8 @@ namespace RanUnityClient.World
             if (result != FbOk || channel <= 0)
             {
                 moving = false;
+                // Already on the event's host channel: the event's action runs here.
+                if (result == FbSame && !string.IsNullOrEmpty(eventId) && RanEventWindow.RunAction(eventId, false)) return;
                 string why = result == FbFull ? Tr.F("ชาแนล {0} เต็มแล้ว", channel)
                            : result == FbSame ? Tr.T("อยู่ชาแนลนี้อยู่แล้ว")
                            : result == FbBusy ? Tr.T("ตอนนี้ย้ายชาแนลไม่ได้")

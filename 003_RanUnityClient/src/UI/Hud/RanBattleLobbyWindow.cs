@@ -51,7 +51,7 @@ namespace RanUnityClient.UI.Hud
             RanBotWidgets.Button(Body, Font, new Vector4(Pad, Height - Pad - 42f, Width - Pad * 2f, 42f), Scale,
                 Tr.T("ออกจากคิว"), RanBotWidgets.Row, () =>
                 {
-                    WorldNet.Instance?.SendCtfJoin(false);
+                    if (RanCtfClient.InQueue) RanCtfClient.ToggleQueue();
                     Hide();
                 });
             RanCtfClient.Changed += Redraw;

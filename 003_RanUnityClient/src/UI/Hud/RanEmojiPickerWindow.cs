@@ -29,7 +29,7 @@ namespace RanUnityClient.UI.Hud
         /// <summary>Raised with the emoji of the pressed tile.</summary>
         public event Action<string> Picked;
 
-        protected override string Title => Tr.T("อีโมจิ");
+        protected override string Title => Tr.T("อิโมจิ");
         protected override Vector2 ClientSize => new Vector2(Design.Width, Design.Height);
         protected override float HeightFraction => 0.55f;
 

@@ -337,7 +337,7 @@ namespace RanUnityClient.UI.Hud
             frt.anchorMax = new Vector2(1f, 0f);
             frt.pivot = new Vector2(0.5f, 0f);
             frt.offsetMin = new Vector2(Px(Layout.ChatPad * 2f + Layout.ChatTypeWidth), Px(bottom));
-            frt.offsetMax = new Vector2(-Px(Layout.ChatPad * 2f + Layout.ChatSendWidth), Px(bottom + h));
+            frt.offsetMax = new Vector2(-Px(Layout.ChatPad * 3f + Layout.ChatSendWidth + ChatEmojiWidth), Px(bottom + h));
             var fieldImage = fieldGo.GetComponent<Image>();
             fieldImage.color = new Color(0f, 0f, 0f, 0.55f);
 
@@ -360,6 +360,23 @@ namespace RanUnityClient.UI.Hud
                 new Vector2(-Layout.ChatPad, bottom), new Vector2(Layout.ChatSendWidth, h));
             SkinChatButton(send);
             send.Pressed += SubmitChat;
+
+            // The emoji grid: the picked emoji goes into the line being typed.
+            RanHudButton emoji = PlateButton(row, "chatemoji", Tr.T("อิโมจิ"), BottomRight,
+                new Vector2(-(Layout.ChatPad * 2f + Layout.ChatSendWidth), bottom), new Vector2(ChatEmojiWidth, h));
+            SkinChatButton(emoji);
+            emoji.Pressed += ToggleEmojiPicker;
+        }
+
+        private const float ChatEmojiWidth = 96f;
+
+        private void ToggleEmojiPicker()
+        {
+            RanEmojiPickerWindow picker = RanHudWindows.Instance != null ? RanHudWindows.Instance.EmojiPicker : null;
+            if (picker == null) return;
+            picker.Picked -= InsertChatText;
+            picker.Picked += InsertChatText;
+            picker.Toggle();
         }
 
         private void SubmitChat()

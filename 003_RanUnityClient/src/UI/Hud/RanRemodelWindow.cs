@@ -52,6 +52,22 @@ namespace RanUnityClient.UI.Hud
             if (instance == this) instance = null;
         }
 
+        private void OnEnable()
+        {
+            GameSession.ItemsChanged += OnItemsChanged;
+        }
+
+        private void OnDisable()
+        {
+            GameSession.ItemsChanged -= OnItemsChanged;
+        }
+
+        // A kept roll reaches the bag after the window was drawn: the rows follow the bag.
+        private void OnItemsChanged()
+        {
+            if (content != null) Redraw();
+        }
+
         protected override void BuildContent()
         {
             RanBotWidgets.Plate(Body, "Ground", new Vector4(0f, 0f, Width, Height), Scale, RanBotWidgets.Ground);

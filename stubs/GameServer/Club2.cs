@@ -1,0 +1,162 @@
+// Stand-in for the game server (not the real server): the club's logo, the club war owner's tax, the guide's club answers and the move to an event's host channel.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GameServer
+{
+    public static partial class Msg
+    {
+        public const uint ChannelTransferReq = 9195;
+        public const uint ChannelTransferFb = 9196;
+        public const uint ClubMarkChange = 9791;
+        public const uint ClubMarkChangeFb = 9792;
+        public const uint ClubMarkInfoReq = 9793;
+        public const uint ClubMarkInfoFb = 9794;
+        public const uint ClubMarkHdInfoReq = 9797;
+        public const uint ClubMarkHdInfoFb = 9798;
+        public const uint ClubWarCommissionReq = 9945;
+        public const uint ClubWarCommissionFb = 9946;
+    }
+
+    /// <summary>
+    /// Payloads (little-endian, str = u16 length + UTF-8) as RanClubClient, RanClubWarClient and
+    /// RanChannelTransfer write and read them.
+    /// </summary>
+    public sealed partial class Server
+    {
+        // ------------------------------------------------------------------ the guide's club answers
+
+        /// <summary>The guide's answers (Play.cs): make a club (talk action 7), the club war tax (talk action 10).</summary>
+        private const int ClubMakeTalkNid = 21, ClubTaxTalkNid = 22;
+        private const int TalkActionClubMake = 7, TalkActionClubTax = 10;
+
+        /// <summary>The guide's club answers, asked of by NPC_TALK_SELECT: NPC_TALK_ACTION (int gaeaId, int sub, int result 0).</summary>
+        private bool ClubTalkSelect(Session s, int gaeaId, int nid)
+        {
+            if (nid != ClubMakeTalkNid && nid != ClubTaxTalkNid) return false;
+            int sub = nid == ClubMakeTalkNid ? TalkActionClubMake : TalkActionClubTax;
+            s.Send(Msg.NpcTalkAction, new PacketWriter().I32(gaeaId).I32(sub).I32(0));
+            return true;
+        }
+
+        // ------------------------------------------------------------------ club logo
+
+        /// <summary>The 16x11 logo: 4 bytes (b, g, r, x) per pixel, top row first.</summary>
+        public const int ClubMarkBytes = 16 * 11 * 4;
+        /// <summary>Seconds a club waits between two logo changes.</summary>
+        public const int ClubMarkCooldownSeconds = 60;
+        private const byte MarkFbFail = 0, MarkFbOk = 1, MarkFbTooSoon = 2;
+        /// <summary>The grade right (CLUB_GRADES flag) to change the logo.</summary>
+        private const uint AuthMark = 1u << 3;
+
+        private sealed class ClubMark
+        {
+            public int Ver;
+            public byte[] Raw;
+            public DateTime At;
+        }
+
+        private readonly Dictionary<int, ClubMark> clubMarks = new Dictionary<int, ClubMark>();
+
+        /// <summary>The logo version CLUB_INFO carries (0: none yet).</summary>
+        private int ClubMarkVer(int clubId) => clubMarks.TryGetValue(clubId, out ClubMark m) ? m.Ver : 0;
+
+        /// <summary>
+        /// CLUB_MARK_CHANGE: the 704 logo bytes -> CLUB_MARK_CHANGE_FB: byte 1 changed, 2 changed
+        /// less than a minute ago, 0 not in a club, without the logo right or not a whole logo.
+        /// When changed, every member in the world gets CLUB_INFO again with the new version.
+        /// </summary>
+        [Packet(Msg.ClubMarkChange)]
+        private void OnClubMarkChange(Session s, PacketReader r)
+        {
+            if (s.InWorld == null) return;
+            byte[] raw = r.Remaining == ClubMarkBytes ? r.Bytes(ClubMarkBytes) : null;
+            Club club = ClubOf(s);
+            ClubMember me = club?.Find(s.InWorld.ChaNum);
+            clubMarks.TryGetValue(club?.Id ?? 0, out ClubMark held);
+            byte code = raw == null || club == null || (ClubGradeAuth(me) & AuthMark) == 0 ? MarkFbFail
+                : held != null && (DateTime.UtcNow - held.At).TotalSeconds < ClubMarkCooldownSeconds ? MarkFbTooSoon
+                : MarkFbOk;
+            s.Send(Msg.ClubMarkChangeFb, new PacketWriter().U8(code));
+            if (code != MarkFbOk) return;
+            clubMarks[club.Id] = new ClubMark { Ver = (held?.Ver ?? 0) + 1, Raw = raw, At = DateTime.UtcNow };
+            Log(s, $"{s.InWorld.Name} changed the logo of club {club.Name}");
+            foreach (Session m in ClubSessions(club)) SendClub(m, club);
+        }
+
+        /// <summary>The rights of a member's grade, as CLUB_GRADES gives them (grade 0 all, grade 1 none).</summary>
+        private static uint ClubGradeAuth(ClubMember m) => m != null && m.Grade == 0 ? AllAuth : 0u;
+
+        /// <summary>CLUB_MARK_INFO_REQ: int club -> CLUB_MARK_INFO_FB: byte has one, int club, int version, then the 704 bytes.</summary>
+        [Packet(Msg.ClubMarkInfoReq)]
+        private void OnClubMarkInfoReq(Session s, PacketReader r)
+        {
+            int clubId = r.I32();
+            if (s.InWorld == null || !r.Ok) return;
+            var w = new PacketWriter();
+            if (clubMarks.TryGetValue(clubId, out ClubMark m)) w.U8(1).I32(clubId).I32(m.Ver).Bytes(m.Raw);
+            else w.U8(0).I32(clubId).I32(0);
+            s.Send(Msg.ClubMarkInfoFb, w);
+        }
+
+        /// <summary>CLUB_MARK_HD_INFO_REQ: int club -> CLUB_MARK_HD_INFO_FB: byte 0 (the stand-in keeps no picture logos), int club, int version 0.</summary>
+        [Packet(Msg.ClubMarkHdInfoReq)]
+        private void OnClubMarkHdInfoReq(Session s, PacketReader r)
+        {
+            int clubId = r.I32();
+            if (s.InWorld == null || !r.Ok) return;
+            s.Send(Msg.ClubMarkHdInfoFb, new PacketWriter().U8(0).I32(clubId).I32(0));
+        }
+
+        // ------------------------------------------------------------------ club war tax
+
+        /// <summary>The tax ceiling (percent) of a room's owner.</summary>
+        public const float ClubWarMaxCommission = 20f;
+        private const int CommissionFail = 0, CommissionRange = 2, CommissionNotClub = 3;
+
+        /// <summary>
+        /// CLUBWAR_COMMISSION_REQ: float rate -> CLUBWAR_COMMISSION_FB: int result, float rate.
+        /// 2: outside 0..20; 3: the player is not the master of a club that holds a club war room.
+        /// The stand-in's maps hold no club war room (Play2's CLUBWAR_STATE lists none), so no
+        /// club holds one and every rate in range is answered 3.
+        /// </summary>
+        [Packet(Msg.ClubWarCommissionReq)]
+        private void OnClubWarCommissionReq(Session s, PacketReader r)
+        {
+            float rate = r.F32();
+            if (s.InWorld == null || !r.Ok) return;
+            int result = float.IsNaN(rate) || rate < 0f || rate > ClubWarMaxCommission ? CommissionRange : CommissionNotClub;
+            Log(s, $"{s.InWorld.Name} asks for a club war tax of {rate}% -> {result}");
+            s.Send(Msg.ClubWarCommissionFb, new PacketWriter().I32(result).F32(rate));
+        }
+
+        // ------------------------------------------------------------------ channel move
+
+        private const int TransferOk = 0, TransferFull = 1, TransferSame = 2, TransferNone = 3;
+
+        /// <summary>
+        /// CHANNEL_TRANSFER_REQ: int channel (0: the host of the event named), str event id ->
+        /// CHANNEL_TRANSFER_FB: int result (0 go, 1 full, 2 already there, 3 no such channel),
+        /// int channel, byte PK, int world group, str event id, str host, int port. Every event is
+        /// hosted on the first channel of the player's world; a move is made by logging in again
+        /// on the channel named, at this server.
+        /// </summary>
+        [Packet(Msg.ChannelTransferReq)]
+        private void OnChannelTransferReq(Session s, PacketReader r)
+        {
+            int wanted = r.I32();
+            string eventId = r.Str();
+            if (s.InWorld == null || s.Channel == null || !r.Ok) return;
+            WorldInfo world = Store.WorldOf(s.Channel);
+            ChannelInfo to = wanted == 0 ? world?.Channels.FirstOrDefault()
+                : world?.Channels.FirstOrDefault(c => c.ChannelNo == wanted);
+            int result = to == null || to.Closed ? TransferNone
+                : to == s.Channel ? TransferSame
+                : Sessions.Count(x => x.InWorld != null && x.Channel == to) >= to.Capacity ? TransferFull
+                : TransferOk;
+            s.Send(Msg.ChannelTransferFb, new PacketWriter().I32(result).I32(to?.ChannelNo ?? wanted).Bool(to?.Pk ?? false)
+                .I32(world?.Group ?? 0).Str(eventId ?? string.Empty).Str("127.0.0.1").I32(Options.Port));
+        }
+    }
+}
