@@ -60,7 +60,8 @@ namespace RanClient.Tests
         public void Click(string path) => Assert.True(Engine.Click(path), "no such object: " + path);
         public void Type(string path, string text) => Assert.True(Engine.Type(path, text), "no field at: " + path);
 
-        static int FreePort()
+        /// <summary>A loopback port that nothing listens on now.</summary>
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

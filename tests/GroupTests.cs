@@ -141,7 +141,7 @@ namespace RanClient.Tests
 
         public GroupTests()
         {
-            server = new Server(new Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            server = new Server(new Options { Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null });
             server.Start();
         }
 
@@ -149,15 +149,6 @@ namespace RanClient.Tests
         {
             foreach (GroupPlayer p in players) p.Dispose();
             server.Stop();
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         GroupPlayer Player(string name, long money = 1000, params Item[] items)

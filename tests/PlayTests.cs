@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using RanUnityClient.Network;
@@ -57,7 +56,7 @@ namespace RanClient.Tests
         [Fact]
         public void DuelInviteAcceptedStartsFightsAndGivingUpLosesIt()
         {
-            var server = new GameServer.Server(new GameServer.Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            var server = new GameServer.Server(new GameServer.Options { Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null });
             server.Start();
             try
             {
@@ -96,7 +95,7 @@ namespace RanClient.Tests
         [Fact]
         public void DuelRefusalsComeBackToTheAsker()
         {
-            var server = new GameServer.Server(new GameServer.Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            var server = new GameServer.Server(new GameServer.Options { Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null });
             server.Start();
             try
             {
@@ -123,7 +122,7 @@ namespace RanClient.Tests
         [Fact]
         public void PartnerLeavingTheDuelGivesTheOtherTheWin()
         {
-            var server = new GameServer.Server(new GameServer.Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            var server = new GameServer.Server(new GameServer.Options { Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null });
             server.Start();
             try
             {
@@ -146,7 +145,7 @@ namespace RanClient.Tests
         [Fact]
         public void PkModeOnlyOnAPkChannelAndCtfQueueStartsARoundWithBothTeams()
         {
-            var server = new GameServer.Server(new GameServer.Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            var server = new GameServer.Server(new GameServer.Options { Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null });
             server.Start();
             try
             {
@@ -212,7 +211,7 @@ namespace RanClient.Tests
         {
             var server = new GameServer.Server(new GameServer.Options
             {
-                Port = FreePort(), HttpPort = FreePort(), DataPath = null, LsSignupSeconds = 600, LsCap = 2, LsCountdownSeconds = 0,
+                Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null, LsSignupSeconds = 600, LsCap = 2, LsCountdownSeconds = 0,
             });
             server.Start();
             try
@@ -252,7 +251,7 @@ namespace RanClient.Tests
         [Fact]
         public void TopLevelHoldsATitleAndWearsItForEveryoneToSee()
         {
-            var server = new GameServer.Server(new GameServer.Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            var server = new GameServer.Server(new GameServer.Options { Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null });
             server.Start();
             try
             {
@@ -652,14 +651,5 @@ namespace RanClient.Tests
         }
 
         static string PathOf(UnityEngine.Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
-
-        static int FreePort()
-        {
-            var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using GameServer;
 using Xunit;
@@ -45,7 +44,7 @@ namespace RanClient.Tests
 
         public SocialTests()
         {
-            server = new Server(new Options { Port = FreePort(), HttpPort = FreePort(), DataPath = null });
+            server = new Server(new Options { Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null });
             server.Start();
         }
 
@@ -53,15 +52,6 @@ namespace RanClient.Tests
         {
             foreach (GroupPlayer p in peers) p.Dispose();
             server.Stop();
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         GroupPlayer Player(string name, long money = 1000, float x = 0f, params Item[] items)
@@ -91,11 +81,7 @@ namespace RanClient.Tests
             client.Until(() => RanUnityClient.Network.NetworkManager.Instance != null && RanUnityClient.Network.NetworkManager.Instance.IsConnected
                 && ClientHarness.Shown("LoginCanvas/LoginPanel/LoginButton"), "the login screen");
             client.Frames(30);
-            client.Type("LoginCanvas/LoginPanel/UsernameField", c.Owner.Name);
-            client.Type("LoginCanvas/LoginPanel/PasswordField", "pass1234");
-            client.Click("LoginCanvas/LoginPanel/LoginButton");
-            client.Until(() => ClientHarness.Shown("LoginCanvas/ServerPanel/ChannelPanel/ChannelRows/ChannelButton1"), "the server list");
-            client.Click("LoginCanvas/ServerPanel/ChannelPanel/ChannelRows/ChannelButton1");
+            WorldTests.LogInToChannel1(client, c.Owner.Name);
             client.Until(() => ClientHarness.Shown("LoginCanvas/CharacterListPanel/NamePlates/Plate0"), "the character list");
             client.Click("LoginCanvas/CharacterListPanel/NamePlates/Plate0");
             client.Click("LoginCanvas/CharacterListPanel/StartButton");

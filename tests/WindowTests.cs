@@ -42,21 +42,9 @@ namespace RanClient.Tests
         /// </summary>
         static Character EnterAs(ClientHarness client, string user, string name, params (int Mid, int Sid, int Count)[] bag)
         {
-            client.Until(() => ClientHarness.Shown("LoginCanvas/LoginPanel/RegisterNavButton"), "the login screen");
-            client.Click("LoginCanvas/LoginPanel/RegisterNavButton");
-            client.Frames(2);
-            client.Type("LoginCanvas/RegisterPanel/RegUsernameField", user);
-            client.Type("LoginCanvas/RegisterPanel/RegPasswordField", "pass1234");
-            client.Type("LoginCanvas/RegisterPanel/RegConfirmField", "pass1234");
-            client.Click("LoginCanvas/RegisterPanel/SubmitRegButton");
-            client.Until(() => ClientHarness.Shown("LoginCanvas/LoginPanel/LoginButton"), "the login panel after registering");
+            WorldTests.Register(client, user);
             Character c = Seed(client.Server, user, name, bag);
-            client.Type("LoginCanvas/LoginPanel/UsernameField", user);
-            client.Type("LoginCanvas/LoginPanel/PasswordField", "pass1234");
-            client.Click("LoginCanvas/LoginPanel/LoginButton");
-            const string channel = "LoginCanvas/ServerPanel/ChannelPanel/ChannelRows/ChannelButton1";
-            client.Until(() => ClientHarness.Shown(channel), "the server list");
-            client.Click(channel);
+            WorldTests.LogInToChannel1(client, user);
             client.Until(() => ClientHarness.Shown("LoginCanvas/CharacterListPanel/NamePlates/Plate0"), "the character list");
             client.Click("LoginCanvas/CharacterListPanel/NamePlates/Plate0");
             client.Click("LoginCanvas/CharacterListPanel/StartButton");

@@ -45,8 +45,8 @@ namespace RanClient.Tests
             client.Frames(2);
         }
 
-        /// <summary>Register, log in, pick channel 1, create: school 0, sex 0, class 0, up to the face, hair and name step.</summary>
-        static void ToStyleStep(ClientHarness client, string user)
+        /// <summary>Registers the user (password pass1234) through the login screen's register panel; back on the login panel.</summary>
+        internal static void Register(ClientHarness client, string user)
         {
             client.Until(() => ClientHarness.Shown("LoginCanvas/LoginPanel/RegisterNavButton"), "the login screen");
             client.Click("LoginCanvas/LoginPanel/RegisterNavButton");
@@ -56,12 +56,24 @@ namespace RanClient.Tests
             client.Type("LoginCanvas/RegisterPanel/RegConfirmField", "pass1234");
             client.Click("LoginCanvas/RegisterPanel/SubmitRegButton");
             client.Until(() => ClientHarness.Shown("LoginCanvas/LoginPanel/LoginButton"), "the login panel after registering");
+        }
+
+        /// <summary>Logs the user in (password pass1234) on the login panel and picks channel 1 of the server list.</summary>
+        internal static void LogInToChannel1(ClientHarness client, string user)
+        {
             client.Type("LoginCanvas/LoginPanel/UsernameField", user);
             client.Type("LoginCanvas/LoginPanel/PasswordField", "pass1234");
             client.Click("LoginCanvas/LoginPanel/LoginButton");
             const string channel = "LoginCanvas/ServerPanel/ChannelPanel/ChannelRows/ChannelButton1";
             client.Until(() => ClientHarness.Shown(channel), "the server list");
             client.Click(channel);
+        }
+
+        /// <summary>Register, log in, pick channel 1, create: school 0, sex 0, class 0, up to the face, hair and name step.</summary>
+        static void ToStyleStep(ClientHarness client, string user)
+        {
+            Register(client, user);
+            LogInToChannel1(client, user);
             client.Until(() => ClientHarness.Shown("LoginCanvas/CharacterListPanel/CreateButton"), "the character list");
             client.Click("LoginCanvas/CharacterListPanel/CreateButton");
             client.Until(() => ClientHarness.Shown(CharPanel + "SelectSchoolClassStep/ChoicePanel/Class0"), "the creation screen");

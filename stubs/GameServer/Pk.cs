@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Threading;
 
 namespace GameServer
 {
@@ -59,7 +58,6 @@ namespace GameServer
 
         /// <summary>(holder, other): the holder may strike the other back until the mark runs out.</summary>
         private readonly Dictionary<(int holder, int other), HostileMark> hostileMarks = new Dictionary<(int, int), HostileMark>();
-        private Timer hostileTicker;
 
         private bool HostileTo(Character c, Character other) =>
             hostileMarks.TryGetValue((c.ChaNum, other.ChaNum), out HostileMark m) && m.MapId == c.MapId && m.Until > DateTime.UtcNow;
@@ -118,21 +116,15 @@ namespace GameServer
                 holder.Send(Msg.PlayHostileAdd, new PacketWriter().I32(other.ChaNum).I32(0).Bool(bad).U8(0).F32(HostileSeconds)
                     .I32(name.Length).Bytes(name));
             }
-            hostileTicker ??= new Timer(_ =>
-            {
-                if (stopping.IsCancellationRequested)
-                {
-                    hostileTicker?.Dispose();
-                    return;
-                }
-                lock (Gate)
-                {
-                    DateTime now = DateTime.UtcNow;
-                    foreach (var key in hostileMarks.Where(x => x.Value.Until <= now || x.Value.Holder.InWorld?.MapId != x.Value.MapId)
-                        .Select(x => x.Key).ToList())
-                        ForgetHostile(key.holder, key.other);
-                }
-            }, null, 1000, 1000);
+            EnsurePlayTicker();
+        }
+
+        /// <summary>Play2's tick: marks run out, or go when their holder leaves the map.</summary>
+        private void TickHostile(DateTime now)
+        {
+            foreach (var key in hostileMarks.Where(x => x.Value.Until <= now || x.Value.Holder.InWorld?.MapId != x.Value.MapId)
+                .Select(x => x.Key).ToList())
+                ForgetHostile(key.holder, key.other);
         }
 
         /// <summary>HOSTILE_DEL: int chaNum, to the holder still in the world.</summary>

@@ -74,7 +74,7 @@ namespace GameServer
 
         private Timer playTicker;
 
-        /// <summary>Starts the once-a-quarter-second tick that moves duels and CTF rounds along.</summary>
+        /// <summary>Starts the once-a-quarter-second tick that moves duels and CTF rounds along and ends hostile marks.</summary>
         private void EnsurePlayTicker()
         {
             if (playTicker != null) return;
@@ -87,7 +87,7 @@ namespace GameServer
                 }
                 lock (Gate)
                 {
-                    try { TickDuels(DateTime.UtcNow); TickCtf(DateTime.UtcNow); TickLs(DateTime.UtcNow); TickClubWars(); }
+                    try { TickDuels(DateTime.UtcNow); TickCtf(DateTime.UtcNow); TickLs(DateTime.UtcNow); TickClubWars(); TickHostile(DateTime.UtcNow); }
                     catch (Exception e) { Log(null, "play tick failed: " + e); }
                 }
             }, null, 250, 250);

@@ -259,6 +259,10 @@ namespace GameServer
         private static bool NameFits(string name, int max) =>
             !string.IsNullOrEmpty(name) && name.Length >= 4 && name.Length <= max && name.IndexOf(' ') < 0;
 
+        /// <summary>The code of a card's use: no card in the bag, not a card of that type, a refused value, or done.</summary>
+        private static int CardCode(Item card, string type, bool valueFits) =>
+            card == null ? CardNoItem : !IsCard(card, type) ? CardBadItem : !valueFits ? CardBadName : CardOk;
+
         /// <summary>
         /// RENAME_REQ: long card guid, str name -> RENAME_FB as WorldNet.HandleRenameFb reads it: int code
         /// (0 done, 1 name taken, other refused), int byte length + UTF-8 name.
@@ -271,11 +275,9 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item card = BagItem(c, guid);
-            int code = card == null ? CardNoItem
-                : !IsCard(card, "RENAME_CARD") ? CardBadItem
-                : !NameFits(name, 16) ? CardBadName
-                : Store.AllCharacters.Any(o => o != c && string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase)) ? CardNameTaken
-                : CardOk;
+            int code = CardCode(card, "RENAME_CARD", NameFits(name, 16));
+            if (code == CardOk && Store.AllCharacters.Any(o => o != c && string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase)))
+                code = CardNameTaken;
             if (code == CardOk)
             {
                 UseOne(c, card);
@@ -296,9 +298,7 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item card = BagItem(c, guid);
-            int code = card == null ? CardNoItem
-                : !IsCard(card, "PET_RENAME") ? CardBadItem
-                : !NameFits(name, 12) ? CardBadName : CardOk;
+            int code = CardCode(card, "PET_RENAME", NameFits(name, 12));
             if (code == CardOk)
             {
                 UseOne(c, card);
@@ -343,8 +343,7 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item card = BagItem(c, guid);
-            int code = card == null ? CardNoItem : !IsCard(card, "GENDER_CARD") ? CardBadItem
-                : sex != 0 && sex != 1 || sex == c.Sex ? CardBadName : CardOk;
+            int code = CardCode(card, "GENDER_CARD", (sex == 0 || sex == 1) && sex != c.Sex);
             if (code == CardOk)
             {
                 UseOne(c, card);
@@ -379,8 +378,7 @@ namespace GameServer
             Item card = BagItem(c, guid);
             bool sameSex = Array.IndexOf(FirstOfPair, classIndex) >= 0 == Array.IndexOf(FirstOfPair, c.ClassIndex) >= 0
                 && (Array.IndexOf(FirstOfPair, classIndex) >= 0 || Array.IndexOf(SecondOfPair, classIndex) >= 0);
-            int code = card == null ? CardNoItem : !IsCard(card, "CLASS_CHANGE_CARD") ? CardBadItem
-                : !sameSex || classIndex == c.ClassIndex ? CardBadName : CardOk;
+            int code = CardCode(card, "CLASS_CHANGE_CARD", sameSex && classIndex != c.ClassIndex);
             if (code == CardOk)
             {
                 UseOne(c, card);

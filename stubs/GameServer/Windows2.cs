@@ -418,12 +418,9 @@ namespace GameServer
             if (c == null || !r.Ok) return;
             Item item = c.Fashion.FirstOrDefault(f => f.Slot == slot);
             if (item == null) return;
-            int cell = FreeCell(c);
-            if (cell < 0) { ItemAction(s, 2); return; }
+            if (FreeCell(c) < 0) { ItemAction(s, 2); return; }
             c.Fashion.Remove(item);
-            item.Slot = -1;
-            item.Cell = cell;
-            c.Items.Add(item);
+            PutInBag(c, item);
             Store.Save();
             SendItems(s);
             SendFashion(s);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using RanUnityClient.Network;
 
 namespace RanUnityClient.World
@@ -58,7 +57,7 @@ namespace RanUnityClient.World
                     Done = p[o + 12] != 0,
                 };
                 o += 13;
-                a.Title = ReadStr(p, ref o);
+                a.Title = RanWire.ReadStrOrEnd(p, ref o);
                 All.Add(a);
             }
             Changed?.Invoke();
@@ -76,17 +75,6 @@ namespace RanUnityClient.World
                 RanUnityClient.UI.Hud.RanHudMobile.Instance?.ShowNotice(Tr.F("กิจกรรมสำเร็จ: {0}", a.Title));
             }
             Changed?.Invoke();
-        }
-
-        private static string ReadStr(byte[] p, ref int o)
-        {
-            if (o + 2 > p.Length) { o = p.Length; return string.Empty; }
-            int n = BitConverter.ToUInt16(p, o);
-            o += 2;
-            if (o + n > p.Length) { o = p.Length; return string.Empty; }
-            string s = Encoding.UTF8.GetString(p, o, n);
-            o += n;
-            return s;
         }
     }
 }

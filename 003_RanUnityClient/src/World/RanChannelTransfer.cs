@@ -90,7 +90,7 @@ namespace RanUnityClient.World
             if (!Connected) return false;
             EnsureListening();
             pendingList = onList;
-            Send(NetMsgType.NET_MSG_CHANNEL_LIST_REQ, Array.Empty<byte>());
+            RanWire.Send(NetMsgType.NET_MSG_CHANNEL_LIST_REQ, Array.Empty<byte>());
             return true;
         }
 
@@ -105,7 +105,7 @@ namespace RanUnityClient.World
             }
             EnsureListening();
             moving = true;
-            Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_REQ, new RanStorageClient.Writer().Int(channelNo).Str(string.Empty).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_REQ, new RanStorageClient.Writer().Int(channelNo).Str(string.Empty).ToArray());
             return true;
         }
 
@@ -126,7 +126,7 @@ namespace RanUnityClient.World
                 {
                     if (moving || !Connected) return;
                     moving = true;
-                    Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_REQ, new RanStorageClient.Writer().Int(0).Str(eventId).ToArray());
+                    RanWire.Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_REQ, new RanStorageClient.Writer().Int(0).Str(eventId).ToArray());
                 },
             };
             req.Line(Tr.T("ต้องย้ายไปชาแนลเจ้าภาพก่อน ตัวละครจะออกจากโลกแล้วเข้ากลับที่ชาแนลนั้น"));
@@ -147,14 +147,14 @@ namespace RanUnityClient.World
         {
             var rows = new List<ChannelInfo>();
             int at = 0;
-            if (ReadInt(p, ref at, out int count))
+            if (RanWire.ReadInt(p, ref at, out int count))
             {
                 for (int i = 0; i < count; i++)
                 {
-                    if (!ReadInt(p, ref at, out int no) || at + 1 > p.Length) break;
+                    if (!RanWire.ReadInt(p, ref at, out int no) || at + 1 > p.Length) break;
                     int flags = p[at++];
-                    ReadInt(p, ref at, out int online);
-                    ReadInt(p, ref at, out int max);
+                    RanWire.ReadInt(p, ref at, out int online);
+                    RanWire.ReadInt(p, ref at, out int max);
                     rows.Add(new ChannelInfo
                     {
                         No = no, Pk = (flags & 1) != 0, Full = (flags & 2) != 0,
@@ -171,13 +171,13 @@ namespace RanUnityClient.World
         private static void HandleTransfer(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
-            ReadInt(p, ref at, out int channel);
+            RanWire.ReadInt(p, ref at, out int result);
+            RanWire.ReadInt(p, ref at, out int channel);
             bool pk = at < p.Length && p[at++] != 0;
-            ReadInt(p, ref at, out int group);
-            ReadStr(p, ref at, out string eventId);
-            ReadStr(p, ref at, out string host);
-            ReadInt(p, ref at, out int port);
+            RanWire.ReadInt(p, ref at, out int group);
+            RanWire.ReadStr(p, ref at, out string eventId);
+            RanWire.ReadStr(p, ref at, out string host);
+            RanWire.ReadInt(p, ref at, out int port);
             if (result != FbOk || channel <= 0)
             {
                 moving = false;
@@ -220,30 +220,6 @@ namespace RanUnityClient.World
                 GameSession.PendingTransfer = null;
                 Debug.LogWarning("[Channel] no login controller to rejoin channel " + channel);
             }
-        }
-
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
-        }
-
-        private static bool ReadInt(byte[] p, ref int at, out int v)
-        {
-            v = 0;
-            if (p == null || at + 4 > p.Length) return false;
-            v = BitConverter.ToInt32(p, at); at += 4;
-            return true;
-        }
-
-        private static bool ReadStr(byte[] p, ref int at, out string v)
-        {
-            v = string.Empty;
-            if (p == null || at + 2 > p.Length) return false;
-            int n = BitConverter.ToUInt16(p, at); at += 2;
-            if (at + n > p.Length) return false;
-            if (n > 0) { v = System.Text.Encoding.UTF8.GetString(p, at, n); at += n; }
-            return true;
         }
     }
 }

@@ -259,18 +259,18 @@ namespace RanUnityClient.World
         private void HandleLine(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int net)) return;
-            if (!ReadInt(p, ref at, out int chaNum)) return;
-            if (!ReadStr(p, ref at, out string speaker)) return;
-            if (!ReadStr(p, ref at, out string text)) return;
-            ReadStr(p, ref at, out string target);
+            if (!RanWire.ReadInt(p, ref at, out int net)) return;
+            if (!RanWire.ReadInt(p, ref at, out int chaNum)) return;
+            if (!RanWire.ReadStr(p, ref at, out string speaker)) return;
+            if (!RanWire.ReadStr(p, ref at, out string text)) return;
+            RanWire.ReadStr(p, ref at, out string target);
             var links = new List<(int Mid, int Sid, int Start, int Len)>();
             if (at < p.Length)
             {
                 int count = p[at++];
                 for (int i = 0; i < count; i++)
                 {
-                    if (!ReadInt(p, ref at, out int mid) || !ReadInt(p, ref at, out int sid)) break;
+                    if (!RanWire.ReadInt(p, ref at, out int mid) || !RanWire.ReadInt(p, ref at, out int sid)) break;
                     if (at + 4 > p.Length) break;
                     int start = BitConverter.ToUInt16(p, at); int len = BitConverter.ToUInt16(p, at + 2); at += 4;
                     links.Add((mid, sid, start, len));
@@ -380,7 +380,7 @@ namespace RanUnityClient.World
         private void HandlePrivateFail(byte[] p)
         {
             int at = 0;
-            ReadStr(p, ref at, out string name);
+            RanWire.ReadStr(p, ref at, out string name);
             Refuse(Tr.F("ไม่พบผู้เล่น {0} ที่ออนไลน์อยู่ ข้อความกระซิบส่งไม่ถึง", NeutraliseRich(StripRichTags(name))));
         }
 
@@ -426,24 +426,6 @@ namespace RanUnityClient.World
             if (v.Length > 2000) Array.Resize(ref v, 2000);
             b.AddRange(BitConverter.GetBytes((ushort)v.Length));
             b.AddRange(v);
-        }
-
-        private static bool ReadInt(byte[] p, ref int at, out int v)
-        {
-            v = 0;
-            if (p == null || at + 4 > p.Length) return false;
-            v = BitConverter.ToInt32(p, at); at += 4;
-            return true;
-        }
-
-        private static bool ReadStr(byte[] p, ref int at, out string v)
-        {
-            v = string.Empty;
-            if (p == null || at + 2 > p.Length) return false;
-            int n = BitConverter.ToUInt16(p, at); at += 2;
-            if (at + n > p.Length) return false;
-            if (n > 0) { v = Encoding.UTF8.GetString(p, at, n); at += n; }
-            return true;
         }
     }
 }

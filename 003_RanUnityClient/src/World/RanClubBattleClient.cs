@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using RanUnityClient.Network;
 using RanUnityClient.UI.Hud;
 using UnityEngine;
@@ -96,29 +95,29 @@ namespace RanUnityClient.World
         public static void Declare(int targetClub, int minutes)
         {
             if (targetClub <= 0 || minutes <= 0 || !RanClubClient.IsMaster) return;
-            Send(NetMsgType.NET_MSG_CLUB_BATTLE_REQ, new RanStorageClient.Writer().Int(targetClub).Int(minutes).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_CLUB_BATTLE_REQ, new RanStorageClient.Writer().Int(targetClub).Int(minutes).ToArray());
         }
 
         public static void Answer(int fromClub, bool yes)
         {
-            Send(NetMsgType.NET_MSG_CLUB_BATTLE_ANS, new RanStorageClient.Writer().Int(fromClub).Byte(yes ? (byte)1 : (byte)0).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_CLUB_BATTLE_ANS, new RanStorageClient.Writer().Int(fromClub).Byte(yes ? (byte)1 : (byte)0).ToArray());
         }
 
         public static void OfferTruce(int club)
         {
             if (Find(club) == null) return;
-            Send(NetMsgType.NET_MSG_CLUB_BATTLE_ARMISTICE_REQ, new RanStorageClient.Writer().Int(club).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_CLUB_BATTLE_ARMISTICE_REQ, new RanStorageClient.Writer().Int(club).ToArray());
         }
 
         public static void AnswerTruce(int fromClub, bool yes)
         {
-            Send(NetMsgType.NET_MSG_CLUB_BATTLE_ARMISTICE_ANS, new RanStorageClient.Writer().Int(fromClub).Byte(yes ? (byte)1 : (byte)0).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_CLUB_BATTLE_ARMISTICE_ANS, new RanStorageClient.Writer().Int(fromClub).Byte(yes ? (byte)1 : (byte)0).ToArray());
         }
 
         public static void Surrender(int club)
         {
             if (Find(club) == null) return;
-            Send(NetMsgType.NET_MSG_CLUB_BATTLE_SUBMIT_REQ, new RanStorageClient.Writer().Int(club).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_CLUB_BATTLE_SUBMIT_REQ, new RanStorageClient.Writer().Int(club).ToArray());
         }
 
         public static bool Handle(uint msgType, byte[] p)
@@ -141,17 +140,17 @@ namespace RanUnityClient.World
         private static void HandleAsk(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int fromClub)) return;
-            ReadStr(p, ref at, out string name);
-            ReadInt(p, ref at, out int minutes);
+            if (!RanWire.ReadInt(p, ref at, out int fromClub)) return;
+            RanWire.ReadStr(p, ref at, out string name);
+            RanWire.ReadInt(p, ref at, out int minutes);
             Challenged?.Invoke(fromClub, name, minutes);
         }
 
         private static void HandleFb(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
-            ReadStr(p, ref at, out string name);
+            RanWire.ReadInt(p, ref at, out int result);
+            RanWire.ReadStr(p, ref at, out string name);
             switch (result)
             {
                 case FbOk: Print(Tr.F("ส่งคำท้าศึกถึงสโมสร {0} แล้ว", name)); break;
@@ -167,11 +166,11 @@ namespace RanUnityClient.World
         private static void HandleBegin(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int club)) return;
-            ReadStr(p, ref at, out string name);
-            ReadLong(p, ref at, out long ends);
-            ReadInt(p, ref at, out int kills);
-            ReadInt(p, ref at, out int deaths);
+            if (!RanWire.ReadInt(p, ref at, out int club)) return;
+            RanWire.ReadStr(p, ref at, out string name);
+            RanWire.ReadLong(p, ref at, out long ends);
+            RanWire.ReadInt(p, ref at, out int kills);
+            RanWire.ReadInt(p, ref at, out int deaths);
             War w = Find(club);
             if (w == null)
             {
@@ -189,19 +188,19 @@ namespace RanUnityClient.World
         private static void HandleKill(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int club)) return;
+            if (!RanWire.ReadInt(p, ref at, out int club)) return;
             War w = Find(club);
             if (w == null) return;
-            ReadInt(p, ref at, out w.MyKills);
-            ReadInt(p, ref at, out w.MyDeaths);
+            RanWire.ReadInt(p, ref at, out w.MyKills);
+            RanWire.ReadInt(p, ref at, out w.MyDeaths);
             Changed?.Invoke();
         }
 
         private static void HandleOver(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int club)) return;
-            ReadInt(p, ref at, out int outcome);
+            if (!RanWire.ReadInt(p, ref at, out int club)) return;
+            RanWire.ReadInt(p, ref at, out int outcome);
             War w = Find(club);
             string name = w != null ? w.Name : string.Empty;
             if (w != null) Wars.Remove(w);
@@ -219,14 +218,14 @@ namespace RanUnityClient.World
         private static void HandleBoard(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int club) || at + 1 > p.Length) return;
+            if (!RanWire.ReadInt(p, ref at, out int club) || at + 1 > p.Length) return;
             War w = Find(club);
             if (w == null) return;
             int n = p[at++];
             w.Board.Clear();
             for (int i = 0; i < n; i++)
             {
-                if (!ReadStr(p, ref at, out string name) || !ReadInt(p, ref at, out int kills) || at + 1 > p.Length) break;
+                if (!RanWire.ReadStr(p, ref at, out string name) || !RanWire.ReadInt(p, ref at, out int kills) || at + 1 > p.Length) break;
                 w.Board.Add((name, kills, p[at++] != 0));
             }
             Changed?.Invoke();
@@ -235,15 +234,15 @@ namespace RanUnityClient.World
         private static void HandleTruceAsk(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int club)) return;
-            ReadStr(p, ref at, out string name);
+            if (!RanWire.ReadInt(p, ref at, out int club)) return;
+            RanWire.ReadStr(p, ref at, out string name);
             TruceOffered?.Invoke(club, name);
         }
 
         private static void HandleSmallFb(byte[] p, string failText)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
+            RanWire.ReadInt(p, ref at, out int result);
             if (result != FbOk) Refuse(failText);
         }
 
@@ -258,38 +257,6 @@ namespace RanUnityClient.World
             string hex = ColorUtility.ToHtmlStringRGB(RanChatColor.Refused);
             RanHudMobile.Instance?.AddChatLine("<color=#" + hex + ">" + text + "</color>", RanChatType.No);
             RanHudMobile.Instance?.ShowNotice(text);
-        }
-
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
-        }
-
-        private static bool ReadInt(byte[] p, ref int at, out int v)
-        {
-            v = 0;
-            if (p == null || at + 4 > p.Length) return false;
-            v = BitConverter.ToInt32(p, at); at += 4;
-            return true;
-        }
-
-        private static bool ReadLong(byte[] p, ref int at, out long v)
-        {
-            v = 0;
-            if (p == null || at + 8 > p.Length) return false;
-            v = BitConverter.ToInt64(p, at); at += 8;
-            return true;
-        }
-
-        private static bool ReadStr(byte[] p, ref int at, out string v)
-        {
-            v = string.Empty;
-            if (p == null || at + 2 > p.Length) return false;
-            int n = BitConverter.ToUInt16(p, at); at += 2;
-            if (at + n > p.Length) return false;
-            if (n > 0) { v = Encoding.UTF8.GetString(p, at, n); at += n; }
-            return true;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using RanUnityClient.Network;
 using RanUnityClient.UI.Hud;
 using UnityEngine;
@@ -48,7 +47,7 @@ namespace RanUnityClient.World
         public static void Invite(int chaNum)
         {
             if (chaNum <= 0 || chaNum == GameSession.ChaNum) return;
-            Send(NetMsgType.NET_MSG_GCHAT_INVITE, new RanStorageClient.Writer().Int(chaNum).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_GCHAT_INVITE, new RanStorageClient.Writer().Int(chaNum).ToArray());
         }
 
         /// <summary>A line to the room (the chat's /room command).</summary>
@@ -60,7 +59,7 @@ namespace RanUnityClient.World
                 RanChatManager.PrintSystem(Tr.T("ยังไม่ได้อยู่ในห้องแชท"));
                 return;
             }
-            Send(NetMsgType.NET_MSG_GCHAT_MESSAGE, new RanStorageClient.Writer().Str(text).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_GCHAT_MESSAGE, new RanStorageClient.Writer().Str(text).ToArray());
         }
 
         public static bool Handle(uint msgType, byte[] p)
@@ -79,9 +78,9 @@ namespace RanUnityClient.World
         private static void HandleAsk(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int room)) return;
-            ReadInt(p, ref at, out int from);
-            ReadStr(p, ref at, out string name);
+            if (!RanWire.ReadInt(p, ref at, out int room)) return;
+            RanWire.ReadInt(p, ref at, out int from);
+            RanWire.ReadStr(p, ref at, out string name);
             if (RanFriendClient.IsBlockedName(name))
             {
                 Answer(room, false);
@@ -100,15 +99,15 @@ namespace RanUnityClient.World
 
         private static void Answer(int room, bool yes)
         {
-            Send(NetMsgType.NET_MSG_GCHAT_INVITE_ANS, new RanStorageClient.Writer().Int(room).Byte(yes ? (byte)1 : (byte)0).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_GCHAT_INVITE_ANS, new RanStorageClient.Writer().Int(room).Byte(yes ? (byte)1 : (byte)0).ToArray());
         }
 
         private static void HandleMessage(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int chaNum)) return;
-            ReadStr(p, ref at, out string name);
-            ReadStr(p, ref at, out string text);
+            if (!RanWire.ReadInt(p, ref at, out int chaNum)) return;
+            RanWire.ReadStr(p, ref at, out string name);
+            RanWire.ReadStr(p, ref at, out string text);
             if (chaNum != GameSession.ChaNum && RanFriendClient.IsBlockedName(name)) return;
             string line = "[" + Tr.T("ห้อง") + "] " + RanChatManager.NeutraliseRich(name) + " : "
                           + RanChatManager.NeutraliseRich(RanChatManager.StripRichTags(text));
@@ -118,8 +117,8 @@ namespace RanUnityClient.World
         private static void HandleSync(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int room)) return;
-            ReadInt(p, ref at, out int owner);
+            if (!RanWire.ReadInt(p, ref at, out int room)) return;
+            RanWire.ReadInt(p, ref at, out int owner);
             bool joined = Room == 0 && room != 0;
             Room = room;
             Owner = owner;
@@ -129,7 +128,7 @@ namespace RanUnityClient.World
                 int n = p[at++];
                 for (int i = 0; i < n; i++)
                 {
-                    if (!ReadInt(p, ref at, out int cha) || !ReadStr(p, ref at, out string name)) break;
+                    if (!RanWire.ReadInt(p, ref at, out int cha) || !RanWire.ReadStr(p, ref at, out string name)) break;
                     Members.Add(new Member { ChaNum = cha, Name = name });
                 }
             }
@@ -139,8 +138,8 @@ namespace RanUnityClient.World
         private static void HandleUpdate(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int cha)) return;
-            ReadStr(p, ref at, out string name);
+            if (!RanWire.ReadInt(p, ref at, out int cha)) return;
+            RanWire.ReadStr(p, ref at, out string name);
             bool joined = at < p.Length && p[at] != 0;
             Members.RemoveAll(m => m.ChaNum == cha);
             if (joined) Members.Add(new Member { ChaNum = cha, Name = name });
@@ -156,7 +155,7 @@ namespace RanUnityClient.World
         private static void HandleError(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int code);
+            RanWire.ReadInt(p, ref at, out int code);
             string text;
             switch (code)
             {
@@ -168,30 +167,6 @@ namespace RanUnityClient.World
             }
             RanHudMobile.Instance?.ShowNotice(text);
             RanChatManager.PrintSystem(text);
-        }
-
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
-        }
-
-        private static bool ReadInt(byte[] p, ref int at, out int v)
-        {
-            v = 0;
-            if (p == null || at + 4 > p.Length) return false;
-            v = BitConverter.ToInt32(p, at); at += 4;
-            return true;
-        }
-
-        private static bool ReadStr(byte[] p, ref int at, out string v)
-        {
-            v = string.Empty;
-            if (p == null || at + 2 > p.Length) return false;
-            int n = BitConverter.ToUInt16(p, at); at += 2;
-            if (at + n > p.Length) return false;
-            if (n > 0) { v = Encoding.UTF8.GetString(p, at, n); at += n; }
-            return true;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using RanUnityClient.Network;
 using UnityEngine;
 
@@ -279,7 +278,7 @@ namespace RanUnityClient.World
             {
                 var row = new Row { ChaNum = BitConverter.ToInt32(p, o) };
                 o += 4;
-                row.Name = ReadStr(p, ref o);
+                row.Name = RanWire.ReadStrOrEnd(p, ref o);
                 if (o + 8 > p.Length) break;
                 row.Score = BitConverter.ToInt32(p, o); o += 4;
                 row.Streak = BitConverter.ToInt32(p, o); o += 4;
@@ -356,17 +355,6 @@ namespace RanUnityClient.World
             foreach (Row row in Top)
                 if (row.ChaNum == chaNum) return row.Streak;
             return 0;
-        }
-
-        private static string ReadStr(byte[] p, ref int o)
-        {
-            if (o + 2 > p.Length) { o = p.Length; return string.Empty; }
-            int n = BitConverter.ToUInt16(p, o);
-            o += 2;
-            if (o + n > p.Length) { o = p.Length; return string.Empty; }
-            string s = Encoding.UTF8.GetString(p, o, n);
-            o += n;
-            return s;
         }
     }
 }

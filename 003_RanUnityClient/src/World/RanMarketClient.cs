@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using RanUnityClient.Network;
 using RanUnityClient.UI.Hud;
 using UnityEngine;
@@ -143,64 +142,64 @@ namespace RanUnityClient.World
         {
             title = (title ?? string.Empty).Trim();
             if (title.Length == 0) return;
-            Send(NetMsgType.NET_MSG_PMARKET_TITLE, new RanStorageClient.Writer().Long(licenseGuid).Str(title).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_TITLE, new RanStorageClient.Writer().Long(licenseGuid).Str(title).ToArray());
         }
 
         public static void SendRegItem(long guid, long price, int count)
         {
             if (guid == 0 || price <= 0 || count <= 0) return;
-            Send(NetMsgType.NET_MSG_PMARKET_REGITEM, new RanStorageClient.Writer().Long(guid).Long(price).Int(count).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_REGITEM, new RanStorageClient.Writer().Long(guid).Long(price).Int(count).ToArray());
         }
 
         public static void SendDisItem(byte pos)
         {
             if (pos >= Slots) return;
-            Send(NetMsgType.NET_MSG_PMARKET_DISITEM, new RanStorageClient.Writer().Byte(pos).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_DISITEM, new RanStorageClient.Writer().Byte(pos).ToArray());
         }
 
         public static void SendOpen(long licenseGuid)
         {
-            Send(NetMsgType.NET_MSG_PMARKET_OPEN, new RanStorageClient.Writer().Long(licenseGuid).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_OPEN, new RanStorageClient.Writer().Long(licenseGuid).ToArray());
         }
 
         public static void SendClose()
         {
-            Send(NetMsgType.NET_MSG_PMARKET_CLOSE, Array.Empty<byte>());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_CLOSE, Array.Empty<byte>());
         }
 
         /// <summary>Asks for another player's stall; the answer raises BrowseReceived.</summary>
         public static void RequestStall(int sellerChaNum)
         {
             if (sellerChaNum <= 0) return;
-            Send(NetMsgType.NET_MSG_PMARKET_ITEM_INFO_REQ, new RanStorageClient.Writer().Int(sellerChaNum).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_ITEM_INFO_REQ, new RanStorageClient.Writer().Int(sellerChaNum).ToArray());
         }
 
         public static void SendBuy(int sellerChaNum, byte pos, int count)
         {
             if (sellerChaNum <= 0 || count <= 0) return;
-            Send(NetMsgType.NET_MSG_PMARKET_BUY, new RanStorageClient.Writer().Int(sellerChaNum).Byte(pos).Int(count).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_BUY, new RanStorageClient.Writer().Int(sellerChaNum).Byte(pos).Int(count).ToArray());
         }
 
         public static void RequestSaleLog()
         {
-            Send(NetMsgType.NET_MSG_PMARKET_SALELOG_REQ, Array.Empty<byte>());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_SALELOG_REQ, Array.Empty<byte>());
         }
 
         public static void SendSearchOpen(long cardGuid)
         {
-            Send(NetMsgType.NET_MSG_PMARKET_SEARCH_OPEN, new RanStorageClient.Writer().Long(cardGuid).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_SEARCH_OPEN, new RanStorageClient.Writer().Long(cardGuid).ToArray());
         }
 
         public static void SendSearchClose()
         {
-            Send(NetMsgType.NET_MSG_PMARKET_SEARCH_CLOSE, Array.Empty<byte>());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_SEARCH_CLOSE, Array.Empty<byte>());
         }
 
         /// <summary>A search page; -1 (or 0 for prices) leaves a filter open.</summary>
         public static void SendSearch(int itemType, int suit, int subType, int classMask, int grade,
                                       long priceMin, long priceMax, int page, string name)
         {
-            Send(NetMsgType.NET_MSG_PMARKET_SEARCH, new RanStorageClient.Writer()
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_SEARCH, new RanStorageClient.Writer()
                 .Int(itemType).Int(suit).Int(subType).Int(classMask).Int(grade)
                 .Long(priceMin).Long(priceMax).Int(Math.Max(0, page)).Str(name ?? string.Empty).ToArray());
         }
@@ -208,30 +207,30 @@ namespace RanUnityClient.World
         public static void SendRemoteBuy(long guid, int count, long price, int sellType)
         {
             if (guid == 0 || count <= 0) return;
-            Send(NetMsgType.NET_MSG_PMARKET_REMOTE_BUY, new RanStorageClient.Writer().Long(guid).Int(count).Long(price).Int(sellType).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PMARKET_REMOTE_BUY, new RanStorageClient.Writer().Long(guid).Int(count).Long(price).Int(sellType).ToArray());
         }
 
         public static void SendConsignList()
         {
-            Send(NetMsgType.NET_MSG_CONSIGN_LIST_REQ, Array.Empty<byte>());
+            RanWire.Send(NetMsgType.NET_MSG_CONSIGN_LIST_REQ, Array.Empty<byte>());
         }
 
         public static void SendConsignAdd(long guid, int count, int currency, long price, int days)
         {
             if (guid == 0 || count <= 0 || price <= 0) return;
-            Send(NetMsgType.NET_MSG_CONSIGN_ADD, new RanStorageClient.Writer().Long(guid).Int(count).Int(currency).Long(price).Int(days).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_CONSIGN_ADD, new RanStorageClient.Writer().Long(guid).Int(count).Int(currency).Long(price).Int(days).ToArray());
         }
 
         public static void SendConsignSendBack(long guid)
         {
             if (guid == 0) return;
-            Send(NetMsgType.NET_MSG_CONSIGN_SEND_BACK, new RanStorageClient.Writer().Long(guid).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_CONSIGN_SEND_BACK, new RanStorageClient.Writer().Long(guid).ToArray());
         }
 
         public static void SendConsignBuy(long rowGuid, int count, long total, int sellType)
         {
             if (rowGuid == 0 || count <= 0) return;
-            Send(NetMsgType.NET_MSG_CONSIGN_BUY, new RanStorageClient.Writer().Long(rowGuid).Int(count).Long(total).Int(sellType).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_CONSIGN_BUY, new RanStorageClient.Writer().Long(rowGuid).Int(count).Long(total).Int(sellType).ToArray());
         }
 
         // ---- local state --------------------------------------------------------------------
@@ -325,8 +324,8 @@ namespace RanUnityClient.World
         private static void HandleTitleFb(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
-            ReadStr(p, ref at, out string title);
+            RanWire.ReadInt(p, ref at, out int result);
+            RanWire.ReadStr(p, ref at, out string title);
             if (result != 0)
             {
                 Notice(Tr.T("ตั้งชื่อร้านไม่สำเร็จ"));
@@ -339,7 +338,7 @@ namespace RanUnityClient.World
         private static void HandleRegFb(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
+            RanWire.ReadInt(p, ref at, out int result);
             if (result != 0)
             {
                 Notice(RanGameText.Get(result == 2 ? "EMPMARKET_REGITEM_FB_REGITEM" : "EMPMARKET_REGITEM_FB_NOSALE"));
@@ -348,8 +347,8 @@ namespace RanUnityClient.World
             if (at + 1 > p.Length) return;
             int pos = p[at++];
             if (!WorldNet.TryReadItemRecord(p, ref at, -1, out GameSession.OwnedItem item)) return;
-            ReadLong(p, ref at, out long price);
-            ReadInt(p, ref at, out int count);
+            RanWire.ReadLong(p, ref at, out long price);
+            RanWire.ReadInt(p, ref at, out int count);
             if (pos >= Slots) return;
             MySlots[pos] = new SaleSlot { SalePos = (byte)pos, Item = item, Price = price, Number = count };
             StallSetupChanged?.Invoke();
@@ -358,7 +357,7 @@ namespace RanUnityClient.World
         private static void HandleDisFb(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
+            RanWire.ReadInt(p, ref at, out int result);
             if (result != 0 || at + 1 > p.Length) return;
             int pos = p[at];
             if (pos >= Slots) return;
@@ -369,7 +368,7 @@ namespace RanUnityClient.World
         private static void HandleOpenFb(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
+            RanWire.ReadInt(p, ref at, out int result);
             if (result != 0)
             {
                 Notice(RanGameText.Get(result == 2 ? "EMPMARKET_OPEN_FB_ALREADY" : "EMPMARKET_OPEN_FB_EMPTY"));
@@ -387,8 +386,8 @@ namespace RanUnityClient.World
         private static void HandleOpenBrd(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int cha)) return;
-            ReadStr(p, ref at, out string title);
+            if (!RanWire.ReadInt(p, ref at, out int cha)) return;
+            RanWire.ReadStr(p, ref at, out string title);
             bool premium = at < p.Length && p[at] != 0;
             if (cha == GameSession.ChaNum) return;
             SetRemoteStall(cha, title, premium);
@@ -398,7 +397,7 @@ namespace RanUnityClient.World
         private static void HandleCloseBrd(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int cha)) return;
+            if (!RanWire.ReadInt(p, ref at, out int cha)) return;
             if (cha == GameSession.ChaNum)
             {
                 if (!MyStallOpen) return;
@@ -425,8 +424,8 @@ namespace RanUnityClient.World
         private static void HandleItems(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int seller)) return;
-            ReadStr(p, ref at, out string title);
+            if (!RanWire.ReadInt(p, ref at, out int seller)) return;
+            RanWire.ReadStr(p, ref at, out string title);
             BrowseSellerChaNum = seller;
             BrowseTitle = title;
             BrowseRows.Clear();
@@ -438,8 +437,8 @@ namespace RanUnityClient.World
                     if (at + 1 > p.Length) break;
                     byte pos = p[at++];
                     if (!WorldNet.TryReadItemRecord(p, ref at, -1, out GameSession.OwnedItem item)) break;
-                    ReadLong(p, ref at, out long price);
-                    ReadInt(p, ref at, out int count);
+                    RanWire.ReadLong(p, ref at, out long price);
+                    RanWire.ReadInt(p, ref at, out int count);
                     bool sold = at < p.Length && p[at++] != 0;
                     BrowseRows.Add(new SaleSlot { SalePos = pos, Item = item, Price = price, Number = count, Sold = sold });
                 }
@@ -451,13 +450,13 @@ namespace RanUnityClient.World
         private static void HandleItemUpdate(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int seller) || at + 1 > p.Length) return;
+            if (!RanWire.ReadInt(p, ref at, out int seller) || at + 1 > p.Length) return;
             int pos = p[at++];
-            ReadInt(p, ref at, out int left);
+            RanWire.ReadInt(p, ref at, out int left);
             bool sold = at < p.Length && p[at++] != 0;
-            ReadStr(p, ref at, out string buyer);
-            ReadInt(p, ref at, out int bought);
-            ReadLong(p, ref at, out long paid);
+            RanWire.ReadStr(p, ref at, out string buyer);
+            RanWire.ReadInt(p, ref at, out int bought);
+            RanWire.ReadLong(p, ref at, out long paid);
 
             if (BrowseSellerChaNum == seller)
             {
@@ -491,7 +490,7 @@ namespace RanUnityClient.World
         private static void HandleSearchOpenFb(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
+            RanWire.ReadInt(p, ref at, out int result);
             if (result != 0)
             {
                 Notice(CodeText(result));
@@ -507,12 +506,12 @@ namespace RanUnityClient.World
         private static void HandleSearchResult(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int code)) return;
+            if (!RanWire.ReadInt(p, ref at, out int code)) return;
             if (code == CodeOk)
             {
-                ReadInt(p, ref at, out int page);
-                ReadInt(p, ref at, out int pages);
-                ReadInt(p, ref at, out int total);
+                RanWire.ReadInt(p, ref at, out int page);
+                RanWire.ReadInt(p, ref at, out int pages);
+                RanWire.ReadInt(p, ref at, out int total);
                 SearchPage = page;
                 SearchPages = pages;
                 SearchTotal = total;
@@ -522,13 +521,13 @@ namespace RanUnityClient.World
                 {
                     if (at + 1 > p.Length) break;
                     var row = new SearchRow { SellType = p[at++] };
-                    ReadLong(p, ref at, out row.Guid);
-                    ReadLong(p, ref at, out row.RowGuid);
-                    ReadInt(p, ref at, out row.SellerChaNum);
-                    ReadStr(p, ref at, out row.SellerName);
+                    RanWire.ReadLong(p, ref at, out row.Guid);
+                    RanWire.ReadLong(p, ref at, out row.RowGuid);
+                    RanWire.ReadInt(p, ref at, out row.SellerChaNum);
+                    RanWire.ReadStr(p, ref at, out row.SellerName);
                     if (!WorldNet.TryReadItemRecord(p, ref at, -1, out row.Item)) break;
-                    ReadInt(p, ref at, out row.Number);
-                    ReadLong(p, ref at, out row.Price);
+                    RanWire.ReadInt(p, ref at, out row.Number);
+                    RanWire.ReadLong(p, ref at, out row.Price);
                     searchResults.Add(row);
                 }
             }
@@ -538,17 +537,17 @@ namespace RanUnityClient.World
         private static void HandleSaleLog(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int n)) return;
+            if (!RanWire.ReadInt(p, ref at, out int n)) return;
             SaleLog.Clear();
             for (int i = 0; i < n; i++)
             {
                 var rec = new SaleRecord();
-                if (!ReadInt(p, ref at, out rec.MainId)) break;
-                ReadInt(p, ref at, out rec.SubId);
-                ReadInt(p, ref at, out rec.Number);
-                ReadLong(p, ref at, out rec.Price);
-                ReadStr(p, ref at, out rec.Buyer);
-                ReadLong(p, ref at, out long unix);
+                if (!RanWire.ReadInt(p, ref at, out rec.MainId)) break;
+                RanWire.ReadInt(p, ref at, out rec.SubId);
+                RanWire.ReadInt(p, ref at, out rec.Number);
+                RanWire.ReadLong(p, ref at, out rec.Price);
+                RanWire.ReadStr(p, ref at, out rec.Buyer);
+                RanWire.ReadLong(p, ref at, out long unix);
                 rec.WhenLocal = DateTimeOffset.FromUnixTimeSeconds(unix).LocalDateTime;
                 SaleLog.Add(rec);
             }
@@ -558,19 +557,19 @@ namespace RanUnityClient.World
         private static void HandleConsignList(byte[] p)
         {
             int at = 0;
-            if (!ReadInt(p, ref at, out int slots)) return;
+            if (!RanWire.ReadInt(p, ref at, out int slots)) return;
             ConsignSlots = slots;
-            ReadInt(p, ref at, out int n);
+            RanWire.ReadInt(p, ref at, out int n);
             consignRows.Clear();
             for (int i = 0; i < n; i++)
             {
                 var row = new ConsignRow();
-                if (!ReadLong(p, ref at, out row.Guid)) break;
+                if (!RanWire.ReadLong(p, ref at, out row.Guid)) break;
                 if (!WorldNet.TryReadItemRecord(p, ref at, -1, out row.Item)) break;
-                ReadInt(p, ref at, out row.Left);
-                ReadInt(p, ref at, out row.Total);
-                ReadLong(p, ref at, out row.Price);
-                ReadLong(p, ref at, out row.ExpireUnix);
+                RanWire.ReadInt(p, ref at, out row.Left);
+                RanWire.ReadInt(p, ref at, out row.Total);
+                RanWire.ReadLong(p, ref at, out row.Price);
+                RanWire.ReadLong(p, ref at, out row.ExpireUnix);
                 row.Expired = at < p.Length && p[at++] != 0;
                 consignRows.Add(row);
             }
@@ -581,7 +580,7 @@ namespace RanUnityClient.World
         private static void HandleCodeNotice(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int code);
+            RanWire.ReadInt(p, ref at, out int code);
             if (code == 0 || code == CodeOk)
             {
                 Notice(CodeText(CodeOk));
@@ -594,38 +593,6 @@ namespace RanUnityClient.World
         {
             if (string.IsNullOrEmpty(text)) return;
             RanHudMobile.Instance?.ShowNotice(text);
-        }
-
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
-        }
-
-        private static bool ReadInt(byte[] p, ref int at, out int v)
-        {
-            v = 0;
-            if (p == null || at + 4 > p.Length) return false;
-            v = BitConverter.ToInt32(p, at); at += 4;
-            return true;
-        }
-
-        private static bool ReadLong(byte[] p, ref int at, out long v)
-        {
-            v = 0;
-            if (p == null || at + 8 > p.Length) return false;
-            v = BitConverter.ToInt64(p, at); at += 8;
-            return true;
-        }
-
-        private static bool ReadStr(byte[] p, ref int at, out string v)
-        {
-            v = string.Empty;
-            if (p == null || at + 2 > p.Length) return false;
-            int n = BitConverter.ToUInt16(p, at); at += 2;
-            if (at + n > p.Length) return false;
-            if (n > 0) { v = Encoding.UTF8.GetString(p, at, n); at += n; }
-            return true;
         }
     }
 }

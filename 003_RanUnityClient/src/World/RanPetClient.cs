@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using RanUnityClient.Network;
 using UnityEngine;
 
@@ -154,49 +153,49 @@ namespace RanUnityClient.World
         public static void UseCard(long cardGuid)
         {
             if (cardGuid == 0) return;
-            Send(NetMsgType.NET_MSG_PET_CARD_USE, new RanStorageClient.Writer().Long(cardGuid).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_CARD_USE, new RanStorageClient.Writer().Long(cardGuid).ToArray());
         }
 
         public static void Unuse()
         {
             if (!HasPet) return;
-            Send(NetMsgType.NET_MSG_PET_UNUSE, Array.Empty<byte>());
+            RanWire.Send(NetMsgType.NET_MSG_PET_UNUSE, Array.Empty<byte>());
         }
 
         public static void GiveFood(long cardGuid, long foodGuid)
         {
             if (cardGuid == 0 || foodGuid == 0) return;
-            Send(NetMsgType.NET_MSG_PET_GIVE_FOOD, new RanStorageClient.Writer().Long(cardGuid).Long(foodGuid).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_GIVE_FOOD, new RanStorageClient.Writer().Long(cardGuid).Long(foodGuid).ToArray());
         }
 
         public static void LearnSkill(long bookGuid)
         {
             if (!HasPet || bookGuid == 0) return;
-            Send(NetMsgType.NET_MSG_PET_LEARN_SKILL, new RanStorageClient.Writer().Long(bookGuid).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_LEARN_SKILL, new RanStorageClient.Writer().Long(bookGuid).ToArray());
         }
 
         public static void UseDualSkillCard(long cardGuid)
         {
             if (!HasPet || cardGuid == 0) return;
-            Send(NetMsgType.NET_MSG_PET_SKILL_SLOT_EXPANSION, new RanStorageClient.Writer().Long(cardGuid).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_SKILL_SLOT_EXPANSION, new RanStorageClient.Writer().Long(cardGuid).ToArray());
         }
 
         public static void OpenSkinPack(long packGuid)
         {
             if (!HasPet || packGuid == 0) return;
-            Send(NetMsgType.NET_MSG_PET_SKIN_PACK_OPEN, new RanStorageClient.Writer().Long(packGuid).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_SKIN_PACK_OPEN, new RanStorageClient.Writer().Long(packGuid).ToArray());
         }
 
         public static void PutOnAccessory(long itemGuid, int suit)
         {
             if (!HasPet || itemGuid == 0 || (suit != SuitA && suit != SuitB)) return;
-            Send(NetMsgType.NET_MSG_PET_ACC_TO_SLOT, new RanStorageClient.Writer().Long(itemGuid).Int(suit).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_ACC_TO_SLOT, new RanStorageClient.Writer().Long(itemGuid).Int(suit).ToArray());
         }
 
         public static void TakeOffAccessory(int suit)
         {
             if (!HasPet || AccessoryInSuit(suit) == null) return;
-            Send(NetMsgType.NET_MSG_PET_ACC_SLOT_TO_INVEN, new RanStorageClient.Writer().Int(suit).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_ACC_SLOT_TO_INVEN, new RanStorageClient.Writer().Int(suit).ToArray());
         }
 
         public static GameSession.OwnedItem? AccessoryInSuit(int suit)
@@ -208,7 +207,7 @@ namespace RanUnityClient.World
         public static void SendFunny(int lesson)
         {
             if (!HasPet) return;
-            Send(NetMsgType.NET_MSG_PET_FUNNY, new RanStorageClient.Writer().Int(lesson).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_FUNNY, new RanStorageClient.Writer().Int(lesson).ToArray());
         }
 
         /// <summary>Whether a learned skill may go into this slot (mid -1 empties it).</summary>
@@ -232,19 +231,19 @@ namespace RanUnityClient.World
                 SkillChangeFb?.Invoke((int)error + 1, slot, mid, sid);
                 return;
             }
-            Send(NetMsgType.NET_MSG_PET_CHANGE_ACTIVE_SKILL, new RanStorageClient.Writer().Int(slot).Int(mid).Int(sid).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_CHANGE_ACTIVE_SKILL, new RanStorageClient.Writer().Int(slot).Int(mid).Int(sid).ToArray());
         }
 
         public static void ChangeColor(long cardGuid, int packedColor)
         {
             if (!HasPet || cardGuid == 0) return;
-            Send(NetMsgType.NET_MSG_PET_CHANGE_COLOR_STYLE, new RanStorageClient.Writer().Long(cardGuid).Byte(0).Int(packedColor).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_CHANGE_COLOR_STYLE, new RanStorageClient.Writer().Long(cardGuid).Byte(0).Int(packedColor).ToArray());
         }
 
         public static void ChangeStyle(long cardGuid, int style)
         {
             if (!HasPet || cardGuid == 0) return;
-            Send(NetMsgType.NET_MSG_PET_CHANGE_COLOR_STYLE, new RanStorageClient.Writer().Long(cardGuid).Byte(1).Int(style).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_CHANGE_COLOR_STYLE, new RanStorageClient.Writer().Long(cardGuid).Byte(1).Int(style).ToArray());
         }
 
         /// <summary>A colour as 5 bits each of red, green and blue (red highest).</summary>
@@ -338,41 +337,41 @@ namespace RanUnityClient.World
                     HandleInfo(p);
                     return true;
                 case NetMsgType.NET_MSG_PET_CARD_USE_FB:
-                    ReadInt(p, ref at, out int cardFb);
+                    RanWire.ReadInt(p, ref at, out int cardFb);
                     CardFb?.Invoke(cardFb);
                     return true;
                 case NetMsgType.NET_MSG_PET_FULL:
-                    if (ReadInt(p, ref at, out int full)) { Full = full; Changed?.Invoke(); }
+                    if (RanWire.ReadInt(p, ref at, out int full)) { Full = full; Changed?.Invoke(); }
                     return true;
                 case NetMsgType.NET_MSG_PET_SAD:
                     Sad = p != null && p.Length > 0 && p[0] != 0;
                     Changed?.Invoke();
                     return true;
                 case NetMsgType.NET_MSG_PET_FUNNY_BRD:
-                    if (ReadInt(p, ref at, out int lesson)) MyView?.PlayFunny(lesson);
+                    if (RanWire.ReadInt(p, ref at, out int lesson)) MyView?.PlayFunny(lesson);
                     return true;
                 case NetMsgType.NET_MSG_PET_GIVE_FOOD_FB:
                 {
-                    ReadInt(p, ref at, out int fb);
-                    ReadInt(p, ref at, out int nowFull);
+                    RanWire.ReadInt(p, ref at, out int fb);
+                    RanWire.ReadInt(p, ref at, out int nowFull);
                     if (fb == 0 || fb == 4) { Full = nowFull; Changed?.Invoke(); }
                     FoodFb?.Invoke(fb, nowFull);
                     return true;
                 }
                 case NetMsgType.NET_MSG_PET_LEARN_SKILL_FB:
                 {
-                    ReadInt(p, ref at, out int fb);
-                    ReadInt(p, ref at, out int mid);
-                    ReadInt(p, ref at, out int sid);
+                    RanWire.ReadInt(p, ref at, out int fb);
+                    RanWire.ReadInt(p, ref at, out int mid);
+                    RanWire.ReadInt(p, ref at, out int sid);
                     LearnFb?.Invoke(fb, mid, sid);
                     return true;
                 }
                 case NetMsgType.NET_MSG_PET_CHANGE_ACTIVE_SKILL_FB:
                 {
-                    ReadInt(p, ref at, out int fb);
-                    ReadInt(p, ref at, out int slot);
-                    ReadInt(p, ref at, out int mid);
-                    ReadInt(p, ref at, out int sid);
+                    RanWire.ReadInt(p, ref at, out int fb);
+                    RanWire.ReadInt(p, ref at, out int slot);
+                    RanWire.ReadInt(p, ref at, out int mid);
+                    RanWire.ReadInt(p, ref at, out int sid);
                     if (fb == 0 && slot >= 0 && slot < Active.Length)
                     {
                         Active[slot] = new ActiveSkill { Mid = mid, Sid = sid };
@@ -386,9 +385,9 @@ namespace RanUnityClient.World
                     if (p == null || p.Length < 1) return true;
                     int slot = p[0];
                     at = 1;
-                    ReadInt(p, ref at, out int mid);
-                    ReadInt(p, ref at, out int sid);
-                    ReadInt(p, ref at, out int type);
+                    RanWire.ReadInt(p, ref at, out int mid);
+                    RanWire.ReadInt(p, ref at, out int sid);
+                    RanWire.ReadInt(p, ref at, out int type);
                     float value = at + 4 <= p.Length ? BitConverter.ToSingle(p, at) : 0f;
                     if (slot < Facts.Length)
                     {
@@ -399,38 +398,38 @@ namespace RanUnityClient.World
                 }
                 case NetMsgType.NET_MSG_PET_RENAME_FB:
                 {
-                    ReadInt(p, ref at, out int fb);
-                    ReadStr(p, ref at, out string name);
+                    RanWire.ReadInt(p, ref at, out int fb);
+                    RanWire.ReadStr(p, ref at, out string name);
                     if (fb == 0 && name.Length > 0) { Name = name; Changed?.Invoke(); }
                     RenameFb?.Invoke(fb, name);
                     return true;
                 }
                 case NetMsgType.NET_MSG_PET_COLOR_STYLE_FB:
                 {
-                    ReadInt(p, ref at, out int fb);
-                    ReadInt(p, ref at, out int kind);
+                    RanWire.ReadInt(p, ref at, out int fb);
+                    RanWire.ReadInt(p, ref at, out int kind);
                     LookFb?.Invoke(fb, kind);
                     return true;
                 }
                 case NetMsgType.NET_MSG_PET_SKILL_SLOT_EXPANSION_FB:
                 {
-                    ReadInt(p, ref at, out int fb);
-                    ReadInt(p, ref at, out int maxSlot);
+                    RanWire.ReadInt(p, ref at, out int fb);
+                    RanWire.ReadInt(p, ref at, out int maxSlot);
                     if (fb == 0) { MaxSkillSlot = Mathf.Clamp(maxSlot, 1, Active.Length); Changed?.Invoke(); }
                     SlotFb?.Invoke(fb, maxSlot);
                     return true;
                 }
                 case NetMsgType.NET_MSG_PET_SKIN_PACK_FB:
                 {
-                    ReadInt(p, ref at, out int fb);
-                    ReadStr(p, ref at, out string mobName);
+                    RanWire.ReadInt(p, ref at, out int fb);
+                    RanWire.ReadStr(p, ref at, out string mobName);
                     SkinFb?.Invoke(fb, mobName);
                     return true;
                 }
                 case NetMsgType.NET_MSG_PET_ACC_FB:
                 {
-                    ReadInt(p, ref at, out int fb);
-                    ReadInt(p, ref at, out int suit);
+                    RanWire.ReadInt(p, ref at, out int fb);
+                    RanWire.ReadInt(p, ref at, out int suit);
                     AccFb?.Invoke(fb, suit);
                     return true;
                 }
@@ -449,28 +448,28 @@ namespace RanUnityClient.World
                 Changed?.Invoke();
                 return;
             }
-            ReadLong(p, ref at, out long card);
-            ReadStr(p, ref at, out string name);
-            ReadInt(p, ref at, out int kind);
-            ReadInt(p, ref at, out int crowMid);
-            ReadInt(p, ref at, out int crowSid);
-            ReadInt(p, ref at, out int full);
-            ReadInt(p, ref at, out int maxFull);
-            ReadInt(p, ref at, out int style);
-            ReadInt(p, ref at, out int styles);
+            RanWire.ReadLong(p, ref at, out long card);
+            RanWire.ReadStr(p, ref at, out string name);
+            RanWire.ReadInt(p, ref at, out int kind);
+            RanWire.ReadInt(p, ref at, out int crowMid);
+            RanWire.ReadInt(p, ref at, out int crowSid);
+            RanWire.ReadInt(p, ref at, out int full);
+            RanWire.ReadInt(p, ref at, out int maxFull);
+            RanWire.ReadInt(p, ref at, out int style);
+            RanWire.ReadInt(p, ref at, out int styles);
             bool colour = ReadByte(p, ref at) != 0;
-            ReadInt(p, ref at, out int maxSlot);
+            RanWire.ReadInt(p, ref at, out int maxSlot);
             for (int i = 0; i < Active.Length; i++)
             {
-                ReadInt(p, ref at, out int mid);
-                ReadInt(p, ref at, out int sid);
+                RanWire.ReadInt(p, ref at, out int mid);
+                RanWire.ReadInt(p, ref at, out int sid);
                 Active[i] = new ActiveSkill { Mid = mid, Sid = sid };
             }
             learned.Clear();
             int n = ReadByte(p, ref at);
             for (int i = 0; i < n; i++)
             {
-                if (!ReadInt(p, ref at, out int mid) || !ReadInt(p, ref at, out int sid) || at + 2 > p.Length) break;
+                if (!RanWire.ReadInt(p, ref at, out int mid) || !RanWire.ReadInt(p, ref at, out int sid) || at + 2 > p.Length) break;
                 short level = BitConverter.ToInt16(p, at); at += 2;
                 learned.Add((mid, sid, level));
             }
@@ -484,10 +483,10 @@ namespace RanUnityClient.World
             HasSkin = ReadByte(p, ref at) != 0;
             if (HasSkin)
             {
-                ReadInt(p, ref at, out int mobMid);
-                ReadInt(p, ref at, out int mobSid);
-                ReadStr(p, ref at, out string skinName);
-                ReadInt(p, ref at, out int secondsLeft);
+                RanWire.ReadInt(p, ref at, out int mobMid);
+                RanWire.ReadInt(p, ref at, out int mobSid);
+                RanWire.ReadStr(p, ref at, out string skinName);
+                RanWire.ReadInt(p, ref at, out int secondsLeft);
                 SkinMobMid = mobMid;
                 SkinMobSid = mobSid;
                 SkinName = skinName;
@@ -546,42 +545,10 @@ namespace RanUnityClient.World
             MyView = go.AddComponent<PetView>();
         }
 
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
-        }
-
         private static int ReadByte(byte[] p, ref int at)
         {
             if (p == null || at + 1 > p.Length) return 0;
             return p[at++];
-        }
-
-        private static bool ReadInt(byte[] p, ref int at, out int v)
-        {
-            v = 0;
-            if (p == null || at + 4 > p.Length) return false;
-            v = BitConverter.ToInt32(p, at); at += 4;
-            return true;
-        }
-
-        private static bool ReadLong(byte[] p, ref int at, out long v)
-        {
-            v = 0;
-            if (p == null || at + 8 > p.Length) return false;
-            v = BitConverter.ToInt64(p, at); at += 8;
-            return true;
-        }
-
-        private static bool ReadStr(byte[] p, ref int at, out string v)
-        {
-            v = string.Empty;
-            if (p == null || at + 2 > p.Length) return false;
-            int n = BitConverter.ToUInt16(p, at); at += 2;
-            if (at + n > p.Length) return false;
-            if (n > 0) { v = Encoding.UTF8.GetString(p, at, n); at += n; }
-            return true;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using RanUnityClient.Network;
 using UnityEngine;
 
@@ -421,11 +420,11 @@ namespace RanUnityClient.World
                 CrowId = BitConverter.ToInt32(p, 4),
             };
             o = 8;
-            page.NtkName = ReadStr(p, ref o);
+            page.NtkName = RanWire.ReadStrOrEnd(p, ref o);
             if (o + 8 > p.Length) return;
             page.DlgNid = BitConverter.ToInt32(p, o); o += 4;
             page.CaseIdx = BitConverter.ToInt32(p, o); o += 4;
-            page.ServerText = ReadStr(p, ref o);
+            page.ServerText = RanWire.ReadStrOrEnd(p, ref o);
             int n = o < p.Length ? p[o++] : 0;
             for (int i = 0; i < n && o + 13 <= p.Length; i++)
             {
@@ -434,7 +433,7 @@ namespace RanUnityClient.World
                 a.Action = p[o++];
                 a.Sub = BitConverter.ToInt32(p, o); o += 4;
                 a.GlobId = BitConverter.ToInt32(p, o); o += 4;
-                a.ServerText = ReadStr(p, ref o);
+                a.ServerText = RanWire.ReadStrOrEnd(p, ref o);
                 page.Answers.Add(a);
             }
             PageReceived?.Invoke(page);
@@ -485,16 +484,6 @@ namespace RanUnityClient.World
             prog.Completable = (bits & BitCompletable) != 0;
         }
 
-        private static string ReadStr(byte[] p, ref int o)
-        {
-            if (o + 2 > p.Length) { o = p.Length; return string.Empty; }
-            int n = BitConverter.ToUInt16(p, o);
-            o += 2;
-            if (o + n > p.Length) { o = p.Length; return string.Empty; }
-            string s = Encoding.UTF8.GetString(p, o, n);
-            o += n;
-            return s;
-        }
 
         // ---------------------------------------------------------------- tracking, kept per character
 

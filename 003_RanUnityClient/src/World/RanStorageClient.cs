@@ -73,7 +73,7 @@ namespace RanUnityClient.World
         /// <summary>The storage window closed; a card-opened storage tells the server.</summary>
         public static void NoteClosed()
         {
-            if (ByCard) Send(NetMsgType.NET_MSG_STORAGE_CONNECT_CLOSE, Array.Empty<byte>());
+            if (ByCard) RanWire.Send(NetMsgType.NET_MSG_STORAGE_CONNECT_CLOSE, Array.Empty<byte>());
             ByCard = false;
             NpcGaeaId = 0;
         }
@@ -82,38 +82,38 @@ namespace RanUnityClient.World
         {
             NpcGaeaId = npcGaeaId;
             ByCard = false;
-            Send(NetMsgType.NET_MSG_STORAGE_OPEN_REQ, new Writer().Int(npcGaeaId).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_STORAGE_OPEN_REQ, new Writer().Int(npcGaeaId).ToArray());
         }
 
         public static void Deposit(int channel, long guid, int count)
         {
             if (channel < 0 || channel >= Channels || !Usable[channel] || guid == 0) return;
-            Send(NetMsgType.NET_MSG_STORAGE_DEPOSIT, new Writer().Int(channel).Long(guid).Int(count).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_STORAGE_DEPOSIT, new Writer().Int(channel).Long(guid).Int(count).ToArray());
         }
 
         public static void Withdraw(int channel, long guid, int count)
         {
             if (channel < 0 || channel >= Channels || guid == 0) return;
-            Send(NetMsgType.NET_MSG_STORAGE_WITHDRAW, new Writer().Int(channel).Long(guid).Int(count).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_STORAGE_WITHDRAW, new Writer().Int(channel).Long(guid).Int(count).ToArray());
         }
 
         public static void SaveMoney(long amount)
         {
             if (amount <= 0 || amount > GameSession.Money) return;
-            Send(NetMsgType.NET_MSG_STORAGE_SAVE_MONEY, new Writer().Long(amount).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_STORAGE_SAVE_MONEY, new Writer().Long(amount).ToArray());
         }
 
         public static void DrawMoney(long amount)
         {
             if (amount <= 0 || amount > Money) return;
-            Send(NetMsgType.NET_MSG_STORAGE_DRAW_MONEY, new Writer().Long(amount).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_STORAGE_DRAW_MONEY, new Writer().Long(amount).ToArray());
         }
 
         /// <summary>Uses a storage charge card on channel 1, 2 or 3.</summary>
         public static void UseCard(long cardGuid, int channel)
         {
             if (cardGuid == 0 || channel < 1 || channel > 3) return;
-            Send(NetMsgType.NET_MSG_STORAGE_CARD_USE, new Writer().Long(cardGuid).Int(channel).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_STORAGE_CARD_USE, new Writer().Long(cardGuid).Int(channel).ToArray());
         }
 
         /// <summary>Time left on a timed channel: "3 days 4 h", "2 h 10 min", or the usable word.</summary>
@@ -147,13 +147,13 @@ namespace RanUnityClient.World
         private static void HandleInfo(byte[] p)
         {
             int at = 0;
-            if (!ReadLong(p, ref at, out long money)) return;
+            if (!RanWire.ReadLong(p, ref at, out long money)) return;
             Money = money;
             for (int i = 0; i < Channels; i++)
             {
                 if (at + 1 > p.Length) break;
                 Usable[i] = p[at++] != 0 || i == 0;
-                ReadLong(p, ref at, out ExpiresAt[i]);
+                RanWire.ReadLong(p, ref at, out ExpiresAt[i]);
             }
             InfoReceived = true;
             Changed?.Invoke();
@@ -164,7 +164,7 @@ namespace RanUnityClient.World
             if (p == null || p.Length < 5) return;
             int channel = p[0];
             int at = 1;
-            ReadInt(p, ref at, out int count);
+            RanWire.ReadInt(p, ref at, out int count);
             if (channel < 0 || channel >= Channels) return;
             var list = Items[channel];
             list.Clear();
@@ -179,7 +179,7 @@ namespace RanUnityClient.World
         private static void HandleMoney(byte[] p)
         {
             int at = 0;
-            if (!ReadLong(p, ref at, out long money)) return;
+            if (!RanWire.ReadLong(p, ref at, out long money)) return;
             Money = money;
             Changed?.Invoke();
         }
@@ -187,7 +187,7 @@ namespace RanUnityClient.World
         private static void HandleFb(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
+            RanWire.ReadInt(p, ref at, out int result);
             switch (result)
             {
                 case FbOk: return;
@@ -202,8 +202,8 @@ namespace RanUnityClient.World
         private static void HandleCardFb(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
-            ReadInt(p, ref at, out int channel);
+            RanWire.ReadInt(p, ref at, out int result);
+            RanWire.ReadInt(p, ref at, out int channel);
             if (result == FbOk)
                 Notice(Tr.F("เปิดใช้ตู้เก็บของช่อง {0} แล้ว", channel));
             else
@@ -213,7 +213,7 @@ namespace RanUnityClient.World
         private static void HandleConnectFb(byte[] p)
         {
             int at = 0;
-            ReadInt(p, ref at, out int result);
+            RanWire.ReadInt(p, ref at, out int result);
             if (result != FbOk)
             {
                 Notice(Tr.T("เปิดตู้เก็บของไม่สำเร็จ"));
@@ -228,28 +228,6 @@ namespace RanUnityClient.World
         {
             if (string.IsNullOrEmpty(text)) return;
             RanHudMobile.Instance?.ShowNotice(text);
-        }
-
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
-        }
-
-        private static bool ReadInt(byte[] p, ref int at, out int v)
-        {
-            v = 0;
-            if (p == null || at + 4 > p.Length) return false;
-            v = BitConverter.ToInt32(p, at); at += 4;
-            return true;
-        }
-
-        private static bool ReadLong(byte[] p, ref int at, out long v)
-        {
-            v = 0;
-            if (p == null || at + 8 > p.Length) return false;
-            v = BitConverter.ToInt64(p, at); at += 8;
-            return true;
         }
 
         /// <summary>A little-endian payload builder shared by the clients that send plain fields.</summary>

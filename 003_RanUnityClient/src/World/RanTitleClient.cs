@@ -60,7 +60,7 @@ namespace RanUnityClient.World
                 case NetMsgType.NET_MSG_TITLE_SYNC:
                 {
                     int at = 0;
-                    if (!ReadStr(p, ref at, out string title)) return;
+                    if (!RanWire.ReadStr(p, ref at, out string title)) return;
                     SetMine(title);
                     break;
                 }
@@ -69,7 +69,7 @@ namespace RanUnityClient.World
                     if (p == null || p.Length < 4) return;
                     int chaNum = BitConverter.ToInt32(p, 0);
                     int at = 4;
-                    if (!ReadStr(p, ref at, out string title)) return;
+                    if (!RanWire.ReadStr(p, ref at, out string title)) return;
                     if (chaNum == GameSession.ChaNum)
                     {
                         SetMine(title);
@@ -86,16 +86,6 @@ namespace RanUnityClient.World
         {
             mine = title ?? string.Empty;
             PlayerNameplate.Local?.SetTitle(mine);
-        }
-
-        private static bool ReadStr(byte[] p, ref int at, out string v)
-        {
-            v = string.Empty;
-            if (p == null || at + 2 > p.Length) return false;
-            int n = BitConverter.ToUInt16(p, at); at += 2;
-            if (at + n > p.Length) return false;
-            if (n > 0) { v = System.Text.Encoding.UTF8.GetString(p, at, n); at += n; }
-            return true;
         }
     }
 }
