@@ -159,8 +159,6 @@ namespace GameServer
     /// </summary>
     public sealed partial class Server
     {
-        private static long Unix => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-
         /// <summary>
         /// Forgets the group places of sessions whose connection has ended (party members, join
         /// asks, invitations); each group handler calls it first, as the closed-session hooks of
@@ -674,7 +672,7 @@ namespace GameServer
                 ClubFeedback(s, KindNew, code, ClubMakeLevel, name);
                 return;
             }
-            var club = new Club { Id = nextClubId++, Name = name, Master = c.ChaNum, Organized = Unix };
+            var club = new Club { Id = nextClubId++, Name = name, Master = c.ChaNum, Organized = UnixNow };
             club.Members.Add(new ClubMember { ChaNum = c.ChaNum, Grade = 0 });
             clubs[club.Id] = club;
             c.ClubId = club.Id;
@@ -833,7 +831,7 @@ namespace GameServer
             }
             club.Notice = notice.Length > 500 ? notice.Substring(0, 500) : notice;
             club.NoticeBy = s.InWorld.Name;
-            club.NoticeAt = Unix;
+            club.NoticeAt = UnixNow;
             ToClub(club, Msg.ClubNotice, new PacketWriter().I64(club.NoticeAt).Str(club.Notice).Str(club.NoticeBy));
             ClubFeedback(s, KindNotice, 1, 0, string.Empty);
         }
@@ -999,7 +997,7 @@ namespace GameServer
                 MasterSession(other)?.Send(Msg.ClubBattleFb, new PacketWriter().I32(yes == 0 ? BattleRefused : BattleAlready).Str(mine.Name));
                 return;
             }
-            var war = new ClubWar { A = other.Id, B = mine.Id, EndsAt = Unix + minutes * 60L };
+            var war = new ClubWar { A = other.Id, B = mine.Id, EndsAt = UnixNow + minutes * 60L };
             clubWars.Add(war);
             EnsurePlayTicker();
             ToClub(other, Msg.ClubBattleBegin, new PacketWriter().I32(mine.Id).Str(mine.Name).I64(war.EndsAt).I32(0).I32(0));
@@ -1110,7 +1108,7 @@ namespace GameServer
             }
             SendVehicle(s);
             if (c.PetOut != 0) SendPet(s);
-            s.Send(Msg.PostNotify, new PacketWriter().I32(c.Posts.Count(p => p.State == PostUnread)));
+            SendPostNotify(s, c);
         }
 
         /// <summary>
@@ -1235,6 +1233,10 @@ namespace GameServer
             SendPostList(s);
         }
 
+        /// <summary>POST_NOTIFY: int unread posts, to the character's session when it is in the world.</summary>
+        private static void SendPostNotify(Session s, Character c) =>
+            s?.Send(Msg.PostNotify, new PacketWriter().I32(c.Posts.Count(p => p.State == PostUnread)));
+
         private void SendPostList(Session s)
         {
             List<Post> posts = s.InWorld.Posts.OrderByDescending(p => p.Id).Take(255).ToList();
@@ -1319,7 +1321,7 @@ namespace GameServer
             c.Money -= money;
             var post = new Post
             {
-                Id = nextPostId++, State = PostUnread, SenderChaNum = c.ChaNum, SenderName = c.Name, SendUnix = Unix,
+                Id = nextPostId++, State = PostUnread, SenderChaNum = c.ChaNum, SenderName = c.Name, SendUnix = UnixNow,
                 AttachMoney = money, Title = title, Content = content, Item = sent,
             };
             to.Posts.Add(post);
@@ -1327,8 +1329,7 @@ namespace GameServer
             s.Send(Msg.PostSendFb, new PacketWriter().I32(req).I32(PostOk).I64(post.Id));
             if (sent != null) SendItems(s);
             if (money > 0) SendMoney(s, -money);
-            Session toSession = SessionOfChaNum(to.ChaNum);
-            toSession?.Send(Msg.PostNotify, new PacketWriter().I32(to.Posts.Count(p => p.State == PostUnread)));
+            SendPostNotify(SessionOfChaNum(to.ChaNum), to);
         }
 
         /// <summary>POST_READ: long id -> POST_READ_FB: long id, int result (0, 11 no such post), str content; the post turns read.</summary>
@@ -1376,8 +1377,7 @@ namespace GameServer
             {
                 if (takeItem)
                 {
-                    p.Item.Cell = cell;
-                    c.Items.Add(p.Item);
+                    PutInBag(c, p.Item);
                     p.ItemTaken = true;
                 }
                 if (takeMoney)
@@ -1425,11 +1425,11 @@ namespace GameServer
                 s.InWorld.Posts.Remove(p);
                 sender.Posts.Add(new Post
                 {
-                    Id = nextPostId++, State = PostUnread, SenderChaNum = s.InWorld.ChaNum, SenderName = s.InWorld.Name, SendUnix = Unix,
+                    Id = nextPostId++, State = PostUnread, SenderChaNum = s.InWorld.ChaNum, SenderName = s.InWorld.Name, SendUnix = UnixNow,
                     AttachMoney = p.MoneyTaken ? 0 : p.AttachMoney, Item = p.ItemTaken ? null : p.Item, Title = p.Title, Content = p.Content,
                 });
                 Store.Save();
-                SessionOfChaNum(sender.ChaNum)?.Send(Msg.PostNotify, new PacketWriter().I32(sender.Posts.Count(x => x.State == PostUnread)));
+                SendPostNotify(SessionOfChaNum(sender.ChaNum), sender);
             }
             s.Send(Msg.PostReturnFb, new PacketWriter().I64(id).I32(result));
         }
@@ -1528,26 +1528,8 @@ namespace GameServer
                 .U8(c.Riding ? (byte)1 : (byte)0).U8(0).F32(0f));
         }
 
-        private static Dictionary<(int, int), int> vehicleTypes;
-
         /// <summary>The vehicle's kind from the item table's vehicleType (0 board, 1 bike, 2 car, 3 rear car).</summary>
-        private static int VehicleType(Item v)
-        {
-            if (v == null) return 0;
-            if (vehicleTypes == null)
-            {
-                var types = new Dictionary<(int, int), int>();
-                string path = FindDataFile("items.json");
-                if (path != null)
-                {
-                    using System.Text.Json.JsonDocument doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(path));
-                    foreach (System.Text.Json.JsonElement e in doc.RootElement.GetProperty("items").EnumerateArray())
-                        types[(Int(e, "mainId"), Int(e, "subId"))] = Int(e, "vehicleType");
-                }
-                vehicleTypes = types;
-            }
-            return vehicleTypes.TryGetValue((v.Mid, v.Sid), out int type) ? type : 0;
-        }
+        private static int VehicleType(Item v) => v != null ? DefOf(v.Mid, v.Sid)?.VehicleType ?? 0 : 0;
 
         /// <summary>
         /// VEHICLE_ACTIVE_REQ: byte on -> VEHICLE_INFO, VEHICLE_ACTIVE_FB: byte on, byte result (1 done, 4 no
@@ -1630,7 +1612,7 @@ namespace GameServer
         /// <summary>A signed token: the claims, a dot, and their HMAC under this server's key.</summary>
         private static string VoiceToken(string action, string channel, string from)
         {
-            string claims = Convert.ToBase64String(Encoding.UTF8.GetBytes(VoiceIssuer + "|" + action + "|" + channel + "|" + from + "|" + (Unix + 90)));
+            string claims = Convert.ToBase64String(Encoding.UTF8.GetBytes(VoiceIssuer + "|" + action + "|" + channel + "|" + from + "|" + (UnixNow + 90)));
             using var mac = new HMACSHA256(VoiceKey);
             return claims + "." + Convert.ToBase64String(mac.ComputeHash(Encoding.UTF8.GetBytes(claims)));
         }

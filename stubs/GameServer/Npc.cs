@@ -1,6 +1,5 @@
 // Stand-in for the game server (not the real server): the talk NPCs - a guide and a merchant on either side of the school gates of the start map, never attackable.
 using System.Linq;
-using System.Text;
 
 namespace GameServer
 {
@@ -60,8 +59,7 @@ namespace GameServer
             var names = new PacketWriter().I32(2);
             foreach (var (crowId, name) in new[] { (GuideCrowId, NpcNameOf(NpcGuide)), (MerchantCrowId, NpcNameOf(2)) })
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(name);
-                names.I32(crowId).U8(CrowKindNpc).U16((ushort)bytes.Length).Bytes(bytes);
+                names.I32(crowId).U8(CrowKindNpc).Str(name);
             }
             s.Send(Msg.CrowNames, names);
         }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 
 namespace GameServer
 {
@@ -112,9 +111,8 @@ namespace GameServer
             };
             if (!known)
             {
-                byte[] name = Encoding.UTF8.GetBytes(other.Name);
                 holder.Send(Msg.PlayHostileAdd, new PacketWriter().I32(other.ChaNum).I32(0).Bool(bad).U8(0).F32(HostileSeconds)
-                    .I32(name.Length).Bytes(name));
+                    .Str32(other.Name));
             }
             EnsurePlayTicker();
         }

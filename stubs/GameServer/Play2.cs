@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 
@@ -93,9 +92,6 @@ namespace GameServer
             }, null, 250, 250);
         }
 
-        private Session SessionOf(int chaNum) =>
-            Sessions.FirstOrDefault(x => x.InWorld != null && x.InWorld.ChaNum == chaNum);
-
         partial void OnPlaySessionClosed(Session session)
         {
             Duel duel = DuelOf(session);
@@ -176,7 +172,7 @@ namespace GameServer
             float ratio1 = r.F32(), ratio2 = r.F32();
             if (c == null || !r.Ok) return;
             EnsurePlayTicker();
-            Session t = SessionOf(target);
+            Session t = SessionOfChaNum(target);
             int fb = t == null || t == s || type != 1 || t.Channel != s.Channel || t.InWorld.MapId != c.MapId ? ConfrontFail
                 : c.Down ? ConfrontDieMe
                 : t.InWorld.Down ? ConfrontDieYou
@@ -189,8 +185,7 @@ namespace GameServer
                 return;
             }
             duelAsks[t.Id] = new DuelAsk { From = c.ChaNum, Type = type, Bound = bound, Recover = recover, Ratio1 = ratio1, Ratio2 = ratio2, At = DateTime.UtcNow };
-            byte[] name = Encoding.UTF8.GetBytes(c.Name ?? string.Empty);
-            t.Send(Msg.ConfrontTar, new PacketWriter().I32(type).I32(c.ChaNum).I32(name.Length).Bytes(name));
+            t.Send(Msg.ConfrontTar, new PacketWriter().I32(type).I32(c.ChaNum).Str32(c.Name));
             Log(s, $"{c.Name} asks {t.InWorld.Name} to a duel");
         }
 
@@ -207,7 +202,7 @@ namespace GameServer
             if (c == null || !r.Ok) return;
             if (!duelAsks.TryGetValue(s.Id, out DuelAsk ask) || ask.From != from) return;
             duelAsks.Remove(s.Id);
-            Session asker = SessionOf(from);
+            Session asker = SessionOfChaNum(from);
             if (asker == null) return;
             if (answer != ConfrontAgree)
             {
@@ -232,9 +227,8 @@ namespace GameServer
             float cx = (a.X + c.X) / 2f, cy = (a.Y + c.Y) / 2f, cz = (a.Z + c.Z) / 2f;
             foreach ((Session to, Character partner) in new[] { (asker, c), (s, a) })
             {
-                byte[] name = Encoding.UTF8.GetBytes(partner.Name ?? string.Empty);
                 to.Send(Msg.ConfrontStart, new PacketWriter().I32(ask.Type).I32(partner.ChaNum).F32(cx).F32(cy).F32(cz)
-                    .U8(ask.Bound).U16(ask.Recover).F32(ask.Ratio1).F32(ask.Ratio2).I32(name.Length).Bytes(name));
+                    .U8(ask.Bound).U16(ask.Recover).F32(ask.Ratio1).F32(ask.Ratio2).Str32(partner.Name));
             }
             Log(s, $"duel {a.Name} vs {c.Name} starts");
         }
@@ -726,7 +720,7 @@ namespace GameServer
         /// </summary>
         private PacketWriter WriteTitleRoster()
         {
-            var shown = Sessions.Where(x => x.InWorld != null).Select(x => (c: x.InWorld, t: ShownTitle(x.InWorld))).Where(x => x.t != null).ToList();
+            var shown = InWorldSessions.Select(x => (c: x.InWorld, t: ShownTitle(x.InWorld))).Where(x => x.t != null).ToList();
             var w = new PacketWriter().U8(1).U8(1).U16((ushort)shown.Count);
             foreach (var (c, t) in shown)
                 w.I32(c.ChaNum).U8(t.Board.Id).U8(0).U8(t.Tier).U8((byte)t.Rank).U8(0).U8(0).U32(t.Color).U32(t.Color).U8(0).Str(t.TextTh).Str(t.TextEn);
@@ -759,7 +753,7 @@ namespace GameServer
             }
             SendMyTitles(s, c);
             byte[] roster = WriteTitleRoster().ToArray();
-            foreach (Session x in Sessions.Where(x => x.InWorld != null)) x.Send(Msg.RankTitleFull, roster);
+            foreach (Session x in InWorldSessions) x.Send(Msg.RankTitleFull, roster);
         }
 
         // ------------------------------------------------------------------ duel hits
@@ -776,17 +770,14 @@ namespace GameServer
         {
             Character c = s.InWorld;
             if (PvpHit(s, target)) return;
-            Session t = SessionOf(target);
+            Session t = SessionOfChaNum(target);
             Duel duel = DuelOf(s);
             if (t == null || duel == null || !duel.Fighting || (duel.A != t && duel.B != t) || t.InWorld.MapId != c.MapId) return;
             Character tc = t.InWorld;
-            bool critical = playRandom.Next(10) == 0;
-            int damage = 4 + c.Pow * 2 + c.Str + c.Level * 2 + playRandom.Next(5);
-            if (critical) damage *= 2;
+            int damage = PvpDamageOf(c, out bool critical);
             bool last = tc.Hp - damage <= 0;
             tc.Hp = Math.Max(1, tc.Hp - damage);
-            SendToMap(s, Msg.PvpDamage, new PacketWriter().I32(c.ChaNum).I32(tc.ChaNum).I32(damage).I32(tc.Hp).I32(tc.MaxHp)
-                .Bool(critical).U8(0).I32(0).U8(1), true);
+            SendPvpDamage(s, c, tc, damage, critical);
             SendVitals(t);
             if (last) EndDuel(duel, t, DuelWin, DuelLoss);
         }

@@ -38,7 +38,7 @@ namespace GameServer
         /// </summary>
         private bool PvpHit(Session s, int target)
         {
-            Session t = SessionOf(target);
+            Session t = SessionOfChaNum(target);
             if (t == null || t == s || DuelOf(s) != null || t.InWorld.MapId != s.InWorld.MapId || t.InWorld.Down) return false;
             LsEntry a = LsFighter(s), b = LsFighter(t);
             if (a != null && b != null)
@@ -124,7 +124,7 @@ namespace GameServer
         /// <summary>A club battle whose time is up ends on its kills: more kills win (CLUB_BATTLE_OVER 0 / 1), even kills draw (2).</summary>
         private void TickClubWars()
         {
-            long now = Unix;
+            long now = UnixNow;
             foreach (ClubWar war in clubWars.Where(w => now >= w.EndsAt).ToList())
             {
                 int a = war.KillsA > war.KillsB ? OverWon : war.KillsA < war.KillsB ? OverLost : OverDraw;
@@ -207,7 +207,7 @@ namespace GameServer
 
         private void SendLsStateAll()
         {
-            foreach (Session x in Sessions.Where(x => x.InWorld != null).ToList()) SendLsState(x);
+            foreach (Session x in InWorldSessions.ToList()) SendLsState(x);
         }
 
         /// <summary>Starts the event when the sign-up closes with two or more signed up, or as soon as the sign-ups reach Options.LsCap.</summary>

@@ -72,6 +72,15 @@ namespace GameServer
             return this;
         }
 
+        /// <summary>int byte length + UTF-8, the form some records use for names.</summary>
+        public PacketWriter Str32(string v)
+        {
+            byte[] text = Encoding.UTF8.GetBytes(v ?? string.Empty);
+            I32(text.Length);
+            bytes.AddRange(text);
+            return this;
+        }
+
         public int Length => bytes.Count;
         public byte[] ToArray() => bytes.ToArray();
     }

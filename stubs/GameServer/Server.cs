@@ -175,7 +175,6 @@ namespace GameServer
             OnSocialSessionClosed(session);
             OnPlaySessionClosed(session);
             OnWindowsSessionClosed(session);
-            OnGroupSessionClosed(session);
         }
 
         // Each area that keeps per-session state implements its hook in its own file.
@@ -183,7 +182,6 @@ namespace GameServer
         partial void OnSocialSessionClosed(Session session);
         partial void OnPlaySessionClosed(Session session);
         partial void OnWindowsSessionClosed(Session session);
-        partial void OnGroupSessionClosed(Session session);
 
         private async Task HeartbeatLoop()
         {

@@ -255,9 +255,7 @@ namespace GameServer
                 if (count <= 0 || count >= item.Count)
                 {
                     c.Storage.Remove(stored);
-                    item.Slot = -1;
-                    item.Cell = cell;
-                    c.Items.Add(item);
+                    PutInBag(c, item);
                 }
                 else
                 {
@@ -505,8 +503,8 @@ namespace GameServer
                 EndTrade(t, TradeCancelNormal);
                 return;
             }
-            int freeA = BagCells - a.Items.Count(i => i.Slot < 0) + fromA.Count;
-            int freeB = BagCells - b.Items.Count(i => i.Slot < 0) + fromB.Count;
+            int freeA = FreeCells(a) + fromA.Count;
+            int freeB = FreeCells(b) + fromB.Count;
             if (freeA < fromB.Count || freeB < fromA.Count)
             {
                 trades.Remove(t.A.Session);
@@ -517,8 +515,8 @@ namespace GameServer
             }
             foreach (Item i in fromA) a.Items.Remove(i);
             foreach (Item i in fromB) b.Items.Remove(i);
-            foreach (Item i in fromB) { i.Cell = FreeCell(a); a.Items.Add(i); }
-            foreach (Item i in fromA) { i.Cell = FreeCell(b); b.Items.Add(i); }
+            foreach (Item i in fromB) PutInBag(a, i);
+            foreach (Item i in fromA) PutInBag(b, i);
             long deltaA = t.B.Money - t.A.Money;
             a.Money += deltaA;
             b.Money -= deltaA;

@@ -135,19 +135,15 @@ namespace GameServer
         private readonly HashSet<Session> searching = new HashSet<Session>();
         private readonly Dictionary<Session, DateTime> lastSearch = new Dictionary<Session, DateTime>();
 
-        private static long NowUnix => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-
         /// <summary>Whether the character's stall is open: opened on a connection that still has it in the world.</summary>
         private bool StallOpen(Character c) =>
             c.StallSession != null && c.StallSession.InWorld == c && sessions.ContainsKey(c.StallSession.Id);
-
-        private static bool IsType(Item item, string type) => item != null && DefOf(item.Mid, item.Sid)?.Type == type;
 
         /// <summary>A bag row of this guid that is the named kind of card, or null.</summary>
         private static Item BagCard(Character c, long guid, string type)
         {
             Item item = BagItem(c, guid);
-            return IsType(item, type) ? item : null;
+            return IsCard(item, type) ? item : null;
         }
 
         /// <summary>How many pieces of a bag row the stall already offers (unsold slots).</summary>
@@ -188,7 +184,7 @@ namespace GameServer
 
         /// <summary>Whether a storage channel takes items now: 0 always, 1 to 3 while a card's time runs.</summary>
         private static bool StorageChannelOpen(Character c, int channel) =>
-            channel == 0 || (channel > 0 && channel < 4 && c.StorageExpiry[channel] > NowUnix);
+            channel == 0 || (channel > 0 && channel < 4 && c.StorageExpiry[channel] > UnixNow);
 
         /// <summary>
         /// STORAGE_CARD_USE: long card guid, int channel (1..3) -> STORAGE_CARD_FB: int result, int
@@ -209,7 +205,7 @@ namespace GameServer
                 return;
             }
             UseOne(c, card);
-            c.StorageExpiry[channel] = Math.Max(c.StorageExpiry[channel], NowUnix) + StorageCardDays * 86400L;
+            c.StorageExpiry[channel] = Math.Max(c.StorageExpiry[channel], UnixNow) + StorageCardDays * 86400L;
             Store.Save();
             s.Send(Msg.StorageCardFb, new PacketWriter().I32(StorageOk).I32(channel));
             SendStorage(s, true);
@@ -254,7 +250,7 @@ namespace GameServer
             Item item = BagItem(c, guid);
             int pos = Array.IndexOf(c.StallSlots, null);
             int result = MarketOk;
-            if (StallOpen(c) || item == null || price <= 0 || count <= 0 || pos < 0 || IsType(item, "PRIVATE_MARKET")) result = MarketFail;
+            if (StallOpen(c) || item == null || price <= 0 || count <= 0 || pos < 0 || IsCard(item, "PRIVATE_MARKET")) result = MarketFail;
             else if (Listed(c, guid) + count > item.Count) result = MarketAlready;
             if (result != MarketOk)
             {
@@ -422,7 +418,7 @@ namespace GameServer
             c.Money += paid;
             slot.Count -= count;
             slot.Sold = slot.Count <= 0;
-            c.SaleLog.Add(new SaleRecord { Mid = row.Mid, Sid = row.Sid, Count = count, Paid = paid, Buyer = b.Name, Unix = NowUnix });
+            c.SaleLog.Add(new SaleRecord { Mid = row.Mid, Sid = row.Sid, Count = count, Paid = paid, Buyer = b.Name, Unix = UnixNow });
             Store.Save();
             Log(buyer, $"{b.Name} bought {count} x {row.Mid}/{row.Sid} from {c.Name} for {paid}");
 
@@ -481,7 +477,7 @@ namespace GameServer
                         offers.Add(new Offer { SellType = SellStall, Guid = slot.Id, Seller = c, Item = item, Count = slot.Count, Price = slot.Price });
                 }
             }
-            long now = NowUnix;
+            long now = UnixNow;
             foreach (Character c in Store.AllCharacters)
                 foreach (Consignment k in c.Consignments.Where(k => k.Left > 0 && k.ExpiryUnix > now))
                     offers.Add(new Offer { SellType = SellConsign, Guid = k.Guid, Seller = c, Item = k.Item, Count = k.Left, Price = k.Price });
@@ -610,7 +606,7 @@ namespace GameServer
         private void SendConsignList(Session s)
         {
             List<Consignment> rows = s.InWorld.Consignments;
-            long now = NowUnix;
+            long now = UnixNow;
             var w = new PacketWriter().I32(ConsignSlotCount).I32(rows.Count);
             foreach (Consignment k in rows)
             {
@@ -655,7 +651,7 @@ namespace GameServer
             c.Consignments.Add(new Consignment
             {
                 Guid = Store.NewGuid(), Item = moved, Left = count, Total = count, Price = price,
-                ExpiryUnix = NowUnix + days * 86400L,
+                ExpiryUnix = UnixNow + days * 86400L,
             });
             Store.Save();
             SendConsignList(s);
@@ -708,7 +704,7 @@ namespace GameServer
             Consignment k = seller?.Consignments.First(x => x.Guid == rowGuid);
             int code;
             if (!searching.Contains(s)) code = CodeFail;
-            else if (k == null || k.ExpiryUnix <= NowUnix) code = CodeNotFound;
+            else if (k == null || k.ExpiryUnix <= UnixNow) code = CodeNotFound;
             else if (seller.ChaNum == b.ChaNum) code = CodeMine;
             else if (count <= 0 || count > k.Left) code = CodeSoldOut;
             else if (total != k.Price * count) code = CodeFail;

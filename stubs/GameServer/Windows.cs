@@ -45,13 +45,15 @@ namespace GameServer
 
     public sealed partial class Server
     {
-        /// <summary>One row of the client's item table (Resources/Data/items.json), as the windows' answers need it.</summary>
+        /// <summary>One row of the client's item table (Resources/Data/items.json), as the windows' answers and the bag's actions need it.</summary>
         private sealed class ItemDef
         {
-            public int Mid, Sid, TypeId, SuitSlot = -1, PileMax = 1;
-            public long SellPrice;
+            public int Mid, Sid, TypeId, SuitSlot = -1, PileMax = 1, ReqLevelMin, CureVolume, AttackType, VehicleType;
+            public bool Hp, Mp, Fashion, Wrappable;
+            public long SellPrice, TimeLimitSec;
             public string Name, Type;
             public List<(int Mid, int Sid, int Count)> Box = new List<(int, int, int)>();
+            public List<(int Mid, int Sid, int Count)> RandomBox = new List<(int, int, int)>();
         }
 
         private static Dictionary<(int, int), ItemDef> itemDefs;
@@ -78,13 +80,16 @@ namespace GameServer
                             Mid = Int(e, "mainId"), Sid = Int(e, "subId"), TypeId = Int(e, "typeId"),
                             SuitSlot = e.TryGetProperty("suitSlot", out JsonElement slot) ? slot.GetInt32() : -1,
                             PileMax = Math.Max(1, Int(e, "pileMax")),
+                            ReqLevelMin = Int(e, "reqLevelMin"), CureVolume = Int(e, "cureVolume"), AttackType = Int(e, "attackType"),
+                            VehicleType = Int(e, "vehicleType"),
+                            Hp = Flag(e, "hp"), Mp = Flag(e, "mp"), Fashion = Flag(e, "fashion"), Wrappable = Flag(e, "boxWrappable"),
+                            TimeLimitSec = Flag(e, "timeLimit") && e.TryGetProperty("timeLimitSec", out JsonElement t) ? t.GetInt64() : 0,
                             SellPrice = e.TryGetProperty("sellPrice", out JsonElement price) ? price.GetInt64() : 0,
                             Name = e.TryGetProperty("name", out JsonElement name) ? name.GetString() : string.Empty,
                             Type = e.TryGetProperty("type", out JsonElement type) ? type.GetString() : string.Empty,
                         };
-                        if (e.TryGetProperty("box", out JsonElement box) && box.ValueKind == JsonValueKind.Array)
-                            foreach (JsonElement b in box.EnumerateArray())
-                                d.Box.Add((Int(b, "mainId"), Int(b, "subId"), Math.Max(1, Int(b, "count"))));
+                        ReadBox(e, "box", d.Box);
+                        ReadBox(e, "randomBox", d.RandomBox);
                         defs[(d.Mid, d.Sid)] = d;
                     }
                 }
@@ -145,8 +150,7 @@ namespace GameServer
             r.I32();
             if (s.InWorld == null || !r.Ok) return;
             List<ItemDef> stock = ShopStock();
-            byte[] name = System.Text.Encoding.UTF8.GetBytes(NpcNameOf(TalkNpcOf(gaea)));
-            var w = new PacketWriter().I32(gaea).I32(name.Length).Bytes(name).I32(stock.Count);
+            var w = new PacketWriter().I32(gaea).Str32(NpcNameOf(TalkNpcOf(gaea))).I32(stock.Count);
             foreach (ItemDef d in stock)
                 w.I32(d.Mid).I32(d.Sid).I32(0).I64(d.SellPrice * BuyMultiple).U8(0).I32(1).U8(0);
             s.Send(Msg.NpcShopStock, w);
@@ -189,7 +193,7 @@ namespace GameServer
             long guid = r.I64();
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
-            Item item = guid != 0 ? BagItem(c, guid) : c.Items.FirstOrDefault(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid);
+            Item item = OwnedItem(c, mid, sid, guid);
             ItemDef def = item != null ? DefOf(item.Mid, item.Sid) : null;
             if (item == null) { s.Send(Msg.NpcShopFb, new PacketWriter().I32(ShopNoItem)); return; }
             if (def == null || def.SellPrice <= 0) { s.Send(Msg.NpcShopFb, new PacketWriter().I32(ShopCantSell)); return; }
@@ -285,8 +289,7 @@ namespace GameServer
                 Store.Save();
                 SendItems(s);
             }
-            byte[] shown = System.Text.Encoding.UTF8.GetBytes(code == CardOk ? name : c.Name);
-            s.Send(Msg.RenameFb, new PacketWriter().I32(code == CardNameTaken ? 1 : code).I32(shown.Length).Bytes(shown));
+            s.Send(Msg.RenameFb, new PacketWriter().I32(code == CardNameTaken ? 1 : code).Str32(code == CardOk ? name : c.Name));
         }
 
         /// <summary>PET_RENAME: long card guid, str name -> PET_RENAME_FB: int code, str name.</summary>

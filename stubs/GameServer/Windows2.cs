@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.Json;
 
 namespace GameServer
@@ -114,50 +113,6 @@ namespace GameServer
     {
         // ------------------------------------------------------------------ the item table's extra columns
 
-        /// <summary>The item table's columns the bag's actions need beyond <see cref="ItemDef"/>.</summary>
-        private sealed class ItemRule
-        {
-            public int Mid, Sid, TypeId, SuitSlot = -1, ReqLevelMin, CureVolume, AttackType;
-            public bool Hp, Mp, Fashion, Wrappable;
-            public long TimeLimitSec;
-            public string Type = string.Empty, Name = string.Empty;
-            public List<(int Mid, int Sid, int Count)> Box = new List<(int, int, int)>();
-            public List<(int Mid, int Sid, int Count)> RandomBox = new List<(int, int, int)>();
-        }
-
-        private static Dictionary<(int, int), ItemRule> itemRules;
-
-        private static ItemRule RuleOf(int mid, int sid)
-        {
-            if (itemRules == null)
-            {
-                var rules = new Dictionary<(int, int), ItemRule>();
-                string path = FindDataFile("items.json");
-                if (path != null)
-                {
-                    using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
-                    foreach (JsonElement e in doc.RootElement.GetProperty("items").EnumerateArray())
-                    {
-                        var r = new ItemRule
-                        {
-                            Mid = Int(e, "mainId"), Sid = Int(e, "subId"), TypeId = Int(e, "typeId"),
-                            SuitSlot = e.TryGetProperty("suitSlot", out JsonElement slot) ? slot.GetInt32() : -1,
-                            ReqLevelMin = Int(e, "reqLevelMin"), CureVolume = Int(e, "cureVolume"), AttackType = Int(e, "attackType"),
-                            Hp = Flag(e, "hp"), Mp = Flag(e, "mp"), Fashion = Flag(e, "fashion"), Wrappable = Flag(e, "boxWrappable"),
-                            TimeLimitSec = Flag(e, "timeLimit") && e.TryGetProperty("timeLimitSec", out JsonElement t) ? t.GetInt64() : 0,
-                            Type = e.TryGetProperty("type", out JsonElement type) ? type.GetString() ?? string.Empty : string.Empty,
-                            Name = e.TryGetProperty("name", out JsonElement name) ? name.GetString() ?? string.Empty : string.Empty,
-                        };
-                        ReadBox(e, "box", r.Box);
-                        ReadBox(e, "randomBox", r.RandomBox);
-                        rules[(r.Mid, r.Sid)] = r;
-                    }
-                }
-                itemRules = rules;
-            }
-            return itemRules.TryGetValue((mid, sid), out ItemRule rule) ? rule : null;
-        }
-
         private static bool Flag(JsonElement e, string name) =>
             e.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.True;
 
@@ -175,7 +130,7 @@ namespace GameServer
         /// <summary>Seconds a time-limited item has left; long.MaxValue for one without a limit.</summary>
         private static long SecondsLeft(Item item)
         {
-            ItemRule rule = RuleOf(item.Mid, item.Sid);
+            ItemDef rule = DefOf(item.Mid, item.Sid);
             if (rule == null || rule.TimeLimitSec <= 0) return long.MaxValue;
             return Math.Max(0, item.BornTime + rule.TimeLimitSec - UnixNow);
         }
@@ -205,7 +160,7 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item item = OwnedItem(c, mid, sid, guid);
-            ItemRule rule = item != null ? RuleOf(item.Mid, item.Sid) : null;
+            ItemDef rule = item != null ? DefOf(item.Mid, item.Sid) : null;
             if (item == null || rule == null || c.Down || item.Wrapped) { ItemAction(s, 11); return; }
             if (rule.TypeId != 2) { ItemAction(s, 1); return; }
             int before = c.Hp + c.Mp;
@@ -232,7 +187,7 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item item = OwnedItem(c, mid, sid, guid);
-            ItemRule rule = item != null ? RuleOf(item.Mid, item.Sid) : null;
+            ItemDef rule = item != null ? DefOf(item.Mid, item.Sid) : null;
             if (item == null || rule == null || item.Wrapped) { ItemAction(s, 11); return; }
             if (rule.SuitSlot < 0 || rule.Fashion) { ItemAction(s, 1); return; }
             if (rule.ReqLevelMin > c.Level) { ItemAction(s, 0); return; }
@@ -307,14 +262,14 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item box = OwnedItem(c, mid, sid, guid);
-            ItemRule rule = box != null ? RuleOf(box.Mid, box.Sid) : null;
+            ItemDef rule = box != null ? DefOf(box.Mid, box.Sid) : null;
             if (box == null) { ItemAction(s, 11); return; }
             if (rule == null || rule.Box.Count == 0 && rule.RandomBox.Count == 0) { ItemAction(s, 12); return; }
             List<(int Mid, int Sid, int Count)> prizes;
             if (rule.Box.Count > 0) prizes = rule.Box;
             else
             {
-                var pool = rule.RandomBox.Where(p => weaponType == 0 || RuleOf(p.Mid, p.Sid)?.AttackType == weaponType).ToList();
+                var pool = rule.RandomBox.Where(p => weaponType == 0 || DefOf(p.Mid, p.Sid)?.AttackType == weaponType).ToList();
                 if (pool.Count == 0) { ItemAction(s, 15); return; }
                 prizes = new List<(int, int, int)> { pool[Random.Shared.Next(pool.Count)] };
             }
@@ -349,7 +304,7 @@ namespace GameServer
             if (c == null || !r.Ok) return;
             Item target = BagItem(c, targetGuid), wrapper = BagItem(c, wrapperGuid);
             if (target == null || wrapper == null || target == wrapper) { ItemAction(s, 11); return; }
-            ItemRule targetRule = RuleOf(target.Mid, target.Sid), wrapperRule = RuleOf(wrapper.Mid, wrapper.Sid);
+            ItemDef targetRule = DefOf(target.Mid, target.Sid), wrapperRule = DefOf(wrapper.Mid, wrapper.Sid);
             if (wrapperRule == null || wrapperRule.Type != "WRAPPER" || targetRule == null || !targetRule.Wrappable || target.Wrapped)
             {
                 ItemAction(s, 12);
@@ -389,7 +344,7 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item item = OwnedItem(c, mid, sid, guid);
-            ItemRule rule = item != null ? RuleOf(item.Mid, item.Sid) : null;
+            ItemDef rule = item != null ? DefOf(item.Mid, item.Sid) : null;
             if (item == null || rule == null || !rule.Fashion || rule.SuitSlot < 0 || item.Wrapped) { ItemAction(s, 1); return; }
             Item old = c.Fashion.FirstOrDefault(f => f.Slot == rule.SuitSlot);
             int cell = item.Cell;
@@ -545,7 +500,7 @@ namespace GameServer
             c.MallBuysToday++;
             Store.Save();
             if (p.Currency == CurrencyGameMoney) SendMoney(s, -cost);
-            s.Send(Msg.PostNotify, new PacketWriter().I32(c.Posts.Count(x => x.State == PostUnread)));
+            SendPostNotify(s, c);
             MallBuyFb(s, MallOk, p.Currency, p.Currency == CurrencyGameMoney ? c.Money : s.Account.MallPoints);
             Log(s, $"{c.Name} bought mall product {p.Id} x{count}");
         }
@@ -631,7 +586,7 @@ namespace GameServer
             if (grant.Currency == CurrencyGameMoney) c.Money += grant.Price;
             else s.Account.MallPoints += grant.Price;
             Store.Save();
-            if (post != null) s.Send(Msg.PostNotify, new PacketWriter().I32(c.Posts.Count(x => x.State == PostUnread)));
+            if (post != null) SendPostNotify(s, c);
             else SendItems(s);
             if (grant.Currency == CurrencyGameMoney) SendMoney(s, grant.Price);
             s.Send(Msg.MallRefundFb, Head(0).U8(grant.Currency).I64(grant.Price).U8(1));
@@ -656,14 +611,24 @@ namespace GameServer
         private IEnumerable<(int Map, int Gate, int Station, float[] At)> Stops() =>
             Gates().Where(g => g.Spawn.Length == 3).Select(g => (g.MapId, g.GateId, g.MapId * 100 + g.GateId, g.Spawn));
 
+        private static Dictionary<int, string> mapTitles;
+
+        /// <summary>The map's title in the client's map table (Resources/Data/maps.json), read once.</summary>
         private static string MapTitle(int map)
         {
-            string path = FindDataFile("maps.json");
-            if (path == null) return "Map " + map;
-            using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
-            foreach (JsonElement m in doc.RootElement.GetProperty("maps").EnumerateArray())
-                if (Int(m, "id") == map) return m.TryGetProperty("title", out JsonElement t) ? t.GetString() : "Map " + map;
-            return "Map " + map;
+            if (mapTitles == null)
+            {
+                var titles = new Dictionary<int, string>();
+                string path = FindDataFile("maps.json");
+                if (path != null)
+                {
+                    using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
+                    foreach (JsonElement m in doc.RootElement.GetProperty("maps").EnumerateArray())
+                        titles.TryAdd(Int(m, "id"), m.TryGetProperty("title", out JsonElement t) ? t.GetString() : "Map " + Int(m, "id"));
+                }
+                mapTitles = titles;
+            }
+            return mapTitles.TryGetValue(map, out string title) ? title : "Map " + map;
         }
 
         /// <summary>BUS_STATIONS: int npc gaea id, int villages, per village int map id, str name, int stops, per stop int station, str name.</summary>
@@ -751,7 +716,7 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item pass = BagItem(c, guid);
-            ItemRule rule = pass != null ? RuleOf(pass.Mid, pass.Sid) : null;
+            ItemDef rule = pass != null ? DefOf(pass.Mid, pass.Sid) : null;
             if (rule == null || rule.Type != "TRAVEL_PASS" || SecondsLeft(pass) <= 0) { MoveResult(s, MoveTeleport, 2); return; }
             if (mode != 1 || c.Down) { MoveResult(s, MoveTeleport, mode == 2 ? 4 : 3); return; }
             GateInfo start = Gates().FirstOrDefault(g => g.MapId == StartMapId && g.GateId == c.School);
@@ -1011,7 +976,7 @@ namespace GameServer
                     c.LoginClaimed.Add(day);
                 }
                 s.Send(Msg.DailyLoginClaimFb, new PacketWriter().I32(day).U8(result));
-                if (result == 0) s.Send(Msg.PostNotify, new PacketWriter().I32(c.Posts.Count(x => x.State == PostUnread)));
+                if (result == 0) SendPostNotify(s, c);
             }
             Store.Save();
             SendDailyLogin(s);
@@ -1173,7 +1138,7 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item box = BagItem(c, guid);
-            int code = box == null || RuleOf(box.Mid, box.Sid)?.Type != "BUFF_BOX" ? 1
+            int code = box == null || DefOf(box.Mid, box.Sid)?.Type != "BUFF_BOX" ? 1
                 : Array.IndexOf(BuffBoxChoices, (mid, sid)) < 0 ? 2 : c.Down ? 3 : 0;
             int total = 0;
             if (code == 0)
@@ -1215,8 +1180,8 @@ namespace GameServer
             long guid = r.I64();
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
-            Item pass = guid != 0 ? BagItem(c, guid) : c.Items.FirstOrDefault(i => i.Slot < 0 && RuleOf(i.Mid, i.Sid)?.Type == "VIP_ROOM_PASS");
-            bool valid = pass != null && RuleOf(pass.Mid, pass.Sid)?.Type == "VIP_ROOM_PASS" && SecondsLeft(pass) > 0;
+            Item pass = guid != 0 ? BagItem(c, guid) : c.Items.FirstOrDefault(i => i.Slot < 0 && DefOf(i.Mid, i.Sid)?.Type == "VIP_ROOM_PASS");
+            bool valid = pass != null && DefOf(pass.Mid, pass.Sid)?.Type == "VIP_ROOM_PASS" && SecondsLeft(pass) > 0;
             if (op == 2 && valid && VipUsed(s) < VipLimitSec && !vipEnteredAt.ContainsKey(s.Id)) vipEnteredAt[s.Id] = DateTime.UtcNow;
             if (op == 3 && vipEnteredAt.ContainsKey(s.Id))
             {
@@ -1280,8 +1245,7 @@ namespace GameServer
             if (other == null) { s.Send(Msg.ReferCharFb, new PacketWriter().I32(2)); return; }
             Character t = other.InWorld;
             bool open = t.InspectPublic || t == s.InWorld;
-            byte[] name = Encoding.UTF8.GetBytes(t.Name ?? string.Empty);
-            var w = new PacketWriter().I32(t.ChaNum).I32(name.Length).Bytes(name).I32(t.Level).I32(t.ClassIndex).I32(t.School).I32(t.Sex);
+            var w = new PacketWriter().I32(t.ChaNum).Str32(t.Name).I32(t.Level).I32(t.ClassIndex).I32(t.School).I32(t.Sex);
             foreach (int v in new[] { t.Pow, t.Str, t.Spi, t.Dex, t.Int, t.Sta }) w.I32(open ? v : 0);
             w.I32(t.MaxHp).I32(t.MaxMp).I32(t.MaxSp);
             w.I32(open ? t.Sta * 2 + t.Level : 0).I32(open ? t.Pow * 2 + t.Str : 0).I32(open ? t.Dex * 2 : 0).I32(open ? t.Int * 2 + t.Spi : 0);

@@ -133,16 +133,9 @@ namespace GameServer
             var w = new PacketWriter().I32(CrowNameTable.Length - 1);
             for (int crowId = 1; crowId < CrowNameTable.Length; crowId++)
             {
-                byte[] name = System.Text.Encoding.UTF8.GetBytes(CrowNameTable[crowId]);
-                w.I32(crowId).U8(0).U16((ushort)name.Length).Bytes(name);
+                w.I32(crowId).U8(0).Str(CrowNameTable[crowId]);
             }
             s.Send(Msg.CrowNames, w);
-        }
-
-        private static float Distance(Character c, Mob m)
-        {
-            float dx = c.X - m.X, dz = c.Z - m.Z;
-            return (float)Math.Sqrt(dx * dx + dz * dz);
         }
 
         // ------------------------------------------------------------------ movement
@@ -342,7 +335,7 @@ namespace GameServer
         private void MobStrikesBack(Session s, Mob mob)
         {
             Character c = s.InWorld;
-            if (c.Down || Distance(c, mob) > AttackRange * 4) return;
+            if (c.Down || Dist(c.X, c.Z, mob.X, mob.Z) > AttackRange * 4) return;
             int damage = Math.Max(1, mob.Level * 3 + 2 - c.Sta / 2);
             c.Hp = Math.Max(0, c.Hp - damage);
             s.Send(Msg.CrowAttack, new PacketWriter().I32(mob.GaeaId).I32(c.ChaNum).I32(damage).I32(c.Hp).I32(c.MaxHp).U8(0));

@@ -1,7 +1,6 @@
 // Stand-in for the game server (not the real server): the world area's sight - who is told about whom on a map.
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 
 namespace GameServer
 {
@@ -84,12 +83,11 @@ namespace GameServer
                 Item worn = c.WornAt(slot);
                 return worn != null ? (worn.Mid, worn.Sid) : (0, -1);
             }
-            byte[] name = Encoding.UTF8.GetBytes(c.Name ?? string.Empty);
             var w = new PacketWriter().I32(c.ChaNum).I32(c.ClassIndex).I32(c.School).I32(c.Sex).I32(c.Face).I32(c.Hair)
                 .I32(At(1).Mid).I32(At(2).Mid).I32(At(4).Mid).I32(At(5).Mid)
                 .F32(c.X).F32(c.Y).F32(c.Z).F32(0f)
                 .I32(c.Hp).I32(c.MaxHp).I32(c.Level)
-                .I32(name.Length).Bytes(name)
+                .Str32(c.Name)
                 .I32(c.HairColor).I32(At(1).Sid).I32(At(2).Sid).I32(At(4).Sid).I32(At(5).Sid);
             w.I32(0).Str(string.Empty).Str(string.Empty);
             w.I32(0).I32(0).U8(0).U8(0);

@@ -78,7 +78,6 @@ namespace Unity.Services.Vivox
         // Completed by a logout, so a login or join still waiting for its token fails.
         TaskCompletionSource<bool> sessionEnd = new TaskCompletionSource<bool>();
         readonly Dictionary<string, List<VivoxParticipant>> channels = new Dictionary<string, List<VivoxParticipant>>(StringComparer.Ordinal);
-        readonly Dictionary<string, int> volumes = new Dictionary<string, int>(StringComparer.Ordinal);
         TransmissionMode transmissionMode = TransmissionMode.All;
         string transmissionChannel = "";
 
@@ -147,7 +146,6 @@ namespace Unity.Services.Vivox
             sessionEnd.TrySetResult(true);
             await Task.Yield();
             channels.Clear();
-            volumes.Clear();
             IsLoggedIn = false;
             playerId = "";
         }
@@ -162,7 +160,6 @@ namespace Unity.Services.Vivox
             if (channels.ContainsKey(channelName)) return;
             var self = new VivoxParticipant(playerId, true);
             channels[channelName] = new List<VivoxParticipant> { self };
-            volumes[channelName] = 0;
             var added = ParticipantAddedToChannel;
             if (added != null) added(self);
         }
@@ -172,14 +169,12 @@ namespace Unity.Services.Vivox
             await Task.Yield();
             if (channelName == null) return;
             channels.Remove(channelName);
-            volumes.Remove(channelName);
         }
 
         public async Task LeaveAllChannelsAsync()
         {
             await Task.Yield();
             channels.Clear();
-            volumes.Clear();
         }
 
         public async Task SetChannelTransmissionModeAsync(TransmissionMode mode, string channelName = null)
@@ -197,7 +192,6 @@ namespace Unity.Services.Vivox
                 throw new ArgumentException("not in channel " + channelName);
             if (volume < -50 || volume > 50) throw new ArgumentOutOfRangeException("volume");
             await Task.Yield();
-            volumes[channelName] = volume;
         }
 
         public void MuteInputDevice() { IsInputDeviceMuted = true; }

@@ -64,7 +64,7 @@ namespace RanUnityClient.CharacterCreation
         /// </summary>
         public static int Resolve(int packed, int sex, int style)
         {
-            return IsUntinted(packed) ? 0 : packed & 0x7FFF;
+            return packed & 0x7FFF;
         }
     }
 }

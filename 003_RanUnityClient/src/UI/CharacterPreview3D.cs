@@ -147,7 +147,7 @@ namespace RanUnityClient.UI
             previewCamera.farClipPlane = modelHeight * 8f;
         }
 
-        private static float MeasureHeight(GameObject go)
+        internal static float MeasureHeight(GameObject go)
         {
             Renderer[] renderers = go.GetComponentsInChildren<Renderer>(true);
             if (renderers.Length == 0) return FallbackHeight;
@@ -156,7 +156,7 @@ namespace RanUnityClient.UI
             return bounds.size.y > 0.01f ? bounds.size.y : FallbackHeight;
         }
 
-        private static void SetLayer(Transform t, int layer)
+        internal static void SetLayer(Transform t, int layer)
         {
             t.gameObject.layer = layer;
             for (int i = 0; i < t.childCount; i++) SetLayer(t.GetChild(i), layer);

@@ -68,8 +68,8 @@ namespace RanUnityClient.UI
                 if (model == null) continue;
                 model.name = "Roster" + i;
                 model.transform.SetParent(sceneRoot.transform, false);
-                SetLayer(model.transform, RosterLayer);
-                height = Mathf.Max(height, MeasureHeight(model));
+                CharacterPreview3D.SetLayer(model.transform, RosterLayer);
+                height = Mathf.Max(height, CharacterPreview3D.MeasureHeight(model));
             }
             if (height <= 0.01f) height = FallbackHeight;
             for (int i = 0; i < models.Count; i++)
@@ -217,21 +217,6 @@ namespace RanUnityClient.UI
             float step = Spacing * height;
             // The camera looks along -Z, so +X in the scene is the left of the picture.
             return -((i - (count - 1) * 0.5f) * step);
-        }
-
-        private static float MeasureHeight(GameObject go)
-        {
-            Renderer[] renderers = go.GetComponentsInChildren<Renderer>(true);
-            if (renderers.Length == 0) return FallbackHeight;
-            Bounds bounds = renderers[0].bounds;
-            for (int i = 1; i < renderers.Length; i++) bounds.Encapsulate(renderers[i].bounds);
-            return bounds.size.y > 0.01f ? bounds.size.y : FallbackHeight;
-        }
-
-        private static void SetLayer(Transform t, int layer)
-        {
-            t.gameObject.layer = layer;
-            for (int i = 0; i < t.childCount; i++) SetLayer(t.GetChild(i), layer);
         }
 
         private void OnDestroy()

@@ -910,9 +910,7 @@ namespace RanUnityClient.UI
 
         private static void Send(NetMsgType type, Writer payload)
         {
-            NetworkManager net = NetworkManager.Instance;
-            if (net == null) return;
-            net.SendData(PacketHandler.CreatePacket((uint)type, payload != null ? payload.ToArray() : null));
+            RanWire.Send(type, payload != null ? payload.ToArray() : null);
         }
 
         /// <summary>Little-endian payload writer; strings are a ushort byte length and UTF-8.</summary>

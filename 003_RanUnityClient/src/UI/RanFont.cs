@@ -9,16 +9,14 @@ namespace RanUnityClient.UI
     public static class RanFont
     {
         static Font main;
-        static bool loaded;
 
         /// <summary>The font every window's text uses; null only when no font can be found at all.</summary>
         public static Font Main
         {
             get
             {
-                if (!loaded || main == null)
+                if (main == null)
                 {
-                    loaded = true;
                     main = Resources.Load<Font>("Fonts/RanMain");
                     if (main == null) main = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
                 }

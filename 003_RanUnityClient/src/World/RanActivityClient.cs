@@ -25,8 +25,7 @@ namespace RanUnityClient.World
 
         public static void RequestSync()
         {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_ACTIVITY_SYNC_REQ, Array.Empty<byte>()));
+            RanWire.Send(NetMsgType.NET_MSG_ACTIVITY_SYNC_REQ, Array.Empty<byte>());
         }
 
         public static Activity Find(int id) => All.Find(a => a.Id == id);

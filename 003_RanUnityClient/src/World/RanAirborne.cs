@@ -19,6 +19,7 @@ namespace RanUnityClient.World
 
         private static readonly Dictionary<int, Flight> flights = new Dictionary<int, Flight>();
         private static readonly List<int> landed = new List<int>();
+        private static readonly List<int> keys = new List<int>();
 
         /// <summary>Throws a body up to <paramref name="peak"/> for <paramref name="seconds"/>; a new throw replaces one in the air.</summary>
         public static void Launch(int id, float peak, float seconds)
@@ -31,7 +32,8 @@ namespace RanUnityClient.World
         {
             if (flights.Count == 0) return;
             landed.Clear();
-            var keys = new List<int>(flights.Keys);
+            keys.Clear();
+            keys.AddRange(flights.Keys);
             foreach (int id in keys)
             {
                 Flight f = flights[id];

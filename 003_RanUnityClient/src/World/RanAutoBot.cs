@@ -128,8 +128,7 @@ namespace RanUnityClient.World
         {
             RanBotRangeVisualizer ring = RanBotRangeVisualizer.Instance;
             if (ring == null) return;
-            bool anchored = RanBotSettings.ReturnToAnchor && !RanBotSettings.WholeMap && !RanBotSettings.StandStill;
-            ring.SetAnchor(anchored ? anchor : (Vector3?)null);
+            ring.SetAnchor(Anchored ? anchor : (Vector3?)null);
         }
 
         private void Update()
@@ -175,8 +174,10 @@ namespace RanUnityClient.World
 
         private float Range => RanBotSettings.WholeMap ? WholeMapRange : Mathf.Max(1f, RanBotSettings.Range);
 
-        private Vector3 Centre =>
-            RanBotSettings.ReturnToAnchor && !RanBotSettings.WholeMap && !RanBotSettings.StandStill ? anchor : player.position;
+        /// <summary>The bot keeps to its anchor: return is on, it hunts within a range (not the whole map) and does not stand still.</summary>
+        private static bool Anchored => RanBotSettings.ReturnToAnchor && !RanBotSettings.WholeMap && !RanBotSettings.StandStill;
+
+        private Vector3 Centre => Anchored ? anchor : player.position;
 
         private int PickTarget()
         {
@@ -279,7 +280,7 @@ namespace RanUnityClient.World
 
         private void ReturnToAnchor()
         {
-            if (!RanBotSettings.ReturnToAnchor || RanBotSettings.WholeMap || RanBotSettings.StandStill) return;
+            if (!Anchored) return;
             PlayerMovement mover = PlayerMovement.LocalPlayer;
             if (mover == null) return;
             Vector3 d = anchor - player.position;

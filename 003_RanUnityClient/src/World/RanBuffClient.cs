@@ -168,12 +168,12 @@ namespace RanUnityClient.World
         public static void SendResetReq(int slot)
         {
             if (slot < 0 || slot >= Slots) return;
-            Send(NetMsgType.NET_MSG_SKILL_FACT_RESET_REQ, new RanStorageClient.Writer().Int(slot).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_SKILL_FACT_RESET_REQ, new RanStorageClient.Writer().Int(slot).ToArray());
         }
 
         public static void SendLunchBoxUse(int mainId, int subId, long guid)
         {
-            Send(NetMsgType.NET_MSG_LUNCHBOX_USE, new RanStorageClient.Writer().Int(mainId).Int(subId).Long(guid).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_LUNCHBOX_USE, new RanStorageClient.Writer().Int(mainId).Int(subId).Long(guid).ToArray());
         }
 
         private static void OnPacket(uint msgType, byte[] p)
@@ -294,12 +294,6 @@ namespace RanUnityClient.World
             OthersOnly = othersOnly;
             try { Changed?.Invoke(); }
             finally { OthersOnly = false; }
-        }
-
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
         }
     }
 }

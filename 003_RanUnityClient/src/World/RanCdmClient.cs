@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using RanUnityClient.Network;
 using UnityEngine;
 
@@ -54,20 +53,14 @@ namespace RanUnityClient.World
             RequestState();
         }
 
-        public static void RequestState() => Send(NetMsgType.NET_MSG_CDM_STATE_REQ, Array.Empty<byte>());
+        public static void RequestState() => RanWire.Send(NetMsgType.NET_MSG_CDM_STATE_REQ, Array.Empty<byte>());
 
-        public static void RequestRanking() => Send(NetMsgType.NET_MSG_CDM_RANKING_REQ, Array.Empty<byte>());
+        public static void RequestRanking() => RanWire.Send(NetMsgType.NET_MSG_CDM_RANKING_REQ, Array.Empty<byte>());
 
         /// <summary>Asks to be moved to the arena (only club members of the allowed level get in).</summary>
-        public static void RequestGo() => Send(NetMsgType.NET_MSG_CDM_GO_REQ, Array.Empty<byte>());
+        public static void RequestGo() => RanWire.Send(NetMsgType.NET_MSG_CDM_GO_REQ, Array.Empty<byte>());
 
-        public static void RequestLeave() => Send(NetMsgType.NET_MSG_CDM_LEAVE_REQ, Array.Empty<byte>());
-
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
-        }
+        public static void RequestLeave() => RanWire.Send(NetMsgType.NET_MSG_CDM_LEAVE_REQ, Array.Empty<byte>());
 
         public static bool Handle(uint msgType, byte[] p)
         {
@@ -102,7 +95,7 @@ namespace RanUnityClient.World
         private static void OnNotice(byte[] p)
         {
             int o = 0;
-            string raw = ReadStr(p, ref o);
+            RanWire.ReadStr(p, ref o, out string raw);
             if (string.IsNullOrEmpty(raw)) return;
             string line = Tr.Server(raw);
             RanUnityClient.UI.Hud.RanHudMobile.Instance?.ShowNotice(line);
@@ -119,7 +112,7 @@ namespace RanUnityClient.World
             {
                 var row = new RankRow { ClubId = BitConverter.ToInt32(p, o) };
                 o += 4;
-                row.Name = ReadStr(p, ref o);
+                row.Name = RanWire.ReadStrOrEnd(p, ref o);
                 if (o + 12 > p.Length) break;
                 row.Kills = BitConverter.ToInt32(p, o); o += 4;
                 row.Deaths = BitConverter.ToInt32(p, o); o += 4;
@@ -154,17 +147,6 @@ namespace RanUnityClient.World
             if (p == null || p.Length < 4) return;
             ArenaMapId = BitConverter.ToInt32(p, 0);
             Changed?.Invoke();
-        }
-
-        private static string ReadStr(byte[] p, ref int o)
-        {
-            if (p == null || o + 2 > p.Length) return string.Empty;
-            int n = BitConverter.ToUInt16(p, o);
-            o += 2;
-            if (o + n > p.Length) { o = p.Length; return string.Empty; }
-            string s = Encoding.UTF8.GetString(p, o, n);
-            o += n;
-            return s;
         }
     }
 }

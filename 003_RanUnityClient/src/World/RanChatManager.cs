@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using RanUnityClient.Network;
 using RanUnityClient.UI.Hud;
 using UnityEngine;
@@ -219,11 +218,8 @@ namespace RanUnityClient.World
                 Refuse(Tr.T("ไม่ได้เชื่อมต่อเซิร์ฟเวอร์"));
                 return;
             }
-            var body = new List<byte>(16 + text.Length * 3);
-            body.AddRange(BitConverter.GetBytes(RanPlayerReportClient.NetTypeOf(type)));
-            PutStr(body, type == RanChatType.Private ? target : string.Empty);
-            PutStr(body, text);
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_CHAT_LINK, body.ToArray()));
+            RanWire.Send(NetMsgType.NET_MSG_CHAT_LINK, new RanStorageClient.Writer().Int(RanPlayerReportClient.NetTypeOf(type))
+                .Str(type == RanChatType.Private ? target : string.Empty).Str(text).ToArray());
         }
 
         // ---- the server's lines -------------------------------------------------------------
@@ -416,16 +412,6 @@ namespace RanUnityClient.World
         {
             if (string.IsNullOrEmpty(text)) return string.Empty;
             return text.Replace("<", "<\u200B");
-        }
-
-        // ---- wire helpers -------------------------------------------------------------------
-
-        private static void PutStr(List<byte> b, string s)
-        {
-            byte[] v = Encoding.UTF8.GetBytes(s ?? string.Empty);
-            if (v.Length > 2000) Array.Resize(ref v, 2000);
-            b.AddRange(BitConverter.GetBytes((ushort)v.Length));
-            b.AddRange(v);
         }
     }
 }

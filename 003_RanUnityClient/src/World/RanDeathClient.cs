@@ -100,9 +100,7 @@ namespace RanUnityClient.World
         /// <summary>Asks to revive one way (one of the Mode values).</summary>
         public static void SendResurrectReq(int type)
         {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket(
-                (uint)NetMsgType.NET_MSG_RESURRECT_REQ, BitConverter.GetBytes(type)));
+            RanWire.Send(NetMsgType.NET_MSG_RESURRECT_REQ, BitConverter.GetBytes(type));
         }
 
         /// <summary>The notice for a refused request; null when the request went through.</summary>

@@ -54,8 +54,7 @@ namespace RanUnityClient.World
 
         public static void SendBonusTimeReq()
         {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_BONUS_TIME_REQ, Array.Empty<byte>()));
+            RanWire.Send(NetMsgType.NET_MSG_BONUS_TIME_REQ, Array.Empty<byte>());
         }
 
         private static void OnPacket(uint msgType, byte[] payload) { Handle(msgType, payload); }

@@ -31,7 +31,7 @@ namespace RanUnityClient.World
                 // An absent clip is asked again once the content may have arrived.
                 if (clip != null || RanMapBundles.ContentReady) clips[key] = clip;
             }
-            if (HasParameter(animator, Parameter))
+            if (RanIdleStance.HasParameter(animator, Parameter))
             {
                 animator.SetInteger(Parameter, gesture);
                 animator.SetTrigger(Parameter);
@@ -54,7 +54,7 @@ namespace RanUnityClient.World
         {
             if (animator == null) return;
             if (!heldUntil.Remove(animator)) return;
-            if (HasParameter(animator, Parameter)) animator.SetInteger(Parameter, 0);
+            if (RanIdleStance.HasParameter(animator, Parameter)) animator.SetInteger(Parameter, 0);
             if (animator.runtimeAnimatorController != null) animator.Play("Locomotion", 0, 0f);
         }
 
@@ -63,14 +63,6 @@ namespace RanUnityClient.World
         {
             clips.Clear();
             heldUntil.Clear();
-        }
-
-        private static bool HasParameter(Animator animator, string name)
-        {
-            if (animator.runtimeAnimatorController == null) return false;
-            foreach (var p in animator.parameters)
-                if (p.name == name) return true;
-            return false;
         }
     }
 }

@@ -92,7 +92,7 @@ namespace RanUnityClient.World
             if (animator != null) applied.Remove(animator);
         }
 
-        private static bool HasParameter(Animator animator, string name)
+        internal static bool HasParameter(Animator animator, string name)
         {
             if (animator.runtimeAnimatorController == null) return false;
             foreach (var p in animator.parameters)

@@ -110,14 +110,14 @@ namespace RanUnityClient.World
 
         // ---------------------------------------------------------------- requests
 
-        public static void RequestState() => Send(MsgStateReq, Array.Empty<byte>());
+        public static void RequestState() => RanWire.Send((NetMsgType)MsgStateReq, Array.Empty<byte>());
 
-        public static void Register() => Send(MsgRegisterReq, new byte[] { 1 });
+        public static void Register() => RanWire.Send((NetMsgType)MsgRegisterReq, new byte[] { 1 });
 
-        public static void Unregister() => Send(MsgRegisterReq, new byte[] { 0 });
+        public static void Unregister() => RanWire.Send((NetMsgType)MsgRegisterReq, new byte[] { 0 });
 
         /// <summary>Leaves the arena: that counts as being knocked out.</summary>
-        public static void Leave() => Send(MsgLeaveReq, Array.Empty<byte>());
+        public static void Leave() => RanWire.Send((NetMsgType)MsgLeaveReq, Array.Empty<byte>());
 
         /// <summary>The event card's values from the event list (level gate, round and sign-up minutes, group size).</summary>
         public static void SetCardInfo(int level, int duration, int ready, int cap)
@@ -126,12 +126,6 @@ namespace RanUnityClient.World
             CardRoundMin = duration;
             CardReadyMin = ready;
             CardGroupSize = cap;
-        }
-
-        private static void Send(uint type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket(type, body));
         }
 
         // ---------------------------------------------------------------- clocks

@@ -47,11 +47,6 @@ namespace RanUnityClient.World
             public IReadOnlyList<MissKey> Misses => misses;
             public int Count => misses.Count;
 
-            internal void Add(MissKey key)
-            {
-                if (!misses.Contains(key)) misses.Add(key);
-            }
-
             public void Dispose()
             {
                 scopes.Remove(this);
@@ -79,13 +74,6 @@ namespace RanUnityClient.World
             var scope = new MissScope(owner, priority);
             scopes.Add(scope);
             return scope;
-        }
-
-        /// <summary>Notes a piece that a build could not find, in every open scope.</summary>
-        public static void NoteMiss(string bucket, string asset)
-        {
-            var key = new MissKey(bucket, asset);
-            foreach (var scope in scopes) scope.Add(key);
         }
 
         /// <summary>

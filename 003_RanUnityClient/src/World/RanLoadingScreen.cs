@@ -33,11 +33,7 @@ namespace RanUnityClient.World
 
         /// <summary>Show the cover for <paramref name="title"/>, run <paramref name="atShow"/>, then wait for <paramref name="readyWhen"/>.</summary>
         public static void Run(string title, Action atShow, Func<bool> readyWhen, Action done)
-        {
-            var h = Ensure();
-            int id = Begin(h, title);
-            h.StartCoroutine(h.Drive(id, null, atShow, readyWhen, done));
-        }
+            => RunAfter(null, title, atShow, readyWhen, done);
 
         /// <summary>Like <see cref="Run"/>, with <paramref name="first"/> run to its end before <paramref name="then"/>.</summary>
         public static void RunAfter(IEnumerator first, string title, Action then, Func<bool> readyWhen, Action done)

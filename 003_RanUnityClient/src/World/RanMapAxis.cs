@@ -23,8 +23,8 @@ namespace RanUnityClient.World
         /// <summary>The map's frame, or null when the catalogue gives it none.</summary>
         public static Info Resolve(int mapId)
         {
-            var r = RanMapCatalog.Find(mapId);
-            if (r == null || r.sizeX <= 0f || r.sizeZ <= 0f) return null;
+            var r = Frame(mapId);
+            if (r == null) return null;
             return new Info
             {
                 MapId = mapId,
@@ -34,12 +34,19 @@ namespace RanUnityClient.World
             };
         }
 
+        /// <summary>The catalogue row when it gives the map a frame; read as is, so the per-frame callers allocate nothing.</summary>
+        private static RanMapCatalog.Row Frame(int mapId)
+        {
+            var r = RanMapCatalog.Find(mapId);
+            return r == null || r.sizeX <= 0f || r.sizeZ <= 0f ? null : r;
+        }
+
         public static bool TryMinimapUv(int mapId, Vector3 world, out Vector2 uv)
         {
             uv = Vector2.zero;
-            Info i = Resolve(mapId);
-            if (i == null) return false;
-            uv = new Vector2((world.x - i.MinX) / i.SizeX, (world.z - i.MinZ) / i.SizeZ);
+            var r = Frame(mapId);
+            if (r == null) return false;
+            uv = new Vector2((world.x - r.minX) / r.sizeX, (world.z - r.minZ) / r.sizeZ);
             return true;
         }
 
@@ -47,9 +54,9 @@ namespace RanUnityClient.World
         public static bool TryWorldFromUv(int mapId, Vector2 uv, out Vector3 world)
         {
             world = Vector3.zero;
-            Info i = Resolve(mapId);
-            if (i == null || uv.x < 0f || uv.x > 1f || uv.y < 0f || uv.y > 1f) return false;
-            world = new Vector3(i.MinX + uv.x * i.SizeX, 0f, i.MinZ + uv.y * i.SizeZ);
+            var r = Frame(mapId);
+            if (r == null || uv.x < 0f || uv.x > 1f || uv.y < 0f || uv.y > 1f) return false;
+            world = new Vector3(r.minX + uv.x * r.sizeX, 0f, r.minZ + uv.y * r.sizeZ);
             var me = PlayerMovement.LocalPlayer;
             if (me != null) world.y = me.transform.position.y;
             return true;
@@ -59,10 +66,10 @@ namespace RanUnityClient.World
         public static bool TryMapPos(int mapId, Vector3 world, out int x, out int y)
         {
             x = y = 0;
-            Info i = Resolve(mapId);
-            if (i == null) return false;
-            x = Mathf.FloorToInt((world.x - i.MinX) / UnitsPerCoord);
-            y = Mathf.FloorToInt((world.z - i.MinZ) / UnitsPerCoord);
+            var r = Frame(mapId);
+            if (r == null) return false;
+            x = Mathf.FloorToInt((world.x - r.minX) / UnitsPerCoord);
+            y = Mathf.FloorToInt((world.z - r.minZ) / UnitsPerCoord);
             return true;
         }
     }

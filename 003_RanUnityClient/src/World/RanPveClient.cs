@@ -1,6 +1,5 @@
 using System;
 using RanUnityClient.Network;
-using UnityEngine;
 
 namespace RanUnityClient.World
 {
@@ -15,11 +14,6 @@ namespace RanUnityClient.World
         public static int StageCount { get; private set; }
         public static int MobsLeft { get; private set; }
         public static bool PortalOpen { get; private set; }
-        private static float secondsLeft;
-        private static float stampedAt;
-
-        public static float SecondsLeftNow => Mathf.Max(0f, secondsLeft - (Time.realtimeSinceStartup - stampedAt));
-
         public static event Action Changed;
 
         public static void OnWorldAttached()
@@ -27,14 +21,12 @@ namespace RanUnityClient.World
             // A run lives on its own map; a new world re-asks whether one is still going.
             InRun = false;
             PortalOpen = false;
-            if (NetworkManager.Instance != null)
-                NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_PVE_INFO_REQ, Array.Empty<byte>()));
+            RanWire.Send(NetMsgType.NET_MSG_PVE_INFO_REQ, Array.Empty<byte>());
         }
 
         public static void RequestExit()
         {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_PVE_EXIT_REQ, Array.Empty<byte>()));
+            RanWire.Send(NetMsgType.NET_MSG_PVE_EXIT_REQ, Array.Empty<byte>());
         }
 
         public static bool Handle(uint msgType, byte[] p)
@@ -48,7 +40,6 @@ namespace RanUnityClient.World
                     PortalOpen = false;
                     Stage = BitConverter.ToInt32(p, 0);
                     StageCount = BitConverter.ToInt32(p, 4);
-                    Stamp(BitConverter.ToSingle(p, 8));
                     RanUnityClient.UI.Hud.RanHudMobile.Instance?.ShowNotice(Tr.F("ด่านที่ {0}/{1}", Stage, StageCount));
                     Changed?.Invoke();
                     return true;
@@ -56,7 +47,6 @@ namespace RanUnityClient.World
                     // [mobs left i32][seconds f32]
                     if (p == null || p.Length < 8) return true;
                     MobsLeft = BitConverter.ToInt32(p, 0);
-                    Stamp(BitConverter.ToSingle(p, 4));
                     Changed?.Invoke();
                     return true;
                 case NetMsgType.NET_MSG_PVE_PORTAL_OPEN:
@@ -85,12 +75,6 @@ namespace RanUnityClient.World
                 default:
                     return false;
             }
-        }
-
-        private static void Stamp(float seconds)
-        {
-            secondsLeft = seconds;
-            stampedAt = Time.realtimeSinceStartup;
         }
     }
 }

@@ -200,15 +200,15 @@ namespace RanUnityClient.World
 
         // ---------------------------------------------------------------- requests
 
-        public static void SendComplete(int questId) => Send(NetMsgType.NET_MSG_QUEST_COMPLETE_REQ, BitConverter.GetBytes(questId));
+        public static void SendComplete(int questId) => RanWire.Send(NetMsgType.NET_MSG_QUEST_COMPLETE_REQ, BitConverter.GetBytes(questId));
 
-        public static void SendGiveUp(int questId) => Send(NetMsgType.NET_MSG_QUEST_GIVE_UP, BitConverter.GetBytes(questId));
+        public static void SendGiveUp(int questId) => RanWire.Send(NetMsgType.NET_MSG_QUEST_GIVE_UP, BitConverter.GetBytes(questId));
 
         /// <summary>Opens the dialogue of the NPC with this gaea id.</summary>
         public static void SendNpcTalkOpen(int gaeaId)
         {
             if (gaeaId == 0) return;
-            Send(NetMsgType.NET_MSG_NPC_TALK_OPEN, BitConverter.GetBytes(gaeaId));
+            RanWire.Send(NetMsgType.NET_MSG_NPC_TALK_OPEN, BitConverter.GetBytes(gaeaId));
         }
 
         /// <summary>Chooses an answer of the page shown: [gaea id][talk nid][entry id].</summary>
@@ -220,13 +220,7 @@ namespace RanUnityClient.World
             BitConverter.GetBytes(page.GaeaId).CopyTo(body, 0);
             BitConverter.GetBytes(answer.TalkNid).CopyTo(body, 4);
             BitConverter.GetBytes(answer.GlobId).CopyTo(body, 8);
-            Send(NetMsgType.NET_MSG_NPC_TALK_SELECT, body);
-        }
-
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
+            RanWire.Send(NetMsgType.NET_MSG_NPC_TALK_SELECT, body);
         }
 
         // ---------------------------------------------------------------- receiving

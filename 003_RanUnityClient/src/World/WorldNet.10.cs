@@ -148,12 +148,6 @@ namespace RanUnityClient.World
 
         // ---- bag requests -----------------------------------------------------------------------
 
-        private static void SendItemPacket(uint type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket(type, body ?? Array.Empty<byte>()));
-        }
-
         private static byte[] Guids(params long[] guids)
         {
             var p = new byte[guids.Length * 8];
@@ -167,7 +161,7 @@ namespace RanUnityClient.World
             byte[] p = new byte[12];
             Buffer.BlockCopy(BitConverter.GetBytes(guid), 0, p, 0, 8);
             Buffer.BlockCopy(BitConverter.GetBytes(cell), 0, p, 8, 4);
-            SendItemPacket(9333u, p);
+            RanWire.Send(NetMsgType.NET_MSG_INVEN_MOVE, p);
         }
 
         /// <summary>INVEN_SPLIT: long guid, int count split off, int target cell (-1 = first free).</summary>
@@ -177,43 +171,43 @@ namespace RanUnityClient.World
             Buffer.BlockCopy(BitConverter.GetBytes(guid), 0, p, 0, 8);
             Buffer.BlockCopy(BitConverter.GetBytes(count), 0, p, 8, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(cell), 0, p, 12, 4);
-            SendItemPacket(9334u, p);
+            RanWire.Send(NetMsgType.NET_MSG_INVEN_SPLIT, p);
         }
 
         /// <summary>GARBAGE_REQ: long guid, long card guid (0 = pay the fee instead of a card).</summary>
         public void SendGarbageReq(long guid, long cardGuid = 0)
         {
-            SendItemPacket(9343u, Guids(guid, cardGuid));
+            RanWire.Send(NetMsgType.NET_MSG_GARBAGE_REQ, Guids(guid, cardGuid));
         }
 
         /// <summary>INVEN_LINE_CARD_USE: long card guid.</summary>
         public void SendInvenLineCardUse(long guid)
         {
-            SendItemPacket(9331u, Guids(guid));
+            RanWire.Send(NetMsgType.NET_MSG_INVEN_LINE_CARD_USE, Guids(guid));
         }
 
         /// <summary>WRAP_ITEM: long target guid, long wrapper guid.</summary>
         public void SendWrapItem(long targetGuid, long wrapperGuid)
         {
-            SendItemPacket(9506u, Guids(targetGuid, wrapperGuid));
+            RanWire.Send(NetMsgType.NET_MSG_WRAP_ITEM, Guids(targetGuid, wrapperGuid));
         }
 
         /// <summary>UNWRAP_ITEM: long guid.</summary>
         public void SendUnwrapItem(long guid)
         {
-            SendItemPacket(9507u, Guids(guid));
+            RanWire.Send(NetMsgType.NET_MSG_UNWRAP_ITEM, Guids(guid));
         }
 
         /// <summary>LOCKBOX_OPEN: long box guid.</summary>
         public void SendLockBoxOpen(long boxGuid)
         {
-            SendItemPacket(9505u, Guids(boxGuid));
+            RanWire.Send(NetMsgType.NET_MSG_LOCKBOX_OPEN, Guids(boxGuid));
         }
 
         /// <summary>LOCKBOX_UNLOCK: long box guid, long key guid.</summary>
         public void SendLockBoxUnlock(long boxGuid, long keyGuid)
         {
-            SendItemPacket(9504u, Guids(boxGuid, keyGuid));
+            RanWire.Send(NetMsgType.NET_MSG_LOCKBOX_UNLOCK, Guids(boxGuid, keyGuid));
         }
 
         /// <summary>LEARN_SKILL_BOOK: int mid, int sid, long guid.</summary>
@@ -223,7 +217,7 @@ namespace RanUnityClient.World
             Buffer.BlockCopy(BitConverter.GetBytes(mainId), 0, p, 0, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(subId), 0, p, 4, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(guid), 0, p, 8, 8);
-            SendItemPacket(9500u, p);
+            RanWire.Send(NetMsgType.NET_MSG_LEARN_SKILL_BOOK, p);
         }
 
         /// <summary>SCHOOL_CHANGE: long card guid, ushort school.</summary>
@@ -232,13 +226,13 @@ namespace RanUnityClient.World
             byte[] p = new byte[10];
             Buffer.BlockCopy(BitConverter.GetBytes(guid), 0, p, 0, 8);
             Buffer.BlockCopy(BitConverter.GetBytes(school), 0, p, 8, 2);
-            SendItemPacket(9517u, p);
+            RanWire.Send(NetMsgType.NET_MSG_SCHOOL_CHANGE, p);
         }
 
         /// <summary>FIRECRACKER: long guid; the server broadcasts FIRECRACKER_BRD at the user.</summary>
         public void SendFireCracker(long guid)
         {
-            SendItemPacket(9520u, Guids(guid));
+            RanWire.Send(NetMsgType.NET_MSG_FIRECRACKER, Guids(guid));
         }
 
         /// <summary>
@@ -255,13 +249,13 @@ namespace RanUnityClient.World
                 ushort v = stats != null && i < stats.Length ? stats[i] : (ushort)0;
                 Buffer.BlockCopy(BitConverter.GetBytes(v), 0, p, 10 + i * 2, 2);
             }
-            SendItemPacket(9501u, p);
+            RanWire.Send(NetMsgType.NET_MSG_RESET_SKILL_STATS, p);
         }
 
         /// <summary>AUTO_SELL_BOT_STATE: byte running.</summary>
         public void SendAutoSellBotState(bool running)
         {
-            SendItemPacket(9632u, new byte[] { (byte)(running ? 1 : 0) });
+            RanWire.Send(NetMsgType.NET_MSG_AUTO_SELL_BOT_STATE, new byte[] { (byte)(running ? 1 : 0) });
         }
 
         /// <summary>AUTO_SELL_REMOTE: int row count, then per row long guid, int count.</summary>
@@ -275,7 +269,7 @@ namespace RanUnityClient.World
                 Buffer.BlockCopy(BitConverter.GetBytes(rows[i].Guid), 0, p, 4 + i * 12, 8);
                 Buffer.BlockCopy(BitConverter.GetBytes(rows[i].Count), 0, p, 12 + i * 12, 4);
             }
-            SendItemPacket(9633u, p);
+            RanWire.Send(NetMsgType.NET_MSG_AUTO_SELL_REMOTE, p);
         }
 
         // ---- card answers -----------------------------------------------------------------------
@@ -391,21 +385,10 @@ namespace RanUnityClient.World
             int count = p[at++];
             for (int i = 0; i < count; i++)
             {
-                string a = ReadShortString(p, ref at), b = a != null ? ReadShortString(p, ref at) : null;
-                if (a == null || b == null) return false;
+                if (!RanWire.ReadStr(p, ref at, out string a) || !RanWire.ReadStr(p, ref at, out string b)) return false;
                 list.Add((a, b));
             }
             return true;
-        }
-
-        private static string ReadShortString(byte[] p, ref int at)
-        {
-            if (at + 2 > p.Length) return null;
-            int len = BitConverter.ToUInt16(p, at);
-            if (at + 2 + len > p.Length) return null;
-            string s = Encoding.UTF8.GetString(p, at + 2, len);
-            at += 2 + len;
-            return s;
         }
 
         // ---- own model --------------------------------------------------------------------------

@@ -39,9 +39,6 @@ namespace UnityEngine.StandIn
         static partial void UiBeforeFrame();
         static partial void UiEndOfFrame();
         static partial void UiReset();
-        static partial void RenderBeforeFrame();
-        static partial void RenderEndOfFrame();
-        static partial void RenderReset();
 
         /// <summary>Runs every static [RuntimeInitializeOnLoadMethod] of the assemblies: the early load types, BeforeSceneLoad, then AfterSceneLoad.</summary>
         public static void Boot(params Assembly[] assemblies)
@@ -105,7 +102,7 @@ namespace UnityEngine.StandIn
             s_All.Clear();
             s_Roots.Clear();
             s_Scripts.Clear();
-            s_Ordered.Clear();
+            s_Ordered = new List<Behaviour>();
             s_Coroutines.Clear();
             s_PendingDestroy.Clear();
             s_Invokes.Clear();
@@ -116,14 +113,12 @@ namespace UnityEngine.StandIn
             Resources.ResetState();
             Application.ResetState();
             UiReset();
-            RenderReset();
         }
 
         private static void RunFrame(float dt)
         {
-            Time.Advance(dt, (float)RealTime);
+            Time.Advance(dt);
             UiBeforeFrame();
-            RenderBeforeFrame();
 
             List<Behaviour> scripts = OrderedScripts();
             foreach (Behaviour b in scripts)
@@ -142,7 +137,6 @@ namespace UnityEngine.StandIn
             foreach (Behaviour b in scripts) if (b.m_EnabledState && !b.m_Destroyed && b.m_Started) Call(Methods(b.GetType()).LateUpdate, b, null);
             StepCoroutines(c => c.m_Wait is WaitForEndOfFrame);
             UiEndOfFrame();
-            RenderEndOfFrame();
             ProcessDestroys();
         }
 
@@ -361,7 +355,7 @@ namespace UnityEngine.StandIn
                 s_Ordered = s_Scripts.OrderBy(b => Methods(b.GetType()).Order).ToList();
                 s_ScriptsDirty = false;
             }
-            return s_Ordered.ToList();
+            return s_Ordered;
         }
 
         // ---- reflection ----

@@ -12,7 +12,7 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
 
-        internal static void Advance(float dt, float realNow)
+        internal static void Advance(float dt)
         {
             frameCount++;
             unscaledDeltaTime = dt;

@@ -38,9 +38,7 @@ namespace UnityEngine
     /// <summary>The legacy input class, reading the same state as Keyboard.current and Mouse.current.</summary>
     public static partial class Input
     {
-        public static bool GetKey(KeyCode key) { return StandIn.InputState.IsDown(StandIn.InputState.Slot(key)); }
         public static bool GetKeyDown(KeyCode key) { return StandIn.InputState.WasPressed(StandIn.InputState.Slot(key)); }
-        public static bool GetKeyUp(KeyCode key) { return StandIn.InputState.WasReleased(StandIn.InputState.Slot(key)); }
         public static Vector3 mousePosition { get { return StandIn.InputState.MousePosition; } }
         public static bool anyKey { get { return StandIn.InputState.AnyDown; } }
     }

@@ -1,4 +1,5 @@
 // Stand-in for the Unity engine (not the engine): Canvas, CanvasGroup, CanvasRenderer, RectTransformUtility (nothing is drawn).
+using System.Collections.Generic;
 using UnityEngine.UI;
 
 namespace UnityEngine
@@ -11,6 +12,9 @@ namespace UnityEngine
     [RequireComponent(typeof(RectTransform))]
     public sealed partial class Canvas : Behaviour
     {
+        /// <summary>The enabled canvases (ForceUpdateCanvases fits them before each frame).</summary>
+        internal static readonly List<Canvas> All = new List<Canvas>();
+
         private RenderMode mode;
         private float ownScaleFactor = 1f;
 
@@ -64,7 +68,13 @@ namespace UnityEngine
             return null;
         }
 
-        private void OnEnable() { FitToScreen(); }
+        private void OnEnable()
+        {
+            if (!All.Contains(this)) All.Add(this);
+            FitToScreen();
+        }
+
+        private void OnDisable() { All.Remove(this); }
 
         /// <summary>Sizes a root screen-space canvas to the screen (run on enable, on a change of its
         /// settings or its scaler's, and before each frame).</summary>
@@ -85,7 +95,7 @@ namespace UnityEngine
 
         public static void ForceUpdateCanvases()
         {
-            foreach (Canvas c in FindObjectsByType<Canvas>(FindObjectsSortMode.None)) c.FitToScreen();
+            foreach (Canvas c in All) c.FitToScreen();
         }
     }
 

@@ -217,6 +217,7 @@ namespace UnityEngine.StandIn
             InputState.Clear();
             EventSystem.ResetAll();
             BaseRaycaster.All.Clear();
+            Canvas.All.Clear();
         }
     }
 }

@@ -86,12 +86,7 @@ namespace RanUnityClient.UI.Hud
         /// <summary>Each cell's rect, for callers that add their own badges to a cell.</summary>
         public IReadOnlyList<RectTransform> CellRects => cellRects;
 
-        /// <summary>The rect holding every cell.</summary>
-        internal RectTransform Root => root;
-
         internal Style CellStyle => style;
-
-        internal float Scale => scale;
 
         /// <summary>Width of a grid of <paramref name="columns"/> columns, in window units.</summary>
         public static float Width(int columns, Style style)
@@ -162,7 +157,7 @@ namespace RanUnityClient.UI.Hud
 
                 float inset = Mathf.Max(1f, 3f * this.scale);
                 Image icon = NewRect("Icon", cell).gameObject.AddComponent<Image>();
-                Stretch(icon.rectTransform, inset);
+                RanDraggableWindow.Stretch(icon.rectTransform, inset);
                 icon.preserveAspect = true;
                 icon.raycastTarget = false;
                 icon.enabled = false;
@@ -185,7 +180,7 @@ namespace RanUnityClient.UI.Hud
                 counts[i] = CornerText(cell, "Count", font, this.style.CountSize, this.style.CountColor, TextAnchor.LowerRight, inset);
 
                 Image shade = NewRect("Shade", cell).gameObject.AddComponent<Image>();
-                Stretch(shade.rectTransform, 0f);
+                RanDraggableWindow.Stretch(shade.rectTransform, 0f);
                 shade.color = DimShade;
                 shade.raycastTarget = false;
                 shade.enabled = false;
@@ -323,18 +318,10 @@ namespace RanUnityClient.UI.Hud
             rect.sizeDelta = new Vector2(w, h);
         }
 
-        private static void Stretch(RectTransform rect, float inset)
-        {
-            rect.anchorMin = Vector2.zero;
-            rect.anchorMax = Vector2.one;
-            rect.offsetMin = new Vector2(inset, inset);
-            rect.offsetMax = new Vector2(-inset, -inset);
-        }
-
         private Text CornerText(RectTransform cell, string name, Font font, int size, Color colour, TextAnchor anchor, float inset)
         {
             Text text = NewRect(name, cell).gameObject.AddComponent<Text>();
-            Stretch(text.rectTransform, inset);
+            RanDraggableWindow.Stretch(text.rectTransform, inset);
             text.font = font;
             text.fontSize = Mathf.Max(8, Mathf.RoundToInt(size * scale));
             text.fontStyle = FontStyle.Bold;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace RanUnityClient.UI.Hud
 {
@@ -17,7 +16,6 @@ namespace RanUnityClient.UI.Hud
         private const int Hp = 0, Mp = 1, Sp = 2;
 
         private RectTransform content;
-        private ScrollRect scroll;
 
         protected override string Title => Tr.T("ตั้งค่าใช้ยา");
         protected override Vector2 ClientSize => new Vector2(Width, Height);
@@ -27,7 +25,7 @@ namespace RanUnityClient.UI.Hud
         {
             RanBotWidgets.Plate(Body, "Ground", new Vector4(0f, 0f, Width, Height), Scale, RanBotWidgets.Ground);
             content = RanBotWidgets.ScrollPanel(Body, Font, new Vector4(Pad, Pad, Width - Pad * 2f, Height - Pad * 2f), Scale,
-                null, out scroll, out _);
+                null, out _, out _);
             Rebuild();
         }
 

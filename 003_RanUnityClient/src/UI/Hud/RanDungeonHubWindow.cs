@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine;
@@ -39,7 +38,7 @@ namespace RanUnityClient.UI.Hud
             instance.Toggle();
             if (!instance.IsOpen) return;
             instance.Redraw();
-            Send(NetMsgType.NET_MSG_EVENTDUN_LIST_REQ, Array.Empty<byte>());
+            RanWire.Send(NetMsgType.NET_MSG_EVENTDUN_LIST_REQ, Array.Empty<byte>());
         }
 
         public static bool Handle(uint msgType, byte[] p)
@@ -72,21 +71,11 @@ namespace RanUnityClient.UI.Hud
             if (p == null || p.Length < 1) return;
             int n = p[0];
             int at = 1;
-            for (int i = 0; i < n && at + 14 <= p.Length; i++)
+            for (int i = 0; i < n; i++)
             {
-                var row = new Row
-                {
-                    Id = BitConverter.ToInt32(p, at),
-                    PerDay = BitConverter.ToInt32(p, at + 4),
-                    Left = BitConverter.ToInt32(p, at + 8),
-                };
-                at += 12;
-                int len = BitConverter.ToUInt16(p, at);
-                at += 2;
-                if (at + len > p.Length) break;
-                row.Name = Encoding.UTF8.GetString(p, at, len);
-                at += len;
-                rows.Add(row);
+                if (!RanWire.ReadInt(p, ref at, out int id) || !RanWire.ReadInt(p, ref at, out int perDay)
+                    || !RanWire.ReadInt(p, ref at, out int left) || !RanWire.ReadStr(p, ref at, out string name)) break;
+                rows.Add(new Row { Id = id, PerDay = perDay, Left = left, Name = name });
             }
         }
 
@@ -113,7 +102,7 @@ namespace RanUnityClient.UI.Hud
                 int id = row.Id;
                 string left = row.Left < 0 ? Tr.T("ไม่จำกัด") : Tr.F("สิทธิ์วันนี้เหลือ {0}/{1}", row.Left, row.PerDay);
                 RanBotWidgets.SkillRow(content, Font, new Vector4(0f, y, width, RowH), Scale, null, row.Name, left, null, false,
-                    row.Left != 0, () => Send(NetMsgType.NET_MSG_EVENTDUN_ENTER_REQ, BitConverter.GetBytes(id)));
+                    row.Left != 0, () => RanWire.Send(NetMsgType.NET_MSG_EVENTDUN_ENTER_REQ, BitConverter.GetBytes(id)));
                 y += RowH + RowGap;
             }
             if (rows.Count == 0)
@@ -123,12 +112,6 @@ namespace RanUnityClient.UI.Hud
                 y = 28f;
             }
             content.sizeDelta = new Vector2(width * Scale, y * Scale);
-        }
-
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
         }
     }
 }

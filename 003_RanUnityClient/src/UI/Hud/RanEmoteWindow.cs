@@ -61,9 +61,7 @@ namespace RanUnityClient.UI.Hud
         {
             GameObject player = GameObject.FindWithTag("Player") ?? GameObject.Find("PlayerCharacter");
             if (player != null) RanGestureAnimation.Play(player, GameSession.Sex, gesture);
-            if (NetworkManager.Instance != null)
-                NetworkManager.Instance.SendData(PacketHandler.CreatePacket(
-                    (uint)NetMsgType.NET_MSG_GESTURE_REQ, System.BitConverter.GetBytes(gesture)));
+            RanWire.Send(NetMsgType.NET_MSG_GESTURE_REQ, System.BitConverter.GetBytes(gesture));
             Hide();
         }
     }

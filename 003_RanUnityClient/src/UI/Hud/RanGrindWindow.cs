@@ -45,7 +45,6 @@ namespace RanUnityClient.UI.Hud
         private GameSession.OwnedItem stone;
         private Text head;
         private RectTransform listContent;
-        private ScrollRect listScroll;
 
         protected override string Title => Tr.T("ตีบวก");
         protected override Vector2 ClientSize => new Vector2(Design.Width, Design.Height);
@@ -59,7 +58,7 @@ namespace RanUnityClient.UI.Hud
             head.fontStyle = FontStyle.Bold;
             listContent = RanBotWidgets.ScrollPanel(Body, Font,
                 new Vector4(Design.Pad, Design.Pad + 30f, Design.Width - Design.Pad * 2f, Design.Height - Design.Pad * 2f - 30f),
-                Scale, Tr.T("เลือกอุปกรณ์ที่จะตีบวก"), out listScroll, out _);
+                Scale, Tr.T("เลือกอุปกรณ์ที่จะตีบวก"), out _, out _);
         }
 
         /// <summary>Opens the target list for one grinding stone from the bag.</summary>

@@ -1,5 +1,6 @@
 using System;
 using RanUnityClient.Network;
+using RanUnityClient.World;
 using UnityEngine;
 
 namespace RanUnityClient.UI.Hud
@@ -31,8 +32,7 @@ namespace RanUnityClient.UI.Hud
         {
             var net = NetworkManager.Instance;
             if (net == null || !net.IsConnected) return;
-            net.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_REFER_CHAR_PUBLIC,
-                new[] { (byte)(AllowInspect ? 1 : 0) }));
+            RanWire.Send(NetMsgType.NET_MSG_REFER_CHAR_PUBLIC, new[] { (byte)(AllowInspect ? 1 : 0) });
         }
 
         public static void HandleReferCharFb(byte[] payload)

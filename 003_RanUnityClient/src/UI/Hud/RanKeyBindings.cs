@@ -105,6 +105,11 @@ namespace RanUnityClient.UI.Hud
         public static bool IsMovementKey(Key key)
         {
             if (RanControlMode.IsClassic) return false;
+            return IsWalkKey(key);
+        }
+
+        private static bool IsWalkKey(Key key)
+        {
             return key == Key.W || key == Key.A || key == Key.S || key == Key.D
                 || key == Key.UpArrow || key == Key.DownArrow || key == Key.LeftArrow || key == Key.RightArrow;
         }
@@ -115,10 +120,7 @@ namespace RanUnityClient.UI.Hud
             var moved = new List<Action>();
             foreach (var (action, _, _) in Rows)
             {
-                Key k = KeyOf(action);
-                bool walking = k == Key.W || k == Key.A || k == Key.S || k == Key.D
-                    || k == Key.UpArrow || k == Key.DownArrow || k == Key.LeftArrow || k == Key.RightArrow;
-                if (!walking) continue;
+                if (!IsWalkKey(KeyOf(action))) continue;
                 Set(action, Key.None);
                 moved.Add(action);
             }

@@ -71,7 +71,7 @@ namespace RanUnityClient.UI.Hud
         public override void Show()
         {
             base.Show();
-            money.text = Tr.F("เงิน {0:N0}", GameSession.Money);
+            ShowMoney();
         }
 
         private void Listen()
@@ -111,13 +111,13 @@ namespace RanUnityClient.UI.Hud
             if (items != null) stock.AddRange(items);
             if (!string.IsNullOrEmpty(name)) SetTitle(name);
             status.text = stock.Count == 0 ? Tr.T("ร้านนี้ไม่มีของขาย") : Tr.F("{0} รายการ", stock.Count);
-            money.text = Tr.F("เงิน {0:N0}", GameSession.Money);
+            ShowMoney();
             Redraw();
         }
 
         private void OnRefused(int fb)
         {
-            money.text = Tr.F("เงิน {0:N0}", GameSession.Money);
+            ShowMoney();
         }
 
         private void Redraw()

@@ -139,9 +139,7 @@ namespace RanUnityClient.UI.Hud
         /// <summary>Sends one request of the dialog: the message type and its body.</summary>
         protected static void Send(RanUnityClient.Network.NetMsgType type, byte[] body)
         {
-            if (RanUnityClient.Network.NetworkManager.Instance == null) return;
-            RanUnityClient.Network.NetworkManager.Instance.SendData(
-                RanUnityClient.Network.PacketHandler.CreatePacket((uint)type, body));
+            RanUnityClient.World.RanWire.Send(type, body);
         }
 
         /// <summary>A ushort byte count and the UTF-8 bytes, as every name on the wire is written.</summary>

@@ -115,7 +115,7 @@ namespace RanUnityClient.UI.Hud
                 RanTradeClient.Refuse(Tr.T("มีผลสุ่มรอเลือกอยู่ - กด \"เก็บผลนี้\" หรือ \"ทิ้งผล\" ก่อน"));
                 return;
             }
-            Send(NetMsgType.NET_MSG_REMODEL_TRY, BitConverter.GetBytes(guid));
+            RanWire.Send(NetMsgType.NET_MSG_REMODEL_TRY, BitConverter.GetBytes(guid));
         }
 
         private void OnInfo(byte[] p)
@@ -155,15 +155,9 @@ namespace RanUnityClient.UI.Hud
             var body = new byte[9];
             BitConverter.TryWriteBytes(new Span<byte>(body, 0, 8), pendingGuid);
             body[8] = keep ? (byte)1 : (byte)0;
-            Send(NetMsgType.NET_MSG_REMODEL_DECIDE, body);
+            RanWire.Send(NetMsgType.NET_MSG_REMODEL_DECIDE, body);
             pendingGuid = 0;
             result.text = keep ? Tr.T("เก็บผลปรับเรท") : Tr.T("ทิ้งผล");
-        }
-
-        private static void Send(NetMsgType type, byte[] body)
-        {
-            if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
         }
     }
 }

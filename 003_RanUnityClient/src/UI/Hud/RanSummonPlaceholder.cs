@@ -49,7 +49,7 @@ namespace RanUnityClient.UI.Hud
             var body = new byte[8];
             BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(0), npcGaeaId);
             BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(4), talkId);
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_HIRE_SUMMON_REQ, body));
+            RanWire.Send(NetMsgType.NET_MSG_HIRE_SUMMON_REQ, body);
         }
 
         /// <returns>true when the message belongs to the summons.</returns>

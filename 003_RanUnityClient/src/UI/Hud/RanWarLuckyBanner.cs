@@ -1,5 +1,3 @@
-using System;
-using System.Text;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;
@@ -48,14 +46,9 @@ namespace RanUnityClient.UI.Hud
         public static bool Handle(uint msgType, byte[] p)
         {
             if (msgType != MsgLuckyBrd) return false;
-            if (p == null || p.Length < 2) return true;
             int o = 0;
-            int n = BitConverter.ToUInt16(p, o);
-            o += 2;
-            if (o + n + 12 > p.Length) return true;
-            string winner = Encoding.UTF8.GetString(p, o, n);
-            o += n;
-            int mid = BitConverter.ToInt32(p, o), sid = BitConverter.ToInt32(p, o + 4), count = BitConverter.ToInt32(p, o + 8);
+            if (!RanWire.ReadStr(p, ref o, out string winner) || !RanWire.ReadInt(p, ref o, out int mid)
+                || !RanWire.ReadInt(p, ref o, out int sid) || !RanWire.ReadInt(p, ref o, out int count)) return true;
             string prize = RanItemTable.Get(mid, sid)?.Name ?? $"({mid},{sid})";
             string line = count > 1
                 ? Tr.F("🎉 {0} ได้รับรางวัลนำโชค {1} x{2}", winner, prize, count)

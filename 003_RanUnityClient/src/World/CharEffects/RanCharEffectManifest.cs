@@ -399,8 +399,8 @@ namespace RanUnityClient.World.CharEffects
                 result[kv.Key] = new Trace
                 {
                     Name = kv.Key,
-                    Pos = pos != null ? new Vector3(pos[0], pos[1], pos[2]) : Vector3.zero,
-                    Nor = nor != null && (nor[0] != 0f || nor[1] != 0f || nor[2] != 0f) ? new Vector3(nor[0], nor[1], nor[2]) : Vector3.up,
+                    Pos = new Vector3(pos[0], pos[1], pos[2]),
+                    Nor = nor[0] != 0f || nor[1] != 0f || nor[2] != 0f ? new Vector3(nor[0], nor[1], nor[2]) : Vector3.up,
                     Static = Get(t, "static") is bool b && b,
                 };
             }
