@@ -166,8 +166,6 @@ namespace GameServer
         /// </summary>
         private void PruneGroups()
         {
-            PartyListeners ??= PartySessions;
-            ClubListeners ??= ClubChatListeners;
             foreach (Party p in parties.Values.ToList())
                 foreach (Session gone in p.Members.Where(m => !IsLive(m)).ToList())
                     LeaveParty(p, gone, PartyActionNone);

@@ -135,11 +135,11 @@ namespace GameServer
                     break;
                 case ChatParty:
                 case ChatMaster:
-                    listeners = ChatPartyOf(s);
+                    listeners = PartySessions(s);
                     break;
                 case ChatGuild:
                 case ChatAlliance:
-                    listeners = ChatClubOf(s, type == ChatAlliance);
+                    listeners = ClubChatListeners(s, type == ChatAlliance);
                     break;
                 default:
                     type = type == ChatArea ? ChatArea : ChatNormal;
@@ -155,17 +155,6 @@ namespace GameServer
             }
             if (!self) s.Send(Msg.ChatLinkFb, line);
         }
-
-        /// <summary>The party chat's listeners; the speaker alone until a party area groups players.</summary>
-        private IEnumerable<Session> ChatPartyOf(Session s) => PartyListeners != null ? PartyListeners(s) : new[] { s };
-
-        /// <summary>The club chat's listeners; the speaker alone until a club area groups players.</summary>
-        private IEnumerable<Session> ChatClubOf(Session s, bool alliance) => ClubListeners != null ? ClubListeners(s, alliance) : new[] { s };
-
-        /// <summary>Set by the party handlers: the sessions of the speaker's party.</summary>
-        private Func<Session, IEnumerable<Session>> PartyListeners;
-        /// <summary>Set by the club handlers: the sessions of the speaker's club (or alliance).</summary>
-        private Func<Session, bool, IEnumerable<Session>> ClubListeners;
 
         // ------------------------------------------------------------------ storage
 
