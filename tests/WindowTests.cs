@@ -120,6 +120,21 @@ namespace RanClient.Tests
         }
 
         [Fact]
+        public void TheBagsSortButtonPutsTheItemsInOrderFromTheFirstCell()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterAs(client, "sort1", "Sorter", (11, 0, 2), (5, 0, 3), (2, 0, 1), (1, 0, 1));
+                client.Click(Hud + "RanHudMobile/Button_bag");
+                const string sort = Hud + "RanInventoryWindow/Frame/Body/Right/BagButton3";
+                client.Until(() => ClientHarness.Shown(sort), "the bag");
+                client.Click(sort);
+                client.Until(() => BagItem(1, 0).Cell == 0, "the sorted bag");
+                Assert.Equal(new[] { 1, 2, 5, 11 }, Enumerable.Range(0, 4).Select(cell => GameSession.BagAt(cell).MainId));
+            }
+        }
+
+        [Fact]
         public void TheCostumeBoxGivesThePickedLineWhichIsWornAsACostumeAndTakenOff()
         {
             using (var client = new ClientHarness())

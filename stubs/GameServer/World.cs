@@ -26,6 +26,7 @@ namespace GameServer
         public const uint SkillStartBrd = 9109;
         public const uint PlayerItems = 9119;
         public const uint ItemsReq = 9120;
+        public const uint SortInventory = 9146;
         public const uint ItemDrop = 9125;
         public const uint ItemDropGone = 9126;
         public const uint PickupItem = 9127;
@@ -520,6 +521,24 @@ namespace GameServer
         private void OnItemsRequest(Session s, PacketReader r)
         {
             if (s.InWorld != null) SendItems(s);
+        }
+
+        /// <summary>
+        /// SORT_INVENTORY (empty) -> PLAYER_ITEMS with the bag sorted: the client draws each row at
+        /// its cell, so the rows take cells 0, 1, 2, ... in item order (mid, then sid; equal items
+        /// keep their old order), and go out in that order too.
+        /// </summary>
+        [Packet(Msg.SortInventory)]
+        private void OnSortInventory(Session s, PacketReader r)
+        {
+            Character c = s.InWorld;
+            if (c == null) return;
+            List<Item> bag = c.Items.Where(i => i.Slot < 0).OrderBy(i => i.Mid).ThenBy(i => i.Sid).ThenBy(i => i.Cell).ToList();
+            for (int cell = 0; cell < bag.Count; cell++) bag[cell].Cell = cell;
+            c.Items.RemoveAll(i => i.Slot < 0);
+            c.Items.AddRange(bag);
+            Store.Save();
+            SendItems(s);
         }
 
         /// <summary>

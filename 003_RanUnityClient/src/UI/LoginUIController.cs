@@ -78,11 +78,12 @@ namespace RanUnityClient.UI
         private readonly List<LoginSceneBuilder.WorldEntry> worlds = new List<LoginSceneBuilder.WorldEntry>();
         /// <summary>serverIndex -> (world group, channel number), for the reconnect.</summary>
         private readonly Dictionary<int, (int Group, int Channel)> channelOf = new Dictionary<int, (int Group, int Channel)>();
+        /// <summary>serverIndex -> the channel's state word (open, busy, full, closed), described when the list is shown.</summary>
+        private readonly Dictionary<int, string> stateOf = new Dictionary<int, string>();
         private bool registerOpen;
         private InputField registerButtonShownFor;
 
         private readonly List<CharacterListEntry> characters = new List<CharacterListEntry>();
-        private int remainingSlots;
 
         // The channel chosen with SND_GAME_SVR.
         private int channelNo;
@@ -389,6 +390,9 @@ namespace RanUnityClient.UI
         private void ShowServers()
         {
             LoginSceneBuilder.HideLoginWaitNotice();
+            // The state text is worked out now, in the language the list is shown in.
+            foreach (LoginSceneBuilder.WorldEntry world in worlds)
+                foreach (LoginSceneBuilder.ChannelEntry channel in world.Channels) channel.State = DescribeChannel(stateOf[channel.ServerIndex]);
             // A copy: the page keeps the list, and a later handshake refills this one.
             LoginSceneBuilder.ShowServerSelect(new List<LoginSceneBuilder.WorldEntry>(worlds), SelectServer, BackToLoginPage);
         }
@@ -433,7 +437,6 @@ namespace RanUnityClient.UI
         private void HandleCreateSucceeded(CreateCharacterResult result)
         {
             if (inWorld) return;
-            remainingSlots = result.RemainingSlots;
             SetStatus(result.DescribeResult());
             RequestCharacterList();
         }
@@ -642,7 +645,7 @@ namespace RanUnityClient.UI
             if (waiting != Waiting.CharList) return;
             waiting = Waiting.None;
             r.I32();   // count
-            remainingSlots = r.U16();
+            r.U16();   // slots left
             int recommended = r.I32();
             float multiplier = r.F32();
             int maxLevel = r.I32();
@@ -799,6 +802,7 @@ namespace RanUnityClient.UI
         {
             worlds.Clear();
             channelOf.Clear();
+            stateOf.Clear();
             registerOpen = false;
             if (string.IsNullOrEmpty(config)) return;
 
@@ -828,13 +832,13 @@ namespace RanUnityClient.UI
                     world.Channels.Add(new LoginSceneBuilder.ChannelEntry
                     {
                         Label = f[2].Trim() + (pk ? " (PK)" : string.Empty),
-                        State = DescribeChannel(state),
                         StateColor = ChannelColor(state),
                         Full = state == "full",
                         Open = state != "closed",
                         ServerIndex = serverIndex,
                     });
                     channelOf[serverIndex] = (group, no);
+                    stateOf[serverIndex] = state;
                 }
                 else if (line.StartsWith("Register:", StringComparison.OrdinalIgnoreCase))
                 {
