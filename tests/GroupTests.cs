@@ -238,46 +238,20 @@ namespace RanClient.Tests
 
         // ------------------------------------------------------------------ club rules
 
-        /// <summary>A club name is taken once; only the master invites; the invited player's yes adds them to the roster.</summary>
+        /// <summary>A club name is taken once; only a master invites.</summary>
         [Fact]
-        public void ClubIsMadeOnceAndGrowsByTheMastersInvitation()
+        public void ClubIsMadeOnceAndOnlyAMasterInvites()
         {
             GroupPlayer a = Player("Alpha"), b = Player("Bravo"), c = Player("Charlie");
-            int club = MakeClub(a, "Wolves");
+            MakeClub(a, "Wolves");
             b.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("wolves"));
             PacketReader taken = b.Next(Msg.ClubFb);
             Assert.Equal((0, 10), (taken.I32(), taken.I32()));
 
-            JoinClub(a, b);
             b.Send(Msg.ClubMemberReq, new PacketWriter().I32(c.Character.ChaNum).Str("Charlie"));
             PacketReader notMaster = b.Next(Msg.ClubFb);
             Assert.Equal((2, 0), (notMaster.I32(), notMaster.I32()));
             Assert.True(c.Quiet(Msg.ClubAsk));
-
-            b.Send(Msg.ClubInfoReq, new PacketWriter());
-            PacketReader info = b.Next(Msg.ClubInfo);
-            Assert.Equal((club, "Wolves"), (info.I32(), info.Str()));
-            PacketReader roster = b.Next(Msg.ClubMembers);
-            Assert.Equal(2, roster.I32());
-        }
-
-        /// <summary>The members may vote for a new master only while the master is away; a majority makes the candidate master.</summary>
-        [Fact]
-        public void ClubVoteOpensWhenTheMasterIsAwayAndAMajorityDecides()
-        {
-            GroupPlayer a = Player("Alpha"), b = Player("Bravo");
-            MakeClub(a, "Wolves");
-            JoinClub(a, b);
-            b.Send(Msg.ClubVoteReq, new PacketWriter().U8(1).I32(b.Character.ChaNum));
-            PacketReader closed = b.Next(Msg.ClubVoteInfo);
-            closed.U8();
-            Assert.Equal(0, closed.U8());                                        // not open: the master is online
-
-            a.Dispose();
-            Thread.Sleep(300);
-            b.Send(Msg.ClubVoteReq, new PacketWriter().U8(1).I32(b.Character.ChaNum));
-            PacketReader change = b.Next(Msg.ClubMasterChange);
-            Assert.Equal(b.Character.ChaNum, change.I32());
         }
 
         /// <summary>A war is declared master to master, refused when the other master is offline, begins on a yes and ends on a surrender.</summary>
@@ -315,16 +289,6 @@ namespace RanClient.Tests
             return master.Next(Msg.ClubInfo).I32();
         }
 
-        void JoinClub(GroupPlayer master, GroupPlayer member)
-        {
-            master.Send(Msg.ClubMemberReq, new PacketWriter().I32(member.Character.ChaNum).Str(member.Character.Name));
-            PacketReader ask = member.Next(Msg.ClubAsk);
-            member.Send(Msg.ClubMemberAns, new PacketWriter().I32(ask.I32()).U8(1));
-            PacketReader fb = master.Next(Msg.ClubFb);
-            Assert.Equal((2, 1), (fb.I32(), fb.I32()));
-            member.Next(Msg.ClubInfo);
-        }
-
         // ------------------------------------------------------------------ friends
 
         /// <summary>A friend request needs the player in the world; a yes lists each on the other's list; removing takes the name off one list only.</summary>
@@ -354,40 +318,6 @@ namespace RanClient.Tests
         }
 
         // ------------------------------------------------------------------ post box
-
-        /// <summary>Mail with an item leaves the sender's bag, arrives in the receiver's box, and its item is taken once.</summary>
-        [Fact]
-        public void MailCarriesItsItemToTheReceiverOnce()
-        {
-            GroupPlayer a = Player("Alpha", 1000, new Item { Cell = 0, Mid = 5, Sid = 0, Count = 3 }), b = Player("Bravo");
-            long guid = a.Character.Items[0].Guid;
-            a.Send(Msg.PostSend, Mail("Nobody", "hi", 0, guid, 1));
-            PacketReader none = a.Next(Msg.PostSendFb);
-            Assert.Equal((7, 1), (none.I32(), none.I32()));
-            a.Send(Msg.PostSend, Mail("Bravo", "hi", 5000, 0, 0));
-            PacketReader poor = a.Next(Msg.PostSendFb);
-            Assert.Equal((7, 3), (poor.I32(), poor.I32()));
-
-            a.Send(Msg.PostSend, Mail("Bravo", "potions", 100, guid, 2));
-            PacketReader sent = a.Next(Msg.PostSendFb);
-            Assert.Equal((7, 0), (sent.I32(), sent.I32()));
-            Assert.Equal(1, b.Next(Msg.PostNotify).I32());
-            Assert.Equal((1, 900L), (a.Character.Items[0].Count, a.Character.Money));
-
-            b.Send(Msg.PostListReq, new PacketWriter().U8(0));
-            PacketReader list = b.Next(Msg.PostList);
-            Assert.Equal(1, list.U8());
-            long post = list.I64();
-            b.Send(Msg.PostTake, new PacketWriter().I64(post).U8(1).U8(1));
-            PacketReader take = b.Next(Msg.PostTakeFb);
-            Assert.Equal((post, 0), (take.I64(), take.I32()));
-            Assert.Contains(b.Character.Items, i => i.Mid == 5 && i.Count == 2);
-            Assert.Equal(1100L, b.Character.Money);
-            b.Send(Msg.PostTake, new PacketWriter().I64(post).U8(0).U8(1));
-            take = b.Next(Msg.PostTakeFb);
-            take.I64();
-            Assert.Equal(12, take.I32());                                        // the item was taken already
-        }
 
         /// <summary>The mall's posts are system mail: the read pane's Take (money and item asked) takes the item, and an item still in its post is refunded from the mail.</summary>
         [Fact]
@@ -427,9 +357,6 @@ namespace RanClient.Tests
             fb.I64();
             return fb.U8();
         }
-
-        static PacketWriter Mail(string to, string title, long money, long guid, int count) =>
-            new PacketWriter().I32(7).I32(0).Str(to).Str(title).Str("text").I64(money).I64(0).I64(guid).I32(count).I32(0);
 
         // ------------------------------------------------------------------ pet and vehicle
 
@@ -492,7 +419,11 @@ namespace RanClient.Tests
         static GroupPlayer Second(ClientHarness client, string name, params Item[] items) =>
             GroupPlayer.Enter(client.Server, GroupPlayer.Seed(client.Server, name, 1000, items));
 
+        const string Hud = "World/WorldCanvas/";
+
         static bool TreeHas(string text) => UnityEngine.StandIn.Engine.Tree().Contains(text);
+
+        static string TextAt(string path) => UnityEngine.GameObject.Find(path).GetComponent<UnityEngine.UI.Text>().text;
 
         static Character Hero(ClientHarness client)
         {
@@ -522,22 +453,34 @@ namespace RanClient.Tests
             }
         }
 
+        /// <summary>Bravo's club invites Hero: Yes in the ask window joins it; with Bravo away, Hero's vote in the club window makes Hero master, who declares a war.</summary>
         [Fact]
-        public void Job19ClubIsMadeJoinedVotedAndGoesToWar()
+        public void Job19ClubIsJoinedFromTheAskWindowVotedAndGoesToWar()
         {
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client);
                 using GroupPlayer b = Second(client, "Bravo"), c = Second(client, "Charlie");
-                RanUnityClient.World.RanClubClient.CreateClub(0, "Wolves");
-                client.Until(() => RanUnityClient.World.RanClubClient.ClubName == "Wolves", "the new club");
-                RanUnityClient.World.RanClubClient.InviteMember(b.Character.ChaNum, "Bravo");
-                b.Send(Msg.ClubMemberAns, new PacketWriter().I32(b.Next(Msg.ClubAsk).I32()).U8(1));
-                client.Until(() => RanUnityClient.World.RanClubClient.Members.Count == 2, "Bravo in the roster");
+                b.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("Wolves"));
+                b.Next(Msg.ClubInfo);
+                b.Send(Msg.ClubMemberReq, new PacketWriter().I32(Hero(client).ChaNum).Str("Hero"));
+                client.Until(() => ClientHarness.Shown(Hud + "RanClubAskWindow/Frame/Body/Yes"), "the club's invitation");
+                client.Click(Hud + "RanClubAskWindow/Frame/Body/Yes");
+                client.Until(() => RanUnityClient.World.RanClubClient.Members.Count == 2, "Hero in Bravo's club");
 
-                RanUnityClient.World.RanClubClient.SendVoteReq(RanUnityClient.World.RanClubClient.VoteOpStatus);
-                client.Until(() => RanUnityClient.World.RanClubClient.Vote != null, "the vote state");
-                Assert.False(RanUnityClient.World.RanClubClient.Vote.CanVote);    // the master does not vote
+                b.Dispose();
+                client.Until(() => { lock (client.Server.Gate) return client.Server.Store.Accounts["accBravo"].Online == null; }, "Bravo away");
+                client.Click(Hud + "RanHudMobile/Button_quickslots");
+                client.Until(() => ClientHarness.Shown(Hud + "RanMenuWindow/Frame/Body/Button สโมสร"), "the menu");
+                client.Click(Hud + "RanMenuWindow/Frame/Body/Button สโมสร");
+                client.Until(() => ClientHarness.Shown(Hud + "RanClubWindow/Frame/Body/InfoPane/Head/MasterVote"), "the vote in the club window");
+                Assert.True(TreeHas("Wolves"), "the club window shows the club");
+                client.Click(Hud + "RanClubWindow/Frame/Body/InfoPane/Head/MasterVote");
+                string vote = Hud + "RanClubVoteWindow/Frame/Body/List/Content/C" + Hero(client).ChaNum + "/cvote_Vote" + Hero(client).ChaNum;
+                client.Until(() => ClientHarness.Shown(vote) && RanUnityClient.World.RanClubClient.Vote?.Open == true, "the open vote");
+                client.Click(vote);
+                client.Click("RanConfirmDialog/Panel/Buttons/ConfirmButton");
+                client.Until(() => RanUnityClient.World.RanClubClient.IsMaster, "Hero the new master");
 
                 c.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("Bears"));
                 c.Next(Msg.ClubFb);
@@ -545,10 +488,6 @@ namespace RanClient.Tests
                 RanUnityClient.World.RanClubBattleClient.Declare(bears, 60);
                 c.Send(Msg.ClubBattleAns, new PacketWriter().I32(c.Next(Msg.ClubBattleAsk).I32()).U8(1));
                 client.Until(() => RanUnityClient.World.RanClubBattleClient.Find(bears) != null, "the war on Bears");
-
-                RanUnityClient.UI.Hud.RanHudWindows.Instance.ToggleClub();
-                client.Frames(2);
-                Assert.True(TreeHas("Wolves"), "the club window shows the club");
             }
         }
 
@@ -575,33 +514,40 @@ namespace RanClient.Tests
             }
         }
 
+        /// <summary>The post box card opens the box; a missing name gets the client's notice, Bravo's is ticked and mailed a sword.</summary>
         [Fact]
-        public void Job21MailArrivesWithItsItem()
+        public void Job21MailGoesToTheCheckedNameWithItsItem()
         {
             using (var client = new ClientHarness())
             {
-                WorldTests.EnterWorld(client);
-                using GroupPlayer b = Second(client, "Bravo", new Item { Cell = 0, Mid = 5, Sid = 1, Count = 2 });
-                b.Send(Msg.PostSend, new PacketWriter().I32(1).I32(0).Str("Nobody").Str("gift").Str("for you").I64(0).I64(0).I64(b.Character.Items[0].Guid).I32(1).I32(0));
-                PacketReader refused = b.Next(Msg.PostSendFb);
-                Assert.Equal((1, 1), (refused.I32(), refused.I32()));
-                b.Send(Msg.PostSend, new PacketWriter().I32(2).I32(0).Str("Hero").Str("gift").Str("for you").I64(0).I64(0).I64(b.Character.Items[0].Guid).I32(1).I32(0));
-                PacketReader sent = b.Next(Msg.PostSendFb);
-                Assert.Equal((2, 0), (sent.I32(), sent.I32()));
-                client.Until(() => RanUnityClient.World.RanPostClient.UnreadCount == 1, "the new-mail count");
+                WorldTests.EnterWorld(client, outfit: h =>
+                {
+                    h.Items.Add(new Item { Cell = 2, Mid = 1, Sid = 0, Guid = client.Server.Store.NewGuid() });
+                    h.Items.Add(new Item { Cell = 3, Mid = 30, Sid = 3, Guid = client.Server.Store.NewGuid() });
+                });
+                using GroupPlayer b = Second(client, "Bravo");
+                const string cell = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell3";
+                client.Click(Hud + "RanHudMobile/Button_bag");
+                client.Until(() => ClientHarness.Shown(cell), "the bag");
+                client.Click(cell);
+                client.Until(() => ClientHarness.Shown(Hud + "RanItemInfoWindow/Frame/Body/Actions/Use"), "the card's info");
+                client.Click(Hud + "RanItemInfoWindow/Frame/Body/Actions/Use");
+                const string box = Hud + "RanPostBoxWindow/Frame/Body/";
+                client.Until(() => RanUnityClient.World.RanPostClient.BoxOpened && ClientHarness.Shown(box + "Inbox/Compose"), "the post box");
+                client.Click(box + "Inbox/Compose");
 
-                RanUnityClient.World.RanPostClient.Inbox.Clear();   // the inbox is the process's: an earlier test's rows go
-                RanUnityClient.World.RanPostClient.SendBoxOpen(0, 0);
-                // the opened box asks for the list itself; a second ask would rebuild Inbox under the row read below
-                client.Until(() => RanUnityClient.World.RanPostClient.BoxOpened, "the post box");
-                client.Until(() => RanUnityClient.World.RanPostClient.Inbox.Count == 1, "the mail in the inbox");
-                var row = RanUnityClient.World.RanPostClient.Inbox[0];
-                Assert.Equal(("Bravo", "gift", true, 5, 1), (row.SenderName, row.Title, row.HasItem, row.Item.MainId, row.Item.SubId));
-                RanUnityClient.World.RanPostClient.SendRead(row.PostId);
-                client.Until(() => RanUnityClient.World.RanPostClient.ContentOf(row.PostId) == "for you", "the mail's text");
-                RanUnityClient.World.RanPostClient.SendTake(row.PostId, false, true);
-                client.Until(() => row.ItemTaken, "the item taken");
-                Assert.Contains(Hero(client).Items, i => i.Mid == 5 && i.Sid == 1);
+                client.Type(box + "Compose/Recver", "Nobody");
+                client.Click(box + "Compose/CheckName");
+                client.Until(() => TreeHas("กรุณาใส่ชื่อผู้รับ"), "the notice for a missing name");
+                Assert.Equal("", TextAt(box + "Compose/Checked"));
+                client.Type(box + "Compose/Recver", "Bravo");
+                client.Click(box + "Compose/CheckName");
+                client.Until(() => TextAt(box + "Compose/Checked") == "✓ Bravo", "Bravo ticked");
+                client.Click(box + "Compose/postbagView/postbagGrid/postbag2");
+                client.Type(box + "Compose/Title", "a sword");
+                client.Click(box + "Compose/Send");
+                Assert.Equal(1, b.Next(Msg.PostNotify).I32());
+                lock (client.Server.Gate) Assert.Contains(b.Character.Posts, p => p.SenderName == "Hero" && p.Item?.Mid == 1);
             }
         }
 

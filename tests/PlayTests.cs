@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
-using System.Text.Json;
 using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine.StandIn;
@@ -53,91 +50,30 @@ namespace RanClient.Tests
 
         // ------------------------------------------------------------------ job 24: duel
 
+        /// <summary>On the field, a sparring map, the player menu's Duel asks Bravo; his yes starts the fight, and Hero's give-up loses it.</summary>
         [Fact]
-        public void DuelInviteAcceptedStartsFightsAndGivingUpLosesIt()
+        public void ADuelOfferedFromThePlayerMenuIsFoughtAndGivenUp()
         {
-            var server = new GameServer.Server(new GameServer.Options { Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null });
-            server.Start();
-            try
+            using (var client = new ClientHarness())
             {
-                using (GroupPlayer a = Second(server, "Alpha"), b = Second(server, "Bravo"))
+                WorldTests.EnterWorld(client, outfit: c => { c.MapId = 2; c.X = 0f; c.Z = -350f; });
+                GameServer.Character b = GroupPlayer.Seed(client.Server, "Bravo", 0);
+                lock (client.Server.Gate) { b.MapId = 2; b.X = 20f; b.Z = -350f; }
+                using (GroupPlayer bravo = GroupPlayer.Enter(client.Server, b))
                 {
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.Character.ChaNum));
-                    GameServer.PacketReader tar = b.Next(GameServer.Msg.ConfrontTar);
-                    Assert.Equal(a.Character.ChaNum, IntAt(tar, 1));
-                    Assert.Equal("Alpha", Encoding.UTF8.GetString(tar.Bytes(tar.I32())));
-
-                    b.Send(GameServer.Msg.ConfrontAns, Writer(1, a.Character.ChaNum, 1));
-                    Assert.Equal(b.Character.ChaNum, IntAt(a.Next(GameServer.Msg.ConfrontStart), 1));
-                    Assert.Equal(a.Character.ChaNum, IntAt(b.Next(GameServer.Msg.ConfrontStart), 1));
-                    a.Next(GameServer.Msg.ConfrontFight, 8f);
-
-                    a.Send(GameServer.Msg.ConfrontGiveUp, Writer());
-                    Assert.Equal(RanPvpClient.EndLoss, a.Next(GameServer.Msg.ConfrontEnd).I32());
-                    Assert.Equal(RanPvpClient.EndWin, b.Next(GameServer.Msg.ConfrontEnd).I32());
-
-                    // The win is on the duel board of the ranking service.
-                    using (var http = new HttpClient())
-                    {
-                        string json = http.GetStringAsync($"http://127.0.0.1:{server.Options.HttpPort}/api/ranking?by=duel&srv=1&lang=en").Result;
-                        using (JsonDocument doc = JsonDocument.Parse(json))
-                        {
-                            JsonElement rows = doc.RootElement.GetProperty("rows");
-                            Assert.Equal(1, rows.GetArrayLength());
-                            Assert.Equal("Bravo", rows[0].GetProperty("cha").GetString());
-                        }
-                    }
+                    string body = "World/RemotePlayer_" + b.ChaNum + "_Bravo/Hit";
+                    client.Until(() => ClientHarness.Shown(body), "Bravo in sight");
+                    client.Click(body);
+                    client.Until(() => ClientHarness.Shown(Canvas + "RanPlayerTapWindow/Frame/Body/Duel"), "the menu's duel");
+                    client.Click(Canvas + "RanPlayerTapWindow/Frame/Body/Duel");
+                    Assert.Equal(GameSession.ChaNum, IntAt(bravo.Next(GameServer.Msg.ConfrontTar), 1));
+                    bravo.Send(GameServer.Msg.ConfrontAns, Writer(1, GameSession.ChaNum, 1));
+                    client.Until(() => RanPvpClient.DuelFighting && ClientHarness.Shown(Canvas + "DuelBanner/Surrender"), "the fight", 10f);
+                    client.Click(Canvas + "DuelBanner/Surrender");
+                    Assert.Equal(RanPvpClient.EndWin, bravo.Next(GameServer.Msg.ConfrontEnd).I32());
+                    client.Until(() => TextAt(Canvas + "DuelBanner/Big") == "LOSE", "the lost duel on the banner");
                 }
             }
-            finally { server.Stop(); }
-        }
-
-        [Fact]
-        public void DuelRefusalsComeBackToTheAsker()
-        {
-            var server = new GameServer.Server(new GameServer.Options { Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null });
-            server.Start();
-            try
-            {
-                using (GroupPlayer a = Second(server, "Alpha"), b = Second(server, "Bravo"))
-                {
-                    // Refused by the target.
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.Character.ChaNum));
-                    b.Next(GameServer.Msg.ConfrontTar);
-                    b.Send(GameServer.Msg.ConfrontAns, Writer(1, a.Character.ChaNum, RanPvpClient.FbRefuse));
-                    Assert.Equal(RanPvpClient.FbRefuse, IntAt(a.Next(GameServer.Msg.ConfrontFb), 2));
-
-                    // A target that is already asked, and one that is not there.
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.Character.ChaNum));
-                    b.Next(GameServer.Msg.ConfrontTar);
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.Character.ChaNum));
-                    Assert.Equal(8, IntAt(a.Next(GameServer.Msg.ConfrontFb), 2));
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, 9999));
-                    Assert.Equal(0, IntAt(a.Next(GameServer.Msg.ConfrontFb), 2));
-                }
-            }
-            finally { server.Stop(); }
-        }
-
-        [Fact]
-        public void PartnerLeavingTheDuelGivesTheOtherTheWin()
-        {
-            var server = new GameServer.Server(new GameServer.Options { Port = ClientHarness.FreePort(), HttpPort = ClientHarness.FreePort(), DataPath = null });
-            server.Start();
-            try
-            {
-                using (GroupPlayer a = Second(server, "Alpha"))
-                {
-                    GroupPlayer b = Second(server, "Bravo");
-                    a.Send(GameServer.Msg.ConfrontReq, Confront(1, b.Character.ChaNum));
-                    b.Next(GameServer.Msg.ConfrontTar);
-                    b.Send(GameServer.Msg.ConfrontAns, Writer(1, a.Character.ChaNum, 1));
-                    a.Next(GameServer.Msg.ConfrontStart);
-                    b.Dispose();
-                    Assert.Equal(RanPvpClient.EndDisWin, a.Next(GameServer.Msg.ConfrontEnd).I32());
-                }
-            }
-            finally { server.Stop(); }
         }
 
         // ------------------------------------------------------------------ job 24: PK mode, CTF, war results

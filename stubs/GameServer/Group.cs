@@ -1252,7 +1252,7 @@ namespace GameServer
             s.Send(Msg.PostList, w);
         }
 
-        /// <summary>POST_REQ_CHANUM: int req, str name -> POST_REQ_CHANUM_FB: int req, int result (0 found, 1 none), int chaNum.</summary>
+        /// <summary>POST_REQ_CHANUM: int req, str name -> POST_REQ_CHANUM_FB: int req, int chaNum (0 none), int userNum.</summary>
         [Packet(Msg.PostReqChaNum)]
         private void OnPostReqChaNum(Session s, PacketReader r)
         {
@@ -1260,7 +1260,7 @@ namespace GameServer
             string name = r.Str().Trim();
             if (s.InWorld == null || !r.Ok) return;
             Character c = Store.AllCharacters.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
-            s.Send(Msg.PostReqChaNumFb, new PacketWriter().I32(req).I32(c != null ? PostOk : PostNoReceiver).I32(c?.ChaNum ?? 0));
+            s.Send(Msg.PostReqChaNumFb, new PacketWriter().I32(req).I32(c?.ChaNum ?? 0).I32(c?.Owner?.UserNum ?? 0));
         }
 
         /// <summary>

@@ -7,7 +7,8 @@ namespace RanUnityClient.World
     /// <summary>
     /// The maps the client knows, from <c>Resources/Data/maps.json</c>: each map's file name, the
     /// asset name its terrain, pieces and nav mesh are stored under, its display names, whether it
-    /// is a peace zone or a PK zone, the item types its rules forbid, and its minimap frame.
+    /// is a peace zone, a PK zone or a sparring map, the item types its rules forbid, and its
+    /// minimap frame.
     /// <see cref="RanMapNames"/> and <see cref="RanMapAxis"/> read the same rows.
     /// </summary>
     public static class RanMapCatalog
@@ -22,6 +23,7 @@ namespace RanUnityClient.World
             public string english;
             public bool peace;
             public bool pk;
+            public bool sparring;
             public int[] blockDrugTypes;
             public float minX;
             public float minZ;
@@ -61,6 +63,9 @@ namespace RanUnityClient.World
 
         /// <summary>Players may fight here in PK mode.</summary>
         public static bool IsPkZone(int mapId) => Find(mapId)?.pk ?? false;
+
+        /// <summary>Players may duel here.</summary>
+        public static bool IsSparringMap(int mapId) => Find(mapId)?.sparring ?? false;
 
         /// <summary>Whether the map's rules forbid drugs of this item type.</summary>
         public static bool IsBlockDrugItem(int mapId, int itemTypeId)

@@ -174,7 +174,7 @@ namespace RanUnityClient.World
 
         public static bool IsSparringMap(int mapId)
         {
-            return SparringMaps.Contains(mapId);
+            return SparringMaps.Contains(mapId) || RanMapCatalog.IsSparringMap(mapId);
         }
 
         /// <summary>

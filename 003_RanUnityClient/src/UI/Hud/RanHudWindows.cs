@@ -1219,7 +1219,7 @@ namespace RanUnityClient.UI.Hud
             }
         }
 
-        private void OnClubAsk(int kind, int from, string fromName, string clubName)
+        private void OnClubAsk(int from, int kind, string fromName, string clubName)
         {
             ClubAsk.ShowAsk(kind, from, fromName, clubName);
         }
