@@ -8,8 +8,8 @@ using Xunit;
 namespace RanClient.Tests
 {
     /// <summary>
-    /// Jobs 12, 14, 15 and 16 (chat, storage, trade, private stall and market) and the server's
-    /// rules they rest on.
+    /// Jobs 12, 14, 15 and 16 (chat and chat rooms, storage, trade, private stall and market) and
+    /// the server's rules they rest on.
     /// </summary>
     public class SocialTests : IDisposable
     {
@@ -198,6 +198,35 @@ namespace RanClient.Tests
                 client.Until(() => RanUnityClient.Network.GameSession.Money == 1250, "Bob's gold with Alice");
                 bob.Next(Msg.TradeCompleteTar);
                 lock (client.Server.Gate) Assert.Contains(bob.Character.Items, i => i.Mid == SwordMid && i.Sid == 1);
+            }
+        }
+
+        [Fact]
+        public void Job12_RoomInviteFromThePlayerMenuJoinsTheOneWhoAcceptsAndRoomLinesReachBoth()
+        {
+            using (var client = new ClientHarness())
+            {
+                Character alice = Seed(client.Server, "Alice", 0f, 1000);
+                GroupPlayer bob = GroupPlayer.Enter(client.Server, Seed(client.Server, "Bob", 30f, 1000), "pass1234");
+                peers.Add(bob);
+                EnterWorld(client, alice);
+                client.Until(() => RanUnityClient.World.RemotePlayerManager.Instance?.GetPlayer(bob.Character.ChaNum) != null, "Bob in sight");
+
+                RanUnityClient.World.WorldNet.Instance.RaisePlayerTapped(bob.Character.ChaNum);   // as a tap on Bob's body
+                client.Until(() => ClientHarness.Shown("RanPlayerTapWindow/Frame/Body/GChat"), "the player menu");
+                client.Click("RanPlayerTapWindow/Frame/Body/GChat");
+                PacketReader ask = bob.Next(Msg.GchatInviteAsk);
+                int room = ask.I32();
+                Assert.Equal((alice.ChaNum, "Alice"), (ask.I32(), ask.Str()));
+                bob.Send(Msg.GchatInviteAns, new PacketWriter().I32(room).U8(1));
+                Assert.Equal(room, bob.Next(Msg.GchatMemberSync).I32());
+                client.Until(() => RanUnityClient.World.RanGroupChatClient.Members.Any(m => m.Name == "Bob"), "Bob in Alice's room");
+
+                client.Click("WorldCanvas/RanHudMobile/Button_chat");
+                Say(client, "/room meet here");
+                client.Until(() => Showing("[ห้อง] Alice : meet here", "ChatScroll"), "the room line in Alice's log");
+                PacketReader line = bob.Next(Msg.GchatMessage);
+                Assert.Equal((alice.ChaNum, "Alice", "meet here"), (line.I32(), line.Str(), line.Str()));
             }
         }
 

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace RanClient.Tests
 {
-    /// <summary>Jobs 8, 9, 10, 28 and 33: entering the world, moving, fighting, options, the look of characters.</summary>
+    /// <summary>Jobs 8, 9, 10, 28 and 33: entering the world, moving (and to another channel), fighting, options, the look of characters.</summary>
     public class WorldTests
     {
         const string CharPanel = "LoginCanvas/CharacterPanel/";
@@ -94,7 +94,7 @@ namespace RanClient.Tests
         }
 
         /// <summary>The path of the mob of that crow id (its object is named Mob_&lt;gaeaId&gt;_crow&lt;id&gt;).</summary>
-        static string MobPath(int crowId)
+        internal static string MobPath(int crowId)
         {
             Transform mobs = GameObject.Find("World/Mobs").transform;
             for (int i = 0; i < mobs.childCount; i++)
@@ -217,6 +217,25 @@ namespace RanClient.Tests
                 client.Until(() => ClientHarness.Shown(Hud + "TargetBar/Track/Text") && TextAt(Hud + "TargetBar/Track/Text") != "100.0%", "the skill's damage", 15f);
             }
         }
+
+        [Fact]
+        public void TheMinimapsChannelListShowsTheServersChannelsAndMovesToThePickedOne()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client);
+                client.Click(Hud + "Minimap/Button_minimapchannel");
+                const string list = Hud + "ChannelDropdown/Panel/";
+                client.Until(() => ClientHarness.Shown(list + "Channel3"), "the channel list");
+                Assert.Equal(new[] { "ชาแนล 1", "1/100" }, Texts(list + "Channel1"));
+                Assert.Equal(new[] { "ชาแนล 3 (PK)", "0/100" }, Texts(list + "Channel3"));
+                client.Click(list + "Channel2");
+                client.Until(() => ClientHarness.Shown(Hud + "Minimap/Button_minimapchannel") && TextAt(Hud + "Minimap/Button_minimapchannel/Text") == "CH2",
+                    "the world again on channel 2", 20f);
+            }
+        }
+
+        static string[] Texts(string path) => GameObject.Find(path).GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
 
         [Fact]
         public void FallingShowsTheReviveWindowAndReviveStandsUp()

@@ -1,4 +1,4 @@
-// Stand-in for the game server (not the real server): the club's logo, the club war owner's tax, the guide's club answers and the move to an event's host channel.
+// Stand-in for the game server (not the real server): the club's logo, the club war owner's tax, the guide's club answers, the channel list and the move to an event's host channel.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,6 +9,8 @@ namespace GameServer
     {
         public const uint ChannelTransferReq = 9195;
         public const uint ChannelTransferFb = 9196;
+        public const uint ChannelListReq = 9197;
+        public const uint ChannelListFb = 9198;
         public const uint ClubMarkChange = 9791;
         public const uint ClubMarkChangeFb = 9792;
         public const uint ClubMarkInfoReq = 9793;
@@ -118,8 +120,8 @@ namespace GameServer
         /// <summary>
         /// CLUBWAR_COMMISSION_REQ: float rate -> CLUBWAR_COMMISSION_FB: int result, float rate.
         /// 2: outside 0..20; 3: the player is not the master of a club that holds a club war room.
-        /// The stand-in's maps hold no club war room (Play2's CLUBWAR_STATE lists none), so no
-        /// club holds one and every rate in range is answered 3.
+        /// Nothing certifies here, so no club holds a room (Play2's CLUBWAR_STATE lists them unowned)
+        /// and every rate in range is answered 3.
         /// </summary>
         [Packet(Msg.ClubWarCommissionReq)]
         private void OnClubWarCommissionReq(Session s, PacketReader r)
@@ -131,7 +133,29 @@ namespace GameServer
             s.Send(Msg.ClubWarCommissionFb, new PacketWriter().I32(result).F32(rate));
         }
 
-        // ------------------------------------------------------------------ channel move
+        // ------------------------------------------------------------------ channel list and move
+
+        private const byte ChannelFlagPk = 1, ChannelFlagFull = 2, ChannelFlagMaintenance = 4;
+
+        /// <summary>
+        /// CHANNEL_LIST_REQ (empty) -> CHANNEL_LIST_FB: int count, then per channel of the player's
+        /// world int number, byte flags (1 PK, 2 full, 4 closed), int players on it, int capacity.
+        /// </summary>
+        [Packet(Msg.ChannelListReq)]
+        private void OnChannelListReq(Session s, PacketReader r)
+        {
+            WorldInfo world = s.Channel != null ? Store.WorldOf(s.Channel) : null;
+            if (s.InWorld == null || world == null) return;
+            var w = new PacketWriter().I32(world.Channels.Count);
+            foreach (ChannelInfo channel in world.Channels)
+            {
+                int players = PlayersOn(channel);
+                byte flags = (byte)((channel.Pk ? ChannelFlagPk : 0) | (players >= channel.Capacity ? ChannelFlagFull : 0)
+                    | (channel.Closed ? ChannelFlagMaintenance : 0));
+                w.I32(channel.ChannelNo).U8(flags).I32(players).I32(channel.Capacity);
+            }
+            s.Send(Msg.ChannelListFb, w);
+        }
 
         private const int TransferOk = 0, TransferFull = 1, TransferSame = 2, TransferNone = 3;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game server (not the real server): skills, quests and NPC talk, bonus events and activities, club death match and last survivor.
+// Stand-in for the game server (not the real server): skills, quests and NPC talk, bonus events and activities, club death match, last survivor and the cross-server war's sign-up.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,6 +42,8 @@ namespace GameServer
         public const uint LsRegisterReq = 9922;
         public const uint LsRegisterFb = 9923;
         public const uint LsLeaveReq = 9927;
+        public const uint XWarJoinReq = 9911;
+        public const uint XWarJoinFb = 9913;
     }
 
     /// <summary>A running quest of a character and the progress of its current step.</summary>
@@ -550,6 +552,35 @@ namespace GameServer
             c.LsRegistered = false;
             LsLeave(s);
             SendLsState(s);
+        }
+
+        // ------------------------------------------------------------------ cross-server war
+
+        /// <summary>
+        /// The rounds, as the event card tells them: Tuesdays, Thursdays, Fridays and Sundays at
+        /// 20:00 for 45 minutes, sign-up open from 15 minutes before; level 200 and up.
+        /// </summary>
+        private static readonly DayOfWeek[] XWarDays = { DayOfWeek.Tuesday, DayOfWeek.Thursday, DayOfWeek.Friday, DayOfWeek.Sunday };
+        private const int XWarStartHour = 20, XWarMinutes = 45, XWarSignUpMinutes = 15, XWarMinLevel = 200;
+        private const int XWarJoinNotOpen = 1, XWarJoinLevel = 2, XWarJoinNoRival = 3;
+
+        /// <summary>
+        /// XWAR_JOIN_REQ (empty) -> XWAR_JOIN_FB: int code (1 sign-up not open, 2 level, 3 no other
+        /// server), str line. One side is one server, and the stand-in is a single server with no
+        /// battle server to move to (XWAR_REDIRECT), so a join that passes the rules finds no rival.
+        /// </summary>
+        [Packet(Msg.XWarJoinReq)]
+        private void OnXWarJoin(Session s, PacketReader r)
+        {
+            Character c = s.InWorld;
+            if (c == null) return;
+            DateTime now = DateTime.Now, start = now.Date.AddHours(XWarStartHour);
+            bool open = XWarDays.Contains(now.DayOfWeek) && now >= start.AddMinutes(-XWarSignUpMinutes) && now < start.AddMinutes(XWarMinutes);
+            var (code, line) = c.Level < XWarMinLevel ? (XWarJoinLevel, $"เลเวลไม่ถึง ต้อง Lv.{XWarMinLevel} ขึ้นไป")
+                : !open ? (XWarJoinNotOpen, "ยังไม่เปิดรับสมัคร")
+                : (XWarJoinNoRival, "ไม่มีเซิร์ฟอื่นให้ข้ามไปรบ");
+            Log(s, $"{c.Name} asks to join the cross-server war -> {code}");
+            s.Send(Msg.XWarJoinFb, new PacketWriter().I32(code).Str(line));
         }
     }
 }

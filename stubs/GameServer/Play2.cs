@@ -1,4 +1,4 @@
-// Stand-in for the game server (not the real server): duels and PK mode, capture-the-flag rounds, war results, the ranking boards (HTTP), rank titles, the bot's auto-sale and the client's view notices.
+// Stand-in for the game server (not the real server): duels and PK mode, capture-the-flag rounds, war results, the ranking boards (HTTP), rank titles, the bot's auto-sale, the client's view notices and the club war rooms' state.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -880,16 +880,46 @@ namespace GameServer
             if (r.Ok) s.HideBadWords = hide;
         }
 
+        /// <summary>The club war's rounds, as the event card tells them: Mondays, Wednesdays and Fridays from 21:00, an hour each.</summary>
+        private static readonly DayOfWeek[] ClubWarDays = { DayOfWeek.Monday, DayOfWeek.Wednesday, DayOfWeek.Friday };
+        private const int ClubWarStartHour = 21, ClubWarMinutes = 60;
+
+        /// <summary>Seconds left of the round running now (0: none), and the next round's start (unix).</summary>
+        private static (int remain, long nextStart) ClubWarNow(DateTime now)
+        {
+            int remain = 0;
+            for (int day = -1; day <= 7; day++)
+            {
+                DateTime start = now.Date.AddDays(day).AddHours(ClubWarStartHour);
+                if (!ClubWarDays.Contains(start.DayOfWeek)) continue;
+                if (now >= start && now < start.AddMinutes(ClubWarMinutes)) remain = (int)Math.Ceiling((start.AddMinutes(ClubWarMinutes) - now).TotalSeconds);
+                if (start > now) return (remain, new DateTimeOffset(start).ToUnixTimeSeconds());
+            }
+            return (remain, 0);
+        }
+
         /// <summary>
-        /// CLUBWAR_STATE_REQ -> CLUBWAR_STATE: byte host, byte any battle, byte room count (then the
-        /// rooms, see RanClubWarClient.OnState). The stand-in's maps hold no club war room, so no war
-        /// is hosted and the list is empty.
+        /// CLUBWAR_STATE_REQ -> CLUBWAR_STATE: byte host, byte any battle, byte room count, per room
+        /// int id, str name, int club map, int hall map, int owner club, str owner name, float tax,
+        /// byte battle, int seconds left, long next start, byte tax pending, float pending tax; then
+        /// per room int owner's logo version (0: no owner), byte maps taxed, int map each. The
+        /// stand-in's world has a computer room on each map of the map table (numbered by its map,
+        /// the map its own hall and taxed map); nothing here certifies, so no club holds one. The
+        /// war is hosted on the first channel of the player's world.
         /// </summary>
         [Packet(Msg.ClubWarStateReq)]
         private void OnClubWarStateReq(Session s, PacketReader r)
         {
             if (s.InWorld == null) return;
-            s.Send(Msg.ClubWarState, new PacketWriter().U8(0).U8(0).U8(0));
+            bool host = s.Channel != null && Store.WorldOf(s.Channel)?.Channels.FirstOrDefault() == s.Channel;
+            var (remain, nextStart) = ClubWarNow(DateTime.Now);
+            List<int> maps = MapTitles.Keys.OrderBy(m => m).ToList();
+            var w = new PacketWriter().Bool(host).Bool(remain > 0).U8((byte)maps.Count);
+            foreach (int map in maps)
+                w.I32(map).Str("ห้องคอม " + MapTitle(map)).I32(map).I32(map).I32(0).Str(string.Empty).F32(0f)
+                    .Bool(remain > 0).I32(remain).I64(nextStart).Bool(false).F32(0f);
+            foreach (int map in maps) w.I32(0).U8(1).I32(map);
+            s.Send(Msg.ClubWarState, w);
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game server (not the real server): the social area - chat relayed to its listeners, the storage (locker), and trade between two players.
+// Stand-in for the game server (not the real server): the social area - chat relayed to its listeners, group chat rooms, the storage (locker), and trade between two players.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,6 +11,13 @@ namespace GameServer
         public const uint ChatLink = 9110;
         public const uint ChatLinkFb = 9111;
         public const uint ChatPrivateFail = 9145;
+        public const uint GchatInvite = 9710;
+        public const uint GchatInviteAsk = 9711;
+        public const uint GchatInviteAns = 9712;
+        public const uint GchatMessage = 9715;
+        public const uint GchatMemberSync = 9716;
+        public const uint GchatMemberUpdate = 9717;
+        public const uint GchatError = 9718;
 
         public const uint StorageOpenReq = 9200;
         public const uint StorageInfo = 9201;
@@ -57,7 +64,7 @@ namespace GameServer
 
     /// <summary>
     /// Payloads (little-endian, str = u16 length + UTF-8) as the client's RanChatManager,
-    /// RanStorageClient and RanTradeClient write and read them.
+    /// RanGroupChatClient, RanStorageClient and RanTradeClient write and read them.
     /// </summary>
     public sealed partial class Server
     {
@@ -154,6 +161,146 @@ namespace GameServer
                 if (x == s) self = true;
             }
             if (!self) s.Send(Msg.ChatLinkFb, line);
+        }
+
+        // ------------------------------------------------------------------ group chat rooms
+
+        /// <summary>The most members a group chat room takes.</summary>
+        public const int ChatRoomMax = 8;
+        private const int GchatOffline = 1, GchatInRoom = 2, GchatFull = 3, GchatRefused = 4, GchatNoRoom = 5;
+
+        private sealed class ChatRoom
+        {
+            public int Id;
+            public int Owner;
+            /// <summary>Each member's session, and the character it joined as.</summary>
+            public readonly List<(Session Session, int ChaNum, string Name)> Members = new List<(Session, int, string)>();
+        }
+
+        /// <summary>The rooms, each of two members or more; a room is made when the first one asked in says yes.</summary>
+        private readonly Dictionary<int, ChatRoom> chatRooms = new Dictionary<int, ChatRoom>();
+        /// <summary>The invitations out: the room asked into (one not made yet has its number kept here), by whom, whom.</summary>
+        private readonly List<(int Room, Session From, Session To)> chatInvites = new List<(int, Session, Session)>();
+        private int nextChatRoomId = 1;
+
+        private ChatRoom ChatRoomOf(Session s) => chatRooms.Values.FirstOrDefault(x => x.Members.Any(m => m.Session == s));
+
+        /// <summary>
+        /// Members whose character left the world are taken out of their rooms: GCHAT_MEMBER_UPDATE (int chaNum,
+        /// str name, byte 0) to the others, and a room left with one member is closed, that member
+        /// told it has left too. Invitations from or to them are dropped.
+        /// </summary>
+        private void PruneChatRooms()
+        {
+            foreach (ChatRoom room in chatRooms.Values.ToList())
+            {
+                foreach (var gone in room.Members.Where(m => !IsLive(m.Session) || m.Session.InWorld.ChaNum != m.ChaNum).ToList())
+                {
+                    room.Members.Remove(gone);
+                    foreach (var m in room.Members) m.Session.Send(Msg.GchatMemberUpdate, new PacketWriter().I32(gone.ChaNum).Str(gone.Name).U8(0));
+                }
+                if (room.Members.Count >= 2) continue;
+                foreach (var m in room.Members) m.Session.Send(Msg.GchatMemberUpdate, new PacketWriter().I32(m.ChaNum).Str(m.Name).U8(0));
+                chatRooms.Remove(room.Id);
+            }
+            chatInvites.RemoveAll(x => !IsLive(x.From) || !IsLive(x.To));
+        }
+
+        /// <summary>
+        /// GCHAT_INVITE: int chaNum -> GCHAT_INVITE_ASK to that player: int room, int inviter, str
+        /// inviter's name; the inviter's room, or the number of the one its first yes will make.
+        /// GCHAT_ERROR (int code) to the inviter instead: 1 not in the world, 2 in a room already,
+        /// 3 the room is full.
+        /// </summary>
+        [Packet(Msg.GchatInvite)]
+        private void OnGchatInvite(Session s, PacketReader r)
+        {
+            int target = r.I32();
+            if (s.InWorld == null || !r.Ok) return;
+            PruneChatRooms();
+            Session to = SessionOfChaNum(target);
+            ChatRoom room = ChatRoomOf(s);
+            int code = to == null || to == s ? GchatOffline
+                : ChatRoomOf(to) != null ? GchatInRoom
+                : room != null && room.Members.Count >= ChatRoomMax ? GchatFull
+                : 0;
+            if (code != 0)
+            {
+                s.Send(Msg.GchatError, new PacketWriter().I32(code));
+                return;
+            }
+            int id = room?.Id ?? chatInvites.Where(x => x.From == s && !chatRooms.ContainsKey(x.Room)).Select(x => x.Room).FirstOrDefault();
+            if (id == 0) id = nextChatRoomId++;
+            chatInvites.RemoveAll(x => x.To == to && x.Room == id);
+            chatInvites.Add((id, s, to));
+            to.Send(Msg.GchatInviteAsk, new PacketWriter().I32(id).I32(s.InWorld.ChaNum).Str(s.InWorld.Name));
+        }
+
+        /// <summary>
+        /// GCHAT_INVITE_ANS: int room, byte yes. A no goes back to the inviter (GCHAT_ERROR 4). A yes
+        /// joins the room (made now with the inviter when it is the first yes, the inviter getting
+        /// GCHAT_MEMBER_SYNC of the room as it opens): GCHAT_MEMBER_UPDATE (int chaNum, str name,
+        /// byte 1) to the members, and GCHAT_MEMBER_SYNC (int room, int owner, byte n, n x (int
+        /// chaNum, str name)) to the one who joined. GCHAT_ERROR to the one answering when it cannot:
+        /// 2 in another room now, 3 full, 5 no such invitation or the room is gone.
+        /// </summary>
+        [Packet(Msg.GchatInviteAns)]
+        private void OnGchatInviteAns(Session s, PacketReader r)
+        {
+            int id = r.I32();
+            bool yes = r.U8() != 0;
+            if (s.InWorld == null || !r.Ok) return;
+            PruneChatRooms();
+            var invite = chatInvites.FirstOrDefault(x => x.Room == id && x.To == s);
+            chatInvites.Remove(invite);
+            chatRooms.TryGetValue(id, out ChatRoom room);
+            int code = invite.To == null ? GchatNoRoom
+                : !yes ? GchatRefused
+                : room == null && ChatRoomOf(invite.From) != null ? GchatNoRoom
+                : ChatRoomOf(s) != null ? GchatInRoom
+                : room != null && room.Members.Count >= ChatRoomMax ? GchatFull
+                : 0;
+            if (code != 0)
+            {
+                (code == GchatRefused ? invite.From : s).Send(Msg.GchatError, new PacketWriter().I32(code));
+                return;
+            }
+            if (room == null)
+            {
+                room = new ChatRoom { Id = id, Owner = invite.From.InWorld.ChaNum };
+                room.Members.Add((invite.From, invite.From.InWorld.ChaNum, invite.From.InWorld.Name));
+                chatRooms[id] = room;
+                SendChatRoom(invite.From, room);
+            }
+            foreach (var m in room.Members) m.Session.Send(Msg.GchatMemberUpdate, new PacketWriter().I32(s.InWorld.ChaNum).Str(s.InWorld.Name).U8(1));
+            room.Members.Add((s, s.InWorld.ChaNum, s.InWorld.Name));
+            SendChatRoom(s, room);
+            Log(s, $"{s.InWorld.Name} joins chat room {id} ({room.Members.Count})");
+        }
+
+        private static void SendChatRoom(Session s, ChatRoom room)
+        {
+            var w = new PacketWriter().I32(room.Id).I32(room.Owner).U8((byte)room.Members.Count);
+            foreach (var m in room.Members) w.I32(m.ChaNum).Str(m.Name);
+            s.Send(Msg.GchatMemberSync, w);
+        }
+
+        /// <summary>GCHAT_MESSAGE: str text -> GCHAT_MESSAGE: int chaNum, str name, str text to every member, the speaker included; GCHAT_ERROR 5 outside a room.</summary>
+        [Packet(Msg.GchatMessage)]
+        private void OnGchatMessage(Session s, PacketReader r)
+        {
+            string text = (r.Str() ?? string.Empty).Trim();
+            if (s.InWorld == null || !r.Ok || text.Length == 0) return;
+            PruneChatRooms();
+            ChatRoom room = ChatRoomOf(s);
+            if (room == null)
+            {
+                s.Send(Msg.GchatError, new PacketWriter().I32(GchatNoRoom));
+                return;
+            }
+            if (text.Length > ChatMaxLength) text = text.Substring(0, ChatMaxLength);
+            byte[] line = new PacketWriter().I32(s.InWorld.ChaNum).Str(s.InWorld.Name).Str(text).ToArray();
+            foreach (var m in room.Members) m.Session.Send(Msg.GchatMessage, line);
         }
 
         // ------------------------------------------------------------------ storage
@@ -532,6 +679,7 @@ namespace GameServer
         partial void OnSocialSessionClosed(Session s)
         {
             OnMarketSessionClosed(s);
+            PruneChatRooms();
             tradeInvites.Remove(s);
             foreach (Session k in tradeInvites.Where(kv => kv.Value == s).Select(kv => kv.Key).ToList()) tradeInvites.Remove(k);
             if (trades.TryGetValue(s, out Trade t))

@@ -613,23 +613,29 @@ namespace GameServer
 
         private static Dictionary<int, string> mapTitles;
 
-        /// <summary>The map's title in the client's map table (Resources/Data/maps.json), read once.</summary>
-        private static string MapTitle(int map)
+        /// <summary>The maps of the client's map table (Resources/Data/maps.json) by id, with their titles, read once.</summary>
+        private static Dictionary<int, string> MapTitles
         {
-            if (mapTitles == null)
+            get
             {
-                var titles = new Dictionary<int, string>();
-                string path = FindDataFile("maps.json");
-                if (path != null)
+                if (mapTitles == null)
                 {
-                    using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
-                    foreach (JsonElement m in doc.RootElement.GetProperty("maps").EnumerateArray())
-                        titles.TryAdd(Int(m, "id"), m.TryGetProperty("title", out JsonElement t) ? t.GetString() : "Map " + Int(m, "id"));
+                    var titles = new Dictionary<int, string>();
+                    string path = FindDataFile("maps.json");
+                    if (path != null)
+                    {
+                        using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
+                        foreach (JsonElement m in doc.RootElement.GetProperty("maps").EnumerateArray())
+                            titles.TryAdd(Int(m, "id"), m.TryGetProperty("title", out JsonElement t) ? t.GetString() : "Map " + Int(m, "id"));
+                    }
+                    mapTitles = titles;
                 }
-                mapTitles = titles;
+                return mapTitles;
             }
-            return mapTitles.TryGetValue(map, out string title) ? title : "Map " + map;
         }
+
+        /// <summary>The map's title in the client's map table.</summary>
+        private static string MapTitle(int map) => MapTitles.TryGetValue(map, out string title) ? title : "Map " + map;
 
         /// <summary>BUS_STATIONS: int npc gaea id, int villages, per village int map id, str name, int stops, per stop int station, str name.</summary>
         private void SendBusStations(Session s, int npcGaeaId)

@@ -1,4 +1,4 @@
-// Stand-in for the game server (not the real server): the world area - movement, gates, mobs that fight back, die and drop, death and revive, pickups, the inspect option.
+// Stand-in for the game server (not the real server): the world area - movement, gates, mobs that fight back, die and drop, death and revive, pickups, the inspect option and the map bosses' board.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,6 +36,8 @@ namespace GameServer
         public const uint ActionStateBrd = 9243;
         public const uint ReferCharPublic = 9704;
         public const uint CrowNames = 9102;
+        public const uint BossInfoReq = 9830;
+        public const uint BossInfoAc = 9831;
     }
 
     public sealed partial class Character
@@ -59,6 +61,10 @@ namespace GameServer
             public float X, Y, Z;
             public Session Owner;
             public bool Dead;
+            /// <summary>Who killed it last and when (unix), and when it stands up again.</summary>
+            public string Killer = string.Empty;
+            public long KilledAt;
+            public DateTime RespawnAt;
         }
 
         private sealed class Drop
@@ -125,7 +131,10 @@ namespace GameServer
         }
 
         /// <summary>The stand-in's creatures by crow id (the ones GM_MOB_GEN spawns): the Thai name, all hostile (kind 0).</summary>
-        private static readonly string[] CrowNameTable = { "", "สไลม์", "หมาป่า", "ค้างคาว" };
+        private static readonly string[] CrowNameTable = { "", "สไลม์", "หมาป่า", "ราชาค้างคาว" };
+
+        /// <summary>The map's boss: the last and strongest of the ring GM_MOB_GEN puts around a player.</summary>
+        private const int BossCrowId = 3;
 
         /// <summary>CROW_NAMES: int count, then per crow int crowId, byte kind, u16 length, UTF-8 name.</summary>
         private void SendCrowNames(Session s)
@@ -136,6 +145,24 @@ namespace GameServer
                 w.I32(crowId).U8(0).Str(CrowNameTable[crowId]);
             }
             s.Send(Msg.CrowNames, w);
+        }
+
+        /// <summary>
+        /// BOSS_INFO_REQ (empty) -> BOSS_INFO_AC: int count, then per boss int map, int crow main,
+        /// int crow sub, int level, byte state (1 up, 0 waiting), int seconds to its respawn, str
+        /// name, str last killer, long killed at (unix). The bosses of the player's world: the boss
+        /// of the ring on the player's map, as it stands now.
+        /// </summary>
+        [Packet(Msg.BossInfoReq)]
+        private void OnBossInfoReq(Session s, PacketReader r)
+        {
+            Character c = s.InWorld;
+            if (c == null) return;
+            Mob boss = MobFor(s, 1000000 + c.ChaNum * 100 + BossCrowId - 1);
+            int respawnIn = boss.Dead ? Math.Max(1, (int)Math.Ceiling((boss.RespawnAt - DateTime.UtcNow).TotalSeconds)) : 0;
+            s.Send(Msg.BossInfoAc, new PacketWriter().I32(1)
+                .I32(boss.MapId).I32(boss.CrowId).I32(0).I32(boss.Level).U8(boss.Dead ? (byte)0 : (byte)1).I32(respawnIn)
+                .Str(CrowNameTable[boss.CrowId]).Str(boss.Killer).I64(boss.KilledAt));
         }
 
         // ------------------------------------------------------------------ movement
@@ -307,6 +334,9 @@ namespace GameServer
                 return;
             }
             mob.Dead = true;
+            mob.Killer = c.Name;
+            mob.KilledAt = UnixNow;
+            mob.RespawnAt = DateTime.UtcNow.AddSeconds(MobRespawnSeconds);
             SendToMap(s, Msg.GmMobDel, new PacketWriter().I32(mob.GaeaId).I32(0), true);
             GiveExp(s, 10L * mob.Level + 5);
             DropItem(s, mob, 5, 0, 1);
