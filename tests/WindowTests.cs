@@ -120,18 +120,32 @@ namespace RanClient.Tests
         }
 
         [Fact]
-        public void TheCostumeBoxGivesThePickedLineWhichIsWornAsACostumeAndTakenOff()
+        public void TheCostumeBoxBoughtForGameMoneyGivesThePickedLineWhichIsWornAsACostumeAndTakenOff()
         {
             using (var client = new ClientHarness())
             {
-                Character c = EnterAs(client, "dress1", "Dresser", (2000, 380, 1));
+                Character c = EnterAs(client, "dress1", "Dresser");
+
+                // The mall offers the costume weapon box for game money too; the server's contents mark it random.
+                const string mall = Hud + "RanItemMallWindow/Frame/Body/";
+                client.Click(Hud + "RanHudMobile/Button_hud_mall");
+                client.Until(() => ClientHarness.Shown(mall + "Shop/Content/Card380/Random"), "the random box in the mall");
+                client.Click(mall + "Shop/Content/Card380");
+                client.Until(() => TextAt(mall + "Detail/Name") == "[สุ่ม] กล่องแฟชั่นอาวุธ", "the box's details");
+                client.Click(mall + "Detail/BuyBtn");
+                client.Click(mall + "Detail/BuyBtn");
+                client.Until(() => RanPostClient.UnreadCount == 1, "the bought box's mail");
+                Assert.Equal(700, GameSession.Money);
+                client.Click(Hud + "RanItemMallWindow/Frame/Close");
+                TakeMallPost(client);
+
                 client.Click(Hud + "RanHudMobile/Button_bag");
                 const string cells = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/";
                 const string info = Hud + "RanItemInfoWindow/Frame/Body/";
                 client.Until(() => ClientHarness.Shown(cells + "cell0"), "the bag");
 
                 // Using the costume weapon box asks for the weapon line; the server gives the bow's costume.
-                client.Click(cells + "cell0");
+                client.Click(cells + "cell" + BagItem(2000, 380).Cell);
                 client.Until(() => ClientHarness.Shown(info + "Actions/Use"), "the box's info");
                 client.Click(info + "Actions/Use");
                 const string bow = Hud + "RanFashionLineWindow/Frame/Body/Buttons/Type3";

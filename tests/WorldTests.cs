@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
-using System.Net.Sockets;
 using RanUnityClient.CharacterCreation;
 using RanUnityClient.Network;
 using RanUnityClient.World;
+using RanUnityClient.World.CharEffects;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -259,63 +259,64 @@ namespace RanClient.Tests
                     Assert.Equal(1, PlayerPrefs.GetInt("Ran_ControlMode", 0));
                     Assert.Contains("Ran_ControlMode", System.IO.File.ReadAllText(System.IO.Path.Combine(client.Folder, "prefs.txt")));
                 }
-                finally { RanControlMode.Current = RanControlMode.Mode.Classic; }   // the mode is kept in memory for the process
+                finally
+                {
+                    // The mode, and what Lowest turned down (the others' costumes, the effects), are kept in memory for the process.
+                    RanControlMode.Current = RanControlMode.Mode.Classic;
+                    RanGraphicsOptions.RestoreBefore();
+                }
             }
         }
         // ------------------------------------------------------------------ job 33: the look of characters
 
-        /// <summary>The aura costume (items.json 901/0): its wearing file has two effects in char-effects.json.</summary>
-        static void WearAuraCostume(GameServer.Character c) =>
-            c.Items.Add(new GameServer.Item { Slot = 1, Mid = 901, Sid = 0, Guid = 9010 + c.ChaNum });
-
-        /// <summary>A second player as another program would be: an account and character kept by the server,
-        /// logged in and joined through a socket of its own speaking the game protocol.</summary>
-        static TcpClient JoinSecondPlayer(ClientHarness client, string user, string name)
-        {
-            GameServer.Character c;
-            lock (client.Server.Gate)
-            {
-                GameServer.Account account = client.Server.Store.AddAccount(user, "pass1234");
-                c = new GameServer.Character
-                {
-                    ChaNum = client.Server.Store.NewChaNum(), Name = name, MapId = 1, X = -40f, Level = 1,
-                    Hp = 100, MaxHp = 100, Mp = 20, MaxMp = 20, Sp = 20, MaxSp = 20, Owner = account,
-                };
-                WearAuraCostume(c);
-                account.Characters.Add(c);
-            }
-            var tcp = new TcpClient("127.0.0.1", client.Server.Options.Port);
-            void Send(uint type, GameServer.PacketWriter w)
-            {
-                byte[] packet = GameServer.Framing.Frame(type, w.ToArray());
-                tcp.GetStream().Write(packet, 0, packet.Length);
-            }
-            Send(GameServer.Msg.ClientVersionCs, new GameServer.PacketWriter().Str("1.0"));
-            Send(GameServer.Msg.Login2, new GameServer.PacketWriter().Str(user).Str("pass1234"));
-            Send(GameServer.Msg.ReqGameSvr, new GameServer.PacketWriter().I32(0));
-            Send(GameServer.Msg.LobbyCharJoinCa, new GameServer.PacketWriter().I32(c.ChaNum));
-            return tcp;
-        }
+        /// <summary>The aura costume (items.json 901/0: its wearing file has two effects in char-effects.json) and the wooden sword (1/0).</summary>
+        const int CostumeMid = 901, SwordMid = 1;
 
         static RanPieceTag PieceOf(GameObject body, string stem) =>
             body.GetComponentsInChildren<RanPieceTag>().FirstOrDefault(t => t.Stem == stem);
 
         [Fact]
-        public void ACostumeWithAnEffectIsWornWithItsEffectOnTheOwnAndAnotherCharacter()
+        public void ACostumePutOnFromTheBagDressesTheOwnCharacterWithItsEffect()
         {
             using (var client = new ClientHarness())
             {
-                EnterWorld(client, outfit: WearAuraCostume);
+                EnterWorld(client, outfit: c => c.Items.Add(new GameServer.Item { Cell = 2, Mid = CostumeMid, Guid = 9010 }));
                 GameObject me = GameObject.Find("World/Player");
-                Assert.NotNull(PieceOf(me, "Costume_m_01"));
+                Assert.Null(PieceOf(me, "Costume_m_01"));
+                client.Click(Hud + "Button_bag");
+                client.Until(() => ClientHarness.Shown("World/WorldCanvas/RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell2"), "the bag");
+                client.Click("World/WorldCanvas/RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell2");
+                client.Until(() => ClientHarness.Shown("World/WorldCanvas/RanItemInfoWindow/Frame/Body/Actions/Fashion"), "the costume's info");
+                client.Click("World/WorldCanvas/RanItemInfoWindow/Frame/Body/Actions/Fashion");
+                client.Until(() => PieceOf(me, "Costume_m_01") != null, "the costume on the own character");
                 Assert.True(GameObject.Find("World/Player/CharFX").transform.childCount > 0, Engine.Tree("World/Player"));
+            }
+        }
 
-                using (JoinSecondPlayer(client, "rival1", "Rival"))
+        [Fact]
+        public void AnotherPlayersSwordAndCostumePutOnInPlayAreDressedIntoTheirSlots()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client);
+                var sword = new GameServer.Item { Cell = 0, Mid = SwordMid, Count = 1 };
+                var costume = new GameServer.Item { Cell = 1, Mid = CostumeMid, Count = 1 };
+                GameServer.Character c = GroupPlayer.Seed(client.Server, "Rival", 0, sword, costume);
+                lock (client.Server.Gate) c.MapId = 1;
+                using (GroupPlayer other = GroupPlayer.Enter(client.Server, c))
                 {
-                    client.Until(() => UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Any(t => t.text == "Rival"), "the other player");
-                    GameObject rival = UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).First(t => t.text == "Rival").transform.parent.parent.gameObject;
-                    client.Until(() => PieceOf(rival, "Costume_m_01") != null, "the other player's costume");
-                    Assert.True(rival.transform.Find("CharFX") != null && rival.transform.Find("CharFX").childCount > 0, Engine.Tree(rival.name));
+                    string path = "World/RemotePlayer_" + c.ChaNum + "_Rival";
+                    client.Until(() => ClientHarness.Shown(path), "the other player");
+                    GameObject rival = GameObject.Find(path);
+                    other.Send(GameServer.Msg.EquipItem, new GameServer.PacketWriter().I32(SwordMid).I32(0).I32(-1).I64(sword.Guid));
+                    other.Send(GameServer.Msg.FashionWear, new GameServer.PacketWriter().I32(CostumeMid).I32(0).I64(costume.Guid));
+                    // The client's effect state of that body holds what it was dressed in, slot by slot.
+                    RanCharEffectState dressed = null;
+                    client.Until(() => PieceOf(rival, "Costume_m_01") != null && (dressed = rival.GetComponent<RanCharEffectState>())?.WeaponMid == SwordMid,
+                        "the other player's sword and costume");
+                    Assert.Equal(CostumeMid, dressed.UpperMid);
+                    Assert.Equal(0, dressed.HeadMid);
+                    Assert.True(rival.transform.Find("CharFX").childCount > 0, Engine.Tree(path));
                 }
             }
         }

@@ -62,6 +62,7 @@ namespace GameServer
         public const uint MallTierInfo = 0x2731;
         public const uint MallTopupWebReq = 0x2732, MallTopupWebFb = 0x2733;
         public const uint MallRefundReq = 0x2736, MallRefundFb = 0x2737;
+        public const uint WebBoxInfoReq = 9880, WebBoxInfoFb = 9881;
     }
 
     public sealed partial class Item
@@ -177,7 +178,7 @@ namespace GameServer
         /// <summary>
         /// EQUIP_ITEM: int mid, int sid, int slot (-1 = the item's own slot), long guid. A piece of
         /// gear goes to its slot and what was there goes back to the bag cell it came from; the
-        /// others on the map get PLAYER_APPEARANCE. Refused with ITEM_ACTION_FB 0 (level), 1 (slot).
+        /// wearer and the others on the map get PLAYER_APPEARANCE. Refused with ITEM_ACTION_FB 0 (level), 1 (slot).
         /// </summary>
         [Packet(Msg.EquipItem)]
         private void OnEquipItem(Session s, PacketReader r)
@@ -226,20 +227,40 @@ namespace GameServer
             SendAppearance(s);
         }
 
+        /// <summary>PLAYER_APPEARANCE of the character to itself and the others on the map.</summary>
+        private void SendAppearance(Session s) => SendToMap(s, Msg.PlayerAppearance, Appearance(s.InWorld), true);
+
         /// <summary>
-        /// PLAYER_APPEARANCE to the others on the map: int chaNum, head, upper, lower mid, hair, hand,
-        /// foot mid, waist, neck (-1: none), vehicle (int mid, int sid, byte riding, byte type), weapon (int mid, int sid).
+        /// PLAYER_APPEARANCE as WorldNet.HandlePlayerAppearance reads it: int chaNum; upper, lower,
+        /// foot and weapon mid; their four sids; the vehicle (int mid, int sid, byte riding, byte
+        /// type); the head, hand and left hand (int mid, sid each); five grade bytes; the belt (int
+        /// mid, sid); the weapon look and the aura (int mid, sid; 0xFFFF: none). Each slot as
+        /// <see cref="ShownAt"/> gives it.
         /// </summary>
-        private void SendAppearance(Session s)
+        private static PacketWriter Appearance(Character c)
         {
-            Character c = s.InWorld;
-            int MidAt(int slot) => c.WornAt(slot)?.Mid ?? 0;
-            var w = new PacketWriter().I32(c.ChaNum).I32(MidAt(0)).I32(MidAt(1)).I32(MidAt(2)).I32(c.Hair)
-                .I32(MidAt(3)).I32(MidAt(4)).I32(-1).I32(-1)
-                .I32(0).I32(0).U8(0).U8(0)
-                .I32(MidAt(5)).I32(c.WornAt(5)?.Sid ?? -1);
-            SendToMap(s, Msg.PlayerAppearance, w, false);
+            (int Mid, int Sid) At(int slot) => ShownAt(c, slot);
+            Item look = WeaponLookOf(c);
+            Item aura = c.Fashion.FirstOrDefault(f => f.Slot == 15);
+            Item vehicle = VehicleOf(c);
+            return new PacketWriter().I32(c.ChaNum).I32(At(1).Mid).I32(At(2).Mid).I32(At(4).Mid).I32(At(5).Mid)
+                .I32(At(1).Sid).I32(At(2).Sid).I32(At(4).Sid).I32(At(5).Sid)
+                .I32(vehicle?.Mid ?? 0).I32(vehicle?.Sid ?? 0).U8(c.Riding ? (byte)1 : (byte)0).U8((byte)VehicleType(vehicle))
+                .I32(At(0).Mid).I32(At(0).Sid).I32(At(3).Mid).I32(At(3).Sid).I32(At(6).Mid).I32(At(6).Sid)
+                .Bytes(new byte[5])
+                .I32(At(14).Mid).I32(At(14).Sid)
+                .I32(look?.Mid ?? 0xFFFF).I32(look?.Sid ?? 0xFFFF).I32(aura?.Mid ?? 0xFFFF).I32(aura?.Sid ?? 0xFFFF);
         }
+
+        /// <summary>What a slot shows: the costume piece over the gear (the weapon's costume is its look); mid 0, sid -1 when empty.</summary>
+        private static (int Mid, int Sid) ShownAt(Character c, int slot)
+        {
+            Item shown = (slot != 5 ? c.Fashion.FirstOrDefault(f => f.Slot == slot) : null) ?? c.WornAt(slot);
+            return shown != null ? (shown.Mid, shown.Sid) : (0, -1);
+        }
+
+        /// <summary>The costume weapon drawn over a worn weapon, or null.</summary>
+        private static Item WeaponLookOf(Character c) => c.WornAt(5) != null ? c.Fashion.FirstOrDefault(f => f.Slot == 5) : null;
 
         // ------------------------------------------------------------------ boxes and wrapping
 
@@ -335,7 +356,7 @@ namespace GameServer
 
         // ------------------------------------------------------------------ fashion
 
-        /// <summary>FASHION_WEAR: int mid, int sid, long guid -> a costume piece leaves the bag for its fashion slot; FASHION_STATE.</summary>
+        /// <summary>FASHION_WEAR: int mid, int sid, long guid -> a costume piece leaves the bag for its fashion slot; FASHION_STATE, PLAYER_APPEARANCE.</summary>
         [Packet(Msg.FashionWear)]
         private void OnFashionWear(Session s, PacketReader r)
         {
@@ -362,9 +383,10 @@ namespace GameServer
             Store.Save();
             SendItems(s);
             SendFashion(s);
+            SendAppearance(s);
         }
 
-        /// <summary>FASHION_UNWEAR: int slot -> the costume piece goes back to the bag; FASHION_STATE.</summary>
+        /// <summary>FASHION_UNWEAR: int slot -> the costume piece goes back to the bag; FASHION_STATE, PLAYER_APPEARANCE.</summary>
         [Packet(Msg.FashionUnwear)]
         private void OnFashionUnwear(Session s, PacketReader r)
         {
@@ -379,6 +401,7 @@ namespace GameServer
             Store.Save();
             SendItems(s);
             SendFashion(s);
+            SendAppearance(s);
         }
 
         /// <summary>FASHION_STATE: int count, per piece int slot, mid, sid, grade.</summary>
@@ -416,6 +439,8 @@ namespace GameServer
             new MallProduct { Id = 4, Category = 1, Mid = 12, Sid = 2, Count = 1, Name = "กล่องบัพ", Currency = CurrencyGameMoney, Price = 200, Refundable = true },
             new MallProduct { Id = 5, Category = 3, Mid = 14, Sid = 0, Count = 5, Name = "แร่เหล็ก x5", Currency = CurrencyGameMoney, Price = 50 },
             new MallProduct { Id = 6, Category = 2, Mid = 2000, Sid = 380, Count = 1, Name = "กล่องแฟชั่นอาวุธ", Currency = CurrencyPoints, Price = 100, Refundable = true },
+            // The same box for game money, numbered as its box (the client asks for a random box's contents by product id).
+            new MallProduct { Id = 380, Category = 2, Mid = 2000, Sid = 380, Count = 1, Name = "กล่องแฟชั่นอาวุธ", Currency = CurrencyGameMoney, Price = 300 },
             new MallProduct { Id = 7, Category = 1, Mid = 900, Sid = 0, Count = 1, Name = "บัตรบอทขายออโต้ (7 วัน)", Currency = CurrencyGameMoney, Price = 300 },
             new MallProduct { Id = 20, Category = 1, Mid = 10, Sid = 1, Count = 1, Name = "กล่องเลือกไอเทม", Currency = CurrencyGameMoney, Price = 100 },
             new MallProduct { Id = 21, Category = 1, Mid = 15, Sid = 0, Count = 1, Name = "บัตรเปลี่ยนชื่อ", Currency = CurrencyGameMoney, Price = 100 },
@@ -444,6 +469,29 @@ namespace GameServer
                     .I32(1).I32(p.Mid).I32(p.Sid).I32(p.Count).U8(0).U8(0).I32(0);
             }
             s.Send(Msg.MallCatalogState, w);
+        }
+
+        /// <summary>
+        /// WEBBOX_INFO_REQ: int mainId, int subId -> WEBBOX_INFO_FB as RanWebBoxCatalog reads it: int
+        /// mainId, int subId, byte found (a random box of the item table that the mall sells), then the
+        /// name (ushort length + UTF-8), the icon donor (its first prize: int mid, sid), int draws (one
+        /// prize per box, as OPEN_BOX gives), ushort count and per prize int mid, sid, count and float
+        /// rate in percent (every prize is as likely).
+        /// </summary>
+        [Packet(Msg.WebBoxInfoReq)]
+        private void OnWebBoxInfo(Session s, PacketReader r)
+        {
+            int mid = r.I32(), sid = r.I32();
+            if (s.InWorld == null || !r.Ok) return;
+            ItemDef box = DefOf(mid, sid);
+            bool found = box != null && box.RandomBox.Count > 0 && MallProducts.Any(p => p.Mid == mid && p.Sid == sid);
+            var w = new PacketWriter().I32(mid).I32(sid).Bool(found);
+            if (found)
+            {
+                w.Str(box.Name).I32(box.RandomBox[0].Mid).I32(box.RandomBox[0].Sid).I32(1).U16((ushort)box.RandomBox.Count);
+                foreach ((int pm, int ps, int pc) in box.RandomBox) w.I32(pm).I32(ps).I32(pc).F32(100f / box.RandomBox.Count);
+            }
+            s.Send(Msg.WebBoxInfoFb, w);
         }
 
         /// <summary>
@@ -1039,11 +1087,14 @@ namespace GameServer
 
         /// <summary>
         /// The book is sent once the client's world listens; when the online task is done (a minute after
-        /// the entry) a sync opens it over the game (the client opens it only when a sync asks).
+        /// the entry) a sync opens it over the game (the client opens it only when a sync asks). The
+        /// worn costumes and the look go to the player and the others on the map then too.
         /// </summary>
         partial void OnWindowsWorldAttached(Session s)
         {
             SendAttendance(s, false);
+            SendFashion(s);
+            SendAppearance(s);
             Character c = s.InWorld;
             if (bookTimers.Remove(s.Id, out System.Threading.Timer old)) old.Dispose();
             worldSince.TryGetValue(s.Id, out DateTime since);

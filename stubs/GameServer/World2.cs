@@ -32,10 +32,10 @@ namespace GameServer
         partial void OnSightShown(Session viewer, Session shown);
 
         /// <summary>
-        /// Sends PLAYER_SPAWN for each character that came onto a client's map and PLAYER_DESPAWN
-        /// (int chaNum) for each that left it. A client whose character entered the world or went
-        /// through a gate (a new map or gate: its world was rebuilt and holds nobody) is shown
-        /// everyone afresh. Call under <see cref="Gate"/>.
+        /// Sends PLAYER_SPAWN and PLAYER_APPEARANCE (with its costumes) for each character that came
+        /// onto a client's map and PLAYER_DESPAWN (int chaNum) for each that left it. A client whose
+        /// character entered the world or went through a gate (a new map or gate: its world was
+        /// rebuilt and holds nobody) is shown everyone afresh. Call under <see cref="Gate"/>.
         /// </summary>
         private void SyncSight()
         {
@@ -56,6 +56,7 @@ namespace GameServer
                     if (sight.Shown.Add(x.InWorld.ChaNum))
                     {
                         s.Send(Msg.PlayerSpawn, WriteSpawn(x.InWorld));
+                        s.Send(Msg.PlayerAppearance, Appearance(x.InWorld));
                         OnSightShown(s, x);
                     }
                 foreach (int gone in sight.Shown.Where(cha => !near.Any(x => x.InWorld.ChaNum == cha)).ToList())
@@ -74,15 +75,12 @@ namespace GameServer
         /// int sid, byte riding, byte type: none), the stall block (empty str, byte premium), the
         /// head (int mid, sid), the title (empty str), the hand and left hand (int mid, sid each),
         /// five grade bytes, the belt (int mid, sid), the GM byte and the weapon look (0xFFFF:
-        /// none). An empty slot is mid 0, sid -1, as in the character list.
+        /// none). Each slot shows its costume over the gear (Windows2.ShownAt). An empty slot is
+        /// mid 0, sid -1, as in the character list.
         /// </summary>
         private static PacketWriter WriteSpawn(Character c)
         {
-            (int Mid, int Sid) At(int slot)
-            {
-                Item worn = c.WornAt(slot);
-                return worn != null ? (worn.Mid, worn.Sid) : (0, -1);
-            }
+            (int Mid, int Sid) At(int slot) => ShownAt(c, slot);
             var w = new PacketWriter().I32(c.ChaNum).I32(c.ClassIndex).I32(c.School).I32(c.Sex).I32(c.Face).I32(c.Hair)
                 .I32(At(1).Mid).I32(At(2).Mid).I32(At(4).Mid).I32(At(5).Mid)
                 .F32(c.X).F32(c.Y).F32(c.Z).F32(0f)
@@ -98,7 +96,7 @@ namespace GameServer
             w.Bytes(new byte[5]);
             w.I32(At(14).Mid).I32(At(14).Sid);
             w.U8(0);
-            w.I32(0xFFFF).I32(0xFFFF);
+            w.I32(WeaponLookOf(c)?.Mid ?? 0xFFFF).I32(WeaponLookOf(c)?.Sid ?? 0xFFFF);
             return w;
         }
 

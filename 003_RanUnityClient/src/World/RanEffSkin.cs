@@ -42,16 +42,17 @@ namespace RanUnityClient.World
         {
             if (player == null) return;
             bool look = CharacterAssembler.HasWeaponLook(GameSession.WeaponLookMid);
+            var weapon = GameSession.LookAt(GameSession.HandSlot(5));
             var hand = GameSession.LookAt(3);
             var left = GameSession.HeldAt(6).AppearanceId;
             Attach(player,
-                look ? GameSession.WeaponLookMid : GameSession.WeaponMid,
-                look ? GameSession.WeaponLookSid : GameSession.WeaponSid,
-                GameSession.UpperMid, GameSession.UpperSid,
-                GameSession.LowerMid, GameSession.LowerSid,
-                GameSession.HeadMid, GameSession.HeadSid,
+                look ? GameSession.WeaponLookMid : weapon.Mid,
+                look ? GameSession.WeaponLookSid : weapon.Sid,
+                GameSession.LookAt(1).Mid, GameSession.LookAt(1).Sid,
+                GameSession.LookAt(2).Mid, GameSession.LookAt(2).Sid,
+                GameSession.LookAt(0).Mid, GameSession.LookAt(0).Sid,
                 hand.Mid, hand.Sid,
-                GameSession.FootMid, GameSession.FootSid,
+                GameSession.LookAt(4).Mid, GameSession.LookAt(4).Sid,
                 left.Item1, left.Item2,
                 GameSession.Sex, GameSession.HairColor);
         }

@@ -410,26 +410,32 @@ namespace RanUnityClient.World
                 ?? GameObject.Find("PlayerCharacter")
                 ?? GameObject.Find("Player");
             if (self == null) return;
+            var weapon = GameSession.LookAt(GameSession.HandSlot(5));
+            var head = GameSession.LookAt(0);
+            var upper = GameSession.LookAt(1);
+            var lower = GameSession.LookAt(2);
+            var foot = GameSession.LookAt(4);
             var hand = GameSession.LookAt(3);
             var lhand = GameSession.HeldAt(6).AppearanceId;
             var belt = GameSession.LookAt(14);
             var aura = GameSession.FashionAt(15);
             bool riding = RanVehicleClient.IsRiding;
             string key = string.Join(",", GameSession.Sex, GameSession.ClassIndex, GameSession.Face, GameSession.Hair,
-                GameSession.HairColor, GameSession.WeaponMid, GameSession.WeaponSid, GameSession.UpperMid, GameSession.UpperSid,
-                GameSession.LowerMid, GameSession.LowerSid, GameSession.FootMid, GameSession.FootSid, GameSession.HeadMid,
-                GameSession.HeadSid, hand.Mid, hand.Sid, lhand.Mid, lhand.Sid, belt.Mid, belt.Sid, aura.Mid, aura.Sid,
+                GameSession.HairColor, weapon.Mid, weapon.Sid, upper.Mid, upper.Sid,
+                lower.Mid, lower.Sid, foot.Mid, foot.Sid, head.Mid,
+                head.Sid, hand.Mid, hand.Sid, lhand.Mid, lhand.Sid, belt.Mid, belt.Sid, aura.Mid, aura.Sid,
                 GameSession.WeaponLookMid, GameSession.WeaponLookSid, RanVehicleClient.VehMid, RanVehicleClient.VehSid, riding);
             if (key == lastSelfLook) return;
             lastSelfLook = key;
             Animator animator = RanCharacterDress.Redress(self, GameSession.Sex, GameSession.ClassIndex, GameSession.Face,
-                GameSession.Hair, GameSession.WeaponMid, GameSession.UpperMid, GameSession.LowerMid, GameSession.FootMid,
-                GameSession.HairColor, GameSession.WeaponSid, GameSession.UpperSid, GameSession.LowerSid, GameSession.FootSid,
+                GameSession.Hair, weapon.Mid, upper.Mid, lower.Mid, foot.Mid,
+                GameSession.HairColor, weapon.Sid, upper.Sid, lower.Sid, foot.Sid,
                 0, 0, RanVehicleClient.VehMid, RanVehicleClient.VehSid, riding,
-                GameSession.HeadMid, GameSession.HeadSid, hand.Mid, hand.Sid, lhand.Mid, lhand.Sid, belt.Mid, belt.Sid,
+                head.Mid, head.Sid, hand.Mid, hand.Sid, lhand.Mid, lhand.Sid, belt.Mid, belt.Sid,
                 RanGradeGlow.GradePack.FromGameSession(), GameSession.WeaponLookMid, GameSession.WeaponLookSid,
                 aura.Mid, aura.Sid);
             if (animator != null) self.GetComponent<PlayerMovement>()?.SetAnimator(animator);
+            RanEffSkin.AttachSelf(self);
         }
     }
 }

@@ -106,8 +106,8 @@ namespace RanUnityClient.World
             UnityEngine.Debug.LogWarning(string.Format("[skills] {0} known, {1} bar slot(s).", skills.Count, bar.Count));
         }
         /// <summary>
-        /// Layout grows by length. 20 bytes hold chaNum, head, upper, lower and hair. 36 adds four
-        /// more worn slots, 46 the vehicle, 54 the weapon, 70 both hands, 83 the back, 91 the
+        /// Layout grows by length. 20 bytes hold chaNum and the upper, lower, foot and weapon mids.
+        /// 36 adds their four sids, 46 the vehicle, 54 the head, 70 both hands, 83 the back, 91 the
         /// weapon look and 99 the aura; the glow bytes start at 70 and at 99.
         /// </summary>
         private void HandlePlayerAppearance(byte[] payload)
@@ -117,16 +117,16 @@ namespace RanUnityClient.World
                 return;
             }
             int chaNum = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(0));
-            int head = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(4));
-            int upper = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(8));
-            int lower = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(12));
-            int hair = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(16));
+            int upper = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(4));
+            int lower = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(8));
+            int foot = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(12));
+            int weapon = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(16));
             // Slots the payload does not carry read -1.
             bool hasSet = payload.Length >= 36;
-            int arm = hasSet ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(20)) : -1;
-            int foot = hasSet ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(24)) : -1;
-            int waist = hasSet ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(28)) : -1;
-            int neck = hasSet ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(32)) : -1;
+            int upperSid = hasSet ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(20)) : -1;
+            int lowerSid = hasSet ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(24)) : -1;
+            int footSid = hasSet ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(28)) : -1;
+            int weaponSid = hasSet ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(32)) : -1;
             // The vehicle is stored for any character, including the own one, before the branch
             // below.
             if (payload.Length >= 46)
@@ -136,9 +136,9 @@ namespace RanUnityClient.World
                 RanVehicleClient.SetRemote(chaNum, sVehMid, sVehSid,
                     payload[44] != 0, payload[45]);
             }
-            // Without the weapon block the mid reads 0 and the sid reads -1.
-            int wMid = payload.Length >= 54 ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(46)) : 0;
-            int wSid = payload.Length >= 54 ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(50)) : -1;
+            // Without the head block the mid reads 0 and the sid reads -1.
+            int headMid = payload.Length >= 54 ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(46)) : 0;
+            int headSid = payload.Length >= 54 ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(50)) : -1;
             // The items in the left and right hand.
             bool hasLook = payload.Length >= 70;
             int mLeftMid = hasLook ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(54)) : 0;
@@ -163,7 +163,7 @@ namespace RanUnityClient.World
             // session still holds the new look.
             if (chaNum == GameSession.ChaNum)
             {
-                GameSession.SetWornAppearance(head, upper, lower, hair, arm, foot, waist, neck, wMid, wSid);
+                GameSession.SetWornAppearance(upper, lower, foot, weapon, upperSid, lowerSid, footSid, weaponSid, headMid, headSid);
                 if (hasLook2)
                 {
                     GameSession.SetWeaponLook(weaponMid2, weaponSid2);
@@ -179,8 +179,8 @@ namespace RanUnityClient.World
                 // above has to run first. The hands and back come from this payload when it is
                 // long enough and from the session's stored look otherwise. The glow comes from
                 // the session, not from remoteGlow.
-                Animator ranim = RanCharacterDress.Redress(self, GameSession.Sex, GameSession.ClassIndex, GameSession.Face, GameSession.Hair, hair,
-                    head, upper, lower, GameSession.HairColor, GameSession.WeaponSid, GameSession.UpperSid,
+                Animator ranim = RanCharacterDress.Redress(self, GameSession.Sex, GameSession.ClassIndex, GameSession.Face, GameSession.Hair, weapon,
+                    upper, lower, foot, GameSession.HairColor, GameSession.WeaponSid, GameSession.UpperSid,
                     GameSession.LowerSid, GameSession.FootSid, 0, 0,
                     RanVehicleClient.VehMid, RanVehicleClient.VehSid, RanVehicleClient.IsRiding,
                     GameSession.HeadMid, GameSession.HeadSid,
@@ -215,8 +215,8 @@ namespace RanUnityClient.World
             if (hasAura) RanRemoteAura.Set(chaNum, auraMid, auraSid);
             // With a shorter payload the hands and back passed here are the 0/-1 defaults.
             RemotePlayerManager.Instance?.GetPlayer(chaNum)?.Redress(
-                head, upper, lower, hair,
-                arm, foot, waist, neck, wMid, wSid,
+                upper, lower, foot, weapon,
+                upperSid, lowerSid, footSid, weaponSid, headMid, headSid,
                 mLeftMid, mLeftSid,
                 mRightMid, mRightSid,
                 mBackMid,
