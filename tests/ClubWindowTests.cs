@@ -2,14 +2,15 @@ using System.Linq;
 using GameServer;
 using RanUnityClient.World;
 using UnityEngine;
+using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
 namespace RanClient.Tests
 {
     /// <summary>
-    /// The club logo editor, the club war tax, the battle lobby and the event dungeon hub, each
-    /// opened on screen as a user opens it, and the server's answers to their main buttons.
+    /// The club logo editor, the club war tax, the battle lobby, the flag round and the event dungeon
+    /// hub, each opened on screen as a user opens it, and the server's answers to their main buttons.
     /// </summary>
     public class ClubWindowTests
     {
@@ -92,10 +93,9 @@ namespace RanClient.Tests
                 WorldTests.EnterWorld(client);
                 client.Click(Hud + "RanHudMobile/Button_hud_event");
                 client.Until(() => ClientHarness.Shown(Cards + "Card_ctf/Btn"), "the event window");
+                // The server says the flag battle is hosted on channel 1, where the player is already:
+                // the queue is joined with no question of moving.
                 client.Click(Cards + "Card_ctf/Btn");
-                // The flag battle is hosted on channel 1, where the player is already: the queue is joined.
-                client.Until(() => ClientHarness.Shown("RanConfirmDialog/Panel/Buttons/ConfirmButton"), "the host channel question");
-                client.Click("RanConfirmDialog/Panel/Buttons/ConfirmButton");
                 const string lobby = Hud + "RanBattleLobbyWindow/Frame/Body/";
                 client.Until(() => TextAt(lobby + "Status") == "คิวชิงธง 1 คน (รอครบ 2 คนจึงนับถอยหลัง)", "the lobby");
 
@@ -108,6 +108,51 @@ namespace RanClient.Tests
                     PacketReader fb = other.Next(Msg.CtfQueueFb);
                     Assert.Equal(1, fb.U8());
                     Assert.Equal(1, fb.I32());      // Bravo alone
+                }
+            }
+        }
+
+        [Fact]
+        public void AFlagRoundJoinedFromTheEventCardIsPlayedOutUntilAFlagIsCarriedHome()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                client.Click(Hud + "RanHudMobile/Button_hud_event");
+                client.Until(() => ClientHarness.Shown(Cards + "Card_ctf/Btn"), "the event window");
+                client.Click(Cards + "Card_ctf/Btn");
+                client.Until(() => RanCtfClient.InQueue, "the queue");
+                client.Click(Hud + "RanEventWindow/Frame/Close");
+                Character bravo = GroupPlayer.Seed(client.Server, "Bravo");
+                lock (client.Server.Gate) bravo.X = -60f;     // on the client's spot, as two new characters of one school stand
+                using (GroupPlayer other = GroupPlayer.Enter(client.Server, bravo))
+                {
+                    other.Send(Msg.CtfQueueReq, new PacketWriter().U8(1));
+                    client.Until(() => RanCtfClient.Phase == 1, "the battle", 30f);
+                    client.Frames(60);
+                    // The bases stand apart, so nothing is scored until a flag is carried across.
+                    Assert.Equal((0, 0), (RanCtfClient.RedScore, RanCtfClient.BlueScore));
+
+                    // The client, red as the first in the queue, runs east to the blue flag and carries it
+                    // west to its own base (the modern controls' D and A keys), stopping at each.
+                    RanControlMode.Current = RanControlMode.Mode.Modern;
+                    try
+                    {
+                        float X() => PlayerMovement.LocalPlayer.transform.position.x;
+                        client.Until(() =>
+                        {
+                            if (X() < RanCtfClient.BlueFlag.X - 10f) Engine.PressKey(KeyCode.D);
+                            return RanCtfClient.BlueFlag.State == RanCtfClient.FlagState.Carried;
+                        }, "the blue flag taken");
+                        client.Until(() =>
+                        {
+                            if (X() > RanCtfClient.RedFlag.X + 10f) Engine.PressKey(KeyCode.A);
+                            return RanCtfClient.RedScore == 1;
+                        }, "the flag carried home");
+                    }
+                    finally { RanControlMode.Current = RanControlMode.Mode.Classic; }
+                    client.Click(Hud + "RanHudMobile/Button_hud_event");
+                    client.Until(() => (TextAt(Cards + "Card_ctf/Status") ?? "").StartsWith("กำลังแข่ง · แดง 1 : น้ำเงิน 0"), "the point on the card");
                 }
             }
         }

@@ -567,7 +567,11 @@ namespace RanClient.Tests
                 client.Frames(2);
                 Assert.True(TreeHas("Bravo"), "the friend window lists Bravo");
 
-                RanUnityClient.World.RanFriendClient.Del("Bravo");
+                // The row's actions are all named Item: the fifth removes the friend.
+                const string body = "World/WorldCanvas/RanFriendWindow/Frame/Body/";
+                client.Click(body + "FriendList/Content/FRow0/Tap");
+                client.Until(() => ClientHarness.Shown(body + "SheetCatcher/Sheet"), "the row's actions");
+                client.Click(body + "SheetCatcher/Sheet/Item#5");
                 client.Until(() => RanUnityClient.World.RanFriendClient.Find("Bravo") == null, "Bravo off the list");
                 RanUnityClient.World.RanFriendClient.Del("Bravo");
                 client.Frames(10);
@@ -618,12 +622,31 @@ namespace RanClient.Tests
                     card = client.Server.Store.NewGuid();
                     hero.Items.Add(new Item { Cell = 40, Mid = 40, Sid = 0, Guid = card });
                 }
-                RanUnityClient.World.RanVehicleClient.SendActive(true);
-                client.Frames(20);
-                Assert.False(RanUnityClient.World.RanVehicleClient.IsRiding);    // no vehicle worn
-                lock (client.Server.Gate) hero.Items.Add(new Item { Slot = 11, Mid = 41, Sid = 0, Guid = client.Server.Store.NewGuid() });
-                RanUnityClient.World.RanVehicleClient.SendActive(true);
-                client.Until(() => RanUnityClient.World.RanVehicleClient.IsRiding, "riding");
+                // The hoverboard is bought in the mall for game money, taken from the post and worn from
+                // the bag; the vehicle window, from the menu, then rides it.
+                const string hud = "World/WorldCanvas/", mall = hud + "RanItemMallWindow/Frame/Body/";
+                client.Click(hud + "RanHudMobile/Button_hud_mall");
+                client.Until(() => RanUnityClient.World.RanItemMallClient.CatalogLoaded && RanUnityClient.World.RanItemMallClient.Catalog.Count > 0, "the catalogue");
+                client.Click(mall + "Shop/Content/Card29");
+                client.Click(mall + "Detail/BuyBtn");
+                client.Click(mall + "Detail/BuyBtn");
+                client.Until(() => RanUnityClient.World.RanPostClient.UnreadCount == 1, "the hoverboard's mail");
+                WindowTests.TakeMallPost(client);
+                client.Click(hud + "RanItemMallWindow/Frame/Close");
+                int cell = RanUnityClient.Network.GameSession.Bag.First(i => i.MainId == 41).Cell;
+                client.Click(hud + "RanHudMobile/Button_bag");
+                client.Until(() => ClientHarness.Shown(hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell" + cell), "the bag");
+                client.Click(hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell" + cell);
+                client.Until(() => ClientHarness.Shown(hud + "RanItemInfoWindow/Frame/Body/Actions/Equip"), "the hoverboard's info");
+                client.Click(hud + "RanItemInfoWindow/Frame/Body/Actions/Equip");
+                client.Until(() => RanUnityClient.World.RanVehicleClient.HasVehicle, "the hoverboard worn");
+                client.Click(hud + "RanHudMobile/Button_quickslots");
+                client.Until(() => ClientHarness.Shown(hud + "RanMenuWindow/Frame/Body/Button พาหนะ"), "the menu");
+                client.Click(hud + "RanMenuWindow/Frame/Body/Button พาหนะ");
+                const string vehicle = hud + "RanVehicleWindow/Frame/Body/Pane/";
+                client.Until(() => ClientHarness.Shown(vehicle + "Ride"), "the vehicle window");
+                client.Click(vehicle + "Ride");
+                client.Until(() => TreeHas("V120 \"กำลังขี่\""), "riding");
                 Assert.Equal((41, 0), (RanUnityClient.World.RanVehicleClient.VehMid, RanUnityClient.World.RanVehicleClient.VehSid));
 
                 RanUnityClient.World.RanPetClient.UseCard(card);

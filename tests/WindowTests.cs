@@ -311,18 +311,29 @@ namespace RanClient.Tests
         }
 
         [Fact]
-        public void TheBookComesOnEntryTheBuffBoxPutsItsBuffOnAndTheTaxiCardRidesToAStation()
+        public void TheBookComesOnEntryTheBuffBoxPutsItsBuffOnAndTheTaxiCardFromTheMallRidesToAStation()
         {
             using (var client = new ClientHarness())
             {
                 bool book = false;
                 Action onBook = () => book = true;
                 RanAttendanceClient.Changed += onBook;
-                EnterAs(client, "taxi1", "Rider", (12, 3, 1), (12, 2, 1));
+                EnterAs(client, "taxi1", "Rider", (12, 2, 1));
                 // The attendance book comes with the entry, its online minute counted from the entry.
                 client.Until(() => book, "the attendance book");
                 RanAttendanceClient.Changed -= onBook;
                 Assert.Equal((RanAttendanceClient.TypeConnection, 0, 1), (RanAttendanceClient.Tasks[0].Type, RanAttendanceClient.Tasks[0].Value, RanAttendanceClient.Tasks[0].ValueBase));
+
+                // The taxi card is bought in the mall for game money and taken from the post.
+                client.Click(Hud + "RanHudMobile/Button_hud_mall");
+                client.Until(() => RanItemMallClient.CatalogLoaded && RanItemMallClient.Catalog.Count > 0, "the catalogue");
+                const string mall = Hud + "RanItemMallWindow/Frame/Body/";
+                client.Click(mall + "Shop/Content/Card28");
+                client.Click(mall + "Detail/BuyBtn");
+                client.Click(mall + "Detail/BuyBtn");
+                client.Until(() => RanPostClient.UnreadCount == 1, "the taxi card's mail");
+                TakeMallPost(client);
+                client.Click(Hud + "RanItemMallWindow/Frame/Close");
 
                 void UseFromBag(int cell)
                 {
@@ -334,14 +345,14 @@ namespace RanClient.Tests
                     client.Click(Hud + "RanItemInfoWindow/Frame/Body/Actions/Use");
                 }
 
-                UseFromBag(1);
+                UseFromBag(0);
                 const string buffBox = Hud + "RanBuffBoxWindow/Frame/Body/BuffBoxPick0";
                 client.Until(() => ClientHarness.Shown(buffBox), "the buff box's choices");
                 client.Click(buffBox);
                 client.Until(() => RanBuffClient.Facts.Any(f => f != null && f.MainId == 14 && f.SubId == 3 && f.Running), "the box's buff");
                 Assert.Equal(0, BagItem(12, 2).Count);
 
-                UseFromBag(0);
+                UseFromBag(BagItem(12, 3).Cell);
                 const string taxi = Hud + "RanTaxiWindow/Frame/Body/";
                 client.Until(() => ClientHarness.Shown(taxi + "Left/Row0"), "the taxi's maps");
                 client.Click(taxi + "Left/Row" + RanTransportClient.LastTaxi.Maps.FindIndex(m => m.MapId == 2));
@@ -350,7 +361,7 @@ namespace RanClient.Tests
                 client.Frames(2);
                 client.Click(taxi + "Footer/Go");
                 client.Until(() => GameSession.MapId == 2, "the taxi ride to map 2");
-                Assert.Equal(1000 - 50, GameSession.Money);
+                Assert.Equal(1000 - 200 - 50, GameSession.Money);
             }
         }
 
@@ -384,12 +395,13 @@ namespace RanClient.Tests
                     client.Click(Hud + "RanItemInfoWindow/Frame/Body/Actions/Use");
                 }
 
-                // The VIP pass's window enters the room, as the server answers.
+                // The VIP pass's window enters the room, as the server answers; the room's banner shows today's time left.
                 UseFromBag(12, 1);
                 const string vip = Hud + "RanVipRoomWindow/Frame/Body/VipRoomMain";
                 client.Until(() => ClientHarness.Shown(vip), "the VIP room window");
                 client.Click(vip);
-                client.Until(() => RanVipRoom.InRoom && RanVipRoom.CardLeftSec > 0, "the VIP room entered");
+                const string banner = Hud + "RanHudMobile/VipRoomBanner/Strip/Text";
+                client.Until(() => ClientHarness.Shown(banner) && TextAt(banner).StartsWith("ดัน VIP เหลือ "), "the VIP room's banner");
 
                 // The menu's crafting tile: the first recipe makes a sword of the five ores.
                 client.Click(Hud + "RanHudMobile/Button_quickslots");

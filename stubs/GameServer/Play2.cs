@@ -301,6 +301,8 @@ namespace GameServer
         private const int CtfMin = 2, CtfMax = 10, CtfCountdown = 10, CtfPrep = 10, CtfFight = 180, CtfWinPoint = 3;
         /// <summary>How near (in world units) a player must come to a flag to take it, or to the home flag to score.</summary>
         private const float CtfReach = 30f;
+        /// <summary>How far (in world units) each side's base lies from the middle of the field.</summary>
+        private const float CtfBaseOffset = 100f;
 
         private sealed class CtfPlayer
         {
@@ -405,13 +407,16 @@ namespace GameServer
             }
             ctfQueue.Clear();
             ctfStartAt = null;
-            // Each side's flag stands where its first player stood at the start.
+            // The bases lie CtfBaseOffset either way along the east-west line through the middle of
+            // where the sides' first players stand, each on its player's side (red west when they
+            // stand together), so a flag is carried across before it scores.
+            Character red = ctf.Players.First(p => p.Team == 0).S.InWorld, blue = ctf.Players.First(p => p.Team == 1).S.InWorld;
+            float midX = (red.X + blue.X) / 2f, midZ = (red.Z + blue.Z) / 2f, redSide = red.X <= blue.X ? -1f : 1f;
             for (byte team = 0; team < 2; team++)
             {
-                Character first = ctf.Players.First(p => p.Team == team).S.InWorld;
                 CtfFlag f = ctf.Flags[team];
-                f.HomeX = f.X = first.X;
-                f.HomeZ = f.Z = first.Z;
+                f.HomeX = f.X = midX + (team == 0 ? redSide : -redSide) * CtfBaseOffset;
+                f.HomeZ = f.Z = midZ;
             }
             foreach (CtfPlayer p in ctf.Players)
             {
@@ -522,6 +527,7 @@ namespace GameServer
         /// </summary>
         private void FinishCtf()
         {
+            SendCtfState();   // the final score stays on the players' screens until the round closes
             ctf.Phase = 2;
             ctf.PhaseEnd = DateTime.UtcNow.AddSeconds(10);
             bool redLeft = ctf.Players.Any(p => p.Team == 0), blueLeft = ctf.Players.Any(p => p.Team == 1);

@@ -206,6 +206,7 @@ namespace GameServer
             Store.Save();
             SendItems(s);
             SendAppearance(s);
+            if (IsCard(item, "VEHICLE") || IsCard(old, "VEHICLE")) SendVehicle(s);
         }
 
         /// <summary>UNEQUIP_ITEM: int slot -> the piece goes to the first free bag cell; ITEM_ACTION_FB 2 when the bag is full.</summary>
@@ -224,6 +225,7 @@ namespace GameServer
             Store.Save();
             SendItems(s);
             SendAppearance(s);
+            if (IsCard(worn, "VEHICLE")) SendVehicle(s);
         }
 
         /// <summary>
@@ -425,6 +427,8 @@ namespace GameServer
             new MallProduct { Id = 25, Category = 1, Mid = 15, Sid = 4, Count = 1, Name = "บัตรเปลี่ยนหน้า", Currency = CurrencyGameMoney, Price = 50 },
             new MallProduct { Id = 26, Category = 1, Mid = 40, Sid = 0, Count = 1, Name = "บัตรสัตว์เลี้ยง: ลูกหมาป่า", Currency = CurrencyGameMoney, Price = 100 },
             new MallProduct { Id = 27, Category = 1, Mid = 40, Sid = 1, Count = 1, Name = "บัตรเปลี่ยนชื่อสัตว์เลี้ยง", Currency = CurrencyGameMoney, Price = 50 },
+            new MallProduct { Id = 28, Category = 1, Mid = 12, Sid = 3, Count = 1, Name = "บัตรแท็กซี่ (7 วัน)", Currency = CurrencyGameMoney, Price = 200 },
+            new MallProduct { Id = 29, Category = 1, Mid = 41, Sid = 0, Count = 1, Name = "โฮเวอร์บอร์ด", Currency = CurrencyGameMoney, Price = 300 },
             new MallProduct { Id = 30, Category = 1, Mid = 16, Sid = 0, Count = 3, Name = "หินตีบวก x3", Currency = CurrencyGameMoney, Price = 150 },
             new MallProduct { Id = 31, Category = 1, Mid = 16, Sid = 1, Count = 1, Name = "บัตรเปลี่ยนอาชีพ", Currency = CurrencyGameMoney, Price = 200 },
         };

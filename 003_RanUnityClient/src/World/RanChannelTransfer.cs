@@ -46,6 +46,8 @@ namespace RanUnityClient.World
         private static PacketHandler listening;
         private static Action<List<ChannelInfo>> pendingList;
         private static bool moving;
+        /// <summary>An event's host channel was asked for: an answer to go is put to the player first.</summary>
+        private static bool asking;
 
         public static void EnsureListening()
         {
@@ -110,13 +112,22 @@ namespace RanUnityClient.World
         }
 
         /// <summary>
-        /// Puts a move to the channel that hosts this event to the player; true when the question
-        /// was shown (the caller does nothing more), false when it could not be.
+        /// Asks the server which channel hosts this event: on it already, the event's action runs
+        /// here; elsewhere the move is put to the player. True when the question went out (the
+        /// caller does nothing more), false when it could not.
         /// </summary>
         public static bool Ask(string eventId)
         {
             if (string.IsNullOrEmpty(eventId) || moving || !Connected) return false;
             EnsureListening();
+            moving = asking = true;
+            RanWire.Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_REQ, new RanStorageClient.Writer().Int(0).Str(eventId).ToArray());
+            return true;
+        }
+
+        /// <summary>Puts the move to the event's host channel, as the server named it, to the player.</summary>
+        private static void Confirm(Action move)
+        {
             var req = new RanConfirmDialog.Request
             {
                 Title = Tr.T("ย้ายชาแนล"),
@@ -126,12 +137,11 @@ namespace RanUnityClient.World
                 {
                     if (moving || !Connected) return;
                     moving = true;
-                    RanWire.Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_REQ, new RanStorageClient.Writer().Int(0).Str(eventId).ToArray());
+                    move();
                 },
             };
             req.Line(Tr.T("ต้องย้ายไปชาแนลเจ้าภาพก่อน ตัวละครจะออกจากโลกแล้วเข้ากลับที่ชาแนลนั้น"));
             RanConfirmDialog.Show(req);
-            return true;
         }
 
         private static void OnPacket(uint msgType, byte[] p)
@@ -178,6 +188,8 @@ namespace RanUnityClient.World
             RanWire.ReadStr(p, ref at, out string eventId);
             RanWire.ReadStr(p, ref at, out string host);
             RanWire.ReadInt(p, ref at, out int port);
+            bool asked = asking;
+            asking = false;
             if (result != FbOk || channel <= 0)
             {
                 moving = false;
@@ -191,6 +203,17 @@ namespace RanUnityClient.World
                 RanChatManager.PrintSystem(why);
                 return;
             }
+            if (asked)
+            {
+                moving = false;
+                Confirm(() => Move(channel, pk, group, eventId, host, port));
+                return;
+            }
+            Move(channel, pk, group, eventId, host, port);
+        }
+
+        private static void Move(int channel, bool pk, int group, string eventId, string host, int port)
+        {
             int worldGroup = group > 0 ? group : GameSession.WorldGroup;
             GameSession.PendingTransfer = new GameSession.ChannelTransfer
             {

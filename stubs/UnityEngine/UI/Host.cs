@@ -159,7 +159,8 @@ namespace UnityEngine.StandIn
 
         /// <summary>The active object at a path: the first name among the active roots (else any
         /// active object of that name), each next name among the active children, trying every
-        /// object of a repeated name.</summary>
+        /// object of a repeated name; a next name ending in #n (from 1) takes only the n-th active
+        /// child of that name, e.g. Item#4.</summary>
         internal static GameObject FindActive(string path)
         {
             if (string.IsNullOrEmpty(path)) return null;
@@ -182,10 +183,14 @@ namespace UnityEngine.StandIn
         private static GameObject Descend(Transform at, string[] names, int index)
         {
             if (index == names.Length) return at.gameObject;
+            string name = names[index];
+            int hash = name.LastIndexOf('#'), nth = 0, seen = 0;
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), out nth) && nth > 0) name = name.Substring(0, hash);
+            else nth = 0;
             for (int i = 0; i < at.childCount; i++)
             {
                 Transform child = at.GetChild(i);
-                if (!child.gameObject.activeSelf || child.name != names[index]) continue;
+                if (!child.gameObject.activeSelf || child.name != name || (nth > 0 && ++seen != nth)) continue;
                 GameObject found = Descend(child, names, index + 1);
                 if (found != null) return found;
             }

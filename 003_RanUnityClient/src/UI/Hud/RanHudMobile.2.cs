@@ -681,6 +681,7 @@ namespace RanUnityClient.UI.Hud
         void Update()
         {
             ApplySafeArea();
+            RanVipRoomBanner.Ensure(transform);
             TickChatCompose();
             RanFpsAdvisor.Tick();
 
