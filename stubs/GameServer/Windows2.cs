@@ -454,6 +454,7 @@ namespace GameServer
             new MallProduct { Id = 27, Category = 1, Mid = 40, Sid = 1, Count = 1, Name = "บัตรเปลี่ยนชื่อสัตว์เลี้ยง", Currency = CurrencyGameMoney, Price = 50 },
             new MallProduct { Id = 28, Category = 1, Mid = 12, Sid = 3, Count = 1, Name = "บัตรแท็กซี่ (7 วัน)", Currency = CurrencyGameMoney, Price = 200 },
             new MallProduct { Id = 29, Category = 1, Mid = 41, Sid = 0, Count = 1, Name = "โฮเวอร์บอร์ด", Currency = CurrencyGameMoney, Price = 300 },
+            new MallProduct { Id = 32, Category = 1, Mid = 30, Sid = 4, Count = 1, Name = "บัตรเพื่อน", Currency = CurrencyGameMoney, Price = 100 },
             new MallProduct { Id = 30, Category = 1, Mid = 16, Sid = 0, Count = 3, Name = "หินตีบวก x3", Currency = CurrencyGameMoney, Price = 150 },
             new MallProduct { Id = 31, Category = 1, Mid = 16, Sid = 1, Count = 1, Name = "บัตรเปลี่ยนอาชีพ", Currency = CurrencyGameMoney, Price = 200 },
         };

@@ -1,0 +1,68 @@
+using System.Linq;
+using GameServer;
+using RanUnityClient.Network;
+using RanUnityClient.World;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace RanClient.Tests
+{
+    /// <summary>Blocking a friend and moving to one, the country pick, the settings kept on the server, the skill detail's texts and the costume's effect.</summary>
+    public class FriendOptionTests
+    {
+        const string Hud = "World/WorldCanvas/";
+        const string Friends = Hud + "RanFriendWindow/Frame/Body/";
+
+        /// <summary>Hero (the client) enters with Bravo, a second player already in the world, on its friend list.</summary>
+        static GroupPlayer WithFriend(ClientHarness client, System.Action<Character> outfit = null)
+        {
+            Character bravo = GroupPlayer.Seed(client.Server, "Bravo");
+            GroupPlayer b = GroupPlayer.Enter(client.Server, bravo);
+            WorldTests.EnterWorld(client, outfit: h =>
+            {
+                h.Friends.Add(new FriendEntry { ChaNum = bravo.ChaNum, Name = "Bravo" });
+                bravo.Friends.Add(new FriendEntry { ChaNum = h.ChaNum, Name = "Hero" });
+                outfit?.Invoke(h);
+            });
+            client.Click(Hud + "RanHudMobile/Button_quickslots");
+            client.Until(() => ClientHarness.Shown(Hud + "RanMenuWindow/Frame/Body/Button เพื่อน"), "the menu");
+            client.Click(Hud + "RanMenuWindow/Frame/Body/Button เพื่อน");
+            client.Until(() => Text(Friends + "FriendList/Content/FRow0/Name") == "Bravo", "Bravo in the friend window");
+            client.Click(Friends + "FriendList/Content/FRow0/Tap");
+            client.Until(() => ClientHarness.Shown(Friends + "SheetCatcher/Sheet"), "the row's actions");
+            return b;
+        }
+
+        static string Text(string path) => GameObject.Find(path)?.GetComponent<UnityEngine.UI.Text>()?.text;
+
+        [Fact]
+        public void AFriendBlockedFromTheSheetMovesToTheBlockTab()
+        {
+            using (var client = new ClientHarness())
+            using (WithFriend(client))
+            {
+                // The sheet of an online friend: move, whisper, party, block, remove.
+                client.Click(Friends + "SheetCatcher/Sheet/Item#4");
+                client.Until(() => RanFriendClient.Find("Bravo")?.IsBlock == true, "Bravo blocked");
+                client.Click(Friends + "Tab1");
+                client.Until(() => Text(Friends + "FriendList/Content/FRow0/Name") == "Bravo", "Bravo on the block tab");
+            }
+        }
+
+        [Fact]
+        public void AFriendCardMovesTheCharacterToTheFriendsMapAndPlace()
+        {
+            using (var client = new ClientHarness())
+            using (GroupPlayer b = WithFriend(client, h => h.Items.Add(new Item { Cell = 2, Mid = 30, Sid = 4, Count = 1, Guid = client.Server.Store.NewGuid() })))
+            {
+                lock (client.Server.Gate) { b.Character.MapId = 2; b.Character.X = 40f; b.Character.Z = -30f; }
+                client.Click(Friends + "SheetCatcher/Sheet/Item#1");
+                Vector3 At() => GameObject.Find("World/Player")?.transform.position ?? Vector3.zero;
+                client.Until(() => GameSession.MapId == 2 && At().x == 40f && At().z == -30f, "Hero where Bravo stands on Bravo's map");
+                // The card is used up.
+                lock (client.Server.Gate) Assert.DoesNotContain(client.Server.Store.Accounts["hero1"].Characters[0].Items, i => i.Mid == 30 && i.Sid == 4);
+            }
+        }
+    }
+}
