@@ -64,5 +64,40 @@ namespace RanClient.Tests
                 lock (client.Server.Gate) Assert.DoesNotContain(client.Server.Store.Accounts["hero1"].Characters[0].Items, i => i.Mid == 30 && i.Sid == 4);
             }
         }
+
+        [Fact]
+        public void TheCountryPickedInTheOptionsIsKeptAndSentOnEntering()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                const string game = Hud + "RanOptionWindow/ContentArea/GamePanel/Viewport/Body/";
+                client.Click(Hud + "RanHudMobile/Button_menu");
+                client.Frames(2);
+                client.Click(Hud + "RanEscMenu/Container/ตัวเลือกBtn");
+                client.Frames(2);
+                client.Click(Hud + "RanOptionWindow/TabRail/เกมBtn");
+                client.Until(() => Engine.Tree(game).Contains("ยังไม่ได้เลือกประเทศ"), "no country yet");
+                client.Click(game + "ไทยBtn");
+                client.Until(() => Engine.Tree(game).Contains("ประเทศปัจจุบัน: ไทย"), "the country line");
+                lock (client.Server.Gate) Assert.Equal(1, client.Server.Store.Accounts["hero1"].Characters[0].Country);
+            }
+        }
+
+        [Fact]
+        public void BotSettingsKeptOnTheServerAreLoadedOnEnteringAndSavedBack()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client, "bot2", "Keeper", c => c.Settings[1] = "{\"stand\":\"i:1\"}");
+                client.Click(Hud + "RanHudMobile/Button_auto");
+                const string stand = Hud + "RanBotWindow/Frame/Body/View ยา สกิล และพฤติกรรม/Content/Check ยืนโจมตีกับที่";
+                client.Until(() => ClientHarness.Shown(stand), "the auto battle window");
+                Assert.True(RanBotSettings.StandStill);
+                client.Click(stand);
+                client.Until(() => { lock (client.Server.Gate) return client.Server.Store.Accounts["bot2"].Characters[0].Settings[1].Contains("\"stand\":\"i:0\""); },
+                    "the settings saved back");
+            }
+        }
     }
 }
