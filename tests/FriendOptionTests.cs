@@ -99,5 +99,25 @@ namespace RanClient.Tests
                     "the settings saved back");
             }
         }
+
+        [Fact]
+        public void TheSkillDetailNamesTheMpCostAndHeadsTheLearningRequirements()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                client.Click(Hud + "RanHudMobile/Button_quickslots");
+                client.Until(() => ClientHarness.Shown(Hud + "RanMenuWindow/Frame/Body/Button สกิล"), "the menu");
+                client.Click(Hud + "RanMenuWindow/Frame/Body/Button สกิล");
+                client.Until(() => ClientHarness.Shown(Hud + "SkillWindow/Viewport/Content/Skill_0_0/Text"), "the skill window");
+                client.Click(Hud + "SkillWindow/Viewport/Content/Skill_0_0/Text");
+                client.Until(() => ClientHarness.Shown(Hud + "SkillDetail/Viewport/Content/Line"), "the skill's detail");
+                Transform lines = GameObject.Find(Hud + "SkillDetail/Viewport/Content").transform;
+                var texts = Enumerable.Range(0, lines.childCount).Select(i => lines.GetChild(i).GetComponent<UnityEngine.UI.Text>().text).ToList();
+                Assert.Contains("ค่าใช้ : MP 4", texts);
+                Assert.Equal("แต้มสกิล 1", texts[texts.IndexOf("เงื่อนไขการเรียน :") + 1]);
+                Assert.Equal("ศัตรู 1 ตัวในระยะ 4m", texts[texts.IndexOf("พื้นที่") + 1]);
+            }
+        }
     }
 }
