@@ -308,7 +308,11 @@ namespace RanClient.Tests
                 client.Until(() => ClientHarness.Shown("World/WorldCanvas/RanItemInfoWindow/Frame/Body/Actions/Fashion"), "the costume's info");
                 client.Click("World/WorldCanvas/RanItemInfoWindow/Frame/Body/Actions/Fashion");
                 client.Until(() => PieceOf(me, "Costume_m_01") != null, "the costume on the own character");
-                Assert.True(GameObject.Find("World/Player/CharFX").transform.childCount > 0, Engine.Tree("World/Player"));
+                // The look (PLAYER_APPEARANCE) follows the costumes' state and dresses the body again: its effects stay once.
+                for (var until = DateTime.UtcNow.AddSeconds(0.5); DateTime.UtcNow < until; System.Threading.Thread.Sleep(1)) client.Frames(1);
+                Transform fx = GameObject.Find("World/Player/CharFX").transform;
+                var effects = Enumerable.Range(0, fx.childCount).Select(i => fx.GetChild(i).name).ToList();
+                Assert.True(effects.Count > 0 && effects.Distinct().Count() == effects.Count, Engine.Tree("World/Player"));
             }
         }
 

@@ -43,10 +43,12 @@ namespace RanUnityClient.World
             model.transform.localScale = old != null ? old.localScale : Vector3.one;
             if (old != null)
             {
-                // Renamed and hidden at once: Destroy waits for the end of the frame, and a Find
-                // of "Model" in this frame must land on the new one.
+                // Renamed, hidden and taken off the owner at once: Destroy waits for the end of the
+                // frame, and a Find of "Model" (or an effect rebuild's look for pieces and bones)
+                // in this frame must land on the new one.
                 old.name = ModelName + " (old)";
                 old.gameObject.SetActive(false);
+                old.SetParent(null, false);
                 Object.Destroy(old.gameObject);
             }
             model.name = ModelName;
