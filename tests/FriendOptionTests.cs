@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RanClient.Tests
 {
-    /// <summary>Blocking a friend and moving to one, the country pick, the settings kept on the server, the skill detail's texts and the costume's effect.</summary>
+    /// <summary>Blocking a friend and moving to one, the country pick, the settings kept on the server and the skill detail's texts.</summary>
     public class FriendOptionTests
     {
         const string Hud = "World/WorldCanvas/";
