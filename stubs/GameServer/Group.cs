@@ -134,7 +134,7 @@ namespace GameServer
         public Item Item;
     }
 
-    public sealed class Pet
+    public sealed partial class Pet
     {
         public long CardGuid;
         public string Name;
@@ -1448,9 +1448,8 @@ namespace GameServer
 
         /// <summary>
         /// PET_INFO: byte 1 (out), long card, str name, int kind 0, int crow mid, sid (the card's
-        /// ids), int full, int max full, int style 0, int styles 1, byte colour 0, int skill slots
-        /// 1, 2 x (int -1, int -1) active skills, byte 0 learned, 2 x byte 0 accessories, byte 0
-        /// skin, byte sad; or byte 0 when no pet is out.
+        /// ids), int full, int max full, the care part (PetCare.WritePetCare), byte sad; or byte 0
+        /// when no pet is out.
         /// </summary>
         private void SendPet(Session s)
         {
@@ -1464,10 +1463,10 @@ namespace GameServer
                 return;
             }
             var w = new PacketWriter().U8(1).I64(pet.CardGuid).Str(pet.Name).I32(0).I32(card.Mid).I32(card.Sid)
-                .I32(pet.Full).I32(PetMaxFull).I32(0).I32(1).U8(0).I32(1)
-                .I32(-1).I32(-1).I32(-1).I32(-1)
-                .U8(0).U8(0).U8(0).U8(0).U8(pet.Full * 10 < PetMaxFull * 2 ? (byte)1 : (byte)0);
+                .I32(pet.Full).I32(PetMaxFull);
+            WritePetCare(w, pet).U8(pet.Full * 10 < PetMaxFull * 2 ? (byte)1 : (byte)0);
             s.Send(Msg.PetInfo, w);
+            EnsurePlayTicker();
         }
 
         /// <summary>PET_CARD_USE: long card -> PET_CARD_USE_FB: int fb (0 out, 2 not a pet card, 3 too hungry), then PET_INFO.</summary>
@@ -1514,16 +1513,19 @@ namespace GameServer
 
         /// <summary>
         /// VEHICLE_INFO: int vehicle (its guid's low part; 0 none), int chaNum, byte type, int full,
-        /// int max full, byte booster 0, int mid, int sid, byte riding, byte boost 0, float 0.
+        /// int max full, byte booster, int mid, int sid, byte riding, byte boost state, float its
+        /// seconds left (PetCare.cs keeps the battery and booster).
         /// </summary>
         private void SendVehicle(Session s)
         {
             Character c = s.InWorld;
             Item v = VehicleOf(c);
             if (v == null) c.Riding = false;
+            VehicleState st = v != null ? VehicleStateOf(c, v) : null;
             s.Send(Msg.VehicleInfo, new PacketWriter().I32(v != null ? (int)v.Guid : 0).I32(c.ChaNum).U8((byte)VehicleType(v))
-                .I32(v != null ? 1000 : 0).I32(1000).U8(0).I32(v?.Mid ?? 0).I32(v?.Sid ?? 0)
-                .U8(c.Riding ? (byte)1 : (byte)0).U8(0).F32(0f));
+                .I32(st?.Full ?? 0).I32(VehicleMaxFull).Bool(st?.Booster == true).I32(v?.Mid ?? 0).I32(v?.Sid ?? 0)
+                .U8(c.Riding ? (byte)1 : (byte)0).U8((byte)(st?.Boost ?? 0)).F32(BoostLeft(st)));
+            if (c.Riding) EnsurePlayTicker();
         }
 
         /// <summary>The vehicle's kind from the item table's vehicleType (0 board, 1 bike, 2 car, 3 rear car).</summary>

@@ -173,6 +173,7 @@ namespace GameServer
 
         private void LogOut(Session s)
         {
+            DismissSummon(s);
             if (s.Account != null && s.Account.Online == s) s.Account.Online = null;
             s.Account = null;
             s.Channel = null;

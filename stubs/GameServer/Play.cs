@@ -256,6 +256,7 @@ namespace GameServer
                 answers.Add((3, TalkBasic, 6, 0, "Bus"));
                 answers.Add((4, TalkBasic, 13, 0, "Odd or even"));
                 answers.Add((RemodelTalkNid, TalkBasic, -1, 0, "Remodel"));
+                answers.Add((HireTalkNid, TalkBasic, TalkActionHire, HireCrowId, "Hire a follower"));
             }
             if (npc == 1)
             {
@@ -305,6 +306,7 @@ namespace GameServer
             }
             if (nid == RemodelTalkNid) { s.Send(Msg.RemodelOpen, new PacketWriter().I32(gaeaId)); return; }
             if (ClubTalkSelect(s, gaeaId, nid)) return;
+            if (nid == HireTalkNid) { s.Send(Msg.NpcTalkAction, new PacketWriter().I32(gaeaId).I32(TalkActionHire).I32(0)); return; }
             if (nid >= 1 && nid <= 4)
             {
                 // Bus (3) sends its route list before the action; gamble (4) opens the odd-even table.

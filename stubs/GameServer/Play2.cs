@@ -73,7 +73,7 @@ namespace GameServer
 
         private Timer playTicker;
 
-        /// <summary>Starts the once-a-quarter-second tick that moves duels and CTF rounds along and ends hostile marks.</summary>
+        /// <summary>Starts the once-a-quarter-second tick that moves duels and CTF rounds along, ends hostile marks and tends pets and vehicles.</summary>
         private void EnsurePlayTicker()
         {
             if (playTicker != null) return;
@@ -86,7 +86,7 @@ namespace GameServer
                 }
                 lock (Gate)
                 {
-                    try { TickDuels(DateTime.UtcNow); TickCtf(DateTime.UtcNow); TickLs(DateTime.UtcNow); TickClubWars(); TickHostile(DateTime.UtcNow); }
+                    try { TickDuels(DateTime.UtcNow); TickCtf(DateTime.UtcNow); TickLs(DateTime.UtcNow); TickClubWars(); TickHostile(DateTime.UtcNow); TickCare(DateTime.UtcNow); }
                     catch (Exception e) { Log(null, "play tick failed: " + e); }
                 }
             }, null, 250, 250);

@@ -184,6 +184,7 @@ namespace GameServer
             c.X = x; c.Y = y; c.Z = z;
             if (speed <= 0f) Log(s, $"{c.Name} stops at ({x:0.0}, {y:0.0}, {z:0.0})");
             SendToMap(s, Msg.PlayerMoveBrd, new PacketWriter().I32(c.ChaNum).F32(x).F32(y).F32(z).F32(speed).U8(run), true);
+            MoveSummon(s, c);
         }
 
         // ------------------------------------------------------------------ gates
@@ -217,6 +218,7 @@ namespace GameServer
         {
             Character c = s.InWorld;
             ForgetMobsOf(s);
+            DismissSummon(s);
             c.MapId = mapId; c.GateId = gateId;
             c.X = x; c.Y = y; c.Z = z;
             Store.Save();

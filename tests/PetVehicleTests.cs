@@ -1,0 +1,84 @@
+using System.Linq;
+using GameServer;
+using RanUnityClient.Network;
+using RanUnityClient.World;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace RanClient.Tests
+{
+    /// <summary>Job 26: the pet window's care, the vehicle window's battery and boost, and an NPC's summon hire.</summary>
+    public class PetVehicleTests
+    {
+        const string Hud = "World/WorldCanvas/";
+        const string Pet = Hud + "RanPetWindow/Frame/Body/";
+
+        static GameSession.OwnedItem BagItem(int mid, int sid) => GameSession.Bag.FirstOrDefault(i => i.MainId == mid && i.SubId == sid);
+
+        static void Give(ClientHarness client, Character c, params (int Mid, int Sid)[] items)
+        {
+            int cell = 10;
+            foreach (var (mid, sid) in items) c.Items.Add(new Item { Cell = cell++, Mid = mid, Sid = sid, Guid = client.Server.Store.NewGuid() });
+        }
+
+        static void OpenFromMenu(ClientHarness client, string button)
+        {
+            client.Click(Hud + "RanHudMobile/Button_quickslots");
+            client.Until(() => ClientHarness.Shown(Hud + "RanMenuWindow/Frame/Body/Button " + button), "the menu");
+            client.Click(Hud + "RanMenuWindow/Frame/Body/Button " + button);
+        }
+
+        static bool PetShows(string text) => Engine.Tree(Pet + "Pane").Contains(text);
+
+        /// <summary>A hungry pet is fed from the window, learns a skill from its book, opens slot B with the dual card and takes the skill there, wears and takes off a hat, takes a style and a skin.</summary>
+        [Fact]
+        public void ThePetWindowFeedsTeachesDressesAndRestylesThePet()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client, "pet2", "Tamer", c =>
+                {
+                    Give(client, c, (40, 0), (40, 2), (40, 3), (40, 6), (40, 8), (40, 5), (40, 7));
+                    c.Pets.Add(new GameServer.Pet { CardGuid = c.Items.First(i => i.Mid == 40 && i.Sid == 0).Guid, Name = "Rex", Full = 500 });
+                });
+                ItemWindowTests.UseFromBag(client, 40, 0);
+                client.Until(() => RanPetClient.HasPet, "the pet out");
+                client.Click(Hud + "RanInventoryWindow/Frame/Close");
+                OpenFromMenu(client, "สัตว์เลี้ยง");
+                client.Until(() => ClientHarness.Shown(Pet + "Pane/Feed"), "the pet window");
+                Assert.True(PetShows("500/1000"));
+                client.Click(Pet + "Pane/Feed");
+                client.Until(() => PetShows("800/1000"), "the pet fed");
+
+                ItemWindowTests.UseFromBag(client, 40, 3);
+                client.Until(() => PetShows("เรียนแล้ว 1"), "the skill learned");
+                ItemWindowTests.UseFromBag(client, 40, 6);
+                client.Until(() => RanPetClient.MaxSkillSlot == 2, "slot B open");
+                client.Click(Pet + "Pane/Slot1");
+                client.Until(() => ClientHarness.Shown(Pet + "SheetCatcher/Sheet/List/Content/Item0"), "the skill picker");
+                client.Click(Pet + "SheetCatcher/Sheet/List/Content/Item0");
+                client.Until(() => PetShows("B: 40/3"), "the skill in slot B");
+
+                string hat = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell" + BagItem(40, 8).Cell;
+                client.Click(hat);
+                client.Until(() => ClientHarness.Shown(Hud + "RanItemInfoWindow/Frame/Body/Actions/Equip"), "the hat's info");
+                client.Click(Hud + "RanItemInfoWindow/Frame/Body/Actions/Equip");
+                client.Until(() => Engine.Tree(Pet + "Pane/Acc0").Contains("หมวกสัตว์เลี้ยง") && BagItem(40, 8).Count == 0, "the hat on the pet");
+                client.Click(Pet + "Pane/Acc0/Off");
+                client.Until(() => !ClientHarness.Shown(Pet + "Pane/Acc0/Off") && BagItem(40, 8).Count == 1, "the hat back in the bag");
+
+                ItemWindowTests.UseFromBag(client, 40, 5);
+                client.Until(() => ClientHarness.Shown(Pet + "SheetCatcher/Sheet/Style2"), "the style picker");
+                client.Click(Pet + "SheetCatcher/Sheet/Style2");
+                client.Until(() => RanPetClient.Style == 2 && BagItem(40, 5).Count == 0, "the new style");
+                ItemWindowTests.UseFromBag(client, 40, 7);
+                client.Until(() => PetShows("โฉม"), "the skin");
+                lock (client.Server.Gate)
+                {
+                    GameServer.Pet pet = client.Server.Store.Accounts["pet2"].Characters[0].Pets[0];
+                    Assert.Equal((800, 2, 2, 40, 3), (pet.Full, pet.Style, pet.SkillSlots, pet.Active[2], pet.Active[3]));
+                }
+            }
+        }
+    }
+}
