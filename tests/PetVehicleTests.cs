@@ -80,5 +80,63 @@ namespace RanClient.Tests
                 }
             }
         }
+
+        /// <summary>A bike worn from the bag is charged with a battery, gets a booster from its card, is ridden and boosted from the vehicle window.</summary>
+        [Fact]
+        public void TheVehicleWindowChargesAndBoostsTheBike()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client, "bike1", "Rider", c =>
+                {
+                    Give(client, c, (41, 1), (41, 2), (41, 3));
+                    c.Vehicles.Add(new VehicleState { Guid = c.Items.First(i => i.Mid == 41 && i.Sid == 1).Guid, Full = 400 });
+                });
+                string bike = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell" + BagItem(41, 1).Cell;
+                client.Click(Hud + "RanHudMobile/Button_bag");
+                client.Until(() => ClientHarness.Shown(bike), "the bag");
+                client.Click(bike);
+                client.Until(() => ClientHarness.Shown(Hud + "RanItemInfoWindow/Frame/Body/Actions/Equip"), "the bike's info");
+                client.Click(Hud + "RanItemInfoWindow/Frame/Body/Actions/Equip");
+                client.Until(() => RanVehicleClient.HasVehicle, "the bike worn");
+                OpenFromMenu(client, "พาหนะ");
+                const string vehicle = Hud + "RanVehicleWindow/Frame/Body/Pane/";
+                client.Until(() => Engine.Tree(vehicle).Contains("400/1000"), "the vehicle window");
+
+                ItemWindowTests.UseFromBag(client, 41, 2);
+                client.Until(() => Engine.Tree(vehicle).Contains("900/1000"), "the battery charged");
+                ItemWindowTests.UseFromBag(client, 41, 3);
+                client.Until(() => Engine.Tree(vehicle).Contains("เรียนบูสเตอร์แล้ว"), "the booster learned");
+                client.Click(vehicle + "Ride");
+                client.Until(() => Engine.Tree(vehicle).Contains("กำลังขี่"), "riding");
+                client.Click(vehicle + "Boost");
+                client.Until(() => Engine.Tree(vehicle).Contains("กำลังบูสต์"), "boosting");
+                Assert.Equal(RanVehicleClient.BoostUsing, RanVehicleClient.BoostState);
+            }
+        }
+
+        /// <summary>The merchant's hire answer brings a summon beside the character, for a fee, and it follows the character's steps.</summary>
+        [Fact]
+        public void TheMerchantHiresOutASummonThatFollows()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client, "hire1", "Boss");
+                string merchant = $"World/Mobs/Mob_{Server.MerchantGaeaId}_crow{Server.MerchantCrowId}/Body";
+                client.Until(() => ClientHarness.Shown(merchant), "the merchant in sight");
+                client.Click(merchant);
+                const string answers = Hud + "RanNpcTalkWindow/Frame/Body/View /Content/";
+                client.Until(() => Engine.Tree(answers).Contains("จ้างผู้ติดตาม"), "the merchant's talk");
+                client.Click(answers + "Answer" + Enumerable.Range(0, 9).First(i => Engine.Tree(answers + "Answer" + i).Contains("จ้างผู้ติดตาม")));
+                client.Until(() => UnityEngine.GameObject.Find("Summon 1") != null, "the summon beside the character");
+                Assert.Equal(1000 - 100, GameSession.Money);
+                UnityEngine.Transform summon = UnityEngine.GameObject.Find("Summon 1").transform;
+                float x = summon.position.x;
+                RanControlMode.Current = RanControlMode.Mode.Modern;   // the D key walks east
+                try { for (int i = 0; i < 30; i++) { Engine.PressKey(UnityEngine.KeyCode.D); client.Frames(1); } }
+                finally { RanControlMode.Current = RanControlMode.Mode.Classic; }
+                client.Until(() => System.Math.Abs(summon.position.x - x) > 5f, "the summon following");
+            }
+        }
     }
 }
