@@ -171,7 +171,7 @@ namespace GameServer
         }
 
         /// <summary>Free bag cells of a character.</summary>
-        private static int FreeCells(Character c) => BagCells - c.Items.Count(i => i.Slot < 0);
+        private static int FreeCells(Character c) => UsableCells(c) - c.Items.Count(i => i.Slot < 0);
 
         private static void PutInBag(Character c, Item item)
         {

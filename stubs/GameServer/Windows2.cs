@@ -456,6 +456,7 @@ namespace GameServer
             new MallProduct { Id = 29, Category = 1, Mid = 41, Sid = 0, Count = 1, Name = "โฮเวอร์บอร์ด", Currency = CurrencyGameMoney, Price = 300 },
             new MallProduct { Id = 30, Category = 1, Mid = 16, Sid = 0, Count = 3, Name = "หินตีบวก x3", Currency = CurrencyGameMoney, Price = 150 },
             new MallProduct { Id = 31, Category = 1, Mid = 16, Sid = 1, Count = 1, Name = "บัตรเปลี่ยนอาชีพ", Currency = CurrencyGameMoney, Price = 200 },
+            new MallProduct { Id = 32, Category = 1, Mid = 30, Sid = 10, Count = 1, Name = "บัตรขยายช่องเก็บของ", Currency = CurrencyGameMoney, Price = 100 },
         };
 
         /// <summary>CATALOG_REQ -> CATALOG_STATE: the categories and products (see RanItemMallClient.OnCatalog).</summary>
@@ -1105,6 +1106,8 @@ namespace GameServer
             SendAttendance(s, false);
             SendFashion(s);
             SendAppearance(s);
+            SendInvenLine(s);
+            SendArmSet(s, 0);
             Character c = s.InWorld;
             if (bookTimers.Remove(s.Id, out System.Threading.Timer old)) old.Dispose();
             worldSince.TryGetValue(s.Id, out DateTime since);

@@ -340,7 +340,7 @@ namespace GameServer
             mob.RespawnAt = DateTime.UtcNow.AddSeconds(MobRespawnSeconds);
             SendToMap(s, Msg.GmMobDel, new PacketWriter().I32(mob.GaeaId).I32(0), true);
             GiveExp(s, 10L * mob.Level + 5);
-            DropItem(s, mob, 5, 0, 1);
+            DropItem(s, mob.MapId, mob.X, mob.Y, mob.Z, 5, 0, 1);
             Log(s, $"mob {mob.GaeaId} killed");
             _ = RespawnLater(s, mob);
         }
@@ -489,13 +489,13 @@ namespace GameServer
         /// ITEM_DROP: int mapId, int dropNum, int mid, int sid, int count, float x, y, z, int owner
         /// chaNum, int owner party, byte grade, to everyone on the map.
         /// </summary>
-        private void DropItem(Session s, Mob mob, int mid, int sid, int count)
+        private void DropItem(Session s, int mapId, float x, float y, float z, int mid, int sid, int count)
         {
             Character c = s.InWorld;
             var drop = new Drop
             {
-                DropNum = nextDropNum++, MapId = mob.MapId, Mid = mid, Sid = sid, Count = count, OwnerChaNum = c.ChaNum,
-                X = mob.X, Y = mob.Y, Z = mob.Z, Channel = s.Channel,
+                DropNum = nextDropNum++, MapId = mapId, Mid = mid, Sid = sid, Count = count, OwnerChaNum = c.ChaNum,
+                X = x, Y = y, Z = z, Channel = s.Channel,
             };
             drops[drop.DropNum] = drop;
             SendToMap(s, Msg.ItemDrop, new PacketWriter().I32(drop.MapId).I32(drop.DropNum).I32(mid).I32(sid).I32(count)
@@ -541,7 +541,7 @@ namespace GameServer
 
         private static int FreeCell(Character c)
         {
-            for (int cell = 0; cell < BagCells; cell++)
+            for (int cell = 0; cell < UsableCells(c); cell++)
                 if (!c.Items.Any(i => i.Slot < 0 && i.Cell == cell)) return cell;
             return -1;
         }
