@@ -21,7 +21,7 @@ namespace RanClient.Tests
         static string TextAt(string path) => GameObject.Find(path)?.GetComponent<Text>()?.text;
 
         /// <summary>Puts the pieces into the bag from cell 2 on (the start kit's potions hold cells 0 and 1).</summary>
-        static void Bag(ClientHarness client, Character c, params Item[] items)
+        internal static void Bag(ClientHarness client, Character c, params Item[] items)
         {
             for (int i = 0; i < items.Length; i++)
             {
@@ -32,7 +32,7 @@ namespace RanClient.Tests
         }
 
         /// <summary>Taps a bag cell and then one of the item's actions.</summary>
-        static void UseCell(ClientHarness client, int cell, string action)
+        internal static void UseCell(ClientHarness client, int cell, string action)
         {
             if (!ClientHarness.Shown(Cells + cell)) client.Click(Hud + "RanHudMobile/Button_bag");
             client.Until(() => ClientHarness.Shown(Cells + cell), "the bag");
