@@ -32,7 +32,7 @@ namespace GameServer
     public sealed partial class Server
     {
         private const int BlockOn = 1, BlockFail = 0;
-        private const int MoveFail = 0, MoveOk = 1, MoveNoItem = 2, MoveMyCondition = 4, MoveFriendOff = 10;
+        private const int FriendMoveFail = 0, FriendMoveOk = 1, FriendMoveNoItem = 2, FriendMoveMyCondition = 4, FriendMoveFriendOff = 10;
 
         /// <summary>
         /// FRIEND_BLOCK: str name -> FRIEND_BLOCK_FB: int 1 blocked / 0 no such character, str name;
@@ -73,10 +73,10 @@ namespace GameServer
             Session at = f != null ? SessionOfChaNum(f.ChaNum) : null;
             Item card = c.Items.FirstOrDefault(i => i.Slot < 0 && IsCard(i, "FRIEND_CARD"));
             bool pass = c.Items.Any(i => i.Slot < 0 && IsCard(i, "TRAVEL_PASS") && SecondsLeft(i) > 0);
-            int code = f == null ? MoveFail : at == null ? MoveFriendOff : c.Down ? MoveMyCondition
-                : card == null && !pass ? MoveNoItem : MoveOk;
+            int code = f == null ? FriendMoveFail : at == null ? FriendMoveFriendOff : c.Down ? FriendMoveMyCondition
+                : card == null && !pass ? FriendMoveNoItem : FriendMoveOk;
             s.Send(Msg.FriendMoveFb, new PacketWriter().I32(code));
-            if (code != MoveOk) return;
+            if (code != FriendMoveOk) return;
             if (card != null)
             {
                 UseOne(c, card);
