@@ -404,6 +404,7 @@ namespace GameServer
             // The join answer carries plain item rows: the full records (grades, options) follow once the world listens.
             SendItems(s);
             OnWindowsWorldAttached(s);
+            SendCombatStats(s);
         }
 
         [Packet(Msg.ActivitySyncReq)]

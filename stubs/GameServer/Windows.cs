@@ -48,7 +48,7 @@ namespace GameServer
         /// <summary>One row of the client's item table (Resources/Data/items.json), as the windows' answers and the bag's actions need it.</summary>
         private sealed class ItemDef
         {
-            public int Mid, Sid, TypeId, SuitSlot = -1, PileMax = 1, ReqLevelMin, CureVolume, AttackType, VehicleType;
+            public int Mid, Sid, TypeId, SuitSlot = -1, PileMax = 1, ReqLevelMin, CureVolume, AttackType, VehicleType, DamageMin, DamageMax;
             public bool Hp, Mp, Fashion, Wrappable;
             public long SellPrice, TimeLimitSec;
             public string Name, Type;
@@ -81,7 +81,7 @@ namespace GameServer
                             SuitSlot = e.TryGetProperty("suitSlot", out JsonElement slot) ? slot.GetInt32() : -1,
                             PileMax = Math.Max(1, Int(e, "pileMax")),
                             ReqLevelMin = Int(e, "reqLevelMin"), CureVolume = Int(e, "cureVolume"), AttackType = Int(e, "attackType"),
-                            VehicleType = Int(e, "vehicleType"),
+                            VehicleType = Int(e, "vehicleType"), DamageMin = Int(e, "damageMin"), DamageMax = Int(e, "damageMax"),
                             Hp = Flag(e, "hp"), Mp = Flag(e, "mp"), Fashion = Flag(e, "fashion"), Wrappable = Flag(e, "boxWrappable"),
                             TimeLimitSec = Flag(e, "timeLimit") && e.TryGetProperty("timeLimitSec", out JsonElement t) ? t.GetInt64() : 0,
                             SellPrice = e.TryGetProperty("sellPrice", out JsonElement price) ? price.GetInt64() : 0,
@@ -246,6 +246,7 @@ namespace GameServer
             Store.Save();
             // The bag first, so that the answer redraws the grind window on the new grade and stone count.
             SendItems(s);
+            SendCombatStats(s);
             s.Send(Msg.GrindItemFb, new PacketWriter().I32(0).I32(success ? 1 : 0).U8(GrindOk)
                 .U8(reset ? (byte)1 : (byte)0).U8(0).U8((byte)before).U8((byte)after));
         }

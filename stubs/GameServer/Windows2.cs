@@ -207,6 +207,7 @@ namespace GameServer
             Store.Save();
             SendItems(s);
             SendAppearance(s);
+            SendCombatStats(s);
             if (IsCard(item, "VEHICLE") || IsCard(old, "VEHICLE")) SendVehicle(s);
         }
 
@@ -226,6 +227,7 @@ namespace GameServer
             Store.Save();
             SendItems(s);
             SendAppearance(s);
+            SendCombatStats(s);
             if (IsCard(worn, "VEHICLE")) SendVehicle(s);
         }
 
@@ -456,6 +458,9 @@ namespace GameServer
             new MallProduct { Id = 29, Category = 1, Mid = 41, Sid = 0, Count = 1, Name = "โฮเวอร์บอร์ด", Currency = CurrencyGameMoney, Price = 300 },
             new MallProduct { Id = 30, Category = 1, Mid = 16, Sid = 0, Count = 3, Name = "หินตีบวก x3", Currency = CurrencyGameMoney, Price = 150 },
             new MallProduct { Id = 31, Category = 1, Mid = 16, Sid = 1, Count = 1, Name = "บัตรเปลี่ยนอาชีพ", Currency = CurrencyGameMoney, Price = 200 },
+            new MallProduct { Id = 70, Category = 1, Mid = 70, Sid = 0, Count = 1, Name = "บัตรรีเซ็ตสเตตัส", Currency = CurrencyGameMoney, Price = 200 },
+            new MallProduct { Id = 71, Category = 1, Mid = 70, Sid = 1, Count = 1, Name = "บัตรรีเซ็ตสเตตัส (เลือกได้)", Currency = CurrencyGameMoney, Price = 100 },
+            new MallProduct { Id = 72, Category = 1, Mid = 71, Sid = 0, Count = 1, Name = "กล่องข้าว", Currency = CurrencyGameMoney, Price = 50 },
         };
 
         /// <summary>CATALOG_REQ -> CATALOG_STATE: the categories and products (see RanItemMallClient.OnCatalog).</summary>
@@ -1210,6 +1215,7 @@ namespace GameServer
                 byte slot = (byte)Array.IndexOf(BuffBoxChoices, (mid, sid));
                 foreach (Session m in PartySessions(s).Where(m => m.InWorld != null && m.InWorld.MapId == c.MapId && !m.InWorld.Down))
                 {
+                    m.InWorld.Facts[slot] = (mid, sid, DateTime.UtcNow.AddSeconds(BuffBoxSeconds));
                     m.Send(Msg.SkillFactHold, new PacketWriter().I32(m.InWorld.ChaNum).U8(slot).I32(mid).I32(sid)
                         .I32(BuffBoxLevel).F32(BuffBoxSeconds).I32(0).I32(c.ChaNum));
                     total++;

@@ -453,7 +453,7 @@ namespace GameServer
         }
 
         /// <summary>
-        /// PLAYER_EXP: int chaNum, long exp, long expToNext, int level, sp, skillPoints, hp, maxHp,
+        /// PLAYER_EXP: int chaNum, long exp, long expToNext, int level, statPoints, skillPoints, hp, maxHp,
         /// mp, maxMp, stamina, maxStamina, byte levelUp (57 bytes).
         /// </summary>
         private void GiveExp(Session s, long amount)
@@ -479,7 +479,7 @@ namespace GameServer
         {
             Character c = s.InWorld;
             s.Send(Msg.PlayerExp, new PacketWriter().I32(c.ChaNum).I64(c.Exp).I64(ExpToNext(c.Level)).I32(c.Level)
-                .I32(c.Sp).I32(c.SkillPoint).I32(c.Hp).I32(c.MaxHp).I32(c.Mp).I32(c.MaxMp).I32(c.Sp).I32(c.MaxSp)
+                .I32(c.StatPoint).I32(c.SkillPoint).I32(c.Hp).I32(c.MaxHp).I32(c.Mp).I32(c.MaxMp).I32(c.Sp).I32(c.MaxSp)
                 .U8(levelUp ? (byte)1 : (byte)0));
         }
 

@@ -768,9 +768,27 @@ namespace RanUnityClient.UI.Hud
                     status = RanAtlasWindow.Create<RanStatusWindow>(canvas);
                     status.StatApplyPressed += OnStatApply;
                     status.PendingChanged += OnStatPendingChanged;
+                    GameSession.StatsChanged += FeedStatus;
+                    GameSession.CombatStatsChanged += FeedStatus;
+                    GameSession.ProgressChanged += FeedStatus;
+                    FeedStatus();
                 }
                 return status;
             }
+        }
+
+        /// <summary>Paints the status window from the session: the character, its vitals, stats and free points, and its combat values.</summary>
+        private void FeedStatus()
+        {
+            status.SetName(GameSession.Name);
+            status.SetExp(GameSession.Exp, GameSession.ExpToNext);
+            status.SetVitals(GameSession.Level, GameSession.Hp, GameSession.MaxHp, GameSession.Mp, GameSession.MaxMp, GameSession.Sp, GameSession.MaxSp);
+            status.SetSocial(RanItemColors.SchoolName(GameSession.School), string.Empty, string.Empty, string.Empty, 0);
+            status.SetAttributes(GameSession.Power, GameSession.Dex, GameSession.Spirit, GameSession.Intel, GameSession.Str, GameSession.Sta, GameSession.StatPoint);
+            status.SetAttributeItemShare(GameSession.ItemPow, GameSession.ItemDex, GameSession.ItemSpi, GameSession.ItemInt, GameSession.ItemStr, GameSession.ItemSta);
+            status.SetCombatStats(GameSession.DamageLow, GameSession.DamageHigh, GameSession.Defense, GameSession.HitRate, GameSession.AvoidRate,
+                GameSession.PowerMelee, GameSession.PowerRange, GameSession.PowerMagic, GameSession.ResistFire, GameSession.ResistIce,
+                GameSession.ResistElectric, GameSession.ResistPoison, GameSession.ResistSpirit);
         }
 
         /// <summary>
@@ -990,6 +1008,9 @@ namespace RanUnityClient.UI.Hud
             RanTradeClient.Opened -= OnTradeOpened;
             RanDeathClient.InfoReceived -= OnResurrectInfo;
             GameSession.DownStateChanged -= OnDownStateChanged;
+            GameSession.StatsChanged -= FeedStatus;
+            GameSession.CombatStatsChanged -= FeedStatus;
+            GameSession.ProgressChanged -= FeedStatus;
             RanQuestState.PageReceived -= OnTalkPage;
             RanQuestState.ActionReceived -= OnTalkAction;
             if (tapNet != null) tapNet.PlayerTapped -= OnPlayerTapped;
