@@ -75,5 +75,22 @@ namespace RanClient.Tests
                 client.Until(() => !ClientHarness.Shown(buff) && RanBuffClient.Facts.All(f => f == null), "the buff ended");
             }
         }
+
+        [Fact]
+        public void ACostumeSwordWornFromTheBagIsDrawnInTheOwnCharactersHand()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client, "look1", "Looker", c =>
+                {
+                    c.Items.Add(new GameServer.Item { Slot = 5, Mid = 1, Sid = 0, Guid = 9000 });
+                    c.Items.Add(new GameServer.Item { Cell = 2, Mid = 900, Sid = 500, Guid = 9001 });
+                });
+                GameObject me = GameObject.Find("World/Player");
+                UseFromBag(client, 900, 500, "Fashion");
+                client.Until(() => me.GetComponentsInChildren<RanUnityClient.CharacterCreation.RanPieceTag>().Any(t => t.Stem == "Sword_fashion"),
+                    "the costume sword in the own character's hand");
+            }
+        }
     }
 }

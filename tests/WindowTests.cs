@@ -163,7 +163,7 @@ namespace RanClient.Tests
                 client.Click(cells + "cell" + BagItem(2000, 380).Cell);
                 client.Until(() => ClientHarness.Shown(info + "Actions/Use"), "the box's info");
                 client.Click(info + "Actions/Use");
-                const string bow = Hud + "RanFashionLineWindow/Frame/Body/Buttons/Type3";
+                const string bow = Hud + "RanFashionLineWindow/Frame/Body/Buttons/Type7";
                 client.Until(() => ClientHarness.Shown(bow), "the weapon line pick");
                 client.Click(bow);
                 client.Until(() => BagItem(900, 503).Count == 1 && BagItem(2000, 380).Count == 0, "the bow's costume in the bag");
