@@ -407,6 +407,7 @@ namespace GameServer
             SendItems(s);
             OnWindowsWorldAttached(s);
             OnSocial3WorldAttached(s);
+            SendCombatStats(s);
         }
 
         [Packet(Msg.ActivitySyncReq)]
