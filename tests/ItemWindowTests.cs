@@ -13,10 +13,10 @@ namespace RanClient.Tests
         const string Hud = "World/WorldCanvas/";
         const string Cells = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell";
 
-        static GameSession.OwnedItem BagItem(int mid, int sid) => GameSession.Bag.FirstOrDefault(i => i.MainId == mid && i.SubId == sid);
+        internal static GameSession.OwnedItem BagItem(int mid, int sid) => GameSession.Bag.FirstOrDefault(i => i.MainId == mid && i.SubId == sid);
 
         /// <summary>Opens the bag when it is shut and presses Use on the item of that kind.</summary>
-        static void UseFromBag(ClientHarness client, int mid, int sid)
+        internal static void UseFromBag(ClientHarness client, int mid, int sid)
         {
             string cell = Cells + BagItem(mid, sid).Cell;
             if (!ClientHarness.Shown(cell)) client.Click(Hud + "RanHudMobile/Button_bag");

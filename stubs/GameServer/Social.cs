@@ -136,6 +136,7 @@ namespace GameServer
                 case ChatToAll:
                 case ChatRecruit:
                     listeners = InWorldSessions.Where(x => x.Channel == s.Channel);
+                    if (type == ChatToAll) SpendLoudSpeaker(s);
                     break;
                 case ChatFaction:
                     listeners = InWorldSessions.Where(x => x.Channel == s.Channel && x.InWorld.School == c.School);

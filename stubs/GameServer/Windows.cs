@@ -49,6 +49,8 @@ namespace GameServer
         private sealed class ItemDef
         {
             public int Mid, Sid, TypeId, SuitSlot = -1, PileMax = 1, ReqLevelMin, CureVolume, AttackType, VehicleType;
+            /// <summary>Where a teleport card goes, the skill a skill book teaches, the fact a question item gives (ItemUse.cs).</summary>
+            public int MoveMap, SkillMid, SkillSid, Question;
             public bool Hp, Mp, Fashion, Wrappable;
             public long SellPrice, TimeLimitSec;
             public string Name, Type;
@@ -82,6 +84,7 @@ namespace GameServer
                             PileMax = Math.Max(1, Int(e, "pileMax")),
                             ReqLevelMin = Int(e, "reqLevelMin"), CureVolume = Int(e, "cureVolume"), AttackType = Int(e, "attackType"),
                             VehicleType = Int(e, "vehicleType"),
+                            MoveMap = Int(e, "moveMap"), SkillMid = Int(e, "skillMainId"), SkillSid = Int(e, "skillSubId"), Question = Int(e, "question"),
                             Hp = Flag(e, "hp"), Mp = Flag(e, "mp"), Fashion = Flag(e, "fashion"), Wrappable = Flag(e, "boxWrappable"),
                             TimeLimitSec = Flag(e, "timeLimit") && e.TryGetProperty("timeLimitSec", out JsonElement t) ? t.GetInt64() : 0,
                             SellPrice = e.TryGetProperty("sellPrice", out JsonElement price) ? price.GetInt64() : 0,

@@ -163,6 +163,7 @@ namespace GameServer
             Item item = OwnedItem(c, mid, sid, guid);
             ItemDef rule = item != null ? DefOf(item.Mid, item.Sid) : null;
             if (item == null || rule == null || c.Down || item.Wrapped) { ItemAction(s, 11); return; }
+            if (UseKind(s, c, item, rule)) return;
             if (rule.TypeId != 2) { ItemAction(s, 1); return; }
             int before = c.Hp + c.Mp;
             if (rule.Hp) c.Hp = Math.Min(c.MaxHp, c.Hp + rule.CureVolume);
@@ -727,8 +728,13 @@ namespace GameServer
         private void OnTaxiOpen(Session s, PacketReader r)
         {
             long card = r.I64();
+            if (s.InWorld == null || !r.Ok) return;
+            SendTaxiStations(s, card);
+        }
+
+        private void SendTaxiStations(Session s, long card)
+        {
             Character c = s.InWorld;
-            if (c == null || !r.Ok) return;
             var byMap = Stops().GroupBy(x => x.Map).ToList();
             var w = new PacketWriter().I64(card).I32((int)TaxiBasicCharge).I32(byMap.Count);
             for (int m = 0; m < byMap.Count; m++)
@@ -763,8 +769,8 @@ namespace GameServer
         }
 
         /// <summary>
-        /// TRAVEL_PASS_USE: long pass guid, byte mode (1 the school's start gate; others not served
-        /// here) -> MOVEMAP_RESULT_FB (teleport, 0 ok / 2 no valid pass / 1 fail) and MAP_CHANGE.
+        /// TRAVEL_PASS_USE: long pass guid, byte mode (1 the school's start gate, setting the last-call
+        /// point; 2, 4 and 5 see ItemUse.cs) -> MOVEMAP_RESULT_FB (teleport, 0 ok / 2 no valid pass / 3 down) and MAP_CHANGE.
         /// </summary>
         [Packet(Msg.TravelPassUse)]
         private void OnTravelPassUse(Session s, PacketReader r)
@@ -776,11 +782,11 @@ namespace GameServer
             Item pass = BagItem(c, guid);
             ItemDef rule = pass != null ? DefOf(pass.Mid, pass.Sid) : null;
             if (rule == null || rule.Type != "TRAVEL_PASS" || SecondsLeft(pass) <= 0) { MoveResult(s, MoveTeleport, 2); return; }
-            if (mode != 1 || c.Down) { MoveResult(s, MoveTeleport, mode == 2 ? 4 : 3); return; }
-            GateInfo start = Gates().FirstOrDefault(g => g.MapId == StartMapId && g.GateId == c.School);
-            float[] at = start != null ? start.Spawn : new float[] { -60f + 60f * c.School, 0f, 0f };
+            if (c.Down) { MoveResult(s, MoveTeleport, 3); return; }
+            if (mode != 1) { TravelPassMode(s, guid, mode); return; }
             MoveResult(s, MoveTeleport, 0);
-            MoveToMap(s, StartMapId, c.School, at[0], at[1], at[2]);
+            SetLastCall(s);
+            MoveToSchoolStart(s);
         }
 
         // ------------------------------------------------------------------ crafting

@@ -592,9 +592,9 @@ namespace GameServer
 
         public static PacketWriter WriteItemRecord(PacketWriter w, Item i)
         {
-            // flags: 2 wrapped (the wrapper's mid and sid follow the options); options are byte type + int value.
+            // flags: 1 a locked box, 2 wrapped (the wrapper's mid and sid follow the options); options are byte type + int value.
             w.I32(i.Mid).I32(i.Sid).I32(i.Count).I64(i.Guid).U8((byte)i.GenType).U8((byte)i.GradeDamage).U8((byte)i.GradeDefense)
-                .Bytes(new byte[5]).I64(i.BornTime).U8(i.Wrapped ? (byte)2 : (byte)0).U8((byte)i.Options.Count);
+                .Bytes(new byte[5]).I64(i.BornTime).U8((byte)((i.Wrapped ? 2 : 0) | (LockedBox(i) ? 1 : 0))).U8((byte)i.Options.Count);
             foreach (ItemOptionRoll o in i.Options) w.U8(o.Type).I32(o.Value);
             if (i.Wrapped) w.I32(i.WrapMid).I32(i.WrapSid);
             return w;

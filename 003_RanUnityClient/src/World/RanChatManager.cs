@@ -171,6 +171,7 @@ namespace RanUnityClient.World
                     case "/a": type = RanChatType.Alliance; text = rest; break;
                     case "/s": type = RanChatType.Area; text = rest; break;
                     case "/n": type = RanChatType.Normal; text = rest; break;
+                    case "/y": type = RanChatType.ToAll; text = rest; break;
                     case "/room":
                         RanGroupChatClient.Say(rest);
                         return;
