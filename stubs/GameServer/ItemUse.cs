@@ -41,16 +41,21 @@ namespace GameServer
         /// <summary>A lock box still waiting for its key (PLAYER_ITEMS flag 1).</summary>
         private static bool LockedBox(Item i) => !i.Unlocked && IsCard(i, "LOCK_BOX");
 
-        /// <summary>
-        /// The character's place becomes its last-call point -> LASTCALL_UPDATE: int map, float x, y, z
-        /// (RanTransportClient.HandleLastCall).
-        /// </summary>
+        /// <summary>The character's place becomes its last-call point, and the player is told.</summary>
         private void SetLastCall(Session s)
         {
             Character c = s.InWorld;
             c.LastCallMap = c.MapId; c.LastCallGate = c.GateId;
             c.LastCallX = c.X; c.LastCallY = c.Y; c.LastCallZ = c.Z;
-            s.Send(Msg.LastCallUpdate, new PacketWriter().I32(c.MapId).F32(c.X).F32(c.Y).F32(c.Z));
+            SendLastCall(s);
+        }
+
+        /// <summary>LASTCALL_UPDATE: int map, float x, y, z (RanTransportClient.HandleLastCall); none while no point is set.</summary>
+        private void SendLastCall(Session s)
+        {
+            Character c = s.InWorld;
+            if (c.LastCallMap < 0) return;
+            s.Send(Msg.LastCallUpdate, new PacketWriter().I32(c.LastCallMap).F32(c.LastCallX).F32(c.LastCallY).F32(c.LastCallZ));
         }
 
         /// <summary>The school's start gate on the start map.</summary>
@@ -228,8 +233,8 @@ namespace GameServer
         /// EXP compressor takes as much EXP for the capsule its list names, a stamp card stamps the
         /// attendance book's mall task, an entry charge gives back today's event dungeon entries, a
         /// storage connect card opens the storage (STORAGE_CONNECT_FB, then its contents), a question
-        /// item gives its fact to the character (QITEM_FACT_BRD to all on the map). ITEM_ACTION_FB 1
-        /// when the weapon or the EXP is missing.
+        /// item gives its fact to the character (QITEM_FACT_BRD to all on the map). ITEM_ACTION_FB 0
+        /// (the item's conditions) when the weapon or the EXP is missing, 14 when the bag is full.
         /// </summary>
         private bool UseKind(Session s, Character c, Item item, ItemDef rule)
         {
@@ -238,14 +243,14 @@ namespace GameServer
             {
                 case "TEMP_ENCHANT":
                 case "CLEANSER":
-                    if (weapon == null) { ItemAction(s, 1); return true; }
+                    if (weapon == null) { ItemAction(s, 0); return true; }
                     if (rule.Type == "TEMP_ENCHANT") weapon.GradeDamage = Math.Min(MaxGrade, weapon.GradeDamage + 1);
                     break;
                 case "EXP_CAPSULE":
                     GiveExp(s, rule.CureVolume);
                     break;
                 case "EXP_COMPRESSOR":
-                    if (c.Exp < rule.CureVolume || rule.Box.Count == 0) { ItemAction(s, 1); return true; }
+                    if (c.Exp < rule.CureVolume || rule.Box.Count == 0) { ItemAction(s, 0); return true; }
                     c.Exp -= rule.CureVolume;
                     UseOne(c, item);
                     if (!GiveItem(c, rule.Box[0].Mid, rule.Box[0].Sid, rule.Box[0].Count)) { c.Exp += rule.CureVolume; GiveItem(c, item.Mid, item.Sid, 1); ItemAction(s, 14); return true; }

@@ -1104,13 +1104,15 @@ namespace GameServer
         /// <summary>
         /// The book is sent once the client's world listens; when the online task is done (a minute after
         /// the entry) a sync opens it over the game (the client opens it only when a sync asks). The
-        /// worn costumes and the look go to the player and the others on the map then too.
+        /// worn costumes and the look go to the player and the others on the map then too, and the
+        /// last-call point to the player.
         /// </summary>
         partial void OnWindowsWorldAttached(Session s)
         {
             SendAttendance(s, false);
             SendFashion(s);
             SendAppearance(s);
+            SendLastCall(s);
             Character c = s.InWorld;
             if (bookTimers.Remove(s.Id, out System.Threading.Timer old)) old.Dispose();
             worldSince.TryGetValue(s.Id, out DateTime since);
