@@ -37,6 +37,8 @@ namespace GameServer
     public sealed partial class Server
     {
         private const int MoveRecall = 1;
+        /// <summary>How far short of the locker keeper the travel pass sets the character down (a crow's body is about 40 wide).</summary>
+        private const float LockerStep = 40f;
 
         /// <summary>A lock box still waiting for its key (PLAYER_ITEMS flag 1).</summary>
         private static bool LockedBox(Item i) => !i.Unlocked && IsCard(i, "LOCK_BOX");
@@ -314,7 +316,7 @@ namespace GameServer
             {
                 float[] at = SchoolGateSpawn(2);
                 MoveResult(s, MoveTeleport, 0);
-                MoveToMap(s, StartMapId, 2, at[0] + NpcBeyondGates - 40f, at[1], at[2]);
+                MoveToMap(s, StartMapId, 2, at[0] + NpcBeyondGates - LockerStep, at[1], at[2]);
             }
             else MoveResult(s, MoveTeleport, 3);
         }
