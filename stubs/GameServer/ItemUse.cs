@@ -1,12 +1,13 @@
 // Stand-in for the game server (not the real server): the item kinds the bag's use branch sends - teleport card, recall scroll, skill book, lock box and key, school card, firecracker, the kinds used as a plain item use - and the travel pass's last position, taxi and locker.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace GameServer
 {
     public static partial class Msg
     {
+        public const uint QItemFactBrd = 9132;
+        public const uint StorageConnectFb = 9212;
         public const uint InvenTeleportReq = 9370;
         public const uint InvenRecallReq = 9371;
         public const uint LastCallUpdate = 9373;
@@ -17,8 +18,6 @@ namespace GameServer
         public const uint SchoolChangeFb = 9518;
         public const uint FireCracker = 9520;
         public const uint FireCrackerBrd = 9521;
-        public const uint QItemFactBrd = 9132;
-        public const uint StorageConnectFb = 9212;
     }
 
     public sealed partial class Item
