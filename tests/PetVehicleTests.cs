@@ -46,7 +46,7 @@ namespace RanClient.Tests
                 client.Click(Hud + "RanInventoryWindow/Frame/Close");
                 OpenFromMenu(client, "สัตว์เลี้ยง");
                 client.Until(() => ClientHarness.Shown(Pet + "Pane/Feed"), "the pet window");
-                Assert.True(PetShows("500/1000"));
+                client.Until(() => PetShows("500/1000"), "the hungry pet");
                 client.Click(Pet + "Pane/Feed");
                 client.Until(() => PetShows("800/1000"), "the pet fed");
 
