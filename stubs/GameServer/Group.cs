@@ -248,6 +248,7 @@ namespace GameServer
             p.Members.Add(s);
             ToParty(p, Msg.PartyNew, PartyRoster(p));
             foreach (Session m in p.Members) SendPartyTag(m, p);
+            foreach (Session m in p.Members) SendPartyMemberUpdate(m);
         }
 
         /// <summary>Takes a member out (PARTY_DEL to all, itself included); a party of one is dissolved, a leaving master hands over.</summary>

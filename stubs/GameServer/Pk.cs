@@ -41,6 +41,7 @@ namespace GameServer
             s.WorldBuiltFor = c.MapId;
             sights.Remove(s.Id);
             SendGambleInfo(s);
+            SendBright(s);
         }
 
         // ------------------------------------------------------------------ PK hits
@@ -78,7 +79,8 @@ namespace GameServer
             if (s.Channel != t.Channel || PkRefusal(s, c) != PkReasonOk) return false;
             Party party = PartyOf(s);
             if (party != null && party.Members.Contains(t)) return false;
-            if (!HostileTo(c, tc))
+            bool first = !HostileTo(c, tc);
+            if (first)
             {
                 if ((c.PkFilter & 1) != 0 && c.ClubId != 0 && c.ClubId == tc.ClubId) return false;
                 if ((c.PkFilter & 2) != 0 && c.School == tc.School) return false;
@@ -89,6 +91,7 @@ namespace GameServer
             SendPvpDamage(s, c, tc, damage, critical);
             MarkHostile(s, c, tc, false);
             MarkHostile(t, tc, c, true);
+            if (first) LoseBright(s, c, tc, BrightFirstStrike);
             Log(s, $"{c.Name} struck {tc.Name} for {damage} (PK)");
             if (tc.Hp > 0)
             {
@@ -96,6 +99,7 @@ namespace GameServer
                 return true;
             }
             GoDown(t);
+            PkKill(s, t);
             ForgetHostile(c.ChaNum, tc.ChaNum);
             ForgetHostile(tc.ChaNum, c.ChaNum);
             return true;

@@ -54,6 +54,8 @@ namespace GameServer
         /// <summary>Step progress bits as the client reads them (1 talk, 2 item, 4 reach, 8 level, 16 all mobs, 32 completable).</summary>
         public int Bits;
         public int Kills;
+        /// <summary>The quest items its step asks for that it holds (Quest2.cs).</summary>
+        public int QItems;
     }
 
     public sealed class QuestDone
@@ -161,6 +163,9 @@ namespace GameServer
             public long Exp;
             public long Money;
             public int SkillPoints;
+            /// <summary>The other step kinds (Quest2.cs): a crow to kill KillNum times, a quest item its QItemCrow drops, a place, a level.</summary>
+            public int KillCrow, KillNum, QItemMid, QItemSid, QItemNum, QItemCrow, ReachMap, Level;
+            public float ReachX, ReachZ, ReachRadius;
         }
 
         /// <summary>The quests of the client's quest table (Resources/Data/quests.json), by id.</summary>
@@ -168,6 +173,10 @@ namespace GameServer
         {
             new QuestDef { Id = 1, Title = "First Steps", TalkNpc = 1, Exp = 50, Money = 100 },
             new QuestDef { Id = 2, Title = "A Word with the Merchant", TalkNpc = 2, Prerequisite = 1, Exp = 120, Money = 200, SkillPoints = 1 },
+            new QuestDef { Id = 3, Title = "Slime Hunt", KillCrow = 1, KillNum = 3, Exp = 80, Money = 150 },
+            new QuestDef { Id = 4, Title = "Slime Goo", QItemMid = 60, QItemNum = 2, QItemCrow = 1, Exp = 80, Money = 150 },
+            new QuestDef { Id = 5, Title = "Out to the Field", ReachMap = 2, ReachX = 0f, ReachZ = -250f, ReachRadius = 50f, Exp = 60, Money = 100 },
+            new QuestDef { Id = 6, Title = "Growing Up", Level = 2, Exp = 40, Money = 100 },
         };
 
         private const int BitTalk = 1, BitCompletable = 32;
@@ -181,7 +190,9 @@ namespace GameServer
 
         private static void WriteProg(PacketWriter w, QuestProg q)
         {
-            w.I32(q.Id).I32(q.Step).U8((byte)q.Bits).I32(q.Kills).U8(0);
+            w.I32(q.Id).I32(q.Step).U8((byte)q.Bits).I32(q.Kills).U8(q.QItems > 0 ? (byte)1 : (byte)0);
+            QuestDef def = QuestDefs.FirstOrDefault(d => d.Id == q.Id);
+            if (q.QItems > 0) w.I32(def.QItemMid).I32(def.QItemSid).I32(q.QItems);
         }
 
         private void SendQuestSync(Session s, Character c)
@@ -208,7 +219,8 @@ namespace GameServer
             foreach (QuestDef q in QuestDefs)
             {
                 QuestProg p = c.Quests.FirstOrDefault(x => x.Id == q.Id);
-                if (p != null && (p.Bits & BitTalk) == 0) marks[q.TalkNpc] = 2;
+                if (p != null && q.TalkNpc != 0 && (p.Bits & BitTalk) == 0) marks[q.TalkNpc] = 2;
+                else if (p != null && q.TalkNpc == 0 && (p.Bits & BitCompletable) != 0) marks[1] = 2;
                 else if (p == null && CanStart(c, q) && !marks.ContainsKey(1)) marks[1] = 1;
             }
             var w = new PacketWriter().U16((ushort)marks.Count);
@@ -296,6 +308,7 @@ namespace GameServer
                 s.Send(Msg.QuestProg, w);
                 SendMarkers(s, c);
                 Log(s, $"{c.Name} took quest {q.Id}");
+                QuestObjectives(s);
                 return;
             }
             if (nid > 100)
@@ -348,6 +361,7 @@ namespace GameServer
             s.Send(Msg.QuestEnd, new PacketWriter().I32(id).U8(1).I32(done.Count));
             s.Send(Msg.QuestCompleteFb, new PacketWriter().I32(id).I32(0));
             GiveExp(s, q.Exp);
+            SendMoney(s, q.Money);
             SendMarkers(s, c);
             Log(s, $"{c.Name} completed quest {id}");
         }

@@ -184,6 +184,8 @@ namespace GameServer
             c.X = x; c.Y = y; c.Z = z;
             if (speed <= 0f) Log(s, $"{c.Name} stops at ({x:0.0}, {y:0.0}, {z:0.0})");
             SendToMap(s, Msg.PlayerMoveBrd, new PacketWriter().I32(c.ChaNum).F32(x).F32(y).F32(z).F32(speed).U8(run), true);
+            SendPartyMemberUpdate(s);
+            QuestObjectives(s);
         }
 
         // ------------------------------------------------------------------ gates
@@ -222,6 +224,8 @@ namespace GameServer
             Store.Save();
             s.Send(Msg.MapChange, new PacketWriter().I32(mapId).I32(gateId).F32(x).F32(y).F32(z));
             SendMobsAround(s, c);
+            SendPartyMemberMap(s);
+            QuestObjectives(s);
         }
 
         private void ForgetMobsOf(Session s)
@@ -341,6 +345,7 @@ namespace GameServer
             SendToMap(s, Msg.GmMobDel, new PacketWriter().I32(mob.GaeaId).I32(0), true);
             GiveExp(s, 10L * mob.Level + 5);
             DropItem(s, mob, 5, 0, 1);
+            QuestMobKilled(s, mob);
             Log(s, $"mob {mob.GaeaId} killed");
             _ = RespawnLater(s, mob);
         }
@@ -378,6 +383,7 @@ namespace GameServer
         {
             Character c = s.InWorld;
             SendToMap(s, Msg.PlayerVitals, new PacketWriter().I32(c.ChaNum).I32(c.Hp).I32(c.MaxHp).I32(c.Down ? 1 : 0).I32(c.Mp), true);
+            SendPartyMemberUpdate(s);
         }
 
         private void GoDown(Session s)
@@ -385,6 +391,7 @@ namespace GameServer
             Character c = s.InWorld;
             c.Down = true;
             SendVitals(s);
+            EndPkStreak(s);
             long lost = ExpLost(c);
             s.Send(Msg.ResurrectInfo, new PacketWriter()
                 .I32(ReviveCheckpoint | ReviveRecoverExp)
@@ -473,6 +480,7 @@ namespace GameServer
             }
             Store.Save();
             SendExp(s, up);
+            if (up) QuestObjectives(s);
         }
 
         private void SendExp(Session s, bool levelUp)
@@ -481,6 +489,7 @@ namespace GameServer
             s.Send(Msg.PlayerExp, new PacketWriter().I32(c.ChaNum).I64(c.Exp).I64(ExpToNext(c.Level)).I32(c.Level)
                 .I32(c.Sp).I32(c.SkillPoint).I32(c.Hp).I32(c.MaxHp).I32(c.Mp).I32(c.MaxMp).I32(c.Sp).I32(c.MaxSp)
                 .U8(levelUp ? (byte)1 : (byte)0));
+            SendPartyMemberUpdate(s);
         }
 
         // ------------------------------------------------------------------ drops and items
@@ -518,6 +527,7 @@ namespace GameServer
                 s.Send(Msg.PickupItemAck, new PacketWriter().I32(2).I32(0).I32(0).I32(0));
                 return;
             }
+            if (QuestItemPickedUp(s, dropNum, drop)) return;
             Item stack = c.Items.FirstOrDefault(i => i.Slot < 0 && i.Mid == drop.Mid && i.Sid == drop.Sid);
             if (stack != null) stack.Count += drop.Count;
             else
