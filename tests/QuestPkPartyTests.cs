@@ -19,13 +19,14 @@ namespace RanClient.Tests
 
         static string PathOf(UnityEngine.Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
-        /// <summary>Slime Hunt taken from the guide: each slime killed counts in the tracker, and at 3/3 the quest window hands it in for its gifts.</summary>
+        /// <summary>Slime Hunt taken from the guide after First Steps: each slime killed counts in the tracker, and at 3/3 the quest window hands it in for its gifts.</summary>
         [Fact]
         public void AKillQuestCountsTheSlimesKilledAndIsHandedIn()
         {
             using (var client = new ClientHarness())
             {
-                WorldTests.EnterWorld(client, outfit: c => { c.Pow = 40; });
+                // First Steps done: the guide offers the quests that follow it.
+                WorldTests.EnterWorld(client, outfit: c => { c.Pow = 40; c.QuestsDone.Add(new QuestDone { Id = 1, Complete = true }); });
                 string guide = $"World/Mobs/Mob_{Server.GuideGaeaId}_crow{Server.GuideCrowId}/Body";
                 client.Until(() => ClientHarness.Shown(guide), "the guide in sight");
                 client.Click(guide);

@@ -173,10 +173,10 @@ namespace GameServer
         {
             new QuestDef { Id = 1, Title = "First Steps", TalkNpc = 1, Exp = 50, Money = 100 },
             new QuestDef { Id = 2, Title = "A Word with the Merchant", TalkNpc = 2, Prerequisite = 1, Exp = 120, Money = 200, SkillPoints = 1 },
-            new QuestDef { Id = 3, Title = "Slime Hunt", KillCrow = 1, KillNum = 3, Exp = 80, Money = 150 },
-            new QuestDef { Id = 4, Title = "Slime Goo", QItemMid = 60, QItemNum = 2, QItemCrow = 1, Exp = 80, Money = 150 },
-            new QuestDef { Id = 5, Title = "Out to the Field", ReachMap = 2, ReachX = 0f, ReachZ = -250f, ReachRadius = 50f, Exp = 60, Money = 100 },
-            new QuestDef { Id = 6, Title = "Growing Up", Level = 2, Exp = 40, Money = 100 },
+            new QuestDef { Id = 3, Title = "Slime Hunt", Prerequisite = 1, KillCrow = 1, KillNum = 3, Exp = 80, Money = 150 },
+            new QuestDef { Id = 4, Title = "Slime Goo", Prerequisite = 1, QItemMid = 60, QItemNum = 2, QItemCrow = 1, Exp = 80, Money = 150 },
+            new QuestDef { Id = 5, Title = "Out to the Field", Prerequisite = 1, ReachMap = 2, ReachX = 0f, ReachZ = -250f, ReachRadius = 50f, Exp = 60, Money = 100 },
+            new QuestDef { Id = 6, Title = "Growing Up", Prerequisite = 1, Level = 2, Exp = 40, Money = 100 },
         };
 
         private const int BitTalk = 1, BitCompletable = 32;
