@@ -401,6 +401,7 @@ namespace GameServer
             s.Send(Msg.EventRateInfo, new PacketWriter().F32(b.exp).F32(b.item).F32(1f));
             SendActivities(s, s.InWorld);
             OnWorldBuilt(s);
+            SendWarStates(s);
             // The join answer carries plain item rows: the full records (grades, options) follow once the world listens.
             SendItems(s);
             OnWindowsWorldAttached(s);
@@ -440,7 +441,7 @@ namespace GameServer
 
         // ------------------------------------------------------------------ club death match
 
-        /// <summary>The arena's map, and the weekly round: Mondays from 18:00, open 10 minutes, then an hour of fighting.</summary>
+        /// <summary>The arena's map, and the weekly round (without Options.CdmOpenSeconds): Mondays from 18:00, open 10 minutes, then an hour of fighting.</summary>
         private const int CdmMapId = 230;
 
         private static (byte state, float remain, long nextStart) CdmNow(DateTime now)
@@ -459,25 +460,22 @@ namespace GameServer
         private void OnCdmStateReq(Session s, PacketReader r)
         {
             if (s.InWorld == null) return;
-            var st = CdmNow(DateTime.Now);
-            s.Send(Msg.CdmState, new PacketWriter().U8(st.state).F32(st.remain).I64(st.nextStart).I32(CdmMapId));
+            SendCdmState(s);
         }
 
-        /// <summary>CDM_GO_REQ: only while the arena is open or fighting; the answer is a CDM_NOTICE line.</summary>
+        /// <summary>CDM_GO_REQ: a club member goes into the arena while it is open or fighting (Wars.cs).</summary>
         [Packet(Msg.CdmGoReq)]
         private void OnCdmGo(Session s, PacketReader r)
         {
             if (s.InWorld == null) return;
-            var st = CdmNow(DateTime.Now);
-            string line = st.state == 1 || st.state == 2 ? "The arena is open, but only club members may enter." : "The Club Death Match arena is closed now.";
-            s.Send(Msg.CdmNotice, new PacketWriter().Str(line));
+            CdmGo(s);
         }
 
         [Packet(Msg.CdmLeaveReq)]
         private void OnCdmLeave(Session s, PacketReader r)
         {
             if (s.InWorld == null) return;
-            s.Send(Msg.CdmNotice, new PacketWriter().Str("You are not in the arena."));
+            CdmLeave(s);
         }
 
         // ------------------------------------------------------------------ last survivor

@@ -86,7 +86,7 @@ namespace GameServer
                 }
                 lock (Gate)
                 {
-                    try { TickDuels(DateTime.UtcNow); TickCtf(DateTime.UtcNow); TickLs(DateTime.UtcNow); TickClubWars(); TickHostile(DateTime.UtcNow); }
+                    try { TickDuels(DateTime.UtcNow); TickCtf(DateTime.UtcNow); TickLs(DateTime.UtcNow); TickClubWars(); TickHostile(DateTime.UtcNow); TickWars(); }
                     catch (Exception e) { Log(null, "play tick failed: " + e); }
                 }
             }, null, 250, 250);
@@ -546,14 +546,14 @@ namespace GameServer
 
         /// <summary>
         /// WAR_RESULT_REQ: byte kind (1 school war, 2 club war) -> WAR_RESULT: byte kind, byte
-        /// present, str name, long begin, long end, byte tab count, tabs. Neither war is held on
-        /// this server, so no round has a result: the answer says so.
+        /// present, str name, long begin, long end, byte tab count, tabs. The school war's latest
+        /// round once one has ended (Wars.cs); the club war is not held here, so it has no result.
         /// </summary>
         [Packet(Msg.WarResultReq)]
         private void OnWarResultReq(Session s, PacketReader r)
         {
             byte kind = r.U8();
-            if (s.InWorld == null || !r.Ok) return;
+            if (s.InWorld == null || !r.Ok || SendSwResult(s, kind)) return;
             string name = kind == 2 ? "Club War" : "School War";
             s.Send(Msg.WarResult, new PacketWriter().U8(kind).U8(0).Str(name).I64(0).I64(0).U8(0));
         }
@@ -909,7 +909,7 @@ namespace GameServer
         /// int id, str name, int club map, int hall map, int owner club, str owner name, float tax,
         /// byte battle, int seconds left, long next start, byte tax pending, float pending tax; then
         /// per room int owner's logo version (0: no owner), byte maps taxed, int map each. The
-        /// stand-in's world has a computer room on each map of the map table (numbered by its map,
+        /// stand-in's world has a computer room on each map of the map table but the wars' own (numbered by its map,
         /// the map its own hall and taxed map); nothing here certifies, so no club holds one. The
         /// war is hosted on the first channel of the player's world.
         /// </summary>
@@ -919,7 +919,7 @@ namespace GameServer
             if (s.InWorld == null) return;
             bool host = s.Channel != null && Store.WorldOf(s.Channel)?.Channels.FirstOrDefault() == s.Channel;
             var (remain, nextStart) = ClubWarNow(DateTime.Now);
-            List<int> maps = MapTitles.Keys.OrderBy(m => m).ToList();
+            List<int> maps = MapTitles.Keys.Where(m => !IsWarMap(m)).OrderBy(m => m).ToList();
             var w = new PacketWriter().Bool(host).Bool(remain > 0).U8((byte)maps.Count);
             foreach (int map in maps)
                 w.I32(map).Str("ห้องคอม " + MapTitle(map)).I32(map).I32(map).I32(0).Str(string.Empty).F32(0f)

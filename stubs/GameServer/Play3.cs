@@ -46,6 +46,7 @@ namespace GameServer
                 LsHit(a, b);
                 return true;
             }
+            if (WarHit(s, t)) return true;
             ClubWar war = s.InWorld.ClubId != 0 && t.InWorld.ClubId != s.InWorld.ClubId ? WarOf(s.InWorld.ClubId, t.InWorld.ClubId) : null;
             if (war == null) return PkHit(s, t);
             ClubHit(s, t, war);

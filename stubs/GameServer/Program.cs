@@ -11,7 +11,9 @@ namespace GameServer
         /// --min-version V (the client version servers.ini asks for, default 1.0),
         /// --data PATH (file the accounts and characters are kept in across restarts, default
         /// prefs/gameserver.json under the current folder; "none" keeps them in memory only),
-        /// --ls signup,cap,level,countdown,fight,result (the last survivor's timing, see Options).
+        /// --ls signup,cap,level,countdown,fight,result (the last survivor's timing, see Options),
+        /// --sw signup,fight,result,level (the school war's), --cti wait,fight,result (capture
+        /// island's), --cdm open,fight,result (club death match's).
         /// Runs until standard input closes or reads "quit", or the process is stopped.
         /// </summary>
         public static int Main(string[] args)
@@ -32,9 +34,28 @@ namespace GameServer
                     (options.LsSignupSeconds, options.LsCap, options.LsMinLevel, options.LsCountdownSeconds, options.LsFightSeconds, options.LsResultSeconds) = (v[0], v[1], v[2], v[3], v[4], v[5]);
                     i++;
                 }
+                else if (a == "--sw" && next != null && next.Split(',').Length == 4)
+                {
+                    int[] v = Array.ConvertAll(next.Split(','), int.Parse);
+                    (options.SwSignupSeconds, options.SwFightSeconds, options.SwResultSeconds, options.SwMinLevel) = (v[0], v[1], v[2], v[3]);
+                    i++;
+                }
+                else if (a == "--cti" && next != null && next.Split(',').Length == 3)
+                {
+                    int[] v = Array.ConvertAll(next.Split(','), int.Parse);
+                    (options.CtiWaitSeconds, options.CtiFightSeconds, options.CtiResultSeconds) = (v[0], v[1], v[2]);
+                    i++;
+                }
+                else if (a == "--cdm" && next != null && next.Split(',').Length == 3)
+                {
+                    int[] v = Array.ConvertAll(next.Split(','), int.Parse);
+                    (options.CdmOpenSeconds, options.CdmFightSeconds, options.CdmResultSeconds) = (v[0], v[1], v[2]);
+                    i++;
+                }
                 else
                 {
-                    Console.Error.WriteLine("usage: GameServer [--port N] [--http N] [--min-version V] [--data PATH|none] [--ls signup,cap,level,countdown,fight,result]");
+                    Console.Error.WriteLine("usage: GameServer [--port N] [--http N] [--min-version V] [--data PATH|none] [--ls signup,cap,level,countdown,fight,result]"
+                        + " [--sw signup,fight,result,level] [--cti wait,fight,result] [--cdm open,fight,result]");
                     return 2;
                 }
             }
@@ -83,5 +104,22 @@ namespace GameServer
         public int LsCountdownSeconds = 10;
         public int LsFightSeconds = 300;
         public int LsResultSeconds = 5;
+        /// <summary>
+        /// School war: seconds of sign-up, battle and result, one after the other from the start
+        /// (signup 0: the clock's schedule, the card's times with sign-up the 15 minutes before and
+        /// 45 minutes of battle), and the level it asks.
+        /// </summary>
+        public int SwSignupSeconds = 0;
+        public int SwFightSeconds = 2700;
+        public int SwResultSeconds = 30;
+        public int SwMinLevel = 200;
+        /// <summary>Capture island: seconds of waiting, battle and result, one after the other from the start (fight 0: Saturdays 21:00 for an hour).</summary>
+        public int CtiWaitSeconds = 0;
+        public int CtiFightSeconds = 0;
+        public int CtiResultSeconds = 30;
+        /// <summary>Club death match: seconds the arena is open, fights and shows its result, one after the other from the start (open 0: Mondays 18:00).</summary>
+        public int CdmOpenSeconds = 0;
+        public int CdmFightSeconds = 3600;
+        public int CdmResultSeconds = 30;
     }
 }

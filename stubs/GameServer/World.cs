@@ -282,6 +282,7 @@ namespace GameServer
             if (c == null || !r.Ok || c.Down || (crow != 2 && crow != 0)) return;
             SendToMap(s, Msg.PlayerAttackBrd, new PacketWriter().I32(c.ChaNum).I32(target).I32(0).U8((byte)anim).F32(1f), false);
             if (crow == 0) { HitPlayer(s, target); return; }
+            if (HitPillar(s, target)) return;
             Mob mob = MobFor(s, target);
             if (mob == null || mob.Dead) return;
             bool critical = worldRandom.Next(10) == 0;
