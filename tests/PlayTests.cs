@@ -15,7 +15,7 @@ namespace RanClient.Tests
         /// The second player of the two-player jobs (<see cref="GroupPlayer"/>): a character of an account of
         /// its own, on the start map near the first school's spawn, in the world on channel 1 of world 1.
         /// </summary>
-        static GroupPlayer Second(GameServer.Server server, string name, int level = 10)
+        internal static GroupPlayer Second(GameServer.Server server, string name, int level = 10)
         {
             GameServer.Character c = GroupPlayer.Seed(server, name, 0);
             lock (server.Gate)

@@ -714,7 +714,7 @@ namespace GameServer
                 return;
             }
             double angle = c.ClubId * 2.4;
-            TakeToWar(s, CdmMapId, (float)(100 * Math.Cos(angle)), (float)(100 * Math.Sin(angle)));
+            TakeToWar(s, CdmMapId, (float)(30 * Math.Cos(angle)), (float)(30 * Math.Sin(angle)));
             s.Send(Msg.CdmLandInfo, new PacketWriter().I32(CdmMapId));
             SendCdmState(s);
             SendCdmRanking(s);
