@@ -218,12 +218,11 @@ namespace GameServer
         /// <summary>The next battle's start (unix).</summary>
         private long SwNextStart()
         {
-            var (phase, left) = SwPhaseNow();
             long now = UnixNow;
-            int signup = Options.SwSignupSeconds > 0 ? Options.SwSignupSeconds : SwReadyMinutes * 60;
+            if (Options.SwSignupSeconds <= 0) return now + RoundNow(EveryDay, SwTimes, 0, 1).left;
+            var (phase, left) = SwPhaseNow();
             return phase == SwOpen ? now + left
-                : phase == SwIdle ? now + left + signup
-                : now + left + (phase == SwBattle ? Options.SwResultSeconds : 0) + signup;
+                : now + left + (phase == SwBattle ? Options.SwResultSeconds : 0) + Options.SwSignupSeconds;
         }
 
         private SwFighter SwInField(Session s) =>
@@ -524,25 +523,23 @@ namespace GameServer
             }
             int was = ctiPhase;
             ctiPhase = phase;
-            if (phase == 1)
-            {
-                Array.Clear(ctiPoints);
-                byte[] open = CtiOpenState();
-                foreach (Session x in InWorldSessions.ToList()) x.Send(Msg.CtiState, open);
-                Log(null, "capture island: open");
-                return;
-            }
-            if (was != 1 && was != 2) return;
             byte[] closed = new PacketWriter().U8(0).ToArray();
             if (was == 1)
             {
                 foreach (Session x in InWorldSessions.Where(x => !ctiIn.Contains(x)).ToList()) x.Send(Msg.CtiState, closed);
                 EndCti();
             }
-            if (phase == 0 || (was == 1 && Options.CtiResultSeconds <= 0))
+            if (phase != 2 && (was == 1 || was == 2))
             {
                 foreach (Session x in ctiIn) x.Send(Msg.CtiState, closed);
                 ctiIn.Clear();
+            }
+            if (phase == 1)
+            {
+                Array.Clear(ctiPoints);
+                byte[] open = CtiOpenState();
+                foreach (Session x in InWorldSessions.ToList()) x.Send(Msg.CtiState, open);
+                Log(null, "capture island: open");
             }
         }
 
