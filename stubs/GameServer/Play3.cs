@@ -33,7 +33,8 @@ namespace GameServer
 
         /// <summary>
         /// A hit on a player outside a duel: it lands between two fighters of a last survivor round
-        /// in its fight stage, and between members of two clubs at war. Returns whether it was one
+        /// in its fight stage, between foes of the school war's field and the death match's arena
+        /// (Wars.cs), and between members of two clubs at war. Returns whether it was one
         /// of these (HitPlayer then does nothing more).
         /// </summary>
         private bool PvpHit(Session s, int target)
