@@ -468,6 +468,7 @@ namespace RanClient.Tests
                 client.Click(Hud + "RanClubAskWindow/Frame/Body/Yes");
                 client.Until(() => RanUnityClient.World.RanClubClient.Members.Count == 2, "Hero in Bravo's club");
 
+                lock (client.Server.Gate) client.Server.Options.ClubVoteDays = 0;     // the vote opens as soon as Bravo is away
                 b.Dispose();
                 client.Until(() => { lock (client.Server.Gate) return client.Server.Store.Accounts["accBravo"].Online == null; }, "Bravo away");
                 client.Click(Hud + "RanHudMobile/Button_quickslots");

@@ -1374,6 +1374,7 @@ public static class Tr {
         "แกะห่อแล้วจะห่อกลับไม่ได้ ถ้าไม่มีกระดาษห่อใบใหม่", "Once unwrapped, it can't be rewrapped without new wrapping paper",
         "แคปซูล EXP", "EXP capsules",
         "แจ้งเตือน", "Notice",
+        "แก้ไข", "Edit",
         "แชทด่วน", "Quick Chat",
         "แชมป์ {0}! คะแนน {1}", "{0} Champion! Score {1}",
         "แชร์ได้ครั้งละไม่เกิน {0} ชิ้นต่อข้อความ", "You can share at most {0} items per message",

@@ -29,15 +29,16 @@ namespace GameServer
     {
         // ------------------------------------------------------------------ the guide's club answers
 
-        /// <summary>The guide's answers (Play.cs): make a club (talk action 7), the club war tax (talk action 10).</summary>
-        private const int ClubMakeTalkNid = 21, ClubTaxTalkNid = 22;
-        private const int TalkActionClubMake = 7, TalkActionClubTax = 10;
+        /// <summary>The guide's answers (Play.cs): make a club (talk action 7), rank up (8), the club war tax (10), the club storage (11).</summary>
+        private const int ClubMakeTalkNid = 21, ClubTaxTalkNid = 22, ClubRankTalkNid = 23, ClubStorageTalkNid = 24;
+        private const int TalkActionClubMake = 7, TalkActionClubRank = 8, TalkActionClubTax = 10, TalkActionClubStorage = 11;
 
         /// <summary>The guide's club answers, asked of by NPC_TALK_SELECT: NPC_TALK_ACTION (int gaeaId, int sub, int result 0).</summary>
         private bool ClubTalkSelect(Session s, int gaeaId, int nid)
         {
-            if (nid != ClubMakeTalkNid && nid != ClubTaxTalkNid) return false;
-            int sub = nid == ClubMakeTalkNid ? TalkActionClubMake : TalkActionClubTax;
+            int sub = nid == ClubMakeTalkNid ? TalkActionClubMake : nid == ClubTaxTalkNid ? TalkActionClubTax
+                : nid == ClubRankTalkNid ? TalkActionClubRank : nid == ClubStorageTalkNid ? TalkActionClubStorage : -1;
+            if (sub < 0) return false;
             s.Send(Msg.NpcTalkAction, new PacketWriter().I32(gaeaId).I32(sub).I32(0));
             return true;
         }
@@ -77,7 +78,7 @@ namespace GameServer
             Club club = ClubOf(s);
             ClubMember me = club?.Find(s.InWorld.ChaNum);
             clubMarks.TryGetValue(club?.Id ?? 0, out ClubMark held);
-            byte code = raw == null || club == null || (ClubGradeAuth(me) & AuthMark) == 0 ? MarkFbFail
+            byte code = raw == null || club == null || (ClubGradeAuth(club, me) & AuthMark) == 0 ? MarkFbFail
                 : held != null && (DateTime.UtcNow - held.At).TotalSeconds < ClubMarkCooldownSeconds ? MarkFbTooSoon
                 : MarkFbOk;
             s.Send(Msg.ClubMarkChangeFb, new PacketWriter().U8(code));
@@ -87,8 +88,9 @@ namespace GameServer
             foreach (Session m in ClubSessions(club)) SendClub(m, club);
         }
 
-        /// <summary>The rights of a member's grade, as CLUB_GRADES gives them (grade 0 all, grade 1 none).</summary>
-        private static uint ClubGradeAuth(ClubMember m) => m != null && m.Grade == 0 ? AllAuth : 0u;
+        /// <summary>The rights of a member's grade, as CLUB_GRADES gives them (the master all).</summary>
+        private static uint ClubGradeAuth(Club club, ClubMember m) =>
+            m == null ? 0u : m.ChaNum == club.Master ? AllAuth : club.Grades[m.Grade].Flag;
 
         /// <summary>CLUB_MARK_INFO_REQ: int club -> CLUB_MARK_INFO_FB: byte has one, int club, int version, then the 704 bytes.</summary>
         [Packet(Msg.ClubMarkInfoReq)]

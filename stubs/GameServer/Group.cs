@@ -536,8 +536,6 @@ namespace GameServer
         public const int ClubMaxMembers = 30;
         public const int ClubMakeLevel = 1;
         public const int ClubNameMax = 10;
-        /// <summary>Hours a master must be away before the members may vote for a new one.</summary>
-        public const int ClubVoteAfterHours = 0;
         private const int KindNew = 0, KindDis = 1, KindMemberReq = 2, KindMemberDel = 3, KindSecede = 4, KindNotice = 8;
         private const int ClubNewAlready = 2, ClubNewMasterLevel = 7, ClubNewNameTaken = 10, ClubNewBadName = 11;
         private const int ClubReqOk = 1, ClubReqRefuse = 2, ClubReqAlready = 3, ClubReqMax = 4, ClubReqNone = 9, ClubFail = 0;
@@ -553,7 +551,7 @@ namespace GameServer
             public int VotedFor;
         }
 
-        private sealed class Club
+        private sealed partial class Club
         {
             public int Id;
             public string Name;
@@ -620,15 +618,15 @@ namespace GameServer
             Character master = CharacterOf(club.Master);
             ClubMember me = club.Find(s.InWorld.ChaNum);
             var info = new PacketWriter().I32(club.Id).Str(club.Name).I32(club.Master).Str(master?.Name ?? string.Empty)
-                .I32(master?.Level ?? 0).I32(0).I32(0).I32(ClubMarkVer(club.Id))
+                .I32(master?.Level ?? 0).I32(0).I32(club.Rank).I32(ClubMarkVer(club.Id))
                 .I64(club.Organized).I64(0).I64(0)
                 .I32(club.Members.Count).I32(ClubMaxMembers).I32(0)
                 .I64(club.NoticeAt).Str(club.Notice).Str(club.NoticeBy).Str(string.Empty)
-                .I32(me?.Grade ?? 0).Str(me?.Nick ?? string.Empty)
-                .I32(0).I32(0)
+                .I32(me?.Grade ?? 0).Str(me?.Nick ?? string.Empty);
+            WriteAlliance(info, club)
                 .I32(club.Win).I32(club.Draw).I32(club.Lose);
             s.Send(Msg.ClubInfo, info);
-            s.Send(Msg.ClubGrades, new PacketWriter().I32(2).I32(0).U32(AllAuth).Str("Master").I32(1).U32(0).Str("Member"));
+            s.Send(Msg.ClubGrades, WriteClubGrades(club));
             var members = new PacketWriter().I32(club.Members.Count).I32(club.Members.Count);
             foreach (ClubMember m in club.Members) WriteClubMember(members, m);
             members.U8(1);
@@ -841,11 +839,11 @@ namespace GameServer
         /// <summary>
         /// CLUB_VOTE_REQ: byte op (0 status, 1 cast + int candidate, 2 withdraw) -> CLUB_VOTE_INFO to
         /// the asker (to the club after a cast or withdraw): byte ver 1, byte open, int master, str
-        /// master name, int master offline hours, int offline days 0, int votes needed, int my vote,
+        /// master name, int master offline hours (-1 online), int days away that open the vote, int votes needed, int my vote,
         /// byte can vote, str reason, u16 n + per candidate int chaNum, str name, int level, byte
         /// class, int votes, byte eligible, str note; str message. The vote is open while the
         /// master is away; a candidate with a majority of the other members becomes master
-        /// (CLUB_MASTER_CHANGE: int master, int level, str name, to the club).
+        /// (CLUB_MASTER_CHANGE: int master, int level, str name, then the old master's CLUB_MEMBER_GRADE_BRD, to the club).
         /// </summary>
         [Packet(Msg.ClubVoteReq)]
         private void OnClubVote(Session s, PacketReader r)
@@ -881,7 +879,7 @@ namespace GameServer
         {
             ClubMember master = club.Find(club.Master);
             return SessionOfChaNum(club.Master) == null && master != null
-                && (DateTime.UtcNow - master.LastSeen).TotalHours >= ClubVoteAfterHours;
+                && (DateTime.UtcNow - master.LastSeen).TotalDays >= Options.ClubVoteDays;
         }
 
         private static int VotesFor(Club club, int chaNum) => club.Members.Count(m => m.VotedFor == chaNum);
@@ -898,6 +896,7 @@ namespace GameServer
             Store.Save();
             Character c = CharacterOf(chaNum);
             ToClub(club, Msg.ClubMasterChange, new PacketWriter().I32(chaNum).I32(c?.Level ?? 0).Str(c?.Name ?? string.Empty));
+            if (old != null) ToClub(club, Msg.ClubMemberGradeBrd, new PacketWriter().I32(old.ChaNum).I32(old.Grade));
         }
 
         private PacketWriter VoteInfo(Club club, Session s, string message)
@@ -907,7 +906,7 @@ namespace GameServer
             bool isMaster = s.InWorld.ChaNum == club.Master;
             string reason = isMaster ? "The master does not vote." : !open ? "The master is online." : string.Empty;
             var w = new PacketWriter().U8(1).U8(open ? (byte)1 : (byte)0).I32(club.Master).Str(CharacterOf(club.Master)?.Name ?? string.Empty)
-                .I32(open ? (int)(DateTime.UtcNow - master.LastSeen).TotalHours : 0).I32(0).I32(VotesNeeded(club))
+                .I32(SessionOfChaNum(club.Master) == null ? (int)(DateTime.UtcNow - master.LastSeen).TotalHours : -1).I32(Options.ClubVoteDays).I32(VotesNeeded(club))
                 .I32(club.Find(s.InWorld.ChaNum)?.VotedFor ?? 0).U8(reason.Length == 0 ? (byte)1 : (byte)0).Str(reason);
             List<ClubMember> candidates = club.Members.Where(m => m.ChaNum != club.Master).ToList();
             w.U16((ushort)candidates.Count);

@@ -261,6 +261,8 @@ namespace GameServer
             {
                 answers.Add((ClubMakeTalkNid, TalkBasic, TalkActionClubMake, 0, "Make a club"));
                 answers.Add((ClubTaxTalkNid, TalkBasic, TalkActionClubTax, 0, "Club war tax"));
+                answers.Add((ClubRankTalkNid, TalkBasic, TalkActionClubRank, 0, "Club rank up"));
+                answers.Add((ClubStorageTalkNid, TalkBasic, TalkActionClubStorage, 0, "Club storage"));
             }
             answers.Add((9, TalkClose, 0, 0, "Goodbye"));
 

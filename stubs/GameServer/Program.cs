@@ -11,7 +11,8 @@ namespace GameServer
         /// --min-version V (the client version servers.ini asks for, default 1.0),
         /// --data PATH (file the accounts and characters are kept in across restarts, default
         /// prefs/gameserver.json under the current folder; "none" keeps them in memory only),
-        /// --ls signup,cap,level,countdown,fight,result (the last survivor's timing, see Options).
+        /// --ls signup,cap,level,countdown,fight,result (the last survivor's timing, see Options),
+        /// --club-vote-days N (days a club master must be away before the members may vote, default 1).
         /// Runs until standard input closes or reads "quit", or the process is stopped.
         /// </summary>
         public static int Main(string[] args)
@@ -25,6 +26,7 @@ namespace GameServer
                 else if (a == "--http" && int.TryParse(next, out int http)) { options.HttpPort = http; i++; }
                 else if (a == "--min-version" && next != null) { options.MinVersion = next; i++; }
                 else if (a == "--data" && next != null) { options.DataPath = next == "none" ? null : next; i++; }
+                else if (a == "--club-vote-days" && int.TryParse(next, out int voteDays)) { options.ClubVoteDays = voteDays; i++; }
                 else if (a == "--ls" && next != null && next.Split(',').Length == 6)
                 {
                     // --ls signup,cap,level,countdown,fight,result (seconds and counts, see Options).
@@ -34,7 +36,7 @@ namespace GameServer
                 }
                 else
                 {
-                    Console.Error.WriteLine("usage: GameServer [--port N] [--http N] [--min-version V] [--data PATH|none] [--ls signup,cap,level,countdown,fight,result]");
+                    Console.Error.WriteLine("usage: GameServer [--port N] [--http N] [--min-version V] [--data PATH|none] [--ls signup,cap,level,countdown,fight,result] [--club-vote-days N]");
                     return 2;
                 }
             }
@@ -83,5 +85,7 @@ namespace GameServer
         public int LsCountdownSeconds = 10;
         public int LsFightSeconds = 300;
         public int LsResultSeconds = 5;
+        /// <summary>Days a club master must be away before the members may vote for a new one.</summary>
+        public int ClubVoteDays = 1;
     }
 }

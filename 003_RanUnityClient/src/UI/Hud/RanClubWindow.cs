@@ -471,7 +471,7 @@ namespace RanUnityClient.UI.Hud
             Label(mgmtPane, "Nick", new Vector4(94f, 0, content - 190f, 24f),
                 string.IsNullOrEmpty(RanClubClient.MyNick) ? "-" : RanClubClient.MyNick, TextOn, TextAnchor.MiddleLeft);
             Button(mgmtPane, "EditNick", new Vector4(content - 84f, 0, 84f, 26f),
-                RanGameWord.Get("WB_CLUB_WINDOW_INFO_NOTICE_EDIT"), ShowNickEdit);
+                Tr.T("แก้ไข"), ShowNickEdit);
 
             // Grade editor - pick a grade, rename it, tick its authorities.
             bool canGrade = RanClubClient.HasAuth(64u);
@@ -488,7 +488,7 @@ namespace RanUnityClient.UI.Hud
                 () => { mgmtGrade = Mathf.Min(9, mgmtGrade + 1); Refresh(); });
             if (canGrade)
                 Button(mgmtPane, "RenameGrade", new Vector4(258f, 30f, 84f, 26f),
-                    RanGameWord.Get("WB_CLUB_WINDOW_INFO_NOTICE_EDIT"), () => ShowGradeNameEdit(mgmtGrade));
+                    Tr.T("แก้ไข"), () => ShowGradeNameEdit(mgmtGrade));
 
             // An empty grade slot is treated as having no authorities.
             uint flag = RanClubClient.Grades[mgmtGrade] != null ? RanClubClient.Grades[mgmtGrade].Flag : 0;
