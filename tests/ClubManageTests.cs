@@ -105,6 +105,43 @@ namespace RanClient.Tests
         }
 
         [Fact]
+        public void AnAllianceAskedFromThePlayerMenuShowsInTheClubWindowUntilRemoved()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                Character b = GroupPlayer.Seed(client.Server, "Bravo");
+                lock (client.Server.Gate)
+                {
+                    Character hero = client.Server.Store.AllCharacters.First(c => c.Name == "Hero");
+                    (b.MapId, b.X, b.Z) = (hero.MapId, hero.X + 10f, hero.Z);     // beside Hero
+                }
+                using GroupPlayer bravo = GroupPlayer.Enter(client.Server, b);
+                bravo.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("Bears"));
+                bravo.Next(Msg.ClubInfo);
+                RanClubClient.CreateClub(0, "Wolves");
+                client.Until(() => RanClubClient.IsMaster, "Wolves");
+                client.Until(() => RemotePlayerManager.Instance?.GetPlayer(bravo.Character.ChaNum) != null, "Bravo in sight");
+                client.Until(() => RanClubClient.TagOf(bravo.Character.ChaNum).clubId != 0, "Bravo's club tag");
+                WorldNet.Instance.RaisePlayerTapped(bravo.Character.ChaNum);     // as a tap on Bravo's body
+                client.Until(() => ClientHarness.Shown("RanPlayerTapWindow/Frame/Body/Alliance"), "the player menu's alliance");
+                client.Click("RanPlayerTapWindow/Frame/Body/Alliance");
+                PacketReader ask = bravo.Next(Msg.ClubAsk);
+                Assert.Equal(GameSession.ChaNum, ask.I32());
+                Assert.Equal(2, ask.I32());                 // the alliance ask
+                bravo.Send(Msg.ClubAllianceAns, new PacketWriter().I32(GameSession.ChaNum).U8(1));
+
+                OpenClubWindow(client);
+                client.Until(() => (TextAt(Club + "InfoPane/Head/Detail") ?? "").EndsWith("พันธมิตร: Bears"), "Bears allied in the club window");
+                client.Click(Club + "InfoPane/Head/Alliance");
+                client.Click(Club + "SheetCatcher/Sheet/Item#1");       // remove Bears
+                client.Frames(2);
+                client.Click(Club + "SheetCatcher/Sheet/Item#1");       // confirm
+                client.Until(() => (TextAt(Club + "InfoPane/Head/Detail") ?? "").EndsWith("พันธมิตร: -"), "the alliance removed");
+            }
+        }
+
+        [Fact]
         public void TheGuideOpensTheClubStorageForMoneyAndRanksTheClubUp()
         {
             using (var client = new ClientHarness())

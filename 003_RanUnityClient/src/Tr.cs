@@ -1374,6 +1374,7 @@ public static class Tr {
         "แกะห่อแล้วจะห่อกลับไม่ได้ ถ้าไม่มีกระดาษห่อใบใหม่", "Once unwrapped, it can't be rewrapped without new wrapping paper",
         "แคปซูล EXP", "EXP capsules",
         "แจ้งเตือน", "Notice",
+        "ชมรม {0} ชวนเป็นพันธมิตร (จาก {1}) ต้องการเป็นพันธมิตรหรือไม่?", "Club {0} asks yours into its alliance (from {1}). Join the alliance?",
         "แก้ไข", "Edit",
         "แชทด่วน", "Quick Chat",
         "แชมป์ {0}! คะแนน {1}", "{0} Champion! Score {1}",

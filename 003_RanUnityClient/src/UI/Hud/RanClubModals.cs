@@ -82,7 +82,7 @@ namespace RanUnityClient.UI.Hud
                     text.text = RanTextFormat.Boost(RanGameText.Get("WB_CLUB_BASIC_INFO_BTN", 1), fromName);
                     break;
                 default:
-                    text.text = RanTextFormat.Boost(RanGameWord.Get("MAP_INVITE_CLUB", 0), clubName);
+                    text.text = Tr.F("ชมรม {0} ชวนเป็นพันธมิตร (จาก {1}) ต้องการเป็นพันธมิตรหรือไม่?", clubName, fromName);
                     break;
             }
             Show();
