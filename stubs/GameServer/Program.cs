@@ -13,7 +13,8 @@ namespace GameServer
         /// prefs/gameserver.json under the current folder; "none" keeps them in memory only),
         /// --ls signup,cap,level,countdown,fight,result (the last survivor's timing, see Options),
         /// --sw signup,fight,result,level (the school war's), --cti wait,fight,result (capture
-        /// island's), --cdm open,fight,result (club death match's).
+        /// island's), --cdm open,fight,result (club death match's),
+        /// --club-vote-days N (days a club master must be away before the members may vote, default 1).
         /// Runs until standard input closes or reads "quit", or the process is stopped.
         /// </summary>
         public static int Main(string[] args)
@@ -27,6 +28,7 @@ namespace GameServer
                 else if (a == "--http" && int.TryParse(next, out int http)) { options.HttpPort = http; i++; }
                 else if (a == "--min-version" && next != null) { options.MinVersion = next; i++; }
                 else if (a == "--data" && next != null) { options.DataPath = next == "none" ? null : next; i++; }
+                else if (a == "--club-vote-days" && int.TryParse(next, out int voteDays)) { options.ClubVoteDays = voteDays; i++; }
                 else if (a == "--ls" && next != null && next.Split(',').Length == 6)
                 {
                     // --ls signup,cap,level,countdown,fight,result (seconds and counts, see Options).
@@ -55,7 +57,7 @@ namespace GameServer
                 else
                 {
                     Console.Error.WriteLine("usage: GameServer [--port N] [--http N] [--min-version V] [--data PATH|none] [--ls signup,cap,level,countdown,fight,result]"
-                        + " [--sw signup,fight,result,level] [--cti wait,fight,result] [--cdm open,fight,result]");
+                        + " [--sw signup,fight,result,level] [--cti wait,fight,result] [--cdm open,fight,result] [--club-vote-days N]");
                     return 2;
                 }
             }
@@ -121,5 +123,7 @@ namespace GameServer
         public int CdmOpenSeconds = 0;
         public int CdmFightSeconds = 3600;
         public int CdmResultSeconds = 30;
+        /// <summary>Days a club master must be away before the members may vote for a new one.</summary>
+        public int ClubVoteDays = 1;
     }
 }
