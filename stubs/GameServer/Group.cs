@@ -1454,7 +1454,7 @@ namespace GameServer
         private void SendPet(Session s)
         {
             Character c = s.InWorld;
-            Pet pet = c.Pets.FirstOrDefault(p => p.CardGuid == c.PetOut);
+            Pet pet = PetOutOf(c);
             Item card = pet != null ? BagItem(c, pet.CardGuid) : null;
             if (pet == null || card == null)
             {
@@ -1500,7 +1500,7 @@ namespace GameServer
         /// <summary>The summoned pet's new name (for the PET_RENAME handler, once its card is used).</summary>
         private void RenamePet(Character c, string name)
         {
-            Pet pet = c.Pets.FirstOrDefault(p => p.CardGuid == c.PetOut);
+            Pet pet = PetOutOf(c);
             if (pet != null) pet.Name = name;
         }
 

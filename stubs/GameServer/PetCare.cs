@@ -439,7 +439,7 @@ namespace GameServer
         /// </summary>
         private void TickCare(DateTime now)
         {
-            foreach (Session s in Sessions.Where(x => x.InWorld != null).ToList())
+            foreach (Session s in InWorldSessions.ToList())
             {
                 Character c = s.InWorld;
                 Pet pet = PetOutOf(c);

@@ -29,31 +29,15 @@ namespace GameServer
                 else if (a == "--min-version" && next != null) { options.MinVersion = next; i++; }
                 else if (a == "--data" && next != null) { options.DataPath = next == "none" ? null : next; i++; }
                 else if (a == "--club-vote-days" && int.TryParse(next, out int voteDays)) { options.ClubVoteDays = voteDays; i++; }
-                else if (a == "--ls" && next != null && next.Split(',').Length == 6)
+                else if (a == "--ls" && Counts(next, 6) is int[] ls)
                 {
                     // --ls signup,cap,level,countdown,fight,result (seconds and counts, see Options).
-                    int[] v = Array.ConvertAll(next.Split(','), int.Parse);
-                    (options.LsSignupSeconds, options.LsCap, options.LsMinLevel, options.LsCountdownSeconds, options.LsFightSeconds, options.LsResultSeconds) = (v[0], v[1], v[2], v[3], v[4], v[5]);
+                    (options.LsSignupSeconds, options.LsCap, options.LsMinLevel, options.LsCountdownSeconds, options.LsFightSeconds, options.LsResultSeconds) = (ls[0], ls[1], ls[2], ls[3], ls[4], ls[5]);
                     i++;
                 }
-                else if (a == "--sw" && next != null && next.Split(',').Length == 4)
-                {
-                    int[] v = Array.ConvertAll(next.Split(','), int.Parse);
-                    (options.SwSignupSeconds, options.SwFightSeconds, options.SwResultSeconds, options.SwMinLevel) = (v[0], v[1], v[2], v[3]);
-                    i++;
-                }
-                else if (a == "--cti" && next != null && next.Split(',').Length == 3)
-                {
-                    int[] v = Array.ConvertAll(next.Split(','), int.Parse);
-                    (options.CtiWaitSeconds, options.CtiFightSeconds, options.CtiResultSeconds) = (v[0], v[1], v[2]);
-                    i++;
-                }
-                else if (a == "--cdm" && next != null && next.Split(',').Length == 3)
-                {
-                    int[] v = Array.ConvertAll(next.Split(','), int.Parse);
-                    (options.CdmOpenSeconds, options.CdmFightSeconds, options.CdmResultSeconds) = (v[0], v[1], v[2]);
-                    i++;
-                }
+                else if (a == "--sw" && Counts(next, 4) is int[] sw) { (options.SwSignupSeconds, options.SwFightSeconds, options.SwResultSeconds, options.SwMinLevel) = (sw[0], sw[1], sw[2], sw[3]); i++; }
+                else if (a == "--cti" && Counts(next, 3) is int[] cti) { (options.CtiWaitSeconds, options.CtiFightSeconds, options.CtiResultSeconds) = (cti[0], cti[1], cti[2]); i++; }
+                else if (a == "--cdm" && Counts(next, 3) is int[] cdm) { (options.CdmOpenSeconds, options.CdmFightSeconds, options.CdmResultSeconds) = (cdm[0], cdm[1], cdm[2]); i++; }
                 else
                 {
                     Console.Error.WriteLine("usage: GameServer [--port N] [--http N] [--min-version V] [--data PATH|none] [--ls signup,cap,level,countdown,fight,result]"
@@ -87,6 +71,10 @@ namespace GameServer
             server.Stop();
             return 0;
         }
+
+        /// <summary>An option's comma-separated whole numbers, when there are n of them; otherwise null.</summary>
+        private static int[] Counts(string value, int n) =>
+            value != null && value.Split(',').Length == n ? Array.ConvertAll(value.Split(','), int.Parse) : null;
     }
 
     public sealed class Options

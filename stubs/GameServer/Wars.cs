@@ -228,8 +228,6 @@ namespace GameServer
         private SwFighter SwInField(Session s) =>
             swPhase == SwBattle && s.InWorld?.MapId == SwMapId ? swFighters.FirstOrDefault(f => f.S == s) : null;
 
-        private static long Unix(DateTime utc) => new DateTimeOffset(utc).ToUnixTimeSeconds();
-
         private byte SwWinner()
         {
             var held = Enumerable.Range(0, 3).Select(k => swOwner.Count(o => o == k)).ToList();

@@ -452,13 +452,7 @@ namespace GameServer
             SendVitals(s);
             SendToMap(s, Msg.ActionStateBrd, new PacketWriter().I32(c.ChaNum).I32(ActionIdle).I32(0).I32(0), false);
             SendExp(s, false);
-            if (type == ReviveCheckpoint)
-            {
-                int map = StartMapId;
-                GateInfo start = Gates().FirstOrDefault(g => g.MapId == map && g.GateId == c.School);
-                float[] at = start != null ? start.Spawn : new float[] { -60f + 60f * c.School, 0f, 0f };
-                MoveToMap(s, map, c.School, at[0], at[1], at[2]);
-            }
+            if (type == ReviveCheckpoint) MoveToSchoolStart(s);
             Log(s, $"{c.Name} revived ({type})");
         }
 
