@@ -25,13 +25,17 @@ namespace RanClient.Tests
             Folder = Path.Combine(Path.GetTempPath(), "ran-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("RAN_PLAYERPREFS", Path.Combine(Folder, "prefs.txt"));
-            int port = FreePort(), http = FreePort();
-            Environment.SetEnvironmentVariable("RAN_WEB_HOST", "127.0.0.1:" + http);
-            if (withServer)
+            int port, http;
+            for (int attempt = 1; ; attempt++)
             {
+                port = FreePort(); http = FreePort();
+                if (!withServer) break;
+                // Another socket of this process may take a port found free before the server binds it.
                 Server = new GameServer.Server(new GameServer.Options { Port = port, HttpPort = http, DataPath = null });
-                Server.Start();
+                try { Server.Start(); break; }
+                catch (Exception) when (attempt < 5) { Server.Stop(); }
             }
+            Environment.SetEnvironmentVariable("RAN_WEB_HOST", "127.0.0.1:" + http);
             Engine.Reset();
             Engine.Boot(typeof(RanUnityClient.Boot.RanPcPatchInfo).Assembly,
                         typeof(RanVoice.VoiceBridge).Assembly,
@@ -60,14 +64,19 @@ namespace RanClient.Tests
         public void Click(string path) => Assert.True(Engine.Click(path), "no such object: " + path);
         public void Type(string path, string text) => Assert.True(Engine.Type(path, text), "no field at: " + path);
 
-        /// <summary>A loopback port that nothing listens on now.</summary>
+        private static readonly System.Collections.Generic.HashSet<int> given = new System.Collections.Generic.HashSet<int>();
+
+        /// <summary>A loopback port that nothing listens on now, never one given before: the system may hand a port it just freed out again.</summary>
         internal static int FreePort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
+            while (true)
+            {
+                var l = new TcpListener(IPAddress.Loopback, 0);
+                l.Start();
+                int port = ((IPEndPoint)l.LocalEndpoint).Port;
+                l.Stop();
+                if (given.Add(port)) return port;
+            }
         }
 
         public void Dispose()
