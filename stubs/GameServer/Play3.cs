@@ -27,6 +27,25 @@ namespace GameServer
             return critical ? damage * 2 : damage;
         }
 
+        /// <summary>
+        /// A blow of s on t: the damage rolled comes off t's HP and PVP_DAMAGE goes to the map, then
+        /// PLAYER_VITALS while HP is left, else t goes down. Returns whether it went down.
+        /// </summary>
+        private bool Strike(Session s, Session t, out int damage)
+        {
+            Character c = s.InWorld, tc = t.InWorld;
+            damage = PvpDamageOf(c, out bool critical);
+            tc.Hp = Math.Max(0, tc.Hp - damage);
+            SendPvpDamage(s, c, tc, damage, critical);
+            if (tc.Hp > 0)
+            {
+                SendVitals(t);
+                return false;
+            }
+            GoDown(t);
+            return true;
+        }
+
         private void SendPvpDamage(Session s, Character c, Character tc, int damage, bool critical) =>
             SendToMap(s, Msg.PvpDamage, new PacketWriter().I32(c.ChaNum).I32(tc.ChaNum).I32(damage).I32(tc.Hp).I32(tc.MaxHp)
                 .Bool(critical).U8(0).I32(0).U8(1), true);
@@ -98,15 +117,7 @@ namespace GameServer
         private void ClubHit(Session s, Session t, ClubWar war)
         {
             Character c = s.InWorld, tc = t.InWorld;
-            int damage = PvpDamageOf(c, out bool critical);
-            tc.Hp = Math.Max(0, tc.Hp - damage);
-            SendPvpDamage(s, c, tc, damage, critical);
-            if (tc.Hp > 0)
-            {
-                SendVitals(t);
-                return;
-            }
-            GoDown(t);
+            if (!Strike(s, t, out _)) return;
             if (c.ClubId == war.A) war.KillsA++;
             else war.KillsB++;
             if (!clubWarKills.TryGetValue(war, out Dictionary<int, int> kills)) clubWarKills[war] = kills = new Dictionary<int, int>();

@@ -147,16 +147,9 @@ namespace GameServer
             bool sw = a != null && b != null && c.School != tc.School;
             bool cdm = !sw && c.MapId == CdmMapId && CdmPhaseNow().state == 2 && c.ClubId != 0 && tc.ClubId != 0 && c.ClubId != tc.ClubId;
             if (!sw && !cdm) return false;
-            int damage = PvpDamageOf(c, out bool critical);
-            tc.Hp = Math.Max(0, tc.Hp - damage);
-            SendPvpDamage(s, c, tc, damage, critical);
+            bool down = Strike(s, t, out int damage);
             if (sw) a.Damage += damage;
-            if (tc.Hp > 0)
-            {
-                SendVitals(t);
-                return true;
-            }
-            GoDown(t);
+            if (!down) return true;
             Log(s, $"{c.Name} killed {tc.Name} in the {(sw ? "school war" : "club death match")}");
             if (sw)
             {
