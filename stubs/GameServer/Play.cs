@@ -592,8 +592,7 @@ namespace GameServer
         {
             Character c = s.InWorld;
             if (c == null) return;
-            DateTime now = DateTime.Now, start = now.Date.AddHours(XWarStartHour);
-            bool open = XWarDays.Contains(now.DayOfWeek) && now >= start.AddMinutes(-XWarSignUpMinutes) && now < start.AddMinutes(XWarMinutes);
+            bool open = RoundNow(XWarDays, new[] { new TimeSpan(XWarStartHour, 0, 0) }, XWarSignUpMinutes * 60, XWarSignUpMinutes * 60, XWarMinutes * 60).phase > 0;
             var (code, line) = c.Level < XWarMinLevel ? (XWarJoinLevel, $"เลเวลไม่ถึง ต้อง Lv.{XWarMinLevel} ขึ้นไป")
                 : !open ? (XWarJoinNotOpen, "ยังไม่เปิดรับสมัคร")
                 : (XWarJoinNoRival, "ไม่มีเซิร์ฟอื่นให้ข้ามไปรบ");
