@@ -161,6 +161,12 @@ namespace GameServer
 
         private const int TransferOk = 0, TransferFull = 1, TransferSame = 2, TransferNone = 3;
 
+        /// <summary>The channel hosting the events of a world: its first (none without a world).</summary>
+        private static ChannelInfo HostChannel(WorldInfo world) => world?.Channels.FirstOrDefault();
+
+        /// <summary>Whether the player is on the channel hosting its world's events.</summary>
+        private bool OnHostChannel(Session s) => s.Channel != null && HostChannel(Store.WorldOf(s.Channel)) == s.Channel;
+
         /// <summary>
         /// CHANNEL_TRANSFER_REQ: int channel (0: the host of the event named), str event id ->
         /// CHANNEL_TRANSFER_FB: int result (0 go, 1 full, 2 already there, 3 no such channel),
@@ -175,7 +181,7 @@ namespace GameServer
             string eventId = r.Str();
             if (s.InWorld == null || s.Channel == null || !r.Ok) return;
             WorldInfo world = Store.WorldOf(s.Channel);
-            ChannelInfo to = wanted == 0 ? world?.Channels.FirstOrDefault()
+            ChannelInfo to = wanted == 0 ? HostChannel(world)
                 : world?.Channels.FirstOrDefault(c => c.ChannelNo == wanted);
             int result = to == null || to.Closed ? TransferNone
                 : to == s.Channel ? TransferSame

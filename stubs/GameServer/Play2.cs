@@ -917,7 +917,7 @@ namespace GameServer
         private void OnClubWarStateReq(Session s, PacketReader r)
         {
             if (s.InWorld == null) return;
-            bool host = s.Channel != null && Store.WorldOf(s.Channel)?.Channels.FirstOrDefault() == s.Channel;
+            bool host = OnHostChannel(s);
             var (remain, nextStart) = ClubWarNow(DateTime.Now);
             List<int> maps = MapTitles.Keys.Where(m => !IsWarMap(m)).OrderBy(m => m).ToList();
             var w = new PacketWriter().Bool(host).Bool(remain > 0).U8((byte)maps.Count);

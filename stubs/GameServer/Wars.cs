@@ -422,7 +422,7 @@ namespace GameServer
                 s.Send(Msg.SwJoinResult, new PacketWriter().Bool(false).I32(-1).U8(SwJoinOk));
                 return;
             }
-            bool host = s.Channel != null && Store.WorldOf(s.Channel)?.Channels.FirstOrDefault() == s.Channel;
+            bool host = OnHostChannel(s);
             byte result = swPhase != SwOpen && swPhase != SwBattle ? SwJoinNotOpen
                 : c.Level < Options.SwMinLevel ? SwJoinLevel
                 : !host ? SwJoinChannel
