@@ -67,10 +67,8 @@ namespace GameServer
             var (p, q) = RunningQuests(s.InWorld)
                 .FirstOrDefault(x => x.q.QItemNum > 0 && x.q.QItemMid == drop.Mid && x.q.QItemSid == drop.Sid && (x.p.Bits & BitQItem) == 0);
             if (p == null) return false;
-            drops.Remove(dropNum);
             p.QItems += drop.Count;
-            SendToMap(s, Msg.ItemDropGone, new PacketWriter().I32(dropNum).I32(s.InWorld.ChaNum), true);
-            s.Send(Msg.PickupItemAck, new PacketWriter().I32(0).I32(drop.Mid).I32(drop.Sid).I32(drop.Count));
+            TakeDrop(s, dropNum, drop);
             s.Send(Msg.QuestQItemPickup, new PacketWriter().I32(p.Id).I32(q.QItemMid).I32(q.QItemSid).I32(p.QItems));
             if (p.QItems >= q.QItemNum) QuestPartDone(s, p, q, BitQItem);
             else Store.Save();

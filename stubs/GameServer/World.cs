@@ -508,6 +508,14 @@ namespace GameServer
                 .F32(drop.X).F32(drop.Y).F32(drop.Z).I32(c.ChaNum).I32(0).U8(0), true);
         }
 
+        /// <summary>A drop the player took: off the ground, ITEM_DROP_GONE to the map and PICKUP_ITEM_ACK 0 (taken).</summary>
+        private void TakeDrop(Session s, int dropNum, Drop drop)
+        {
+            drops.Remove(dropNum);
+            SendToMap(s, Msg.ItemDropGone, new PacketWriter().I32(dropNum).I32(s.InWorld.ChaNum), true);
+            s.Send(Msg.PickupItemAck, new PacketWriter().I32(0).I32(drop.Mid).I32(drop.Sid).I32(drop.Count));
+        }
+
         /// <summary>
         /// PICKUP_ITEM: int dropNum, byte byPet -> ITEM_DROP_GONE (int dropNum, int taker) to the
         /// map, PICKUP_ITEM_ACK (int result 0 taken / 1 bag full / 2 gone, int mid, sid, count) and
@@ -537,10 +545,8 @@ namespace GameServer
                 }
                 c.Items.Add(new Item { Cell = cell, Mid = drop.Mid, Sid = drop.Sid, Count = drop.Count, Guid = Store.NewGuid() });
             }
-            drops.Remove(dropNum);
             Store.Save();
-            SendToMap(s, Msg.ItemDropGone, new PacketWriter().I32(dropNum).I32(c.ChaNum), true);
-            s.Send(Msg.PickupItemAck, new PacketWriter().I32(0).I32(drop.Mid).I32(drop.Sid).I32(drop.Count));
+            TakeDrop(s, dropNum, drop);
             SendItems(s);
         }
 
