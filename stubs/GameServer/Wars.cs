@@ -248,11 +248,9 @@ namespace GameServer
                     s.Send(Msg.SwPillarState, SwPillarState());
                     break;
                 case SwOver:
-                    s.Send(Msg.SwStop, new PacketWriter().U8(swLast?.Winner ?? NoSchool).U8(0).I64(SwNextStart()));
-                    s.Send(Msg.SwReward, new PacketWriter().U8(swLast?.Winner ?? NoSchool));
-                    break;
                 case SwIdle:
                     s.Send(Msg.SwStop, new PacketWriter().U8(swLast?.Winner ?? NoSchool).U8(0).I64(SwNextStart()));
+                    if (swPhase == SwOver) s.Send(Msg.SwReward, new PacketWriter().U8(swLast?.Winner ?? NoSchool));
                     break;
             }
         }
@@ -442,7 +440,7 @@ namespace GameServer
         private bool SendSwResult(Session s, byte kind)
         {
             if (kind != 1 || swLast == null) return false;
-            string School(int k) => k == 0 ? "เซนต์การ์เดียน" : k == 1 ? "ฮันบุล" : k == 2 ? "ฟีนิกซ์" : "-";
+            string School(int k) => k >= 0 && k < CtiCountries.Length ? CtiCountries[k] : "-";
             var w = new PacketWriter().U8(kind).Bool(true).Str("School War").I64(swLast.Begin).I64(swLast.End).U8(2);
             w.Str("สรุป").Str(string.Empty).U16(4)
                 .U8(1).Str(swLast.Winner == NoSchool ? "ไม่มีผู้ชนะ" : "ผู้ชนะ: สถาบัน" + School(swLast.Winner));
