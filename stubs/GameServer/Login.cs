@@ -569,7 +569,7 @@ namespace GameServer
                 double angle = Math.PI * 2.0 * i / count;
                 int level = Math.Max(1, c.Level + i - 1);
                 int hp = 40 + 20 * level;
-                w.I32(1000000 + c.ChaNum * 100 + i)        // gaeaId, unique per character
+                w.I32(MobGaea(c, i))                       // gaeaId, unique per character
                  .I32(1 + i)                               // crowId
                  .I32(level)
                  .F32(c.X + (float)(radius * Math.Cos(angle)))

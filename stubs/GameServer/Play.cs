@@ -191,8 +191,11 @@ namespace GameServer
         private static void WriteProg(PacketWriter w, QuestProg q)
         {
             w.I32(q.Id).I32(q.Step).U8((byte)q.Bits).I32(q.Kills).U8(q.QItems > 0 ? (byte)1 : (byte)0);
-            QuestDef def = QuestDefs.FirstOrDefault(d => d.Id == q.Id);
-            if (q.QItems > 0) w.I32(def.QItemMid).I32(def.QItemSid).I32(q.QItems);
+            if (q.QItems > 0)
+            {
+                QuestDef def = QuestDefs.FirstOrDefault(d => d.Id == q.Id);
+                w.I32(def.QItemMid).I32(def.QItemSid).I32(q.QItems);
+            }
         }
 
         private void SendQuestSync(Session s, Character c)

@@ -74,7 +74,7 @@ namespace GameServer
 
         /// <summary>An option's comma-separated whole numbers, when there are n of them; otherwise null.</summary>
         private static int[] Counts(string value, int n) =>
-            value != null && value.Split(',').Length == n ? Array.ConvertAll(value.Split(','), int.Parse) : null;
+            value?.Split(',') is string[] parts && parts.Length == n ? Array.ConvertAll(parts, int.Parse) : null;
     }
 
     public sealed class Options

@@ -111,13 +111,16 @@ namespace GameServer
                 if (includeSelf || x != s) x.Send(type, payload);
         }
 
-        /// <summary>The mob GM_MOB_GEN announced to this session (Login.SendMobsAround numbers them 1000000 + chaNum*100 + i).</summary>
+        /// <summary>The gaea id of a character's i-th mob: 1000000 + chaNum*100 + i, unique per character.</summary>
+        private static int MobGaea(Character c, int i) => 1000000 + c.ChaNum * 100 + i;
+
+        /// <summary>The mob GM_MOB_GEN announced to this session (Login.SendMobsAround numbers them by MobGaea).</summary>
         private Mob MobFor(Session s, int gaeaId)
         {
             Character c = s.InWorld;
             // A record left by an earlier connection of the same character is made afresh.
             if (mobs.TryGetValue(gaeaId, out Mob mob) && mob.Owner == s && mob.MapId == c.MapId) return mob;
-            int i = gaeaId - 1000000 - c.ChaNum * 100;
+            int i = gaeaId - MobGaea(c, 0);
             if (i < 0 || i >= 3) return null;
             int level = Math.Max(1, c.Level + i - 1);
             double angle = Math.PI * 2.0 * i / 3;
@@ -159,7 +162,7 @@ namespace GameServer
         {
             Character c = s.InWorld;
             if (c == null) return;
-            Mob boss = MobFor(s, 1000000 + c.ChaNum * 100 + BossCrowId - 1);
+            Mob boss = MobFor(s, MobGaea(c, BossCrowId - 1));
             int respawnIn = boss.Dead ? Math.Max(1, (int)Math.Ceiling((boss.RespawnAt - DateTime.UtcNow).TotalSeconds)) : 0;
             s.Send(Msg.BossInfoAc, new PacketWriter().I32(1)
                 .I32(boss.MapId).I32(boss.CrowId).I32(0).I32(boss.Level).U8(boss.Dead ? (byte)0 : (byte)1).I32(respawnIn)

@@ -96,7 +96,8 @@ namespace GameServer
             w.Bytes(new byte[5]);
             w.I32(At(14).Mid).I32(At(14).Sid);
             w.U8(0);
-            w.I32(WeaponLookOf(c)?.Mid ?? 0xFFFF).I32(WeaponLookOf(c)?.Sid ?? 0xFFFF);
+            Item look = WeaponLookOf(c);
+            w.I32(look?.Mid ?? 0xFFFF).I32(look?.Sid ?? 0xFFFF);
             return w;
         }
 
