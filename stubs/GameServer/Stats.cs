@@ -224,6 +224,17 @@ namespace GameServer
         }
 
         /// <summary>
+        /// A buff holds on the session's character in a slot until its seconds are over: SKILL_FACT_HOLD, as
+        /// RanBuffClient reads it (int holder, byte slot, int mid, int sid, int level, float seconds left, int flags, int caster).
+        /// </summary>
+        private static void HoldFact(Session s, byte slot, int mid, int sid, int level, float seconds, int caster)
+        {
+            s.InWorld.Facts[slot] = (mid, sid, DateTime.UtcNow.AddSeconds(seconds));
+            s.Send(Msg.SkillFactHold, new PacketWriter().I32(s.InWorld.ChaNum).U8(slot).I32(mid).I32(sid)
+                .I32(level).F32(seconds).I32(0).I32(caster));
+        }
+
+        /// <summary>
         /// LUNCHBOX_USE: int mid, int sid, long guid -> one lunch box is eaten and its buff holds on the
         /// eater (SKILL_FACT_HOLD, as the buff box's); LUNCHBOX_FB: int result (0 eaten, 1 no lunch box, 3 down).
         /// </summary>
@@ -241,9 +252,7 @@ namespace GameServer
                 UseOne(c, box);
                 Store.Save();
                 SendItems(s);
-                c.Facts[LunchBoxSlot] = (LunchBoxSkill.Mid, LunchBoxSkill.Sid, DateTime.UtcNow.AddSeconds(LunchBoxSeconds));
-                s.Send(Msg.SkillFactHold, new PacketWriter().I32(c.ChaNum).U8((byte)LunchBoxSlot).I32(LunchBoxSkill.Mid)
-                    .I32(LunchBoxSkill.Sid).I32(LunchBoxLevel).F32(LunchBoxSeconds).I32(0).I32(c.ChaNum));
+                HoldFact(s, (byte)LunchBoxSlot, LunchBoxSkill.Mid, LunchBoxSkill.Sid, LunchBoxLevel, LunchBoxSeconds, c.ChaNum);
             }
             s.Send(Msg.LunchBoxFb, new PacketWriter().I32(result));
         }

@@ -1237,9 +1237,7 @@ namespace GameServer
                 byte slot = (byte)Array.IndexOf(BuffBoxChoices, (mid, sid));
                 foreach (Session m in PartySessions(s).Where(m => m.InWorld != null && m.InWorld.MapId == c.MapId && !m.InWorld.Down))
                 {
-                    m.InWorld.Facts[slot] = (mid, sid, DateTime.UtcNow.AddSeconds(BuffBoxSeconds));
-                    m.Send(Msg.SkillFactHold, new PacketWriter().I32(m.InWorld.ChaNum).U8(slot).I32(mid).I32(sid)
-                        .I32(BuffBoxLevel).F32(BuffBoxSeconds).I32(0).I32(c.ChaNum));
+                    HoldFact(m, slot, mid, sid, BuffBoxLevel, BuffBoxSeconds, c.ChaNum);
                     total++;
                 }
             }
