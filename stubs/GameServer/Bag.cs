@@ -56,8 +56,7 @@ namespace GameServer
             {
                 int add = Math.Min(pile - there.Count, item.Count);
                 there.Count += add;
-                item.Count -= add;
-                if (item.Count <= 0) c.Items.Remove(item);
+                UseOne(c, item, add);
             }
             else
             {
@@ -91,9 +90,8 @@ namespace GameServer
                 : MoveOk;
             if (result == MoveOk)
             {
-                Item part = item.Split(count, Store.NewGuid());
+                Item part = TakePieces(c, item, count);
                 part.Cell = cell;
-                item.Count -= count;
                 c.Items.Add(part);
                 Store.Save();
             }
@@ -143,8 +141,7 @@ namespace GameServer
             Item item = OwnedItem(c, mid, sid, guid);
             if (item == null || count < 1) return;
             count = Math.Min(count, item.Count);
-            item.Count -= count;
-            if (item.Count <= 0) c.Items.Remove(item);
+            UseOne(c, item, count);
             Store.Save();
             DropItem(s, c.MapId, c.X, c.Y, c.Z, item.Mid, item.Sid, count);
             SendItems(s);

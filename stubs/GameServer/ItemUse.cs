@@ -151,8 +151,7 @@ namespace GameServer
             var need = DefOf(box.Mid, box.Sid).Box.FirstOrDefault(b => key != null && b.Mid == key.Mid && b.Sid == key.Sid);
             if (!IsCard(key, "LOCK_BOX_KEY") || need.Count == 0) { ItemAction(s, 27); return; }
             if (key.Count < need.Count) { ItemAction(s, 33); return; }
-            key.Count -= need.Count;
-            if (key.Count <= 0) c.Items.Remove(key);
+            UseOne(c, key, need.Count);
             box.Unlocked = true;
             Store.Save();
             SendItems(s);

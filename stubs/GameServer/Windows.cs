@@ -134,10 +134,10 @@ namespace GameServer
             return true;
         }
 
-        /// <summary>Takes one piece of a bag row (a card or a stone); the row goes when it is empty.</summary>
-        private static void UseOne(Character c, Item item)
+        /// <summary>Takes one piece (or n) of a bag row (a card or a stone); the row goes when it is empty.</summary>
+        private static void UseOne(Character c, Item item, int n = 1)
         {
-            item.Count--;
+            item.Count -= n;
             if (item.Count <= 0) c.Items.Remove(item);
         }
 
@@ -201,8 +201,7 @@ namespace GameServer
             if (item == null) { s.Send(Msg.NpcShopFb, new PacketWriter().I32(ShopNoItem)); return; }
             if (def == null || def.SellPrice <= 0) { s.Send(Msg.NpcShopFb, new PacketWriter().I32(ShopCantSell)); return; }
             int sold = Math.Max(1, Math.Min(count, item.Count));
-            item.Count -= sold;
-            if (item.Count <= 0) c.Items.Remove(item);
+            UseOne(c, item, sold);
             long gain = def.SellPrice * sold;
             c.Money += gain;
             Store.Save();

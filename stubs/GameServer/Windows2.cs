@@ -848,9 +848,8 @@ namespace GameServer
             foreach (Item i in c.Items.Where(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid && !i.Wrapped).ToList())
             {
                 int n = Math.Min(count, i.Count);
-                i.Count -= n;
+                UseOne(c, i, n);
                 count -= n;
-                if (i.Count <= 0) c.Items.Remove(i);
                 if (count == 0) return;
             }
         }
