@@ -460,9 +460,12 @@ namespace GameServer
             // Spawn places of the three schools lie apart on the start map.
             c.X = -60f + 60f * school;
             c.Z = 0f;
-            c.MaxHp = c.Hp = 60 + c.Str * 10 + c.Sta * 8;
-            c.MaxMp = c.Mp = 20 + c.Spi * 8 + c.Int * 4;
-            c.MaxSp = c.Sp = 20 + c.Dex * 6 + c.Sta * 2;
+            int hp = 60, mp = 20, sp = 20;
+            int[] st = StatsOf(c);
+            for (int i = 0; i < 6; i++) AddMaxima(i, st[i], ref hp, ref mp, ref sp);
+            c.MaxHp = c.Hp = hp;
+            c.MaxMp = c.Mp = mp;
+            c.MaxSp = c.Sp = sp;
 
             // A start kit: two stacks of potions in the bag.
             c.Items.Add(new Item { Cell = 0, Mid = 5, Sid = 0, Count = 10, Guid = Store.NewGuid() });

@@ -31,7 +31,7 @@ namespace GameServer
     public sealed partial class Server
     {
         /// <summary>
-        /// What one point of each stat adds to max HP, MP and SP, as a new character's maximums are made
+        /// What one point of each stat adds to max HP, MP and SP, a new character's maximums too
         /// (Login.NewCharacter). Stats here go in the status window's order: pow, dex, spi, int, str, sta.
         /// </summary>
         private static readonly int[,] PerPoint = { { 0, 0, 0 }, { 0, 0, 6 }, { 0, 8, 0 }, { 0, 4, 0 }, { 10, 0, 0 }, { 8, 0, 2 } };
@@ -40,6 +40,17 @@ namespace GameServer
         private static readonly int[] ResetOrder = { 0, 4, 2, 1, 3, 5 };
 
         private static int[] StatsOf(Character c) => new[] { c.Pow, c.Dex, c.Spi, c.Int, c.Str, c.Sta };
+
+        /// <summary>Adds what n points on one stat give to max HP, MP and SP.</summary>
+        private static void AddMaxima(int stat, int n, ref int hp, ref int mp, ref int sp)
+        {
+            hp += PerPoint[stat, 0] * n;
+            mp += PerPoint[stat, 1] * n;
+            sp += PerPoint[stat, 2] * n;
+        }
+
+        /// <summary>The grade defence of the worn gear.</summary>
+        private static int GearDefense(Character c) => c.Items.Where(i => i.Slot >= 0).Sum(i => i.GradeDefense);
 
         /// <summary>Adds n points (or takes them) to one stat, with the maximums it feeds.</summary>
         private static void AddStat(Character c, int stat, int n)
@@ -53,9 +64,7 @@ namespace GameServer
                 case 4: c.Str += n; break;
                 case 5: c.Sta += n; break;
             }
-            c.MaxHp += PerPoint[stat, 0] * n;
-            c.MaxMp += PerPoint[stat, 1] * n;
-            c.MaxSp += PerPoint[stat, 2] * n;
+            AddMaxima(stat, n, ref c.MaxHp, ref c.MaxMp, ref c.MaxSp);
             c.Hp = Math.Min(c.Hp, c.MaxHp);
             c.Mp = Math.Min(c.Mp, c.MaxMp);
             c.Sp = Math.Min(c.Sp, c.MaxSp);
@@ -73,14 +82,12 @@ namespace GameServer
             for (int i = 0; i < 6; i++)
             {
                 st[i] += extra[i];
-                hp += PerPoint[i, 0] * extra[i];
-                mp += PerPoint[i, 1] * extra[i];
-                sp += PerPoint[i, 2] * extra[i];
+                AddMaxima(i, extra[i], ref hp, ref mp, ref sp);
             }
             Item weapon = c.WornAt(5);
             ItemDef def = weapon != null ? DefOf(weapon.Mid, weapon.Sid) : null;
             int grade = weapon?.GradeDamage ?? 0;
-            int defense = c.Level + st[5] + c.Items.Where(i => i.Slot >= 0).Sum(i => i.GradeDefense);
+            int defense = c.Level + st[5] + GearDefense(c);
             return new[]
             {
                 st[0] + (def?.DamageMin ?? 0) + grade, st[0] + (def?.DamageMax ?? 0) + grade, defense,
@@ -97,7 +104,7 @@ namespace GameServer
         {
             Character c = s.InWorld;
             int[] d = Derived(c, new int[6]);
-            int gear = c.Items.Where(i => i.Slot >= 0).Sum(i => i.GradeDefense);
+            int gear = GearDefense(c);
             var w = new PacketWriter().I32(d[0]).I32(d[1]).I32(d[2]).I32(d[6]).I32(d[7]).I32(d[3]).I32(d[4]).I32(d[5])
                 .I32(0).I32(0).I32(0).I32(0).I32(0).I32(d[2] - gear).I32(gear)
                 .I32(c.Pow).I32(c.Str).I32(c.Spi).I32(c.Dex).I32(c.Int).I32(c.Sta);
