@@ -439,11 +439,12 @@ namespace GameServer
         /// </summary>
         private void TickCare(DateTime now)
         {
-            foreach (Session s in InWorldSessions.ToList())
+            long unixNow = new DateTimeOffset(now).ToUnixTimeSeconds();
+            foreach (Session s in InWorldSessions)
             {
                 Character c = s.InWorld;
                 Pet pet = PetOutOf(c);
-                if (pet != null && pet.SkinEnds != 0 && pet.SkinEnds <= UnixNow)
+                if (pet != null && pet.SkinEnds != 0 && pet.SkinEnds <= unixNow)
                 {
                     pet.SkinEnds = 0;
                     SendPet(s);

@@ -205,11 +205,7 @@ namespace GameServer
                 old.Slot = -1;
                 old.Cell = cell;
             }
-            Store.Save();
-            SendItems(s);
-            SendAppearance(s);
-            SendCombatStats(s);
-            if (IsCard(item, "VEHICLE") || IsCard(old, "VEHICLE")) SendVehicle(s);
+            SendGearChanged(s, IsCard(item, "VEHICLE") || IsCard(old, "VEHICLE"));
         }
 
         /// <summary>UNEQUIP_ITEM: int slot -> the piece goes to the first free bag cell; ITEM_ACTION_FB 2 when the bag is full.</summary>
@@ -225,11 +221,17 @@ namespace GameServer
             if (cell < 0) { ItemAction(s, 2); return; }
             worn.Slot = -1;
             worn.Cell = cell;
+            SendGearChanged(s, IsCard(worn, "VEHICLE"));
+        }
+
+        /// <summary>A piece went on or off: saved, then PLAYER_ITEMS, PLAYER_APPEARANCE, the combat values and, when it was a vehicle, VEHICLE_INFO.</summary>
+        private void SendGearChanged(Session s, bool vehicle)
+        {
             Store.Save();
             SendItems(s);
             SendAppearance(s);
             SendCombatStats(s);
-            if (IsCard(worn, "VEHICLE")) SendVehicle(s);
+            if (vehicle) SendVehicle(s);
         }
 
         /// <summary>PLAYER_APPEARANCE of the character to itself and the others on the map.</summary>
@@ -244,16 +246,17 @@ namespace GameServer
         /// </summary>
         private static PacketWriter Appearance(Character c)
         {
-            (int Mid, int Sid) At(int slot) => ShownAt(c, slot);
+            (int Mid, int Sid) head = ShownAt(c, 0), upper = ShownAt(c, 1), lower = ShownAt(c, 2), hand = ShownAt(c, 3),
+                foot = ShownAt(c, 4), weapon = ShownAt(c, 5), left = ShownAt(c, 6), belt = ShownAt(c, 14);
             Item look = WeaponLookOf(c);
             Item aura = c.Fashion.FirstOrDefault(f => f.Slot == 15);
             Item vehicle = VehicleOf(c);
-            return new PacketWriter().I32(c.ChaNum).I32(At(1).Mid).I32(At(2).Mid).I32(At(4).Mid).I32(At(5).Mid)
-                .I32(At(1).Sid).I32(At(2).Sid).I32(At(4).Sid).I32(At(5).Sid)
+            return new PacketWriter().I32(c.ChaNum).I32(upper.Mid).I32(lower.Mid).I32(foot.Mid).I32(weapon.Mid)
+                .I32(upper.Sid).I32(lower.Sid).I32(foot.Sid).I32(weapon.Sid)
                 .I32(vehicle?.Mid ?? 0).I32(vehicle?.Sid ?? 0).U8(c.Riding ? (byte)1 : (byte)0).U8((byte)VehicleType(vehicle))
-                .I32(At(0).Mid).I32(At(0).Sid).I32(At(3).Mid).I32(At(3).Sid).I32(At(6).Mid).I32(At(6).Sid)
+                .I32(head.Mid).I32(head.Sid).I32(hand.Mid).I32(hand.Sid).I32(left.Mid).I32(left.Sid)
                 .Bytes(new byte[5])
-                .I32(At(14).Mid).I32(At(14).Sid)
+                .I32(belt.Mid).I32(belt.Sid)
                 .I32(look?.Mid ?? 0xFFFF).I32(look?.Sid ?? 0xFFFF).I32(aura?.Mid ?? 0xFFFF).I32(aura?.Sid ?? 0xFFFF);
         }
 

@@ -549,7 +549,7 @@ namespace GameServer
         private static int FreeCell(Character c)
         {
             for (int cell = 0; cell < UsableCells(c); cell++)
-                if (!c.Items.Any(i => i.Slot < 0 && i.Cell == cell)) return cell;
+                if (BagItemAt(c, cell) == null) return cell;
             return -1;
         }
 
