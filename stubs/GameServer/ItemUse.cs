@@ -78,7 +78,8 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item card = BagItem(c, guid);
-            GateInfo to = card != null ? Gates().FirstOrDefault(g => g.MapId == DefOf(card.Mid, card.Sid)?.MoveMap && g.Spawn.Length == 3) : null;
+            ItemDef def = card != null ? DefOf(card.Mid, card.Sid) : null;
+            GateInfo to = card != null ? Gates().FirstOrDefault(g => g.MapId == def?.MoveMap && g.Spawn.Length == 3) : null;
             if (!IsCard(card, "TELEPORT_CARD") || to == null) { MoveResult(s, MoveTeleport, 2); return; }
             if (c.Down) { MoveResult(s, MoveTeleport, 3); return; }
             UseOne(c, card);
@@ -172,16 +173,7 @@ namespace GameServer
             if (!IsCard(box, "LOCK_BOX")) { ItemAction(s, 11); return; }
             if (!box.Unlocked) { ItemAction(s, 32); return; }
             var prizes = DefOf(box.Mid, box.Sid).Box.Where(b => DefOf(b.Mid, b.Sid)?.Type != "LOCK_BOX_KEY").ToList();
-            var before = c.Items.Select(i => (i, i.Count, i.Cell)).ToList();
-            UseOne(c, box);
-            foreach ((int pm, int ps, int pc) in prizes)
-            {
-                if (GiveItem(c, pm, ps, pc)) continue;
-                c.Items.Clear();
-                foreach ((Item i, int n, int cell) in before) { i.Count = n; i.Cell = cell; c.Items.Add(i); }
-                ItemAction(s, 14);
-                return;
-            }
+            if (!GivePrizes(c, box, prizes)) { ItemAction(s, 14); return; }
             Store.Save();
             SendItems(s);
             ItemAction(s, 30, prizes.SelectMany(p => new[] { p.Mid, p.Sid, p.Count }).ToArray());
@@ -288,7 +280,7 @@ namespace GameServer
         /// <summary>A line to the whole channel (/y) takes one loudspeaker from the bag when there is one.</summary>
         private void SpendLoudSpeaker(Session s)
         {
-            Item speaker = s.InWorld.Items.FirstOrDefault(i => i.Slot < 0 && IsCard(i, "LOUDSPEAKER"));
+            Item speaker = FirstBagCard(s.InWorld, "LOUDSPEAKER");
             if (speaker == null) return;
             UseOne(s.InWorld, speaker);
             Store.Save();

@@ -146,6 +146,9 @@ namespace GameServer
             return IsCard(item, type) ? item : null;
         }
 
+        /// <summary>The first bag row that is the named kind of card, or null.</summary>
+        private static Item FirstBagCard(Character c, string type) => c.Items.FirstOrDefault(i => i.Slot < 0 && IsCard(i, type));
+
         /// <summary>How many pieces of a bag row the stall already offers (unsold slots).</summary>
         private static int Listed(Character c, long guid, int exceptPos = -1)
         {

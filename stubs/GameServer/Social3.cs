@@ -71,7 +71,7 @@ namespace GameServer
             if (c == null || !r.Ok) return;
             FriendEntry f = c.Friends.FirstOrDefault(e => e.Flag == 1 && string.Equals(CharacterOf(e.ChaNum)?.Name ?? e.Name, name, StringComparison.Ordinal));
             Session at = f != null ? SessionOfChaNum(f.ChaNum) : null;
-            Item card = c.Items.FirstOrDefault(i => i.Slot < 0 && IsCard(i, "FRIEND_CARD"));
+            Item card = FirstBagCard(c, "FRIEND_CARD");
             bool pass = c.Items.Any(i => i.Slot < 0 && IsCard(i, "TRAVEL_PASS") && SecondsLeft(i) > 0);
             int code = f == null ? FriendMoveFail : at == null ? FriendMoveFriendOff : c.Down ? FriendMoveMyCondition
                 : card == null && !pass ? FriendMoveNoItem : FriendMoveOk;

@@ -302,23 +302,29 @@ namespace GameServer
                 if (pool.Count == 0) { ItemAction(s, 15); return; }
                 prizes = new List<(int, int, int)> { pool[Random.Shared.Next(pool.Count)] };
             }
-            // The box leaves the bag first, so its cell can take a prize.
-            var before = c.Items.Select(i => (i, i.Count, i.Cell)).ToList();
-            UseOne(c, box);
-            foreach ((int pm, int ps, int pc) in prizes)
-            {
-                if (!GiveItem(c, pm, ps, pc))
-                {
-                    c.Items.Clear();
-                    foreach ((Item i, int n, int cell) in before) { i.Count = n; i.Cell = cell; c.Items.Add(i); }
-                    ItemAction(s, 14);
-                    return;
-                }
-            }
+            if (!GivePrizes(c, box, prizes)) { ItemAction(s, 14); return; }
             Store.Save();
             SendItems(s);
             if (rule.Box.Count > 0) ItemAction(s, 10);
             else ItemAction(s, 16, prizes[0].Mid, prizes[0].Sid, prizes[0].Count);
+        }
+
+        /// <summary>
+        /// One piece of a box leaves the bag first, so its cell can take a prize, and the prizes go in;
+        /// when the bag cannot take them all it is put back as it was (the same rows, counts and cells): false.
+        /// </summary>
+        private bool GivePrizes(Character c, Item box, IEnumerable<(int Mid, int Sid, int Count)> prizes)
+        {
+            var before = c.Items.Select(i => (i, i.Count, i.Cell)).ToList();
+            UseOne(c, box);
+            foreach ((int pm, int ps, int pc) in prizes)
+            {
+                if (GiveItem(c, pm, ps, pc)) continue;
+                c.Items.Clear();
+                foreach ((Item i, int n, int cell) in before) { i.Count = n; i.Cell = cell; c.Items.Add(i); }
+                return false;
+            }
+            return true;
         }
 
         /// <summary>
