@@ -243,9 +243,8 @@ namespace GameServer
                     break;
                 case "EXP_COMPRESSOR":
                     if (c.Exp < rule.CureVolume || rule.Box.Count == 0) { ItemAction(s, 0); return true; }
+                    if (!GivePrizes(c, item, rule.Box.Take(1))) { ItemAction(s, 14); return true; }
                     c.Exp -= rule.CureVolume;
-                    UseOne(c, item);
-                    if (!GiveItem(c, rule.Box[0].Mid, rule.Box[0].Sid, rule.Box[0].Count)) { c.Exp += rule.CureVolume; GiveItem(c, item.Mid, item.Sid, 1); ItemAction(s, 14); return true; }
                     Store.Save();
                     SendItems(s);
                     SendExp(s, false);

@@ -310,7 +310,7 @@ namespace GameServer
         }
 
         /// <summary>
-        /// One piece of a box leaves the bag first, so its cell can take a prize, and the prizes go in;
+        /// One piece of a box (or of an EXP compressor) leaves the bag first, so its cell can take a prize, and the prizes go in;
         /// when the bag cannot take them all it is put back as it was (the same rows, counts and cells): false.
         /// </summary>
         private bool GivePrizes(Character c, Item box, IEnumerable<(int Mid, int Sid, int Count)> prizes)
