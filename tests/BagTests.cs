@@ -110,19 +110,27 @@ namespace RanClient.Tests
             }
         }
 
-        /// <summary>An extreme character's swap button takes the second weapon set.</summary>
+        /// <summary>An extreme character's swap button takes the second weapon set, and its damage is the second set's weapon's.</summary>
         [Fact]
         public void TheExtremeClassSwapsItsWeaponSet()
         {
             using (var client = new ClientHarness())
             {
-                WorldTests.EnterWorld(client, "bag4", "Swapper", ch => ch.ClassIndex = 4);
+                int pow = 0;
+                WorldTests.EnterWorld(client, "bag4", "Swapper", ch =>
+                {
+                    ch.ClassIndex = 4;
+                    ch.Items.Add(new GameServer.Item { Slot = 11, Mid = 1, Sid = 0, Guid = 9000, GradeDamage = 5 });
+                    pow = ch.Pow;
+                });
                 OpenBag(client);
+                client.Until(() => GameSession.DamageLow == pow, "the bare-handed damage");
                 const string swap = Bag + "Left/ArmSwap/Caption";
                 Assert.StartsWith("ชุด A", GameObject.Find(swap).GetComponent<Text>().text);
                 client.Click(Bag + "Left/ArmSwap");
                 client.Until(() => GameSession.UseArmSub, "the second set");
                 client.Until(() => GameObject.Find(swap).GetComponent<Text>().text.StartsWith("ชุด B"), "the swap button's caption");
+                client.Until(() => GameSession.DamageLow == pow + 4 + 5, "the second set's wooden sword (damage 4, grade 5) in the damage");
             }
         }
     }

@@ -179,7 +179,7 @@ namespace GameServer
         private void SendArmSet(Session s, byte reason) =>
             s.Send(Msg.PutOnChange, new PacketWriter().Bool(s.InWorld.ArmSub).U8(reason));
 
-        /// <summary>REQ_SLOT_CHANGE (empty) -> an extreme character (class 4 or 5) takes the other weapon set; PUTON_CHANGE.</summary>
+        /// <summary>REQ_SLOT_CHANGE (empty) -> an extreme character (class 4 or 5) takes the other weapon set; PUTON_CHANGE, then its combat values with the weapon now in hand.</summary>
         [Packet(Msg.ReqSlotChange)]
         private void OnReqSlotChange(Session s, PacketReader r)
         {
@@ -192,6 +192,7 @@ namespace GameServer
                 Store.Save();
             }
             SendArmSet(s, extreme ? (byte)0 : (byte)1);
+            if (extreme) SendCombatStats(s);
         }
     }
 }

@@ -72,8 +72,9 @@ namespace GameServer
 
         /// <summary>
         /// The status window's derived rows with extra points on the stats: damage low and high (pow and
-        /// the held weapon's damage and grade), defence (level, sta and the worn grades), melee, range and
-        /// magic power (pow, dex, spi), hit and avoid (level and dex), max HP, MP and SP.
+        /// the held weapon's damage and grade: slot 5, or 11 while the extreme class holds its second set),
+        /// defence (level, sta and the worn grades), melee, range and magic power (pow, dex, spi), hit and
+        /// avoid (level and dex), max HP, MP and SP.
         /// </summary>
         private static int[] Derived(Character c, int[] extra)
         {
@@ -84,7 +85,7 @@ namespace GameServer
                 st[i] += extra[i];
                 AddMaxima(i, extra[i], ref hp, ref mp, ref sp);
             }
-            Item weapon = c.WornAt(5);
+            Item weapon = c.WornAt(c.ArmSub ? 11 : 5);
             ItemDef def = weapon != null ? DefOf(weapon.Mid, weapon.Sid) : null;
             int grade = weapon?.GradeDamage ?? 0;
             int defense = c.Level + st[5] + GearDefense(c);
