@@ -56,8 +56,7 @@ namespace GameServer
             {
                 int add = Math.Min(pile - there.Count, item.Count);
                 there.Count += add;
-                item.Count -= add;
-                if (item.Count <= 0) c.Items.Remove(item);
+                UseOne(c, item, add);
             }
             else
             {
@@ -91,9 +90,8 @@ namespace GameServer
                 : MoveOk;
             if (result == MoveOk)
             {
-                Item part = item.Split(count, Store.NewGuid());
+                Item part = TakePieces(c, item, count);
                 part.Cell = cell;
-                item.Count -= count;
                 c.Items.Add(part);
                 Store.Save();
             }
@@ -143,8 +141,7 @@ namespace GameServer
             Item item = OwnedItem(c, mid, sid, guid);
             if (item == null || count < 1) return;
             count = Math.Min(count, item.Count);
-            item.Count -= count;
-            if (item.Count <= 0) c.Items.Remove(item);
+            UseOne(c, item, count);
             Store.Save();
             DropItem(s, c.MapId, c.X, c.Y, c.Z, item.Mid, item.Sid, count);
             SendItems(s);
@@ -182,7 +179,7 @@ namespace GameServer
         private void SendArmSet(Session s, byte reason) =>
             s.Send(Msg.PutOnChange, new PacketWriter().Bool(s.InWorld.ArmSub).U8(reason));
 
-        /// <summary>REQ_SLOT_CHANGE (empty) -> an extreme character (class 4 or 5) takes the other weapon set; PUTON_CHANGE.</summary>
+        /// <summary>REQ_SLOT_CHANGE (empty) -> an extreme character (class 4 or 5) takes the other weapon set; PUTON_CHANGE, then its combat values with the weapon now in hand.</summary>
         [Packet(Msg.ReqSlotChange)]
         private void OnReqSlotChange(Session s, PacketReader r)
         {
@@ -195,6 +192,7 @@ namespace GameServer
                 Store.Save();
             }
             SendArmSet(s, extreme ? (byte)0 : (byte)1);
+            if (extreme) SendCombatStats(s);
         }
     }
 }

@@ -78,7 +78,8 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item card = BagItem(c, guid);
-            GateInfo to = card != null ? Gates().FirstOrDefault(g => g.MapId == DefOf(card.Mid, card.Sid)?.MoveMap && g.Spawn.Length == 3) : null;
+            ItemDef def = card != null ? DefOf(card.Mid, card.Sid) : null;
+            GateInfo to = card != null ? Gates().FirstOrDefault(g => g.MapId == def?.MoveMap && g.Spawn.Length == 3) : null;
             if (!IsCard(card, "TELEPORT_CARD") || to == null) { MoveResult(s, MoveTeleport, 2); return; }
             if (c.Down) { MoveResult(s, MoveTeleport, 3); return; }
             UseOne(c, card);
@@ -151,8 +152,7 @@ namespace GameServer
             var need = DefOf(box.Mid, box.Sid).Box.FirstOrDefault(b => key != null && b.Mid == key.Mid && b.Sid == key.Sid);
             if (!IsCard(key, "LOCK_BOX_KEY") || need.Count == 0) { ItemAction(s, 27); return; }
             if (key.Count < need.Count) { ItemAction(s, 33); return; }
-            key.Count -= need.Count;
-            if (key.Count <= 0) c.Items.Remove(key);
+            UseOne(c, key, need.Count);
             box.Unlocked = true;
             Store.Save();
             SendItems(s);
@@ -173,16 +173,7 @@ namespace GameServer
             if (!IsCard(box, "LOCK_BOX")) { ItemAction(s, 11); return; }
             if (!box.Unlocked) { ItemAction(s, 32); return; }
             var prizes = DefOf(box.Mid, box.Sid).Box.Where(b => DefOf(b.Mid, b.Sid)?.Type != "LOCK_BOX_KEY").ToList();
-            var before = c.Items.Select(i => (i, i.Count, i.Cell)).ToList();
-            UseOne(c, box);
-            foreach ((int pm, int ps, int pc) in prizes)
-            {
-                if (GiveItem(c, pm, ps, pc)) continue;
-                c.Items.Clear();
-                foreach ((Item i, int n, int cell) in before) { i.Count = n; i.Cell = cell; c.Items.Add(i); }
-                ItemAction(s, 14);
-                return;
-            }
+            if (!GivePrizes(c, box, prizes)) { ItemAction(s, 14); return; }
             Store.Save();
             SendItems(s);
             ItemAction(s, 30, prizes.SelectMany(p => new[] { p.Mid, p.Sid, p.Count }).ToArray());
@@ -252,9 +243,8 @@ namespace GameServer
                     break;
                 case "EXP_COMPRESSOR":
                     if (c.Exp < rule.CureVolume || rule.Box.Count == 0) { ItemAction(s, 0); return true; }
+                    if (!GivePrizes(c, item, rule.Box.Take(1))) { ItemAction(s, 14); return true; }
                     c.Exp -= rule.CureVolume;
-                    UseOne(c, item);
-                    if (!GiveItem(c, rule.Box[0].Mid, rule.Box[0].Sid, rule.Box[0].Count)) { c.Exp += rule.CureVolume; GiveItem(c, item.Mid, item.Sid, 1); ItemAction(s, 14); return true; }
                     Store.Save();
                     SendItems(s);
                     SendExp(s, false);
@@ -289,7 +279,7 @@ namespace GameServer
         /// <summary>A line to the whole channel (/y) takes one loudspeaker from the bag when there is one.</summary>
         private void SpendLoudSpeaker(Session s)
         {
-            Item speaker = s.InWorld.Items.FirstOrDefault(i => i.Slot < 0 && IsCard(i, "LOUDSPEAKER"));
+            Item speaker = FirstBagCard(s.InWorld, "LOUDSPEAKER");
             if (speaker == null) return;
             UseOne(s.InWorld, speaker);
             Store.Save();
