@@ -572,6 +572,10 @@ namespace GameServer
 
         private Character CharacterOf(int chaNum) => Store.AllCharacters.FirstOrDefault(c => c.ChaNum == chaNum);
 
+        /// <summary>The character of this name, in any case, or null.</summary>
+        private Character CharacterNamed(string name) =>
+            Store.AllCharacters.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+
         private Club ClubOf(Session s)
         {
             if (s.InWorld == null || !clubs.TryGetValue(s.InWorld.ClubId, out Club club)) return null;
@@ -1259,7 +1263,7 @@ namespace GameServer
             int req = r.I32();
             string name = r.Str().Trim();
             if (s.InWorld == null || !r.Ok) return;
-            Character c = Store.AllCharacters.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+            Character c = CharacterNamed(name);
             s.Send(Msg.PostReqChaNumFb, new PacketWriter().I32(req).I32(c?.ChaNum ?? 0).I32(c?.Owner?.UserNum ?? 0));
         }
 
@@ -1284,8 +1288,7 @@ namespace GameServer
             r.I32();
             if (s.InWorld == null || !r.Ok) return;
             Character c = s.InWorld;
-            Character to = Store.AllCharacters.FirstOrDefault(x => string.Equals(x.Name, receiverName, StringComparison.OrdinalIgnoreCase))
-                           ?? (receiverName.Length == 0 ? CharacterOf(receiver) : null);
+            Character to = CharacterNamed(receiverName) ?? (receiverName.Length == 0 ? CharacterOf(receiver) : null);
             Item item = guid != 0 ? BagItem(c, guid) : null;
             int result = to == null ? PostNoReceiver
                 : to.Owner == c.Owner ? PostSameAccount

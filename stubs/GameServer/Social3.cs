@@ -44,7 +44,7 @@ namespace GameServer
             string name = r.Str().Trim();
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
-            Character who = Store.AllCharacters.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+            Character who = CharacterNamed(name);
             if (who == null || who == c)
             {
                 s.Send(Msg.FriendBlockFb, new PacketWriter().I32(BlockFail).Str(name));
