@@ -1167,11 +1167,12 @@ namespace GameServer
             SendFriends(s);
         }
 
-        private static void AddFriend(Character owner, Character friend)
+        /// <summary>Puts the friend on the owner's list, or sets its entry, with the flag (1 a friend, -1 blocked).</summary>
+        private static void AddFriend(Character owner, Character friend, int flag = 1)
         {
             FriendEntry f = owner.Friends.FirstOrDefault(e => e.ChaNum == friend.ChaNum);
-            if (f == null) owner.Friends.Add(new FriendEntry { ChaNum = friend.ChaNum, Name = friend.Name, Flag = 1 });
-            else f.Flag = 1;
+            if (f == null) owner.Friends.Add(new FriendEntry { ChaNum = friend.ChaNum, Name = friend.Name, Flag = flag });
+            else f.Flag = flag;
         }
 
         /// <summary>FRIEND_DEL: str name, int flag -> FRIEND_DEL_FB: int 1 removed / 0 not listed, str name, int 0.</summary>

@@ -50,9 +50,7 @@ namespace GameServer
                 s.Send(Msg.FriendBlockFb, new PacketWriter().I32(BlockFail).Str(name));
                 return;
             }
-            FriendEntry f = c.Friends.FirstOrDefault(e => e.ChaNum == who.ChaNum);
-            if (f == null) c.Friends.Add(new FriendEntry { ChaNum = who.ChaNum, Name = who.Name, Flag = -1 });
-            else f.Flag = -1;
+            AddFriend(c, who, -1);
             Store.Save();
             s.Send(Msg.FriendBlockFb, new PacketWriter().I32(BlockOn).Str(who.Name));
             SendFriends(s);
