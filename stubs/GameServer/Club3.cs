@@ -71,11 +71,14 @@ namespace GameServer
             return w;
         }
 
+        /// <summary>The other clubs of the club's alliance (none when it is in none).</summary>
+        private List<Club> AlliesOf(Club club) => club.AllianceChief == 0 ? new List<Club>()
+            : clubs.Values.Where(x => x != club && x.AllianceChief == club.AllianceChief).ToList();
+
         /// <summary>CLUB_INFO's alliance: int chief club, int n, then per other allied club int id, str name, str master name.</summary>
         private PacketWriter WriteAlliance(PacketWriter w, Club club)
         {
-            List<Club> allies = club.AllianceChief == 0 ? new List<Club>()
-                : clubs.Values.Where(x => x != club && x.AllianceChief == club.AllianceChief).ToList();
+            List<Club> allies = AlliesOf(club);
             w.I32(club.AllianceChief).I32(allies.Count);
             foreach (Club x in allies) w.I32(x.Id).Str(x.Name).Str(CharacterOf(x.Master)?.Name ?? string.Empty);
             return w;
@@ -199,7 +202,7 @@ namespace GameServer
                 : other == null || other.Master != chaNum ? 4
                 : other == club ? 6
                 : other.AllianceChief != 0 ? 5
-                : clubs.Values.Count(x => x != club && x.AllianceChief == club.Id) >= ClubAllianceMax ? 7 : 1;
+                : AlliesOf(club).Count >= ClubAllianceMax ? 7 : 1;
             if (code != 1)
             {
                 ClubFeedback(s, KindAllianceReq, code, 0, string.Empty);
@@ -244,14 +247,14 @@ namespace GameServer
         {
             int clubId = r.I32();
             if (s.InWorld == null || !r.Ok) return;
-            Club chief = ClubWithRight(s, AuthAllianceDis);
+            Club chief = ClubWithRight(s, AuthAllianceDis), gone = null;
             bool ok = chief != null && chief.AllianceChief == chief.Id && clubId != chief.Id
-                && clubs.TryGetValue(clubId, out Club gone) && gone.AllianceChief == chief.Id;
+                && clubs.TryGetValue(clubId, out gone) && gone.AllianceChief == chief.Id;
             ClubFeedback(s, KindAllianceDel, ok ? 1 : 0, clubId, string.Empty);
             if (!ok) return;
-            clubs[clubId].AllianceChief = 0;
-            if (!clubs.Values.Any(x => x != chief && x.AllianceChief == chief.Id)) chief.AllianceChief = 0;
-            ResendAlliance(chief.Id, clubs[clubId]);
+            gone.AllianceChief = 0;
+            if (AlliesOf(chief).Count == 0) chief.AllianceChief = 0;
+            ResendAlliance(chief.Id, gone);
         }
 
         /// <summary>CLUB_INFO (with the grades and roster) again to every member of the alliance's clubs and of one more club.</summary>
