@@ -70,7 +70,7 @@ namespace GameServer
             FriendEntry f = c.Friends.FirstOrDefault(e => e.Flag == 1 && string.Equals(CharacterOf(e.ChaNum)?.Name ?? e.Name, name, StringComparison.Ordinal));
             Session at = f != null ? SessionOfChaNum(f.ChaNum) : null;
             Item card = c.Items.FirstOrDefault(i => i.Slot < 0 && IsCard(i, "FRIEND_CARD"));
-            bool pass = c.Items.Any(i => i.Slot < 0 && IsCard(i, "TRAVEL_PASS") && SecondsLeft(i) > 0);
+            bool pass = c.Items.Any(i => i.Slot < 0 && LivePass(i));
             int code = f == null ? FriendMoveFail : at == null ? FriendMoveFriendOff : c.Down ? FriendMoveMyCondition
                 : card == null && !pass ? FriendMoveNoItem : FriendMoveOk;
             s.Send(Msg.FriendMoveFb, new PacketWriter().I32(code));
@@ -84,6 +84,9 @@ namespace GameServer
             MoveToMap(s, to.MapId, to.GateId, to.X, to.Y, to.Z);
             Log(s, $"to friend {to.Name}: map {to.MapId}");
         }
+
+        /// <summary>A travel pass whose time has not run out (false for null).</summary>
+        private static bool LivePass(Item item) => IsCard(item, "TRAVEL_PASS") && SecondsLeft(item) > 0;
 
         /// <summary>COUNTRY_SET_REQ: int continent, int country -> COUNTRY_SET_FB: byte 1, int continent, int country; kept with the character.</summary>
         [Packet(Msg.CountrySetReq)]

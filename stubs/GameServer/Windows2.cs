@@ -797,8 +797,7 @@ namespace GameServer
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
             Item pass = BagItem(c, guid);
-            ItemDef rule = pass != null ? DefOf(pass.Mid, pass.Sid) : null;
-            if (rule == null || rule.Type != "TRAVEL_PASS" || SecondsLeft(pass) <= 0) { MoveResult(s, MoveTeleport, 2); return; }
+            if (!LivePass(pass)) { MoveResult(s, MoveTeleport, 2); return; }
             if (c.Down) { MoveResult(s, MoveTeleport, 3); return; }
             if (mode != 1) { TravelPassMode(s, guid, mode); return; }
             MoveResult(s, MoveTeleport, 0);
