@@ -173,10 +173,19 @@ namespace GameServer
 
         private void LogOut(Session s)
         {
-            DismissSummon(s);
+            LeaveWorld(s);
             if (s.Account != null && s.Account.Online == s) s.Account.Online = null;
             s.Account = null;
             s.Channel = null;
+        }
+
+        /// <summary>
+        /// The character (if any) leaves the world: its summon goes (SUMMON_DESPAWN_BRD to its map,
+        /// so before the channel changes) and the session has no character in the world.
+        /// </summary>
+        private void LeaveWorld(Session s)
+        {
+            DismissSummon(s);
             s.InWorld = null;
         }
 
@@ -204,8 +213,8 @@ namespace GameServer
 
             if (result == ChannelOk)
             {
+                LeaveWorld(s);
                 s.Channel = channel;
-                s.InWorld = null;
             }
             WorldInfo world = channel != null ? Store.WorldOf(channel) : null;
             Log(s, $"channel {serverIndex} -> {result}");
@@ -222,7 +231,7 @@ namespace GameServer
         [Packet(Msg.SndGameSvrEnd)]
         private void OnLeaveChannel(Session s, PacketReader r)
         {
-            s.InWorld = null;
+            LeaveWorld(s);
             s.Channel = null;
         }
 
@@ -241,7 +250,7 @@ namespace GameServer
                 s.Send(Msg.LobbyCharInfoAcEnd, new PacketWriter().I32(0).U16(0).I32(-1).F32(1f).I32(0).Bool(false));
                 return;
             }
-            s.InWorld = null;
+            LeaveWorld(s);
             List<Character> list = s.Account.Characters;
             foreach (Character c in list)
                 s.Send(Msg.LobbyCharInfoAc, WriteCharacterHead(new PacketWriter(), c));
@@ -498,7 +507,7 @@ namespace GameServer
             {
                 if (account.Pin.Length == 0) account.Pin = pin;
                 account.Characters.Remove(c);
-                if (s.InWorld == c) s.InWorld = null;
+                if (s.InWorld == c) LeaveWorld(s);
                 Store.Save();
             }
             Log(s, $"delete {chaNum} -> {result}");
