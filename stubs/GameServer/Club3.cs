@@ -197,12 +197,7 @@ namespace GameServer
             Club club = ClubOf(s);
             Session to = SessionOfChaNum(chaNum);
             Club other = to != null ? ClubOf(to) : null;
-            int code = club == null || club.Master != s.InWorld.ChaNum ? 2
-                : club.AllianceChief != 0 && club.AllianceChief != club.Id ? 3
-                : other == null || other.Master != chaNum ? 4
-                : other == club ? 6
-                : other.AllianceChief != 0 ? 5
-                : AlliesOf(club).Count >= ClubAllianceMax ? 7 : 1;
+            int code = AllianceRefusal(s, club, chaNum, other);
             if (code != 1)
             {
                 ClubFeedback(s, KindAllianceReq, code, 0, string.Empty);
@@ -213,8 +208,22 @@ namespace GameServer
         }
 
         /// <summary>
+        /// CLUB_FB kind 10's code for the master s of club asking the master (chaNum) of other to
+        /// ally: 1 when it may, else the refusal (the ask's codes above).
+        /// </summary>
+        private int AllianceRefusal(Session s, Club club, int chaNum, Club other) =>
+            club == null || club.Master != s.InWorld.ChaNum ? 2
+            : club.AllianceChief != 0 && club.AllianceChief != club.Id ? 3
+            : other == null || other.Master != chaNum ? 4
+            : other == club ? 6
+            : other.AllianceChief != 0 ? 5
+            : AlliesOf(club).Count >= ClubAllianceMax ? 7 : 1;
+
+        /// <summary>
         /// CLUB_ALLIANCE_ANS: int asking master, byte yes -> CLUB_FB kind 10 to the asker (1 allied,
-        /// 8 refused); when allied, CLUB_INFO again to every member of the alliance's clubs.
+        /// 8 refused, or the ask's refusal when it would no longer be taken, as when another ask
+        /// filled the alliance meanwhile); when allied, CLUB_INFO again to every member of the
+        /// alliance's clubs.
         /// </summary>
         [Packet(Msg.ClubAllianceAns)]
         private void OnClubAllianceAns(Session s, PacketReader r)
@@ -225,7 +234,12 @@ namespace GameServer
             if (!allianceAsks.TryGetValue(s, out Session from) || !IsLive(from) || from.InWorld.ChaNum != master) return;
             allianceAsks.Remove(s);
             Club chief = ClubOf(from), club = ClubOf(s);
-            if (chief == null || club == null || club.AllianceChief != 0 || (chief.AllianceChief != 0 && chief.AllianceChief != chief.Id)) return;
+            int code = AllianceRefusal(from, chief, s.InWorld.ChaNum, club);
+            if (code != 1)
+            {
+                ClubFeedback(from, KindAllianceReq, code, 0, string.Empty);
+                return;
+            }
             if (yes == 0)
             {
                 ClubFeedback(from, KindAllianceReq, 8, 0, string.Empty);
