@@ -32,7 +32,7 @@ namespace GameServer
     public sealed partial class Server
     {
         private const int BlockOn = 1, BlockFail = 0;
-        private const int FriendMoveFail = 0, FriendMoveOk = 1, FriendMoveNoItem = 2, FriendMoveMyCondition = 4, FriendMoveFriendOff = 10;
+        private const int FriendMoveFail = 0, FriendMoveOk = 1, FriendMoveNoItem = 2, FriendMoveMyCondition = 4, FriendMoveFriendChannel = 7, FriendMoveFriendOff = 10;
 
         /// <summary>
         /// FRIEND_BLOCK: str name -> FRIEND_BLOCK_FB: int 1 blocked / 0 no such character, str name;
@@ -58,8 +58,10 @@ namespace GameServer
 
         /// <summary>
         /// FRIEND_MOVE_REQ: str name -> FRIEND_MOVE_FB: int code (1 done, 2 no friend card nor valid
-        /// travel pass, 4 down, 10 the friend is not in the world, 0 not a listed friend); on 1 a
-        /// friend card is used up (a travel pass is kept) and MAP_CHANGE puts the character where the friend stands.
+        /// travel pass, 4 down, 7 the friend is on another channel, 10 the friend is not in the
+        /// world, 0 not a listed friend), on 7 then int the friend's channel number (the client
+        /// moves there and asks again); on 1 a friend card is used up (a travel pass is kept) and
+        /// MAP_CHANGE puts the character where the friend stands.
         /// </summary>
         [Packet(Msg.FriendMoveReq)]
         private void OnFriendMove(Session s, PacketReader r)
@@ -72,8 +74,10 @@ namespace GameServer
             Item card = c.Items.FirstOrDefault(i => i.Slot < 0 && IsCard(i, "FRIEND_CARD"));
             bool pass = c.Items.Any(i => i.Slot < 0 && LivePass(i));
             int code = f == null ? FriendMoveFail : at == null ? FriendMoveFriendOff : c.Down ? FriendMoveMyCondition
-                : card == null && !pass ? FriendMoveNoItem : FriendMoveOk;
-            s.Send(Msg.FriendMoveFb, new PacketWriter().I32(code));
+                : card == null && !pass ? FriendMoveNoItem : at.Channel != s.Channel ? FriendMoveFriendChannel : FriendMoveOk;
+            var w = new PacketWriter().I32(code);
+            if (code == FriendMoveFriendChannel) w.I32(at.Channel.ChannelNo);
+            s.Send(Msg.FriendMoveFb, w);
             if (code != FriendMoveOk) return;
             if (card != null)
             {
