@@ -71,11 +71,14 @@ namespace GameServer
             return w;
         }
 
+        /// <summary>The other clubs of the club's alliance (none when it is in none).</summary>
+        private List<Club> AlliesOf(Club club) => club.AllianceChief == 0 ? new List<Club>()
+            : clubs.Values.Where(x => x != club && x.AllianceChief == club.AllianceChief).ToList();
+
         /// <summary>CLUB_INFO's alliance: int chief club, int n, then per other allied club int id, str name, str master name.</summary>
         private PacketWriter WriteAlliance(PacketWriter w, Club club)
         {
-            List<Club> allies = club.AllianceChief == 0 ? new List<Club>()
-                : clubs.Values.Where(x => x != club && x.AllianceChief == club.AllianceChief).ToList();
+            List<Club> allies = AlliesOf(club);
             w.I32(club.AllianceChief).I32(allies.Count);
             foreach (Club x in allies) w.I32(x.Id).Str(x.Name).Str(CharacterOf(x.Master)?.Name ?? string.Empty);
             return w;
@@ -194,12 +197,7 @@ namespace GameServer
             Club club = ClubOf(s);
             Session to = SessionOfChaNum(chaNum);
             Club other = to != null ? ClubOf(to) : null;
-            int code = club == null || club.Master != s.InWorld.ChaNum ? 2
-                : club.AllianceChief != 0 && club.AllianceChief != club.Id ? 3
-                : other == null || other.Master != chaNum ? 4
-                : other == club ? 6
-                : other.AllianceChief != 0 ? 5
-                : clubs.Values.Count(x => x != club && x.AllianceChief == club.Id) >= ClubAllianceMax ? 7 : 1;
+            int code = AllianceRefusal(s, club, chaNum, other);
             if (code != 1)
             {
                 ClubFeedback(s, KindAllianceReq, code, 0, string.Empty);
@@ -210,8 +208,22 @@ namespace GameServer
         }
 
         /// <summary>
+        /// CLUB_FB kind 10's code for the master s of club asking the master (chaNum) of other to
+        /// ally: 1 when it may, else the refusal (the ask's codes above).
+        /// </summary>
+        private int AllianceRefusal(Session s, Club club, int chaNum, Club other) =>
+            club == null || club.Master != s.InWorld.ChaNum ? 2
+            : club.AllianceChief != 0 && club.AllianceChief != club.Id ? 3
+            : other == null || other.Master != chaNum ? 4
+            : other == club ? 6
+            : other.AllianceChief != 0 ? 5
+            : AlliesOf(club).Count >= ClubAllianceMax ? 7 : 1;
+
+        /// <summary>
         /// CLUB_ALLIANCE_ANS: int asking master, byte yes -> CLUB_FB kind 10 to the asker (1 allied,
-        /// 8 refused); when allied, CLUB_INFO again to every member of the alliance's clubs.
+        /// 8 refused, or the ask's refusal when it would no longer be taken, as when another ask
+        /// filled the alliance meanwhile); when allied, CLUB_INFO again to every member of the
+        /// alliance's clubs.
         /// </summary>
         [Packet(Msg.ClubAllianceAns)]
         private void OnClubAllianceAns(Session s, PacketReader r)
@@ -222,7 +234,12 @@ namespace GameServer
             if (!allianceAsks.TryGetValue(s, out Session from) || !IsLive(from) || from.InWorld.ChaNum != master) return;
             allianceAsks.Remove(s);
             Club chief = ClubOf(from), club = ClubOf(s);
-            if (chief == null || club == null || club.AllianceChief != 0 || (chief.AllianceChief != 0 && chief.AllianceChief != chief.Id)) return;
+            int code = AllianceRefusal(from, chief, s.InWorld.ChaNum, club);
+            if (code != 1)
+            {
+                ClubFeedback(from, KindAllianceReq, code, 0, string.Empty);
+                return;
+            }
             if (yes == 0)
             {
                 ClubFeedback(from, KindAllianceReq, 8, 0, string.Empty);
@@ -244,14 +261,14 @@ namespace GameServer
         {
             int clubId = r.I32();
             if (s.InWorld == null || !r.Ok) return;
-            Club chief = ClubWithRight(s, AuthAllianceDis);
+            Club chief = ClubWithRight(s, AuthAllianceDis), gone = null;
             bool ok = chief != null && chief.AllianceChief == chief.Id && clubId != chief.Id
-                && clubs.TryGetValue(clubId, out Club gone) && gone.AllianceChief == chief.Id;
+                && clubs.TryGetValue(clubId, out gone) && gone.AllianceChief == chief.Id;
             ClubFeedback(s, KindAllianceDel, ok ? 1 : 0, clubId, string.Empty);
             if (!ok) return;
-            clubs[clubId].AllianceChief = 0;
-            if (!clubs.Values.Any(x => x != chief && x.AllianceChief == chief.Id)) chief.AllianceChief = 0;
-            ResendAlliance(chief.Id, clubs[clubId]);
+            gone.AllianceChief = 0;
+            if (AlliesOf(chief).Count == 0) chief.AllianceChief = 0;
+            ResendAlliance(chief.Id, gone);
         }
 
         /// <summary>CLUB_INFO (with the grades and roster) again to every member of the alliance's clubs and of one more club.</summary>

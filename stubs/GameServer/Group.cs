@@ -572,6 +572,10 @@ namespace GameServer
 
         private Character CharacterOf(int chaNum) => Store.AllCharacters.FirstOrDefault(c => c.ChaNum == chaNum);
 
+        /// <summary>The character of this name, in any case, or null.</summary>
+        private Character CharacterNamed(string name) =>
+            Store.AllCharacters.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+
         private Club ClubOf(Session s)
         {
             if (s.InWorld == null || !clubs.TryGetValue(s.InWorld.ClubId, out Club club)) return null;
@@ -1163,11 +1167,12 @@ namespace GameServer
             SendFriends(s);
         }
 
-        private static void AddFriend(Character owner, Character friend)
+        /// <summary>Puts the friend on the owner's list, or sets its entry, with the flag (1 a friend, -1 blocked).</summary>
+        private static void AddFriend(Character owner, Character friend, int flag = 1)
         {
             FriendEntry f = owner.Friends.FirstOrDefault(e => e.ChaNum == friend.ChaNum);
-            if (f == null) owner.Friends.Add(new FriendEntry { ChaNum = friend.ChaNum, Name = friend.Name, Flag = 1 });
-            else f.Flag = 1;
+            if (f == null) owner.Friends.Add(new FriendEntry { ChaNum = friend.ChaNum, Name = friend.Name, Flag = flag });
+            else f.Flag = flag;
         }
 
         /// <summary>FRIEND_DEL: str name, int flag -> FRIEND_DEL_FB: int 1 removed / 0 not listed, str name, int 0.</summary>
@@ -1259,7 +1264,7 @@ namespace GameServer
             int req = r.I32();
             string name = r.Str().Trim();
             if (s.InWorld == null || !r.Ok) return;
-            Character c = Store.AllCharacters.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+            Character c = CharacterNamed(name);
             s.Send(Msg.PostReqChaNumFb, new PacketWriter().I32(req).I32(c?.ChaNum ?? 0).I32(c?.Owner?.UserNum ?? 0));
         }
 
@@ -1284,8 +1289,7 @@ namespace GameServer
             r.I32();
             if (s.InWorld == null || !r.Ok) return;
             Character c = s.InWorld;
-            Character to = Store.AllCharacters.FirstOrDefault(x => string.Equals(x.Name, receiverName, StringComparison.OrdinalIgnoreCase))
-                           ?? (receiverName.Length == 0 ? CharacterOf(receiver) : null);
+            Character to = CharacterNamed(receiverName) ?? (receiverName.Length == 0 ? CharacterOf(receiver) : null);
             Item item = guid != 0 ? BagItem(c, guid) : null;
             int result = to == null ? PostNoReceiver
                 : to.Owner == c.Owner ? PostSameAccount

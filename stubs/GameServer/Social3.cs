@@ -32,7 +32,7 @@ namespace GameServer
     public sealed partial class Server
     {
         private const int BlockOn = 1, BlockFail = 0;
-        private const int FriendMoveFail = 0, FriendMoveOk = 1, FriendMoveNoItem = 2, FriendMoveMyCondition = 4, FriendMoveFriendOff = 10;
+        private const int FriendMoveFail = 0, FriendMoveOk = 1, FriendMoveNoItem = 2, FriendMoveMyCondition = 4, FriendMoveFriendChannel = 7, FriendMoveFriendOff = 10;
 
         /// <summary>
         /// FRIEND_BLOCK: str name -> FRIEND_BLOCK_FB: int 1 blocked / 0 no such character, str name;
@@ -44,15 +44,13 @@ namespace GameServer
             string name = r.Str().Trim();
             Character c = s.InWorld;
             if (c == null || !r.Ok) return;
-            Character who = Store.AllCharacters.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+            Character who = CharacterNamed(name);
             if (who == null || who == c)
             {
                 s.Send(Msg.FriendBlockFb, new PacketWriter().I32(BlockFail).Str(name));
                 return;
             }
-            FriendEntry f = c.Friends.FirstOrDefault(e => e.ChaNum == who.ChaNum);
-            if (f == null) c.Friends.Add(new FriendEntry { ChaNum = who.ChaNum, Name = who.Name, Flag = -1 });
-            else f.Flag = -1;
+            AddFriend(c, who, -1);
             Store.Save();
             s.Send(Msg.FriendBlockFb, new PacketWriter().I32(BlockOn).Str(who.Name));
             SendFriends(s);
@@ -60,8 +58,10 @@ namespace GameServer
 
         /// <summary>
         /// FRIEND_MOVE_REQ: str name -> FRIEND_MOVE_FB: int code (1 done, 2 no friend card nor valid
-        /// travel pass, 4 down, 10 the friend is not in the world, 0 not a listed friend); on 1 a
-        /// friend card is used up (a travel pass is kept) and MAP_CHANGE puts the character where the friend stands.
+        /// travel pass, 4 down, 7 the friend is on another channel, 10 the friend is not in the
+        /// world, 0 not a listed friend), on 7 then int the friend's channel number (the client
+        /// moves there and asks again); on 1 a friend card is used up (a travel pass is kept) and
+        /// MAP_CHANGE puts the character where the friend stands.
         /// </summary>
         [Packet(Msg.FriendMoveReq)]
         private void OnFriendMove(Session s, PacketReader r)
@@ -72,10 +72,12 @@ namespace GameServer
             FriendEntry f = c.Friends.FirstOrDefault(e => e.Flag == 1 && string.Equals(CharacterOf(e.ChaNum)?.Name ?? e.Name, name, StringComparison.Ordinal));
             Session at = f != null ? SessionOfChaNum(f.ChaNum) : null;
             Item card = FirstBagCard(c, "FRIEND_CARD");
-            bool pass = c.Items.Any(i => i.Slot < 0 && IsCard(i, "TRAVEL_PASS") && SecondsLeft(i) > 0);
+            bool pass = c.Items.Any(i => i.Slot < 0 && LivePass(i));
             int code = f == null ? FriendMoveFail : at == null ? FriendMoveFriendOff : c.Down ? FriendMoveMyCondition
-                : card == null && !pass ? FriendMoveNoItem : FriendMoveOk;
-            s.Send(Msg.FriendMoveFb, new PacketWriter().I32(code));
+                : card == null && !pass ? FriendMoveNoItem : at.Channel != s.Channel ? FriendMoveFriendChannel : FriendMoveOk;
+            var w = new PacketWriter().I32(code);
+            if (code == FriendMoveFriendChannel) w.I32(at.Channel.ChannelNo);
+            s.Send(Msg.FriendMoveFb, w);
             if (code != FriendMoveOk) return;
             if (card != null)
             {
@@ -86,6 +88,9 @@ namespace GameServer
             MoveToMap(s, to.MapId, to.GateId, to.X, to.Y, to.Z);
             Log(s, $"to friend {to.Name}: map {to.MapId}");
         }
+
+        /// <summary>A travel pass whose time has not run out (false for null).</summary>
+        private static bool LivePass(Item item) => IsCard(item, "TRAVEL_PASS") && SecondsLeft(item) > 0;
 
         /// <summary>COUNTRY_SET_REQ: int continent, int country -> COUNTRY_SET_FB: byte 1, int continent, int country; kept with the character.</summary>
         [Packet(Msg.CountrySetReq)]
