@@ -34,9 +34,7 @@ namespace RanClient.Tests
 
         static void OpenClubWindow(ClientHarness client)
         {
-            client.Click(Hud + "RanHudMobile/Button_quickslots");
-            client.Until(() => ClientHarness.Shown(Hud + "RanMenuWindow/Frame/Body/Button สโมสร"), "the menu");
-            client.Click(Hud + "RanMenuWindow/Frame/Body/Button สโมสร");
+            PlayTests.OpenFromMenu(client, "สโมสร");
             client.Until(() => ClientHarness.Shown(Club + "Tab1"), "the club window");
         }
 

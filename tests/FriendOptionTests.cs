@@ -25,9 +25,7 @@ namespace RanClient.Tests
                 bravo.Friends.Add(new FriendEntry { ChaNum = h.ChaNum, Name = "Hero" });
                 outfit?.Invoke(h);
             });
-            client.Click(Hud + "RanHudMobile/Button_quickslots");
-            client.Until(() => ClientHarness.Shown(Hud + "RanMenuWindow/Frame/Body/Button เพื่อน"), "the menu");
-            client.Click(Hud + "RanMenuWindow/Frame/Body/Button เพื่อน");
+            PlayTests.OpenFromMenu(client, "เพื่อน");
             client.Until(() => Text(Friends + "FriendList/Content/FRow0/Name") == "Bravo", "Bravo in the friend window");
             client.Click(Friends + "FriendList/Content/FRow0/Tap");
             client.Until(() => ClientHarness.Shown(Friends + "SheetCatcher/Sheet"), "the row's actions");
@@ -72,11 +70,7 @@ namespace RanClient.Tests
             {
                 WorldTests.EnterWorld(client);
                 const string game = Hud + "RanOptionWindow/ContentArea/GamePanel/Viewport/Body/";
-                client.Click(Hud + "RanHudMobile/Button_menu");
-                client.Frames(2);
-                client.Click(Hud + "RanEscMenu/Container/ตัวเลือกBtn");
-                client.Frames(2);
-                client.Click(Hud + "RanOptionWindow/TabRail/เกมBtn");
+                WorldTests.OpenOptions(client, "เกมBtn");
                 client.Until(() => Engine.Tree(game).Contains("ยังไม่ได้เลือกประเทศ"), "no country yet");
                 client.Click(game + "ไทยBtn");
                 client.Until(() => Engine.Tree(game).Contains("ประเทศปัจจุบัน: ไทย"), "the country line");
@@ -106,9 +100,7 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client);
-                client.Click(Hud + "RanHudMobile/Button_quickslots");
-                client.Until(() => ClientHarness.Shown(Hud + "RanMenuWindow/Frame/Body/Button สกิล"), "the menu");
-                client.Click(Hud + "RanMenuWindow/Frame/Body/Button สกิล");
+                PlayTests.OpenFromMenu(client, "สกิล");
                 client.Until(() => ClientHarness.Shown(Hud + "SkillWindow/Viewport/Content/Skill_0_0/Text"), "the skill window");
                 client.Click(Hud + "SkillWindow/Viewport/Content/Skill_0_0/Text");
                 client.Until(() => ClientHarness.Shown(Hud + "SkillDetail/Viewport/Content/Line"), "the skill's detail");

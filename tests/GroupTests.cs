@@ -471,9 +471,7 @@ namespace RanClient.Tests
                 lock (client.Server.Gate) client.Server.Options.ClubVoteDays = 0;     // the vote opens as soon as Bravo is away
                 b.Dispose();
                 client.Until(() => { lock (client.Server.Gate) return client.Server.Store.Accounts["accBravo"].Online == null; }, "Bravo away");
-                client.Click(Hud + "RanHudMobile/Button_quickslots");
-                client.Until(() => ClientHarness.Shown(Hud + "RanMenuWindow/Frame/Body/Button สโมสร"), "the menu");
-                client.Click(Hud + "RanMenuWindow/Frame/Body/Button สโมสร");
+                PlayTests.OpenFromMenu(client, "สโมสร");
                 client.Until(() => ClientHarness.Shown(Hud + "RanClubWindow/Frame/Body/InfoPane/Head/MasterVote"), "the vote in the club window");
                 Assert.True(TreeHas("Wolves"), "the club window shows the club");
                 client.Click(Hud + "RanClubWindow/Frame/Body/InfoPane/Head/MasterVote");
@@ -531,12 +529,7 @@ namespace RanClient.Tests
                     h.Items.Add(new Item { Cell = 3, Mid = 30, Sid = 3, Guid = client.Server.Store.NewGuid() });
                 });
                 using GroupPlayer b = Second(client, "Bravo");
-                const string cell = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell3";
-                client.Click(Hud + "RanHudMobile/Button_bag");
-                client.Until(() => ClientHarness.Shown(cell), "the bag");
-                client.Click(cell);
-                client.Until(() => ClientHarness.Shown(Hud + "RanItemInfoWindow/Frame/Body/Actions/Use"), "the card's info");
-                client.Click(Hud + "RanItemInfoWindow/Frame/Body/Actions/Use");
+                EquipWindowTests.UseCell(client, 3, "Use");
                 const string box = Hud + "RanPostBoxWindow/Frame/Body/";
                 client.Until(() => RanUnityClient.World.RanPostClient.BoxOpened && ClientHarness.Shown(box + "Inbox/Compose"), "the post box");
                 client.Click(box + "Inbox/Compose");
@@ -581,15 +574,9 @@ namespace RanClient.Tests
                 WindowTests.TakeMallPost(client);
                 client.Click(hud + "RanItemMallWindow/Frame/Close");
                 int cell = RanUnityClient.Network.GameSession.Bag.First(i => i.MainId == 41).Cell;
-                client.Click(hud + "RanHudMobile/Button_bag");
-                client.Until(() => ClientHarness.Shown(hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell" + cell), "the bag");
-                client.Click(hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell" + cell);
-                client.Until(() => ClientHarness.Shown(hud + "RanItemInfoWindow/Frame/Body/Actions/Equip"), "the hoverboard's info");
-                client.Click(hud + "RanItemInfoWindow/Frame/Body/Actions/Equip");
+                EquipWindowTests.UseCell(client, cell, "Equip");
                 client.Until(() => RanUnityClient.World.RanVehicleClient.HasVehicle, "the hoverboard worn");
-                client.Click(hud + "RanHudMobile/Button_quickslots");
-                client.Until(() => ClientHarness.Shown(hud + "RanMenuWindow/Frame/Body/Button พาหนะ"), "the menu");
-                client.Click(hud + "RanMenuWindow/Frame/Body/Button พาหนะ");
+                PlayTests.OpenFromMenu(client, "พาหนะ");
                 const string vehicle = hud + "RanVehicleWindow/Frame/Body/Pane/";
                 client.Until(() => ClientHarness.Shown(vehicle + "Ride"), "the vehicle window");
                 client.Click(vehicle + "Ride");

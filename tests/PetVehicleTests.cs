@@ -13,19 +13,12 @@ namespace RanClient.Tests
         const string Hud = "World/WorldCanvas/";
         const string Pet = Hud + "RanPetWindow/Frame/Body/";
 
-        static GameSession.OwnedItem BagItem(int mid, int sid) => GameSession.Bag.FirstOrDefault(i => i.MainId == mid && i.SubId == sid);
+        static GameSession.OwnedItem BagItem(int mid, int sid) => ItemWindowTests.BagItem(mid, sid);
 
         static void Give(ClientHarness client, Character c, params (int Mid, int Sid)[] items)
         {
             int cell = 10;
             foreach (var (mid, sid) in items) c.Items.Add(new Item { Cell = cell++, Mid = mid, Sid = sid, Guid = client.Server.Store.NewGuid() });
-        }
-
-        static void OpenFromMenu(ClientHarness client, string button)
-        {
-            client.Click(Hud + "RanHudMobile/Button_quickslots");
-            client.Until(() => ClientHarness.Shown(Hud + "RanMenuWindow/Frame/Body/Button " + button), "the menu");
-            client.Click(Hud + "RanMenuWindow/Frame/Body/Button " + button);
         }
 
         static bool PetShows(string text) => Engine.Tree(Pet + "Pane").Contains(text);
@@ -44,7 +37,7 @@ namespace RanClient.Tests
                 ItemWindowTests.UseFromBag(client, 40, 0);
                 client.Until(() => RanPetClient.HasPet, "the pet out");
                 client.Click(Hud + "RanInventoryWindow/Frame/Close");
-                OpenFromMenu(client, "สัตว์เลี้ยง");
+                PlayTests.OpenFromMenu(client, "สัตว์เลี้ยง");
                 client.Until(() => ClientHarness.Shown(Pet + "Pane/Feed"), "the pet window");
                 client.Until(() => PetShows("500/1000"), "the hungry pet");
                 client.Click(Pet + "Pane/Feed");
@@ -59,10 +52,7 @@ namespace RanClient.Tests
                 client.Click(Pet + "SheetCatcher/Sheet/List/Content/Item0");
                 client.Until(() => PetShows("B: 40/3"), "the skill in slot B");
 
-                string hat = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell" + BagItem(40, 8).Cell;
-                client.Click(hat);
-                client.Until(() => ClientHarness.Shown(Hud + "RanItemInfoWindow/Frame/Body/Actions/Equip"), "the hat's info");
-                client.Click(Hud + "RanItemInfoWindow/Frame/Body/Actions/Equip");
+                EquipWindowTests.UseCell(client, BagItem(40, 8).Cell, "Equip");
                 client.Until(() => Engine.Tree(Pet + "Pane/Acc0").Contains("หมวกสัตว์เลี้ยง") && BagItem(40, 8).Count == 0, "the hat on the pet");
                 client.Click(Pet + "Pane/Acc0/Off");
                 client.Until(() => !ClientHarness.Shown(Pet + "Pane/Acc0/Off") && BagItem(40, 8).Count == 1, "the hat back in the bag");
@@ -92,14 +82,9 @@ namespace RanClient.Tests
                     Give(client, c, (41, 1), (41, 2), (41, 3));
                     c.Vehicles.Add(new VehicleState { Guid = c.Items.First(i => i.Mid == 41 && i.Sid == 1).Guid, Full = 400 });
                 });
-                string bike = Hud + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell" + BagItem(41, 1).Cell;
-                client.Click(Hud + "RanHudMobile/Button_bag");
-                client.Until(() => ClientHarness.Shown(bike), "the bag");
-                client.Click(bike);
-                client.Until(() => ClientHarness.Shown(Hud + "RanItemInfoWindow/Frame/Body/Actions/Equip"), "the bike's info");
-                client.Click(Hud + "RanItemInfoWindow/Frame/Body/Actions/Equip");
+                EquipWindowTests.UseCell(client, BagItem(41, 1).Cell, "Equip");
                 client.Until(() => RanVehicleClient.HasVehicle, "the bike worn");
-                OpenFromMenu(client, "พาหนะ");
+                PlayTests.OpenFromMenu(client, "พาหนะ");
                 const string vehicle = Hud + "RanVehicleWindow/Frame/Body/Pane/";
                 client.Until(() => Engine.Tree(vehicle).Contains("400/1000"), "the vehicle window");
 
@@ -133,7 +118,7 @@ namespace RanClient.Tests
                 UnityEngine.Transform summon = UnityEngine.GameObject.Find("Summon 1").transform;
                 float x = summon.position.x;
                 RanControlMode.Current = RanControlMode.Mode.Modern;   // the D key walks east
-                try { for (int i = 0; i < 30; i++) { Engine.PressKey(UnityEngine.KeyCode.D); client.Frames(1); } }
+                try { WorldTests.Hold(client, UnityEngine.KeyCode.D, 30); }
                 finally { RanControlMode.Current = RanControlMode.Mode.Classic; }
                 client.Until(() => System.Math.Abs(summon.position.x - x) > 5f, "the summon following");
             }

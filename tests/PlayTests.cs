@@ -325,7 +325,7 @@ namespace RanClient.Tests
         const string Hud = Canvas + "RanHudMobile/";
 
         /// <summary>Opens a window from the HUD's menu of windows (the grid button), as a user does.</summary>
-        static void OpenFromMenu(ClientHarness client, string tile)
+        internal static void OpenFromMenu(ClientHarness client, string tile)
         {
             client.Click(Hud + "Button_quickslots");
             client.Until(() => ClientHarness.Shown(Canvas + "RanMenuWindow/Frame/Body/Button " + tile), "the menu");

@@ -11,22 +11,10 @@ namespace RanClient.Tests
     public class StatsTests
     {
         const string Canvas = "World/WorldCanvas/";
-        const string Bag = Canvas + "RanInventoryWindow/Frame/Body/Right/invView/cellGrid/";
-        const string Info = Canvas + "RanItemInfoWindow/Frame/Body/Actions/";
 
         static string TextAt(string path) => GameObject.Find(path).GetComponent<Text>().text;
 
-        static GameSession.OwnedItem BagItem(int mid, int sid) => GameSession.Bag.FirstOrDefault(i => i.MainId == mid && i.SubId == sid);
-
-        /// <summary>Opens the bag and presses the given action of the item's info.</summary>
-        static void UseFromBag(ClientHarness client, int mid, int sid, string action)
-        {
-            client.Click(Canvas + "RanHudMobile/Button_bag");
-            client.Until(() => ClientHarness.Shown(Bag + "cell0"), "the bag");
-            client.Click(Bag + "cell" + BagItem(mid, sid).Cell);
-            client.Until(() => ClientHarness.Shown(Info + action), "the item's info");
-            client.Click(Info + action);
-        }
+        static GameSession.OwnedItem BagItem(int mid, int sid) => ItemWindowTests.BagItem(mid, sid);
 
         [Fact]
         public void AStatPointIsPreviewedAndSpentFromTheStatusWindowAndTheResetCardGivesItBack()
@@ -52,7 +40,7 @@ namespace RanClient.Tests
                 client.Until(() => TextAt(left + "StatBase0") == "7" && TextAt(left + "PointValue") == "1", "the raised Pow");
 
                 client.Click(Canvas + "RanStatusWindow/Frame/Close");
-                UseFromBag(client, 70, 0, "Use");
+                EquipWindowTests.UseCell(client, BagItem(70, 0).Cell, "Use");
                 client.Until(() => ClientHarness.Shown(Canvas + "RanStatsResetWindow/Frame/Body/Ok"), "the reset card's window");
                 client.Click(Canvas + "RanStatsResetWindow/Frame/Body/Ok");
                 client.Until(() => GameSession.StatPoint == 2 && GameSession.Power == 6 && BagItem(70, 0).Count == 0, "the point given back");
@@ -65,7 +53,7 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client, "lunch1", "Eater", c => c.Items.Add(new GameServer.Item { Cell = 2, Mid = 71, Sid = 0, Count = 2, Guid = 7100 }));
-                UseFromBag(client, 71, 0, "Use");
+                EquipWindowTests.UseCell(client, BagItem(71, 0).Cell, "Use");
                 const string buff = Canvas + "RanHudMobile/RanBuffBar/Buff0";
                 client.Until(() => ClientHarness.Shown(buff) && BagItem(71, 0).Count == 1, "the lunch box's buff on the bar");
                 client.Click(Canvas + "RanInventoryWindow/Frame/Close");
@@ -87,7 +75,7 @@ namespace RanClient.Tests
                     c.Items.Add(new GameServer.Item { Cell = 2, Mid = 900, Sid = 500, Guid = 9001 });
                 });
                 GameObject me = GameObject.Find("World/Player");
-                UseFromBag(client, 900, 500, "Fashion");
+                EquipWindowTests.UseCell(client, BagItem(900, 500).Cell, "Fashion");
                 client.Until(() => me.GetComponentsInChildren<RanUnityClient.CharacterCreation.RanPieceTag>().Any(t => t.Stem == "Sword_fashion"),
                     "the costume sword in the own character's hand");
             }

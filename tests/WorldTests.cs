@@ -103,7 +103,7 @@ namespace RanClient.Tests
             return null;
         }
 
-        static void OpenOptions(ClientHarness client, string tab)
+        internal static void OpenOptions(ClientHarness client, string tab)
         {
             client.Click(Hud + "Button_menu");
             client.Frames(2);
@@ -114,7 +114,7 @@ namespace RanClient.Tests
         }
 
         /// <summary>Holds the key for the given number of frames.</summary>
-        static void Hold(ClientHarness client, KeyCode key, int frames)
+        internal static void Hold(ClientHarness client, KeyCode key, int frames)
         {
             for (int i = 0; i < frames; i++) { Engine.PressKey(key); client.Frames(1); }
         }
@@ -302,11 +302,7 @@ namespace RanClient.Tests
                 EnterWorld(client, outfit: c => c.Items.Add(new GameServer.Item { Cell = 2, Mid = CostumeMid, Guid = 9010 }));
                 GameObject me = GameObject.Find("World/Player");
                 Assert.Null(PieceOf(me, "Costume_m_01"));
-                client.Click(Hud + "Button_bag");
-                client.Until(() => ClientHarness.Shown("World/WorldCanvas/RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell2"), "the bag");
-                client.Click("World/WorldCanvas/RanInventoryWindow/Frame/Body/Right/invView/cellGrid/cell2");
-                client.Until(() => ClientHarness.Shown("World/WorldCanvas/RanItemInfoWindow/Frame/Body/Actions/Fashion"), "the costume's info");
-                client.Click("World/WorldCanvas/RanItemInfoWindow/Frame/Body/Actions/Fashion");
+                EquipWindowTests.UseCell(client, 2, "Fashion");
                 client.Until(() => PieceOf(me, "Costume_m_01") != null, "the costume on the own character");
                 // The look (PLAYER_APPEARANCE) follows the costumes' state and dresses the body again: its effects stay once.
                 for (var until = DateTime.UtcNow.AddSeconds(0.5); DateTime.UtcNow < until; System.Threading.Thread.Sleep(1)) client.Frames(1);
