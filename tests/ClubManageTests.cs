@@ -11,7 +11,8 @@ namespace RanClient.Tests
 {
     /// <summary>
     /// The club window's member sheet and management tab, handing over the master, the club
-    /// storage and rank-up at the guide, and the master vote, as the master (or member) drives them.
+    /// storage and rank-up at the guide, and the master vote of job 19 with the new master's war on
+    /// another club, as the master (or member) drives them.
     /// </summary>
     public class ClubManageTests
     {
@@ -185,6 +186,7 @@ namespace RanClient.Tests
                 client.Until(() => RanClubClient.Members.Count == 2, "Hero in Bravo's club");
                 OpenClubWindow(client);
                 client.Until(() => ClientHarness.Shown(Club + "InfoPane/Head/MasterVote"), "the vote button");
+                Assert.True(UnityEngine.StandIn.Engine.Tree().Contains("Wolves"), "the club window shows the club");
                 client.Click(Club + "InfoPane/Head/MasterVote");
                 const string vote = Hud + "RanClubVoteWindow/Frame/Body/";
                 client.Until(() => TextAt(vote + "Head") == "หัวกิล Bravo · หัวกิลยังออนอยู่", "the master online");
@@ -203,6 +205,15 @@ namespace RanClient.Tests
                 client.Until(() => RanClubClient.IsMaster, "Hero the new master");
                 client.Until(() => (TextAt(Club + "InfoPane/M" + bravoNum + "/Info") ?? "").Contains("Member"), "Bravo's row a member");
                 Assert.Contains("Master", TextAt(Club + "InfoPane/M" + GameSession.ChaNum + "/Info"));
+
+                // The new master declares a war on Charlie's club, and Charlie takes it.
+                using GroupPlayer charlie = GroupPlayer.Enter(client.Server, GroupPlayer.Seed(client.Server, "Charlie"));
+                charlie.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("Bears"));
+                charlie.Next(Msg.ClubFb);
+                int bears = charlie.Next(Msg.ClubInfo).I32();
+                RanClubBattleClient.Declare(bears, 60);
+                charlie.Send(Msg.ClubBattleAns, new PacketWriter().I32(charlie.Next(Msg.ClubBattleAsk).I32()).U8(1));
+                client.Until(() => RanClubBattleClient.Find(bears) != null, "the war on Bears");
             }
         }
     }

@@ -413,7 +413,7 @@ namespace RanClient.Tests
         }
     }
 
-    /// <summary>Jobs 18 to 21, 26 and 27 from the client's start: the client under test is Hero; Bravo (and Charlie) speak the protocol.</summary>
+    /// <summary>Jobs 18, 20, 21, 26 and 27 from the client's start (job 19 is in ClubManageTests): the client under test is Hero; Bravo speaks the protocol.</summary>
     public class GroupJobTests
     {
         static GroupPlayer Second(ClientHarness client, string name, params Item[] items) =>
@@ -450,43 +450,6 @@ namespace RanClient.Tests
                 client.Frames(2);
                 Assert.True(RanUnityClient.UI.Hud.RanPartyWindow.IsShown);
                 Assert.True(TreeHas("Bravo"), "the party window names Bravo");
-            }
-        }
-
-        /// <summary>Bravo's club invites Hero: Yes in the ask window joins it; with Bravo away, Hero's vote in the club window makes Hero master, who declares a war.</summary>
-        [Fact]
-        public void Job19ClubIsJoinedFromTheAskWindowVotedAndGoesToWar()
-        {
-            using (var client = new ClientHarness())
-            {
-                WorldTests.EnterWorld(client);
-                using GroupPlayer b = Second(client, "Bravo"), c = Second(client, "Charlie");
-                b.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("Wolves"));
-                b.Next(Msg.ClubInfo);
-                b.Send(Msg.ClubMemberReq, new PacketWriter().I32(Hero(client).ChaNum).Str("Hero"));
-                client.Until(() => ClientHarness.Shown(Hud + "RanClubAskWindow/Frame/Body/Yes"), "the club's invitation");
-                client.Click(Hud + "RanClubAskWindow/Frame/Body/Yes");
-                client.Until(() => RanUnityClient.World.RanClubClient.Members.Count == 2, "Hero in Bravo's club");
-
-                lock (client.Server.Gate) client.Server.Options.ClubVoteDays = 0;     // the vote opens as soon as Bravo is away
-                b.Dispose();
-                client.Until(() => { lock (client.Server.Gate) return client.Server.Store.Accounts["accBravo"].Online == null; }, "Bravo away");
-                PlayTests.OpenFromMenu(client, "สโมสร");
-                client.Until(() => ClientHarness.Shown(Hud + "RanClubWindow/Frame/Body/InfoPane/Head/MasterVote"), "the vote in the club window");
-                Assert.True(TreeHas("Wolves"), "the club window shows the club");
-                client.Click(Hud + "RanClubWindow/Frame/Body/InfoPane/Head/MasterVote");
-                string vote = Hud + "RanClubVoteWindow/Frame/Body/List/Content/C" + Hero(client).ChaNum + "/cvote_Vote" + Hero(client).ChaNum;
-                client.Until(() => ClientHarness.Shown(vote) && RanUnityClient.World.RanClubClient.Vote?.Open == true, "the open vote");
-                client.Click(vote);
-                client.Click("RanConfirmDialog/Panel/Buttons/ConfirmButton");
-                client.Until(() => RanUnityClient.World.RanClubClient.IsMaster, "Hero the new master");
-
-                c.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("Bears"));
-                c.Next(Msg.ClubFb);
-                int bears = c.Next(Msg.ClubInfo).I32();
-                RanUnityClient.World.RanClubBattleClient.Declare(bears, 60);
-                c.Send(Msg.ClubBattleAns, new PacketWriter().I32(c.Next(Msg.ClubBattleAsk).I32()).U8(1));
-                client.Until(() => RanUnityClient.World.RanClubBattleClient.Find(bears) != null, "the war on Bears");
             }
         }
 
