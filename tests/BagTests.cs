@@ -2,7 +2,6 @@ using System.Linq;
 using GameServer;
 using RanUnityClient.Network;
 using UnityEngine;
-using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
@@ -81,18 +80,7 @@ namespace RanClient.Tests
                 WorldTests.EnterWorld(client, "bag3", "Extender", ch => EquipWindowTests.Bag(client, c = ch, new Item { Mid = 30, Sid = 3 }));
                 OpenBag(client);
                 client.Click(Bag + "Right/BagButton1");
-                const string mall = Hud + "RanItemMallWindow/Frame/Body/";
-                client.Until(() => ClientHarness.Shown(mall + "Shop/Content/Card33"), "the bag line card in the mall");
-                client.Click(mall + "Shop/Content/Card33");
-                client.Click(mall + "Detail/BuyBtn");
-                client.Click(mall + "Detail/BuyBtn");
-                client.Until(() => Engine.Tree(mall + "Detail/Result").Contains("ซื้อสำเร็จ"), "the card bought");
-                client.Click(Hud + "RanItemMallWindow/Frame/Close");
-                EquipWindowTests.UseCell(client, 2, "Use");
-                const string post = Hud + "RanPostBoxWindow/Frame/Body/Inbox/";
-                client.Until(() => ClientHarness.Shown(post + "Rows/Content/Row0")
-                    && Engine.Tree(post + "Rows/Content/Row0").Contains("บัตรขยายช่องเก็บของ"), "the mall's post in the box");
-                client.Click(post + "TakeAll");
+                ItemWindowTests.BuyIntoThePostAndTake(client, "Card33", "บัตรขยายช่องเก็บของ");
                 client.Until(() => At(3).MainId == 30 && At(3).SubId == 10, "the card taken into the bag");
                 client.Click(Hud + "RanPostBoxWindow/Frame/Close");
                 OpenBag(client);

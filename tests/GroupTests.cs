@@ -527,15 +527,8 @@ namespace RanClient.Tests
                 }
                 // The hoverboard is bought in the mall for game money, taken from the post and worn from
                 // the bag; the vehicle window, from the menu, then rides it.
-                const string hud = "World/WorldCanvas/", mall = hud + "RanItemMallWindow/Frame/Body/";
-                client.Click(hud + "RanHudMobile/Button_hud_mall");
-                client.Until(() => RanUnityClient.World.RanItemMallClient.CatalogLoaded && RanUnityClient.World.RanItemMallClient.Catalog.Count > 0, "the catalogue");
-                client.Click(mall + "Shop/Content/Card29");
-                client.Click(mall + "Detail/BuyBtn");
-                client.Click(mall + "Detail/BuyBtn");
-                client.Until(() => RanUnityClient.World.RanPostClient.UnreadCount == 1, "the hoverboard's mail");
-                WindowTests.TakeMallPost(client);
-                client.Click(hud + "RanItemMallWindow/Frame/Close");
+                const string hud = "World/WorldCanvas/";
+                WindowTests.BuyFromMall(client, 29);
                 int cell = RanUnityClient.Network.GameSession.Bag.First(i => i.MainId == 41).Cell;
                 EquipWindowTests.UseCell(client, cell, "Equip");
                 client.Until(() => RanUnityClient.World.RanVehicleClient.HasVehicle, "the hoverboard worn");

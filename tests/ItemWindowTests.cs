@@ -28,6 +28,27 @@ namespace RanClient.Tests
         }
 
         /// <summary>
+        /// Buys the card of the open mall and closes it, opens the post box with the post box card of the
+        /// bag, waits for the mall's post whose row names the item and takes all (the box stays open).
+        /// </summary>
+        internal static void BuyIntoThePostAndTake(ClientHarness client, string card, string row)
+        {
+            const string mall = Hud + "RanItemMallWindow/Frame/Body/";
+            client.Until(() => ClientHarness.Shown(mall + "Shop/Content/" + card), card + " in the mall");
+            client.Click(mall + "Shop/Content/" + card);
+            client.Click(mall + "Detail/BuyBtn");
+            client.Click(mall + "Detail/BuyBtn");
+            client.Until(() => Engine.Tree(mall + "Detail/Result").Contains("ซื้อสำเร็จ"), card + " bought");
+            client.Click(Hud + "RanItemMallWindow/Frame/Close");
+
+            UseFromBag(client, 30, 3);
+            const string post = Hud + "RanPostBoxWindow/Frame/Body/Inbox/";
+            client.Until(() => ClientHarness.Shown(post + "Rows/Content/Row0")
+                && Engine.Tree(post + "Rows/Content/Row0").Contains(row), "the mall's post in the box");
+            client.Click(post + "TakeAll");
+        }
+
+        /// <summary>
         /// A new character reaches a select box as a user does: the merchant sells the post box card,
         /// the mall posts the box, the card opens the post box to take it; the box gives the picked row.
         /// </summary>
@@ -54,20 +75,8 @@ namespace RanClient.Tests
                 client.Until(() => BagItem(30, 3).Count == 1, "the bought post box card");
                 client.Click(Hud + "RanNpcShopWindow/Frame/Close");
 
-                const string mall = Hud + "RanItemMallWindow/Frame/Body/";
                 client.Click(Hud + "RanHudMobile/Button_hud_mall");
-                client.Until(() => ClientHarness.Shown(mall + "Shop/Content/Card20"), "the select box in the mall");
-                client.Click(mall + "Shop/Content/Card20");
-                client.Click(mall + "Detail/BuyBtn");
-                client.Click(mall + "Detail/BuyBtn");
-                client.Until(() => Engine.Tree(mall + "Detail/Result").Contains("ซื้อสำเร็จ"), "the box bought");
-                client.Click(Hud + "RanItemMallWindow/Frame/Close");
-
-                UseFromBag(client, 30, 3);
-                const string post = Hud + "RanPostBoxWindow/Frame/Body/Inbox/";
-                client.Until(() => ClientHarness.Shown(post + "Rows/Content/Row0")
-                    && Engine.Tree(post + "Rows/Content/Row0").Contains("กล่องเลือกไอเทม"), "the mall's post in the box");
-                client.Click(post + "TakeAll");
+                BuyIntoThePostAndTake(client, "Card20", "กล่องเลือกไอเทม");
                 client.Until(() => BagItem(10, 1).Count == 1, "the box taken into the bag");
                 client.Click(Hud + "RanPostBoxWindow/Frame/Close");
 

@@ -67,6 +67,23 @@ namespace RanClient.Tests
             RanPostClient.SendBoxClose();
         }
 
+        /// <summary>Opens the mall, buys each card with two taps and takes it from the post, then closes the mall.</summary>
+        internal static void BuyFromMall(ClientHarness client, params int[] cards)
+        {
+            client.Click(Hud + "RanHudMobile/Button_hud_mall");
+            client.Until(() => RanItemMallClient.CatalogLoaded && RanItemMallClient.Catalog.Count > 0, "the catalogue");
+            const string mall = Hud + "RanItemMallWindow/Frame/Body/";
+            foreach (int card in cards)
+            {
+                client.Click(mall + "Shop/Content/Card" + card);
+                client.Click(mall + "Detail/BuyBtn");
+                client.Click(mall + "Detail/BuyBtn");
+                client.Until(() => RanPostClient.UnreadCount == 1, "the bought item's mail");
+                TakeMallPost(client);
+            }
+            client.Click(Hud + "RanItemMallWindow/Frame/Close");
+        }
+
         static GameSession.OwnedItem BagItem(int mid, int sid) => GameSession.Bag.FirstOrDefault(i => i.MainId == mid && i.SubId == sid);
 
         static string TextAt(string path) => GameObject.Find(path).GetComponent<Text>().text;
@@ -354,15 +371,7 @@ namespace RanClient.Tests
                 Assert.Equal((RanAttendanceClient.TypeConnection, 0, 1), (RanAttendanceClient.Tasks[0].Type, RanAttendanceClient.Tasks[0].Value, RanAttendanceClient.Tasks[0].ValueBase));
 
                 // The taxi card is bought in the mall for game money and taken from the post.
-                client.Click(Hud + "RanHudMobile/Button_hud_mall");
-                client.Until(() => RanItemMallClient.CatalogLoaded && RanItemMallClient.Catalog.Count > 0, "the catalogue");
-                const string mall = Hud + "RanItemMallWindow/Frame/Body/";
-                client.Click(mall + "Shop/Content/Card28");
-                client.Click(mall + "Detail/BuyBtn");
-                client.Click(mall + "Detail/BuyBtn");
-                client.Until(() => RanPostClient.UnreadCount == 1, "the taxi card's mail");
-                TakeMallPost(client);
-                client.Click(Hud + "RanItemMallWindow/Frame/Close");
+                BuyFromMall(client, 28);
 
                 void UseFromBag(int cell)
                 {
@@ -400,19 +409,8 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 Character c = EnterAs(client, "pass1", "Traveller");
-                client.Click(Hud + "RanHudMobile/Button_hud_mall");
-                client.Until(() => RanItemMallClient.CatalogLoaded && RanItemMallClient.Catalog.Count > 0, "the catalogue");
-                const string mall = Hud + "RanItemMallWindow/Frame/Body/";
                 // The travel pass, the VIP pass and five iron ores, each bought with two taps and taken from the post.
-                foreach (int id in new[] { 2, 3, 5 })
-                {
-                    client.Click(mall + "Shop/Content/Card" + id);
-                    client.Click(mall + "Detail/BuyBtn");
-                    client.Click(mall + "Detail/BuyBtn");
-                    client.Until(() => RanPostClient.UnreadCount == 1, "the bought item's mail");
-                    TakeMallPost(client);
-                }
-                client.Click(Hud + "RanItemMallWindow/Frame/Close");
+                BuyFromMall(client, 2, 3, 5);
 
                 void UseFromBag(int mid, int sid)
                 {
