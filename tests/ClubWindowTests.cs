@@ -91,8 +91,7 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client);
-                client.Click(Hud + "RanHudMobile/Button_hud_event");
-                client.Until(() => ClientHarness.Shown(Cards + "Card_ctf/Btn"), "the event window");
+                WarTests.OpenEvents(client, "Card_ctf");
                 // The server says the flag battle is hosted on channel 1, where the player is already:
                 // the queue is joined with no question of moving.
                 client.Click(Cards + "Card_ctf/Btn");
@@ -118,9 +117,7 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client);
-                client.Click(Hud + "RanHudMobile/Button_hud_event");
-                client.Until(() => ClientHarness.Shown(Cards + "Card_ctf/Btn"), "the event window");
-                client.Click(Cards + "Card_ctf/Btn");
+                WarTests.OpenEventCard(client, "Card_ctf");
                 client.Until(() => RanCtfClient.InQueue, "the queue");
                 client.Click(Hud + "RanEventWindow/Frame/Close");
                 Character bravo = GroupPlayer.Seed(client.Server, "Bravo");

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RanClient.Tests
 {
-    /// <summary>HUD windows of jobs 12, 23, 24 and 31: the chat's emoji grid, the gesture window, the activity book, the boss board, the cross-server war and club war cards, and the bot's potions.</summary>
+    /// <summary>HUD windows of jobs 12, 23, 24 and 31: the chat's emoji grid, the gesture window, the activity book, the boss board, the cross-server war card, and the bot's potions.</summary>
     public class HudWindowTests
     {
         const string Hud = "World/WorldCanvas/";
@@ -69,24 +69,13 @@ namespace RanClient.Tests
             {
                 WorldTests.EnterWorld(client, "book1", "Reader");
                 RanActivityClient.All.Clear();
-                client.Click(Hud + "RanHudMobile/Button_hud_event");
-                client.Until(() => ClientHarness.Shown(Hud + "RanEventWindow/Frame/Body/List/Content/Card_activity/Btn"), "the event window");
-                client.Click(Hud + "RanEventWindow/Frame/Body/List/Content/Card_activity/Btn");
+                WarTests.OpenEventCard(client, "Card_activity");
                 const string rows = Hud + "RanActivityWindow/Frame/Body/View /Content/";
                 client.Until(() => ClientHarness.Shown(rows + "Activity 1"), "the activities");
                 Assert.Equal("Reach level 10", TextAt(rows + "Activity 1/Title"));
                 Assert.Equal("1/10", TextAt(rows + "Activity 1/Progress"));
                 Assert.Equal("รายการทั้งหมด 3", TextAt(Hud + "RanActivityWindow/Frame/Body/Summary"));
             }
-        }
-
-        const string Cards = Hud + "RanEventWindow/Frame/Body/List/Content/";
-
-        static void OpenEventCard(ClientHarness client, string card)
-        {
-            client.Click(Hud + "RanHudMobile/Button_hud_event");
-            client.Until(() => ClientHarness.Shown(Cards + card + "/Btn"), "the event window");
-            client.Click(Cards + card + "/Btn");
         }
 
         [Fact]
@@ -98,7 +87,7 @@ namespace RanClient.Tests
                 string boss = WorldTests.MobPath(3);
                 client.Click(boss + "/Body");
                 client.Until(() => !ClientHarness.Shown(boss), "the boss's death", 15f);
-                OpenEventCard(client, "Card_boss");
+                WarTests.OpenEventCard(client, "Card_boss");
                 const string board = Hud + "RanBossInfoWindow/Frame/Body/";
                 client.Until(() => ClientHarness.Shown(board + "Info/Card/Killer"), "the boss board");
                 Assert.Equal("โรงเรียนซองกุก", TextAt(board + "Maps/m0/Cap"));
@@ -114,26 +103,9 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client, "xwar1", "Crosser");
-                OpenEventCard(client, "Card_crosswar");
+                WarTests.OpenEventCard(client, "Card_crosswar");
                 client.Until(() => Object.FindObjectsByType<Text>(FindObjectsSortMode.None).Any(t => t.gameObject.activeInHierarchy
                     && t.text == "เลเวลไม่ถึง ต้อง Lv.200 ขึ้นไป" && t.transform.parent.name == "RanHudMobile"), "the server's refusal as a notice");
-            }
-        }
-
-        [Fact]
-        public void ClubWarWindowListsTheServersRoomsAndItsHostChannel()
-        {
-            using (var client = new ClientHarness())
-            {
-                WorldTests.EnterWorld(client, "cwar1", "Sieger");
-                OpenEventCard(client, "Card_clubwar_eroom");
-                const string rooms = Hud + "RanClubWarWindow/Frame/Body/";
-                client.Until(() => ClientHarness.Shown(rooms + "List/R2"), "the rooms");
-                Assert.Equal("ห้องคอม โรงเรียนซองกุก", TextAt(rooms + "List/R1/Name"));
-                Assert.Equal("ห้องคอม ทุ่งหน้าโรงเรียน", TextAt(rooms + "List/R2/Name"));
-                Assert.Equal("ยังไม่มีคลับใดยึด   ·   ภาษี 0%", TextAt(rooms + "List/R1/Detail"));
-                Assert.Matches("^(รอบถัดไป|กำลังศึก)", TextAt(rooms + "List/R1/State"));
-                Assert.EndsWith("ชาแนลนี้เป็นเจ้าภาพ", TextAt(rooms + "Footer"));
             }
         }
 

@@ -68,10 +68,7 @@ namespace RanClient.Tests
             using (var client = new ClientHarness())
             {
                 WorldTests.EnterWorld(client);
-                client.Click(Hud + "Button_hud_event");
-                const string card = "World/WorldCanvas/RanEventWindow/Frame/Body/List/Content/Card_oddeven/Btn";
-                client.Until(() => ClientHarness.Shown(card), "the odd/even card");
-                client.Click(card);
+                WarTests.OpenEventCard(client, "Card_oddeven");
                 const string game = "World/WorldCanvas/RanGambleWindow/Frame/Body/";
                 client.Until(() => ClientHarness.Shown(game + "BetRow/Field"), "the bet row");
 

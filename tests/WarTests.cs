@@ -9,7 +9,8 @@ namespace RanClient.Tests
 {
     /// <summary>
     /// The wars of the event window that open on the server's state: the school war, capture island,
-    /// the club war's waiting room and club death match, each entered from its card as a user does.
+    /// the club war's rooms (listed with their host channel) and club death match, each entered from its
+    /// card as a user does.
     /// </summary>
     public class WarTests
     {
@@ -19,10 +20,18 @@ namespace RanClient.Tests
 
         static string TextAt(string path) => GameObject.Find(path)?.GetComponent<Text>()?.text;
 
-        static void OpenEvents(ClientHarness client, string card)
+        /// <summary>Opens the event window from the HUD and waits for the card's button.</summary>
+        internal static void OpenEvents(ClientHarness client, string card)
         {
             client.Click(Hud + "RanHudMobile/Button_hud_event");
             client.Until(() => ClientHarness.Shown(Cards + card + "/Btn"), "the event window");
+        }
+
+        /// <summary>Opens the event window and taps the card's button.</summary>
+        internal static void OpenEventCard(ClientHarness client, string card)
+        {
+            OpenEvents(client, card);
+            client.Click(Cards + card + "/Btn");
         }
 
         [Fact]
@@ -80,15 +89,22 @@ namespace RanClient.Tests
         }
 
         [Fact]
-        public void TheClubWarsGoButtonTakesThePlayerToTheRoomsMap()
+        public void TheClubWarWindowListsTheServersRoomsAndItsHostChannelAndGoTakesThePlayerToTheRoomsMap()
         {
             using (var client = new ClientHarness())
             {
-                WorldTests.EnterWorld(client, "cwgo1", "Waiter");
-                OpenEvents(client, "Card_clubwar_eroom");
-                client.Click(Cards + "Card_clubwar_eroom/Btn");
-                const string go = Hud + "RanClubWarWindow/Frame/Body/List/R2/Go";
-                client.Until(() => ClientHarness.Shown(go), "the rooms");
+                WorldTests.EnterWorld(client, "cwar1", "Sieger");
+                OpenEventCard(client, "Card_clubwar_eroom");
+                const string rooms = Hud + "RanClubWarWindow/Frame/Body/";
+                client.Until(() => ClientHarness.Shown(rooms + "List/R2"), "the rooms");
+                Assert.Equal("ห้องคอม โรงเรียนซองกุก", TextAt(rooms + "List/R1/Name"));
+                Assert.Equal("ห้องคอม ทุ่งหน้าโรงเรียน", TextAt(rooms + "List/R2/Name"));
+                Assert.Equal("ยังไม่มีคลับใดยึด   ·   ภาษี 0%", TextAt(rooms + "List/R1/Detail"));
+                Assert.Matches("^(รอบถัดไป|กำลังศึก)", TextAt(rooms + "List/R1/State"));
+                Assert.EndsWith("ชาแนลนี้เป็นเจ้าภาพ", TextAt(rooms + "Footer"));
+
+                const string go = rooms + "List/R2/Go";
+                client.Until(() => ClientHarness.Shown(go), "the room's Go");
                 client.Click(go);
                 client.Until(() => GameSession.MapId == 2 && RanClubWarClient.LandRoomId == 2 && RanClubWarClient.LandIsClubMap, "the room's map");
                 Assert.Same(RanClubWarClient.RoomOfMap(2), RanClubWarClient.LandRoom);
