@@ -11,6 +11,15 @@ namespace RanClient.Tests
     {
         const string Hud = "World/WorldCanvas/RanHudMobile/";
 
+        /// <summary>Turns PK mode on from the HUD's PK menu.</summary>
+        internal static void PkModeOn(ClientHarness client)
+        {
+            client.Click(Hud + "Button_pk");
+            client.Until(() => ClientHarness.Shown(Hud + "PkMenu/Panel/Opt"), "the PK menu");
+            client.Click(Hud + "PkMenu/Panel/Opt");
+            client.Until(() => RanPvpClient.PkMode, "PK mode on");
+        }
+
         [Fact]
         public void PkModeFromTheMenuLetsAStrikeOnTheOwnSchoolLandAndTheStruckStrikeBack()
         {
@@ -40,10 +49,7 @@ namespace RanClient.Tests
                     bravo.Send(Msg.Attack, strike);
                     Assert.True(bravo.Quiet(Msg.PvpDamage));
 
-                    client.Click(Hud + "Button_pk");
-                    client.Until(() => ClientHarness.Shown(Hud + "PkMenu/Panel/Opt"), "the PK menu");
-                    client.Click(Hud + "PkMenu/Panel/Opt");
-                    client.Until(() => RanPvpClient.PkMode, "PK mode on");
+                    PkModeOn(client);
                     client.Click(body);
                     client.Until(() => RanPvpClient.RemoteHpOf(b.ChaNum) is (int hp, int max) && hp < max, "the hit on Bravo");
                     PacketReader marked = bravo.Next(Msg.PlayHostileAdd);

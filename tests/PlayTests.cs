@@ -336,7 +336,7 @@ namespace RanClient.Tests
         static string TextAt(string path) => UnityEngine.GameObject.Find(path).GetComponent<UnityEngine.UI.Text>().text;
 
         /// <summary>Whether a text of the HUD (a notice, a chat line) shows these words.</summary>
-        static bool HudSays(string words) =>
+        internal static bool HudSays(string words) =>
             UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(UnityEngine.FindObjectsSortMode.None)
                 .Any(t => t.gameObject.activeInHierarchy && t.text != null && t.text.Contains(words));
 
@@ -586,6 +586,6 @@ namespace RanClient.Tests
             }
         }
 
-        static string PathOf(UnityEngine.Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+        internal static string PathOf(UnityEngine.Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
     }
 }

@@ -13,12 +13,6 @@ namespace RanClient.Tests
         const string Canvas = "World/WorldCanvas/";
         const string Hud = Canvas + "RanHudMobile/";
 
-        static bool Says(string words) =>
-            UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(UnityEngine.FindObjectsSortMode.None)
-                .Any(t => t.gameObject.activeInHierarchy && t.text != null && t.text.Contains(words));
-
-        static string PathOf(UnityEngine.Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
-
         /// <summary>Slime Hunt taken from the guide after First Steps: each slime killed counts in the tracker, and at 3/3 the quest window hands it in for its gifts.</summary>
         [Fact]
         public void AKillQuestCountsTheSlimesKilledAndIsHandedIn()
@@ -30,10 +24,10 @@ namespace RanClient.Tests
                 string guide = $"World/Mobs/Mob_{Server.GuideGaeaId}_crow{Server.GuideCrowId}/Body";
                 client.Until(() => ClientHarness.Shown(guide), "the guide in sight");
                 client.Click(guide);
-                client.Until(() => Says("Quest: Slime Hunt"), "the guide's talk");
+                client.Until(() => PlayTests.HudSays("Quest: Slime Hunt"), "the guide's talk");
                 UnityEngine.GameObject answer = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(UnityEngine.FindObjectsSortMode.None)
                     .First(t => t.text.Contains("Quest: Slime Hunt")).gameObject;
-                Assert.True(Engine.Click(PathOf(answer.transform)));
+                Assert.True(Engine.Click(PlayTests.PathOf(answer.transform)));
                 client.Until(() => RanQuestState.FindProc(3) != null, "the quest taken");
                 client.Click(Canvas + "RanNpcTalkWindow/Frame/Close");
 
@@ -81,10 +75,7 @@ namespace RanClient.Tests
                 {
                     string body = "World/RemotePlayer_" + b.ChaNum + "_Bravo/Hit";
                     client.Until(() => ClientHarness.Shown(body), "Bravo in sight");
-                    client.Click(Hud + "Button_pk");
-                    client.Until(() => ClientHarness.Shown(Hud + "PkMenu/Panel/Opt"), "the PK menu");
-                    client.Click(Hud + "PkMenu/Panel/Opt");
-                    client.Until(() => RanPvpClient.PkMode, "PK mode on");
+                    PkTests.PkModeOn(client);
                     client.Click(body);
                     client.Until(() => RanPvpClient.BrightPoint == -10, "the bright the kill cost");
 
