@@ -14,11 +14,11 @@ namespace RanClient.Tests
         const string Hud = "World/WorldCanvas/";
         const string Friends = Hud + "RanFriendWindow/Frame/Body/";
 
-        /// <summary>Hero (the client) enters with Bravo, a second player already in the world, on its friend list.</summary>
-        static GroupPlayer WithFriend(ClientHarness client, System.Action<Character> outfit = null)
+        /// <summary>Hero (the client) enters with Bravo, a second player already in the world (on the channel of that server index), on its friend list.</summary>
+        static GroupPlayer WithFriend(ClientHarness client, System.Action<Character> outfit = null, int serverIndex = 0)
         {
             Character bravo = GroupPlayer.Seed(client.Server, "Bravo");
-            GroupPlayer b = GroupPlayer.Enter(client.Server, bravo);
+            GroupPlayer b = GroupPlayer.Enter(client.Server, bravo, serverIndex: serverIndex);
             WorldTests.EnterWorld(client, outfit: h =>
             {
                 h.Friends.Add(new FriendEntry { ChaNum = bravo.ChaNum, Name = "Bravo" });
@@ -49,15 +49,16 @@ namespace RanClient.Tests
         }
 
         [Fact]
-        public void AFriendCardMovesTheCharacterToTheFriendsMapAndPlace()
+        public void AFriendCardMovesTheCharacterToTheFriendsChannelMapAndPlace()
         {
             using (var client = new ClientHarness())
-            using (GroupPlayer b = WithFriend(client, h => h.Items.Add(new Item { Cell = 2, Mid = 30, Sid = 4, Count = 1, Guid = client.Server.Store.NewGuid() })))
+            using (GroupPlayer b = WithFriend(client, h => h.Items.Add(new Item { Cell = 2, Mid = 30, Sid = 4, Count = 1, Guid = client.Server.Store.NewGuid() }), serverIndex: 1))
             {
                 lock (client.Server.Gate) { b.Character.MapId = 2; b.Character.X = 40f; b.Character.Z = -30f; }
                 client.Click(Friends + "SheetCatcher/Sheet/Item#1");
                 Vector3 At() => GameObject.Find("World/Player")?.transform.position ?? Vector3.zero;
-                client.Until(() => GameSession.MapId == 2 && At().x == 40f && At().z == -30f, "Hero where Bravo stands on Bravo's map");
+                // Bravo is on channel 2: Hero switches to it, then moves.
+                client.Until(() => GameSession.ChannelNo == 2 && GameSession.MapId == 2 && At().x == 40f && At().z == -30f, "Hero where Bravo stands on Bravo's channel and map");
                 // The card is used up.
                 lock (client.Server.Gate) Assert.DoesNotContain(client.Server.Store.Accounts["hero1"].Characters[0].Items, i => i.Mid == 30 && i.Sid == 4);
             }

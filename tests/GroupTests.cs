@@ -46,14 +46,14 @@ namespace RanClient.Tests
         }
 
         /// <summary>Logs in as the character's account and enters the world on channel 0.</summary>
-        public static GroupPlayer Enter(Server server, Character c, string password = "pw")
+        public static GroupPlayer Enter(Server server, Character c, string password = "pw", int serverIndex = 0)
         {
             var p = new GroupPlayer(server) { Character = c };
             p.Send(Msg.ClientVersionCs, new PacketWriter().Str(server.Options.MinVersion));
             p.Next(Msg.ClientVersionSc);
             p.Send(Msg.Login2, new PacketWriter().Str(c.Owner.Name).Str(password));
             Assert.Equal(0, p.Next(Msg.LoginFb).I32());
-            p.Send(Msg.ReqGameSvr, new PacketWriter().I32(0));
+            p.Send(Msg.ReqGameSvr, new PacketWriter().I32(serverIndex));
             p.Next(Msg.SndGameSvr);
             p.Send(Msg.LobbyCharJoinCa, new PacketWriter().I32(c.ChaNum));
             Assert.Equal(0, p.Next(Msg.LobbyCharJoinAc).I32());

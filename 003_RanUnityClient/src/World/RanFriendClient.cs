@@ -150,6 +150,8 @@ namespace RanUnityClient.World
             }
 
             Changed?.Invoke();
+            // A move to a friend put off by a channel switch goes on once the new world has the list.
+            TryResumeWarp();
         }
 
         static void HandleAddLure(byte[] p)
