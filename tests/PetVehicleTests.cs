@@ -23,7 +23,7 @@ namespace RanClient.Tests
 
         static bool PetShows(string text) => Engine.Tree(Pet + "Pane").Contains(text);
 
-        /// <summary>A hungry pet is fed from the window, learns a skill from its book, opens slot B with the dual card and takes the skill there, wears and takes off a hat, takes a style and a skin.</summary>
+        /// <summary>A hungry pet is fed from the window, learns a skill from its book, opens slot B with the dual card and takes the skill there (its effect shows) and off again, wears and takes off a hat, takes a style and a skin.</summary>
         [Fact]
         public void ThePetWindowFeedsTeachesDressesAndRestylesThePet()
         {
@@ -50,7 +50,11 @@ namespace RanClient.Tests
                 client.Click(Pet + "Pane/Slot1");
                 client.Until(() => ClientHarness.Shown(Pet + "SheetCatcher/Sheet/List/Content/Item0"), "the skill picker");
                 client.Click(Pet + "SheetCatcher/Sheet/List/Content/Item0");
-                client.Until(() => PetShows("B: 40/3"), "the skill in slot B");
+                client.Until(() => PetShows("B: ปกป้องเจ้าของ") && Engine.Tree(Pet + "Pane/FactV1").Contains("ปกป้องเจ้าของ  -  พลังป้องกัน +5%"), "the skill in slot B and its effect");
+                client.Click(Pet + "Pane/Slot1");
+                client.Until(() => ClientHarness.Shown(Pet + "SheetCatcher/Sheet/Remove"), "the skill picker again");
+                client.Click(Pet + "SheetCatcher/Sheet/Remove");
+                client.Until(() => PetShows("B: ว่าง") && Engine.Tree(Pet + "Pane/FactV1").Contains("\"-\""), "the skill and its effect off slot B");
 
                 EquipWindowTests.UseCell(client, BagItem(40, 8).Cell, "Equip");
                 client.Until(() => Engine.Tree(Pet + "Pane/Acc0").Contains("หมวกสัตว์เลี้ยง") && BagItem(40, 8).Count == 0, "the hat on the pet");
@@ -66,7 +70,7 @@ namespace RanClient.Tests
                 lock (client.Server.Gate)
                 {
                     GameServer.Pet pet = client.Server.Store.Accounts["pet2"].Characters[0].Pets[0];
-                    Assert.Equal((800, 2, 2, 40, 3), (pet.Full, pet.Style, pet.SkillSlots, pet.Active[2], pet.Active[3]));
+                    Assert.Equal((800, 2, 2, -1, -1), (pet.Full, pet.Style, pet.SkillSlots, pet.Active[2], pet.Active[3]));
                 }
             }
         }

@@ -1452,8 +1452,8 @@ namespace GameServer
 
         /// <summary>
         /// PET_INFO: byte 1 (out), long card, str name, int kind 0, int crow mid, sid (the card's
-        /// ids), int full, int max full, the care part (PetCare.WritePetCare), byte sad; or byte 0
-        /// when no pet is out.
+        /// ids), int full, int max full, the care part (PetCare.WritePetCare), byte sad, then
+        /// PET_SKILL_FACT for each set skill slot; or byte 0 when no pet is out.
         /// </summary>
         private void SendPet(Session s)
         {
@@ -1470,6 +1470,7 @@ namespace GameServer
                 .I32(pet.Full).I32(PetMaxFull);
             WritePetCare(w, pet).U8(pet.Full * 10 < PetMaxFull * 2 ? (byte)1 : (byte)0);
             s.Send(Msg.PetInfo, w);
+            for (int slot = 0; slot < pet.SkillSlots; slot++) if (pet.Active[slot * 2] >= 0) SendPetFact(s, pet, slot);
             EnsurePlayTicker();
         }
 

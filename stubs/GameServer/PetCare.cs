@@ -1,7 +1,9 @@
 // Stand-in for the game server (not the real server): pet care (play, food, skills, colour and style, dual skill, skin pack, accessories), vehicle care (battery, boost) and the summon an NPC hires out.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.Json;
 
 namespace GameServer
 {
@@ -13,6 +15,7 @@ namespace GameServer
         public const uint PetLearnSkill = 9392;
         public const uint PetLearnSkillFb = 9393;
         public const uint PetChangeActiveSkill = 9394;
+        public const uint PetSkillFact = 9395;
         public const uint PetChangeColorStyle = 9398;
         public const uint PetFunny = 9408;
         public const uint PetFunnyBrd = 9409;
@@ -194,6 +197,41 @@ namespace GameServer
                 Store.Save();
             }
             s.Send(Msg.PetChangeActiveSkillFb, new PacketWriter().I32(fb).I32(slot).I32(mid).I32(sid));
+            if (fb == PetOk) SendPetFact(s, pet, slot);
+        }
+
+        private static Dictionary<(int, int), (int Type, float[] Values)> skillRows;
+
+        /// <summary>A skill's basic type and its levels' values in the client's skill table (Resources/Data/skills.json), read once.</summary>
+        private static (int Type, float[] Values) SkillRow(int mid, int sid)
+        {
+            if (skillRows == null)
+            {
+                skillRows = new Dictionary<(int, int), (int, float[])>();
+                string path = FindDataFile("skills.json");
+                if (path != null)
+                {
+                    using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
+                    foreach (JsonElement k in doc.RootElement.GetProperty("skills").EnumerateArray())
+                        skillRows[(Int(k, "mainId"), Int(k, "subId"))] = (Int(k, "basicType"),
+                            k.GetProperty("levels").EnumerateArray().Select(l => l.GetProperty("value").GetSingle()).ToArray());
+                }
+            }
+            return skillRows.TryGetValue((mid, sid), out var row) ? row : (0, Array.Empty<float>());
+        }
+
+        /// <summary>
+        /// PET_SKILL_FACT: byte slot, int mid, int sid, int basic type, float value: the effect of the
+        /// slot's skill, its type and its learned level's value from the skill table; mid -1 when the
+        /// slot is empty (the fact ends).
+        /// </summary>
+        private static void SendPetFact(Session s, Pet pet, int slot)
+        {
+            int mid = pet.Active[slot * 2], sid = pet.Active[slot * 2 + 1];
+            var row = SkillRow(mid, sid);
+            int level = pet.Learned.FirstOrDefault(k => k.Mid == mid && k.Sid == sid).Level;
+            float value = row.Values.Length > 0 ? row.Values[Math.Min(level, row.Values.Length - 1)] : 0f;
+            s.Send(Msg.PetSkillFact, new PacketWriter().U8((byte)slot).I32(mid).I32(sid).I32(row.Type).F32(value));
         }
 
         /// <summary>
