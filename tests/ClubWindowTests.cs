@@ -1,5 +1,6 @@
 using System.Linq;
 using GameServer;
+using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -167,6 +168,7 @@ namespace RanClient.Tests
                 client.Until(() => TextAt(hub + "Skill Forbidden Tower/Sub") == "สิทธิ์วันนี้เหลือ 3/3", "the hub's list");
                 client.Click(hub + "Skill Forbidden Tower");
                 client.Until(() => !ClientHarness.Shown(hub + "Skill Forbidden Tower"), "the hub closed on entering");
+                client.Until(() => GameSession.MapId == 240 && !ClientHarness.Shown("RanLoadingScreen/LoadingCanvas"), "the dungeon's world", 20f);
 
                 client.Click(Hud + "RanHudMobile/Button_hud_event");
                 client.Until(() => TextAt(Cards + "Card_dungeon/Status") == "สิทธิ์วันนี้เหลือ 5/6", "the entry counted on the card");

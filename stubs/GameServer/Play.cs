@@ -454,12 +454,14 @@ namespace GameServer
             s.Send(Msg.ActivitySync, w);
         }
 
-        /// <summary>PVE_INFO_REQ -> PVE_INFO (byte in run, int stage, int stages): no run here.</summary>
+        /// <summary>PVE_INFO_REQ -> PVE_INFO (byte in run, int stage, int stages): the event dungeon's run going on (Dungeon.cs), if any.</summary>
         [Packet(Msg.PveInfoReq)]
         private void OnPveInfoReq(Session s, PacketReader r)
         {
             if (s.InWorld == null) return;
-            s.Send(Msg.PveInfo, new PacketWriter().U8(0).I32(0).I32(0));
+            DungeonRun run = RunOf(s);
+            bool inRun = run != null && !run.Over;
+            s.Send(Msg.PveInfo, new PacketWriter().Bool(inRun).I32(inRun ? run.Stage : 0).I32(inRun ? DungeonStages : 0));
         }
 
         // ------------------------------------------------------------------ club death match

@@ -86,7 +86,7 @@ namespace GameServer
                 }
                 lock (Gate)
                 {
-                    try { TickDuels(DateTime.UtcNow); TickCtf(DateTime.UtcNow); TickLs(DateTime.UtcNow); TickClubWars(); TickHostile(DateTime.UtcNow); TickCare(DateTime.UtcNow); TickWars(); }
+                    try { TickDuels(DateTime.UtcNow); TickCtf(DateTime.UtcNow); TickLs(DateTime.UtcNow); TickClubWars(); TickHostile(DateTime.UtcNow); TickCare(DateTime.UtcNow); TickWars(); TickDungeons(); }
                     catch (Exception e) { Log(null, "play tick failed: " + e); }
                 }
             }, null, 250, 250);
@@ -909,7 +909,7 @@ namespace GameServer
         /// int id, str name, int club map, int hall map, int owner club, str owner name, float tax,
         /// byte battle, int seconds left, long next start, byte tax pending, float pending tax; then
         /// per room int owner's logo version (0: no owner), byte maps taxed, int map each. The
-        /// stand-in's world has a computer room on each map of the map table but the wars' own (numbered by its map,
+        /// stand-in's world has a computer room on each map of the map table but the wars' and the dungeon's own (numbered by its map,
         /// the map its own hall and taxed map); nothing here certifies, so no club holds one. The
         /// war is hosted on the first channel of the player's world.
         /// </summary>

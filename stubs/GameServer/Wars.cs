@@ -84,8 +84,8 @@ namespace GameServer
 
         private static readonly DayOfWeek[] EveryDay = (DayOfWeek[])Enum.GetValues(typeof(DayOfWeek));
 
-        /// <summary>The school war's field and the club death match's arena.</summary>
-        private static bool IsWarMap(int map) => map == SwMapId || map == CdmMapId;
+        /// <summary>The school war's field, the club death match's arena and the event dungeon's map: no club war room on them.</summary>
+        private static bool IsWarMap(int map) => map == SwMapId || map == CdmMapId || map == DungeonMapId;
 
         /// <summary>Takes a character to a war's map, remembering where it stood.</summary>
         private void TakeToWar(Session s, int map, float x, float z)

@@ -444,7 +444,7 @@ namespace GameServer
             s.Send(Msg.EventDunListAc, w);
         }
 
-        /// <summary>EVENTDUN_ENTER_REQ: int id -> EVENTDUN_ENTER_FB: int id, int result; an entry is counted, then the list again.</summary>
+        /// <summary>EVENTDUN_ENTER_REQ: int id -> EVENTDUN_ENTER_FB: int id, int result; an entry is counted, then the list again and the run (Dungeon.cs).</summary>
         [Packet(Msg.EventDunEnterReq)]
         private void OnEventDunEnter(Session s, PacketReader r)
         {
@@ -461,6 +461,7 @@ namespace GameServer
             }
             s.Send(Msg.EventDunEnterFb, new PacketWriter().I32(id).I32(result));
             OnEventDunList(s, r);
+            if (result == 0) EnterDungeon(s, id);
         }
 
         // ------------------------------------------------------------------ remodel

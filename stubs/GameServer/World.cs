@@ -197,7 +197,7 @@ namespace GameServer
         /// <summary>
         /// GATE_ENTER: int gateId -> MAP_CHANGE: int mapId, int gateId, float x, y, z (the arrival
         /// gate's spawn), then GM_MOB_GEN for the new map. A gate that is not an exit of the
-        /// character's map changes nothing.
+        /// character's map changes nothing. On the event dungeon's map, Dungeon.cs's portal.
         /// </summary>
         [Packet(Msg.GateEnter)]
         private void OnGateEnter(Session s, PacketReader r)
@@ -205,6 +205,7 @@ namespace GameServer
             Character c = s.InWorld;
             int gateId = r.I32();
             if (c == null || !r.Ok || c.Down) return;
+            if (c.MapId == DungeonMapId) { DungeonGate(s); return; }
             GateInfo gate = Gates().FirstOrDefault(g => g.MapId == c.MapId && g.GateId == gateId && g.Exit);
             if (gate == null || gate.ToMaps.Length == 0)
             {
@@ -331,7 +332,7 @@ namespace GameServer
         /// MOB_DAMAGED: int gaeaId, int damage, int hp, int attacker, byte critical, byte flags,
         /// ushort holdout, to everyone on the map. At 0 HP the mob dies: GM_MOB_DEL (int gaeaId,
         /// int reason 0), PLAYER_EXP for the killer, an ITEM_DROP where it stood, and a respawn
-        /// later. Otherwise it strikes back.
+        /// later (none in the event dungeon, whose stage counts it). Otherwise it strikes back.
         /// </summary>
         private void HitMob(Session s, Mob mob, int damage, bool critical)
         {
@@ -352,6 +353,7 @@ namespace GameServer
             GiveExp(s, 10L * mob.Level + 5);
             DropItem(s, mob.MapId, mob.X, mob.Y, mob.Z, 5, 0, 1);
             QuestMobKilled(s, mob);
+            DungeonMobKilled(s);
             Log(s, $"mob {mob.GaeaId} killed");
             _ = RespawnLater(s, mob);
         }
@@ -361,7 +363,7 @@ namespace GameServer
             await Task.Delay(TimeSpan.FromSeconds(MobRespawnSeconds));
             lock (Gate)
             {
-                if (!mobs.TryGetValue(mob.GaeaId, out Mob now) || now != mob || s.InWorld == null || s.InWorld.MapId != mob.MapId) return;
+                if (!mobs.TryGetValue(mob.GaeaId, out Mob now) || now != mob || s.InWorld == null || s.InWorld.MapId != mob.MapId || mob.MapId == DungeonMapId) return;
                 mob.Dead = false;
                 mob.Hp = mob.MaxHp;
                 s.Send(Msg.GmMobGen, new PacketWriter().I32(1).I32(mob.GaeaId).I32(mob.CrowId).I32(mob.Level)
