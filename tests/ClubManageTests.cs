@@ -10,9 +10,9 @@ using Xunit;
 namespace RanClient.Tests
 {
     /// <summary>
-    /// The club window's member sheet and management tab, handing over the master, the club
-    /// storage and rank-up at the guide, and the master vote of job 19 with the new master's war on
-    /// another club, as the master (or member) drives them.
+    /// The club window's member sheet and management tab, members' online state, handing over
+    /// the master, the club storage and rank-up at the guide, and the master vote of job 19 with
+    /// the new master's war on another club, as the master (or member) drives them.
     /// </summary>
     public class ClubManageTests
     {
@@ -73,6 +73,23 @@ namespace RanClient.Tests
                 Assert.Equal("แก้ไข", GameObject.Find(Club + "MgmtPane/RenameGrade").GetComponentInChildren<Text>().text);
                 client.Click(Club + "MgmtPane/RenameGrade");
                 client.Until(() => TextAt(Club + "EntryCatcher/Entry/Title") == "ตั้งชื่อตำแหน่ง", "the grade name entry");
+            }
+        }
+
+        [Fact]
+        public void BravosRowGoesOfflineWhenHeLeavesAndShowsHisNewChannelWhenHeComesBack()
+        {
+            using (var client = new ClientHarness())
+            {
+                GroupPlayer bravo = HeroClubWithBravo(client);
+                string row = Club + "InfoPane/M" + bravo.Character.ChaNum;
+                client.Until(() => (TextAt(row + "/Info") ?? "").Contains("CH 1"), "Bravo online on channel 1");
+                bravo.Dispose();
+                client.Until(() => (TextAt(row + "/Seen") ?? "").StartsWith("ไม่ออนไลน์"), "Bravo offline");
+                Assert.DoesNotContain("CH ", TextAt(row + "/Info"));
+                using GroupPlayer back = GroupPlayer.Enter(client.Server, bravo.Character, serverIndex: 1);
+                client.Until(() => (TextAt(row + "/Info") ?? "").Contains("CH 2"), "Bravo back on channel 2");
+                Assert.Contains("ออนไลน์", TextAt(row + "/Seen"));
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game server (not the real server): club grades, handing over the master, alliances, the club storage and the club's rank.
+// Stand-in for the game server (not the real server): club grades, members' online state, handing over the master, alliances, the club storage and the club's rank.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -20,6 +20,7 @@ namespace GameServer
         public const uint ClubAllianceReq = 9280;
         public const uint ClubAllianceAns = 9281;
         public const uint ClubAllianceDelReq = 9282;
+        public const uint ClubMemberState = 9289;
         public const uint ClubMemberGradeBrd = 9295;
         public const uint ClubStorage = 9298;
         public const uint ClubStorageUpdate = 9299;
@@ -131,6 +132,23 @@ namespace GameServer
             foreach (var (index, flag) in changes)
                 if (index >= 1 && index < ClubGradeCount) club.Grades[index].Flag = flag & AllAuth;
             ToClub(club, Msg.ClubGrades, WriteClubGrades(club));
+        }
+
+        // ------------------------------------------------------------------ members' online state
+
+        /// <summary>
+        /// CLUB_MEMBER_STATE: int chaNum, byte online, int map, int level, int channel (0 when
+        /// leaving), to the other members in the world; sent on entering and leaving the world (a
+        /// channel change is both) and on a map change.
+        /// </summary>
+        private void SendClubMemberState(Session s, bool online)
+        {
+            Club club = ClubOf(s);
+            if (club == null) return;
+            Character c = s.InWorld;
+            byte[] w = new PacketWriter().I32(c.ChaNum).U8(online ? (byte)1 : (byte)0).I32(c.MapId).I32(c.Level)
+                .I32(online ? s.Channel?.ChannelNo ?? 0 : 0).ToArray();
+            foreach (Session m in ClubSessions(club).Where(m => m != s)) m.Send(Msg.ClubMemberState, w);
         }
 
         // ------------------------------------------------------------------ handing over the master

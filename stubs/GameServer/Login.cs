@@ -181,11 +181,13 @@ namespace GameServer
 
         /// <summary>
         /// The character (if any) leaves the world: its summon goes (SUMMON_DESPAWN_BRD to its map,
-        /// so before the channel changes) and the session has no character in the world.
+        /// so before the channel changes), its club's members see it offline and the session has no
+        /// character in the world.
         /// </summary>
         private void LeaveWorld(Session s)
         {
             DismissSummon(s);
+            SendClubMemberState(s, false);
             s.InWorld = null;
         }
 
@@ -542,6 +544,7 @@ namespace GameServer
 
             s.InWorld = c;
             OnWindowsWorldEntered(s);
+            SendClubMemberState(s, true);
             var w = new PacketWriter().I32(JoinOk);
             WriteCharacterHead(w, c);
             w.I32(c.MapId).I32(c.GateId).F32(c.X).F32(c.Y).F32(c.Z);

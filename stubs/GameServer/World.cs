@@ -230,6 +230,7 @@ namespace GameServer
             s.Send(Msg.MapChange, new PacketWriter().I32(mapId).I32(gateId).F32(x).F32(y).F32(z));
             SendMobsAround(s, c);
             SendPartyMemberMap(s);
+            SendClubMemberState(s, true);
             QuestObjectives(s);
         }
 
