@@ -10,9 +10,10 @@ using Xunit;
 namespace RanClient.Tests
 {
     /// <summary>
-    /// The club window's member sheet and management tab, members' online state, handing over
-    /// the master, the club storage and rank-up at the guide, and the master vote of job 19 with
-    /// the new master's war on another club, as the master (or member) drives them.
+    /// The club window's member sheet and management tab, members' online state, the nick,
+    /// handing over the master, alliances, the club storage and rank-up at the guide, and the
+    /// master vote of job 19 with the new master's war on another club, as the master (or member)
+    /// drives them.
     /// </summary>
     public class ClubManageTests
     {
@@ -90,6 +91,53 @@ namespace RanClient.Tests
                 using GroupPlayer back = GroupPlayer.Enter(client.Server, bravo.Character, serverIndex: 1);
                 client.Until(() => (TextAt(row + "/Info") ?? "").Contains("CH 2"), "Bravo back on channel 2");
                 Assert.Contains("ออนไลน์", TextAt(row + "/Seen"));
+            }
+        }
+
+        [Fact]
+        public void TheNickIsSetAndTheAllianceLeftAndDissolvedFromTheClubWindow()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                using GroupPlayer bravo = GroupPlayer.Enter(client.Server, GroupPlayer.Seed(client.Server, "Bravo"));
+                bravo.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("Bears"));
+                bravo.Next(Msg.ClubInfo);
+                RanClubClient.CreateClub(0, "Wolves");
+                client.Until(() => RanClubClient.IsMaster, "Wolves");
+                OpenClubWindow(client);
+                client.Click(Club + "Tab1");
+                client.Until(() => ClientHarness.Shown(Club + "MgmtPane/EditNick"), "the management tab");
+                client.Click(Club + "MgmtPane/EditNick");
+                client.Type(Club + "EntryCatcher/Entry/Field", "Alpha");
+                client.Click(Club + "EntryCatcher/Entry/Ok");
+                client.Until(() => TextAt(Club + "MgmtPane/Nick") == "Alpha", "the nick on the management tab");
+                // Hero's name plate on Bravo's screen takes the nick.
+                bravo.Next(Msg.ClubBrd, p => p.I32() == GameSession.ChaNum && p.I32() != 0 && p.Str() == "Wolves" && p.Str() == "Alpha");
+
+                // Bears' alliance takes Wolves in, and Hero leaves it.
+                string detail = Club + "InfoPane/Head/Detail";
+                client.Click(Club + "Tab0");
+                bravo.Send(Msg.ClubAllianceReq, new PacketWriter().I32(GameSession.ChaNum));
+                client.Until(() => ClientHarness.Shown(Hud + "RanClubAskWindow/Frame/Body/Yes"), "Bears' alliance ask");
+                client.Click(Hud + "RanClubAskWindow/Frame/Body/Yes");
+                client.Until(() => (TextAt(detail) ?? "").EndsWith("พันธมิตร: Bears"), "Wolves in Bears' alliance");
+                client.Click(Club + "InfoPane/Head/Alliance");
+                client.Click(Club + "SheetCatcher/Sheet/Item#1");       // leave
+                client.Frames(2);
+                client.Click(Club + "SheetCatcher/Sheet/Item#1");       // confirm
+                client.Until(() => (TextAt(detail) ?? "").EndsWith("พันธมิตร: -"), "Wolves out of the alliance");
+
+                // Wolves' own alliance with Bears, dissolved by Hero.
+                RanClubClient.AllianceReq(bravo.Character.ChaNum);
+                bravo.Next(Msg.ClubAsk);
+                bravo.Send(Msg.ClubAllianceAns, new PacketWriter().I32(GameSession.ChaNum).U8(1));
+                client.Until(() => (TextAt(detail) ?? "").EndsWith("พันธมิตร: Bears"), "Bears in Wolves' alliance");
+                client.Click(Club + "InfoPane/Head/Alliance");
+                client.Click(Club + "SheetCatcher/Sheet/Item#2");       // dissolve
+                client.Frames(2);
+                client.Click(Club + "SheetCatcher/Sheet/Item#1");       // confirm
+                client.Until(() => (TextAt(detail) ?? "").EndsWith("พันธมิตร: -") && RanClubClient.AllianceChiefId == 0, "the alliance dissolved");
             }
         }
 

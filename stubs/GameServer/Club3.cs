@@ -1,4 +1,4 @@
-// Stand-in for the game server (not the real server): club grades, members' online state, handing over the master, alliances, the club storage and the club's rank.
+// Stand-in for the game server (not the real server): club grades, nicknames, members' online state, handing over the master, alliances, the club storage and the club's rank.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -9,6 +9,7 @@ namespace GameServer
         public const uint ClubAuthorityReq = 9266;
         public const uint ClubAuthorityAns = 9267;
         public const uint ClubRankUp = 9268;
+        public const uint ClubNick = 9269;
         public const uint ClubMemberGrade = 9271;
         public const uint ClubGradeName = 9272;
         public const uint ClubGradeFlags = 9273;
@@ -20,6 +21,8 @@ namespace GameServer
         public const uint ClubAllianceReq = 9280;
         public const uint ClubAllianceAns = 9281;
         public const uint ClubAllianceDelReq = 9282;
+        public const uint ClubAllianceSecReq = 9283;
+        public const uint ClubAllianceDisReq = 9284;
         public const uint ClubMemberState = 9289;
         public const uint ClubMemberGradeBrd = 9295;
         public const uint ClubStorage = 9298;
@@ -34,7 +37,7 @@ namespace GameServer
         public const int ClubGradeCount = 10, ClubStorageChannels = 6, ClubMaxRank = 5, ClubAllianceMax = 3;
         /// <summary>Money a rank-up costs, times the rank reached.</summary>
         public const long ClubRankUpMoney = 500;
-        private const int KindAuthority = 5, KindRank = 6, KindAllianceReq = 10, KindAllianceDel = 11;
+        private const int KindAuthority = 5, KindRank = 6, KindNick = 7, KindAllianceReq = 10, KindAllianceDel = 11, KindAllianceSec = 12, KindAllianceDis = 13;
         private const int AskAuthority = 1, AskAlliance = 2;
         private const uint AuthChange = 1u << 6, AuthItem = 1u << 7, AuthMoney = 1u << 8, AuthAlliance = 1u << 9, AuthAllianceDis = 1u << 10;
         private const int StorageIn = 0, StorageOut = 1, StorageSums = 2;
@@ -134,7 +137,27 @@ namespace GameServer
             ToClub(club, Msg.ClubGrades, WriteClubGrades(club));
         }
 
-        // ------------------------------------------------------------------ members' online state
+        // ------------------------------------------------------------------ nicknames and online state
+
+        /// <summary>
+        /// CLUB_NICK: str nick -> CLUB_FB kind 7 (1 set, 2 bad name: over 16 or not letters and
+        /// digits, 0 not in a club); when set, the club again to every member (the roster's nick)
+        /// and the tag (CLUB_BRD) to the channel (the name plate).
+        /// </summary>
+        [Packet(Msg.ClubNick)]
+        private void OnClubNick(Session s, PacketReader r)
+        {
+            string nick = r.Str().Trim();
+            if (s.InWorld == null || !r.Ok) return;
+            Club club = ClubOf(s);
+            int code = club == null ? 0 : nick.Length > 16 || !nick.All(char.IsLetterOrDigit) ? 2 : 1;
+            ClubFeedback(s, KindNick, code, 0, nick);
+            if (code != 1) return;
+            club.Find(s.InWorld.ChaNum).Nick = nick;
+            Store.Save();
+            foreach (Session m in ClubSessions(club)) SendClub(m, club);
+            SendClubTag(s, club);
+        }
 
         /// <summary>
         /// CLUB_MEMBER_STATE: int chaNum, byte online, int map, int level, int channel (0 when
@@ -283,10 +306,43 @@ namespace GameServer
             bool ok = chief != null && chief.AllianceChief == chief.Id && clubId != chief.Id
                 && clubs.TryGetValue(clubId, out gone) && gone.AllianceChief == chief.Id;
             ClubFeedback(s, KindAllianceDel, ok ? 1 : 0, clubId, string.Empty);
-            if (!ok) return;
+            if (ok) LeaveAlliance(chief, gone);
+        }
+
+        /// <summary>CLUB_ALLIANCE_SEC_REQ (empty) -> CLUB_FB kind 12 (1 left, 0 without the right to break alliances or not in another club's alliance); the club leaves as a removal takes it out.</summary>
+        [Packet(Msg.ClubAllianceSecReq)]
+        private void OnClubAllianceSec(Session s, PacketReader r)
+        {
+            if (s.InWorld == null) return;
+            Club club = ClubWithRight(s, AuthAllianceDis), chief = null;
+            bool ok = club != null && club.AllianceChief != 0 && club.AllianceChief != club.Id
+                && clubs.TryGetValue(club.AllianceChief, out chief);
+            ClubFeedback(s, KindAllianceSec, ok ? 1 : 0, 0, string.Empty);
+            if (ok) LeaveAlliance(chief, club);
+        }
+
+        /// <summary>The club leaves the chief's alliance, which ends with its last other club; CLUB_INFO again to both clubs' members and the alliance's.</summary>
+        private void LeaveAlliance(Club chief, Club gone)
+        {
             gone.AllianceChief = 0;
             if (AlliesOf(chief).Count == 0) chief.AllianceChief = 0;
             ResendAlliance(chief.Id, gone);
+        }
+
+        /// <summary>CLUB_ALLIANCE_DIS_REQ (empty) -> CLUB_FB kind 13 (1 dissolved, 0 without the right or not a chief); every club leaves, CLUB_INFO again to all their members.</summary>
+        [Packet(Msg.ClubAllianceDisReq)]
+        private void OnClubAllianceDis(Session s, PacketReader r)
+        {
+            if (s.InWorld == null) return;
+            Club chief = ClubWithRight(s, AuthAllianceDis);
+            bool ok = chief != null && chief.AllianceChief == chief.Id;
+            ClubFeedback(s, KindAllianceDis, ok ? 1 : 0, 0, string.Empty);
+            if (!ok) return;
+            List<Club> all = AlliesOf(chief);
+            all.Add(chief);
+            foreach (Club x in all) x.AllianceChief = 0;
+            foreach (Club x in all)
+                foreach (Session m in ClubSessions(x)) SendClub(m, x);
         }
 
         /// <summary>CLUB_INFO (with the grades and roster) again to every member of the alliance's clubs and of one more club.</summary>
