@@ -237,7 +237,7 @@ namespace RanClient.Tests
         }
 
         [Fact]
-        public void TheVoteWindowTellsTheMasterOnlineAndTheVotedOutMasterReadsMember()
+        public void TheVoteWindowTellsWhyTheVoteIsClosedAndTheVotedOutMasterReadsMember()
         {
             using (var client = new ClientHarness())
             {
@@ -256,12 +256,18 @@ namespace RanClient.Tests
                 const string vote = Hud + "RanClubVoteWindow/Frame/Body/";
                 client.Until(() => TextAt(vote + "Head") == "หัวกิล Bravo · หัวกิลยังออนอยู่", "the master online");
                 Assert.StartsWith("หัวกิลไม่ออนครบ 1 วัน", TextAt(vote + "Rule"));
+                Assert.Equal("หัวกิลยังออนอยู่ โหวตไม่ได้", TextAt(vote + "Status"));
 
-                // The server counts a master away at once; Bravo leaves and Hero votes himself master.
-                lock (client.Server.Gate) client.Server.Options.ClubVoteDays = 0;
+                // Bravo leaves: away less than the day the vote waits for.
                 int bravoNum = bravo.Character.ChaNum;
                 bravo.Dispose();
                 client.Until(() => { lock (client.Server.Gate) return client.Server.Store.Accounts["accBravo"].Online == null; }, "Bravo away");
+                client.Click(vote + "cvote_Refresh");
+                client.Until(() => TextAt(vote + "Head") == "หัวกิล Bravo · ไม่ออน 0 วัน", "the master away");
+                Assert.Equal("หัวกิลต้องไม่ออนครบ 1 วันก่อน จึงจะโหวตได้", TextAt(vote + "Status"));
+
+                // The server counts a master away at once, and Hero votes himself master.
+                lock (client.Server.Gate) client.Server.Options.ClubVoteDays = 0;
                 client.Click(vote + "cvote_Refresh");
                 string cast = vote + "List/Content/C" + GameSession.ChaNum + "/cvote_Vote" + GameSession.ChaNum;
                 client.Until(() => ClientHarness.Shown(cast) && RanClubClient.Vote?.Open == true, "the open vote");

@@ -909,7 +909,9 @@ namespace GameServer
             ClubMember master = club.Find(club.Master);
             bool open = VoteOpen(club);
             bool isMaster = s.InWorld.ChaNum == club.Master;
-            string reason = isMaster ? "The master does not vote." : !open ? "The master is online." : string.Empty;
+            string reason = isMaster ? "หัวกิลโหวตไม่ได้"
+                : SessionOfChaNum(club.Master) != null ? "หัวกิลยังออนอยู่ โหวตไม่ได้"
+                : !open ? $"หัวกิลต้องไม่ออนครบ {Options.ClubVoteDays} วันก่อน จึงจะโหวตได้" : string.Empty;
             var w = new PacketWriter().U8(1).U8(open ? (byte)1 : (byte)0).I32(club.Master).Str(CharacterOf(club.Master)?.Name ?? string.Empty)
                 .I32(SessionOfChaNum(club.Master) == null ? (int)(DateTime.UtcNow - master.LastSeen).TotalHours : -1).I32(Options.ClubVoteDays).I32(VotesNeeded(club))
                 .I32(club.Find(s.InWorld.ChaNum)?.VotedFor ?? 0).U8(reason.Length == 0 ? (byte)1 : (byte)0).Str(reason);
