@@ -10,9 +10,10 @@ using Xunit;
 namespace RanClient.Tests
 {
     /// <summary>
-    /// The club window's member sheet and management tab, handing over the master, the club
-    /// storage and rank-up at the guide, and the master vote of job 19 with the new master's war on
-    /// another club, as the master (or member) drives them.
+    /// The club window's member sheet and management tab, members' online state, the nick,
+    /// handing over the master, alliances, the club storage and rank-up at the guide, and the
+    /// master vote of job 19 with the new master's war on another club, as the master (or member)
+    /// drives them.
     /// </summary>
     public class ClubManageTests
     {
@@ -73,6 +74,70 @@ namespace RanClient.Tests
                 Assert.Equal("แก้ไข", GameObject.Find(Club + "MgmtPane/RenameGrade").GetComponentInChildren<Text>().text);
                 client.Click(Club + "MgmtPane/RenameGrade");
                 client.Until(() => TextAt(Club + "EntryCatcher/Entry/Title") == "ตั้งชื่อตำแหน่ง", "the grade name entry");
+            }
+        }
+
+        [Fact]
+        public void BravosRowGoesOfflineWhenHeLeavesAndShowsHisNewChannelWhenHeComesBack()
+        {
+            using (var client = new ClientHarness())
+            {
+                GroupPlayer bravo = HeroClubWithBravo(client);
+                string row = Club + "InfoPane/M" + bravo.Character.ChaNum;
+                client.Until(() => (TextAt(row + "/Info") ?? "").Contains("CH 1"), "Bravo online on channel 1");
+                bravo.Dispose();
+                client.Until(() => (TextAt(row + "/Seen") ?? "").StartsWith("ไม่ออนไลน์"), "Bravo offline");
+                Assert.DoesNotContain("CH ", TextAt(row + "/Info"));
+                using GroupPlayer back = GroupPlayer.Enter(client.Server, bravo.Character, serverIndex: 1);
+                client.Until(() => (TextAt(row + "/Info") ?? "").Contains("CH 2"), "Bravo back on channel 2");
+                Assert.Contains("ออนไลน์", TextAt(row + "/Seen"));
+            }
+        }
+
+        [Fact]
+        public void TheNickIsSetAndTheAllianceLeftAndDissolvedFromTheClubWindow()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client);
+                using GroupPlayer bravo = GroupPlayer.Enter(client.Server, GroupPlayer.Seed(client.Server, "Bravo"));
+                bravo.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("Bears"));
+                bravo.Next(Msg.ClubInfo);
+                RanClubClient.CreateClub(0, "Wolves");
+                client.Until(() => RanClubClient.IsMaster, "Wolves");
+                OpenClubWindow(client);
+                client.Click(Club + "Tab1");
+                client.Until(() => ClientHarness.Shown(Club + "MgmtPane/EditNick"), "the management tab");
+                client.Click(Club + "MgmtPane/EditNick");
+                client.Type(Club + "EntryCatcher/Entry/Field", "Alpha");
+                client.Click(Club + "EntryCatcher/Entry/Ok");
+                client.Until(() => TextAt(Club + "MgmtPane/Nick") == "Alpha", "the nick on the management tab");
+                // Hero's name plate on Bravo's screen takes the nick.
+                bravo.Next(Msg.ClubBrd, p => p.I32() == GameSession.ChaNum && p.I32() != 0 && p.Str() == "Wolves" && p.Str() == "Alpha");
+
+                // Bears' alliance takes Wolves in, and Hero leaves it.
+                string detail = Club + "InfoPane/Head/Detail";
+                client.Click(Club + "Tab0");
+                bravo.Send(Msg.ClubAllianceReq, new PacketWriter().I32(GameSession.ChaNum));
+                client.Until(() => ClientHarness.Shown(Hud + "RanClubAskWindow/Frame/Body/Yes"), "Bears' alliance ask");
+                client.Click(Hud + "RanClubAskWindow/Frame/Body/Yes");
+                client.Until(() => (TextAt(detail) ?? "").EndsWith("พันธมิตร: Bears"), "Wolves in Bears' alliance");
+                client.Click(Club + "InfoPane/Head/Alliance");
+                client.Click(Club + "SheetCatcher/Sheet/Item#1");       // leave
+                client.Frames(2);
+                client.Click(Club + "SheetCatcher/Sheet/Item#1");       // confirm
+                client.Until(() => (TextAt(detail) ?? "").EndsWith("พันธมิตร: -"), "Wolves out of the alliance");
+
+                // Wolves' own alliance with Bears, dissolved by Hero.
+                RanClubClient.AllianceReq(bravo.Character.ChaNum);
+                bravo.Next(Msg.ClubAsk);
+                bravo.Send(Msg.ClubAllianceAns, new PacketWriter().I32(GameSession.ChaNum).U8(1));
+                client.Until(() => (TextAt(detail) ?? "").EndsWith("พันธมิตร: Bears"), "Bears in Wolves' alliance");
+                client.Click(Club + "InfoPane/Head/Alliance");
+                client.Click(Club + "SheetCatcher/Sheet/Item#2");       // dissolve
+                client.Frames(2);
+                client.Click(Club + "SheetCatcher/Sheet/Item#1");       // confirm
+                client.Until(() => (TextAt(detail) ?? "").EndsWith("พันธมิตร: -") && RanClubClient.AllianceChiefId == 0, "the alliance dissolved");
             }
         }
 
@@ -172,7 +237,7 @@ namespace RanClient.Tests
         }
 
         [Fact]
-        public void TheVoteWindowTellsTheMasterOnlineAndTheVotedOutMasterReadsMember()
+        public void TheVoteWindowTellsWhyTheVoteIsClosedAndTheVotedOutMasterReadsMember()
         {
             using (var client = new ClientHarness())
             {
@@ -191,12 +256,18 @@ namespace RanClient.Tests
                 const string vote = Hud + "RanClubVoteWindow/Frame/Body/";
                 client.Until(() => TextAt(vote + "Head") == "หัวกิล Bravo · หัวกิลยังออนอยู่", "the master online");
                 Assert.StartsWith("หัวกิลไม่ออนครบ 1 วัน", TextAt(vote + "Rule"));
+                Assert.Equal("หัวกิลยังออนอยู่ โหวตไม่ได้", TextAt(vote + "Status"));
 
-                // The server counts a master away at once; Bravo leaves and Hero votes himself master.
-                lock (client.Server.Gate) client.Server.Options.ClubVoteDays = 0;
+                // Bravo leaves: away less than the day the vote waits for.
                 int bravoNum = bravo.Character.ChaNum;
                 bravo.Dispose();
                 client.Until(() => { lock (client.Server.Gate) return client.Server.Store.Accounts["accBravo"].Online == null; }, "Bravo away");
+                client.Click(vote + "cvote_Refresh");
+                client.Until(() => TextAt(vote + "Head") == "หัวกิล Bravo · ไม่ออน 0 วัน", "the master away");
+                Assert.Equal("หัวกิลต้องไม่ออนครบ 1 วันก่อน จึงจะโหวตได้", TextAt(vote + "Status"));
+
+                // The server counts a master away at once, and Hero votes himself master.
+                lock (client.Server.Gate) client.Server.Options.ClubVoteDays = 0;
                 client.Click(vote + "cvote_Refresh");
                 string cast = vote + "List/Content/C" + GameSession.ChaNum + "/cvote_Vote" + GameSession.ChaNum;
                 client.Until(() => ClientHarness.Shown(cast) && RanClubClient.Vote?.Open == true, "the open vote");
