@@ -121,10 +121,10 @@ namespace RanClient.Tests
                 WorldTests.EnterWorld(client, "cdm1", "Reaper");
                 using (GroupPlayer bravo = PlayTests.Second(client.Server, "Bravo"))
                 {
-                    RanClubClient.CreateClub(0, "Wolves");
-                    client.Until(() => RanClubClient.InClub, "the own club");
                     bravo.Send(Msg.ClubNew, new PacketWriter().I32(0).Str("Bears"));
                     bravo.Next(Msg.ClubInfo);
+                    RanClubClient.CreateClub(0, "Wolves");
+                    client.Until(() => RanClubClient.InClub, "the own club");
                     bravo.Send(Msg.CdmGoReq, new PacketWriter());
 
                     OpenEvents(client, "Card_cdm");
@@ -133,11 +133,12 @@ namespace RanClient.Tests
                     client.Click(Hud + "RanEventWindow/Frame/Close");
                     client.Until(() => RanCdmClient.OnArena, "the arena");
 
-                    // A blow that takes Bravo's last HP scores for the club.
+                    // A blow that takes Bravo's last HP scores for the club; no field mob stands in the way.
                     lock (client.Server.Gate) bravo.Character.Hp = 1;
                     string body = "World/RemotePlayer_" + bravo.Character.ChaNum + "_Bravo/Hit";
                     client.Until(() => ClientHarness.Shown(body), "Bravo in the arena");
                     client.Frames(60);
+                    Assert.Equal(0, WorldNet.Instance.MobCount);
                     client.Click(body);
                     client.Until(() => RanCdmClient.MyRank == 1 && RanCdmClient.MyScore == 1, "the kill for the club");
                     Assert.Equal("Wolves", RanCdmClient.Ranking[0].Name);

@@ -569,11 +569,11 @@ namespace GameServer
         /// <summary>
         /// GM_MOB_GEN: int count, then per mob int gaeaId, crowId, level, float x, y, z, dir, int
         /// hp, maxHp, float scale, int flags (44 bytes). Three mobs in a ring around the spawn,
-        /// their level near the character's.
+        /// their level near the character's; none on a war's map, which holds no field mobs.
         /// </summary>
         private void SendMobsAround(Session s, Character c)
         {
-            const int count = 3;
+            int count = IsWarMap(c.MapId) ? 0 : 3;
             const float radius = 40f;
             var w = new PacketWriter().I32(count);
             for (int i = 0; i < count; i++)

@@ -320,6 +320,7 @@ namespace RanUnityClient.World
         {
             // With fewer than 4 bytes there is no count to read.
             if (payload.Length < 4) return;
+            SpawnsHeard = true;
 
             int count = BitConverter.ToInt32(payload, 0);
             // The payload is a 4-byte count followed by fixed-size records. The reads below reach

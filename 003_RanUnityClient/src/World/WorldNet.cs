@@ -162,6 +162,9 @@ namespace RanUnityClient.World
 
         public int MobCount => mobs.Count;
 
+        /// <summary>A GM_MOB_GEN has come to this world, an empty one too (a map that holds no mobs).</summary>
+        public bool SpawnsHeard { get; private set; }
+
         /// <summary>
         /// Spawns are consumed by advancing the head index, not by removing them. Example: 10
         /// queued with the head at 6 leaves 4 pending.

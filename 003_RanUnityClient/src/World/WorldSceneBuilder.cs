@@ -81,7 +81,7 @@ namespace RanUnityClient.World
         public static void Enter()
         {
             RanPage.Mark("stage:world");
-            // Waits on three things: mobs spawned with the queue drained, the environment ready,
+            // Waits on three things: the map's mobs (or none) spawned with the queue drained, the environment ready,
             // and, with lazy content on, the player's own assets. Build runs synchronously after
             // the screen is up, and the terrain upgrade runs alongside as an extra task.
             RanLoadingScreen.Run(RanMapNames.Resolve(GameSession.MapId),
@@ -98,7 +98,7 @@ namespace RanUnityClient.World
         private static bool WorldPopulated()
         {
             var net = WorldNet.Instance;
-            return net != null && net.MobCount > 0 && net.SpawnQueueDrained;
+            return net != null && (net.MobCount > 0 || net.SpawnsHeard) && net.SpawnQueueDrained;
         }
 
         private static void ShowUi()
