@@ -13,7 +13,7 @@ namespace RanClient.Tests
         const string Canvas = "World/WorldCanvas/";
         const string Hud = Canvas + "RanHudMobile/";
 
-        /// <summary>Slime Hunt taken from the guide after First Steps: each slime killed counts in the tracker, and at 3/3 the quest window hands it in for its gifts.</summary>
+        /// <summary>Slime Hunt taken from the guide after First Steps: each slime killed counts in the tracker, and at 3/3 the quest window lists its gifts, an item among them, and hands it in, the item into the bag.</summary>
         [Fact]
         public void AKillQuestCountsTheSlimesKilledAndIsHandedIn()
         {
@@ -45,10 +45,14 @@ namespace RanClient.Tests
                 client.Click(body + "Mid");
                 client.Frames(2);
                 Assert.Contains("Kill slimes [3/3]", Engine.Tree(body + "Steps"));
+                client.Click(body + "Gift");
+                client.Until(() => Engine.Tree(body + "GiftViewCatcher").Contains("ไอเทม : ดาบเหล็ก"), "the item gift listed");
+                client.Click(body + "GiftViewCatcher/GiftView/Ok");
                 long money = GameSession.Money;
                 client.Click(body + "Left");
                 client.Until(() => RanQuestState.FindEnd(3)?.Complete == true, "the quest handed in");
                 client.Until(() => GameSession.Money == money + 150, "the quest's money");
+                client.Until(() => ItemWindowTests.BagItem(1, 1).Count == 1, "the item gift in the bag");
             }
         }
         /// <summary>

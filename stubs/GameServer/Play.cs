@@ -166,6 +166,8 @@ namespace GameServer
             /// <summary>The other step kinds (Quest2.cs): a crow to kill KillNum times, a quest item its QItemCrow drops, a place, a level.</summary>
             public int KillCrow, KillNum, QItemMid, QItemSid, QItemNum, QItemCrow, ReachMap, Level;
             public float ReachX, ReachZ, ReachRadius;
+            /// <summary>The item gift (quests.json's giftItems): GiftNum pieces of one item.</summary>
+            public int GiftMid, GiftSid, GiftNum;
         }
 
         /// <summary>The quests of the client's quest table (Resources/Data/quests.json), by id.</summary>
@@ -173,7 +175,7 @@ namespace GameServer
         {
             new QuestDef { Id = 1, Title = "First Steps", TalkNpc = 1, Exp = 50, Money = 100 },
             new QuestDef { Id = 2, Title = "A Word with the Merchant", TalkNpc = 2, Prerequisite = 1, Exp = 120, Money = 200, SkillPoints = 1 },
-            new QuestDef { Id = 3, Title = "Slime Hunt", Prerequisite = 1, KillCrow = 1, KillNum = 3, Exp = 80, Money = 150 },
+            new QuestDef { Id = 3, Title = "Slime Hunt", Prerequisite = 1, KillCrow = 1, KillNum = 3, Exp = 80, Money = 150, GiftMid = 1, GiftSid = 1, GiftNum = 1 },
             new QuestDef { Id = 4, Title = "Slime Goo", Prerequisite = 1, QItemMid = 60, QItemNum = 2, QItemCrow = 1, Exp = 80, Money = 150 },
             new QuestDef { Id = 5, Title = "Out to the Field", Prerequisite = 1, ReachMap = 2, ReachX = 0f, ReachZ = -250f, ReachRadius = 50f, Exp = 60, Money = 100 },
             new QuestDef { Id = 6, Title = "Growing Up", Prerequisite = 1, Level = 2, Exp = 40, Money = 100 },
@@ -345,17 +347,18 @@ namespace GameServer
         }
 
         /// <summary>
-        /// Hands a quest in when its step is done: the rewards (EXP, money, skill points), then
-        /// QUEST_END (int id, byte complete, int count) and QUEST_COMPLETE_FB (int id, int result:
-        /// 0 done, 4 not finished).
+        /// Hands a quest in when its step is done: the rewards (EXP, money, skill points, the item
+        /// gift into the bag), then QUEST_END (int id, byte complete, int count) and
+        /// QUEST_COMPLETE_FB (int id, int result: 0 done, 4 not finished, 5 no room for the gift).
         /// </summary>
         private void CompleteQuest(Session s, Character c, int id)
         {
             QuestProg p = c.Quests.FirstOrDefault(x => x.Id == id);
             QuestDef q = QuestDefs.FirstOrDefault(x => x.Id == id);
-            if (p == null || q == null || (p.Bits & BitCompletable) == 0)
+            int refusal = p == null || q == null || (p.Bits & BitCompletable) == 0 ? 4 : q.GiftNum > 0 && FreeCell(c) < 0 ? 5 : 0;
+            if (refusal != 0)
             {
-                s.Send(Msg.QuestCompleteFb, new PacketWriter().I32(id).I32(4));
+                s.Send(Msg.QuestCompleteFb, new PacketWriter().I32(id).I32(refusal));
                 return;
             }
             c.Quests.Remove(p);
@@ -365,6 +368,7 @@ namespace GameServer
             done.Count++;
             c.Money += q.Money;
             c.SkillPoint += q.SkillPoints;
+            if (q.GiftNum > 0 && GiveItem(c, q.GiftMid, q.GiftSid, q.GiftNum)) SendItems(s);
             s.Send(Msg.QuestEnd, new PacketWriter().I32(id).U8(1).I32(done.Count));
             s.Send(Msg.QuestCompleteFb, new PacketWriter().I32(id).I32(0));
             GiveExp(s, q.Exp);
