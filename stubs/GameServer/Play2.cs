@@ -919,7 +919,7 @@ namespace GameServer
             if (s.InWorld == null) return;
             bool host = OnHostChannel(s);
             var (remain, nextStart) = ClubWarNow(DateTime.Now);
-            List<int> maps = MapTitles.Keys.Where(m => !IsWarMap(m)).OrderBy(m => m).ToList();
+            List<int> maps = MapTitles.Keys.Where(m => !IsWarMap(m) && m != DungeonMapId).OrderBy(m => m).ToList();
             var w = new PacketWriter().Bool(host).Bool(remain > 0).U8((byte)maps.Count);
             foreach (int map in maps)
                 w.I32(map).Str("ห้องคอม " + MapTitle(map)).I32(map).I32(map).I32(0).Str(string.Empty).F32(0f)

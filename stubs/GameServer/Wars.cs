@@ -84,8 +84,8 @@ namespace GameServer
 
         private static readonly DayOfWeek[] EveryDay = (DayOfWeek[])Enum.GetValues(typeof(DayOfWeek));
 
-        /// <summary>The school war's field, the club death match's arena and the event dungeon's map: no club war room on them.</summary>
-        private static bool IsWarMap(int map) => map == SwMapId || map == CdmMapId || map == DungeonMapId;
+        /// <summary>The school war's field and the club death match's arena.</summary>
+        private static bool IsWarMap(int map) => map == SwMapId || map == CdmMapId;
 
         /// <summary>Takes a character to a war's map, remembering where it stood.</summary>
         private void TakeToWar(Session s, int map, float x, float z)
@@ -600,7 +600,7 @@ namespace GameServer
         {
             Character c = s.InWorld;
             int room = r.I32();
-            if (c == null || !r.Ok || c.Down || !MapTitles.ContainsKey(room) || IsWarMap(room)) return;
+            if (c == null || !r.Ok || c.Down || !MapTitles.ContainsKey(room) || IsWarMap(room) || room == DungeonMapId) return;
             GateInfo spawn = Gates().FirstOrDefault(g => g.MapId == room && g.Spawn.Length == 3);
             float[] at = spawn != null ? spawn.Spawn : new float[3];
             MoveToMap(s, room, spawn?.GateId ?? 0, at[0], at[1], at[2]);
