@@ -105,6 +105,8 @@ namespace RanClient.Tests
                 UsePass("Locker");
                 Character c = client.Server.Store.Accounts["pass1"].Characters[0];
                 client.Until(() => c.X > 100f, "moved to the locker keeper");
+                client.Until(() => (UnityEngine.GameObject.Find("World/Player")?.transform.position.x ?? 0f) > 100f
+                    && WorldTests.MobPath(1) != null, "the map's mobs in the world rebuilt on the same map", 20f);
             }
         }
     }

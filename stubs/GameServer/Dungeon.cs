@@ -62,8 +62,6 @@ namespace GameServer
             run.PortalOpen = false;
             run.StageAt = DateTime.UtcNow;
             MoveToMap(s, DungeonMapId, 0, 0f, 0f, 0f);
-            // A world rebuilt on the same map gets the mobs again too (Pk.cs's OnWorldBuilt).
-            s.WorldBuiltFor = -1;
             s.Send(Msg.PveStageStart, new PacketWriter().I32(stage).I32(DungeonStages).F32(0f));
             s.Send(Msg.PveStageState, new PacketWriter().I32(StageMobs).F32(0f));
         }

@@ -19,7 +19,7 @@ namespace GameServer
 
     public sealed partial class Session
     {
-        /// <summary>The map whose world the client last built (BONUS_TIME_REQ); 0 before the first.</summary>
+        /// <summary>The map whose world the client last built (BONUS_TIME_REQ); 0 before the first, -1 after a MAP_CHANGE.</summary>
         public int WorldBuiltFor;
     }
 
@@ -30,7 +30,7 @@ namespace GameServer
         /// <summary>
         /// BONUS_TIME_REQ (Play.cs) comes once the client's world listens, on entering and after each
         /// map change. What MAP_CHANGE's handler sent before the rebuild went with the old world, so a
-        /// world built for another map than the last gets the map's mobs again (its loading screen
+        /// world built after a map change (the same map's too) or for another map than the last gets the map's mobs again (its loading screen
         /// waits for them), and every new world is shown the players on the map afresh. Then the
         /// odd/even game's limits.
         /// </summary>

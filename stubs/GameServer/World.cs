@@ -229,6 +229,8 @@ namespace GameServer
             c.X = x; c.Y = y; c.Z = z;
             Store.Save();
             s.Send(Msg.MapChange, new PacketWriter().I32(mapId).I32(gateId).F32(x).F32(y).F32(z));
+            // The client rebuilds its world on every MAP_CHANGE, to the same map too: the new world gets the mobs again (Pk.cs's OnWorldBuilt).
+            s.WorldBuiltFor = -1;
             SendMobsAround(s, c);
             SendPartyMemberMap(s);
             SendClubMemberState(s, true);
