@@ -74,15 +74,8 @@ namespace RanClient.Tests
                 Assert.Equal("ภาษีที่จะตั้ง 10%", TextAt(tax + "Now"));
                 client.Click(tax + "Button ตั้งภาษี");
 
-                const string chat = Hud + "RanHudMobile/ChatPanel/";
-                client.Click(Hud + "RanHudMobile/Button_chat");
-                client.Click(Hud + "RanHudMobile/ChatPanel");
-                client.Until(() => ClientHarness.Shown(chat + "TabRow/Button_chattab_expand"), "the chat tabs");
-                client.Click(chat + "TabRow/Button_chattab_expand");
-                client.Until(() => ClientHarness.Shown(chat + "TabRow/Button_chattab_system"), "the system tab");
-                client.Click(chat + "TabRow/Button_chattab_system");
-                client.Until(() => (TextAt(chat + "ChatScroll/Viewport/Log/Seg0") ?? "").Contains("เฉพาะหัวหน้าชมรมที่ครองพื้นที่นี้จึงตั้งภาษีได้"),
-                    "the server's refusal");
+                PlayTests.OpenSystemTab(client);
+                client.Until(() => PlayTests.SystemLog().Contains("เฉพาะหัวหน้าชมรมที่ครองพื้นที่นี้จึงตั้งภาษีได้"), "the server's refusal");
             }
         }
 

@@ -13,9 +13,10 @@ namespace RanClient.Tests
         /// <summary>Waits for the stage's world, then strikes its three mobs down one after the other.</summary>
         static void ClearStage(ClientHarness client, int stage)
         {
-            // The new world forgets the run and asks PVE_INFO, which tells it again.
+            // The new world forgets the run and asks PVE_INFO, which tells it again; the stage's notice comes to the new world's HUD.
             client.Until(() => GameSession.MapId == 240 && RanPveClient.InRun && RanPveClient.Stage == stage && RanPveClient.MobsLeft == 3
-                && WorldTests.MobPath(3) != null && !ClientHarness.Shown("RanLoadingScreen/LoadingCanvas"), "stage " + stage + " of the run", 20f);
+                && WorldTests.MobPath(3) != null && !ClientHarness.Shown("RanLoadingScreen/LoadingCanvas") && PlayTests.HudSays($"ด่านที่ {stage}/2"),
+                "stage " + stage + " of the run", 20f);
             client.Frames(60);      // the camera settles behind the character on the new map
             Assert.False(ClientHarness.Shown(Portal));
             for (int crow = 1; crow <= 3; crow++)
@@ -38,7 +39,9 @@ namespace RanClient.Tests
                 client.Click(Hub + "Skill Forbidden Tower");
 
                 ClearStage(client, 1);
-                client.Until(() => RanPveClient.PortalOpen && ClientHarness.Shown(Portal), "the portal open");
+                // The stage's result is shown before the portal's notice takes the HUD's one notice line.
+                client.Until(() => PlayTests.HudSays("ผ่านด่านแล้ว") && !RanPveClient.PortalOpen, "the stage's result");
+                client.Until(() => RanPveClient.PortalOpen && ClientHarness.Shown(Portal) && PlayTests.HudSays("ประตูสู่ด่านถัดไปเปิดแล้ว"), "the portal open");
                 client.Click(Portal);
 
                 ClearStage(client, 2);

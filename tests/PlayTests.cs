@@ -72,6 +72,10 @@ namespace RanClient.Tests
                     client.Click(Canvas + "DuelBanner/Surrender");
                     Assert.Equal(RanPvpClient.EndWin, bravo.Next(GameServer.Msg.ConfrontEnd).I32());
                     client.Until(() => TextAt(Canvas + "DuelBanner/Big") == "LOSE", "the lost duel on the banner");
+                    // The own duel's end is told once: the winner's line to the map is not shown to its duelists.
+                    OpenSystemTab(client);
+                    client.Until(() => SystemLog().Contains("คุณแพ้การดวลกับ Bravo"), "the duel's end line");
+                    Assert.DoesNotContain("Bravo: WIN", SystemLog());
                 }
             }
         }
@@ -334,6 +338,20 @@ namespace RanClient.Tests
         }
 
         static string TextAt(string path) => UnityEngine.GameObject.Find(path).GetComponent<UnityEngine.UI.Text>().text;
+
+        /// <summary>Opens the chat panel on its system tab, whose lines <see cref="SystemLog"/> reads.</summary>
+        internal static void OpenSystemTab(ClientHarness client)
+        {
+            const string chat = Hud + "ChatPanel/";
+            client.Click(Hud + "Button_chat");
+            client.Click(Hud + "ChatPanel");
+            client.Until(() => ClientHarness.Shown(chat + "TabRow/Button_chattab_expand"), "the chat tabs");
+            client.Click(chat + "TabRow/Button_chattab_expand");
+            client.Until(() => ClientHarness.Shown(chat + "TabRow/Button_chattab_system"), "the system tab");
+            client.Click(chat + "TabRow/Button_chattab_system");
+        }
+
+        internal static string SystemLog() => UnityEngine.GameObject.Find(Hud + "ChatPanel/ChatScroll/Viewport/Log/Seg0")?.GetComponent<UnityEngine.UI.Text>()?.text ?? "";
 
         /// <summary>Whether a text of the HUD (a notice, a chat line) shows these words.</summary>
         internal static bool HudSays(string words) =>

@@ -13,23 +13,32 @@ namespace RanClient.Tests
         const string Canvas = "World/WorldCanvas/";
         const string Hud = Canvas + "RanHudMobile/";
 
-        /// <summary>Slime Hunt taken from the guide after First Steps: each slime killed counts in the tracker, and at 3/3 the quest window lists its gifts, an item among them, and hands it in, the item into the bag.</summary>
+        /// <summary>
+        /// Slime Hunt under way on the field: the quest window lists it on entering, before any talk, and its Go walks
+        /// through the field's gate to the slimes around the school's arrival; each slime killed counts in the tracker,
+        /// and at 3/3 the quest window lists its gifts, an item among them, and hands it in, the item into the bag.
+        /// </summary>
         [Fact]
         public void AKillQuestCountsTheSlimesKilledAndIsHandedIn()
         {
             using (var client = new ClientHarness())
             {
-                // First Steps done: the guide offers the quests that follow it.
-                WorldTests.EnterWorld(client, outfit: c => { c.Pow = 40; c.QuestsDone.Add(new QuestDone { Id = 1, Complete = true }); });
-                string guide = $"World/Mobs/Mob_{Server.GuideGaeaId}_crow{Server.GuideCrowId}/Body";
-                client.Until(() => ClientHarness.Shown(guide), "the guide in sight");
-                client.Click(guide);
-                client.Until(() => PlayTests.HudSays("Quest: Slime Hunt"), "the guide's talk");
-                UnityEngine.GameObject answer = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(UnityEngine.FindObjectsSortMode.None)
-                    .First(t => t.text.Contains("Quest: Slime Hunt")).gameObject;
-                Assert.True(Engine.Click(PlayTests.PathOf(answer.transform)));
-                client.Until(() => RanQuestState.FindProc(3) != null, "the quest taken");
-                client.Click(Canvas + "RanNpcTalkWindow/Frame/Close");
+                WorldTests.EnterWorld(client, outfit: c =>
+                {
+                    c.Pow = 40;
+                    (c.MapId, c.X, c.Z) = (2, 0f, -300f);
+                    c.QuestsDone.Add(new QuestDone { Id = 1, Complete = true });
+                    c.Quests.Add(new QuestProg { Id = 3 });
+                });
+                const string body = Canvas + "RanQuestWindow/Frame/Body/";
+                client.Click(Hud + "Button_quest");
+                client.Until(() => ClientHarness.Shown(body + "List/Content/Row"), "the quest under way in the list on entering");
+                client.Click(body + "Track");
+                client.Click(body + "Go");
+                // The moves on the field sent as the walk took the gate don't place the character, nor the mobs, on the school's map.
+                client.Until(() => GameSession.MapId == 1 && RanQuestNavigator.ActiveQuestId == 0 && WorldTests.MobPath(1) != null, "the walk to the slimes", 30f);
+                UnityEngine.Vector3 slime = UnityEngine.GameObject.Find(WorldTests.MobPath(1)).transform.position;
+                Assert.True(UnityEngine.Vector3.Distance(PlayerMovement.LocalPlayer.transform.position, slime) < 20f, "the walk ends beside a slime");
 
                 for (int kill = 1; kill <= 3; kill++)
                 {
@@ -38,7 +47,6 @@ namespace RanClient.Tests
                     client.Until(() => Engine.Tree(Canvas + "QuestTracker").Contains($"Slime {kill}/3"), $"slime {kill} counted", 15f);
                 }
 
-                const string body = Canvas + "RanQuestWindow/Frame/Body/";
                 client.Click(Hud + "Button_quest");
                 client.Until(() => ClientHarness.Shown(body + "List/Content/Row"), "the quest in the list");
                 client.Click(body + "List/Content/Row");

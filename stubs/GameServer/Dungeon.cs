@@ -25,12 +25,16 @@ namespace GameServer
         private const int DungeonMapId = 240, DungeonStages = 2, StageMobs = 3;
         /// <summary>The gate the dungeon's map prompts: the portal to the next stage, and the way out once the run is over.</summary>
         private const int DungeonPortal = 1;
+        /// <summary>Seconds from a stage's result to its portal: the HUD's one notice line shows the result first.</summary>
+        private const double DungeonPortalDelay = 3;
 
         private sealed class DungeonRun
         {
             public int Dungeon, Stage;
             public bool PortalOpen, Over;
             public DateTime StageAt;
+            /// <summary>When the cleared stage's portal opens; null while none waits.</summary>
+            public DateTime? PortalAt;
             /// <summary>Where the character stood when it entered.</summary>
             public (int Map, float X, float Y, float Z) Back;
         }
@@ -52,23 +56,31 @@ namespace GameServer
             Log(s, $"{c.Name} enters event dungeon {id}");
         }
 
-        /// <summary>
-        /// MAP_CHANGE to the dungeon's map with the stage's mobs, then PVE_STAGE_START (int stage,
-        /// int stages, float seconds of the stage so far) and PVE_STAGE_STATE (int mobs left, float seconds).
-        /// </summary>
+        /// <summary>MAP_CHANGE to the dungeon's map with the stage's mobs; the stage's notices wait for the world it rebuilds (SendStageStart).</summary>
         private void StartStage(Session s, DungeonRun run, int stage)
         {
             run.Stage = stage;
             run.PortalOpen = false;
+            run.PortalAt = null;
             run.StageAt = DateTime.UtcNow;
             MoveToMap(s, DungeonMapId, 0, 0f, 0f, 0f);
-            s.Send(Msg.PveStageStart, new PacketWriter().I32(stage).I32(DungeonStages).F32(0f));
+        }
+
+        /// <summary>
+        /// To the world rebuilt for a stage started (Pk.cs's OnWorldBuilt): PVE_STAGE_START (int stage,
+        /// int stages, float seconds of the stage so far) and PVE_STAGE_STATE (int mobs left, float seconds).
+        /// </summary>
+        private void SendStageStart(Session s)
+        {
+            DungeonRun run = RunOf(s);
+            if (run == null || run.Over || run.PortalOpen || run.PortalAt != null) return;
+            s.Send(Msg.PveStageStart, new PacketWriter().I32(run.Stage).I32(DungeonStages).F32(0f));
             s.Send(Msg.PveStageState, new PacketWriter().I32(StageMobs).F32(0f));
         }
 
         /// <summary>
         /// A mob of the stage fell: PVE_STAGE_STATE with the mobs left; the last one clears the stage,
-        /// PVE_STAGE_RESULT (byte cleared, byte last), then PVE_PORTAL_OPEN (empty) but after the last stage.
+        /// PVE_STAGE_RESULT (byte cleared, byte last); but after the last stage, its portal opens a few seconds later (TickDungeons).
         /// </summary>
         private void DungeonMobKilled(Session s)
         {
@@ -78,9 +90,8 @@ namespace GameServer
             s.Send(Msg.PveStageState, new PacketWriter().I32(left).F32((float)(DateTime.UtcNow - run.StageAt).TotalSeconds));
             if (left > 0) return;
             run.Over = run.Stage == DungeonStages;
-            run.PortalOpen = !run.Over;
+            if (!run.Over) run.PortalAt = DateTime.UtcNow.AddSeconds(DungeonPortalDelay);
             s.Send(Msg.PveStageResult, new PacketWriter().Bool(true).Bool(run.Over));
-            if (run.PortalOpen) s.Send(Msg.PvePortalOpen, new PacketWriter());
             Log(s, $"{s.InWorld.Name} clears stage {run.Stage} of event dungeon {run.Dungeon}");
         }
 
@@ -104,12 +115,21 @@ namespace GameServer
             }
         }
 
-        /// <summary>GATE_PROMPT (int gate) each tick to a character on the dungeon's map whose portal or way out is open: the client shows its gate button while prompted.</summary>
+        /// <summary>
+        /// Each tick to a character on the dungeon's map: PVE_PORTAL_OPEN (empty) once its cleared stage's
+        /// portal is due, and GATE_PROMPT (int gate) while its portal or way out is open: the client shows its gate button while prompted.
+        /// </summary>
         private void TickDungeons()
         {
             foreach (Session x in InWorldSessions.Where(x => x.InWorld.MapId == DungeonMapId))
             {
                 DungeonRun run = RunOf(x);
+                if (run?.PortalAt <= DateTime.UtcNow)
+                {
+                    run.PortalAt = null;
+                    run.PortalOpen = true;
+                    x.Send(Msg.PvePortalOpen, new PacketWriter());
+                }
                 if (run == null || run.PortalOpen || run.Over) x.Send(Msg.GatePrompt, new PacketWriter().I32(DungeonPortal));
             }
         }

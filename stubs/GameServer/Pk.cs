@@ -31,14 +31,19 @@ namespace GameServer
         /// BONUS_TIME_REQ (Play.cs) comes once the client's world listens, on entering and after each
         /// map change. What MAP_CHANGE's handler sent before the rebuild went with the old world, so a
         /// world built after a map change (the same map's too) or for another map than the last gets the map's mobs again (its loading screen
-        /// waits for them), and every new world is shown the players on the map afresh. Then the
-        /// odd/even game's limits.
+        /// waits for them) and, in the event dungeon, its stage's notices; every new world is shown the players on the map afresh
+        /// and gets the character's quests (the client never asks for them). Then the odd/even game's limits.
         /// </summary>
         private void OnWorldBuilt(Session s)
         {
             Character c = s.InWorld;
-            if (s.WorldBuiltFor != 0 && s.WorldBuiltFor != c.MapId) SendMobsAround(s, c);
+            if (s.WorldBuiltFor != 0 && s.WorldBuiltFor != c.MapId)
+            {
+                SendMobsAround(s, c);
+                SendStageStart(s);
+            }
             s.WorldBuiltFor = c.MapId;
+            SendQuestSync(s, c);
             sights.Remove(s.Id);
             SendGambleInfo(s);
             SendBright(s);

@@ -243,9 +243,10 @@ namespace GameServer
         }
 
         /// <summary>
-        /// Ends a duel: CONFRONT_END (int outcome) to each side - <paramref name="otherEnd"/> to the
-        /// partner of <paramref name="by"/>, <paramref name="byEnd"/> to it - and CONFRONT_END_BRD
-        /// (int chaNum, int outcome) to everyone on the map for each side. Wins and losses are kept.
+        /// Ends a duel: CONFRONT_END_BRD (int chaNum, int outcome) to everyone on the map for each side,
+        /// first, while the duelists' clients still know their partner and so skip its line; then CONFRONT_END
+        /// (int outcome) to each side - <paramref name="otherEnd"/> to the partner of <paramref name="by"/>,
+        /// <paramref name="byEnd"/> to it. Wins and losses are kept.
         /// </summary>
         private void EndDuel(Duel duel, Session by, int otherEnd, int byEnd)
         {
@@ -255,14 +256,14 @@ namespace GameServer
             if (by.InWorld != null) sides.Add((by, by.InWorld, byEnd));
             if (other.InWorld != null) sides.Add((other, other.InWorld, otherEnd));
             foreach (var side in sides)
+                foreach (Session x in Sessions.Where(x => x.InWorld != null && x.Channel == side.s.Channel && x.InWorld.MapId == duel.MapId))
+                    x.Send(Msg.ConfrontEndBrd, new PacketWriter().I32(side.c.ChaNum).I32(side.end));
+            foreach (var side in sides)
             {
                 if (side.end == DuelWin || side.end == DuelDisWin) side.c.DuelWins++;
                 if (side.end == DuelLoss || side.end == DuelDisLoss) side.c.DuelLosses++;
                 side.s.Send(Msg.ConfrontEnd, new PacketWriter().I32(side.end));
             }
-            foreach (var side in sides)
-                foreach (Session x in Sessions.Where(x => x.InWorld != null && x.Channel == side.s.Channel && x.InWorld.MapId == duel.MapId))
-                    x.Send(Msg.ConfrontEndBrd, new PacketWriter().I32(side.c.ChaNum).I32(side.end));
             Store.Save();
         }
 

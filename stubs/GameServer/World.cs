@@ -183,7 +183,8 @@ namespace GameServer
             float x = r.F32(), y = r.F32(), z = r.F32(), speed = r.F32();
             byte run = r.U8();
             if (!r.Ok || float.IsNaN(x) || float.IsNaN(z)) return;
-            if (c.Down) return;
+            // A move sent before a map change that waits for its rebuilt world (MoveToMap's mark) is of the old map.
+            if (c.Down || s.WorldBuiltFor == -1) return;
             c.X = x; c.Y = y; c.Z = z;
             if (speed <= 0f) Log(s, $"{c.Name} stops at ({x:0.0}, {y:0.0}, {z:0.0})");
             SendToMap(s, Msg.PlayerMoveBrd, new PacketWriter().I32(c.ChaNum).F32(x).F32(y).F32(z).F32(speed).U8(run), true);
