@@ -459,12 +459,13 @@ namespace RanVoice
                 }
 
                 stage = "login";
-                pendingLogin = VivoxService.Instance.LoginAsync(new LoginOptions { PlayerId = wantPlayer });
+                var loginAs = wantPlayer;
+                pendingLogin = VivoxService.Instance.LoginAsync(new LoginOptions { PlayerId = loginAs });
                 // On a timeout this throws and pendingLogin stays set, so the next step resets the
                 // stuck login instead of adding another.
                 await Wait(pendingLogin, LoginWaitSeconds);
                 pendingLogin = null;
-                loggedInAs = wantPlayer;
+                loggedInAs = loginAs;
                 // Every session starts with the mic muted, and the step unmutes it only once a
                 // talk room is joined.
                 VivoxService.Instance.MuteInputDevice();
