@@ -473,7 +473,9 @@ namespace RanUnityClient.Assets
         private System.Collections.IEnumerator FadeOutBgmRoutine(float duration)
         {
             AudioSource active = isPlayingSourceA ? bgmSourceA : bgmSourceB;
+            AudioSource other = isPlayingSourceA ? bgmSourceB : bgmSourceA;
             float startVol = active.volume;
+            float otherStartVol = other.volume;
             float elapsed = 0f;
 
             // A duration of zero or less stops the source at once. The active-source flag is left
@@ -482,11 +484,14 @@ namespace RanUnityClient.Assets
             {
                 elapsed += Time.unscaledDeltaTime;
                 active.volume = Mathf.Lerp(startVol, 0f, elapsed / duration);
+                other.volume = Mathf.Lerp(otherStartVol, 0f, elapsed / duration);
                 yield return null;
             }
 
             active.Stop();
             active.volume = 0f;
+            other.Stop();
+            other.volume = 0f;
             bgmFadeCoroutine = null;
         }
 
