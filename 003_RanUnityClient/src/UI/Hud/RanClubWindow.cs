@@ -318,17 +318,17 @@ namespace RanUnityClient.UI.Hud
             memberPage = Mathf.Clamp(memberPage, 0, pages - 1);
             if (pages > 1)
             {
-                Button(infoPane, "PgPrev", new Vector4(content - 150f, 122f, 34f, 24f), "<",
+                Button(infoPane, "PgPrev", new Vector4(content - 150f, 328f, 34f, 24f), "<",
                     () => { memberPage = Mathf.Max(0, memberPage - 1); Refresh(); });
-                Label(infoPane, "Pg", new Vector4(content - 112f, 122f, 74f, 24f),
+                Label(infoPane, "Pg", new Vector4(content - 112f, 328f, 74f, 24f),
                     (memberPage + 1) + "/" + pages, TextOff, TextAnchor.MiddleCenter);
-                Button(infoPane, "PgNext", new Vector4(content - 36f, 122f, 34f, 24f), ">",
+                Button(infoPane, "PgNext", new Vector4(content - 36f, 328f, 34f, 24f), ">",
                     () => { memberPage = Mathf.Min(pages - 1, memberPage + 1); Refresh(); });
             }
 
             float top = 150f;
-            float rowH = 30f;
-            float pitch = 32f;
+            float rowH = 28f;
+            float pitch = 30f;
             int shown = 0;
             // Starts at the first member of the page. shown stops the loop after PageSize rows.
             for (int i = memberPage * PageSize; i < count; i++)
