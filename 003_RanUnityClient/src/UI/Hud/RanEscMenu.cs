@@ -86,6 +86,7 @@ namespace RanUnityClient.UI.Hud
             rt.anchoredPosition = Vector2.zero;
             var containerImage = container.GetComponent<Image>();
             containerImage.color = new Color(0.15f, 0.15f, 0.15f, 0.95f);
+            container.AddComponent<Button>().transition = Selectable.Transition.None;
             if (!RanHudSkin.SkinFrame(containerImage, 1f))
                 RanPartyWindowParts.Outline(rt, new Color(0.55f, 0.57f, 0.62f, 1f));
 
