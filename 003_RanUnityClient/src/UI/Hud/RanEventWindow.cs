@@ -1913,9 +1913,9 @@ namespace RanUnityClient.UI.Hud
                 Card captured = c;
                 c.Btn.Released += () =>
                 {
-                    // Re-checked on press with the card's raw Action, because state can change up
-                    // to a second after the last redraw.
-                    if (!captured.Action().On)
+                    // Re-checked on press through ActionOf, because state can change up to a
+                    // second after the last redraw.
+                    if (!ActionOf(captured).On)
                     {
                         return;
                     }
