@@ -173,6 +173,8 @@ namespace RanUnityClient.UI.Hud
                         return;
                     }
                     if (wearing[image].Count <= 0) return;
+                    // A right-click in gear mode always unequips gear, whatever the panel showed last.
+                    shownFashion = false;
                     UnequipRequested(WearSlotOf(image));
                 };
                 window.HoldCancelled += CancelHold;
