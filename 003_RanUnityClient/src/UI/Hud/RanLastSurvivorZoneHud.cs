@@ -116,7 +116,7 @@ namespace RanUnityClient.UI.Hud
                 HideHud();
                 // Debounce: the world objects are hidden at once and only dropped after two seconds
                 // out of the zone.
-                if (wall != null || mapOverlay != null)
+                if (wall != null || nextWall != null || mapOverlay != null)
                 {
                     wall?.SetVisible(false);
                     nextWall?.SetVisible(false);
