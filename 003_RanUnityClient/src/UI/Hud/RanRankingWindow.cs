@@ -256,6 +256,7 @@ namespace RanUnityClient.UI.Hud
             // scaling does not stretch their life. The cache is static, so it outlives the window.
             if (boardCache.TryGetValue(url, out cached) && cached != null && Time.unscaledTime - cached.At < CacheSeconds)
             {
+                fetchSerial++;
                 ShowBoard(cached.Board);
                 return;
             }
