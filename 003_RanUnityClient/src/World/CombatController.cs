@@ -49,6 +49,8 @@ namespace RanUnityClient.World
         float reservedReach;
         int reservedTarget;
         bool reservedIsPlayer;
+        // A revive: the reserved player is walked to while down.
+        bool reservedCorpse;
         float reservedUntil;
         bool autoAfterReservedCast;
 
@@ -593,10 +595,11 @@ namespace RanUnityClient.World
         /// Queue a skill to fire once the player reaches the target. Any hand-issued
         /// action - a move, a new selection, another skill - drops it (CancelReservation).
         /// </summary>
-        public void ReserveSkill(int targetGaeaId, float reach, Action cast, bool isPlayer = false)
+        public void ReserveSkill(int targetGaeaId, float reach, Action cast, bool isPlayer = false, bool corpse = false)
         {
             reservedTarget = targetGaeaId;
             reservedIsPlayer = isPlayer;
+            reservedCorpse = corpse;
             reservedReach = reach;
             reservedCast = cast;
             reservedUntil = Time.time + ReservationTimeout;
@@ -653,7 +656,7 @@ namespace RanUnityClient.World
                 var other = RemotePlayerManager.Instance != null
                     ? RemotePlayerManager.Instance.GetPlayer(reservedTarget) : null;
                 var hp = RanPvpClient.RemoteHpOf(reservedTarget);
-                aim = other != null && (!hp.HasValue || hp.Value.now > 0) ? other.transform.position : (Vector3?)null;
+                aim = other != null && (reservedCorpse || !hp.HasValue || hp.Value.now > 0) ? other.transform.position : (Vector3?)null;
             }
             else
             {

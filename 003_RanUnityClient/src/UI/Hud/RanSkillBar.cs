@@ -742,14 +742,15 @@ namespace RanUnityClient.UI.Hud
                 overrideTarget: allyTarget,
                 overrideIsPlayer: allyTarget != 0,
                 groundPoint: trapPlaced && targeting.LandPoint.HasValue);
-            // Too far with a combat controller keeps the current target and fires once it is
-            // within 4 + TarRange + 2.
+            // Too far with a combat controller keeps the chosen target (the ally, if any) and
+            // fires once it is within 4 + TarRange + 2.
             if (result == RanUnityClient.World.RanSkillCheck.Result.TargetTooFar
                 && combat != null) {
                 // Keep the target and cast once it is in reach.
-                combat.ReserveSkill(combat.TargetGaeaId,
-                    4 + skill.TarRange + 2f, () => Fire(skill, level),
-                    combat.TargetIsPlayer);
+                int allyHeld = allyTarget;
+                combat.ReserveSkill(allyHeld != 0 ? allyHeld : combat.TargetGaeaId,
+                    4 + skill.TarRange + 2f, () => { allyTarget = allyHeld; Fire(skill, level); },
+                    allyHeld != 0 || combat.TargetIsPlayer, skill.IsResurrect && allyHeld != 0);
                 return;
             }
             switch (result) {
