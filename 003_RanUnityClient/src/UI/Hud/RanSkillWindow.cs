@@ -702,15 +702,18 @@ namespace RanUnityClient.UI.Hud
 
         // skill points may arrive later than the skills themselves; repaint so the sums stay current
         void OnProgressChanged()
-        { if (gameObject.activeSelf) Refresh(); }
+        { lastRowSignature = null; if (gameObject.activeSelf) Refresh(); }
 
         /// <summary>
-        /// Handlers are attached only while the window is enabled. Changes made while it is hidden
-        /// are caught by the Refresh in Toggle instead.
+        /// The skills handler stays attached for the window's lifetime so the ledger is cleared
+        /// even while hidden. The other handlers are attached only while the window is enabled;
+        /// changes made while it is hidden are caught by the Refresh in Toggle instead.
         /// </summary>
+        void Awake() { GameSession.SkillsChanged += OnSkillsChanged; }
+        void OnDestroy() { GameSession.SkillsChanged -= OnSkillsChanged; }
         void OnEnable()
         {
-            GameSession.SkillsChanged += OnSkillsChanged;
+            lastRowSignature = null;
             GameSession.ProgressChanged += OnProgressChanged;
             // Stat events also repaint, so costs and refusals follow them.
             GameSession.StatsChanged += OnProgressChanged;
@@ -718,7 +721,6 @@ namespace RanUnityClient.UI.Hud
         }
         void OnDisable()
         {
-            GameSession.SkillsChanged -= OnSkillsChanged;
             GameSession.ProgressChanged -= OnProgressChanged;
             GameSession.StatsChanged -= OnProgressChanged;
             GameSession.CombatStatsChanged -= OnProgressChanged;
