@@ -444,7 +444,7 @@ namespace RanUnityClient.UI.Hud
                     return;
                 }
                 // A stack asks how many of it to list.
-                if (owned.Count > 1)
+                if (owned.Count > 1 && slotMax < 0)
                 {
                     numpad.Open(RanGameText.Get("SPLIT_ITEM"), owned.Count, owned.Count, n => RanMarketClient.SendRegItem(owned.Guid, price, (int)n), 1L);
                     return;
