@@ -206,7 +206,7 @@ namespace RanUnityClient.UI.Hud
                 movedAny = false;
                 for (int stat = 0; stat < 6 && left > 0; stat++)
                 {
-                    if (result[stat] <= 0) continue;
+                    if (stat == IntStat || result[stat] <= 0) continue;
                     result[stat]--;
                     preview[stat]++;
                     left--;
