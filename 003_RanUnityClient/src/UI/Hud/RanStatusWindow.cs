@@ -624,11 +624,14 @@ namespace RanUnityClient.UI.Hud
             button.Id = name;
             button.Init(fill, null, null);
             // The action runs once on press. Repeats then start after HoldDelay; they do not start
-            // immediately.
+            // immediately. Apply never repeats.
             button.Pressed += () =>
             {
                 onPress?.Invoke();
-                BeginHoldRepeat(onPress);
+                if (onPress != (Action)Apply)
+                {
+                    BeginHoldRepeat(onPress);
+                }
             };
             // Release is the only thing that stops repeating besides Hide and OnDisable.
             button.Released += EndHoldRepeat;
