@@ -313,7 +313,8 @@ public static class LoginSceneBuilder
 
             // ---- Controller wiring ----
             GameObject controllerGO = GameObject.Find("LoginController") ?? new GameObject("LoginController");
-            LoginUIController controller = controllerGO.GetComponent<LoginUIController>() ?? controllerGO.AddComponent<LoginUIController>();
+            LoginUIController controller = controllerGO.TryGetComponent(out LoginUIController existingController)
+                ? existingController : controllerGO.AddComponent<LoginUIController>();
             controller.usernameField = usernameField;
             controller.passwordField = passwordField;
             controller.statusText = statusText;
@@ -1775,8 +1776,8 @@ public static class LoginSceneBuilder
                 background.preserveAspect = false;
                 background.type = Image.Type.Simple;
                 background.raycastTarget = false;
-                CoverParentImage cover = background.GetComponent<CoverParentImage>()
-                                         ?? background.gameObject.AddComponent<CoverParentImage>();
+                CoverParentImage cover = background.TryGetComponent(out CoverParentImage existingCover)
+                                         ? existingCover : background.gameObject.AddComponent<CoverParentImage>();
                 cover.Apply();
                 Debug.Log("[LoginSceneBuilder] " + what + " background loaded: " + sprite.name);
             }
