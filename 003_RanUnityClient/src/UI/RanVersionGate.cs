@@ -80,6 +80,7 @@ namespace RanUnityClient.UI
                     else PlayerPrefs.DeleteKey("ep9.bundleBasePc");
                 }
             }
+            PlayUpdateAvailable = PlayLatest.Length > 0 && Compare(Current, PlayLatest) < 0;
             // Without a required version the build is never blocked.
             if (Required.Length == 0) return;
             Blocked = Compare(Current, Required) < 0;
