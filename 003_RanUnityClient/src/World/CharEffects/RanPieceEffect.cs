@@ -391,18 +391,18 @@ namespace RanUnityClient.World.CharEffects
             foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
             {
                 Material[] original = renderer.sharedMaterials;
-                // Only the restore table is inherited. The look copied below still comes from the
-                // renderer's current materials, which on a rebuild are the previous component's
-                // replicas. A renderer missing from the inherited table records a copy of its
-                // current array.
+                // The restore table is inherited, and the look copied below comes from it, so a
+                // rebuild starts from the stock materials, not the previous component's replicas.
+                // A renderer missing from the inherited table records a copy of its current array.
                 originals[renderer] = inheritedOriginals != null && inheritedOriginals.TryGetValue(renderer, out Material[] orig)
                     ? orig : (Material[])original.Clone();
+                Material[] stock = originals[renderer];
 
                 Material[] replicas = new Material[original.Length];
 
                 for (int index = 0; index < original.Length; index++)
                 {
-                    Material source = original[index];
+                    Material source = index < stock.Length ? stock[index] : original[index];
                     Material replica = new Material(pieceShader) { name = (source != null ? source.name : "piece") + " (fx)" };
 
                     if (source != null)
