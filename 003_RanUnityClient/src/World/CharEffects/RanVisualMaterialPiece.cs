@@ -296,7 +296,7 @@ namespace RanUnityClient.World.CharEffects
                 else if (blend == 2)
                 {
                     // gemstone arm (base.fx:172-177): additive, FALPHA 1
-                    mat.SetFloat(SrcBlendId, 5f); mat.SetFloat(DstBlendId, 10f);
+                    mat.SetFloat(SrcBlendId, (float)UnityEngine.Rendering.BlendMode.One); mat.SetFloat(DstBlendId, (float)UnityEngine.Rendering.BlendMode.One);
                     mat.SetFloat(ZWriteId, 0f); mat.SetFloat(AlphaRefId, -1f);
                     mat.renderQueue = 3000;
                 }
