@@ -14,6 +14,8 @@ namespace RanUnityClient.World
         static readonly HashSet<(int, int)> reported = new HashSet<(int, int)>();
         // Buffs that have been handled at least once.
         static readonly HashSet<(int, int, int)> seen = new HashSet<(int, int, int)>();
+        // True between Attach and Detach; the periodic rescan only runs while it is set.
+        static bool attached;
 
         sealed class Aura
         {
@@ -30,6 +32,7 @@ namespace RanUnityClient.World
             // so the rescan that follows recreates them.
             RanSkillFxOption.Changed -= ClearAll;
             RanSkillFxOption.Changed += ClearAll;
+            attached = true;
             Ticker.Ensure();
         }
 
@@ -44,6 +47,7 @@ namespace RanUnityClient.World
         {
             RanBuffClient.Changed -= OnBuffChanged;
             RanSkillFxOption.Changed -= ClearAll;
+            attached = false;
             ClearAll();
         }
 
@@ -210,7 +214,7 @@ namespace RanUnityClient.World
             void Update()
             {
                 // Unscaled time keeps the rescan running while the time scale is zero.
-                if (Time.unscaledTime < next)
+                if (!attached || Time.unscaledTime < next)
                     return;
                 next = Time.unscaledTime + Interval;
                 Refresh();
