@@ -279,9 +279,10 @@ namespace RanUnityClient.World
             for (int i = 0; i < n && o < p.Length; i++)
             {
                 Room r = new Room();
+                if (o + 4 > p.Length) break;
                 r.Id = BitConverter.ToInt32(p, o); o += 4;
                 r.Name = Tr.Server(ReadStr(p, o, out o));
-                if (o + 8 > p.Length) break;
+                if (o + 12 > p.Length) break;
                 r.ClubMap = BitConverter.ToInt32(p, o); o += 4;
                 r.HallMap = BitConverter.ToInt32(p, o); o += 4;
                 r.OwnerClub = BitConverter.ToInt32(p, o); o += 4;
