@@ -438,7 +438,7 @@ namespace GameServer
             int secs = Math.Max(0, (int)Math.Ceiling((ctf.PhaseEnd - DateTime.UtcNow).TotalSeconds));
             var w = new PacketWriter().U8(1).U8(ctf.Phase).I32(ctf.Score[0]).I32(ctf.Score[1]).I32(secs);
             foreach (CtfFlag f in ctf.Flags) w.U8(f.State).F32(f.X).F32(f.Z);
-            w.I32(CtfWinPoint).U8(0);
+            w.I32(CtfWinPoint);
             byte[] payload = w.ToArray();
             foreach (CtfPlayer p in ctf.Players) p.S.Send(Msg.CtfState, payload);
         }

@@ -194,7 +194,7 @@ namespace RanUnityClient.World
             if (p[0] == 0) { OnWorldAttached(); Changed?.Invoke(); return; }
             // After the leading byte: phase, red and blue score, seconds, each flag's state byte
             // with X and Z, then the win point.
-            if (p.Length < 37) return;
+            if (p.Length < 36) return;
             int o = 1;
             Phase = p[o]; o++;
             RedScore = BitConverter.ToInt32(p, o); o += 4;
