@@ -423,7 +423,7 @@ namespace RanUnityClient.World
             // FadeTime, it rises only during the last half second.
             if (age > MovingDelay)
             {
-                currentVelocity += Accel * age;
+                currentVelocity += Accel * Time.deltaTime;
                 length += currentVelocity * Time.deltaTime;
             }
 
