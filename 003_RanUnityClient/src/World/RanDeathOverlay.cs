@@ -169,7 +169,7 @@ namespace RanUnityClient.World
             {
                 lastShownSecond = shown;
                 seconds.text = shown.ToString();
-                message.text = Tr.F(ReviveMessage, (int)(remaining + 1f));
+                message.text = Tr.F(ReviveMessage, shown);
             }
 
             float fraction = total > 0f ? Mathf.Clamp01(remaining / total) : 0f;
