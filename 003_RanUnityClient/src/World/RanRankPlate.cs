@@ -359,7 +359,7 @@ namespace RanUnityClient.World
             var bandTex = BandTex();
             var bandCol = new Color(tint.r, tint.g, tint.b, BandAlpha[tier]);
             for (int i = 0; i < 3; i++) frameRend[i].sharedMaterial = RanPlateMaterial.GetSoft(bandCol, bandTex, -25, false, CapUvScale(i), CapUvOffset(i));
-            var glowing = false;
+            var glowing = tier == 1;
             glowColor = Color.Lerp(tier == 1 ? c2 : c1, Color.white, 0.1f);
             glowAlpha = tier == 1 ? 0.42f : 0.28f;
             if (glowing) EnsureGlowMats();
