@@ -223,20 +223,20 @@ namespace RanUnityClient.World
             int leftAtt, int rightAtt, int classIndex)
         {
             // Left is checked first, so when both hands fail Left is reported. An empty hand fails
-            // any requirement other than SkillNoCare.
+            // any requirement other than SkillNoCare and SkillNothing.
             if (useLeftItem != SkillNoCare)
             {
-                if (leftAtt == HandEmpty)
+                if (leftAtt == HandEmpty && useLeftItem != SkillNothing)
                     return Hand.Left;
-                int item = ConvertItemAtt(leftAtt, classIndex);
+                int item = ConvertItemAtt(leftAtt == HandEmpty ? ItemNothing : leftAtt, classIndex);
                 if (!CheckSkillItem(useLeftItem, item, hiddenWeapon))
                     return Hand.Left;
             }
             if (useRightItem != SkillNoCare)
             {
-                if (rightAtt == HandEmpty)
+                if (rightAtt == HandEmpty && useRightItem != SkillNothing)
                     return Hand.Right;
-                int item = ConvertItemAtt(rightAtt, classIndex);
+                int item = ConvertItemAtt(rightAtt == HandEmpty ? ItemNothing : rightAtt, classIndex);
                 if (!CheckSkillItem(useRightItem, item, hiddenWeapon))
                     return Hand.Right;
             }
