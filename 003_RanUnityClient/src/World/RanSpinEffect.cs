@@ -49,6 +49,13 @@ namespace RanUnityClient.World
             baseRotation = transform.localRotation;
         }
 
+        void OnDisable()
+        {
+            // Put the node back on its own place and rotation, so the next enable starts from them.
+            transform.localPosition = basePosition;
+            transform.localRotation = baseRotation;
+        }
+
         void Update()
         {
             age += Time.deltaTime;
