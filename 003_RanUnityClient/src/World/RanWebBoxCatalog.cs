@@ -40,6 +40,11 @@ namespace RanUnityClient.World
                 Type = "RANDOMITEM", RandomBoxCount = 1, PileMax = 1,
             };
             RanItemTable.Register(marker);
+            if (productRandom.ContainsKey(subId))
+            {
+                // an answer already landed while no row existed; ask again for this row
+                askedAt.Remove(subId);
+            }
             Ask(subId);
             return marker;
         }
