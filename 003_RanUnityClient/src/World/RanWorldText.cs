@@ -58,7 +58,7 @@ namespace RanUnityClient.World
                 child.transform.SetParent(face.transform, false);
                 child.transform.localPosition = new Vector3(off.x * thickness, off.y * thickness, thickness * 0.5f);
                 var o = child.AddComponent<TextMesh>();
-                o.text = face.text; o.font = face.font; o.fontSize = face.fontSize;
+                o.text = ColorTag.Replace(face.text ?? string.Empty, string.Empty); o.font = face.font; o.fontSize = face.fontSize;
                 o.fontStyle = face.fontStyle; o.characterSize = face.characterSize;
                 o.anchor = face.anchor; o.alignment = face.alignment;
                 o.color = dark;
