@@ -476,7 +476,7 @@ namespace RanUnityClient.World
             if (ride.Riding == ridingShown && (!ride.Riding || ride.VehMid == rideMidShown)) return;
             Redress(wornUpper, wornLower, wornFoot, wornWeapon,
                     wornUpperSid, wornLowerSid, wornFootSid, wornWeaponSid, wornHeadMid, wornHeadSid,
-                    wornHandMid, wornHandSid, wornLHandMid, wornLHandSid, 0, -1);
+                    wornHandMid, wornHandSid, wornLHandMid, wornLHandSid, wornBeltMid, wornBeltSid);
             nameplate?.SetRidingBoard(ride.Riding && ride.Type == 0);
         }
 
