@@ -337,12 +337,12 @@ namespace RanUnityClient.World
             // DestroyImmediate, because the new world's camera and lights are created later in
             // this same frame. A deferred Destroy would leave the preview objects alive beside
             // them until the frame ends.
-            foreach (var p in UnityEngine.Object.FindObjectsByType<CharacterPreview3D>(FindObjectsInactive.Include))
+            foreach (var p in UnityEngine.Object.FindObjectsByType<CharacterPreview3D>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 UnityEngine.Object.DestroyImmediate(p.gameObject);
 
             var previewNames = new[] { "CharacterPreviewScene", "CharacterPreviewCamera",
                                        "CharacterPreviewKeyLight", "CharacterPreviewFillLight" };
-            foreach (var go in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include))
+            foreach (var go in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 if (previewNames.Contains(go.name))
                     UnityEngine.Object.DestroyImmediate(go);
 
@@ -886,7 +886,8 @@ namespace RanUnityClient.World
             var lookItem = GameSession.HeldAt(6);
             var weaponController = LoadLocomotionController(sex, GameSession.WeaponMid, GameSession.WeaponSid,
                                                             lookItem.MainId, lookItem.SubId,
-                                                            RanVehicleClient.IsRiding);
+                                                            RanVehicleClient.IsRiding, classIndex,
+                                                            RanVehicleClient.VehMid, RanVehicleClient.VehSid);
             if (weaponController != null)
                 animator.runtimeAnimatorController = weaponController;
             else

@@ -68,7 +68,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Engine.Clone(original, parent, false, position, rotation);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.FindAll<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => Engine.FindAll<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Engine.FindAll<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
         public static T FindAnyObjectByType<T>() where T : Object => Engine.FindFirst<T>(false);
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => Engine.FindFirst<T>(findObjectsInactive == FindObjectsInactive.Include);
