@@ -212,6 +212,7 @@ namespace RanUnityClient.World
                 for (int i = 0; i < count && o < p.Length; i++)
                 {
                     var row = new CountryRow();
+                    if (o + 4 > p.Length) break;
                     row.Id = BitConverter.ToInt32(p, o); o += 4;
                     row.Name = ReadStr(p, o, out o);
                     // A row whose points and certifies do not fit is dropped and ends the list.
@@ -272,6 +273,7 @@ namespace RanUnityClient.World
             for (int i = 0; i < count && o < p.Length; i++)
             {
                 var row = new ResultRow();
+                if (o + 4 > p.Length) break;
                 row.Id = BitConverter.ToInt32(p, o); o += 4;
                 row.Name = ReadStr(p, o, out o);
                 if (o + 16 > p.Length) break;
