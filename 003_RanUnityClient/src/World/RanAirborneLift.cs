@@ -15,7 +15,7 @@ namespace RanUnityClient.World
         public static void Attach(GameObject owner, int chaNum)
         {
             if (owner == null) return;
-            var lift = owner.GetComponent<RanAirborneLift>() ?? owner.AddComponent<RanAirborneLift>();
+            var lift = owner.TryGetComponent(out RanAirborneLift existingLift) ? existingLift : owner.AddComponent<RanAirborneLift>();
             lift.chaNum = chaNum;
         }
 

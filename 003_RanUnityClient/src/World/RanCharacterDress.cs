@@ -53,7 +53,7 @@ namespace RanUnityClient.World
             }
             model.name = ModelName;
 
-            Animator animator = model.GetComponent<Animator>() ?? model.AddComponent<Animator>();
+            Animator animator = model.TryGetComponent(out Animator existingAnimator) ? existingAnimator : model.AddComponent<Animator>();
             RuntimeAnimatorController controller = WorldSceneBuilder.LoadLocomotionController(
                 sex, weaponMid, Mathf.Max(0, weaponSid), leftMid, leftSid, riding, classIndex, vehMid, vehSid);
             if (controller != null) animator.runtimeAnimatorController = controller;

@@ -1298,7 +1298,7 @@ namespace RanUnityClient.World
                 RanAirborneLift.Attach(gameObject, ChaNum);
 
                 // Reuses the model's Animator when it has one.
-                animator = model.GetComponent<Animator>() ?? model.AddComponent<Animator>();
+                animator = model.TryGetComponent(out Animator existingAnimator) ? existingAnimator : model.AddComponent<Animator>();
 
                 RuntimeAnimatorController rc = WorldSceneBuilder.LoadLocomotionController(
                     sex, weaponMid, Mathf.Max(0, weaponSid), 0, 0, ride.Riding, classIndex, ride.VehMid, ride.VehSid);

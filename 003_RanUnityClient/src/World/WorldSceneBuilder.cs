@@ -882,7 +882,7 @@ namespace RanUnityClient.World
             cc.stepOffset = Mathf.Max(0.3f, height * 0.22f);
             cc.skinWidth  = Mathf.Max(0.01f, height * 0.01f);
 
-            var animator = model.GetComponent<Animator>() ?? model.AddComponent<Animator>();
+            var animator = model.TryGetComponent(out Animator existingAnimator) ? existingAnimator : model.AddComponent<Animator>();
             var lookItem = GameSession.HeldAt(6);
             var weaponController = LoadLocomotionController(sex, GameSession.WeaponMid, GameSession.WeaponSid,
                                                             lookItem.MainId, lookItem.SubId,

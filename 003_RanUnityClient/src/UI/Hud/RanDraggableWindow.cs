@@ -28,7 +28,7 @@ namespace RanUnityClient.UI.Hud
         public static void Attach(RectTransform window, RectTransform handle, string key)
         {
             if (window == null || handle == null) return;
-            var drag = handle.GetComponent<DragHandle>() ?? handle.gameObject.AddComponent<DragHandle>();
+            var drag = handle.TryGetComponent(out DragHandle existingDrag) ? existingDrag : handle.gameObject.AddComponent<DragHandle>();
             drag.Window = window;
             drag.Key = key;
             // The handle must take pointer events even when it has no graphic of its own.

@@ -18,7 +18,7 @@ namespace RanUnityClient.UI.Hud
         public static RanHotkeys Attach(RanHudMobile hud, RanHudWindows windows)
         {
             if (hud == null) return null;
-            var keys = hud.gameObject.GetComponent<RanHotkeys>() ?? hud.gameObject.AddComponent<RanHotkeys>();
+            var keys = hud.gameObject.TryGetComponent(out RanHotkeys existingKeys) ? existingKeys : hud.gameObject.AddComponent<RanHotkeys>();
             keys.hud = hud;
             keys.windows = windows;
             return keys;

@@ -20,7 +20,7 @@ namespace RanUnityClient.UI.Hud
         public static RanHudBinder Attach(RanHudMobile hud)
         {
             if (hud == null) return null;
-            var binder = hud.gameObject.GetComponent<RanHudBinder>() ?? hud.gameObject.AddComponent<RanHudBinder>();
+            var binder = hud.gameObject.TryGetComponent(out RanHudBinder existingBinder) ? existingBinder : hud.gameObject.AddComponent<RanHudBinder>();
             binder.hud = hud;
             binder.Push();
             return binder;

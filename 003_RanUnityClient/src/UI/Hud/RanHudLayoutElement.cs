@@ -58,7 +58,7 @@ namespace RanUnityClient.UI.Hud
             if (first == null) return null;
 
             live.RemoveAll(e => e == null || e.Id == id);
-            var el = first.gameObject.GetComponent<RanHudLayoutElement>() ?? first.gameObject.AddComponent<RanHudLayoutElement>();
+            var el = first.gameObject.TryGetComponent(out RanHudLayoutElement existingEl) ? existingEl : first.gameObject.AddComponent<RanHudLayoutElement>();
             el.Id = id;
             el.Caption = caption;
             el.Scale = scale > 0f ? scale : 1f;

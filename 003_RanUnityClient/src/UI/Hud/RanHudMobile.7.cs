@@ -200,7 +200,7 @@ namespace RanUnityClient.UI.Hud
         private static void Isolate(RectTransform rt, int order)
         {
             if (rt == null) return;
-            var canvas = rt.GetComponent<Canvas>() ?? rt.gameObject.AddComponent<Canvas>();
+            var canvas = rt.TryGetComponent(out Canvas existingCanvas) ? existingCanvas : rt.gameObject.AddComponent<Canvas>();
             canvas.overrideSorting = true;
             canvas.sortingOrder = order;
             if (rt.GetComponent<GraphicRaycaster>() == null) rt.gameObject.AddComponent<GraphicRaycaster>();

@@ -366,7 +366,7 @@ namespace RanUnityClient.UI.Hud
             // about 94.4.
             if (bodyHeight > 0.01f) model.transform.localScale = Vector3.one * (FigureHeight / bodyHeight);
 
-            Animator animator = model.GetComponent<Animator>() ?? model.AddComponent<Animator>();
+            Animator animator = model.TryGetComponent(out Animator existingAnimator) ? existingAnimator : model.AddComponent<Animator>();
             // Negative weapon sids are clamped to 0 for controller lookup.
             RuntimeAnimatorController controller = WorldSceneBuilder.LoadLocomotionController(l.Sex, l.WeaponMid, Mathf.Max(0, l.WeaponSid), 0, 0, false, l.ClassIndex, 0, 0);
             if (controller != null) animator.runtimeAnimatorController = controller;

@@ -108,8 +108,8 @@ namespace RanUnityClient.UI.Hud
                 int slot = i;
                 if (mobileLayout) {
                     GameObject button = hud.SkillButtons[i].gameObject;
-                    bar.aimPointers[i] = button.GetComponent<RanSkillAimPointer>()
-                        ?? button.AddComponent<RanSkillAimPointer>();
+                    bar.aimPointers[i] = button.TryGetComponent(out RanSkillAimPointer existingPointer)
+                        ? existingPointer : button.AddComponent<RanSkillAimPointer>();
                 }
                 hud.SkillButtons[i].Pressed += () => bar.OnSlotDown(slot);
                 hud.SkillButtons[i].Released += () => bar.OnSlotUp(slot);

@@ -29,7 +29,7 @@ namespace RanUnityClient.UI.Hud
         public static SkillDragSource Attach(GameObject icon, RanSkillTable.Skill skill)
         {
             if (icon == null || skill == null) return null;
-            var source = icon.GetComponent<SkillDragSource>() ?? icon.AddComponent<SkillDragSource>();
+            var source = icon.TryGetComponent(out SkillDragSource existingSource) ? existingSource : icon.AddComponent<SkillDragSource>();
             source.skill = skill;
             var graphic = icon.GetComponent<Graphic>();
             if (graphic != null) graphic.raycastTarget = true;

@@ -42,7 +42,7 @@ namespace RanUnityClient.World.CharEffects
             if (chain.Count == 0) return;
             chain.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
 
-            var follow = rig.GetComponent<RanDragonFollow>() ?? rig.AddComponent<RanDragonFollow>();
+            var follow = rig.TryGetComponent(out RanDragonFollow existingFollow) ? existingFollow : rig.AddComponent<RanDragonFollow>();
             follow.chain = chain.ToArray();
             follow.rest = new Quaternion[follow.chain.Length];
             for (int i = 0; i < follow.chain.Length; i++) follow.rest[i] = follow.chain[i].localRotation;
