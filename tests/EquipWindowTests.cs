@@ -119,5 +119,41 @@ namespace RanClient.Tests
                 Assert.Equal(500, GameSession.Money);
             }
         }
+
+        [Fact]
+        public void ARightClickInTheGearViewTakesOffTheGearAfterACostumesInfoWasShown()
+        {
+            using (var client = new ClientHarness())
+            {
+                WorldTests.EnterWorld(client, outfit: c =>
+                {
+                    c.Items.Add(new Item { Slot = 5, Mid = 1, Sid = 0, Guid = client.Server.Store.NewGuid() });
+                    Bag(client, c, new Item { Mid = 900, Sid = 500 });
+                });
+                int hand = GameSession.HandSlot(5);
+                UseCell(client, 2, "Fashion");
+                client.Until(() => GameSession.HasFashionAt(5), "the costume worn");
+
+                // The costume view: the weapon slot's costume info, closed without acting.
+                const string left = Hud + "RanInventoryWindow/Frame/Body/Left/";
+                var window = Object.FindObjectsByType<RanUnityClient.UI.Hud.RanInventoryWindow>(FindObjectsSortMode.None).Single();
+                string Tab(string name) => PlayTests.PathOf(window.GetComponentsInChildren<Transform>().First(t => t.name == name));
+                client.Click(Tab("TabFashion"));
+                client.Frames(2);
+                client.Click(left + "Wear8");
+                client.Until(() => ClientHarness.Shown(Actions + "Unequip"), "the costume slot's info");
+                client.Click(Hud + "RanItemInfoWindow/Frame/Close");
+                client.Frames(2);
+
+                // The gear view: a right-click on the worn sword takes the sword off, not the costume.
+                client.Click(Tab("TabChar"));
+                client.Frames(2);
+                var right = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current)
+                    { button = UnityEngine.EventSystems.PointerEventData.InputButton.Right };
+                UnityEngine.EventSystems.ExecuteEvents.Execute(GameObject.Find(left + "Wear8"), right, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+                client.Until(() => GameSession.WornAt(hand).Count == 0, "the sword taken off");
+                Assert.True(GameSession.HasFashionAt(5));
+            }
+        }
     }
 }

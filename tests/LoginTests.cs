@@ -210,6 +210,10 @@ namespace RanClient.Tests
                 EnterWorld(client);
 
                 client.Click(HudMenu);
+                // A tap on the menu's own title, where no button sits, leaves it open.
+                client.Click(EscMenu + "Title");
+                client.Frames(2);
+                Assert.True(ClientHarness.Shown(EscMenu + "เลือกตัวละครBtn"));
                 client.Click(EscMenu + "เลือกตัวละครBtn");
                 client.Until(() => Plates().SequenceEqual(new[] { "Hero1" }), "the character list");
                 Assert.False(ClientHarness.Shown("World"));

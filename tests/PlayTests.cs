@@ -255,6 +255,12 @@ namespace RanClient.Tests
                 RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.ItemSword, RanSkillWeaponRule.Fighter_M));
             Assert.Equal(RanSkillWeaponRule.Hand.None, RanSkillWeaponRule.Check(guard.UseLeftItem, guard.UseRightItem, false,
                 RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.Fighter_M));
+            // The buff 14/3 asks for no weapon in either hand: empty hands pass, a sword does not.
+            RanSkillTable.Skill buff = RanSkillTable.Get(14, 3);
+            Assert.Equal(RanSkillWeaponRule.Hand.None, RanSkillWeaponRule.Check(buff.UseLeftItem, buff.UseRightItem, false,
+                RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.Fighter_M));
+            Assert.Equal(RanSkillWeaponRule.Hand.Right, RanSkillWeaponRule.Check(buff.UseLeftItem, buff.UseRightItem, false,
+                RanSkillWeaponRule.HandEmpty, RanSkillWeaponRule.ItemSword, RanSkillWeaponRule.Fighter_M));
 
             GameSession.SetCharacter(1, "Learner", 0, 0, 0, 0, 4);
             GameSession.SetVitals(100, 100, 50, 50, 50, 50, 1, 1, 1, 1, 1, 1, 0, 1, 0, 0, 0);
@@ -386,8 +392,12 @@ namespace RanClient.Tests
                 client.Click(Canvas + "SkillWindow/Footer/SkillConfirm");
                 client.Until(() => ClientHarness.Shown(Canvas + "RanClubBattleAskWindow/Frame/Body/Yes"), "the confirmation");
                 client.Click(Canvas + "RanClubBattleAskWindow/Frame/Body/Yes");
+                // Closed before the server's answer, the window forgets the rank it promised.
+                client.Click(Canvas + "SkillWindow/TitleBar/Close");
                 client.Until(() => GameSession.SkillLevel(0, 2) == 1, "the guard learned");
                 client.Frames(2);
+                OpenFromMenu(client, "สกิล");
+                client.Until(() => ClientHarness.Shown(rows + "Skill_0_2/Steps/Up"), "the skill window again");
                 Assert.Equal("0", TextAt(Canvas + "SkillWindow/Footer/PointsValue"));
 
                 // Burst's icon dragged onto the third slot of the bar; the server keeps it there.
@@ -592,6 +602,14 @@ namespace RanClient.Tests
                     string Cell(int row, int column) => UnityEngine.GameObject.Find(body + "List/Content/R" + row).transform.GetChild(column).GetComponent<UnityEngine.UI.Text>().text;
                     Assert.Equal(("Alpha", "30"), (Cell(0, 1), Cell(0, 2)));
                     Assert.Equal(("Hero", "1"), (Cell(1, 1), Cell(1, 2)));
+
+                    // A cached board tapped while another tab's board is on its way stays shown.
+                    client.Click(body + "Tabs/Content/Tab1");
+                    client.Until(() => TextAt(body + "Podium/Title") == "อันดับ - ความรวย", "the wealth board");
+                    client.Click(body + "Tabs/Content/Tab2");
+                    client.Click(body + "Tabs/Content/Tab1");
+                    for (int i = 0; i < 60; i++) { client.Frames(1); System.Threading.Thread.Sleep(5); }
+                    Assert.Equal("อันดับ - ความรวย", TextAt(body + "Podium/Title"));
 
                     client.Click(body + "MyTitles");
                     const string titles = Canvas + "RanRankTitleWindow/Frame/Body/Titles/Content/";

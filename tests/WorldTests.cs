@@ -254,6 +254,25 @@ namespace RanClient.Tests
             }
         }
 
+        [Fact]
+        public void AForcedWaitsMessageCountsTheSameSecondsAsItsBigNumber()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client);
+                // RESURRECT_INFO with only the forced wait (flag 16) of 5 seconds.
+                lock (client.Server.Gate) client.Server.Sessions.First(s => s.InWorld != null).Send(GameServer.Msg.ResurrectInfo,
+                    new GameServer.PacketWriter().I32(16).F32(0f).F32(5f).I64(0).I64(0).I64(0).I32(1));
+                const string panel = "RanDeathOverlay/DeathCanvas/Panel/";
+                client.Until(() => ClientHarness.Shown(panel + "Seconds"), "the death overlay");
+                for (int i = 0; i < 6; i++)
+                {
+                    Assert.Contains(" " + TextAt(panel + "Seconds") + " ", TextAt(panel + "Message"));
+                    client.Frames(45);
+                }
+            }
+        }
+
         // ------------------------------------------------------------------ job 28: options
 
         [Fact]
@@ -336,6 +355,35 @@ namespace RanClient.Tests
                     Assert.Equal(CostumeMid, dressed.UpperMid);
                     Assert.Equal(0, dressed.HeadMid);
                     Assert.True(rival.transform.Find("CharFX").childCount > 0, Engine.Tree(path));
+                }
+            }
+        }
+
+        [Fact]
+        public void AnotherPlayerWhoMountsKeepsTheBeltHeWears()
+        {
+            using (var client = new ClientHarness())
+            {
+                EnterWorld(client);
+                var belt = new GameServer.Item { Slot = 14, Cell = -1, Mid = 3, Sid = 0, Count = 1 };
+                var bike = new GameServer.Item { Slot = 11, Cell = -1, Mid = 41, Sid = 1, Count = 1 };
+                GameServer.Character c = GroupPlayer.Seed(client.Server, "Rival", 0, belt, bike);
+                lock (client.Server.Gate)
+                {
+                    c.MapId = 1;
+                    c.Vehicles.Add(new GameServer.VehicleState { Guid = bike.Guid, Full = 400 });
+                }
+                using (GroupPlayer other = GroupPlayer.Enter(client.Server, c))
+                {
+                    string path = "World/RemotePlayer_" + c.ChaNum + "_Rival";
+                    client.Until(() => ClientHarness.Shown(path), "the other player");
+                    RemotePlayer body = GameObject.Find(path).GetComponent<RemotePlayer>();
+                    var worn = typeof(RemotePlayer).GetField("wornBeltMid", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    client.Until(() => (int)worn.GetValue(body) == belt.Mid, "the other player's belt");
+                    other.Send(GameServer.Msg.VehicleActiveReq, new GameServer.PacketWriter().U8(1));
+                    client.Until(() => RanVehicleClient.RemoteOf(c.ChaNum).Riding, "the other player riding");
+                    client.Frames(10);
+                    Assert.Equal(belt.Mid, (int)worn.GetValue(body));
                 }
             }
         }
