@@ -1,5 +1,5 @@
 // Namespaces that files of the client name in `using` lines (RemotePlayerManager, WorldNet.6,
-// WorldNet.7, WorldNet.8, WorldNet.9, RanScreenView, RanDuelBanner, RanDuelInviteWindow) but take no type from: declared here so
+// WorldNet.7, WorldNet.9, RanScreenView, RanDuelBanner, RanDuelInviteWindow) but take no type from: declared here so
 // those lines resolve. Types that the files do take live in their own folders (Core, Render).
 namespace RanUnityClient.Player { }
 namespace RanUnityClient.Character { }
@@ -7,4 +7,3 @@ namespace RanUnityClient.Equipment { }
 namespace RanUnityClient.Nav { }
 namespace RanUnityClient.UI.Character { }
 namespace RanUnityClient.UI.Hud.Atlas { }
-namespace Shade { }

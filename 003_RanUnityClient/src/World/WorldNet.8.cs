@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using RanUnityClient.Assets;
 using RanUnityClient.Network;
-using Shade;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
