@@ -11,7 +11,7 @@ namespace RanUnityClient.World
 
         public static bool Handle(uint msgType, byte[] p)
         {
-            if (msgType != 9610u) return false;
+            if (msgType != (uint)Network.NetMsgType.NET_MSG_CP_UPDATE) return false;
             // A short payload is still claimed as handled, and the CP keeps its last value.
             if (p == null || p.Length < 8) return true;
             // Both Int32 values are passed on as received.

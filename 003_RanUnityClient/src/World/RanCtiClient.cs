@@ -129,7 +129,7 @@ namespace RanUnityClient.World
         public static int NearbyObjective(Vector3 playerPos)
         {
             // Only while we're in the battle AND it's still running (phase 1).
-            if (!InBattle || Phase != (byte)1) return -1;
+            if (!InBattle || Phase != 1) return -1;
             // The squared range (225) avoids a square root; only x and z count, and height is
             // ignored.
             const float range = InteractRange * InteractRange;

@@ -146,11 +146,11 @@ namespace RanUnityClient.World
         {
             if (item == null || item.TypeId != RanItemType.WearItem || item.IsDisguise || item.IsFashion) return 0;
             if (item.SuitSlot >= 0 && item.SuitSlot <= 4) return 1;
-            if (item.SuitSlot == 5) return 2;
+            if (item.SuitSlot == SuitHandheld) return 2;
 
             // Accessories count only when MainId equals the configured cardMainId, so the file can
             // change which main id counts.
-            if (item.SuitSlot == 21 && item.MainId == Current.cardMainId) return 3;
+            if (item.SuitSlot == SuitAccessories && item.MainId == Current.cardMainId) return 3;
 
             return 0;
         }

@@ -22,7 +22,7 @@ namespace RanUnityClient.World
         public static float FrustumMargin = 40f;
         public static float ShrinkHoldSeconds = 2f;
 
-        public static float CurrentReach { get; private set; } = 300f;
+        public static float CurrentReach { get; private set; } = MaxReach;
         public static float SentReach { get; private set; } = -1f;
         private static float lastSentAt = -999f, shrinkSince = -1f, nextMeasureAt = 0f;
         private static int earlyResends;
@@ -60,7 +60,7 @@ namespace RanUnityClient.World
             bool hideTitles = RanPvpClient.HideTitles;
             // Full-view mode needs the range setting at 300 or more plus hidden titles or
             // AllOnEveryMap. It then reports AllReach instead of a distance.
-            bool all = (hideTitles || AllOnEveryMap) && setting >= 300;
+            bool all = (hideTitles || AllOnEveryMap) && setting >= RanGameOptions.WarViewAll;
             if (all) reach = MaxReach;
             else if (hideTitles && setting > 0) reach = setting;
             CurrentReach = reach;

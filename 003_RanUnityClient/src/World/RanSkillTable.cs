@@ -102,7 +102,7 @@ namespace RanUnityClient.World
                 {
                     // The session-wide target-range bonus applies only to skills on side 1
                     // (SideEnemy). The result never drops below 0.
-                    int v = Range + (ImpactSide == 1 ? (int)GameSession.SkillTarRangeAll : 0);
+                    int v = Range + (ImpactSide == SideEnemy ? (int)GameSession.SkillTarRangeAll : 0);
                     return v < 0 ? 0 : v;
                 }
             }
@@ -110,7 +110,7 @@ namespace RanUnityClient.World
             {
                 // Levels[].Range is the apply range, not the target range. A null level counts as
                 // 0, and the enemy-side bonus follows the same rule as TarRange.
-                int v = (data != null ? data.Range : 0) + (ImpactSide == 1 ? (int)GameSession.SkillApplyRangeAll : 0);
+                int v = (data != null ? data.Range : 0) + (ImpactSide == SideEnemy ? (int)GameSession.SkillApplyRangeAll : 0);
                 return v < 0 ? 0 : v;
             }
             public int ImpactTarget;
@@ -617,7 +617,7 @@ namespace RanUnityClient.World
         {
             if (!ById.TryGetValue(Key(58, 7), out var dash) || dash.HasSpecType(16)) return;
             // MaxLevel 0 still gets a one-level row.
-            int n = Mathf.Max(1, (int)dash.MaxLevel);
+            int n = Mathf.Max(1, dash.MaxLevel);
             AppendSpecRow(dash, 16, n);
             var row = dash.Specs[dash.Specs.Length - 1];
             float[] v1 = row.V1, v2 = row.V2;
@@ -662,7 +662,7 @@ namespace RanUnityClient.World
             if (ById.TryGetValue(Key(37, 19), out var seg)) seg.DelayForDamage = 0f;
             if (ById.TryGetValue(Key(38, 11), out var call) && !call.HasSpecType(34))
                 AppendSpecRow(call, 34,
-                              Mathf.Max(1, (int)call.MaxLevel));
+                              Mathf.Max(1, call.MaxLevel));
             SetLife(38, 11, 2f);
         }
 
@@ -759,8 +759,8 @@ namespace RanUnityClient.World
             if (ById.TryGetValue(Key(38, 14), out var zap))
             {
                 // Stun at 20%, 1.5 s.
-                zap.StateBlow = 2;
-                int n = Mathf.Max(1, (int)zap.MaxLevel);
+                zap.StateBlow = RanStateBlow.Stun;
+                int n = Mathf.Max(1, zap.MaxLevel);
                 var rows = new Skill.BlowRow[n];
                 for (int i = 0; i < n; i++)
                     rows[i] = new Skill.BlowRow { Rate = 20f, Var1 = 0f, Var2 = 0f };

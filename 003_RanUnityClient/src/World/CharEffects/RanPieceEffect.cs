@@ -329,7 +329,7 @@ namespace RanUnityClient.World.CharEffects
                 if (e.Type == FxMaterial) { component.materialSystem = true; break; }
             }
             // clamp to the top tier
-            component.level = Mathf.Min(cpsLevel, 11);
+            component.level = Mathf.Min(cpsLevel, LevelLimit);
             component.hairColor = hairColor;
             component.subColor = subColor;
             component.userColourSet = userColourSet;
@@ -345,7 +345,7 @@ namespace RanUnityClient.World.CharEffects
         {
             // Changes only the tier that UpdateLevel reads. Masks and coating stay as SetupLevel
             // left them. With no LEVEL effect in the chain, nothing reads this value.
-            level = Mathf.Min(cpsLevel, 11);
+            level = Mathf.Min(cpsLevel, LevelLimit);
         }
 
         private void Build()
