@@ -290,7 +290,7 @@ namespace RanUnityClient.World
             var hitbox = root.AddComponent<SphereCollider>();
             // The centre is at Hover height. With radius 9 the tap sphere spans from 3 below the
             // drop to 15 above it.
-            hitbox.center = new Vector3(0f, 6f, 0f);
+            hitbox.center = new Vector3(0f, Hover, 0f);
             hitbox.radius = 9f;
             hitbox.isTrigger = true;
             root.AddComponent<RanGroundDropTag>().DropId = drop.DropId;
@@ -482,9 +482,9 @@ namespace RanUnityClient.World
             FindAnyObjectByType<CombatController>()?.CancelReservation();
 
             // A pickup the box options refuse is answered with a notice instead of being sent.
-            if (RanQBoxOption.BlocksPickup(tag.DropId, out string persureNotice))
+            if (RanQBoxOption.BlocksPickup(tag.DropId, out string notice))
             {
-                RanUnityClient.UI.Hud.RanHudMobile.Instance?.ShowNotice(persureNotice);
+                RanUnityClient.UI.Hud.RanHudMobile.Instance?.ShowNotice(notice);
                 return;
             }
             WorldNet.Instance?.SendPickupItem(tag.DropId);

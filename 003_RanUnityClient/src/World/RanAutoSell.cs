@@ -538,7 +538,7 @@ namespace RanUnityClient.World
                 Options = RanAutoSellRules.DescribeOptions(owned),
                 Price = price,
                 Why = why,
-                RebuyPrice = PriceToPry(price),
+                RebuyPrice = RebuyPriceOf(price),
                 Rebuyable = true,
             });
             // Earned counts every sale of the run, including rows that can no longer be bought
@@ -552,7 +552,7 @@ namespace RanUnityClient.World
         }
 
         /// <summary>SELLITEMCOST: max(price,100) × 2.</summary>
-        static long PriceToPry(long price) => (long)(Math.Max(price, MinRebuyPrice) * RebuyMultiple);
+        static long RebuyPriceOf(long price) => (long)(Math.Max(price, MinRebuyPrice) * RebuyMultiple);
 
         /// <summary>
         /// The server's own short-time sale list is the source of truth for whether an item can

@@ -40,16 +40,16 @@ namespace RanUnityClient.World
             float frac = hour - h;
 
             // Example: 12:00 gives 1, 03:00 gives 0, 05:15 gives 0.25 and 18:45 gives 0.25.
-            float darkness = (FadeIn <= h && h < NightStart) ? 1f : 0f;
+            float daylight = (FadeIn <= h && h < NightStart) ? 1f : 0f;
             if (h == FadeIn)
             {
-                darkness = frac; // 05:00-05:59 brightens up
+                daylight = frac; // 05:00-05:59 brightens up
             }
             else if (h == NightStart)
             {
-                darkness = 1f - frac; // 18:00-18:59 darkens down
+                daylight = 1f - frac; // 18:00-18:59 darkens down
             }
-            return Mathf.Clamp01(darkness);
+            return Mathf.Clamp01(daylight);
         }
 
         public static float BaseFactNow => BaseFact(ThaiHour);

@@ -116,7 +116,7 @@ namespace RanUnityClient.World
                 // 0 or empty fields.
                 if (!ReadInt(p, ref r, out int chaNum)) break;
                 ReadInt(p, ref r, out int flag);
-                ReadByte(p, ref r, out byte conf);
+                ReadByte(p, ref r, out byte online);
                 ReadInt(p, ref r, out int klass);
                 ReadInt(p, ref r, out int level);
                 ReadInt(p, ref r, out int map);
@@ -128,7 +128,7 @@ namespace RanUnityClient.World
                 var f = existing ?? new Friend();
                 f.ChaNum = chaNum;
                 f.Flag = flag;
-                f.Online = conf != 0;
+                f.Online = online != 0;
                 f.ClassIndex = klass;
                 f.Level = level;
                 f.MapId = map;
@@ -228,7 +228,7 @@ namespace RanUnityClient.World
             int r = 0;
             if (!ReadStr(p, ref r, out string name)) return;
             ReadInt(p, ref r, out int flag);
-            ReadByte(p, ref r, out byte conf);
+            ReadByte(p, ref r, out byte online);
             ReadInt(p, ref r, out int map);
             ReadInt(p, ref r, out int level);
 
@@ -237,7 +237,7 @@ namespace RanUnityClient.World
             {
                 bool wasOnline = f.Online;
                 f.Flag = flag;
-                f.Online = conf != 0;
+                f.Online = online != 0;
                 f.MapId = map;
                 f.Level = level;
                 // Notice only on an offline-to-online change, checked against the flag just

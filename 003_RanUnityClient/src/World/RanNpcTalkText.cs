@@ -53,9 +53,9 @@ namespace RanUnityClient.World
         public static string Get(string key)
         {
             EnsureLoaded();
-            if (!string.IsNullOrEmpty(key) && Fixes.TryGetValue(key, out string fixedKind))
+            if (!string.IsNullOrEmpty(key) && Fixes.TryGetValue(key, out string fixedText))
             {
-                return Tr.T(fixedKind);
+                return Tr.T(fixedText);
             }
 
             return !string.IsNullOrEmpty(key) && ByKey.TryGetValue(key, out string value) ? value : "";

@@ -1285,14 +1285,14 @@ namespace RanUnityClient.World
             int at = 0;
             if (!ReadInt(p, ref at, out int partyId)) return;
             if (!ReadInt(p, ref at, out int goal)) return;
-            if (!ReadStr(p, ref at, out string word)) return;
+            if (!ReadStr(p, ref at, out string note)) return;
 
             if (partyId != PartyId)
             {
                 return;
             }
 
-            SetGoal(goal, word);
+            SetGoal(goal, note);
         }
 
         private static void SetGoal(int goal, string note)
@@ -1446,8 +1446,8 @@ namespace RanUnityClient.World
             if (!ReadInt(p, ref at, out int joiner)) return;
             if (!ReadStr(p, ref at, out string name)) return;
             if (!ReadInt(p, ref at, out int level))   return;
-            if (!ReadInt(p, ref at, out int ime))     return;
-            JoinAskReceived?.Invoke(joiner, name, level, ime);
+            if (!ReadInt(p, ref at, out int classIndex))     return;
+            JoinAskReceived?.Invoke(joiner, name, level, classIndex);
         }
 
         private static void HandleJoinAskFb(byte[] p)

@@ -73,9 +73,9 @@ namespace RanUnityClient.World
 
             private void Awake() => animator = GetComponentInChildren<Animator>();
 
-            public void PlayFunny(int lesson)
+            public void PlayFunny(int funny)
             {
-                if (animator != null) animator.SetTrigger("Funny" + lesson);
+                if (animator != null) animator.SetTrigger("Funny" + funny);
             }
         }
 
@@ -204,10 +204,10 @@ namespace RanUnityClient.World
             return i >= 0 && i < Accessories.Length ? Accessories[i] : null;
         }
 
-        public static void SendFunny(int lesson)
+        public static void SendFunny(int funny)
         {
             if (!HasPet) return;
-            RanWire.Send(NetMsgType.NET_MSG_PET_FUNNY, new RanStorageClient.Writer().Int(lesson).ToArray());
+            RanWire.Send(NetMsgType.NET_MSG_PET_FUNNY, new RanStorageClient.Writer().Int(funny).ToArray());
         }
 
         /// <summary>Whether a learned skill may go into this slot (mid -1 empties it).</summary>
@@ -348,7 +348,7 @@ namespace RanUnityClient.World
                     Changed?.Invoke();
                     return true;
                 case NetMsgType.NET_MSG_PET_FUNNY_BRD:
-                    if (RanWire.ReadInt(p, ref at, out int lesson)) MyView?.PlayFunny(lesson);
+                    if (RanWire.ReadInt(p, ref at, out int funny)) MyView?.PlayFunny(funny);
                     return true;
                 case NetMsgType.NET_MSG_PET_GIVE_FOOD_FB:
                 {

@@ -683,7 +683,7 @@ namespace RanUnityClient.World
                 if (payload[0] == 2 && payload.Length >= 18)
                 {
                     byte code = payload[1];
-                    int text = BitConverter.ToInt32(payload, 2);
+                    int crow = BitConverter.ToInt32(payload, 2);
                     int left = BitConverter.ToInt32(payload, 6);
                     long price = BitConverter.ToInt64(payload, 10);
                     var h = RanUnityClient.UI.Hud.RanHudMobile.Instance;
@@ -694,7 +694,6 @@ namespace RanUnityClient.World
                         {
                             // On success the int at offset 2 carries the crow id of the shop to
                             // open.
-                            int crow = text;
                             RanUnityClient.UI.Hud.RanHudWindows.Instance?.NpcShop.OpenFor(crow);
                             // The minutes are left / 60 rounded up, with a floor of 1: 61 gives 2
                             // and 0 gives 1. A price above 0 means this call paid, and 0 means

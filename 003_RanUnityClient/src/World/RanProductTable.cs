@@ -226,7 +226,7 @@ namespace RanUnityClient.World
                     int o = start + 5;
                     // RandomOption is set when the result is in places 11-20 of its block of 20,
                     // so results 11-20 and 31-40 get it.
-                    bool nota = ((o - 1) % 20) / 5 >= 2;
+                    bool randomOption = ((o - 1) % 20) / 5 >= 2;
                     int nStart = (((start - 1) % 20) / 5) switch {
                         0 => 6,
                         1 => 4,
@@ -235,7 +235,7 @@ namespace RanUnityClient.World
                     all.Add(new Recipe{ Key=key, ProductType=9, Level=0,
                         Materials=new[]{ new Ingredient(382,start, nStart) },
                         Result=new Ingredient(382,o,1),
-                        Rate=100, Price=20_000_000, RandomOption=nota });
+                        Rate=100, Price=20_000_000, RandomOption=randomOption });
                     start++; nk++;
                 }
             }

@@ -72,18 +72,18 @@ namespace RanUnityClient.World
 
         public static void Apply()
         {
-            bool scene3D = RanWarLite.Active;
+            bool warLite = RanWarLite.Active;
             // Soft shadows are not part of this, because they are set on the lights and need no
             // post-processing. While RanWarLite is active every post part is forced off.
-            bool post = (AntiAlias && !scene3D) || (Tone && !scene3D) || (Bloom && !scene3D);
+            bool post = (AntiAlias && !warLite) || (Tone && !warLite) || (Bloom && !warLite);
 
             var cam = Camera.main;
             if (cam != null)
             {
                 var data = cam.GetUniversalAdditionalCameraData();
                 data.renderPostProcessing = post;
-                data.antialiasing = AntiAlias && !scene3D ? AntialiasingMode.FastApproximateAntialiasing : AntialiasingMode.None;
-                cam.allowHDR = Bloom && !scene3D;
+                data.antialiasing = AntiAlias && !warLite ? AntialiasingMode.FastApproximateAntialiasing : AntialiasingMode.None;
+                cam.allowHDR = Bloom && !warLite;
             }
 
             // The pipeline asset: bloom needs an HDR intermediate.
@@ -101,11 +101,11 @@ namespace RanUnityClient.World
                 }
                 // Written only on a real change, so repeated Apply calls leave the asset
                 // untouched.
-                if (asset.supportsHDR != (Bloom && !scene3D)) asset.supportsHDR = Bloom && !scene3D;
+                if (asset.supportsHDR != (Bloom && !warLite)) asset.supportsHDR = Bloom && !warLite;
             }
 
-            var line = $"camera={(cam != null ? cam.name : "none")} post={post} aa={AntiAlias && !scene3D} " +
-                $"tone={Tone && !scene3D} bloom={Bloom && !scene3D} softShadow={SoftShadow}";
+            var line = $"camera={(cam != null ? cam.name : "none")} post={post} aa={AntiAlias && !warLite} " +
+                $"tone={Tone && !warLite} bloom={Bloom && !warLite} softShadow={SoftShadow}";
             // Strength is not part of the compared line, so a strength change on its own logs
             // nothing.
             if (line != lastLogged)

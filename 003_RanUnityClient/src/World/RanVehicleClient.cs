@@ -360,23 +360,23 @@ namespace RanUnityClient.World
         private static void HandleBoostFb(byte[] p)
         {
             if (p == null || p.Length < 2) return;
-            int skill = p[0];
-            int result = p[1];
+            int fb = p[0];
+            int state = p[1];
 
             // The second byte is taken as the new BoostState only when the first byte equals
             // UseFbOk.
-            if (skill == UseFbOk)
+            if (fb == UseFbOk)
             {
                 // Using sets a 6 s deadline and Delay a 20 s one; any other state sets the
                 // deadline to now, so BoostRemain reads 0.
-                BoostState = result;
+                BoostState = state;
                 // Using = 6s countdown; Delay = 20s countdown.
-                boostRemainAt = result == RanVehicleClient.BoostUsing ? Time.unscaledTime + 6f
-                                : result == RanVehicleClient.BoostDelay ? Time.unscaledTime + 20f
+                boostRemainAt = state == RanVehicleClient.BoostUsing ? Time.unscaledTime + 6f
+                                : state == RanVehicleClient.BoostDelay ? Time.unscaledTime + 20f
                                 : Time.unscaledTime;
             }
 
-            BoostFb?.Invoke(skill, result);
+            BoostFb?.Invoke(fb, state);
             Changed?.Invoke();
         }
 

@@ -22,19 +22,19 @@ namespace RanUnityClient.World
         public event Action<int> InvenMoveFbReceived;
         /// <summary>The buyback list (true = rows added to the list shown, false = a whole new list).</summary>
         public event Action<bool, List<RebuyItem>> RebuyListReceived;
-        /// <summary>Buyback result (code, lifetime gold).</summary>
+        /// <summary>Buyback result (code, guid of the item bought back).</summary>
         public event Action<int, long> RebuyFbReceived;
         /// <summary>Coin exchange result (code, main id, sub id).</summary>
         public event Action<int, int, int> ExchangeFbReceived;
         /// <summary>Destroy result (code).</summary>
         public event Action<int> GarbageFbReceived;
-        /// <summary>Auto-sell answer (result, occupied cells, lifetime gold); the Last lists are set first.</summary>
+        /// <summary>Auto-sell answer (result, the number sold, the gold earned); the Last lists are set first.</summary>
         public event Action<int, int, long> AutoSellFbReceived;
 
         /// <summary>Guids the last auto-sell answer refused, or null when it named none.</summary>
         public List<long> LastAutoSellRefused { get; private set; }
         /// <summary>Rows the last auto-sell answer accepted (guid, count sold, gold), or null.</summary>
-        public List<(long id, int win, long gold)> LastAutoSellAccepted { get; private set; }
+        public List<(long id, int count, long gold)> LastAutoSellAccepted { get; private set; }
 
         // ---- item record ------------------------------------------------------------------------
 
@@ -379,7 +379,7 @@ namespace RanUnityClient.World
         /// An item-source list: a count byte, then per row two strings (ushort byte length +
         /// UTF-8): what it is and where it comes from. False when the list overruns the payload.
         /// </summary>
-        private static bool R(byte[] p, ref int at, List<(string q, string src)> list)
+        private static bool ReadSourceList(byte[] p, ref int at, List<(string q, string src)> list)
         {
             if (at + 1 > p.Length) return false;
             int count = p[at++];

@@ -490,15 +490,15 @@ namespace RanUnityClient.World
             // The birth effect is skipped when the visual failed to build.
             if ((flags & 0x08) != 0 && view.Root != null && !inSpawnSweep)
             {
-                string cigPath = RanCrowEffects.BirthOf(crowId);
-                if (string.IsNullOrEmpty(cigPath))
+                string birthPath = RanCrowEffects.BirthOf(crowId);
+                if (string.IsNullOrEmpty(birthPath))
                 {
                     // Crows without their own birth effect use the shared one.
-                    cigPath = RanCharEffects.EgpFor("strMOB_GEM_EFFECT");
+                    birthPath = RanCharEffects.EgpFor("strMOB_GEM_EFFECT");
                 }
                 var skillFx = World.RanSkillEffects.Instance;
-                if (skillFx != null && !string.IsNullOrEmpty(cigPath))
-                    skillFx.SpawnOneShot(cigPath, pos, null);
+                if (skillFx != null && !string.IsNullOrEmpty(birthPath))
+                    skillFx.SpawnOneShot(birthPath, pos, null);
             }
 
             // A hidden-name mob shows neither its name nor its health bar.

@@ -195,8 +195,8 @@ namespace RanUnityClient.World
             }
         }
 
-        // CROW_MOVETO payload: count(int), then count x {crowId(int), curX(f),
-        // y(f, unused), curZ(f), speed(f), destX(f), destZ(f)}.
+        // CROW_MOVETO payload: count(int), then count x {crowId(int), destX(f),
+        // y(f, unused), destZ(f), speed(f), curX(f), curZ(f)}.
         void HandleMoveBurst (byte[] payload)
         {
             if (payload.Length < 4) return;
@@ -213,18 +213,18 @@ namespace RanUnityClient.World
                 int o = 4 + i * MoveRecordSize;
                 // Each record reads up to o + 28, so MoveRecordSize must be at least 28 bytes.
                 int crowId = BitConverter.ToInt32 (payload, o);
-                float curX = BitConverter.ToSingle (payload, o + 4);
-                float curZ = BitConverter.ToSingle (payload, o + 12);
+                float destX = BitConverter.ToSingle (payload, o + 4);
+                float destZ = BitConverter.ToSingle (payload, o + 12);
                 float speed = BitConverter.ToSingle (payload, o + 16);
-                float destX = BitConverter.ToSingle (payload, o + 20);
-                float destZ = BitConverter.ToSingle (payload, o + 24);
+                float curX = BitConverter.ToSingle (payload, o + 20);
+                float curZ = BitConverter.ToSingle (payload, o + 24);
 
                 // A move can arrive before the mob's view is up: park the
                 // latest one so it can be replayed once the view exists.
                 if (!mobs.TryGetValue (crowId, out var a) || a.Root == null) {
                     // Only the newest move per crow is kept; an earlier parked move for the same
                     // crow is overwritten.
-                    pendingMoves[crowId] = new PendingMove (curX, curZ, speed, destX, destZ);
+                    pendingMoves[crowId] = new PendingMove (destX, destZ, speed, curX, curZ);
                     continue;
                 }
                 var pos = a.Root.transform.position;
@@ -233,7 +233,7 @@ namespace RanUnityClient.World
                 // locomotion settles to idle.
                 if (speed <= 0.01f) {
                     // Stopped: settle on the ground at the reported spot.
-                    var stopped = new Vector3 (curX, pos.y, curZ);
+                    var stopped = new Vector3 (destX, pos.y, destZ);
                     // If no ground is found, the current height is kept.
                     if (TrySampleGround (stopped, a.BodyHeight, out float stopY))
                         stopped.y = stopY;
@@ -242,14 +242,14 @@ namespace RanUnityClient.World
                     a.Dest = stopped;
                     a.MoveSpeed = 0f;
                 } else {
-                    var cur = new Vector3 (destX, pos.y, destZ);   // predicts toward destX/Z
-                    // The error is measured against the reported destination point.
+                    var cur = new Vector3 (curX, pos.y, curZ);
+                    // The error is measured against the reported current point.
                     float err = Vector3.Distance (pos, cur);
                     if (err > MobSnapDistance)
                         a.Root.transform.position = cur;            // teleport -> snap
                     else if (err > 0.01f)
                         a.Root.transform.position = Vector3.Lerp (pos, cur, MobCorrectionRate); // converge
-                    a.Dest = new Vector3 (curX, pos.y, curZ);
+                    a.Dest = new Vector3 (destX, pos.y, destZ);
                     a.MoveSpeed = speed;
                 }
                 SetLocomotion (a);

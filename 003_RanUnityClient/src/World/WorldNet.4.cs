@@ -78,13 +78,13 @@ namespace RanUnityClient.World
         {
             if (NetworkManager.Instance == null) return;
             NetworkManager.Instance.SendData(
-                PacketHandler.CreatePacket(9901u, new byte[] { (byte)(join ? 1 : 0) }));
+                PacketHandler.CreatePacket(RanCtfWarClient.MsgJoin, new byte[] { (byte)(join ? 1 : 0) }));
         }
 
         public void SendCtfQuit()
         {
             if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9907u, Array.Empty<byte>()));
+            NetworkManager.Instance.SendData(PacketHandler.CreatePacket(RanCtfWarClient.MsgQuit, Array.Empty<byte>()));
         }
 
         public void SendFashionWear(int mainId, int subId, long guid = 0)
@@ -286,7 +286,7 @@ namespace RanUnityClient.World
             int sid = BitConverter.ToInt32(p, at); at += 4;
             var q   = new List<(string, string)>();
             var s   = new List<(string, string)>();
-            if (!R(p, ref at, q) || !R(p, ref at, s)) return;
+            if (!ReadSourceList(p, ref at, q) || !ReadSourceList(p, ref at, s)) return;
             ItemSourceReceived?.Invoke(mid, sid, q, s);
         }
 
@@ -473,7 +473,7 @@ namespace RanUnityClient.World
         }
 
         /// <summary>
-        /// Bytes 8..11 are not read. used 0 means the row was accepted, and the effect depends on
+        /// Bytes 8..11 are not read. refusal 0 means the row was accepted, and the effect depends on
         /// whether the session already shows the skill above level 0.
         /// </summary>
         void HandleSkillUpFb(byte[] payload)
@@ -481,8 +481,8 @@ namespace RanUnityClient.World
             if (payload == null || payload.Length < 16) return;
             int mid = BitConverter.ToInt32(payload, 0);
             int sid = BitConverter.ToInt32(payload, 4);
-            int used = BitConverter.ToInt32(payload, 12);
-            if (used == 0)
+            int refusal = BitConverter.ToInt32(payload, 12);
+            if (refusal == 0)
             {
                 bool learned = GameSession.SkillLevel(mid, sid) > 0;
                 if (player != null) RanCharEffects.PlayAt(
@@ -493,11 +493,11 @@ namespace RanUnityClient.World
                 var sk = RanSkillTable.Get(mid, sid);
                 // An unknown skill is named by its ids, such as "12/3".
                 string name = sk != null ? sk.Name : $"{mid}/{sid}";
-                /* used is sGRADE_X in GLCharacter.h:1206-1213 - the reason the row was refused. */
-                string why  = RanSkillLearn.RefusalText(used);
+                /* refusal is sGRADE_X in GLCharacter.h:1206-1213 - the reason the row was refused. */
+                string why  = RanSkillLearn.RefusalText(refusal);
                 RanHudMobile.Instance?.AddChatLine(Tr.F("<color=#FF5555>[สกิล] {0}: {1}</color>", name, why));
                 RanHudMobile.Instance?.ShowNotice($"{name}: {why}");
-                Debug.Log($"[skills] '{name}' refused: {why} (check {used})");
+                Debug.Log($"[skills] '{name}' refused: {why} (check {refusal})");
             }
         }
 

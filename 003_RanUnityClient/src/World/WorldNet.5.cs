@@ -358,8 +358,9 @@ namespace RanUnityClient.World
         }
 
         /// <summary>
-        /// Layout: map, drop number, mid, sid, count, position floats at 20..28 and an int at 32.
-        /// The int at 36 needs 40 bytes and the byte at 40 needs 41; both read 0 otherwise.
+        /// Layout: map, drop number, mid, sid, count, position floats at 20..28 and the owner's chaNum
+        /// at 32. The owner's party at 36 needs 40 bytes and the grade at 40 needs 41; both read 0
+        /// otherwise.
         /// </summary>
         private void HandleItemDrop(byte[] payload)
         {
@@ -376,14 +377,14 @@ namespace RanUnityClient.World
                 BitConverter.ToSingle(payload, 20),
                 BitConverter.ToSingle(payload, 24),
                 BitConverter.ToSingle(payload, 28));
-            int posOne = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(32));
-            int posTwo = payload.Length >= 40 ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(36)) : 0;
-            byte reward = payload.Length >= 41 ? payload[40] : (byte)0;
+            int ownerChaNum = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(32));
+            int ownerPartyId = payload.Length >= 40 ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(36)) : 0;
+            byte grade = payload.Length >= 41 ? payload[40] : (byte)0;
             // Require is used on arrival, so a drop always has a manager to land in.
-            RanGroundDrops.Require().Add(dropNum, mid, sid, count, 0, pos, posOne, posTwo, reward);
+            RanGroundDrops.Require().Add(dropNum, mid, sid, count, 0, pos, ownerChaNum, ownerPartyId, grade);
         }
         /// A dropped item was taken or its time ran out. The drop number identifies it;
-        /// the optional second int is passed on with it.
+        /// the optional second int, the taker's chaNum, is passed on with it.
         private void HandleItemDropGone(byte[] payload)
         {
             if (payload == null || payload.Length < 4)
@@ -391,9 +392,9 @@ namespace RanUnityClient.World
                 return;
             }
             int dropNum = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(0));
-            int toMap = payload.Length >= 8 ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(4)) : 0;
+            int takerChaNum = payload.Length >= 8 ? BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(4)) : 0;
             // With no manager present, nothing is removed.
-            RanGroundDrops.Instance?.Remove(dropNum, toMap);
+            RanGroundDrops.Instance?.Remove(dropNum, takerChaNum);
         }
         /// PLAYER_MONEY: the character's exact money on login, then a running balance after each pickup.
         private void HandlePlayerMoney(byte[] payload)
@@ -852,7 +853,7 @@ namespace RanUnityClient.World
             // I() reads at the current offset without moving it. Step receives the value already
             // read and only then advances by 4, so Step(I()) consumes exactly one int. The worn
             // and skill loops below call I() without Step and advance at themselves.
-            int Step(int read) { int v = read; at += 4; return v; }
+            int Step(int read) { at += 4; return read; }
 
             // Read strictly in order; the name's length decides where the rest starts.
             var info = new RanReferCharWindow.Info();

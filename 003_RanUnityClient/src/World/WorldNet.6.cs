@@ -22,10 +22,10 @@ namespace RanUnityClient.World
             if (payload == null || payload.Length < 10) return;
             int cardLines = BitConverter.ToUInt16(payload, 0);
             int basicLines = BitConverter.ToUInt16(payload, 2);
-            int zero = BitConverter.ToUInt16(payload, 4);
-            int extendedLines = BitConverter.ToInt32(payload, 6);
-            GameSession.SetInvenLine(cardLines, basicLines, zero, extendedLines);
-            Debug.Log($"[items] inven lines: {cardLines} card line(s) on {basicLines} default (max {zero}) -> {extendedLines} usable cells.");
+            int maxLines = BitConverter.ToUInt16(payload, 4);
+            int usableCells = BitConverter.ToInt32(payload, 6);
+            GameSession.SetInvenLine(cardLines, basicLines, maxLines, usableCells);
+            Debug.Log($"[items] inven lines: {cardLines} card line(s) on {basicLines} default (max {maxLines}) -> {usableCells} usable cells.");
         }
 
         /// <summary>Inventory-expansion card result: 1 = card line added, 2 = no such card,
@@ -93,11 +93,11 @@ namespace RanUnityClient.World
 
         private void HandleAutoSellFb(byte[] payload)
         {
-            // Fixed header: added height (4 bytes), occupied (4), lifetime gold (8).
+            // Fixed header: result (4 bytes), the number sold (4), the gold earned (8).
             if (payload == null || payload.Length < 16) return;
-            int addedHeight = BitConverter.ToInt32(payload, 0);
-            int occupied = BitConverter.ToInt32(payload, 4);
-            long lifetimeGold = BitConverter.ToInt64(payload, 8);
+            int result = BitConverter.ToInt32(payload, 0);
+            int soldCount = BitConverter.ToInt32(payload, 4);
+            long earned = BitConverter.ToInt64(payload, 8);
             // Both lists are cleared first, so a reply without the optional blocks leaves them
             // null and never carries over the previous reply's data.
             LastAutoSellRefused = null;
@@ -122,12 +122,12 @@ namespace RanUnityClient.World
             // Accepted findings follow, each carrying its proceeds.
             if (payload.Length >= offset + 4)
             {
-                // Each accepted row is 20 bytes: an 8-byte id, a 4-byte win and 8 bytes of gold.
+                // Each accepted row is 20 bytes: an 8-byte id, a 4-byte count and 8 bytes of gold.
                 // Two rows need offset + 4 + 40 bytes.
                 int acceptedCount = BitConverter.ToInt32(payload, offset);
                 if (acceptedCount > 0 && acceptedCount <= 300 && payload.Length >= offset + 4 + acceptedCount * 20)
                 {
-                    var accepted = new List<(long id, int win, long gold)>(acceptedCount);
+                    var accepted = new List<(long id, int count, long gold)>(acceptedCount);
                     int p = offset + 4;
                     for (int i = 0; i < acceptedCount; i++)
                     {
@@ -137,19 +137,19 @@ namespace RanUnityClient.World
                     LastAutoSellAccepted = accepted;
                 } else if (acceptedCount == 0)
                 {
-                    LastAutoSellAccepted = new List<(long id, int win, long gold)>();
+                    LastAutoSellAccepted = new List<(long id, int count, long gold)>();
                 }
             }
             // Both Last lists are set before this event, so handlers can read them here.
-            AutoSellFbReceived?.Invoke(addedHeight, occupied, lifetimeGold);
+            AutoSellFbReceived?.Invoke(result, soldCount, earned);
         }
 
         private void HandleRebuyFb(byte[] payload)
         {
-            // A 4-byte result code followed by 8 bytes of lifetime gold.
+            // A 4-byte result code followed by the 8-byte guid of the item bought back.
             if (payload == null || payload.Length < 12) return;
             int code = BitConverter.ToInt32(payload, 0);
-            long lifetimeGold = BitConverter.ToInt64(payload, 4);
+            long guid = BitConverter.ToInt64(payload, 4);
             // Only code 5 is a success. Every unknown code shows the generic failure.
             string key = code switch
             {
@@ -161,7 +161,7 @@ namespace RanUnityClient.World
                 _ => "BUY_REBUYITEM_FAILED",
             };
             RanUnityClient.UI.Hud.RanHudMobile.Instance?.ShowNotice(RanGameText.Get(key));
-            RebuyFbReceived?.Invoke(code, lifetimeGold);
+            RebuyFbReceived?.Invoke(code, guid);
         }
 
         /// <summary>The outcome of an EMKIETC coin exchange. On success the message names the received coin.</summary>
@@ -359,16 +359,14 @@ namespace RanUnityClient.World
         {
             // Six 16-bit stats followed by one 32-bit value at offset 12.
             if (payload.Length < 16) return;
-            int strength = BitConverter.ToUInt16(payload, 0);
-            int spirit = BitConverter.ToUInt16(payload, 2);
-            int dexterity = BitConverter.ToUInt16(payload, 4);
-            int intellect = BitConverter.ToUInt16(payload, 6);
-            ushort required = BitConverter.ToUInt16(payload, 8);
-            int reserve = BitConverter.ToUInt16(payload, 10);
-            // UpdateStats takes its arguments in a different order from the wire (required,
-            // reserve, spirit, intellect, dexterity, strength). Keep this mapping when either side
-            // changes.
-            RanUnityClient.Network.GameSession.UpdateStats(required, reserve, spirit, intellect, dexterity, strength,
+            int pow = BitConverter.ToUInt16(payload, 0);
+            int dex = BitConverter.ToUInt16(payload, 2);
+            int spi = BitConverter.ToUInt16(payload, 4);
+            int intel = BitConverter.ToUInt16(payload, 6);
+            ushort str = BitConverter.ToUInt16(payload, 8);
+            int sta = BitConverter.ToUInt16(payload, 10);
+            // UpdateStats takes its arguments in another order than the wire's.
+            RanUnityClient.Network.GameSession.UpdateStats(str, sta, dex, intel, spi, pow,
                 BitConverter.ToInt32(payload, 12));
         }
 
@@ -784,20 +782,20 @@ namespace RanUnityClient.World
         /// <summary>EMGET_BOSS_DAMAGE_RANK_FB ranking snapshot -> RanBossDamageMeter.</summary>
         private void HandleBossDamageRank(byte[] p)
         {
-            // int ok(=1) | N<MAP> mapName | int crowNum(Gaea)
+            // int ok(=1) | N<MAP> bossName | int hp
             if (p == null || p.Length < 4) return;
             int o = 0;
             // The ok field is skipped without checking its value.
             o += 4; // ok
-            string mapName = ReadMeterStr(p, ref o);
-            // After the map name come crowNum (4), hp (4), dps (8), the dead flag (1) and maxHp
-            // (4).
-            if (mapName == null || p.Length < o + 21) return;
-            int crowNum = BitConverter.ToInt32(p, o); o += 4;
+            string bossName = ReadMeterStr(p, ref o);
+            // After the boss name come hp (4), maxHp (4), the total (8), the dead flag (1) and the
+            // owner's chaNum (4).
+            if (bossName == null || p.Length < o + 21) return;
             int hp = BitConverter.ToInt32(p, o); o += 4;
-            long dps = BitConverter.ToInt64(p, o); o += 8;
-            bool mobDead = p[o] != 0; o += 1;
             int maxHp = BitConverter.ToInt32(p, o); o += 4;
+            long total = BitConverter.ToInt64(p, o); o += 8;
+            bool dead = p[o] != 0; o += 1;
+            int ownerChaNum = BitConverter.ToInt32(p, o); o += 4;
             int n = p[o]; o += 1;
             // At most 5 entries are read, whatever the count says.
             if (n < 0 || n > 5) n = 5;
@@ -820,21 +818,21 @@ namespace RanUnityClient.World
             {
                 for (int i = 0; i < n; i++) { entries[i].PartyId = BitConverter.ToUInt16(p, o); o += 2; }
             }
-            // Optional trailer: the local player's slot, then the server-measured per-character DPS in
+            // Optional trailer: the regen per second, then the server-measured per-character DPS in
             // the same order as the entries.
-            int mySlot = 0;
-            // mySlot stays 0 when the trailer is absent.
+            int regenPerSecond = 0;
+            // regenPerSecond stays 0 when the trailer is absent.
             if (p.Length >= o + 4)
             {
-                mySlot = BitConverter.ToInt32(p, o);
+                regenPerSecond = BitConverter.ToInt32(p, o);
                 o += 4;
             }
             if (p.Length >= o + n * 4)
             {
                 for (int i = 0; i < n; i++) { entries[i].Dps = BitConverter.ToInt32(p, o); o += 4; }
             }
-            RanUnityClient.UI.Hud.RanBossDamageMeter.Push(mapName, crowNum, hp, dps, mobDead, maxHp,
-                entries, GameSession.ChaNum, mySlot);
+            RanUnityClient.UI.Hud.RanBossDamageMeter.Push(bossName, hp, maxHp, total, dead, ownerChaNum,
+                entries, GameSession.ChaNum, regenPerSecond);
         }
     }
 }

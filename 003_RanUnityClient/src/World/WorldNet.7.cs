@@ -839,8 +839,8 @@ namespace RanUnityClient.World
         {
             // Bytes 0 to 3 are not read, and delayStep and count are single bytes.
             if (p.Length < 34) return;
-            int casterCanonical = BitConverter.ToInt32(p, 4);
-            int skillMain = BitConverter.ToInt32(p, 8);
+            int skillMain = BitConverter.ToInt32(p, 4);
+            int skillSub = BitConverter.ToInt32(p, 8);
             int targetGaeaId = BitConverter.ToInt32(p, 12);
             int delayStep = p[16];
             int effectResult = BitConverter.ToInt32(p, 17);
@@ -853,7 +853,7 @@ namespace RanUnityClient.World
             // than count without failing. A count of 3 needs 46 bytes, and at 42 bytes only two
             // are read.
             for (int i = 0, o = 34; i < count && o + 4 <= p.Length; i++, o += 4) effects.Add(BitConverter.ToInt32(p, o));
-            var skill = RanSkillTable.Get(casterCanonical, skillMain); if (skill == null) return;
+            var skill = RanSkillTable.Get(skillMain, skillSub); if (skill == null) return;
             RanSkillEffects.Instance?.PlayDelayedAction(skill, targetGaeaId, delayStep, effectResult, new Vector3(x, y, z), effects);
         }
     }

@@ -498,16 +498,16 @@ namespace RanUnityClient.World
         {
             if (payload.Length < 12) return;
             int cha = BitConverter.ToInt32(payload, 0);
-            int effectId = BitConverter.ToInt32(payload, 4);
-            int counter = BitConverter.ToInt32(payload, 8);
-            // Shorter frames fall back to anim 2 and speed 1. The speed float sits at 13, right
-            // after the anim byte, so it needs 17 bytes.
-            int anim = payload.Length >= 13 ? payload[12] : 2;
+            int targetId = BitConverter.ToInt32(payload, 4);
+            int aniSel = BitConverter.ToInt32(payload, 8);
+            // Shorter frames fall back to target kind 2 (a mob) and speed 1. The speed float sits
+            // at 13, right after the target kind byte, so it needs 17 bytes.
+            int targetCrow = payload.Length >= 13 ? payload[12] : 2;
             float speed = payload.Length >= 17 ? BitConverter.ToSingle(payload, 13) : 1f;
             if (RemotePlayerManager.Instance != null)
             {
                 var p = RemotePlayerManager.Instance.GetPlayer(cha);
-                if (p != null) p.PlayAttack(effectId, counter, anim, speed);
+                if (p != null) p.PlayAttack(targetId, aniSel, targetCrow, speed);
             }
         }
 
