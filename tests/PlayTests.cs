@@ -563,7 +563,7 @@ namespace RanClient.Tests
                     client.Until(() => RanClubClient.InClub, "the own club");
                     bravo.Send(GameServer.Msg.ClubNew, Writer(0).Str("Bears"));
                     int bears = bravo.Next(GameServer.Msg.ClubInfo).I32();
-                    client.Until(() => RanClubClient.TagOf(bravo.Character.ChaNum).Item1 == bears, "Bravo's club tag");
+                    client.Until(() => RanClubClient.TagOf(bravo.Character.ChaNum).clubId == bears, "Bravo's club tag");
 
                     // Bravo's club declares; the battle is taken in its window.
                     bravo.Send(GameServer.Msg.ClubBattleReq, Writer(RanClubClient.ClubId, 30));

@@ -121,12 +121,12 @@ namespace RanVoice
         }
 
         [UnityEngine.Scripting.Preserve]
-        public static void SetRooms(string party, string club, bool lp, bool lc, string talk)
+        public static void SetRooms(string party, string club, bool listenToParty, bool listenToClub, string talk)
         {
             wantParty = party ?? "";
             wantClub = club ?? "";
-            listenParty = lp;
-            listenClub = lc;
+            listenParty = listenToParty;
+            listenClub = listenToClub;
             talkTo = talk ?? "";
         }
 

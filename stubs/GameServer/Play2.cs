@@ -591,7 +591,7 @@ namespace GameServer
                 .ToList();
         }
 
-        private static string Q(HttpListenerRequest request, string key) => request.QueryString[key] ?? string.Empty;
+        private static string QueryParam(HttpListenerRequest request, string key) => request.QueryString[key] ?? string.Empty;
 
         /// <summary>
         /// GET /api/ranking?by=&amp;srv=&amp;lang=[&amp;school=]: the board as RanRankingWindow.BoardJ
@@ -601,12 +601,12 @@ namespace GameServer
         [Http("/api/ranking")]
         private HttpReply OnRankingHttp(HttpListenerRequest request)
         {
-            bool th = Q(request, "lang") != "en";
-            RankBoard board = RankBoards.FirstOrDefault(b => b.By == Q(request, "by")) ?? RankBoards[0];
-            int.TryParse(Q(request, "srv"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int srv);
-            int? school = int.TryParse(Q(request, "school"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int sc) && sc >= 0 ? sc : (int?)null;
+            bool thai = QueryParam(request, "lang") != "en";
+            RankBoard board = RankBoards.FirstOrDefault(b => b.By == QueryParam(request, "by")) ?? RankBoards[0];
+            int.TryParse(QueryParam(request, "srv"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int srv);
+            int? school = int.TryParse(QueryParam(request, "school"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int sc) && sc >= 0 ? sc : null;
             List<(Character c, long score)> ranked = Ranked(board, srv, school);
-            string L(string t, string e) => th ? t : e;
+            string L(string t, string e) => thai ? t : e;
 
             var filters = new List<object> { new { param = "school", value = "-1", label = L("ทุกสถาบัน", "All schools"), on = school == null } };
             for (int i = 0; i < 3; i++)

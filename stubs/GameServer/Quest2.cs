@@ -34,7 +34,7 @@ namespace GameServer
 
         /// <summary>The running quests of the character with their table rows.</summary>
         private static (QuestProg p, QuestDef q)[] RunningQuests(Character c) =>
-            c.Quests.Select(p => (p, QuestDefs.FirstOrDefault(d => d.Id == p.Id))).Where(x => x.Item2 != null).ToArray();
+            c.Quests.Select(p => (p, q: QuestDefs.FirstOrDefault(d => d.Id == p.Id))).Where(x => x.q != null).ToArray();
 
         /// <summary>
         /// A mob the character killed (World's HitMob): QUEST_MOB_KILL (int id, int kills, byte all

@@ -681,7 +681,7 @@ namespace GameServer
                 k.Item.Count = k.Left;
                 PutInBag(c, k.Item);
             }
-            long earned = (long)(k.Total - k.Left) * k.Price;
+            long earned = (k.Total - k.Left) * k.Price;
             c.Money += earned;
             Store.Save();
             SendConsignList(s);

@@ -538,9 +538,9 @@ namespace GameServer
             s.Send(Msg.MallBalanceState, new PacketWriter().U8(1).I64(points).I64(0).I64(points).I64(0));
             if (!tier) return;
             // Nothing was ever paid, so the account sits on the first tier.
-            var tiers = new[] { ("Member", 0L, 0, "#C0C0C0"), ("Silver", 1000L, 300, "#E0E0F0"), ("Gold", 5000L, 500, "#FFD700") };
-            var w = new PacketWriter().I32(0).Str(tiers[0].Item1).Str(tiers[0].Item4).I32(tiers[0].Item3).I64(0).I64(tiers[1].Item2).Str(tiers[1].Item1).I32(tiers.Length);
-            foreach (var t in tiers) w.Str(t.Item1).I64(t.Item2).I32(t.Item3).Str(t.Item4);
+            var tiers = new (string Name, long Threshold, int PercentX100, string Color)[] { ("Member", 0L, 0, "#C0C0C0"), ("Silver", 1000L, 300, "#E0E0F0"), ("Gold", 5000L, 500, "#FFD700") };
+            var w = new PacketWriter().I32(0).Str(tiers[0].Name).Str(tiers[0].Color).I32(tiers[0].PercentX100).I64(0).I64(tiers[1].Threshold).Str(tiers[1].Name).I32(tiers.Length);
+            foreach (var t in tiers) w.Str(t.Name).I64(t.Threshold).I32(t.PercentX100).Str(t.Color);
             s.Send(Msg.MallTierInfo, w);
         }
 
@@ -1204,9 +1204,9 @@ namespace GameServer
             var w = new PacketWriter().F32(1f).F32(1f).F32(1f).U8(0).U8(0).I32(0).U8(20).U8(2).U8(0).I32(0);
             w.U8((byte)EventDungeons.Length);
             foreach (var d in EventDungeons) w.I32(d.Id).I32(d.PerDay).I32(EntriesLeft(c, d));
-            var switches = new[] { ("attend", "00:00"), ("dungeon", "00:00"), ("oddeven", "00:00"), ("lastsurvivor", "20:00") };
+            var switches = new (string Id, string Time)[] { ("attend", "00:00"), ("dungeon", "00:00"), ("oddeven", "00:00"), ("lastsurvivor", "20:00") };
             w.U8((byte)switches.Length);
-            foreach (var sw in switches) w.Str(sw.Item1).U8(1).U8(0x7F).Str(sw.Item2);
+            foreach (var sw in switches) w.Str(sw.Id).U8(1).U8(0x7F).Str(sw.Time);
             w.U8(0).I64(UnixNow).U8(0);
             s.Send(Msg.EventState, w);
         }

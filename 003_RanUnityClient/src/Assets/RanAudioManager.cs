@@ -609,8 +609,8 @@ namespace RanUnityClient.Assets
                 source.spatialBlend = 1.0f; // Full 3D spatial
                 source.minDistance = minDistance;
                 source.maxDistance = maxDistance;
-                float effectiveVol = volumeScale * sfxVolume * masterVolume;
-                source.PlayOneShot(clip, effectiveVol);
+                
+                source.PlayOneShot(clip, volumeScale * sfxVolume * masterVolume);
             }
         }
 

@@ -236,11 +236,11 @@ namespace RanUnityClient.CharacterCreation
             // Names match case-insensitively and the first transform met wins. The root comes
             // first, then the rest depth-first, so a duplicate name deeper down is ignored.
             var transforms = character.GetComponentsInChildren<Transform>(true);
-            var skeletonPieces = new Dictionary<string, Transform>(transforms.Length, System.StringComparer.OrdinalIgnoreCase);
+            var bonesByName = new Dictionary<string, Transform>(transforms.Length, System.StringComparer.OrdinalIgnoreCase);
             for (int transformIndex = 0; transformIndex < transforms.Length; transformIndex++)
             {
-                if (!skeletonPieces.ContainsKey(transforms[transformIndex].name))
-                    skeletonPieces.Add(transforms[transformIndex].name, transforms[transformIndex]);
+                if (!bonesByName.ContainsKey(transforms[transformIndex].name))
+                    bonesByName.Add(transforms[transformIndex].name, transforms[transformIndex]);
             }
 
             // Created after the bone map is built, so piece objects named like bones can never be
@@ -249,10 +249,10 @@ namespace RanUnityClient.CharacterCreation
             piecesRoot.SetParent(character.transform, false);
 
             string sexTag = sex == 0 ? "m" : "w";
-            AttachSkinnedPiece(piecesRoot, skeletonPieces, WornPath("UPPER", upperMid, upperSid, classIndex, sex, BaseUpper, "Body_" + sexTag), "Body");
-            AttachSkinnedPiece(piecesRoot, skeletonPieces, WornPath("LOWER", lowerMid, lowerSid, classIndex, sex, BaseLower, "Leg_" + sexTag), "Leg");
-            AttachSkinnedPiece(piecesRoot, skeletonPieces, WornPath("HAND", handMid, handSid, classIndex, sex, BaseHand, "Hand_" + sexTag), "Hand");
-            AttachSkinnedPiece(piecesRoot, skeletonPieces, WornPath("FOOT", footMid, footSid, classIndex, sex, BaseFoot, "Foot_" + sexTag), "Foot");
+            AttachSkinnedPiece(piecesRoot, bonesByName, WornPath("UPPER", upperMid, upperSid, classIndex, sex, BaseUpper, "Body_" + sexTag), "Body");
+            AttachSkinnedPiece(piecesRoot, bonesByName, WornPath("LOWER", lowerMid, lowerSid, classIndex, sex, BaseLower, "Leg_" + sexTag), "Leg");
+            AttachSkinnedPiece(piecesRoot, bonesByName, WornPath("HAND", handMid, handSid, classIndex, sex, BaseHand, "Hand_" + sexTag), "Hand");
+            AttachSkinnedPiece(piecesRoot, bonesByName, WornPath("FOOT", footMid, footSid, classIndex, sex, BaseFoot, "Foot_" + sexTag), "Foot");
 
             if (extraPieces != null)
             {
@@ -261,11 +261,11 @@ namespace RanUnityClient.CharacterCreation
                     // Null or empty entries are skipped; each extra is dressed skinned under the
                     // GradeSuit label.
                     if (!string.IsNullOrEmpty(extra))
-                        AttachSkinnedPiece(piecesRoot, skeletonPieces, PieceRoot + "/" + extra, "GradeSuit");
+                        AttachSkinnedPiece(piecesRoot, bonesByName, PieceRoot + "/" + extra, "GradeSuit");
                 }
             }
 
-            AttachSkinnedPiece(piecesRoot, skeletonPieces, $"{PieceRoot}/Face_{sexTag}_{faceIndex:D2}", "Face");
+            AttachSkinnedPiece(piecesRoot, bonesByName, $"{PieceRoot}/Face_{sexTag}_{faceIndex:D2}", "Face");
 
             string headgearFile = HeadgearWearingFile(headMid, headSid, classIndex);
             // The item name is passed only for worn headgear, mid above 0.
@@ -292,7 +292,7 @@ namespace RanUnityClient.CharacterCreation
             // piece draws a replacement.
             if (hatHair == RanUniformIndex.HatHair.Base)
             {
-                AttachSkinnedPiece(piecesRoot, skeletonPieces, $"{PieceRoot}/Hair_{sexTag}_{hairIndex:D2}", "Hair");
+                AttachSkinnedPiece(piecesRoot, bonesByName, $"{PieceRoot}/Hair_{sexTag}_{hairIndex:D2}", "Hair");
             }
             else if (Talk)
             {
@@ -300,7 +300,7 @@ namespace RanUnityClient.CharacterCreation
             }
             // The hat hair goes through AttachPiece, so it may be rigid and may bring a moving
             // half. It shares the "Hair" label that ApplyHairColor looks for.
-            if (hatHairPath != null) AttachPiece(piecesRoot, skeletonPieces, hatHairPath, "Hair");
+            if (hatHairPath != null) AttachPiece(piecesRoot, bonesByName, hatHairPath, "Hair");
 
             string headgearPath = HeadgearPiecePath(headMid, headSid, classIndex);
             if (headgearPath != null)
@@ -308,14 +308,14 @@ namespace RanUnityClient.CharacterCreation
                 var headgearAsset = RanMapBundles.Load<GoldenPieceAsset>(headgearPath);
                 if (Talk) Debug.Log($"[dress] HEADGEAR {headMid}/{headSid} (class {classIndex}) -> {headgearPath}, anchor '"
                     + (headgearAsset?.AnchorBoneName ?? "?") + $"', rigid {headgearAsset?.IsRigid}");
-                AttachPiece(piecesRoot, skeletonPieces, headgearPath, "Headgear");
+                AttachPiece(piecesRoot, bonesByName, headgearPath, "Headgear");
             }
 
             string beltPath = BeltPiecePath(beltMid, beltSid, classIndex);
             if (beltPath != null)
             {
                 if (Talk) Debug.Log($"[dress] WAISTBAND {beltMid}/{beltSid} (class {classIndex}) -> {beltPath}");
-                AttachPiece(piecesRoot, skeletonPieces, beltPath, "Belt");
+                AttachPiece(piecesRoot, bonesByName, beltPath, "Belt");
             }
 
             // The aura is drawn only when its mid/sid pair differs from the belt's; the same item
@@ -326,7 +326,7 @@ namespace RanUnityClient.CharacterCreation
                 if (auraPath != null)
                 {
                     if (Talk) Debug.Log($"[dress] AURA {auraMid}/{auraSid} (class {classIndex}) -> {auraPath}");
-                    AttachPiece(piecesRoot, skeletonPieces, auraPath, "Belt");
+                    AttachPiece(piecesRoot, bonesByName, auraPath, "Belt");
                 }
             }
 
@@ -347,7 +347,7 @@ namespace RanUnityClient.CharacterCreation
                 var weaponAsset = RanMapBundles.Load<GoldenPieceAsset>(weaponPath);
                 if (Talk) Debug.Log($"[dress] weapon {weaponMid} (class {classIndex}, {sexTag}) -> {weaponPath}, anchor '"
                     + (weaponAsset?.AnchorBoneName ?? "?") + $"', rigid {weaponAsset?.IsRigid}");
-                AttachPiece(piecesRoot, skeletonPieces, weaponPath, "Weapon");
+                AttachPiece(piecesRoot, bonesByName, weaponPath, "Weapon");
             }
             else if (Talk)
             {
@@ -363,21 +363,21 @@ namespace RanUnityClient.CharacterCreation
                 var offHandAsset = RanMapBundles.Load<GoldenPieceAsset>(offHandPath);
                 if (Talk) Debug.Log($"[dress] weapon {weaponMid} off-hand (class {classIndex}, {sexTag}) -> {offHandPath}, anchor '"
                     + (offHandAsset?.AnchorBoneName ?? "?") + $"', rigid {offHandAsset?.IsRigid}");
-                AttachPiece(piecesRoot, skeletonPieces, offHandPath, "Weapon");
+                AttachPiece(piecesRoot, bonesByName, offHandPath, "Weapon");
             }
 
             string heldPath = HeldItemPath(lhandMid, lhandSid, classIndex);
             if (heldPath != null)
             {
                 if (Talk) Debug.Log($"[dress] left hand {lhandMid}/{lhandSid} (class {classIndex}) -> {heldPath}");
-                AttachPiece(piecesRoot, skeletonPieces, heldPath, "Weapon");
+                AttachPiece(piecesRoot, bonesByName, heldPath, "Weapon");
             }
 
             string heldSecondPath = lhandMid > 0 ? OffHandWeaponPath(lhandMid, lhandSid, classIndex) : null;
             if (heldSecondPath != null)
             {
                 if (Talk) Debug.Log($"[dress] left hand {lhandMid}/{lhandSid} second model (class {classIndex}) -> {heldSecondPath}");
-                AttachPiece(piecesRoot, skeletonPieces, heldSecondPath, "Weapon");
+                AttachPiece(piecesRoot, bonesByName, heldSecondPath, "Weapon");
             }
 
             if (riding && vehicleMid > 0)
@@ -388,7 +388,7 @@ namespace RanUnityClient.CharacterCreation
                     var vehicleAsset = RanMapBundles.Load<GoldenPieceAsset>(vehiclePath);
                     if (Talk) Debug.Log($"[dress] VEHICLE {vehicleMid}/{vehicleSid} (class {classIndex}) -> {vehiclePath}, anchor '"
                         + (vehicleAsset?.AnchorBoneName ?? "?") + $"', rigid {vehicleAsset?.IsRigid}");
-                    AttachPiece(piecesRoot, skeletonPieces, vehiclePath, "Vehicle");
+                    AttachPiece(piecesRoot, bonesByName, vehiclePath, "Vehicle");
                     // The rider seat is keyed by the vehicle piece's file name.
                     RanRiderSeat.Attach(character, Path.GetFileName(vehiclePath), sex);
                 }
@@ -611,9 +611,9 @@ namespace RanUnityClient.CharacterCreation
             // sentinel, or else the sex fallback name.
             if (itemMid <= 0)
             {
-                string dflt = RanUniformIndex.Resolve(baseSentinel, sex);
-                if (Talk) Debug.Log($"[dress] {slot} empty -> base piece '{dflt ?? fallbackAssetName}'" + (dflt == null ? " (sex fallback)" : ""));
-                return PieceRoot + "/" + (dflt ?? fallbackAssetName);
+                string basePiece = RanUniformIndex.Resolve(baseSentinel, sex);
+                if (Talk) Debug.Log($"[dress] {slot} empty -> base piece '{basePiece ?? fallbackAssetName}'" + (basePiece == null ? " (sex fallback)" : ""));
+                return PieceRoot + "/" + (basePiece ?? fallbackAssetName);
             }
 
             // The asset names its own slot, so a name filed under another slot is a bad id.
@@ -630,8 +630,8 @@ namespace RanUnityClient.CharacterCreation
                         + $"'{wearingFile}', which the piece library files under {filedSlot}, not "
                         + $"{slot}. Refusing to wear it there and falling back to the base piece - "
                         + "the id for this slot is wrong upstream, not the piece.");
-                    string dflt = RanUniformIndex.Resolve(baseSentinel, sex);
-                    return PieceRoot + "/" + (dflt ?? fallbackAssetName);
+                    string basePiece = RanUniformIndex.Resolve(baseSentinel, sex);
+                    return PieceRoot + "/" + (basePiece ?? fallbackAssetName);
                 }
             }
 
@@ -765,7 +765,7 @@ namespace RanUnityClient.CharacterCreation
             return false;
         }
 
-        private static void AttachPiece(Transform skinnedDestination, Dictionary<string, Transform> skeletonPieces, string resourcePath, string label)
+        private static void AttachPiece(Transform skinnedDestination, Dictionary<string, Transform> bonesByName, string resourcePath, string label)
         {
             var asset = RanMapBundles.Load<GoldenPieceAsset>(resourcePath);
             if (asset == null)
@@ -776,20 +776,20 @@ namespace RanUnityClient.CharacterCreation
 
             if (asset.IsRigid)
             {
-                AttachRigidPiece(skeletonPieces, asset, label, skinnedDestination);
+                AttachRigidPiece(bonesByName, asset, label, skinnedDestination);
             }
             else
             {
-                AttachSkinnedPiece(skinnedDestination, skeletonPieces, asset, label);
+                AttachSkinnedPiece(skinnedDestination, bonesByName, asset, label);
             }
 
             // Tried for every piece dressed through here, rigid or skinned. Pieces dressed
             // straight through AttachSkinnedPiece (body, face, base hair, extras) never get a
             // moving half.
-            AttachMovingHalf(skinnedDestination, skeletonPieces, resourcePath, label);
+            AttachMovingHalf(skinnedDestination, bonesByName, resourcePath, label);
         }
 
-        private static void AttachSkinnedPiece(Transform destination, Dictionary<string, Transform> skeletonPieces, string resourcePath, string label)
+        private static void AttachSkinnedPiece(Transform destination, Dictionary<string, Transform> bonesByName, string resourcePath, string label)
         {
             var asset = RanMapBundles.Load<GoldenPieceAsset>(resourcePath);
             if (asset == null)
@@ -797,10 +797,10 @@ namespace RanUnityClient.CharacterCreation
                 Debug.LogWarning("[CharacterAssembler] Missing piece asset: " + resourcePath);
                 return;
             }
-            AttachSkinnedPiece(destination, skeletonPieces, asset, label);
+            AttachSkinnedPiece(destination, bonesByName, asset, label);
         }
 
-        private static void AttachSkinnedPiece(Transform destination, Dictionary<string, Transform> skeletonPieces, GoldenPieceAsset asset, string label)
+        private static void AttachSkinnedPiece(Transform destination, Dictionary<string, Transform> bonesByName, GoldenPieceAsset asset, string label)
         {
             if (asset.IsRigid)
             {
@@ -831,10 +831,10 @@ namespace RanUnityClient.CharacterCreation
                 // Bones are bound by name from the skeleton map. A missing name leaves a null
                 // entry and a warning, which keeps the array aligned with the mesh's bone indices.
                 skinnedRenderer.bones = subMesh.BoneNames
-                    .Select(boneName => ResolveBoneOrWarn(skeletonPieces, boneName, string.Format("{0}[{1}]", label, subMeshIndex)))
+                    .Select(boneName => ResolveBoneOrWarn(bonesByName, boneName, string.Format("{0}[{1}]", label, subMeshIndex)))
                     .ToArray();
                 // With no usable root bone, the destination transform stands in.
-                skinnedRenderer.rootBone = ResolveBoneOrWarn(skeletonPieces, subMesh.RootBoneName, string.Format("{0}[{1}]", label, subMeshIndex))
+                skinnedRenderer.rootBone = ResolveBoneOrWarn(bonesByName, subMesh.RootBoneName, string.Format("{0}[{1}]", label, subMeshIndex))
                     ?? destination;
                 // Bounds then follow the animated bones each frame, so the piece is not culled by
                 // its rest-pose bounds.
@@ -845,7 +845,7 @@ namespace RanUnityClient.CharacterCreation
         /// <summary>
         /// The moving half of a split piece: when an asset has a sibling "{Base}_attach" piece, dress it too.
         /// </summary>
-        private static void AttachMovingHalf(Transform piecesRoot, Dictionary<string, Transform> skeletonPieces, string resourcePath, string label)
+        private static void AttachMovingHalf(Transform piecesRoot, Dictionary<string, Transform> bonesByName, string resourcePath, string label)
         {
             // Ends the recursion through AttachPiece: a path already ending in "_attach" is never
             // extended, so only "X_attach" is tried, never "X_attach_attach".
@@ -858,10 +858,10 @@ namespace RanUnityClient.CharacterCreation
             // Weapon, Headgear and Vehicle keep their label, so a moving weapon half still gets
             // the Weapon carry logic. Other labels get "Moving" appended, so "Hair" becomes
             // "HairMoving" and ApplyHairColor's lookup of "Hair" still lands on the main piece.
-            AttachPiece(piecesRoot, skeletonPieces, attachPath, label is "Weapon" or "Headgear" or "Vehicle" ? label : label + "Moving");
+            AttachPiece(piecesRoot, bonesByName, attachPath, label is "Weapon" or "Headgear" or "Vehicle" ? label : label + "Moving");
         }
 
-        private static void AttachRigidPiece(Dictionary<string, Transform> skeletonPieces, GoldenPieceAsset asset, string label, Transform characterRoot = null)
+        private static void AttachRigidPiece(Dictionary<string, Transform> bonesByName, GoldenPieceAsset asset, string label, Transform characterRoot = null)
         {
             if (!asset.IsRigid)
             {
@@ -884,7 +884,7 @@ namespace RanUnityClient.CharacterCreation
                 anchor = characterRoot;
                 if (anchor == null) { Debug.LogWarning("[CharacterAssembler] " + label + ": ชิ้นไร้ anchor แต่ไม่มีรากตัวละครให้เกาะ; ข้าม"); return; }
             }
-            else if (!skeletonPieces.TryGetValue(asset.AnchorBoneName, out anchor))
+            else if (!bonesByName.TryGetValue(asset.AnchorBoneName, out anchor))
             {
                 Debug.LogWarning("[CharacterAssembler] " + label + " anchor bone '" + asset.AnchorBoneName + "' not found on skeleton; skipping.");
                 return;
@@ -905,7 +905,7 @@ namespace RanUnityClient.CharacterCreation
             // A weapon with a stow bone on this skeleton gets a carry component that moves it
             // between the hand and the stow pose.
             if (label == "Weapon" && !string.IsNullOrEmpty(asset.StowBoneName)
-                && skeletonPieces.TryGetValue(asset.StowBoneName, out var stowBone))
+                && bonesByName.TryGetValue(asset.StowBoneName, out var stowBone))
             {
                 var carry = pieceRoot.AddComponent<RanWeaponCarry>();
                 // Without a stow transform, the stow pose copies the hand pose set above, rotation
@@ -915,8 +915,8 @@ namespace RanUnityClient.CharacterCreation
                 Vector3 stowScale = asset.HasStowTransform ? asset.StowLocalScale : pieceRoot.transform.localScale;
                 // The override is added to the stow rotation only for the asset's own stow
                 // transform, because the copied hand rotation already carries it.
-                if (asset.HasStowTransform && RigidPieceRotationOverrides.TryGetValue(asset.name, out var stowConvention))
-                    stowRot *= Quaternion.Euler(stowConvention);
+                if (asset.HasStowTransform && RigidPieceRotationOverrides.TryGetValue(asset.name, out var stowRotationOverride))
+                    stowRot *= Quaternion.Euler(stowRotationOverride);
                 carry.Configure(anchor, stowBone,
                     pieceRoot.transform.localPosition, pieceRoot.transform.localRotation, pieceRoot.transform.localScale,
                     stowPos, stowRot, stowScale);
@@ -981,10 +981,10 @@ namespace RanUnityClient.CharacterCreation
             }
 
             // When any sub-mesh names its own CPS, each renderer carries its own tag instead of the piece root.
-            bool anyCpsRig = false;
+            bool tagPerRenderer = false;
             for (int subMeshIndex = 0; subMeshIndex < asset.SubMeshes.Length; subMeshIndex++)
-                if (!string.IsNullOrEmpty(asset.SubMeshes[subMeshIndex].Cps)) { anyCpsRig = true; break; }
-            if (anyCpsRig)
+                if (!string.IsNullOrEmpty(asset.SubMeshes[subMeshIndex].Cps)) { tagPerRenderer = true; break; }
+            if (tagPerRenderer)
             {
                 var stale = pieceRoot.GetComponent<RanPieceTag>();
                 if (stale != null) stale.Cps = null;
@@ -1005,7 +1005,7 @@ namespace RanUnityClient.CharacterCreation
 
                 // Only sub-meshes naming a CPS get a tag. On this path all of them share the bare
                 // label, unlike the "{label}_{n}" labels given to rig tags.
-                if (anyCpsRig && !string.IsNullOrEmpty(subMesh.Cps)) {
+                if (tagPerRenderer && !string.IsNullOrEmpty(subMesh.Cps)) {
                     var stamp = renderGameObject.AddComponent<RanPieceTag>();
                     stamp.Label = label;
                     stamp.Stem = asset.name;
@@ -1044,10 +1044,10 @@ namespace RanUnityClient.CharacterCreation
             Object.DestroyImmediate(victim);
         }
 
-        private static Transform ResolveBoneOrWarn(Dictionary<string, Transform> skeletonPieces, string boneName, string label)
+        private static Transform ResolveBoneOrWarn(Dictionary<string, Transform> bonesByName, string boneName, string label)
         {
             // A null or empty name always fails and is logged as not found.
-            if (!string.IsNullOrEmpty(boneName) && skeletonPieces.TryGetValue(boneName, out var result))
+            if (!string.IsNullOrEmpty(boneName) && bonesByName.TryGetValue(boneName, out var result))
             {
                 return result;
             }

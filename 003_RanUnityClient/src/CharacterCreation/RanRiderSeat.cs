@@ -91,8 +91,8 @@ namespace RanUnityClient.CharacterCreation
                 }
             }
             string key = System.IO.Path.GetFileNameWithoutExtension(vehicleFile);
-            if (!seats.TryGetValue(key, out var row2)) return false;
-            seat = row2[Mathf.Clamp(sex, 0, 1)];
+            if (!seats.TryGetValue(key, out var bySex)) return false;
+            seat = bySex[Mathf.Clamp(sex, 0, 1)];
             return true;
         }
     }

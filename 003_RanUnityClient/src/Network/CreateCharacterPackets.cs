@@ -97,7 +97,7 @@ namespace RanUnityClient.Network
 
             // The first field carries the whole packet length, CRC included.
             WriteUInt32(packet, 0, NewChaSize);
-            WriteUInt32(packet, 4, 285u);
+            WriteUInt32(packet, 4, (uint)NetMsgType.NET_MSG_CHA_NEW);
             WriteInt32(packet, 8, classIndex);
             WriteUInt16(packet, 12, school);
             WriteUInt16(packet, 14, face);

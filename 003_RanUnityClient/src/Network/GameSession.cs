@@ -569,10 +569,10 @@ public static class GameSession
 		int dex = baseDex + step.dex;
 		if (step.percent > 0f)
 		{
-			pow += (int)((float)pow * step.percent / 100f);
-			str += (int)((float)str * step.percent / 100f);
-			spi += (int)((float)spi * step.percent / 100f);
-			dex += (int)((float)dex * step.percent / 100f);
+			pow += (int)(pow * step.percent / 100f);
+			str += (int)(str * step.percent / 100f);
+			spi += (int)(spi * step.percent / 100f);
+			dex += (int)(dex * step.percent / 100f);
 		}
 		return (Pow: pow, Str: str, Spi: spi, Dex: dex);
 	}
@@ -955,7 +955,7 @@ public static class GameSession
 		InvenLine = line;
 		InvenDefaultLine = defaultLine;
 		InvenMaxLine = maxLine;
-		UsableCells = UnityEngine.Mathf.Clamp(usableCells, 0, 300);
+		UsableCells = UnityEngine.Mathf.Clamp(usableCells, 0, BagTotalCells);
 		GameSession.InvenLineChanged?.Invoke();
 	}
 
@@ -1032,13 +1032,13 @@ public static class GameSession
 
 	public static (int Mid, int Sid) StanceAt(int slot)
 	{
-		(int, int) result = LookAt(slot);
+		var result = LookAt(slot);
 		OwnedItem worn = WornAt(slot);
 		if (worn.Count <= 0)
 		{
 			return result;
 		}
-		RanUnityClient.World.RanItemTable.Item lookItem = RanUnityClient.World.RanItemTable.Get(result.Item1, result.Item2);
+		RanUnityClient.World.RanItemTable.Item lookItem = RanUnityClient.World.RanItemTable.Get(result.Mid, result.Sid);
 		RanUnityClient.World.RanItemTable.Item wornItem = RanUnityClient.World.RanItemTable.Get(worn.MainId, worn.SubId);
 		if (lookItem != null && wornItem != null && lookItem.AttackType != wornItem.AttackType)
 		{

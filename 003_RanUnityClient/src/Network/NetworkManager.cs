@@ -170,18 +170,18 @@ namespace RanUnityClient.Network
         {
             transport?.Tick();
 
-            var pktDispatch = PacketHandler.Instance;
+            var packetHandler = PacketHandler.Instance;
             // Raw chunk actions and framed packets are summed into one depth, even though they are
             // different units.
-            int queueDepth = mainThreadActions.Count + (pktDispatch != null ? pktDispatch.PendingCount : 0);
+            int queueDepth = mainThreadActions.Count + (packetHandler != null ? packetHandler.PendingCount : 0);
             MainThreadQueueDepth = queueDepth;
             if (queueDepth > MaxQueueDepth) MaxQueueDepth = queueDepth;
 
             long oldestAt = 0;
             // Pending packets come from chunks already taken off the queue, so when any exist they
             // are older than every chunk still queued.
-            if (pktDispatch != null && pktDispatch.PendingCount > 0)
-                oldestAt = pktDispatch.OldestPendingAt;
+            if (packetHandler != null && packetHandler.PendingCount > 0)
+                oldestAt = packetHandler.OldestPendingAt;
             else if (chunkQueuedAt.TryPeek(out long chunkPeek))
                 oldestAt = chunkPeek;
 
@@ -226,9 +226,9 @@ namespace RanUnityClient.Network
             // not budgeted, but the packets they frame are.
             while (true)
             {
-                if (pktDispatch != null && pktDispatch.PendingCount > 0)
+                if (packetHandler != null && packetHandler.PendingCount > 0)
                 {
-                    if (!pktDispatch.DispatchPending(drainClock, packetBudget))
+                    if (!packetHandler.DispatchPending(drainClock, packetBudget))
                     {
                         budgetExceeded = true;
                         break;
@@ -258,12 +258,12 @@ namespace RanUnityClient.Network
             // If the drain emptied without reaching the boundary that clears the
             // drop mark, the mark is stale: release it so the next unrelated run
             // is left alone.
-            if (!budgetExceeded && pktDispatch != null && pktDispatch.DropTrailingFieldPackets)
-                pktDispatch.DropTrailingFieldPackets = false;
+            if (!budgetExceeded && packetHandler != null && packetHandler.DropTrailingFieldPackets)
+                packetHandler.DropTrailingFieldPackets = false;
 
-            if (pktDispatch != null)
+            if (packetHandler != null)
             {
-                long dispatched = pktDispatch.DispatchedCount;
+                long dispatched = packetHandler.DispatchedCount;
                 // DispatchedCount only grows, so this delta is the number of packets dispatched
                 // since the previous frame.
                 packetsThisSecond += (int)(dispatched - lastDispatchedCount);
@@ -368,7 +368,7 @@ namespace RanUnityClient.Network
             // WebGL builds have no raw TCP; the transport choice is made once
             // here, not scattered as conditionals through the framing.
             transport = wantManagedWebSocket
-                ? (IRanTransport)new ManagedWebSocketTransport()
+                ? new ManagedWebSocketTransport()
                 : new TcpRanTransport();
             transportIsManagedWs = wantManagedWebSocket;
 

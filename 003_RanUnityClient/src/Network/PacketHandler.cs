@@ -137,35 +137,35 @@ namespace RanUnityClient.Network
         {
             switch (msgType)
             {
-                case 100:
-                case 113:
-                case 114:
-                case 155:
-                case 156:
-                case 160:
-                case 174:
-                case 223:
-                case 224:
-                case 225:
-                case 283:
-                case 336:
-                case 346:
-                case 9104:
-                case 9106:
-                case 9180:
-                case 9196:
-                case 9198:
-                case 9221:
-                case 9240:
-                case 9242:
-                case 9243:
-                case 9566:
-                case 9711:
+                case (uint)NetMsgType.NET_MSG_VERSION_OK:
+                case (uint)NetMsgType.NET_MSG_CLIENT_VERSION_SC:
+                case (uint)NetMsgType.NET_MSG_CLIENT_VERSION_AC:
+                case (uint)NetMsgType.NET_MSG_SVR_DOWN:
+                case (uint)NetMsgType.NET_MSG_SVR_CLOSECLIENT:
+                case HeartbeatHandler.MsgHeartbeat:
+                case (uint)NetMsgType.NET_MSG_SND_GAME_SVR_END:
+                case (uint)NetMsgType.NET_MSG_LOGIN_FB:
+                case (uint)NetMsgType.NET_MSG_LOGIN_FEEDBACK_DATA2:
+                case (uint)NetMsgType.NET_MSG_LOGIN_FB_SUB_OK_FIELD:
+                case (uint)NetMsgType.NET_MSG_SND_ENCRYPT_KEY:
+                case (uint)NetMsgType.NET_MSG_LOBBY_CHAR_JOIN_AC:
+                case (uint)NetMsgType.NET_MSG_LOBBY_CHARJOIN_2NDPASS:
+                case (uint)NetMsgType.NET_MSG_GATE_PROMPT:
+                case (uint)NetMsgType.NET_MSG_MAP_CHANGE:
+                case (uint)NetMsgType.NET_MSG_PARTY_INVITE_TAR:
+                case (uint)NetMsgType.NET_MSG_CHANNEL_TRANSFER_FB:
+                case (uint)NetMsgType.NET_MSG_CHANNEL_LIST_FB:
+                case (uint)NetMsgType.NET_MSG_TRADE_TAR:
+                case (uint)NetMsgType.NET_MSG_RESURRECT_INFO:
+                case (uint)NetMsgType.NET_MSG_RESURRECT_FB:
+                case (uint)NetMsgType.NET_MSG_ACTION_BRD:
+                case (uint)NetMsgType.NET_MSG_CONFRONT_TAR:
+                case (uint)NetMsgType.NET_MSG_GCHAT_INVITE_ASK:
                 case 9817:
-                case 9890:
-                case 9912:
-                case 9913:
-                case 9985:
+                case (uint)NetMsgType.NET_MSG_EVENT_COUNTDOWN:
+                case RanXWarClient.MsgRedirect:
+                case RanXWarClient.MsgJoinFb:
+                case (uint)NetMsgType.NET_MSG_CLIENT_GUARD:
                     return true;
             }
             return false;

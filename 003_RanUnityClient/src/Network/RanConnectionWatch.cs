@@ -168,7 +168,7 @@ namespace RanUnityClient.Network
         {
             get
             {
-                Transform t = instance != null ? instance.transform.Find("DisconnectOverlay") : null;
+                Transform t = instance != null ? instance.transform.Find(RanReconnect.OverlayName) : null;
                 if (t == null) return null;
 
                 // Includes inactive buttons.
@@ -184,7 +184,7 @@ namespace RanUnityClient.Network
         {
             if (instance == null) return;
             RanReconnect.Cancel();
-            Transform t = instance.transform.Find("DisconnectOverlay");
+            Transform t = instance.transform.Find(RanReconnect.OverlayName);
             if (t != null) Object.Destroy(t.gameObject);
             instance.shown = false;
         }

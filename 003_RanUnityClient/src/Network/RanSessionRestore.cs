@@ -47,7 +47,7 @@ namespace RanUnityClient.Network
             }
 
             stallWasOpen = RanMarketClient.MyStallOpen;
-            stallWasPremium = RanMarketClient.MyStallOffline;
+            stallWasOffline = RanMarketClient.MyStallOffline;
             stallTitle = RanMarketClient.MyTitle;
             stallRows.Clear();
             if (stallWasOpen)
@@ -65,7 +65,7 @@ namespace RanUnityClient.Network
             RanMarketClient.ForgetMyStall();
 
             Debug.LogWarning($"[Reconnect] จดสถานะก่อนหลุด: บอท={botWasRunning} " +
-                             $"ร้าน={stallWasOpen} (พรีเมียม={stallWasPremium}, {stallRows.Count} ชิ้น)");
+                             $"ร้าน={stallWasOpen} (พรีเมียม={stallWasOffline}, {stallRows.Count} ชิ้น)");
         }
 
         /// <summary>ยกเลิก ไม่ใช่การต่อสำเร็จ</summary>
@@ -86,7 +86,7 @@ namespace RanUnityClient.Network
         static double botNextCheckAt;
 
         static bool stallWasOpen;
-        static bool stallWasPremium;
+        static bool stallWasOffline;
 
         /// <summary>
         /// เรียกจาก <see cref="RanReconnect"/> เมื่อต่อสำเร็จ
@@ -168,11 +168,11 @@ namespace RanUnityClient.Network
             RanBotSettings.Running = true;
 
             // ใช้จุดสมอเดิมเฉพาะเมื่อยังอยู่แผนที่เดิม
-            bool anchor = botAnchorKept && botAnchorMap == GameSession.MapId
+            bool resumeAtAnchor = botAnchorKept && botAnchorMap == GameSession.MapId
                 && RanBotSettings.ReturnToAnchor && !RanBotSettings.WholeMap && !RanBotSettings.StandStill;
             botAnchorKept = false;
 
-            if (anchor)
+            if (resumeAtAnchor)
                 RanAutoBot.Instance.BeginAt(botAnchor, botNextCheckAt);
             else
                 RanAutoBot.Instance.Begin();
@@ -198,24 +198,24 @@ namespace RanUnityClient.Network
                 yield break;
             }
 
-            int back = 0;
+            int resent = 0;
             foreach ((long guid, long price, int num) row in stallRows)
             {
-                // Items no longer in the bag are skipped, and back counts only the rows that were
+                // Items no longer in the bag are skipped, and resent counts only the rows that were
                 // sent.
                 if (!InBag(row.guid)) continue;
                 RanMarketClient.SendRegItem(row.guid, row.price, row.num);
-                back++;
+                resent++;
                 // Registrations go out one per frame.
                 yield return null;
             }
 
-            if (back > 0 && !string.IsNullOrEmpty(stallTitle))
+            if (resent > 0 && !string.IsNullOrEmpty(stallTitle))
                 RanMarketClient.SendTitle(0L, stallTitle);
 
             // เปิดต่อได้เฉพาะเมื่อมีใบอนุญาตแบบจำกัดเวลาในกระเป๋า
             long license = TimedLicenseGuid();
-            if (back > 0 && license != 0)
+            if (resent > 0 && license != 0)
             {
                 yield return null;
                 RanMarketClient.SendOpen(license);
@@ -223,7 +223,7 @@ namespace RanUnityClient.Network
             }
             else
             {
-                RanChatManager.PrintSystem(back > 0
+                RanChatManager.PrintSystem(resent > 0
                     ? Tr.T("ร้านปิดลงตอนสายหลุด (ใบอนุญาตแบบครั้งเดียวถูกใช้ไปแล้ว) ของทุกชิ้นยังอยู่ในกระเป๋า และตั้งรายการขายเดิมไว้ให้แล้ว กดเปิดร้านด้วยใบใหม่ได้เลย")
                     : Tr.T("ร้านปิดลงตอนสายหลุด ของทุกชิ้นยังอยู่ในกระเป๋า"));
                 RanHudMobile.Instance?.ShowNotice(Tr.T("ร้านปิดลงตอนสายหลุด"));

@@ -629,7 +629,7 @@ namespace UnityEngine.StandIn
             dst.m_ActiveSelf = src.m_ActiveSelf;
             dst.tag = src.tag;
             dst.layer = src.layer;
-            if (src.m_Transform is RectTransform srt) ((RectTransform)ReplaceTransform(dst)).CopyRect(srt);
+            if (src.m_Transform is RectTransform srt) ReplaceTransform(dst).CopyRect(srt);
             dst.m_Transform.m_LocalPosition = src.m_Transform.m_LocalPosition;
             dst.m_Transform.m_LocalRotation = src.m_Transform.m_LocalRotation;
             dst.m_Transform.m_LocalScale = src.m_Transform.m_LocalScale;

@@ -119,7 +119,7 @@ namespace UnityEngine
             {
                 if (own == null || own != sharedMesh)
                 {
-                    own = sharedMesh != null ? (Mesh)Instantiate(sharedMesh) : new Mesh();
+                    own = sharedMesh != null ? Instantiate(sharedMesh) : new Mesh();
                     sharedMesh = own;
                 }
                 return own;
