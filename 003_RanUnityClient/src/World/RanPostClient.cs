@@ -112,7 +112,7 @@ namespace RanUnityClient.World
         public static event Action<long, int> TakeFb;
         public static event Action<long, int> ReturnFb;
         public static event Action<long, int> DeleteFb;
-        public static event Action<int, int, int> NameChecked; // reqId, result, chaNum
+        public static event Action<int, int, int> NameChecked; // reqId, chaNum (0: no such character), userNum
 
         /// <summary>Fired whenever the unread count can have changed.</summary>
         public static event Action NotifyChanged;
@@ -227,16 +227,16 @@ namespace RanUnityClient.World
         static void HandleReqChaNumFb(byte[] p)
         {
             var r = 0;
-            int reqId, result, chaNum;
+            int reqId, chaNum, userNum;
             if (!ReadInt(p, ref r, out reqId)) return;
-            if (!ReadInt(p, ref r, out result)) return;
             if (!ReadInt(p, ref r, out chaNum)) return;
+            if (!ReadInt(p, ref r, out userNum)) return;
 
-            // The name-check callback fires whatever the result.
-            if (result == Ok)
+            // The name-check callback fires whether or not the name was found.
+            if (chaNum == 0)
                 Refuse(RanGameText.Get("POSTBOX_ERROR_MSG_SEND_RECVERNAME"));
 
-            if (NameChecked != null) NameChecked(reqId, result, chaNum);
+            if (NameChecked != null) NameChecked(reqId, chaNum, userNum);
         }
 
         static void HandleSendFb(byte[] p)

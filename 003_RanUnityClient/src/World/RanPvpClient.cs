@@ -329,7 +329,7 @@ namespace RanUnityClient.World
         /// <summary>
         /// Whether a tap must not pick this target at all: outside a war only
         /// plates are checked; characters that can't be attacked fall through
-        /// (plates always, allies in a war too).
+        /// (plates always, non-allies in a war too).
         /// </summary>
         public static bool SkipPickTarget(PlayerClickTarget t)
         {
@@ -343,9 +343,9 @@ namespace RanUnityClient.World
             // A character the player manager doesn't know is never picked.
             if (rp == null) return true;
             if (CanAttack(rp)) return false;
-            // A target that can't be attacked is skipped if it is a plate. In a war, a character
-            // is skipped only if it is an ally; a non-ally in a war stays pickable even though it
-            // can't be attacked.
+            // A target that can't be attacked is skipped if it is a plate. In a war, a non-ally
+            // that can't be attacked is skipped; an ally stays pickable, so its tap opens the stall
+            // or the player menu.
             return t.IsPlate || !IsWarAlly(rp);
         }
 

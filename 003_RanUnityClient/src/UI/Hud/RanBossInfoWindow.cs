@@ -145,9 +145,9 @@ namespace RanUnityClient.UI.Hud
                 r.CrowSub = ReadInt(p, ref at);
                 r.Level = ReadInt(p, ref at);
                 r.State = p[at++];
-                int respawnMs = ReadInt(p, ref at);
+                int respawnSeconds = ReadInt(p, ref at);
                 // Local clock, so the countdown keeps ticking without asking the server again.
-                r.RespawnAtTime = Time.time + respawnMs;
+                r.RespawnAtTime = Time.time + respawnSeconds;
                 r.Name = Tr.Server(ReadStr(p, ref at));
                 // Killer and kill time are optional trailing fields, read only while at least a
                 // two-byte length prefix is left in the buffer.

@@ -295,7 +295,7 @@ namespace RanUnityClient.UI.Hud
             if (LongPressSeconds > 0f)
             {
                 // HOLD mode: no sound/core call on press; Update() fires once the hold
-                // completes, release just restores tint/scale.
+                // completes, and a release before that fires Pressed as a tap.
                 pressedAt = eventData.position;
                 pressing = true;
                 longMode = true;
@@ -353,7 +353,8 @@ namespace RanUnityClient.UI.Hud
 
         /// <summary>NONZERO turns the button into a hold button: the press does nothing but
         /// tint and shrink the face, and <see cref="LongPressed"/> fires once after this many
-        /// seconds of continuous hold. Releasing (or dragging off) first fires NOTHING.</summary>
+        /// seconds of continuous hold. Releasing first fires <see cref="Pressed"/> as a tap;
+        /// dragging off first fires nothing.</summary>
         public float LongPressSeconds { get; set; }
 
         /// <summary>Fires once when the hold completes, only on a button with
