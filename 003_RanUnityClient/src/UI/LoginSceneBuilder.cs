@@ -196,7 +196,7 @@ public static class LoginSceneBuilder
             panelGO.transform.SetParent(canvasGO.transform, false);
             Image panelImage = panelGO.GetComponent<Image>();
             panelImage.color = new Color(0.04f, 0.06f, 0.1f, 0.88f);
-            RanUiSkin.ApplyFrame(panelImage, 18);
+            RanUiSkin.ApplyFrame(panelImage, RanUiSkin.PanelRadius);
             SetAnchoredRect(panelGO.GetComponent<RectTransform>(), Vector2.zero, new Vector2(640f, 440f));
 
             Sprite logo = LoadUiSprite("UI/logo_gardevan");
@@ -245,7 +245,7 @@ public static class LoginSceneBuilder
             languageButtonGO.transform.SetParent(canvasGO.transform, false);
             languageButtonGO.GetComponent<Image>().color = new Color(0.16f, 0.17f, 0.2f, 0.95f);
             SetCornerRect(languageButtonGO.GetComponent<RectTransform>(), new Vector2(1f, 1f), new Vector2(-24f, -24f), new Vector2(96f, 72f));
-            RanUiSkin.ApplyButton(languageButtonGO.GetComponent<Button>(), 14, true);
+            RanUiSkin.ApplyButton(languageButtonGO.GetComponent<Button>(), RanUiSkin.ButtonRadius, true);
             Text languageText = CreateText(languageButtonGO.transform, "Text", RanLanguage.IsThai ? "TH" : "EN", 28, TextAnchor.MiddleCenter);
             Stretch(languageText.rectTransform, 0f);
             languageText.color = new Color(0.95f, 0.9f, 0.7f);
@@ -255,7 +255,7 @@ public static class LoginSceneBuilder
             langPanelGO.transform.SetParent(canvasGO.transform, false);
             Image langPanelImage = langPanelGO.GetComponent<Image>();
             langPanelImage.color = new Color(0.04f, 0.06f, 0.1f, 0.94f);
-            RanUiSkin.ApplyFrame(langPanelImage, 18);
+            RanUiSkin.ApplyFrame(langPanelImage, RanUiSkin.PanelRadius);
             SetAnchoredRect(langPanelGO.GetComponent<RectTransform>(), Vector2.zero, new Vector2(560f, 360f));
             Text langTitle = CreateText(langPanelGO.transform, "Title", Tr.Pick("เลือกภาษา / Select Language", "Select Language / เลือกภาษา"), 30, TextAnchor.MiddleCenter);
             SetAnchoredRect(langTitle.rectTransform, new Vector2(0f, 120f), new Vector2(520f, 50f));
@@ -279,7 +279,7 @@ public static class LoginSceneBuilder
             regPanelGO.transform.SetParent(canvasGO.transform, false);
             Image regPanelImage = regPanelGO.GetComponent<Image>();
             regPanelImage.color = new Color(0.04f, 0.06f, 0.1f, 0.94f);
-            RanUiSkin.ApplyFrame(regPanelImage, 18);
+            RanUiSkin.ApplyFrame(regPanelImage, RanUiSkin.PanelRadius);
             SetAnchoredRect(regPanelGO.GetComponent<RectTransform>(), Vector2.zero, new Vector2(640f, 520f));
 
             CreateHeaderBar(regPanelGO.transform, "RegHeaderBar");
@@ -414,7 +414,7 @@ public static class LoginSceneBuilder
                 go.transform.SetParent(parent, false);
                 go.GetComponent<Image>().color = color;
                 SetAnchoredRect(go.GetComponent<RectTransform>(), position, size);
-                RanUiSkin.ApplyButton(go.GetComponent<Button>(), 14, true);
+                RanUiSkin.ApplyButton(go.GetComponent<Button>(), RanUiSkin.ButtonRadius, true);
                 Text text = CreateText(go.transform, "Text", label, fontSize, TextAnchor.MiddleCenter);
                 Stretch(text.rectTransform, 0f);
                 text.color = Color.white;
@@ -1869,7 +1869,7 @@ public static class LoginSceneBuilder
             Image frame = go.GetComponent<Image>();
             frame.color = new Color(0.28f, 0.32f, 0.4f, 0.95f);
             frame.raycastTarget = true;
-            RanUiSkin.ApplyFrame(frame, 10);
+            RanUiSkin.ApplyFrame(frame, RanUiSkin.FieldRadius);
 
             GameObject innerGO = new GameObject("InnerBox", typeof(Image));
             innerGO.transform.SetParent(go.transform, false);

@@ -241,9 +241,9 @@ namespace RanUnityClient.UI
 
             Text(box.transform, "Title", new Vector2(0, 150), new Vector2(800, 62),
                 Tr.T("มีอัปเดตใหม่บน Google Play"), 38, new Color(1f, 0.84f, 0.35f));
-            string body2 = Tr.F("แอปในเครื่อง  <b>{0}</b>   รุ่นล่าสุด  <b>{1}</b>\n\n", Current, PlayLatest)
+            string body = Tr.F("แอปในเครื่อง  <b>{0}</b>   รุ่นล่าสุด  <b>{1}</b>\n\n", Current, PlayLatest)
                           + Tr.T("กด \"อัปเดต\" เพื่อไปอัปเดตที่ Play Store\nยังเล่นต่อได้ตามปกติถ้ากด \"ไว้ทีหลัง\"");
-            Text(box.transform, "Body", new Vector2(0, 20), new Vector2(780, 190), body2, 28,
+            Text(box.transform, "Body", new Vector2(0, 20), new Vector2(780, 190), body, 28,
                 new Color(0.92f, 0.93f, 0.96f)).supportRichText = true;
 
             Button(box.transform, "Update", new Vector2(-177, -150), new Vector2(330, 84),

@@ -324,7 +324,7 @@ namespace RanUnityClient.UI.Hud
             // Fallbacks for a parent that has not been laid out yet. Height 0 becomes 1080, and
             // width 0 then becomes 1080 * 1920 / 845 ≈ 2454.
             if (screenH < 1f) screenH = 1080f;
-            if (screenW < 1f) screenW = screenH * 1920f / 845f;
+            if (screenW < 1f) screenW = screenH * RanHudLayout.RefWidth / RanHudLayout.RefHeight;
 
             // Worked example: parent height 1080, HeightFraction 0.8, ClientSize (500, 400),
             // WindowScale 1 give 2.16. The height cap is 1080 * 0.86 / 456 ≈ 2.04 and the width
@@ -591,7 +591,7 @@ namespace RanUnityClient.UI.Hud
                 Debug.LogWarning($"[{GetType().Name}] control '{controlId}' is not in hud_layout.json.");
                 return Place(parent, controlId, new Vector4(0f, 0f, 10f, 10f));
             }
-            return Place(parent, controlId, new Vector4((float)w[0], (float)w[1], (float)w[2], (float)w[3]));
+            return Place(parent, controlId, new Vector4(w[0], w[1], w[2], w[3]));
         }
 
         // Atlas artwork at its node. An empty control draws nothing, so a missing

@@ -269,7 +269,7 @@ namespace RanUnityClient.UI.Hud
                 rowBg[i].color = isMine ? new Color(0.30f, 0.95f, 0.55f, 0.10f) : new Color(1, 1, 1, 0.05f);
 
                 // Bar relative to the largest row.
-                float frac = biggest > 0 ? (float)top[i].Damage / (float)biggest : 0f;
+                float frac = biggest > 0 ? (float)top[i].Damage / biggest : 0f;
                 // Full width is Width - 10 = 326, the same as the row background. For example, 250
                 // damage against a top row of 1,000 gives 81.5 px.
                 float px = (Width - 10) * frac;

@@ -51,14 +51,14 @@ namespace RanUnityClient.UI.Hud
 			// แผงเลื่อนซ้ายและขวา
 			leftContent = RanBotWidgets.ScrollPanel(
 				Body, Font,
-				new Vector4(10, PanelY, LeftW, PanelH), Scale, Tr.T("ยา สกิล และพฤติกรรม"),
+				new Vector4(Pad, PanelY, LeftW, PanelH), Scale, Tr.T("ยา สกิล และพฤติกรรม"),
 				out _, out _);
 
 			// At x 320 the right panel sits one gap past the left panel (10 + 300 + 10) and ends
 			// at 550, leaving 10 of padding inside the 560 width.
 			rightContent = RanBotWidgets.ScrollPanel(
 				Body, Font,
-				new Vector4(ClientH, PanelY, RightW, PanelH), Scale, Tr.T("เป้าหมาย"),
+				new Vector4(Pad + LeftW + Gap, PanelY, RightW, PanelH), Scale, Tr.T("เป้าหมาย"),
 				out rightScroll, out rightHeld);
 
 			// Runs only after both content panels exist; each rebuild returns early while its

@@ -77,8 +77,8 @@ namespace RanUnityClient.UI.Hud
                 // Defer the first look by two frames and until the rect has been laid out:
                 // before the canvas layout runs, every rect reads zero height.
                 if (++seenFrames < 2) return;
-                var zero = image.rectTransform.rect;
-                if (zero.height < 1f) return; // not laid out yet; retry next frame
+                var rect = image.rectTransform.rect;
+                if (rect.height < 1f) return; // not laid out yet; retry next frame
                 // The face is skinned only if it is at least 16 tall, at least 1.3 × as wide as
                 // tall (a 40-tall face needs 52 wide), at least 20% opaque, and has a Text child,
                 // counting inactive ones. Labels darker than 0.35 grey are lifted to a light tone
@@ -86,7 +86,7 @@ namespace RanUnityClient.UI.Hud
                 decided = true;
                 // Only wide, visible, labelled buttons on a replaceable sprite are skinned.
                 if (!Replaceable(image.sprite) || RanHudSkin.WindowButton == null
-                    || image.color.a < 0.2f || zero.height < 16f || zero.width < (zero.height * 1.3f)
+                    || image.color.a < 0.2f || rect.height < 16f || rect.width < (rect.height * 1.3f)
                     || GetComponentInChildren<Text>(true) == null)
                 {
                     enabled = false;

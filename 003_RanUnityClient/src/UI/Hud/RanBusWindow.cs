@@ -229,17 +229,16 @@ namespace RanUnityClient.UI.Hud
         private void DrawPaged(RectTransform pane, float paneW, int count, int page, Action<int> setPage,
                                Func<int, (string Caption, bool Highlight, Action OnTap)> row)
         {
-            const int rowsPerPage = 5;
             const float navW = 44f, navH = 30f, navGap = 4f;
             // This is ceiling division with at least one page: 0 items gives 1 page, 12 gives 3.
-            int pages = Mathf.Max(1, (count + rowsPerPage - 1) / rowsPerPage);
+            int pages = Mathf.Max(1, (count + Design.MaxRows - 1) / Design.MaxRows);
             // Only the local copy is clamped. A stored page past the end shows the last page until
             // a nav tap stores a valid one.
             page = Mathf.Clamp(page, 0, pages - 1);
 
             float rowW = paneW - Design.Pad * 2;
-            int start = page * rowsPerPage;
-            for (int i = start; i < count && i < start + rowsPerPage; i++)
+            int start = page * Design.MaxRows;
+            for (int i = start; i < count && i < start + Design.MaxRows; i++)
             {
                 var (caption, highlight, onTap) = row(i);
                 // Rows are 39 apart from y = 4. The nav row sits at 4 + 5 * 39 = 199, the same
@@ -251,7 +250,7 @@ namespace RanUnityClient.UI.Hud
 
             if (pages > 1)
             {
-                float navY = 4f + rowsPerPage * (Design.RowH + Design.RowGap);
+                float navY = 4f + Design.MaxRows * (Design.RowH + Design.RowGap);
                 Button(pane, "Prev", new Vector4(Design.Pad, navY, navW, navH), "<",
                        page > 0 ? (Action)(() => setPage(page - 1)) : null);
                 Label(pane, "Page", new Vector4(Design.Pad + navW + navGap, navY,

@@ -9,10 +9,6 @@ namespace RanUnityClient.UI.Hud
     // ───────────────────────── ตกลง/ยกเลิก กลาง: ร้องขอเข้าสโมสร / ขอมอบตำแหน่งหัวหน้า / ขอพันธมิตร ─────────────────────────
     public sealed class RanClubAskWindow : RanAtlasWindow
     {
-        /// <summary>
-        /// These constants repeat the literal sizes used in BuildContent, so changing one side does
-        /// not change the other.
-        /// </summary>
         private static class Design
         {
             public const float Width = 320f, Height = 180f, Pad = 10f;
@@ -29,13 +25,13 @@ namespace RanUnityClient.UI.Hud
         private int fromChaNum;  // ผู้ขอ
 
         protected override string Title => RanGameWord.Get("CLUB_WINDOW_NAME_STATIC", 0);
-        protected override Vector2 ClientSize => new Vector2(320f, 180f);
+        protected override Vector2 ClientSize => new Vector2(Design.Width, Design.Height);
         protected override float HeightFraction => 0.42f;
         protected override bool IsDraggable => false;
 
         protected override void BuildContent()
         {
-            RectTransform back = Place(Body, "Back", new Vector4(0f, 0f, 320f, 180f));
+            RectTransform back = Place(Body, "Back", new Vector4(0f, 0f, Design.Width, Design.Height));
             var backImage = back.gameObject.AddComponent<Image>();
             backImage.color = PanelBack;
             backImage.raycastTarget = false;
@@ -129,12 +125,12 @@ namespace RanUnityClient.UI.Hud
         private int targetClub;
 
         protected override string Title => Tr.T("ขอท้าดวลแบบ Club Battle");
-        protected override Vector2 ClientSize => new Vector2(380f, 250f);
+        protected override Vector2 ClientSize => new Vector2(Design.Width, Design.Height);
         protected override float HeightFraction => 0.52f;
 
         protected override void BuildContent()
         {
-            RectTransform back = Place(Body, "Back", new Vector4(0f, 0f, 380f, 250f));
+            RectTransform back = Place(Body, "Back", new Vector4(0f, 0f, Design.Width, Design.Height));
             var backImage = back.gameObject.AddComponent<Image>();
             backImage.color = PanelBack;
             backImage.raycastTarget = false;
@@ -263,13 +259,13 @@ namespace RanUnityClient.UI.Hud
         private Action confirmAction;
 
         protected override string Title => Tr.T("คำถาม");
-        protected override Vector2 ClientSize => new Vector2(380f, 210f);
+        protected override Vector2 ClientSize => new Vector2(Design.Width, Design.Height);
         protected override float HeightFraction => 0.44f;
         protected override bool IsDraggable => false;
 
         protected override void BuildContent()
         {
-            RectTransform back = Place(Body, "Back", new Vector4(0f, 0f, 380f, 210f));
+            RectTransform back = Place(Body, "Back", new Vector4(0f, 0f, Design.Width, Design.Height));
             var backImage = back.gameObject.AddComponent<Image>();
             backImage.color = PanelBack;
             backImage.raycastTarget = false;
@@ -390,13 +386,13 @@ namespace RanUnityClient.UI.Hud
         private InputField nameField;
 
         protected override string Title => RanGameWord.Get("SELECT_CLUB_WINDOW_MAKECLUB_BTN", 0);
-        protected override Vector2 ClientSize => new Vector2(360f, 190f);
+        protected override Vector2 ClientSize => new Vector2(Design.Width, Design.Height);
         protected override float HeightFraction => 0.44f;
         protected override bool IsDraggable => false;
 
         protected override void BuildContent()
         {
-            RectTransform back = Place(Body, "Back", new Vector4(0f, 0f, 360f, 190f));
+            RectTransform back = Place(Body, "Back", new Vector4(0f, 0f, Design.Width, Design.Height));
             var backImage = back.gameObject.AddComponent<Image>();
             backImage.color = PanelBack;
             backImage.raycastTarget = false;

@@ -382,7 +382,7 @@ namespace RanUnityClient.UI.Hud
             float left = 14f;
             float right = rowW - btnW - 12f;
             float votesX = right - 12f - votesW;
-            float text = votesX - left - 8f;
+            float textW = votesX - left - 8f;
 
             string cls = RanCharClassWord.Full(c.ClassIndex);
             string sub = cls.Length > 0 ? " · " + cls : string.Empty;
@@ -391,7 +391,7 @@ namespace RanUnityClient.UI.Hud
             string nameLine = string.Format("<b>{0}</b>  <color=#{1}>Lv.{2}{3}</color>", Esc(c.Name),
                 ColorUtility.ToHtmlStringRGB(TextDim), c.Level, sub);
             float line = rowH * 0.52f;
-            Text nameText = TextAt(row, "Name", new Vector4(left, 4f, text, line), nameLine,
+            Text nameText = TextAt(row, "Name", new Vector4(left, 4f, textW, line), nameLine,
                 TextAnchor.MiddleLeft, mine ? Gold : TextOn);
             nameText.fontSize = Mathf.RoundToInt(Design.RowFont * Scale);
             nameText.supportRichText = true;
@@ -404,7 +404,7 @@ namespace RanUnityClient.UI.Hud
             {
                 // The note is escaped after translation, so a translated server note cannot inject
                 // markup either.
-                Text noteText = TextAt(row, "Note", new Vector4(left, 4f + line, text, rowH - line - 8f), Esc(note),
+                Text noteText = TextAt(row, "Note", new Vector4(left, 4f + line, textW, rowH - line - 8f), Esc(note),
                     TextAnchor.MiddleLeft, mine && string.IsNullOrEmpty(c.Note) ? Gold : TextDim);
                 noteText.fontSize = Mathf.RoundToInt(Design.NoteFont * Scale);
                 WrapInside(noteText, 1);

@@ -19,7 +19,7 @@ namespace RanUnityClient.UI.Hud
 
         protected override string Title { get { return RanGameWord.Get("CLUB_WINDOW_NAME_STATIC"); } }
 
-        protected override Vector2 ClientSize { get { return new Vector2(520f, 400f); } }
+        protected override Vector2 ClientSize { get { return new Vector2(Design.Width, Design.Height); } }
         protected override float HeightFraction { get { return 0.84f; } }
 
         private static readonly Color PanelBack = new Color(0.100f, 0.105f, 0.115f, 1f);

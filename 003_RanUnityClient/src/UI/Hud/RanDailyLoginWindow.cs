@@ -119,7 +119,7 @@ namespace RanUnityClient.UI.Hud
         {
             // The background starts at the six-row height so it covers any row count before the
             // first Layout; Layout(3) at the end of BuildContent then sets its real size.
-            back = Place(Body, "Back", new Vector4(0f, 0f, Design.Width, Design.Height(6)));
+            back = Place(Body, "Back", new Vector4(0f, 0f, Design.Width, Design.Height(Design.MaxRows)));
             var background = back.gameObject.AddComponent<Image>(); background.color = PanelBack; background.raycastTarget = true;
             RanPartyWindowParts.Outline(back, PanelEdge);
 
@@ -200,17 +200,17 @@ namespace RanUnityClient.UI.Hud
             // Any count from 0 up still lays out at least one row and never more than MaxRows, so
             // the panel never drops below Height(1) or exceeds Height(6).
             rowCount = Mathf.Clamp(rowCount, 1, Design.MaxRows);
-            float digested = Design.Height(rowCount);
+            float height = Design.Height(rowCount);
             float rowsHeight = rowCount * Design.RowH + Mathf.Max(0, rowCount - 1) * Design.RowGap;     // last row's real extent
             float footerTop = Design.RowsTop + rowsHeight + Design.Gap;                                // footer just below the last row
             // Layout runs top-down in dp, so y is negative and every value is multiplied by Scale
             // to get canvas pixels. With 3 rows: rowsHeight = 3*78 + 2*8 = 250, so footerTop = 188
             // + 250 + 10 = 448 dp.
             tail.anchoredPosition = new Vector2(Design.Pad * Scale, -footerTop * Scale);
-            back.sizeDelta = new Vector2(Design.Width * Scale, digested * Scale);
+            back.sizeDelta = new Vector2(Design.Width * Scale, height * Scale);
             // ResizeClient takes unscaled dp, unlike the scaled sizeDelta and anchoredPosition
             // above.
-            ResizeClient(new Vector2(Design.Width, digested));                                         // clamped to <=90% of the canvas height in RanAtlasWindow
+            ResizeClient(new Vector2(Design.Width, height));                                         // clamped to <=90% of the canvas height in RanAtlasWindow
         }
 
         private void Open()

@@ -92,27 +92,27 @@ namespace RanUnityClient.UI.Hud
 
             float ui = RanUiScale.WindowScale;
             // S reads ui when it is called, not when it is defined. The shrink below therefore
-            // applies to every size computed after it, but not to panelW and panelH.
+            // applies to every size computed after it, but not to panelH and panelW.
             int S(float v) => Mathf.RoundToInt(v * ui);
-            float panelW = 570f * ui;
-            float panelH = 420f * ui;
+            float panelH = 570f * ui;
+            float panelW = 420f * ui;
             float safeLogical = 845f;
             // A zero screen height would divide by zero, so a fixed value is used instead.
             float safePhysical = Screen.height > 0
                 ? safeLogical * Screen.width / Screen.height
                 : 1502f;
-            // This factor only shrinks, never grows. With ui = 2, panelW = 1140 and 845 * 0.94 /
+            // This factor only shrinks, never grows. With ui = 2, panelH = 1140 and 845 * 0.94 /
             // 1140 ≈ 0.70. On a 16:9 screen safePhysical ≈ 1502, so 1502 * 0.94 / 840 ≈ 1.68. The
             // smaller factor wins, so ui becomes about 1.39.
             ui *= Mathf.Min(1f,
-                Mathf.Min(safeLogical * 0.94f / panelW,
-                          safePhysical * 0.94f / panelH));
+                Mathf.Min(safeLogical * 0.94f / panelH,
+                          safePhysical * 0.94f / panelW));
             int pad = S(22), gap = S(11);
             int rowH = S(38);
             // fontSize goes in as CreateButton's height argument, so it is each button's row
             // height. buttonSize is the text size.
             int fontSize = S(50);
-            int panelW2 = S(420);
+            int width = S(420);
             int titleSize = S(30);
             int buttonSize = S(26);
 
@@ -125,7 +125,7 @@ namespace RanUnityClient.UI.Hud
             vlg.childForceExpandHeight = false;
             // The height is the title row plus eight button rows, with eight gaps between the nine
             // children. At ui = 1 that is 44 + 38 + 400 + 88 = 570 high by 420 wide.
-            rt.sizeDelta = new Vector2(panelW2,
+            rt.sizeDelta = new Vector2(width,
                 pad * 2 + rowH + 8 * fontSize + gap * 8);
 
             CreateTitle(container.transform, Tr.T("ระบบ"), rowH, titleSize);

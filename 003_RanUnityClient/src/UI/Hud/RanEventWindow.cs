@@ -76,14 +76,13 @@ namespace RanUnityClient.UI.Hud
             public Text BtnLabel;
             public Text BlurbText;
             public RanHudButton Btn;
-            public float Height = 90f;
+            public float Height = Design.CardH;
             public int BodyLines = 1;
             public bool InSchedule = true;
         }
 
         /// <summary>
-        /// Layout is in design units, scaled wherever the code multiplies by Scale. ClientSize
-        /// repeats Width and Height, and the two must match.
+        /// Layout is in design units, scaled wherever the code multiplies by Scale.
         /// </summary>
         private static class Design
         {
@@ -242,10 +241,7 @@ namespace RanUnityClient.UI.Hud
         private Tab tab = Tab.All;
 
         protected override string Title { get { return Tr.T("กิจกรรม"); } }
-        /// <summary>
-        /// Same numbers as Design.Width and Design.Height.
-        /// </summary>
-        protected override Vector2 ClientSize { get { return new Vector2(820f, 470f); } }
+        protected override Vector2 ClientSize { get { return new Vector2(Design.Width, Design.Height); } }
         protected override float HeightFraction { get { return 0.88f; } }
 
         private UnityEngine.UI.Text ratesExp;
@@ -388,15 +384,14 @@ namespace RanUnityClient.UI.Hud
                 // joined with " · ".
                 if (ss.Level > 0 || ss.DurationMin > 0 || ss.ReadyMin > 0)
                 {
-                    List<string> torus = new List<string>();
-                    torus.Add(Tr.Pick(
+                    List<string> parts = new List<string>();
+                    parts.Add(Tr.Pick(
                         "ชินจูกุ vs ฮาราจูกุ · ตีเสา 3 บ้าน ฝั่งละเซิร์ฟ (เซิร์ฟเดียวกันทุกสถาบันเป็นพวกเดียวกัน)",
                         "Shinjuku vs Harajuku · 3-pillar war, one side per server (every school on a server fights together)"));
-                    List<string> t = torus;
-                    if (ss.Level > 0) t.Add(Tr.F("Lv.{0}+", ss.Level));
-                    if (ss.DurationMin > 0) t.Add(Tr.F("รอบละ {0} นาที", ss.DurationMin));
-                    if (ss.ReadyMin > 0) t.Add(Tr.F("เปิดสมัคร {0} นาทีก่อนเริ่ม", ss.ReadyMin));
-                    return string.Join(" · ", t);
+                    if (ss.Level > 0) parts.Add(Tr.F("Lv.{0}+", ss.Level));
+                    if (ss.DurationMin > 0) parts.Add(Tr.F("รอบละ {0} นาที", ss.DurationMin));
+                    if (ss.ReadyMin > 0) parts.Add(Tr.F("เปิดสมัคร {0} นาทีก่อนเริ่ม", ss.ReadyMin));
+                    return string.Join(" · ", parts);
                 }
             }
             // The switch's numbers win over the card's own, and with nothing
@@ -410,16 +405,15 @@ namespace RanUnityClient.UI.Hud
                 {
                     List<string> parts = new List<string>();
                     parts.Add(Tr.T("ตีเสา 3 บ้าน ระหว่างสถาบัน"));
-                    List<string> p = parts;
-                    if (ss.Level > 0) p.Add(Tr.F("Lv.{0}+", ss.Level));
+                    if (ss.Level > 0) parts.Add(Tr.F("Lv.{0}+", ss.Level));
                     string[] times = ss.Time.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
                     // Rounds per day is the count of times in the switch list: "13:00 15:00,17:00"
                     // counts 3.
-                    if (times.Length > 0) p.Add(Tr.F("{0} รอบ/วัน", times.Length));
-                    if (ss.DurationMin > 0) p.Add(Tr.F("รอบละ {0} นาที", ss.DurationMin));
-                    if (ss.ReadyMin > 0) p.Add(Tr.F("เปิดสมัคร {0} นาทีก่อนเริ่ม", ss.ReadyMin));
-                    if (ss.MaxPerSide > 0) p.Add(Tr.F("สถาบันละไม่เกิน {0} คน", ss.MaxPerSide));
-                    return string.Join(" · ", p);
+                    if (times.Length > 0) parts.Add(Tr.F("{0} รอบ/วัน", times.Length));
+                    if (ss.DurationMin > 0) parts.Add(Tr.F("รอบละ {0} นาที", ss.DurationMin));
+                    if (ss.ReadyMin > 0) parts.Add(Tr.F("เปิดสมัคร {0} นาทีก่อนเริ่ม", ss.ReadyMin));
+                    if (ss.MaxPerSide > 0) parts.Add(Tr.F("สถาบันละไม่เกิน {0} คน", ss.MaxPerSide));
+                    return string.Join(" · ", parts);
                 }
             }
             return c.Blurb != null ? Fill(c, c.Blurb) : string.Empty;
@@ -890,7 +884,7 @@ namespace RanUnityClient.UI.Hud
                 Id = "tyranny",
                 Group = Tab.War,
                 Title = Tr.T("School War (สงครามสถาบัน)"),
-                Latest = 1, Height = 112f,
+                Latest = RanWarResultWindow.KindSchoolWar, Height = 112f,
                 Blurb = Tr.T("ตีเสา 3 บ้าน ระหว่างสถาบัน · Lv.200+ · 8 รอบ/วัน ทุก 3 ชม. (x:15) · รอบละ 45 นาที"),
                 Status = TyrannyStatus,
                 Action = () =>
@@ -1152,7 +1146,7 @@ namespace RanUnityClient.UI.Hud
                 Id = "clubwar_eroom",
                 Group = Tab.War,
                 Title = Tr.T("Club War (ยึดห้องคอม)"),
-                Latest = 2, Height = 112f,
+                Latest = RanWarResultWindow.KindClubWar, Height = 112f,
                 Blurb = Tr.Pick(
                     "กิลยึดห้องคอม 4 แห่ง เก็บภาษีร้านค้าในเขต · {sched} รอบละ {dur} · รับรองที่เครื่องด้วยแผ่น CD 60 วิ",
                     "Clubs seize 4 computer rooms and tax the shops in them · {sched}, {dur} · certify at the computer with a CD for 60 s"),

@@ -298,7 +298,7 @@ namespace RanUnityClient.UI.Hud
             // Must match the top offset used for the button area in BuildContent: 400 - (12 + 92 +
             // 10) - 12 = 274.
             float areaH = Design.Height - (Design.Pad + Design.HeadH + 10f) - Design.Pad;
-            float rowH = 48f;
+            float rowH = Design.ButtonH;
             float gap = 8f;
             // Two columns, with rows rounded up. For example, 3 types give 2 rows.
             int rows = (types.Count + 2 - 1) / 2;

@@ -69,7 +69,7 @@ namespace RanUnityClient.UI.Hud
             int cap = Application.targetFrameRate;
             // A cap below 20 would make every window look low. The 3 s grace is renewed on every
             // frame while the cap stays.
-            if (cap > 0 && cap < 20)
+            if (cap > 0 && cap < LowFps)
             {
                 graceUntil = now + 3f;
                 acc = 0f; frames = 0; lowStreak = 0;

@@ -119,7 +119,7 @@ namespace RanUnityClient.UI.Hud
                 // Rates are replaced only when at least five arrive and the payload holds them
                 // all; e.g. count 5 needs 25 + 5 × 4 = 45 bytes. Otherwise the old table stays,
                 // because rounds index it up to MaxRound - 1.
-                if (count >= 5 && p.Length >= 25 + count * 4)
+                if (count >= MaxRound && p.Length >= 25 + count * 4)
                 {
                     var rate = new float[count];
                     for (int i = 0; i < count; i++) rate[i] = BitConverter.ToSingle(p, 25 + i * 4);
@@ -135,10 +135,9 @@ namespace RanUnityClient.UI.Hud
             int cs = BitConverter.ToInt32(p, 4);
             long div = BitConverter.ToInt64(p, 8);
             int rnd = BitConverter.ToUInt16(p, 24);
-            var w = instance;
             // A negative dividend is clamped to 0. With no instance the packet is dropped but
             // still counts as handled.
-            w?.OnFb(res, cs, Math.Max(0L, div), rnd);
+            instance?.OnFb(res, cs, Math.Max(0L, div), rnd);
             return true;
         }
 
@@ -293,18 +292,18 @@ namespace RanUnityClient.UI.Hud
             barFill.fillOrigin = 0;
 
             // odd/even pick, centred
-            float g3 = 260f, g3x = (Design.Width - g3) * 0.5f;
-            oddBtn = Button("Odd", Tr.Pick("คี่", "Odd"), new Vector4(g3x, 92, 118, 62), BtnBlue, () => OnSelect(true));
-            evenBtn = Button("Even", Tr.Pick("คู่", "Even"), new Vector4(g3x + 118 + 24, 92, 118, 62), BtnGreen, () => OnSelect(false));
+            float pairW = 260f, pairX = (Design.Width - pairW) * 0.5f;
+            oddBtn = Button("Odd", Tr.Pick("คี่", "Odd"), new Vector4(pairX, 92, 118, 62), BtnBlue, () => OnSelect(true));
+            evenBtn = Button("Even", Tr.Pick("คู่", "Even"), new Vector4(pairX + 118 + 24, 92, 118, 62), BtnGreen, () => OnSelect(false));
 
             // OK | Cancel | Clear along the bottom
-            float rowY = Design.Height - 46 - 14;
-            float rowW = 118 * 3 + 16;
+            float rowY = Design.Height - Design.ButtonH - Design.Pad;
+            float rowW = Design.ButtonW * 3 + 16;
             float rowX = (Design.Width - rowW) * 0.5f;
-            okBtn = Button("Ok", RanGameWord.Get("GAMBLE_OKCANCEL", 0), new Vector4(rowX, rowY, 118, 46), BtnGreen, OnOk);
-            cancelBtn = Button("Cancel", RanGameWord.Get("GAMBLE_OKCANCEL", 1), new Vector4(rowX + 118 + 8, rowY, 118, 46), BtnRed, OnCancel);
+            okBtn = Button("Ok", RanGameWord.Get("GAMBLE_OKCANCEL", 0), new Vector4(rowX, rowY, Design.ButtonW, Design.ButtonH), BtnGreen, OnOk);
+            cancelBtn = Button("Cancel", RanGameWord.Get("GAMBLE_OKCANCEL", 1), new Vector4(rowX + Design.ButtonW + 8, rowY, Design.ButtonW, Design.ButtonH), BtnRed, OnCancel);
             // Clear only acts at betting time, where it empties the bet
-            clearBtn = Button("Clear", RanGameWord.Get("GAMBLE_OKCANCEL", 2), new Vector4(rowX + 252, rowY, 118, 46), BtnGrey, () => { if (stage == Stage.Bet) { bet = 0; RefreshBet(); } });
+            clearBtn = Button("Clear", RanGameWord.Get("GAMBLE_OKCANCEL", 2), new Vector4(rowX + 252, rowY, Design.ButtonW, Design.ButtonH), BtnGrey, () => { if (stage == Stage.Bet) { bet = 0; RefreshBet(); } });
 
             numpad = new RanNumpadModal(Body, ClientSize, Scale, Font);
             Closed += () =>

@@ -54,7 +54,7 @@ namespace RanUnityClient.UI.Hud
             set
             {
                 // The zoom is clamped to 1..8, so 1 always shows the whole map.
-                minimapZoom = Mathf.Clamp(value, 1f, 8f);
+                minimapZoom = Mathf.Clamp(value, MinMinimapZoom, MaxMinimapZoom);
                 ApplyMinimapView();
             }
         }
@@ -63,7 +63,7 @@ namespace RanUnityClient.UI.Hud
         {
             if (MinimapImage == null) return;
             // Re-clamped because the field can hold a value that never went through the setter.
-            float zoom = Mathf.Max(1f, minimapZoom);
+            float zoom = Mathf.Max(MinMinimapZoom, minimapZoom);
             // Width of the visible crop in uv units. Zoom 2 shows half the map across.
             float uvW = Mathf.Clamp01(1f / zoom);
             // A zero-width minimap falls back to a square aspect instead of dividing by zero.
@@ -209,7 +209,7 @@ namespace RanUnityClient.UI.Hud
                 Type = RanChatType.System,
                 Lang = RanChatLang.Any,
                 Announce = true,
-                Text = "<" + "color=#FFD24A>" + "<b>" + text + "</b></color>",
+                Text = "<color=#" + AnnounceHex + "><b>" + text + "</b></color>",
             };
             // Announcements go into both buffers so they appear whichever buffer the current tab
             // reads.
@@ -707,7 +707,7 @@ namespace RanUnityClient.UI.Hud
                 // Packs month, day, hour and minute into one int, so the clock string is rebuilt
                 // only when one of them, the channel or the map name changes, not on every
                 // one-second sample.
-                int stamp = ((now.Month * WorldCanvasOrder + now.Day) * WorldCanvasOrder + now.Hour) * WorldCanvasOrder + now.Minute;
+                int stamp = ((now.Month * 100 + now.Day) * 100 + now.Hour) * 100 + now.Minute;
                 if (stamp != clockStamp || Channel != clockChannel || MapName != clockMapName)
                 {
                     clockStamp = stamp;

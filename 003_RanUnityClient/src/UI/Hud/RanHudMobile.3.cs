@@ -52,9 +52,9 @@ namespace RanUnityClient.UI.Hud
             float vitalsWidth = Layout.VitalsWidth;
             // This keeps the frame's aspect ratio at the layout width. Example: a 300x100 frame at
             // width 240 -> height 80.
-            float height2 = vitalsWidth * frameSize.y / frameSize.x;
+            float vitalsHeight = vitalsWidth * frameSize.y / frameSize.x;
 
-            var panel = Node(root, "Vitals", TopLeft, Layout.VitalsPos, new Vector2(vitalsWidth, height2));
+            var panel = Node(root, "Vitals", TopLeft, Layout.VitalsPos, new Vector2(vitalsWidth, vitalsHeight));
             // Owns the backdrop tap.
             var panelImage = panel.gameObject.AddComponent<Image>();
             panelImage.raycastTarget = true;
@@ -407,13 +407,13 @@ namespace RanUnityClient.UI.Hud
             channelButtonText.fontStyle = FontStyle.Bold;
             Shadowed(channelButtonText);
 
-            var ran = go.GetComponent<RanHudButton>();
-            ran.Id = "minimapchannel";
-            ran.Init(img, null, channelButtonText);
+            var button = go.GetComponent<RanHudButton>();
+            button.Id = "minimapchannel";
+            button.Init(img, null, channelButtonText);
             // Registered under its Id, so a second build with the same key replaces the earlier
             // entry.
-            buttons["minimapchannel"] = ran;
-            ran.Pressed += ToggleChannelDropdown;
+            buttons["minimapchannel"] = button;
+            button.Pressed += ToggleChannelDropdown;
         }
 
         private void ToggleChannelDropdown()
@@ -472,7 +472,7 @@ namespace RanUnityClient.UI.Hud
             pimg.raycastTarget = true;
 
             var loading = Label(prt, Tr.T("กำลังโหลดรายการชาแนล..."),
-                Mathf.RoundToInt(22f), TextAnchor.MiddleCenter, new Color(0.80f, 0.80f, 0.85f),
+                22, TextAnchor.MiddleCenter, new Color(0.80f, 0.80f, 0.85f),
                 Vector2.zero, Vector2.zero, true, false, false, null, null);
 
             // A false return means no request went out. The callback never fills the panel, so the

@@ -47,18 +47,18 @@ namespace RanUnityClient.UI.Hud
                 li.sprite = RanHudSkin.Plate;
                 li.color = (c.Full || c.Maintenance)
                     ? new Color(1f, 0.25f, 0.25f)
-                    : new Color(MinimapTint, 0.95f, 0.45f);
+                    : new Color(0.3f, 0.95f, 0.45f);
                 li.raycastTarget = false;
 
                 string status = c.Maintenance
                     ? (c.WarOnly ? Tr.T("เฉพาะช่วงสงคราม") : Tr.T("ปิดปรับปรุง"))
                     : (c.Full ? Tr.T("เต็ม") : $"{c.Online}/{c.Max}");
                 // Channel line plus a PK suffix on PK channels.
-                Text ri = Label(rr, Tr.F("ชาแนล {0}{1}", c.No, c.Pk ? " (PK)" : ""), Mathf.RoundToInt(23f),
+                Text ri = Label(rr, Tr.F("ชาแนล {0}{1}", c.No, c.Pk ? " (PK)" : ""), 23,
                     TextAnchor.MiddleLeft, Color.white, new Vector2(Px(34f), 0f), new Vector2(Px(160f), Px(58f)),
                     false, true, false);
                 ri.fontStyle = FontStyle.Bold;
-                Label(rr, status, Mathf.RoundToInt(20f), TextAnchor.MiddleRight,
+                Label(rr, status, 20, TextAnchor.MiddleRight,
                     (c.Full || c.Maintenance) ? new Color(1f, 0.45f, 0.45f) : new Color(0.6f, 0.95f, 0.65f),
                     new Vector2(Px(-10f), 0f), new Vector2(Px(110f), Px(58f)), false, true, true);
 
@@ -66,9 +66,9 @@ namespace RanUnityClient.UI.Hud
                 // row showed. A later change to the channel's state does not reach the button.
                 int no = c.No;
                 bool full = c.Full;
-                Button b2 = row.GetComponent<Button>();
-                b2.transition = Selectable.Transition.None;
-                b2.onClick.AddListener(() =>
+                Button button = row.GetComponent<Button>();
+                button.transition = Selectable.Transition.None;
+                button.onClick.AddListener(() =>
                 {
                     // Every click closes the list, including clicks on the current channel or a
                     // full one.

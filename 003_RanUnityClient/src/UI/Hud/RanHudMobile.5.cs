@@ -262,7 +262,7 @@ namespace RanUnityClient.UI.Hud
             BuildChatInput(inputRow);
 
             RanHudButton heightButton = PlateButton(tabRow, "chatheight", RanChatHeight.Caption, TopRight,
-                new Vector2(-10f, -4f), new Vector2(56f, 46f));
+                new Vector2(-10f, -4f), new Vector2(56f, Layout.ChatTabHeight));
             chatHeightLabel = heightButton.Label;
             SkinChatButton(heightButton);
             heightButton.Pressed += () =>
@@ -374,7 +374,7 @@ namespace RanUnityClient.UI.Hud
             // The cap is 845 reference units divided by scale, less the panel's bottom offset. At
             // scale 1 with ChatBottom 100, the panel can reach 745. Mathf.Max keeps a zero scale
             // from dividing by zero.
-            float maxHeight = 845f / Mathf.Max(0.01f, scale) - Layout.ChatBottom;
+            float maxHeight = Layout.RefHeight / Mathf.Max(0.01f, scale) - Layout.ChatBottom;
             float height = RanChatHeight.HeightFor(Layout.ChatHeight, maxHeight);
             // Only the top edge moves. The bottom stays at offsetMin.y, so with the pivot on the
             // bottom edge a taller setting grows the panel upward.
@@ -392,11 +392,11 @@ namespace RanUnityClient.UI.Hud
             float totalWidth = 48f;
             foreach (ChatTabDef tab in ChatTabs)
             {
-                totalWidth += tab.Width + 4f;
+                totalWidth += tab.Width + ChatTabGap;
             }
             // Tabs must fit the 1920-wide reference row, less the chat side margins, 20 of
             // padding, the 56-wide height button and an 8 gap.
-            float available = 1920f - Layout.ChatLeft - Layout.ChatRight - 20f - 56f - 8f;
+            float available = RanHudLayout.RefWidth - Layout.ChatLeft - Layout.ChatRight - 20f - 56f - 8f;
             // The scale factor applies to every tab and to the expand button. If the tabs total
             // 1500 and 1200 is available, every width is multiplied by 0.8. A non-positive
             // available width leaves the scale at 1 instead of producing zero or negative widths.
@@ -412,7 +412,7 @@ namespace RanUnityClient.UI.Hud
                 int index = i;
                 float width = tab.Width * shrink;
                 RanHudButton button = PlateButton(panel, "chattab_" + tab.Id, Tr.T(tab.Label), TopLeft,
-                    new Vector2(x, -4f), new Vector2(width, 46f));
+                    new Vector2(x, -4f), new Vector2(width, Layout.ChatTabHeight));
                 // Best-fit is turned on only when the tabs were shrunk, so full-width tabs keep
                 // their fixed font size.
                 if (button.Label != null && shrink < 1f)
@@ -424,11 +424,11 @@ namespace RanUnityClient.UI.Hud
                 // chatTabButtons and chatTabWidths must be at least as long as ChatTabs.
                 chatTabButtons[i] = button;
                 chatTabWidths[i] = width;
-                x += width + 4f;
+                x += width + ChatTabGap;
             }
 
             chatTabExpandButton = PlateButton(panel, "chattab_expand", ">", TopLeft,
-                new Vector2(x, -4f), new Vector2(ChatTabExpandW * shrink, 46f));
+                new Vector2(x, -4f), new Vector2(ChatTabExpandW * shrink, Layout.ChatTabHeight));
             StyleChatTab(chatTabExpandButton);
             chatTabExpandButton.Pressed += () =>
             {
@@ -568,7 +568,7 @@ namespace RanUnityClient.UI.Hud
             barRect.pivot = new Vector2(1f, 0.5f);
             barRect.offsetMin = new Vector2(-Px(20f), Px(bottom));
             barRect.offsetMax = new Vector2(-Px(10f), -Px(top));
-            barRect.sizeDelta = new Vector2(Px(10f), barRect.sizeDelta.y);
+            barRect.sizeDelta = new Vector2(Px(Layout.ChatScrollWidth), barRect.sizeDelta.y);
             barObject.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.1f);
 
             var areaObject = new GameObject("Sliding Area", typeof(RectTransform));

@@ -239,7 +239,7 @@ namespace RanUnityClient.UI.Hud
             // Without a RectTransform parent, the 1920 design width is assumed, which gives the
             // unscaled layout.
             float w =
-                (parentRect != null ? parentRect.rect.width : 1920f);
+                (parentRect != null ? parentRect.rect.width : RanUiScale.DesignWidth);
             scale = RanUiScale.HudScale(w);
 
             // Everything this HUD builds goes through RanUiTheme (the per-class font/colour/sprite defaults), so
@@ -277,7 +277,7 @@ namespace RanUnityClient.UI.Hud
 
             var parent = hudRoot.parent as RectTransform;
             // Screen.width is floored at 1 so the division below can never be by zero.
-            float canvasW = Mathf.Max(1f, (float)Screen.width);
+            float canvasW = Mathf.Max(1f, Screen.width);
             float designW = parent != null ? parent.rect.width : canvasW;
             float uiPerPixel = designW / canvasW;
             // uiPerPixel turns screen pixels into design units. With a 2400 px screen under a
@@ -322,7 +322,7 @@ namespace RanUnityClient.UI.Hud
             RanDominateHud.Create(root, scale);
             // Runtime editing overlay (HUD Editor).
             RanHudPanelDock.Create(root, scale);
-            RanVehicleBar.Create(root, scale, Layout.EnergyIconPos, ChatTabExpandW, ChatTabExpandW);
+            RanVehicleBar.Create(root, scale, Layout.EnergyIconPos, 44f, 44f);
             RanPetBar.Create(root, scale, Layout.PetIconPos);
             // Anything built AFTER this line registers itself late via RegisterLate at its own build site.
             RegisterLayoutElements(root);

@@ -1052,7 +1052,7 @@ namespace RanUnityClient.UI.Hud
         /// </summary>
         private int largeMapSchoolKey = int.MinValue;
         private readonly List<Vector2> largeMapSchoolDots = new List<Vector2>();
-        private readonly List<(Vector2 uv, bool favorite)> largeMapPartyDots = new List<(Vector2, bool)>();
+        private readonly List<(Vector2 uv, bool isMaster)> largeMapPartyDots = new List<(Vector2, bool)>();
 
         private void Update()
         {

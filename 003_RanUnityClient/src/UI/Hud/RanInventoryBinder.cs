@@ -1030,7 +1030,7 @@ namespace RanUnityClient.UI.Hud
             {
                 var weapon = GameSession.WornAt(5);
                 var weaponDef = weapon.Count > 0 ? RanItemTable.Get(weapon.MainId, weapon.SubId) : null;
-                // Returning false does not cancel the use. UsePhase8 then reaches its direct-send
+                // Returning false does not cancel the use. TryUsePetVehicleOrTransportCard then reaches its direct-send
                 // branch, and the item is used without any dialog.
                 if (weaponDef == null) return false;
                 string weaponName = RanItemCustom.GradedName(weaponDef, weapon);
@@ -1129,9 +1129,9 @@ namespace RanUnityClient.UI.Hud
             }
             // The phases run in order and the first to return true wins. An item matching flags in
             // several phases, such as a wrapped pet card, is handled by the earliest one.
-            if (item != null && UsePhase8(item, owned)) return;
-            if (item != null && UsePhase9(item, owned)) return;
-            if (item != null && UsePhase10(item, owned)) return;
+            if (item != null && TryUsePetVehicleOrTransportCard(item, owned)) return;
+            if (item != null && TryUseMarketOrPostCard(item, owned)) return;
+            if (item != null && TryUseServiceCard(item, owned)) return;
 
             // Anything that is neither handled above nor a drug stops here with a log, and nothing
             // is sent.
@@ -1222,7 +1222,7 @@ namespace RanUnityClient.UI.Hud
         }
 
         // Pet, vehicle, consumable card and transport items.
-        private bool UsePhase8(RanItemTable.Item item, GameSession.OwnedItem owned)
+        private bool TryUsePetVehicleOrTransportCard(RanItemTable.Item item, GameSession.OwnedItem owned)
         {
             if (item.IsPetCard)
             {
@@ -1332,7 +1332,7 @@ namespace RanUnityClient.UI.Hud
         }
 
         // Private market, market search and post box cards.
-        private bool UsePhase9(RanItemTable.Item item, GameSession.OwnedItem owned)
+        private bool TryUseMarketOrPostCard(RanItemTable.Item item, GameSession.OwnedItem owned)
         {
             if (item.IsPrivateMarketLicense)
             {
@@ -1358,7 +1358,7 @@ namespace RanUnityClient.UI.Hud
         }
 
         // Wrapped items, books, reset, box, look, rename and other service cards.
-        private bool UsePhase10(RanItemTable.Item item, GameSession.OwnedItem owned)
+        private bool TryUseServiceCard(RanItemTable.Item item, GameSession.OwnedItem owned)
         {
             // Wrapped items are only unwrapped and never used, whatever type they are.
             if (owned.IsWrapped)

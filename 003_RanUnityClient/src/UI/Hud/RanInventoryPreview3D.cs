@@ -261,9 +261,9 @@ namespace RanUnityClient.UI.Hud
             using (var scope = RanLazyContent.BeginScope("invprev", 0))
             {
                 // Boosting = the row worn in slot 14 -> its appearance id.
-                var serial = GameSession.WornAt(14);
-                int boostMid = serial.AppearanceId.Item1;
-                int boostSid = serial.AppearanceId.Item2;
+                var boost = GameSession.WornAt(14);
+                int boostMid = boost.AppearanceId.Item1;
+                int boostSid = boost.AppearanceId.Item2;
                 model = CharacterCreation.CharacterAssembler.Assemble(
                     sex, classIndex, face, hair, weaponMid, upperMid, lowerMid, footMid,
                     hairColor, upperSid, lowerSid, footSid, weaponSid, 0, -1, false,

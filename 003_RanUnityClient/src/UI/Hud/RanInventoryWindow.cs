@@ -135,7 +135,7 @@ namespace RanUnityClient.UI.Hud
 
         protected override string Title => "INVENTORY";
         /// <summary>Design footprint of the expanded panel.</summary>
-        protected override UnityEngine.Vector2 ClientSize => new UnityEngine.Vector2(1100f, 478f);
+        protected override UnityEngine.Vector2 ClientSize => new UnityEngine.Vector2(Design.Width, Design.Height);
         protected override float HeightFraction => 0.88f;
 
         /// <summary>A bag header tab was pressed (0 Item, 1 Cash, 2 Combat,
@@ -334,10 +334,9 @@ namespace RanUnityClient.UI.Hud
             charTabLabel = charTab.GetComponentInChildren<Text>();
             charTabAccent = charTab.Find("Accent") as RectTransform;
             charTabButton = charTab.gameObject.AddComponent<RanHudButton>();
-            RanHudButton charBtnH = charTabButton;
-            charBtnH.Id = "bagtab_char"; charBtnH.Init(charTabFace, null, charTabLabel);
+            charTabButton.Id = "bagtab_char"; charTabButton.Init(charTabFace, null, charTabLabel);
             // Tabs act on release, not press, unlike the bag header tabs and strip buttons.
-            charBtnH.Released += () => SetEquipMode(0);
+            charTabButton.Released += () => SetEquipMode(0);
 
             // "Vehicle Info" — toggles the separate vehicle window.
             Component vehicleTab = Tab(parent, "TabVehicle", 124f, Design.TabY, 118f, Design.TabH, Tr.T("ข้อมูลยานพาหนะ"), false);
@@ -356,9 +355,8 @@ namespace RanUnityClient.UI.Hud
             fashionTabLabel = fashionTab.GetComponentInChildren<Text>();
             fashionTabAccent = fashionTab.Find("Accent") as RectTransform;
             fashionTabButton = fashionTab.gameObject.AddComponent<RanHudButton>();
-            RanHudButton fashionBtnH = fashionTabButton;
-            fashionBtnH.Id = "bagtab_fashion"; fashionBtnH.Init(fashionTabFace, null, fashionTabLabel);
-            fashionBtnH.Released += () => SetEquipMode(1);
+            fashionTabButton.Id = "bagtab_fashion"; fashionTabButton.Init(fashionTabFace, null, fashionTabLabel);
+            fashionTabButton.Released += () => SetEquipMode(1);
         }
 
         /// <summary>Switch the equip box view between "Character Info" (0)
@@ -530,7 +528,7 @@ namespace RanUnityClient.UI.Hud
             equipGrades[index].font = Font;
             // A bold cyan badge on a black shadow so the "+x"/"F" pops
             // wherever it lands.
-            equipGrades[index].fontSize = Mathf.Max(Rows, Mathf.RoundToInt(12f * Scale));
+            equipGrades[index].fontSize = Mathf.Max(10, Mathf.RoundToInt(12f * Scale));
             equipGrades[index].fontStyle = FontStyle.Bold;
             equipGrades[index].alignment = TextAnchor.UpperRight;
             equipGrades[index].color = new Color(0.55f, 0.95f, 1f);
@@ -660,7 +658,7 @@ namespace RanUnityClient.UI.Hud
             // tap.
             for (int i = 0; i < helpLines; i++) help.AppendLine(RanGameText.Get("INVENTORY_HELP_INVEN", i));
             Text body = Line(helpOverlay, "Text", 10f, 8f, Design.RightW - 32f,
-                Design.Height - 28f, help.ToString(), TextAnchor.UpperLeft, TextOn, Rows);
+                Design.Height - 28f, help.ToString(), TextAnchor.UpperLeft, TextOn, 10);
             body.horizontalOverflow = HorizontalWrapMode.Wrap;
             RanHudButton closeHelp = helpOverlay.gameObject.AddComponent<RanHudButton>();
             closeHelp.Id = "baghelpclose"; closeHelp.Init(backdrop, null, body);
@@ -742,9 +740,7 @@ namespace RanUnityClient.UI.Hud
             // in 8 columns x 5 visible rows; the PC layout keeps the stock
             // 10 columns x 6 visible rows at 50 / 54.
             bool large = !RanPcSkillBar.UsesPcLayout;
-            // Rows (10) supplies the stock column count here. Changing Rows would also widen the
-            // PC grid, alter the grade-badge minimum font and change the help text size.
-            int gridColumns = large ? 8 : Rows;
+            int gridColumns = large ? 8 : (int)Design.GridCols;
             int visibleRows = large ? 5 : 6;
             float cellSize = large ? 61f : Design.CellSize;
             // PC fit: the last of 10 columns ends at 8 + 9×54 + 50 = 544, exactly the rail's x.
@@ -771,8 +767,8 @@ namespace RanUnityClient.UI.Hud
                 Style = gridStyle,
                 IdPrefix = "inv",
                 RailVertical = true,
-                RailOrigin = new Vector2(544f, 80f),
-                RailButton = new Vector2(74f, 50f),
+                RailOrigin = new Vector2(Design.PageColX, Design.GridY),
+                RailButton = new Vector2(Design.PageBtnW, 50f),
                 RailPitch = 54f,
             };
             bagView = RanBagView.Create(parent, gridX, Design.GridY, options, Scale, Font);

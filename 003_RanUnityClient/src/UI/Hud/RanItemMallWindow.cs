@@ -38,10 +38,6 @@ namespace RanUnityClient.UI.Hud
             public const float BodyH = 308f;
 
             public const float CardW = 112f;
-            /// <summary>
-            /// RedrawGrid repeats these card numbers as literals, so a change here needs the same
-            /// change there.
-            /// </summary>
             public const float CardH = 118f;
             public const float CardGap = 6f;
         }
@@ -615,10 +611,7 @@ namespace RanUnityClient.UI.Hud
 
         protected override string Title => Tr.T("ไอเทมมอลล์");
 
-        /// <summary>
-        /// Matches Design.Width x Design.Height.
-        /// </summary>
-        protected override Vector2 ClientSize => new(720f, 360f);
+        protected override Vector2 ClientSize => new(Design.Width, Design.Height);
         protected override float HeightFraction => 0.82f;
 
         public static void ToggleFromMenu()
@@ -973,10 +966,10 @@ namespace RanUnityClient.UI.Hud
             label.fontSize = Mathf.Max(10, Mathf.RoundToInt(13f * Scale));
             label.fontStyle = FontStyle.Bold;
 
-            var hoot = rect.gameObject.AddComponent<RanHudButton>();
-            hoot.Id = "mall_" + id;
-            hoot.Init(img, null, label);
-            hoot.Released += () => onClick.Invoke();
+            var button = rect.gameObject.AddComponent<RanHudButton>();
+            button.Id = "mall_" + id;
+            button.Init(img, null, label);
+            button.Released += () => onClick.Invoke();
             return (img, label);
         }
 
@@ -1465,7 +1458,7 @@ namespace RanUnityClient.UI.Hud
                 int row = i / cols;
                 // Three 112 x 118 cards per row on a 118 x 124 pitch, inset 2 units. The row spans
                 // 2 + 3 x 118 - 6 = 350 of the 352-unit grid.
-                BuildCard(shown[i], i, new Vector4(2f + col * (112f + 6f), 2f + row * (118f + 6f), 112f, 118f));
+                BuildCard(shown[i], i, new Vector4(2f + col * (Design.CardW + Design.CardGap), 2f + row * (Design.CardH + Design.CardGap), Design.CardW, Design.CardH));
             }
 
             // Rounds up. For 7 products, (7 + 2) / 3 = 3 rows.

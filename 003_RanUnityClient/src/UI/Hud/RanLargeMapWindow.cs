@@ -28,7 +28,7 @@ namespace RanUnityClient.UI.Hud
         private static readonly Color MapEdge = new Color(0.45f, 0.47f, 0.52f, 1f);
         private static readonly Color PlayerColour = new Color(1f, 0.86f, 0.36f, 1f);
         private static readonly Color PartyColour = new Color(0.45f, 0.85f, 1f, 1f);
-        private static readonly Color FavoriteColour = new Color(0.50f, 0.90f, 0.52f, 1f);
+        private static readonly Color MasterColour = new Color(0.50f, 0.90f, 0.52f, 1f);
         private static readonly Color SchoolColour = new Color(0.95f, 0.55f, 0.95f, 1f);
 
         /// <summary>A tap on the map, as a UV of the picture.</summary>
@@ -90,7 +90,7 @@ namespace RanUnityClient.UI.Hud
         /// <summary>Turns the marker to the player's yaw (degrees, 0 facing up the map).</summary>
         public void SetPlayerFacing(float yaw) => marker.localEulerAngles = new Vector3(0f, 0f, -yaw);
 
-        public void SetPartyUvs(List<(Vector2 uv, bool favorite)> dots)
+        public void SetPartyUvs(List<(Vector2 uv, bool isMaster)> dots)
         {
             int n = dots != null ? dots.Count : 0;
             Grow(partyDots, "Party", PartyColour, n);
@@ -99,7 +99,7 @@ namespace RanUnityClient.UI.Hud
                 bool on = i < n;
                 partyDots[i].gameObject.SetActive(on);
                 if (!on) continue;
-                partyDots[i].color = dots[i].favorite ? FavoriteColour : PartyColour;
+                partyDots[i].color = dots[i].isMaster ? MasterColour : PartyColour;
                 PlaceAt(partyDots[i].rectTransform, dots[i].uv);
             }
         }

@@ -158,15 +158,15 @@ namespace RanUnityClient.UI.Hud
 
             float y = Pad;
             float w = BoardW - Pad * 2;
-            rankLine = MakeText(body, "Rank", new Vector2(Pad, y), new Vector2(w, 30f),
+            rankLine = MakeText(body, "Rank", new Vector2(Pad, y), new Vector2(w, LineH),
                                 21, Color.white, TextAnchor.MiddleLeft, bold: true);
-            y += 30f;
-            kdaLine = MakeText(body, "Kda", new Vector2(Pad, y), new Vector2(w, 30f),
+            y += LineH;
+            kdaLine = MakeText(body, "Kda", new Vector2(Pad, y), new Vector2(w, LineH),
                                19, DimInk, TextAnchor.MiddleLeft);
-            y += 30f;
-            advanceLine = MakeText(body, "Advance", new Vector2(Pad, y), new Vector2(w, 30f),
+            y += LineH;
+            advanceLine = MakeText(body, "Advance", new Vector2(Pad, y), new Vector2(w, LineH),
                                    19, PassInk, TextAnchor.MiddleLeft, bold: true);
-            y += 30f;
+            y += LineH;
 
             // เส้นคั่น แล้วรายชื่ออันดับ
             var rule = new GameObject("Rule", typeof(RectTransform), typeof(Image));

@@ -164,16 +164,16 @@ namespace RanUnityClient.UI.Hud
             float barW = innerW;
             // Primary gets 60% of the bar and close gets the rest less a 12 px gap. On PC innerW =
             // 608, so the widths are 365 and 231.
-            float primualColWidth = Mathf.Round(barW * 0.6f);        // primary slot, decided by state below
-            float closeColWidth = barW - primualColWidth - 12f;
+            float primaryColWidth = Mathf.Round(barW * 0.6f);        // primary slot, decided by state below
+            float closeColWidth = barW - primaryColWidth - 12f;
             RectTransform primaryArea = Place(Body, "Primary",
-                new Vector4(pad, barY, primualColWidth, Design.BtnH));
+                new Vector4(pad, barY, primaryColWidth, Design.BtnH));
             // Painted page graphics, not styled Unity Buttons: RanHudButton owns the tap.
             primaryFace = primaryArea.gameObject.AddComponent<Image>();
             primaryFace.color = BtnGreen;
             primaryFace.raycastTarget = true;
 
-            primaryLabel = TextAt(primaryArea, "L", new Vector4(0f, 0f, primualColWidth, Design.BtnH),
+            primaryLabel = TextAt(primaryArea, "L", new Vector4(0f, 0f, primaryColWidth, Design.BtnH),
                 string.Empty, TextAnchor.MiddleCenter, Color.white);
             primaryLabel.fontSize = Mathf.RoundToInt(Design.BtnFont * Scale);
             primaryLabel.fontStyle = FontStyle.Bold;
@@ -196,7 +196,7 @@ namespace RanUnityClient.UI.Hud
             };
 
             RectTransform closeArea = Place(Body, "Close",
-                new Vector4(pad + primualColWidth + 12f, barY, closeColWidth, Design.BtnH));
+                new Vector4(pad + primaryColWidth + 12f, barY, closeColWidth, Design.BtnH));
             Image closeFace = closeArea.gameObject.AddComponent<Image>();
             closeFace.color = BtnGrey;
             closeFace.raycastTarget = true;

@@ -295,7 +295,7 @@ namespace RanUnityClient.UI.Hud
             RawImage img = hud != null ? hud.MinimapImage : null;
             if (img == null) return;
             // The overlay is rebuilt when the minimap image instance changes.
-            if (mapOverlay == null || mapOverlay.parent != (Transform)img.rectTransform)
+            if (mapOverlay == null || mapOverlay.parent != img.rectTransform)
             {
                 if (mapOverlay != null) Destroy(mapOverlay.gameObject);
                 var mo = new GameObject("LsZoneMap", typeof(RectTransform), typeof(RectMask2D));

@@ -130,20 +130,20 @@ namespace RanUnityClient.UI.Hud {
         private void BuildSearchPane() {
             searchPane = Place(Body, "SearchPane", new Vector4(0, Design.FilterY, Design.Width, Design.Height - Design.FilterY));
 
-            RectTransform typeButton = RanPartyWindowParts.RectButton(Place, Scale, (pp, nn, ww, cc) => TextAt(pp, nn, ww, cc), searchPane, "TypeFilter", new Vector4(12f, 0f, 150f, 34f), Tr.T(TypeFilters[0].Label), ButtonTint, OnTypePressed);
+            RectTransform typeButton = RanPartyWindowParts.RectButton(Place, Scale, (pp, nn, ww, cc) => TextAt(pp, nn, ww, cc), searchPane, "TypeFilter", new Vector4(12f, 0f, 150f, Design.FilterH), Tr.T(TypeFilters[0].Label), ButtonTint, OnTypePressed);
             typeLabel = typeButton.GetComponentInChildren<Text>();
 
             // Item name input with a placeholder.
-            RectTransform box = Place(searchPane, "NameField", new Vector4(172f, 0f, 320f, 34f));
+            RectTransform box = Place(searchPane, "NameField", new Vector4(172f, 0f, 320f, Design.FilterH));
             Image boxBack = box.gameObject.AddComponent<Image>();
             boxBack.color = new Color(0.050f, 0.055f, 0.065f, 1.0f);
             boxBack.raycastTarget = true;
             RanBagGrid.Outline(box, SlotEdge);
-            Text value = TextAt(box, "Text", new Vector4(8f, 0f, 304f, 34f), string.Empty, TextAnchor.MiddleLeft, TextOn);
+            Text value = TextAt(box, "Text", new Vector4(8f, 0f, 304f, Design.FilterH), string.Empty, TextAnchor.MiddleLeft, TextOn);
             // The input text scales with the window but never drops below 9 pt.
             value.fontSize = Mathf.Max(9, Mathf.RoundToInt(13f * Scale));
             value.supportRichText = false;
-            Text placeholder = TextAt(box, "Ph", new Vector4(8f, 0f, 304f, 34f), Tr.T("พิมพ์ชื่อไอเทม"), TextAnchor.MiddleLeft, new Color(0.50f, 0.52f, 0.56f));
+            Text placeholder = TextAt(box, "Ph", new Vector4(8f, 0f, 304f, Design.FilterH), Tr.T("พิมพ์ชื่อไอเทม"), TextAnchor.MiddleLeft, new Color(0.50f, 0.52f, 0.56f));
             placeholder.fontSize = value.fontSize;
             nameField = box.gameObject.AddComponent<InputField>();
             nameField.textComponent = value;
@@ -165,9 +165,9 @@ namespace RanUnityClient.UI.Hud {
             // continue at once.
             clearButton.Released += () => { if (nameField != null) { nameField.text = string.Empty; nameField.MoveTextEnd(false); nameField.ActivateInputField(); } };
 
-            RectTransform searchButton = RanPartyWindowParts.RectButton(Place, Scale, (pp, nn, ww, cc) => TextAt(pp, nn, ww, cc), searchPane, "Search", new Vector4(502f, 0f, 110f, 34f), RanGameWord.Get("MARKET_SEARCH_BUY_SEARCH_BUTTON"), ButtonTint, () => DoSearch(0));
+            RectTransform searchButton = RanPartyWindowParts.RectButton(Place, Scale, (pp, nn, ww, cc) => TextAt(pp, nn, ww, cc), searchPane, "Search", new Vector4(502f, 0f, 110f, Design.FilterH), RanGameWord.Get("MARKET_SEARCH_BUY_SEARCH_BUTTON"), ButtonTint, () => DoSearch(0));
 
-            noticeText = Line(searchPane, "Notice", 622f, 0f, 396f, 34f, string.Empty, TextAnchor.MiddleLeft, TextOff, 11);
+            noticeText = Line(searchPane, "Notice", 622f, 0f, 396f, Design.FilterH, string.Empty, TextAnchor.MiddleLeft, TextOff, 11);
             WrapInside(noticeText, 1);
 
             // Rows are placed inside the pane, which starts at FilterY. The first row sits at 84 -
@@ -241,7 +241,7 @@ namespace RanUnityClient.UI.Hud {
                 WrapInside(r.Text, 1);
                 int captured = i;
                 r.Button = RanPartyWindowParts.RectButton(Place, Scale, (pp, nn, ww, cc) => TextAt(pp, nn, ww, cc), r.Root, "Back",
-                    new Vector4(Design.LeftW - 16f - 4f - 90f, 3f, 90f, Design.ConsignRowH - 10f), Tr.T("รับคืน"), ButtonTint,
+                    new Vector4(Design.LeftW - 16f - 4f - Design.ButtonW, 3f, Design.ButtonW, Design.ConsignRowH - 10f), Tr.T("รับคืน"), ButtonTint,
                     () => OnSendBackPressed(captured));
                 r.ButtonLabel = r.Button.GetComponentInChildren<Text>();
                 consignRows[i] = r;

@@ -1392,24 +1392,24 @@ namespace RanUnityClient.UI.Hud
         readonly Button[] controlModeButtons = new Button[2];
         Text controlModeNote;
 
-        void BuildControlTab(Transform parent)
+        void BuildControlTab(Transform outerParent)
         {
             // This body starts 700 high, with its top at 350; rows go down from 310.
-            RectTransform body = ScrollBody(parent, 700f);
-            Transform parent1 = body;
+            RectTransform body = ScrollBody(outerParent, 700f);
+            Transform parent = body;
             float halfW = (ContentW - 60f) / 2f;
             float c = 310f;
 
             if (RanControlMode.Selectable)
             {
-                Header(parent1, Tr.T("การควบคุม"), c);
+                Header(parent, Tr.T("การควบคุม"), c);
                 c -= 56f;
                 RanControlMode.Mode[] modes = { RanControlMode.Mode.Classic, RanControlMode.Mode.Modern };
                 for (int i = 0; i < modes.Length; i++)
                 {
                     RanControlMode.Mode mode = modes[i];
                     float x = -ContentW * 0.5f + 20f + halfW * 0.5f + i * (halfW + 10f);
-                    Button b = CreateButton(parent1, RanControlMode.Label(mode), new Vector2(x, c), new Vector2(halfW, 64f), TabOff);
+                    Button b = CreateButton(parent, RanControlMode.Label(mode), new Vector2(x, c), new Vector2(halfW, 64f), TabOff);
                     Text l = b.GetComponentInChildren<Text>(); l.fontSize = 20; l.fontStyle = FontStyle.Bold;
                     controlModeButtons[i] = b;
                     b.onClick.AddListener(() =>
@@ -1433,35 +1433,35 @@ namespace RanUnityClient.UI.Hud
                 c -= 60f;
                 // The click handlers above reach controlModeNote only when clicked, by which time
                 // it exists.
-                controlModeNote = CreateText(parent1, "", 12, TextAnchor.UpperCenter, TextOn);
+                controlModeNote = CreateText(parent, "", 12, TextAnchor.UpperCenter, TextOn);
                 controlModeNote.rectTransform.anchoredPosition = new Vector2(0f, c);
                 controlModeNote.rectTransform.sizeDelta = new Vector2(ContentW - 20f, 44f);
                 c -= 54f;
                 // Called after the note exists, so the mode description has somewhere to go.
                 LoadControlModeValues();
-                CreateLiveCheckbox(parent1,
+                CreateLiveCheckbox(parent,
                     Tr.T("คลิกขวา = ล็อกศัตรูที่ใกล้สุด ออกสกิลที่เลือก แล้วตีต่อเนื่อง (ปิด = ออกสกิลใส่เป้าที่เลือกไว้ครั้งเดียว)"),
                     RanGameOptions.RightClickAuto, new Vector2(0f, c), v => RanGameOptions.RightClickAuto = v, ContentW - 40f);
                 c -= 52f;
             }
-            CreateLiveCheckbox(parent1,
+            CreateLiveCheckbox(parent,
                 Tr.T("แตะ/คลิกพื้นเพื่อเดิน (ปิด = ใช้แค่ปุ่มบังคับทิศทาง)"),
                 RanGameOptions.TapToMove, new Vector2(0f, c), v => RanGameOptions.TapToMove = v, ContentW - 40f);
             c -= 52f;
-            CreateLiveCheckbox(parent1,
+            CreateLiveCheckbox(parent,
                 Tr.T("กดสกิลตอนไม่มีเป้า ให้หาเป้าแล้ววิ่งเข้าไปเอง (ปิด = ต้องเลือกเป้าก่อน)"),
                 RanGameOptions.SkillAutoTarget, new Vector2(0f, c), v => RanGameOptions.SkillAutoTarget = v, ContentW - 40f);
             c -= 52f;
 
-            Header(parent1, Tr.T("มุมกล้อง"), c);
+            Header(parent, Tr.T("มุมกล้อง"), c);
             c -= 52f;
 
-            RanCameraPerspective.Mode[] modes4 = { RanCameraPerspective.Mode.Flat, RanCameraPerspective.Mode.Free };
-            for (int i = 0; i < modes4.Length; i++)
+            RanCameraPerspective.Mode[] perspectives = { RanCameraPerspective.Mode.Flat, RanCameraPerspective.Mode.Free };
+            for (int i = 0; i < perspectives.Length; i++)
             {
-                RanCameraPerspective.Mode view = modes4[i];
+                RanCameraPerspective.Mode view = perspectives[i];
                 float bx = -ContentW * 0.5f + 20f + halfW * 0.5f + i * (halfW + 10f);
-                Button b = CreateButton(parent1, RanCameraPerspective.Label(view), new Vector2(bx, c), new Vector2(halfW, 56f), TabOff);
+                Button b = CreateButton(parent, RanCameraPerspective.Label(view), new Vector2(bx, c), new Vector2(halfW, 56f), TabOff);
                 Text l = b.GetComponentInChildren<Text>(); l.fontSize = 16; l.fontStyle = FontStyle.Bold;
                 perspectiveButtons[i] = b;
                 b.onClick.AddListener(() =>
@@ -1472,12 +1472,12 @@ namespace RanUnityClient.UI.Hud
                 });
             }
             c -= 52f;
-            perspectiveNote = CreateText(parent1, "", 12, TextAnchor.UpperCenter, TextDim);
+            perspectiveNote = CreateText(parent, "", 12, TextAnchor.UpperCenter, TextDim);
             perspectiveNote.rectTransform.anchoredPosition = new Vector2(0f, c);
             perspectiveNote.rectTransform.sizeDelta = new Vector2(ContentW - 20f, 34f);
             c -= 44f;
 
-            Text pitchText = CreateText(parent1, "", 15, TextAnchor.MiddleCenter, Color.white);
+            Text pitchText = CreateText(parent, "", 15, TextAnchor.MiddleCenter, Color.white);
             pitchText.rectTransform.anchoredPosition = new Vector2(0f, c);
             pitchText.rectTransform.sizeDelta = new Vector2(ContentW - 260f, 52f);
             System.Action refreshPitch = () =>
@@ -1485,8 +1485,8 @@ namespace RanUnityClient.UI.Hud
                 pitchText.text = Tr.F("มุมกล้อง สูง/ต่ำ (2.5D): {0:0}°  (PC: PageUp / PageDown)", RanCameraPerspective.FlatPitch);
             };
             refreshPitch();
-            Button down = CreateButton(parent1, Tr.T("ต่ำลง"), new Vector2(-ContentW * 0.5f + 70f, c), new Vector2(110f, 52f), TabOff);
-            Button up = CreateButton(parent1, Tr.T("สูงขึ้น"), new Vector2(ContentW * 0.5f - 70f, c), new Vector2(110f, 52f), TabOff);
+            Button down = CreateButton(parent, Tr.T("ต่ำลง"), new Vector2(-ContentW * 0.5f + 70f, c), new Vector2(110f, 52f), TabOff);
+            Button up = CreateButton(parent, Tr.T("สูงขึ้น"), new Vector2(ContentW * 0.5f - 70f, c), new Vector2(110f, 52f), TabOff);
             // Each press moves the pitch by 4 degrees and saves it at once.
             down.onClick.AddListener(() => { RanAudioManager.Instance.PlayButtonClick(); RanCameraPerspective.FlatPitch -= 4f; RanCameraPerspective.SavePitch(); refreshPitch(); });
             up.onClick.AddListener(() => { RanAudioManager.Instance.PlayButtonClick(); RanCameraPerspective.FlatPitch += 4f; RanCameraPerspective.SavePitch(); refreshPitch(); });
@@ -1497,15 +1497,15 @@ namespace RanUnityClient.UI.Hud
             if (!RanPcSkillBar.UsesPcLayout)
             {
                 // Shown only without the PC layout, the same test as Touch.
-                Header(parent1, Tr.T("การเล็งสกิล"), c);
+                Header(parent, Tr.T("การเล็งสกิล"), c);
                 c -= 46f;
-                CreateLiveCheckbox(parent1, Tr.T("กดค้างที่ปุ่มสกิลแล้วลากเพื่อเล็ง"),
+                CreateLiveCheckbox(parent, Tr.T("กดค้างที่ปุ่มสกิลแล้วลากเพื่อเล็ง"),
                     RanGameOptions.DragAim, new Vector2(0f, c), v => RanGameOptions.DragAim = v);
                 c -= 30f;
-                CreateLiveCheckbox(parent1, Tr.T("ให้เวลาช้าลงระหว่างเล็ง"),
+                CreateLiveCheckbox(parent, Tr.T("ให้เวลาช้าลงระหว่างเล็ง"),
                     RanGameOptions.AimSlowMotion, new Vector2(0f, c), v => RanGameOptions.AimSlowMotion = v);
                 c -= 34f;
-                Text ahint = CreateText(parent1,
+                Text ahint = CreateText(parent,
                     Tr.T("แตะเบา ๆ = ร่ายทันทีเหมือนเดิม • ลากออกนอกวง = เล็ง (ลูกศร/พัดเรดาร์/วง ตามรูปทรงจริงของสกิล)\nปล่อยนิ้ว = ร่ายไปทางที่เล็ง • ลากกลับเข้ากลางปุ่ม = ยกเลิก ไม่เสียคูลดาวน์\nบัฟตัวเองกับสกิลวงรอบตัวไม่มีอะไรให้เล็ง จึงเป็นการแตะอย่างเดียว"),
                     11, TextAnchor.UpperCenter, TextDim);
                 ahint.rectTransform.anchoredPosition = new Vector2(0f, c - 22f);
@@ -1515,7 +1515,7 @@ namespace RanUnityClient.UI.Hud
 
             // Without a selectable control mode, the long mode note is not shown.
             if (!RanControlMode.Selectable) { FitScrollBody(body, 340f, c, 24f); return; }
-            Text note = CreateText(parent1,
+            Text note = CreateText(parent,
                 Tr.T("แบบดั้งเดิม — เหมือนพีซีต้นฉบับ\n" +
                     "   คลิกซ้ายที่พื้น = เดินไป · คลิกซ้ายที่ศัตรู = เลือกเป้าแล้ววิ่งเข้าไปตี\n" +
                     "   คลิกขวา = ล็อกศัตรูที่ใกล้สุดให้เอง ออกสกิลที่เลือก แล้วตีต่อเนื่องจนตาย (วิ่งเข้าระยะให้เอง)\n" +

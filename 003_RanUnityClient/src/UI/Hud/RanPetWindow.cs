@@ -202,7 +202,7 @@ public sealed class RanPetWindow : RanAtlasWindow
             var unlocked = slot < RanPetClient.MaxSkillSlot;
             var active = RanPetClient.Active[slot];
             var caption = (slot == 0 ? "A: " : "B: ") + (unlocked ? SkillName(active.Mid, active.Sid) : Tr.T("ยังไม่เปิด (บัตรสกิลคู่)"));
-            const float slotW = 236f;
+            const float slotW = Design.SlotW;
             // Each slot button is 236 wide with a 12 gap after it, which gives the 248 stride.
             Button(pane, $"Slot{slot}", new Vector4(slot * 248, y, slotW, Design.SlotH), caption,
                 unlocked ? () => ShowSkillPicker(captured) : null);

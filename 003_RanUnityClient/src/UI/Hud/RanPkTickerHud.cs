@@ -99,7 +99,7 @@ namespace RanUnityClient.UI.Hud
             body.pivot = new Vector2(1f, 1f);
             body.anchoredPosition = new Vector2(-RightMargin * scale, -TopOffset * scale);
             // Height fits 10 rows, matching MaxRows: 290 at scale 1.
-            body.sizeDelta = new Vector2(RowWidth * scale, 10 * (RowHeight + RowGap) * scale);
+            body.sizeDelta = new Vector2(RowWidth * scale, MaxRows * (RowHeight + RowGap) * scale);
         }
 
         void AddRow(int killerChaNum, int victimChaNum, int classKiller, int classKilled, int schoolKiller, int schoolKilled, string killerName, string victimName)
@@ -112,7 +112,7 @@ namespace RanUnityClient.UI.Hud
             float sw = SwordSize * s;
             // When we are both the killer and the victim, both flags are true and the kill pill
             // colour wins.
-            bool hasMine = killerChaNum == RanUnityClient.Network.GameSession.ChaNum;
+            bool iKilled = killerChaNum == RanUnityClient.Network.GameSession.ChaNum;
             bool iDied = victimChaNum == RanUnityClient.Network.GameSession.ChaNum;
 
             var canvas = GetComponentInParent<Canvas>();
@@ -138,14 +138,13 @@ namespace RanUnityClient.UI.Hud
 
             float wk = Mathf.Ceil(RanKillFeedArt.Width(nk, nk.text));
             float wv = Mathf.Ceil(RanKillFeedArt.Width(nv, nv.text));
-            float warW = sw;  // swords drawn once, between killer & victim
             // Width worked example at scale 1 with names 80 and 60 wide: 26+5+80+4+17+4+60+5+26 =
             // 227. It is capped at RowWidth times the scale.
-            float pw = rh + lead + wk + gap + warW + gap + wv + lead + rh;
+            float pw = rh + lead + wk + gap + sw + gap + wv + lead + rh;
             pw = Mathf.Min(pw, RowWidth * s);
             rt.sizeDelta = new Vector2(pw, rh);
 
-            if (hasMine || iDied)
+            if (iKilled || iDied)
             {
                 // The outline is at least 1.5 thick and extends that far past the pill on every
                 // side.
@@ -154,10 +153,10 @@ namespace RanUnityClient.UI.Hud
                     RanKillFeedArt.Gold, canvas).transform.SetAsFirstSibling();
             }
             var pillImg = RanKillFeedArt.Pill(rt, "Pill", new Vector2(pw, rh),
-                hasMine ? PillMyKill : iDied ? PillMyDeath : PillPlain, canvas);
+                iKilled ? PillMyKill : iDied ? PillMyDeath : PillPlain, canvas);
             // The pill goes at index 1 when a gold outline exists, so the outline stays behind it
             // and the portraits and text draw on top.
-            pillImg.transform.SetSiblingIndex(hasMine || iDied ? 1 : 0);
+            pillImg.transform.SetSiblingIndex(iKilled || iDied ? 1 : 0);
 
             float face = rh - 4f * s;
             float left = -pw * 0.5f;

@@ -67,7 +67,7 @@ namespace RanUnityClient.UI.Hud
             // raised to 12.
             nameText.fontSize = Mathf.Max(12, Mathf.RoundToInt(18.0f * Scale));
             nameText.fontStyle = FontStyle.Bold;
-            WrapInside(nameText, TmpTextAutoSizeFlags.MinMax);
+            WrapInside(nameText, 2);
             y += Design.NameH + 4f;
 
             quoteBox = Place(Body, "Quote", new Vector4(14f, y, w, Design.QuoteH));
@@ -80,7 +80,7 @@ namespace RanUnityClient.UI.Hud
             // The quote is player-written, so rich-text tags are shown literally instead of
             // styling the text.
             quoteText.supportRichText = false;
-            WrapInside(quoteText, TmpTextAutoSizeFlags.MinMax);
+            WrapInside(quoteText, 2);
 
             hintText = TextAt(Body, "Hint", new Vector4(14f, 0f, w, 28f), Tr.T("เลือกเหตุผล"), TextAnchor.MiddleLeft, TextDim);
             hintText.fontSize = Mathf.Max(11, Mathf.RoundToInt(15.0f * Scale));

@@ -232,10 +232,10 @@ namespace RanUnityClient.UI.Hud
         public void ShowForName(string name)
         {
             if (string.IsNullOrEmpty(name) || name == GameSession.Name) return; // a tap on our own character opens nothing
-            var point = RemotePlayerManager.Instance?.FindByName(name);
+            var hit = RemotePlayerManager.Instance?.FindByName(name);
             // FindByName returns the object the tap hit, which may be a child of the character, so
             // the RemotePlayer is found on it or on an ancestor.
-            var tapped = point != null ? point.GetComponentInParent<RemotePlayer>() : null;
+            var tapped = hit != null ? hit.GetComponentInParent<RemotePlayer>() : null;
             // A name with no replicated player still opens the menu, with only the name-keyed
             // actions.
             if (tapped != null) ShowFor(tapped.ChaNum);

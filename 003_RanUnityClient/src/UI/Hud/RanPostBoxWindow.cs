@@ -304,7 +304,7 @@ namespace RanUnityClient.UI.Hud
                 RanGameText.Get("POSTBOX_TOOLTIP_SEND_ITEM"), TextAnchor.MiddleLeft, TextOn, 12);
             var bagStyle = new RanBagGrid.Style
             {
-                CellSize = 46f,
+                CellSize = Design.BagCell,
                 CellPitch = Design.BagPitch,
                 SlotBack = SlotBack,
                 SlotEdge = SlotEdge,

@@ -163,7 +163,7 @@ namespace RanUnityClient.UI.Hud
         }
 
         protected override string Title { get { return Tr.T("ผลิตไอเทม"); } }
-        protected override Vector2 ClientSize { get { return new Vector2(620f, 444f); } }
+        protected override Vector2 ClientSize { get { return new Vector2(Design.Width, Design.Height); } }
         protected override float HeightFraction { get { return 0.888f; } }
         protected override float MaxScreenFraction { get { return 0.92f; } }
         protected override float BackdropAlpha { get { return 0.35f; } }
@@ -180,7 +180,7 @@ namespace RanUnityClient.UI.Hud
 
         protected override void BuildContent()
         {
-            Image back = Place(Body, "Back", new Vector4(0f, 0f, 620f, 444f))
+            Image back = Place(Body, "Back", new Vector4(0f, 0f, Design.Width, Design.Height))
                 .gameObject.AddComponent<Image>();
             back.color = PanelBack;
             back.raycastTarget = false;
@@ -221,7 +221,7 @@ namespace RanUnityClient.UI.Hud
                 // 6.
                 int captured = i;
                 RectTransform slot = Place(Body, "Cat" + i,
-                    new Vector4(10f + i * (tab + 4f), Design.Pad, tab, Design.BarH));
+                    new Vector4(Design.Pad + i * (tab + Design.BarGap), Design.Pad, tab, Design.BarH));
                 Image face = SlicedFace(slot, TabOff);
                 GameObject glyphObj = new GameObject("Glyph",
                     typeof(RectTransform), typeof(Image));
@@ -550,12 +550,12 @@ namespace RanUnityClient.UI.Hud
                 Tr.T("วัตถุดิบ"), TextAnchor.MiddleLeft, TextDim);
             matHeader.fontSize = Mathf.Max(10, Mathf.RoundToInt(13f * Scale));
 
-            const float matTop = 84f;
+            float matTop = Design.MatY;
 
             for (int i = 0; i < matRows.Length; i++)
             {
                 MatRow m = new MatRow();
-                RectTransform mr = Place(detail, "Mat" + i, new Vector4(12f, matTop + i * 28f, 268f, 26f));
+                RectTransform mr = Place(detail, "Mat" + i, new Vector4(12f, matTop + i * 28f, 268f, Design.MatRowH));
                 m.Root = mr;
                 RectTransform mi = Place(mr, "Icon",
                     new Vector4(0f, 2f, Design.MatIcon, Design.MatIcon));
@@ -586,16 +586,16 @@ namespace RanUnityClient.UI.Hud
                 matRows[i] = m;
             }
 
-            feeText = TextAt(detail, "Fee", new Vector4(12f, 234f, 268f, 20f), string.Empty,
+            feeText = TextAt(detail, "Fee", new Vector4(12f, Design.FeeY, 268f, Design.FeeH), string.Empty,
                 TextAnchor.MiddleLeft, TextDim);
             feeText.fontSize = Mathf.Max(10, Mathf.RoundToInt(13f * Scale));
             // Shares the fee's rectangle. The fee is left-aligned and the level warning
             // right-aligned, so both fit on one line.
-            levelText = TextAt(detail, "Level", new Vector4(12f, 234f, 268f, 20f), string.Empty,
+            levelText = TextAt(detail, "Level", new Vector4(12f, Design.FeeY, 268f, Design.FeeH), string.Empty,
                 TextAnchor.MiddleRight, Bad);
             levelText.fontSize = Mathf.Max(10, Mathf.RoundToInt(13f * Scale));
 
-            float stepY = 258f;
+            float stepY = Design.StepY;
             StepButton(detail, "minus", "−",
                 new Vector4(12f, stepY, Design.StepBtn, Design.StepBtn))
                 .Released += () => SetCount(count - 1);

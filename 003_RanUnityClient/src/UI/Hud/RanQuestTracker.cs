@@ -82,7 +82,7 @@ namespace RanUnityClient.UI.Hud
             // corner the tracker is pinned to.
             tracker.root.pivot = tracker.root.anchorMin;
             tracker.root.anchoredPosition = RanHudLayout.Pos("questTracker");
-            tracker.root.sizeDelta = new Vector2(300f, 204f);
+            tracker.root.sizeDelta = new Vector2(Design.Width, 204f);
             tracker.onTap = onTap;
             tracker.font = RanFont.Main ?? Font.CreateDynamicFontFromOSFont("Arial", 14);
             tracker.Isolate();
@@ -120,7 +120,7 @@ namespace RanUnityClient.UI.Hud
             // A nested canvas with override sorting draws by its own order, here 100, above
             // lower-ordered canvases.
             canvas.overrideSorting = true;
-            canvas.sortingOrder = 100;
+            canvas.sortingOrder = Design.CanvasOrder;
             // A nested Canvas needs its own GraphicRaycaster for its buttons to get pointer
             // events.
             if (gameObject.GetComponent<GraphicRaycaster>() == null)
@@ -155,7 +155,7 @@ namespace RanUnityClient.UI.Hud
         // when the first row is made. Rows parent into `content`; this runs first.
         private void BuildChrome()
         {
-            panel = Node(root, "Panel", Vector2.zero, new Vector2(300f, 204f));
+            panel = Node(root, "Panel", Vector2.zero, new Vector2(Design.Width, 204f));
 
             BuildHeader();
             BuildList();
@@ -180,7 +180,7 @@ namespace RanUnityClient.UI.Hud
             rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
             rect.pivot = new Vector2(0f, 1f);
             rect.anchoredPosition = Vector2.zero;
-            rect.sizeDelta = new Vector2(300f, 28f);
+            rect.sizeDelta = new Vector2(Design.Width, Design.HeaderH);
             var bg = go.GetComponent<Image>();
             bg.color = Design.HeaderFill;
             bg.raycastTarget = true;
@@ -226,7 +226,7 @@ namespace RanUnityClient.UI.Hud
             body.anchorMin = body.anchorMax = new Vector2(0f, 1f);
             body.pivot = new Vector2(0f, 1f);
             body.anchoredPosition = new Vector2(0f, -Design.HeaderH);
-            body.sizeDelta = new Vector2(300f, Design.ListH + 12f);
+            body.sizeDelta = new Vector2(Design.Width, Design.ListH + 12f);
             backdrop = go.GetComponent<Image>();
             backdrop.color = Design.Backdrop;
             backdrop.raycastTarget = false;
@@ -339,12 +339,12 @@ namespace RanUnityClient.UI.Hud
             var parentRect = root.parent as RectTransform;
             // Before layout the parent can report no width. 1920 is then assumed so the scale
             // still has an input.
-            var viewportWidth = parentRect != null && parentRect.rect.width > 1f ? parentRect.rect.width : 1920f;
+            var viewportWidth = parentRect != null && parentRect.rect.width > 1f ? parentRect.rect.width : RanUiScale.DesignWidth;
             // The HUD scale is floored at 0.5 so the handle never drops below half size.
             var scale = Mathf.Max(0.5f, RanUiScale.HudScale(viewportWidth));
             var haveArt = RanMenuIcons.IsSuppliedArt("quest");
-            var size = (haveArt ? 59.139782f : 44f) * scale;
-            var artBleed = haveArt ? 7.569891f * scale : 0f;
+            var size = (haveArt ? Design.HandleBox : Design.HandleSize) * scale;
+            var artBleed = haveArt ? Design.HandleBleed * scale : 0f;
             handle.sizeDelta = new Vector2(size, size);
             // Shifts the handle up and left by the bleed, so the art's transparent margin hangs
             // outside the anchor corner. The fallback has no bleed.
@@ -688,8 +688,8 @@ namespace RanUnityClient.UI.Hud
             // and a 28 + 106 + 12 = 146 panel. Four such quests give 222, so the window is clamped
             // to 164 and the rest scrolls. An empty list still keeps a 24-unit body.
             var listH = Mathf.Clamp(contentH, 24f, Design.ListH);
-            if (body != null) body.sizeDelta = new Vector2(300f, listH + 12f);
-            if (panel != null) panel.sizeDelta = new Vector2(300f, Design.HeaderH + listH + 12f);
+            if (body != null) body.sizeDelta = new Vector2(Design.Width, listH + 12f);
+            if (panel != null) panel.sizeDelta = new Vector2(Design.Width, Design.HeaderH + listH + 12f);
             // No quests means no row to frame, so the backdrop and its edges are hidden too.
             if (backdrop != null) backdrop.enabled = active > 0;
             foreach (var edge in bodyEdges)
@@ -722,7 +722,7 @@ namespace RanUnityClient.UI.Hud
             rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
             // A 0.5 vertical pivot centres the 1-unit rule on the given y.
             rect.pivot = new Vector2(0f, 0.5f);
-            rect.sizeDelta = new Vector2(280f, 1f);
+            rect.sizeDelta = new Vector2(Design.ContentW, 1f);
             var img = go.GetComponent<Image>();
             img.color = Design.DividerInk;
             img.raycastTarget = false;

@@ -34,7 +34,7 @@ namespace RanUnityClient.UI.Hud
         /// </summary>
         private const int CopyCount = 3;
 
-        private readonly Image[] copies = new Image[3];
+        private readonly Image[] copies = new Image[CopyCount];
         private float playedTime = -1f;
         private int lastGaugeSecs = int.MinValue;
 

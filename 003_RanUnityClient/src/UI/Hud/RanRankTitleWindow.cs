@@ -411,7 +411,7 @@ namespace RanUnityClient.UI.Hud
             leftStatus.fontSize = Mathf.RoundToInt(17f * Scale); WrapInside(leftStatus, 1);
 
             RectTransform list = Place(Body, "Titles",
-                new Vector4(Design.LeftX, 48f, Design.LeftW, Design.Height - 48f - 4f));
+                new Vector4(Design.LeftX, Design.ListTop, Design.LeftW, Design.Height - Design.ListTop - 4f));
             Image ch = list.gameObject.AddComponent<Image>();
             ch.color = CardBack;
             list.gameObject.AddComponent<RectMask2D>();
@@ -445,7 +445,7 @@ namespace RanUnityClient.UI.Hud
             note.fontSize = Mathf.RoundToInt(16f * Scale); WrapInside(note, 1);
 
             RectTransform boardList = Place(Body, "Boards",
-                new Vector4(Design.RightX, 48f, Design.RightW, Design.Height - 48f - 4f));
+                new Vector4(Design.RightX, Design.ListTop, Design.RightW, Design.Height - Design.ListTop - 4f));
             Image boardBack = boardList.gameObject.AddComponent<Image>();
             boardBack.color = CardBack;
             boardList.gameObject.AddComponent<RectMask2D>();

@@ -14,7 +14,7 @@ namespace RanUnityClient.UI.Hud
 	public sealed class RanRebirthWindow : RanAtlasWindow
 	{
 		protected override string Title { get { return RanGameText.Get("PLAYER_REBIRTH"); } }
-		protected override Vector2 ClientSize { get { return new Vector2(460f, 290f); } }
+		protected override Vector2 ClientSize { get { return new Vector2(Design.Width, Design.Height); } }
 		protected override float HeightFraction { get { return 0.55f; } }
 		protected override bool IsDraggable { get { return false; } }
 		protected override float BackdropAlpha { get { return 0.35f; } }
@@ -33,7 +33,7 @@ namespace RanUnityClient.UI.Hud
 
 		protected override void BuildContent()
 		{
-			RectTransform frame = Place(Body, "Back", new Vector4(0f, 0f, 460f, 290f));
+			RectTransform frame = Place(Body, "Back", new Vector4(0f, 0f, Design.Width, Design.Height));
 			Image fr = frame.gameObject.AddComponent<Image>();
 			fr.color = PanelBack;
 			fr.raycastTarget = false;
@@ -95,14 +95,14 @@ namespace RanUnityClient.UI.Hud
 		{
 			RectTransform rect = RanPartyWindowParts.RectButton(Place, Scale,
 				(p, n, r, c) => TextAt(p, n, r, c, TextAnchor.MiddleLeft, null), Body, name,
-				new Vector4(0f, 214f, 132f, 52f), text, Color.white, onRelease);
+				new Vector4(0f, Design.ButtonY, Design.ButtonW, Design.ButtonH), text, Color.white, onRelease);
 			hb = rect.GetComponent<RanHudButton>();
 			return rect;
 		}
 
 		private void BuildCountdown()
 		{
-			countdownRoot = Place(Body, "Countdown", new Vector4(0f, 0f, 460f, 290f));
+			countdownRoot = Place(Body, "Countdown", new Vector4(0f, 0f, Design.Width, Design.Height));
 			Image overlay = countdownRoot.gameObject.AddComponent<Image>();
 			overlay.color = new Color(0.04f, 0.045f, 0.06f, 0.94f);
 			// The overlay takes raycasts so the mode buttons underneath cannot be clicked during
@@ -220,12 +220,12 @@ namespace RanUnityClient.UI.Hud
 			}
 			// With 3 buttons, totalW = 3*132 + 2*12 = 420, so startX = (460-420)*Scale/2 =
 			// 20*Scale. With no buttons the loop never runs, so the negative width has no effect.
-			float totalW = visible.Count * 132f + (visible.Count - 1) * 12f;
-			float startX = (460f - totalW) * Scale / 2f;
+			float totalW = visible.Count * Design.ButtonW + (visible.Count - 1) * Design.Gap;
+			float startX = (Design.Width - totalW) * Scale / 2f;
 			foreach (RectTransform modeButton in visible)
 			{
-				modeButton.anchoredPosition = new Vector2(startX, -214f * Scale);
-				startX += (132f + 12f) * Scale;
+				modeButton.anchoredPosition = new Vector2(startX, -Design.ButtonY * Scale);
+				startX += (Design.ButtonW + Design.Gap) * Scale;
 			}
 			SetButtons(true);
 			RefreshInfo();

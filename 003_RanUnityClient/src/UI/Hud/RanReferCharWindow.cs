@@ -511,8 +511,8 @@ namespace RanUnityClient.UI.Hud
             const float gearTop = 44f;
             const float listTop = 70f;
             // The panel background behind all columns.
-            var pivot = Place(Body, "Back", new Vector4(0f, 0f, Design.Width, Design.Height));
-            var back = pivot.gameObject.AddComponent<Image>();
+            var backRect = Place(Body, "Back", new Vector4(0f, 0f, Design.Width, Design.Height));
+            var back = backRect.gameObject.AddComponent<Image>();
             back.color = PanelBack;
             back.raycastTarget = false;
             nameText = TextAt(Body, "Name", new Vector4(12f, 6f, 420f, 30f), string.Empty, TextAnchor.MiddleLeft,
@@ -571,7 +571,7 @@ namespace RanUnityClient.UI.Hud
                 combatVal[i].fontStyle = FontStyle.Bold;
                 y += Design.RowH;
             }
-            gearHead = TextAt(Body, "GearHead", new Vector4(Design.GearX, gearTop, 360f, 22f), Tr.T("อุปกรณ์สวมใส่"), TextAnchor.MiddleLeft,
+            gearHead = TextAt(Body, "GearHead", new Vector4(Design.GearX, gearTop, Design.GearW, 22f), Tr.T("อุปกรณ์สวมใส่"), TextAnchor.MiddleLeft,
                 new Color?(TextDim));
             gearHead.fontSize = F(14f);
             TextAt(statPanel, "TapHint", new Vector4(10f, 360f, 280f, 26f), Tr.T("แตะไอเทมเพื่อดูรายละเอียด"), TextAnchor.MiddleLeft,
@@ -593,15 +593,15 @@ namespace RanUnityClient.UI.Hud
                 var row = k / 4;
                 float bx = Design.GearX + col * Design.GearPitchX;
                 float by = listTop + row * Design.GearPitchY;
-                var rot = Place(Body, "Gear" + k, new Vector4(bx, by, Design.GearIcon, Design.GearIcon));
-                gearRoot[k] = rot.gameObject;
-                var shell = rot.gameObject.AddComponent<Image>();
+                var tile = Place(Body, "Gear" + k, new Vector4(bx, by, Design.GearIcon, Design.GearIcon));
+                gearRoot[k] = tile.gameObject;
+                var shell = tile.gameObject.AddComponent<Image>();
                 shell.sprite = RanUiAtlas.SpriteFor("ITEM_IMAGE_BACK0");                // the box face
                 shell.raycastTarget = false;
                 if (shell.sprite == null) shell.color = new Color(0f, 0f, 0f, 0.5f);    // no atlas — plain box shading
-                gearIcon[k] = ArtChild(rot);                                            // the icon fills the tile
+                gearIcon[k] = ArtChild(tile);                                            // the icon fills the tile
                 // Enhancement grade stamp on the tile corner ("+N").
-                gearGrade[k] = TextAt(rot, "G", new Vector4(0f, 38f, Design.GearIcon - 3f, 16f), string.Empty,
+                gearGrade[k] = TextAt(tile, "G", new Vector4(0f, 38f, Design.GearIcon - 3f, 16f), string.Empty,
                     TextAnchor.MiddleRight, new Color?(Gold));
                 gearGrade[k].fontSize = F(13f);
                 gearGrade[k].fontStyle = FontStyle.Bold;
@@ -627,7 +627,7 @@ namespace RanUnityClient.UI.Hud
             }
 
             // The learned-skill list: a masked vertical scroller of one row per skill.
-            TextAt(Body, "SkillHead", new Vector4(Design.SkillX, gearTop, 244f, 22f), Tr.T("สกิลที่เรียนแล้ว"), TextAnchor.MiddleLeft,
+            TextAt(Body, "SkillHead", new Vector4(Design.SkillX, gearTop, Design.SkillW, 22f), Tr.T("สกิลที่เรียนแล้ว"), TextAnchor.MiddleLeft,
                 new Color?(TextDim)).fontSize = F(14f);
             var viewport = Place(Body, "Skills", new Vector4(Design.SkillX, listTop, Design.SkillW, 368f));
             var viewBg = viewport.gameObject.AddComponent<Image>();
@@ -754,11 +754,11 @@ namespace RanUnityClient.UI.Hud
             if (info == null) return;
             // Tabs exist only with the detailed set. Without it, the plain heading shows and the
             // gear tab is forced.
-            bool flip = info.Details != null;
-            if (!flip) gearTab = 0;
-            gearHead.gameObject.SetActive(!flip);
-            tabGearGo.SetActive(flip);
-            tabExtraGo.SetActive(flip);
+            bool hasDetails = info.Details != null;
+            if (!hasDetails) gearTab = 0;
+            gearHead.gameObject.SetActive(!hasDetails);
+            tabGearGo.SetActive(hasDetails);
+            tabExtraGo.SetActive(hasDetails);
             tabGearFace.color = gearTab == 0 ? TabOn : TabOff;
             tabExtraFace.color = gearTab == 1 ? TabOn : TabOff;
             // The gear tab uses all 16 boxes and the fashion / vehicle tab uses 11, so boxes 11 to

@@ -196,7 +196,7 @@ namespace RanUnityClient.UI.Hud
                 }
                 button.Interactable = true;
                 // A skill that does not fit the weapon stays pressable and is only tinted.
-                bool wrongWeapon = (int)RanSkillWeaponRule.CheckLocal(skill) != 0;
+                bool wrongWeapon = RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Hand.None;
                 // A button without an icon image still stays interactable.
                 if (button.Icon == null) continue;
                 if (skill.Icon != null) {
@@ -268,7 +268,7 @@ namespace RanUnityClient.UI.Hud
             GameSession.SkillBarMigrationChecked = true;
             if (RanPcSkillBar.UsesPcLayout) return;
             // A bar shorter than 16 cannot hold the old two pages of 8.
-            if (bar.Count < 16) return;
+            if (bar.Count < LegacyPageSize * LegacyPageCount) return;
             string prefKey = LegacyBarPrefKey + chaNum.ToString();
             // The preference is written and saved before the window, content and layout tests. A
             // character whose bar does not qualify is never examined again on this device.
@@ -278,7 +278,7 @@ namespace RanUnityClient.UI.Hud
             if (System.DateTime.UtcNow > LegacyBarWindowEnd) return;
             // Anything placed beyond slot 15 means the bar already uses the 10x4 layout, so it is
             // left as is.
-            for (int i = 16; i < bar.Count; i++) {
+            for (int i = LegacyPageSize * LegacyPageCount; i < bar.Count; i++) {
                 if (!bar[i].IsEmpty) return;
             }
             // Only a bar with something in slot 8 or 9 is converted. When both are empty it is
@@ -292,7 +292,7 @@ namespace RanUnityClient.UI.Hud
             for (int i = 0; i < size; i++) {
                 moved[i] = new GameSession.KnownSkill(-1, -1, 0);
             }
-            for (int i = 0; i < 16; i++) {
+            for (int i = 0; i < LegacyPageSize * LegacyPageCount; i++) {
                 GameSession.KnownSkill known = bar[i];
                 if (known.IsEmpty) continue;
                 // Skills the character has not learned are not carried over, so their target slot
@@ -304,7 +304,7 @@ namespace RanUnityClient.UI.Hud
                 } else {
                     // Old slots 0-7 keep their index and old slots 8-15 move to the start of the
                     // second page, so old slot 9 becomes 10 + (9 - 8) = 11.
-                    int target = i < 8 ? i : PageSize + (i - 8);
+                    int target = i < LegacyPageSize ? i : PageSize + (i - LegacyPageSize);
                     moved[target] = known;
                 }
             }

@@ -434,8 +434,8 @@ namespace RanUnityClient.UI.Hud
             // childCount already includes this row, so the first row (count 1) is RowLight and the
             // second is RowDark.
             rowGo.GetComponent<Image>().color = (listContent.childCount % 2 == 0) ? RowDark : RowLight;
-            var row2 = rowGo.GetComponent<LayoutElement>();
-            row2.preferredHeight = RowHeight; row2.minHeight = RowHeight;
+            var rowElement = rowGo.GetComponent<LayoutElement>();
+            rowElement.preferredHeight = RowHeight; rowElement.minHeight = RowHeight;
             var rowLayout = rowGo.GetComponent<HorizontalLayoutGroup>();
             rowLayout.padding = new RectOffset(8, 8, 6, 6);
             rowLayout.spacing = 10f;

@@ -271,16 +271,16 @@ namespace RanUnityClient.UI.Hud
             nameText.fontStyle = FontStyle.Bold;
 
             // Free-point badge: label, ? help and the readout box.
-            Box(parent, "PointLabelBox", 8, 26, 66, 28);
-            Line(parent, "PointLabel", 8, 26, 66, 28, Tr.T("แต้ม"),
+            Box(parent, "PointLabelBox", 8, Design.PointRowY, 66, Design.PointRowH);
+            Line(parent, "PointLabel", 8, Design.PointRowY, 66, Design.PointRowH, Tr.T("แต้ม"),
                 TextAnchor.MiddleCenter, TextDim, 12);
-            Box(parent, "PointHelpBox", 80, 26, 30, 28);
-            Line(parent, "PointHelp", 80, 26, 30, 28, "?",
+            Box(parent, "PointHelpBox", 80, Design.PointRowY, 30, Design.PointRowH);
+            Line(parent, "PointHelp", 80, Design.PointRowY, 30, Design.PointRowH, "?",
                 TextAnchor.MiddleCenter, TextOn, 12);
-            TipZone(parent, 80, 26, 30, 28,
+            TipZone(parent, 80, Design.PointRowY, 30, Design.PointRowH,
                 "CHARACTER_WINDOW_POINT_QUESTION_BUTTON", 350f);
-            Box(parent, "PointBox", 116, 26, 106, 28);
-            pointText = Line(parent, "PointValue", 116, 26, 106, 28, "0",
+            Box(parent, "PointBox", 116, Design.PointRowY, 106, Design.PointRowH);
+            pointText = Line(parent, "PointValue", 116, Design.PointRowY, 106, Design.PointRowH, "0",
                 TextAnchor.MiddleCenter, Gold, 15);
             pointText.fontStyle = FontStyle.Bold;
 
@@ -302,23 +302,23 @@ namespace RanUnityClient.UI.Hud
                 // Per-row cell with a 1px grey border.
                 Box(parent, "StatBox" + i, 8, y, 138, 36);
 
-                Line(parent, "StatName" + i, 12, y, 36, Design.StatTopH,
+                Line(parent, "StatName" + i, Design.StatNameX, y, Design.StatNameW, Design.StatTopH,
                     stat, TextAnchor.MiddleLeft, TextDim, 11);
                 // The hit zone is 44px wide and spans the full row height, wider than the 36px
                 // name text, so the whole name cell responds.
-                TipZone(parent, 12, y, 44, Design.StatRowH, StatTipKeys[i], 300f);
+                TipZone(parent, Design.StatNameX, y, 44, Design.StatRowH, StatTipKeys[i], 300f);
                 statBase[i] = Line(parent, "StatBase" + i, Design.StatBaseX, y, Design.StatBaseW,
                     Design.StatTopH, "0", TextAnchor.MiddleRight, TextOn, 12);
                 statBase[i].fontStyle = FontStyle.Bold;
                 // Item / set bonuses ride in a second line under the figure
                 // instead of a third column.
-                statItem[i] = Line(parent, "StatItem" + i, 12, y + 18, 88, 16,
+                statItem[i] = Line(parent, "StatItem" + i, Design.StatNameX, y + Design.StatSubY, 88, Design.StatSubH,
                     string.Empty, TextAnchor.MiddleLeft, Rising, 10);
-                statTotal[i] = Line(parent, "StatTotal" + i, 100, y, 44,
+                statTotal[i] = Line(parent, "StatTotal" + i, Design.StatPendX, y, Design.StatPendW,
                     Design.StatTopH, string.Empty, TextAnchor.MiddleRight,
                     Rising, 12);
                 statTotal[i].fontStyle = FontStyle.Bold;
-                statPendTag[i] = Line(parent, "StatPendTag" + i, 94, y + 18, 50,
+                statPendTag[i] = Line(parent, "StatPendTag" + i, 94, y + Design.StatSubY, 50,
                     Design.StatSubH, string.Empty, TextAnchor.MiddleRight, Rising,
                     10);
 
@@ -382,9 +382,9 @@ namespace RanUnityClient.UI.Hud
                 // Even indices go in the left column and odd ones in the right. For example, index
                 // 3 lands at column 1, row 1.
                 int col = i % 2;
-                int row2 = i / 2;
+                int row = i / 2;
                 float x = 12 + col * colWidth;
-                float y = Design.ResistY + row2 * Design.ResistRowH;
+                float y = Design.ResistY + row * Design.ResistRowH;
                 // Labels take 55% of the 103px column (about 56.7px), and values take the next 40%
                 // (about 41.2px).
                 Line(parent, "ResistLabel" + i, x, y, colWidth * 0.55f,
@@ -415,10 +415,10 @@ namespace RanUnityClient.UI.Hud
                 // Percent rows start out showing "0.00%".
                 string placeholder = OptionIsPercent[i] ? "0.00%" : "0";
 
-                Line(parent, "OptLabel" + i, Design.OptLabelX, y, 135,
+                Line(parent, "OptLabel" + i, Design.OptLabelX, y, Design.OptLabelW,
                     Design.OptRowH, Tr.T(OptionRows[i]), TextAnchor.MiddleLeft, TextDim,
                     11);
-                TipZone(parent, Design.OptLabelX, y, 135, Design.OptRowH, OptionTipKeys[i], 300f);
+                TipZone(parent, Design.OptLabelX, y, Design.OptLabelW, Design.OptRowH, OptionTipKeys[i], 300f);
                 optionA[i] = Line(parent, "OptA" + i, Design.OptAX, y,
                     Design.OptAW, Design.OptRowH,
                     placeholder,

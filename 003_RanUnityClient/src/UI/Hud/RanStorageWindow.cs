@@ -152,11 +152,11 @@ namespace RanUnityClient.UI.Hud
             storeMoneyText = Line(left, "StoreMoney", 16f, Design.StoreMoneyY, 370f, Design.MoneyH, string.Empty, TextAnchor.MiddleLeft, Gold, 15);
             RanPartyWindowParts.RectButton(
                 Place, Scale, (pp, nn, ww, cc) => TextAt(pp, nn, ww, cc, TextAnchor.MiddleLeft, null), left, "DrawMoney",
-                new Vector4(398f, Design.StoreMoneyY, 110f, Design.MoneyH),
+                new Vector4(398f, Design.StoreMoneyY, Design.ButtonW, Design.MoneyH),
                 Tr.T("ถอนเงิน"), ButtonTint, this.OnDrawMoneyPressed);
             RectTransform drawItemsButton = RanPartyWindowParts.RectButton(
                 Place, Scale, (pp, nn, ww, cc) => TextAt(pp, nn, ww, cc, TextAnchor.MiddleLeft, null), left, "DrawItems",
-                new Vector4(280f, Design.StoreMoneyY, 110f, Design.MoneyH),
+                new Vector4(280f, Design.StoreMoneyY, Design.ButtonW, Design.MoneyH),
                 Tr.T("ถอนของ"), ButtonTint, this.OnWithdrawSelected);
             // Kept so Redraw can append the selected count to the caption.
             withdrawItemsLabel = drawItemsButton.GetComponentInChildren<Text>();

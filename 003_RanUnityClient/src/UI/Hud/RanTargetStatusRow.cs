@@ -272,9 +272,8 @@ namespace RanUnityClient.UI.Hud
         {
             // Only the first 10 sorted entries get a cell.
             int shown = Mathf.Min(count, MaxCells);
-            float w = (IconPx + GapPx) * scale;
 
-            float step = w;
+            float step = (IconPx + GapPx) * scale;
             // Centres the row on x = 0. With 3 cells at scale 1 the step is 33, so the cells sit
             // at -33, 0 and 33.
             float startX = -(shown - 1) * step * 0.5f;

@@ -29,7 +29,7 @@ namespace RanUnityClient.UI.Hud
         static readonly Color Selected = new Color(1f, 0.92f, 0.55f);
 
         protected override string Title { get { return RanGameWord.Get("TAXI_WINDOW_NAME_STATIC", 0); } }
-        protected override Vector2 ClientSize { get { return new Vector2(560f, 360f); } }
+        protected override Vector2 ClientSize { get { return new Vector2(Design.Width, Design.Height); } }
         protected override float HeightFraction { get { return 0.80f; } }
 
         RectTransform leftPane, rightPane, footer;
@@ -144,12 +144,12 @@ namespace RanUnityClient.UI.Hud
             // ── แผนที่ปลายทาง ──
             if (list == null || list.Maps.Count == 0)
             {
-                Label(leftPane, "Empty", new Vector4(0f, 40f, 200f, 24f),
+                Label(leftPane, "Empty", new Vector4(0f, 40f, Design.LeftW, 24f),
                     Tr.T("ไม่มีเส้นทาง"), TextOff, TextAnchor.MiddleCenter);
             }
             else
             {
-                DrawPaged(leftPane, 200f, list.Maps.Count, mapPage,
+                DrawPaged(leftPane, Design.LeftW, list.Maps.Count, mapPage,
                     p => { mapPage = p; Refresh(); },
                     i =>
                     {

@@ -115,9 +115,9 @@ namespace RanUnityClient.UI.Hud
             };
             // The grid width is measured first so the 7-column grid can be centred in the 358-wide
             // bag panel.
-            float bagWidth = RanBagGrid.Width(7, bagStyle);
+            float bagWidth = RanBagGrid.Width((int)Design.BagCols, bagStyle);
             bagPanel = RanBagPanel.Create(bag, (Design.BagW - bagWidth) * 0.5f, Design.BagY,
-                7, 9, bagStyle, new Vector2(35f, Design.BagPageY),
+                (int)Design.BagCols, 9, bagStyle, new Vector2(35f, Design.BagPageY),
                 new Vector2(Design.BagPageW, Design.BagPageH), Design.BagPagePitch,
                 Scale, Font, "tradebag");
             bagPanel.View.CellTapped += OnBagTapped;

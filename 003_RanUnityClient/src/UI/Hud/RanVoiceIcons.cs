@@ -55,7 +55,7 @@ namespace RanUnityClient.UI.Hud
                 if (slash)
                 {
                     // A diagonal bar with a clear gap cut on either side.
-                    float d = Mathf.Abs(cx - (128f - cy)) / 1.41421f;
+                    float d = Mathf.Abs(cx - (N - cy)) / 1.41421f;
                     bool inFeature = x > 14 && x < 114;
                     // Coverage near the line is cleared first, then the bar is drawn. The other
                     // order would erase the bar. Both stop short of the texture edges (x 15 to
@@ -103,7 +103,7 @@ namespace RanUnityClient.UI.Hud
 
                 if (slash)
                 {
-                    float d = Mathf.Abs(cx - (128f - cy)) / 1.41421f;
+                    float d = Mathf.Abs(cx - (N - cy)) / 1.41421f;
                     bool inFeature = x > 14 && x < 114;
                     if (inFeature && d < 9f) cov = Mathf.Min(cov, Edge(d - 5f));
                     if (inFeature) cov = Mathf.Max(cov, Band(d, 0f, 4.5f));
