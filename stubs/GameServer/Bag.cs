@@ -21,7 +21,7 @@ namespace GameServer
         public bool ArmSub;
     }
 
-    /// <summary>Payloads as WorldNet.SendInvenMove, SendInvenSplit, SendGarbageReq, SendDropItem, SendInvenLineCardUse and RequestArmSwap write them and WorldNet.6 and 4 read the answers.</summary>
+    /// <summary>Payloads as WorldNet.SendInvenMove, SendInvenSplit, SendGarbageReq, SendDropItem, SendInvenLineCardUse and RequestArmSwap write them and WorldNet.VitalsAndMobAttacks and 4 read the answers.</summary>
     public sealed partial class Server
     {
         public const int BagLineCells = 6, BagBasicLines = 10, BagMaxLines = 40;

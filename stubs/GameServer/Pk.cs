@@ -70,7 +70,7 @@ namespace GameServer
         /// <summary>
         /// A hit on a player outside duels, last survivor rounds and club battles, by the client's
         /// rules (RanPvpClient.CanAttack): only where PK mode may be on (a PK channel, a PK map that
-        /// is not a peace one; Play3's PkRefusal) and never on a party mate. A striker the target
+        /// is not a peace one; LastSurvivor's PkRefusal) and never on a party mate. A striker the target
         /// marked hostile may strike back; otherwise the striker's filter spares clubmates (1) and the
         /// own school (2), and then another school may be struck on a PK channel, anyone with PK mode
         /// on. PVP_DAMAGE to the map; both are marked hostile to each other for 60 s (HOSTILE_ADD:
@@ -126,7 +126,7 @@ namespace GameServer
             EnsurePlayTicker();
         }
 
-        /// <summary>Play2's tick: marks run out, or go when their holder leaves the map.</summary>
+        /// <summary>PvpAndRankings's tick: marks run out, or go when their holder leaves the map.</summary>
         private void TickHostile(DateTime now)
         {
             foreach (var key in hostileMarks.Where(x => x.Value.Until <= now || x.Value.Holder.InWorld?.MapId != x.Value.MapId)
@@ -144,7 +144,7 @@ namespace GameServer
         // ------------------------------------------------------------------ odd-even limits
 
         /// <summary>
-        /// MGAME_ODDEVEN_INFO (Windows2's game): long min bet, long max bet, float seconds to decide,
+        /// MGAME_ODDEVEN_INFO (ItemActionsAndMall's game): long min bet, long max bet, float seconds to decide,
         /// float shuffle seconds, byte n + n float rates; sent once the client's world listens, so its
         /// bet pad keeps to the bets the game takes.
         /// </summary>

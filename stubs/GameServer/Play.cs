@@ -54,7 +54,7 @@ namespace GameServer
         /// <summary>Step progress bits as the client reads them (1 talk, 2 item, 4 reach, 8 level, 16 all mobs, 32 completable).</summary>
         public int Bits;
         public int Kills;
-        /// <summary>The quest items its step asks for that it holds (Quest2.cs).</summary>
+        /// <summary>The quest items its step asks for that it holds (QuestProgress.cs).</summary>
         public int QItems;
     }
 
@@ -163,7 +163,7 @@ namespace GameServer
             public long Exp;
             public long Money;
             public int SkillPoints;
-            /// <summary>The other step kinds (Quest2.cs): a crow to kill KillNum times, a quest item its QItemCrow drops, a place, a level.</summary>
+            /// <summary>The other step kinds (QuestProgress.cs): a crow to kill KillNum times, a quest item its QItemCrow drops, a place, a level.</summary>
             public int KillCrow, KillNum, QItemMid, QItemSid, QItemNum, QItemCrow, ReachMap, Level;
             public float ReachX, ReachZ, ReachRadius;
             /// <summary>The item gift (quests.json's giftItems): GiftNum pieces of one item.</summary>
@@ -547,7 +547,7 @@ namespace GameServer
 
         /// <summary>
         /// LS_REGISTER_REQ: byte 1 sign up / 0 withdraw -> LS_REGISTER_FB (byte ok, byte code: 0
-        /// done, 1 not open, 2 level, 3 wrong channel, 4 full), then the new LS_STATE. Play3's
+        /// done, 1 not open, 2 level, 3 wrong channel, 4 full), then the new LS_STATE. LastSurvivor's
         /// tick starts the event from the sign-ups.
         /// </summary>
         [Packet(Msg.LsRegisterReq)]

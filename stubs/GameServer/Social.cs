@@ -317,7 +317,7 @@ namespace GameServer
 
         /// <summary>
         /// STORAGE_INFO: long money, per channel byte usable + long expiry (channel 0 always, 1 to 3
-        /// while a storage card's time runs, see Social2.cs); STORAGE_ITEMS: byte channel, int count, item records.
+        /// while a storage card's time runs, see Market.cs); STORAGE_ITEMS: byte channel, int count, item records.
         /// </summary>
         private void SendStorage(Session s, bool withInfo)
         {

@@ -590,7 +590,7 @@ namespace GameServer
 
         /// <summary>
         /// CLUBWAR_GO_REQ: int room -> the character is moved to the room's map (rooms are numbered by
-        /// their map, Play2's CLUBWAR_STATE) at its first spawn, then CLUBWAR_LAND_INFO: int room,
+        /// their map, PvpAndRankings's CLUBWAR_STATE) at its first spawn, then CLUBWAR_LAND_INFO: int room,
         /// byte club map, byte hall, float tax, int owner club, str owner name, byte battle, int
         /// computer gaea, float x, y, z, int owner's logo version, byte alliance off. No club holds
         /// a room, nothing taxes, and there is no computer to certify at here.

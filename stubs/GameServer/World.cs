@@ -286,7 +286,7 @@ namespace GameServer
         /// <summary>
         /// ATTACK: int targetId, int anim, int crow (2 = a mob) -> PLAYER_ATTACK_BRD to the others
         /// on the map (int chaNum, int targetId, int counter, byte anim, float speed), then the
-        /// mob's damage; a mob still standing strikes back. On a player (crow 0), Play2's HitPlayer.
+        /// mob's damage; a mob still standing strikes back. On a player (crow 0), PvpAndRankings's HitPlayer.
         /// </summary>
         [Packet(Msg.Attack)]
         private void OnAttack(Session s, PacketReader r)

@@ -122,7 +122,7 @@ namespace GameServer
         /// <summary>
         /// CLUBWAR_COMMISSION_REQ: float rate -> CLUBWAR_COMMISSION_FB: int result, float rate.
         /// 2: outside 0..20; 3: the player is not the master of a club that holds a club war room.
-        /// Nothing certifies here, so no club holds a room (Play2's CLUBWAR_STATE lists them unowned)
+        /// Nothing certifies here, so no club holds a room (PvpAndRankings's CLUBWAR_STATE lists them unowned)
         /// and every rate in range is answered 3.
         /// </summary>
         [Packet(Msg.ClubWarCommissionReq)]

@@ -107,7 +107,7 @@ namespace GameServer
 
         /// <summary>
         /// PK_MODE_REQ: byte on, byte filter -> PK_MODE_FB (byte on, int reason). Only a PK map (not
-        /// a peace one) on a PK channel lets it on (Play3's PkRefusal); off is always taken.
+        /// a peace one) on a PK channel lets it on (LastSurvivor's PkRefusal); off is always taken.
         /// </summary>
         [Packet(Msg.PkModeReq)]
         private void OnPkModeReq(Session s, PacketReader r)

@@ -14,7 +14,7 @@ namespace RanUnityClient.World
     /// </summary>
     public sealed partial class WorldNet : MonoBehaviour
     {
-        // ---- events raised by the answers in WorldNet.6 ----------------------------------------
+        // ---- events raised by the answers in WorldNet.VitalsAndMobAttacks ----------------------------------------
 
         /// <summary>Inventory-expansion card result (code, line count).</summary>
         public event Action<int, int> InvenLineFbReceived;

@@ -28,7 +28,7 @@ namespace GameServer
 
         private readonly Dictionary<int, Sight> sights = new Dictionary<int, Sight>();
 
-        /// <summary>Another area tells a client what it shows of a character that just came into its sight (Social2.cs: an open stall).</summary>
+        /// <summary>Another area tells a client what it shows of a character that just came into its sight (Market.cs: an open stall).</summary>
         partial void OnSightShown(Session viewer, Session shown);
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace GameServer
         /// int sid, byte riding, byte type: none), the stall block (empty str, byte premium), the
         /// head (int mid, sid), the title (empty str), the hand and left hand (int mid, sid each),
         /// five grade bytes, the belt (int mid, sid), the GM byte and the weapon look (0xFFFF:
-        /// none). Each slot shows its costume over the gear (Windows2.ShownAt). An empty slot is
+        /// none). Each slot shows its costume over the gear (ItemActionsAndMall.ShownAt). An empty slot is
         /// mid 0, sid -1, as in the character list.
         /// </summary>
         private static PacketWriter WriteSpawn(Character c)
