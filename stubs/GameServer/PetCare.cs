@@ -116,13 +116,13 @@ namespace GameServer
             return w;
         }
 
-        /// <summary>PET_FUNNY: int lesson -> PET_FUNNY_BRD: int lesson, to the owner (the reader plays it on the own pet).</summary>
+        /// <summary>PET_FUNNY: int funny -> PET_FUNNY_BRD: int funny, to the owner (the reader plays it on the own pet).</summary>
         [Packet(Msg.PetFunny)]
         private void OnPetFunny(Session s, PacketReader r)
         {
-            int lesson = r.I32();
+            int funny = r.I32();
             if (s.InWorld == null || !r.Ok || PetOutOf(s.InWorld) == null) return;
-            s.Send(Msg.PetFunnyBrd, new PacketWriter().I32(lesson));
+            s.Send(Msg.PetFunnyBrd, new PacketWriter().I32(funny));
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace RanUnityClient.World
     ///            i32 max full, i32 style, i32 styles, u8 colour changeable, i32 max skill slots,
     ///            2 × (i32 mid, i32 sid) active skills, u8 n + n × (i32 mid, i32 sid, i16 level) learned,
     ///            2 × (u8 worn [+ item]) accessories, u8 skin [+ i32 mob mid, i32 mob sid, str name, i32 s left], u8 sad
-    ///   PET_FULL i32 full;  PET_SAD u8 sad;  PET_FUNNY i32 lesson
+    ///   PET_FULL i32 full;  PET_SAD u8 sad;  PET_FUNNY i32 funny
     ///   PET_GIVE_FOOD i64 card, i64 food;  _FB i32 fb, i32 full
     ///   PET_LEARN_SKILL i64 book;  _FB i32 fb, i32 mid, i32 sid
     ///   PET_CHANGE_ACTIVE_SKILL i32 slot, i32 mid, i32 sid;  PET_CHANGE_ACTIVE_SKILL_FB i32 fb, i32 slot, i32 mid, i32 sid

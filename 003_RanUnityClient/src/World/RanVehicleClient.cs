@@ -121,7 +121,7 @@ namespace RanUnityClient.World
         public static event Action<bool, int> ActiveFb;
         /// <summary>(result, total, item main id, item sub id).</summary>
         public static event Action<int, int, int, int> BatteryFb;
-        /// <summary>(skill, result) — skill is -1 for the learn-card reply.</summary>
+        /// <summary>(fb, state) — fb is -1 for the learn-card reply.</summary>
         public static event Action<int, int> BoostFb;
         public static event Action<int> RemoteChanged;
         public static event Action Mounted;
