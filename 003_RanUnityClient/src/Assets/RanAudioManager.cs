@@ -609,7 +609,6 @@ namespace RanUnityClient.Assets
                 source.spatialBlend = 1.0f; // Full 3D spatial
                 source.minDistance = minDistance;
                 source.maxDistance = maxDistance;
-                
                 source.PlayOneShot(clip, volumeScale * sfxVolume * masterVolume);
             }
         }
