@@ -165,7 +165,7 @@ namespace RanClient.Tests
                 // every day, 00:00) and no data rows.
                 var w = new PacketWriter().F32(1f).F32(1f).F32(1f).U8(0).U8(0).I32(0).U8(20).U8(2).U8(0).I32(0)
                     .U8(0).U8(1).Str("attend").U8(0).U8(0x7F).Str("00:00").U8(0);
-                Assert.True(RanUnityClient.UI.Hud.RanEventWindow.Handle(9821u, w.ToArray()));
+                Assert.True(RanUnityClient.UI.Hud.RanEventWindow.Handle(Msg.EventState, w.ToArray()));
                 client.Click(Cards + "Card_attend/Btn");
                 client.Frames(3);
                 Assert.False(ClientHarness.Shown(Hud + "RanDailyLoginWindow/Frame"));
