@@ -248,7 +248,7 @@ namespace RanUnityClient.World
             Changed?.Invoke();
         }
 
-        public static void SendListReq() => Send(NetMsgType.NET_MSG_OPTION_STATS, Array.Empty<byte>());
+        public static void SendListReq() => Send(NetMsgType.NET_MSG_FRIEND_LIST_REQ, Array.Empty<byte>());
 
         public static void Add(string name) => Send(NetMsgType.NET_MSG_FRIEND_ADD, new Writer().Str(name).ToArray());
 
